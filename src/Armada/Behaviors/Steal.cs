@@ -1,0 +1,10 @@
+using ArmadaData;
+
+namespace Armada.Behaviors
+{
+    /// <summary>
+    /// Reuses Attack unchanged.
+    /// </summary>
+    public class Steal : Attack
+    { }
+}

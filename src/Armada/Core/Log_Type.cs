@@ -1,0 +1,17 @@
+using System.IO;
+using Armada.Graphics;
+using Microsoft.Xna.Framework;
+using Path = ArmadaData.Path;
+
+namespace Armada.Core
+{
+    /// <summary>
+    /// Severity order runs from ERROR to INFO, so lower values are more severe.
+    /// </summary>
+    public enum Log_Type
+    {
+        ERROR = 0,
+        WARNING,
+        INFO
+    };
+}

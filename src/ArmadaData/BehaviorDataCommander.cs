@@ -1,0 +1,13 @@
+using Microsoft.Xna.Framework;
+using System.Xml.Serialization;
+
+namespace ArmadaData
+{
+  /// <summary>
+  /// Adds no settings of its own; the type alone selects the behaviour.
+  /// </summary>
+  public class BehaviorDataCommander : BehaviorData
+  {
+    public BehaviorDataCommander() { }
+  }
+}

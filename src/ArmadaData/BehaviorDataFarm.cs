@@ -1,0 +1,11 @@
+namespace ArmadaData {
+ 
+  /// <summary>
+  /// Adds no settings of its own; the type alone selects the behaviour.
+  /// </summary>
+  public class BehaviorDataFarm : BehaviorData {
+
+    public BehaviorDataFarm() { }
+  }
+
+}
