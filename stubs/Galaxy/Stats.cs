@@ -1,0 +1,169 @@
+// Stand-in for the GOG Galaxy SDK's stats, achievements and leaderboards. Values the local user
+// sets are kept in this process and read back; leaderboards rank the scores set here, highest
+// first. Results reach the listeners from GalaxyInstance.ProcessData.
+using System;
+using System.Collections.Generic;
+
+namespace Galaxy.Api
+{
+    public class IStats
+    {
+        class Entry
+        {
+            public GalaxyID User;
+            public int Score;
+            public byte[] Details;
+        }
+
+        readonly Dictionary<string, int> _stats = new Dictionary<string, int>();
+        readonly Dictionary<string, uint> _achievementUnlockTimes = new Dictionary<string, uint>();
+        readonly Dictionary<string, List<Entry>> _leaderboards = new Dictionary<string, List<Entry>>();
+        List<KeyValuePair<uint, Entry>> _requestedEntries = new List<KeyValuePair<uint, Entry>>();
+
+        internal IStats()
+        {
+        }
+
+        static GalaxyID Self()
+        {
+            return GalaxyInstance.User().GetGalaxyID();
+        }
+
+        #region Stats and achievements
+
+        public void RequestUserStatsAndAchievements()
+        {
+            GalaxyID self = Self();
+            GalaxyInstance.Post<IUserStatsAndAchievementsRetrieveListener>(l => l.OnUserStatsAndAchievementsRetrieveSuccess(self));
+        }
+
+        public int GetStatInt(string name)
+        {
+            int value;
+            return _stats.TryGetValue(name, out value) ? value : 0;
+        }
+
+        public void SetStatInt(string name, int value)
+        {
+            _stats[name] = value;
+        }
+
+        public void GetAchievement(string name, ref bool unlocked, ref uint unlockTime)
+        {
+            uint time;
+            unlocked = _achievementUnlockTimes.TryGetValue(name, out time);
+            unlockTime = unlocked ? time : 0;
+        }
+
+        public void SetAchievement(string name)
+        {
+            if (!_achievementUnlockTimes.ContainsKey(name))
+                _achievementUnlockTimes[name] = (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        }
+
+        public void StoreStatsAndAchievements()
+        {
+            GalaxyInstance.Post<IStatsAndAchievementsStoreListener>(l => l.OnUserStatsAndAchievementsStoreSuccess());
+        }
+
+        #endregion
+
+        #region Leaderboards
+
+        /// <summary>The board's entries, best first; a board is made on first use.</summary>
+        List<Entry> Board(string name)
+        {
+            if (name == null)
+                throw new GalaxyInstance.InvalidArgumentError("Leaderboard name is null");
+            List<Entry> board;
+            if (!_leaderboards.TryGetValue(name, out board))
+                _leaderboards[name] = board = new List<Entry>();
+            return board;
+        }
+
+        public void FindLeaderboard(string name)
+        {
+            Board(name);
+            GalaxyInstance.Post<ILeaderboardRetrieveListener>(l => l.OnLeaderboardRetrieveSuccess(name));
+        }
+
+        /// <summary>Entries from rangeStart to rangeEnd, both counted from 0 and both included.</summary>
+        public void RequestLeaderboardEntriesGlobal(string name, uint rangeStart, uint rangeEnd)
+        {
+            List<Entry> board = Board(name);
+            DeliverEntries(name, board, i => i >= rangeStart && i <= rangeEnd);
+        }
+
+        public void RequestLeaderboardEntriesAroundUser(string name, uint countBefore, uint countAfter)
+        {
+            List<Entry> board = Board(name);
+            long index = board.FindIndex(e => e.User == Self());
+            DeliverEntries(name, board, i => index >= 0 && i >= index - countBefore && i <= index + countAfter);
+        }
+
+        public void RequestLeaderboardEntriesForUsers(string name, ref GalaxyID[] userArray)
+        {
+            List<Entry> board = Board(name);
+            var users = new List<GalaxyID>(userArray);
+            DeliverEntries(name, board, i => users.Contains(board[i].User));
+        }
+
+        /// <summary>Delivers the board's entries whose index passes the test, each with its rank.</summary>
+        void DeliverEntries(string name, List<Entry> board, Func<int, bool> wanted)
+        {
+            var requested = new List<KeyValuePair<uint, Entry>>();
+            for (int i = 0; i < board.Count; i++)
+            {
+                if (wanted(i))
+                    requested.Add(new KeyValuePair<uint, Entry>((uint)i + 1, board[i]));
+            }
+            GalaxyInstance.Post<ILeaderboardEntriesRetrieveListener>(l => {
+                _requestedEntries = requested;
+                l.OnLeaderboardEntriesRetrieveSuccess(name, (uint)requested.Count);
+            });
+        }
+
+        /// <summary>Reads an entry of the last delivered request; rank counts from 1.</summary>
+        public void GetRequestedLeaderboardEntryWithDetails(uint index, ref uint rank, ref int score, byte[] details, uint detailsSize, ref uint outDetailsSize, ref GalaxyID userID)
+        {
+            if (index >= _requestedEntries.Count)
+                throw new GalaxyInstance.InvalidArgumentError("Entry index out of range: " + index);
+            rank = _requestedEntries[(int)index].Key;
+            Entry entry = _requestedEntries[(int)index].Value;
+            score = entry.Score;
+            outDetailsSize = Math.Min(detailsSize, (uint)entry.Details.Length);
+            Array.Copy(entry.Details, details, outDetailsSize);
+            userID = new GalaxyID(entry.User.ToUint64());
+        }
+
+        public void SetLeaderboardScore(string name, int score, bool forceUpdate)
+        {
+            SetLeaderboardScoreWithDetails(name, score, new byte[0], 0, forceUpdate);
+        }
+
+        /// <summary>Without forceUpdate only a higher score replaces the user's entry.</summary>
+        public void SetLeaderboardScoreWithDetails(string name, int score, byte[] details, uint detailsSize, bool forceUpdate)
+        {
+            List<Entry> board = Board(name);
+            int oldIndex = board.FindIndex(e => e.User == Self());
+            if (oldIndex >= 0 && !forceUpdate && board[oldIndex].Score >= score)
+            {
+                GalaxyInstance.Post<ILeaderboardScoreUpdateListener>(l => l.OnLeaderboardScoreUpdateFailure(name, score, ILeaderboardScoreUpdateListener.FailureReason.FAILURE_REASON_NO_IMPROVEMENT));
+                return;
+            }
+            if (oldIndex >= 0)
+                board.RemoveAt(oldIndex);
+            var entry = new Entry { User = Self(), Score = score, Details = new byte[detailsSize] };
+            Array.Copy(details, entry.Details, detailsSize);
+            int newIndex = board.FindIndex(e => e.Score < score);
+            if (newIndex < 0)
+                newIndex = board.Count;
+            board.Insert(newIndex, entry);
+            uint oldRank = (uint)(oldIndex + 1);
+            uint newRank = (uint)(newIndex + 1);
+            GalaxyInstance.Post<ILeaderboardScoreUpdateListener>(l => l.OnLeaderboardScoreUpdateSuccess(name, score, oldRank, newRank));
+        }
+
+        #endregion
+    }
+}
