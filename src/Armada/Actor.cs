@@ -249,7 +249,7 @@ namespace Armada
                     BurrowHomeTimer                 -= dt;
                     // The spawn burrow runs only with at most one spawn point, or for a
                     // default-cause burrow.
-                    if(this.Team.SpawnPoints.Count <= 1 || BurrowCause == BurrowType.DEFAULT)
+                    if(this.Team.SpawnPoints.Count <= 1 || BurrowCause == BurrowType.INITIAL_SPAWN)
                     {
                         if(BurrowHomeTimer <= 0)
                         {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ArmadaData;
-using WorldEvents;
+using static Armada.WorldEvents;
 using System.Linq;
 
 namespace Armada
@@ -319,9 +319,9 @@ namespace Armada
         public void Speak(LocString text, DialogType priority, float time = -1.0f, string[] strings = null)
         {
             // Dead actors never speak. While the BURROW_HOME posture is active, only
-            // ErrorSwallowed dialog gets through.
+            // CommanderBarkError dialog gets through.
             if (_entity.Alive == false ||
-            (_entity.IsPostureActive(PostureType.BURROW_HOME) && priority != DialogType.ErrorSwallowed))
+            (_entity.IsPostureActive(PostureType.BURROW_HOME) && priority != DialogType.CommanderBarkError))
             {
                 return;
             }

@@ -849,7 +849,7 @@ namespace Armada
             {
                 // The build sound plays only when the response has no flags other than Build and
                 // Repair. Any other flag plays the invalid cue.
-                if (Bitwise.HasOnly(buildResponse, Army.BuildResponse.Build | Army.BuildResponse.Repair))
+                if (Bitwise.HasOnly(buildResponse, Army.BuildResponse.Valid | Army.BuildResponse.Queue))
                 {
                     if (structure == DataSet.Active.FarmData)
                     {

@@ -76,7 +76,7 @@ namespace Armada
 				leaderboardTitle = Localization.Get(LocString.Leaderboard_Standings);
 			}
 
-			_leaderboardTitle = new ImageLabel(Screen, new DataTexture("ui/menus/button_woodbg1"), leaderboardTitle, GUIManager.GameTextColor, Screen.Style.Fonts[(int)FontName.Clarendon18], false);
+			_leaderboardTitle = new ImageLabel(Screen, new DataTexture("ui/menus/button_woodbg1"), leaderboardTitle, GUIManager.GameTextColor, Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24], false);
 			_leaderboardTitle.AnchoredRect = AnchoredRect.CreateTopCentered(35, _leaderboardTitle.ContentWidth * 2, _leaderboardTitle.ContentHeight);
 			LoadingTitleText();
 			AddChild(_leaderboardTitle);
@@ -143,7 +143,7 @@ namespace Armada
 				NuclearWinter.UI.Anchor.Center
 			);
 			_noScoresLabel.AnchoredRect = AnchoredRect.CreateCentered(550, 80);
-			_noScoresLabel.Font = Screen.Style.Fonts[(int)FontName.Clarendon16_75];
+			_noScoresLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
             _noScoresLabel.BaseColor = _noScoresLabel.Color = GUIManager.MenuTextColor;
 			_noScoresLabel.Visible = true;
 

@@ -181,9 +181,9 @@ namespace Armada
 
     private void OnLobbyListUpdated(object sender, LobbyListArgs e)
     {
-      if (e.Error != LobbyServiceReboundErrors.None)
+      if (e.Error != 0)
       {
-        ArmadaDebug.DebugTools.Write<int, LobbyServiceReboundErrors, string>("AMMC: OnLobbyListUpdated, found={0}, error={1}, errormsg={2}", e.Lobbies.Count, e.Error, e.ErrorString, ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.ERROR);
+        ArmadaDebug.DebugTools.Write<int, int, string>("AMMC: OnLobbyListUpdated, found={0}, error={1}, errormsg={2}", e.Lobbies.Count, e.Error, e.ErrorString, ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.ERROR);
         this.StopSearching();
       }
       else if (!this._awaitingLobbySearchResponse || this._tryingToCreateOrJoinLobby || !this._model.IsSearching)
@@ -192,7 +192,7 @@ namespace Armada
       }
       else
       {
-        ArmadaDebug.DebugTools.Write<int, LobbyServiceReboundErrors, string>("AMMC: OnLobbyListUpdated, found={0}, error={1}, errormsg={2} - 1", e.Lobbies.Count, e.Error, e.ErrorString, ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.INFO);
+        ArmadaDebug.DebugTools.Write<int, int, string>("AMMC: OnLobbyListUpdated, found={0}, error={1}, errormsg={2} - 1", e.Lobbies.Count, e.Error, e.ErrorString, ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.INFO);
         List<LobbyDescription> lobbies = e.Lobbies;
         // lobbies is the same list as e.Lobbies, so the loop below also sees the list with failed
         // lobbies already removed.
@@ -229,9 +229,9 @@ namespace Armada
 
     private void OnLobbyEntered(object sender, EventArgsLobbyEntered e)
     {
-      if (e.Error != LobbyServiceReboundErrors.None)
+      if (e.Error != 0)
       {
-        ArmadaDebug.DebugTools.Write<LobbyId, LobbyServiceReboundErrors, string>("AMMC: OnLobbyEntered, lobbyid={0}, error={1}, errormsg={2}", e.LobbyId, e.Error, e.ErrorString, ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.ERROR);
+        ArmadaDebug.DebugTools.Write<LobbyId, int, string>("AMMC: OnLobbyEntered, lobbyid={0}, error={1}, errormsg={2}", e.LobbyId, e.Error, e.ErrorString, ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.ERROR);
         this.LeaveLobby(e.LobbyId);
         // On a failed enter, tries the next queued candidate. When the queue is empty and no home
         // lobby exists, falls back to creating one. The flag stays true while either attempt is in
@@ -266,7 +266,7 @@ namespace Armada
         {
           ArmadaDebug.DebugTools.Info("AMMC: Successfully entered our home lobby.", ArmadaDebug.DebugTools.Categories.ArenaEvents);
           this.UploadMatchmakingData();
-          this._netInterface.SetData<MatchProgress>(LobbyHashKeys.MatchProgress, MatchProgress.MP_AwaitingMatchPartner);
+          this._netInterface.SetData<MatchProgress>(LobbyHashKeys.MATCH_PROGRESS, MatchProgress.MP_AwaitingMatchPartner);
         }
         this._tryingToCreateOrJoinLobby = false;
       }
@@ -292,11 +292,11 @@ namespace Armada
         return;
       this.CancelSearching();
       this.AwaitMatchConfirmation();
-      this._netInterface.SetData<MatchProgress>(LobbyHashKeys.MatchProgress, MatchProgress.MP_ChoosingCommander);
+      this._netInterface.SetData<MatchProgress>(LobbyHashKeys.MATCH_PROGRESS, MatchProgress.MP_ChoosingCommander);
       ArmadaDebug.DebugTools.Info("AMMC: Switch MP to Choosing Commander from AwaitingMatchPartner.", ArmadaDebug.DebugTools.Categories.ArenaEvents);
-      this._netInterface.SetPlayerData<bool>(id, LobbyHashKeys.IsReady, true);
-      this._netInterface.SetPlayerData<PlayerType>(id, LobbyHashKeys.PlayerType, PlayerType.Player);
-      this._netInterface.SetPlayerData<LobbyPlayerSlot>(id, LobbyHashKeys.PlayerSlot, LobbyPlayerSlot.Second);
+      this._netInterface.SetPlayerData<bool>(id, LobbyHashKeys.PLAYER_STATE, true);
+      this._netInterface.SetPlayerData<PlayerType>(id, LobbyHashKeys.PLAYER_TYPE, PlayerType.Player);
+      this._netInterface.SetPlayerData<LobbyPlayerSlot>(id, LobbyHashKeys.PLAYER_SLOT, LobbyPlayerSlot.Second);
     }
 
     private void OnPlayerLeft(object sender, PlayerIdArgs e)
@@ -373,8 +373,8 @@ namespace Armada
 
     private void OnLobbyCreated(object sender, EventArgsLobbyCreated e)
     {
-      ArmadaDebug.DebugTools.Write<LobbyId, LobbyServiceReboundErrors, string>("AMMC: OnLobbyCreated, lobbyid={0}, error={1}, errormsg={2}", e.lobbyId, e.Error, e.ErrorString, ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.INFO);
-      if (e.Error != LobbyServiceReboundErrors.None)
+      ArmadaDebug.DebugTools.Write<LobbyId, int, string>("AMMC: OnLobbyCreated, lobbyid={0}, error={1}, errormsg={2}", e.lobbyId, e.Error, e.ErrorString, ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.INFO);
+      if (e.Error != 0)
       {
         this._model.Error(ArmadaData.Localization.Format(ArmadaData.LocString.AMMC_Error_CreatingLobby, e.ErrorString));
         this.StopSearching();
@@ -393,7 +393,7 @@ namespace Armada
 
     private void OnLobbyLeft(object sender, EventArgsNetwork args)
     {
-      if (args.Error != LobbyServiceReboundErrors.None)
+      if (args.Error != 0)
         ArmadaDebug.DebugTools.Write<string>("AMMC: CL exited with error: {0}", args.ErrorString, ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.WARNING);
       if (this._model.IsMatched)
       {
@@ -508,10 +508,10 @@ namespace Armada
       // The home lobby is left before joining, so we are never in two lobbies. Player data is
       // requested before JoinLobby so it applies on entry.
       this.LeaveLobby(this._model.HomeLobby);
-      this._netInterface.RequestSetPlayerData<int>(this._model.Me, LobbyHashKeys.Faction, ArmadaData.OptionsData.Active.Player.ActiveFaction);
-      this._netInterface.RequestSetPlayerData<int>(this._model.Me, LobbyHashKeys.Flag, ArmadaData.FlagData.GetIndex(ArmadaData.OptionsData.Active.Other.ActiveFlag.Data));
-      this._netInterface.RequestSetPlayerData<int>(this._model.Me, LobbyHashKeys.CurrentTier, this._model.CurrentTier);
-      this._netInterface.RequestSetPlayerData<Player.Platform>(this._model.Me, LobbyHashKeys.Platform, Player.GetPlatform());
+      this._netInterface.RequestSetPlayerData<int>(this._model.Me, LobbyHashKeys.FACTION, ArmadaData.OptionsData.Active.Player.ActiveFaction);
+      this._netInterface.RequestSetPlayerData<int>(this._model.Me, LobbyHashKeys.FLAG, ArmadaData.FlagData.GetIndex(ArmadaData.OptionsData.Active.Other.ActiveFlag.Data));
+      this._netInterface.RequestSetPlayerData<int>(this._model.Me, LobbyHashKeys.PLAYER_TIER, this._model.CurrentTier);
+      this._netInterface.RequestSetPlayerData<Player.Platform>(this._model.Me, LobbyHashKeys.PLATFORM, Player.GetPlatform());
       this._netInterface.JoinLobby(id);
       // Set after the join request. Until OnLobbyEntered clears it, Update stops searching and
       // list results are ignored.
@@ -524,7 +524,7 @@ namespace Armada
       Console.Write("GA_Log: ArenaMatchmakingController.AttemptCreateLobby() called");
       this.LeaveLobby(this._model.HomeLobby);
       this.LeaveLobby(this._model.CurrentLobby);
-      this._netInterface.RequestSetPlayerData<int>(this._model.Me, LobbyHashKeys.CurrentTier, this._model.CurrentTier);
+      this._netInterface.RequestSetPlayerData<int>(this._model.Me, LobbyHashKeys.PLAYER_TIER, this._model.CurrentTier);
       MatchOptions matchOptions = new MatchOptions()
       {
         Accessibility = MatchAccessibility.Public,
@@ -557,16 +557,16 @@ namespace Armada
       // it.
       if (this._model.Tolerance >= ArenaMatchmakingModel.TIER_MAX)
       {
-        this._netInterface.SetData(LobbyHashKeys.LowEndInclusive, 0);
-        this._netInterface.SetData(LobbyHashKeys.HighEndInclusive, 1000);
+        this._netInterface.SetData(LobbyHashKeys.LOW_END_INCLUSIVE, 0);
+        this._netInterface.SetData(LobbyHashKeys.HIGH_END_INCLUSIVE, 1000);
       }
       else
       {
-        this._netInterface.SetData(LobbyHashKeys.LowEndInclusive, this._model.LowEndInclusive);
-        this._netInterface.SetData(LobbyHashKeys.HighEndInclusive, this._model.HighEndInclusive);
+        this._netInterface.SetData(LobbyHashKeys.LOW_END_INCLUSIVE, this._model.LowEndInclusive);
+        this._netInterface.SetData(LobbyHashKeys.HIGH_END_INCLUSIVE, this._model.HighEndInclusive);
       }
-      this._netInterface.SetData(LobbyHashKeys.LobbyTier, this._model.CurrentTier);
-      this._netInterface.SetData(LobbyHashKeys.ArenaLobbyAge, this._model.ArenaLobbyAge);
+      this._netInterface.SetData(LobbyHashKeys.OWNER_TIER, this._model.CurrentTier);
+      this._netInterface.SetData(LobbyHashKeys.ARENA_LOBBY_AGE, this._model.ArenaLobbyAge);
     }
 
     private void SearchForArenaLobbies()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Armada.Configuration;
 using Armada.GUI.Widgets;
 using Armada.Network;
 using ArmadaData;
@@ -8,7 +7,6 @@ using ArmadaDebug;
 using Glide;
 using Microsoft.Xna.Framework;
 using NuclearWinter.UI;
-using Utils;
 using Microsoft.Xna.Framework.Input;
 
 namespace Armada
@@ -184,7 +182,7 @@ namespace Armada
 			_optionsHint.SetAltKey( Keys.O );
 
 			_statusTop = _posterTop + _posterWidget.ContentHeight - 15;
-			_statusLabel = new ImageLabel(Screen, new DataTexture("ui/menus/main_buttonsubmenubg"), "", GUIManager.MenuTextColor, Screen.Style.Fonts[(int)UIConfig.Sections.Version]);
+			_statusLabel = new ImageLabel(Screen, new DataTexture("ui/menus/main_buttonsubmenubg"), "", GUIManager.MenuTextColor, Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24]);
 			_statusLabel.Visible = false;
 			// The status label starts below the bottom edge and slides between there and
 			// _statusTop.

@@ -55,7 +55,7 @@ namespace Armada
 				ListViewFrameCornerSize = 10,
 				CellCornerSize = 10,
 				NewRowFrameCornerSize = 10,
-				RowFont = Screen.Style.Fonts[(int)FontName.Clarendon18]
+				RowFont = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24]
 			};
 
 			_statList = new ListView(Screen);
@@ -123,7 +123,7 @@ namespace Armada
 				NuclearWinter.UI.Anchor.Start
 			);
 			_unitList.Columns[0].Label.Anchor = NuclearWinter.UI.Anchor.Start;
-			_unitList.Columns[0].Label.Font = Screen.Style.Fonts[(int)FontName.Clarendon12];
+			_unitList.Columns[0].Label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
             _unitList.Columns[0].Label.BaseColor = _unitList.Columns[0].Label.Color = GUIManager.CalloutTextColor;
 			_unitList.Columns[0].Label.UseEllipsis = false;
 			// The label text is assigned to itself, presumably so the font and ellipsis changes
@@ -131,25 +131,25 @@ namespace Armada
 			_unitList.Columns[0].Label.Text = _unitList.Columns[0].Label.Text;
 
             _unitList.Columns[1].Label.Anchor = NuclearWinter.UI.Anchor.Start;
-			_unitList.Columns[1].Label.Font = Screen.Style.Fonts[(int)FontName.Clarendon12];
+			_unitList.Columns[1].Label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
             _unitList.Columns[1].Label.BaseColor = _unitList.Columns[1].Label.Color = GUIManager.CalloutTextColor;
 			_unitList.Columns[1].Label.UseEllipsis = false;
 			_unitList.Columns[1].Label.Text = _unitList.Columns[1].Label.Text;
 
             _unitList.Columns[2].Label.Anchor = NuclearWinter.UI.Anchor.Start;
-			_unitList.Columns[2].Label.Font = Screen.Style.Fonts[(int)FontName.Clarendon12];
+			_unitList.Columns[2].Label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
             _unitList.Columns[2].Label.BaseColor = _unitList.Columns[2].Label.Color = GUIManager.CalloutTextColor;
 			_unitList.Columns[2].Label.UseEllipsis = false;
 			_unitList.Columns[2].Label.Text = _unitList.Columns[2].Label.Text;
 
             _unitList.Columns[3].Label.Anchor = NuclearWinter.UI.Anchor.Start;
-			_unitList.Columns[3].Label.Font = Screen.Style.Fonts[(int)FontName.Clarendon12];
+			_unitList.Columns[3].Label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
             _unitList.Columns[3].Label.BaseColor = _unitList.Columns[3].Label.Color = GUIManager.CalloutTextColor;
 			_unitList.Columns[3].Label.UseEllipsis = false;
 			_unitList.Columns[3].Label.Text = _unitList.Columns[3].Label.Text;
 
             _unitList.Columns[4].Label.Anchor = NuclearWinter.UI.Anchor.Start;
-			_unitList.Columns[4].Label.Font = Screen.Style.Fonts[(int)FontName.Clarendon12];
+			_unitList.Columns[4].Label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
             _unitList.Columns[4].Label.BaseColor = _unitList.Columns[4].Label.Color = GUIManager.CalloutTextColor;
 			_unitList.Columns[4].Label.UseEllipsis = false;
 			_unitList.Columns[4].Label.Text = _unitList.Columns[4].Label.Text;

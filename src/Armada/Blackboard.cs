@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ArmadaData;
-using ArmadaData.Behaviors;
 using Armada.Behaviors;
-using Defaults;
 
 namespace Armada {
 	public class Blackboard {
@@ -123,7 +121,7 @@ namespace Armada {
 				for (int x = 0; x < _brain.World.PlayArea.Width; x++) for (int z = 0; z < _brain.World.PlayArea.Height; z++) { 
 					int numNeighbors = 0;
 					int totalDifferential = 0;
-					Utils.JaggedRadiusLoop(new Point2(x, z), i, delegate (int neighborX, int neighborZ) {
+					ArmadaData.Utils.JaggedRadiusLoop(new Point2(x, z), i, delegate (int neighborX, int neighborZ) {
 						if (neighborX > 0 && neighborZ > 0 && neighborX < _brain.World.PlayArea.Width && neighborZ < _brain.World.PlayArea.Height) {
 							totalDifferential += _brain.World.GetElevation(neighborX + _brain.World.PlayArea.X, neighborZ + _brain.World.PlayArea.Y);
 							numNeighbors++;

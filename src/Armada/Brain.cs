@@ -891,7 +891,7 @@ namespace Armada
          int response = Factions[PlayerIndex].Army.CanBuild(DataSet.Active.FarmData, pos);
          // Farms also accept a Proxy response. Other build strategies require Legal and Confirm
          // only.
-         if (!response.HasOnly(Army.BuildResponse.Legal | Army.BuildResponse.Confirm | Army.BuildResponse.Proxy))
+         if (!response.HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.Queue | Army.BuildResponse.OutsideTerritory))
          {
             return null;
          }
@@ -978,7 +978,7 @@ namespace Armada
          }
 
          int response = Factions[PlayerIndex].Army.CanBuild(GoalWarren.Data, pos);
-         if (!response.HasOnly(Army.BuildResponse.Legal | Army.BuildResponse.Confirm))
+         if (!response.HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.Queue))
          {
             return null;
          }
@@ -1004,7 +1004,7 @@ namespace Armada
          }
 
          int response = Factions[PlayerIndex].Army.CanBuild(DataSet.Active.GristmillData, m.GridPosition);
-         if (!response.HasOnly(Army.BuildResponse.Legal | Army.BuildResponse.Confirm))
+         if (!response.HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.Queue))
          {
             return null;
          }
@@ -1035,7 +1035,7 @@ namespace Armada
          }
 
          int response = Factions[PlayerIndex].Army.CanBuild(DataSet.Active.CampfireData, m.GridPosition);
-         if (!response.HasOnly(Army.BuildResponse.Legal | Army.BuildResponse.Confirm))
+         if (!response.HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.Queue))
          {
             return null;
          }
@@ -1435,7 +1435,7 @@ namespace Armada
                if (d == data)
                {
                   int r2 = Factions[PlayerIndex].Army.CanBuild(data, destPos);
-                  if (r2.HasOnly(Army.BuildResponse.Confirm | Army.BuildResponse.Legal))
+                  if (r2.HasOnly(Army.BuildResponse.Queue | Army.BuildResponse.Valid))
                   {
                      testPoints.Add(destPos);
                   }
@@ -1458,7 +1458,7 @@ namespace Armada
                if (d == data)
                {
                   int r2 = Factions[PlayerIndex].Army.CanBuild(data, destPos);
-                  if (r2.HasOnly(Army.BuildResponse.Confirm | Army.BuildResponse.Legal))
+                  if (r2.HasOnly(Army.BuildResponse.Queue | Army.BuildResponse.Valid))
                   {
                      testPoints.Add(destPos);
                   }

@@ -56,7 +56,7 @@ namespace Armada
         public StatusEffect.Collection Effects = new StatusEffect.Collection();
         public Posture[] Postures = new Posture[5];
         private List<DotInfo> Dots = new List<DotInfo>();
-        public BurrowType BurrowCause = BurrowType.NONE;
+        public BurrowType BurrowCause = BurrowType.INITIAL_SPAWN;
         public ArmadaData.FPoint RallyPosition = ArmadaData.FPoint.Zero;
         public bool RallyPositionChanged = false;
         public bool RallyActive = false;
@@ -520,17 +520,17 @@ namespace Armada
         {
             TargetType = 0;
             if (IsFlying())
-                TargetType |= TargetTypeFlags.AIR;
+                TargetType |= (int)ArmadaData.WeaponData.TargetType.Flying;
             else
-                TargetType |= TargetTypeFlags.GROUND;
+                TargetType |= (int)ArmadaData.WeaponData.TargetType.Ground;
             // For targeting, a cloak counts from the moment it is active until its exit finishes.
             // Burrow and buried count only while active.
             if (IsPostureActiveOrExiting(PostureType.CLOAK))
-                TargetType |= TargetTypeFlags.CLOAKED;
+                TargetType |= (int)ArmadaData.WeaponData.TargetType.Cloaked;
             if (IsPostureActive(PostureType.BURROW_HOME))
-                TargetType |= TargetTypeFlags.BURROW;
+                TargetType |= (int)ArmadaData.WeaponData.TargetType.Burrowed;
             if (IsPostureActive(PostureType.BURIED))
-                TargetType |= TargetTypeFlags.BURIED;
+                TargetType |= (int)ArmadaData.WeaponData.TargetType.Buried;
         }
 
         public bool IsPostureEntering(PostureType postureType)

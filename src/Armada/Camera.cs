@@ -752,7 +752,7 @@ namespace Armada
 		{
 			// Guards the division when no rumble is active.
 			if ( _rumbleTime == 0 ) { return 0; }
-			return Utils.Lerp( 0.0f, _rumbleMagnitude, _rumbleTimeRemaining / _rumbleTime );
+			return ArmadaData.Utils.Lerp( 0.0f, _rumbleMagnitude, _rumbleTimeRemaining / _rumbleTime );
 		}
 
 		private void ConstrainWorldPosition()

@@ -8,7 +8,6 @@ using Armada.GUI.Widgets;
 using Armada.GUI;
 using Armada.Network;
 
-using stringExt = Armada.Screens.MenuScreen;
 #endregion
 
 namespace Armada
@@ -54,7 +53,7 @@ namespace Armada
 			// Positions are fixed pixels relative to the controller image, and negative y places
 			// the rally labels above it; moving the artwork means moving these.
 			rallyArmyLabel.AnchoredRect = AnchoredRect.CreateFixed(425, -80, 250, 80);
-			rallyArmyLabel.Font = this.Screen.Style.Fonts[(int)UIFontId.Header];
+			rallyArmyLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
 			rallyArmyLabel.Color = rallyArmyLabel.BaseColor = labelColor;
 			// Ellipsis is off so the callouts are never shortened and can spill past their fixed
 			// boxes.
@@ -64,7 +63,7 @@ namespace Armada
 			// Rally group
 			Label rallyGroupLabel = new Label(this.Screen, Localization.Get(LocString.Help_RallyGroup, ""), Anchor.Center);
 			rallyGroupLabel.AnchoredRect = AnchoredRect.CreateFixed(65, -80, 250, 80);
-			rallyGroupLabel.Font = this.Screen.Style.Fonts[(int)UIFontId.Header];
+			rallyGroupLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
 			rallyGroupLabel.Color = rallyGroupLabel.BaseColor = labelColor;
 			rallyGroupLabel.UseEllipsis = false;
 			_labelContainer.AddChild(rallyGroupLabel);
@@ -72,7 +71,7 @@ namespace Armada
 			// Move
 			Label moveLabel = new Label(this.Screen, Localization.Get(LocString.Help_Move, ""), Anchor.Center);
 			moveLabel.AnchoredRect = AnchoredRect.CreateFixed(-65, 120, 140, 80);
-			moveLabel.Font = this.Screen.Style.Fonts[(int)UIFontId.Header];
+			moveLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
 			moveLabel.Color = moveLabel.BaseColor = labelColor;
 			moveLabel.UseEllipsis = false;
 			_labelContainer.AddChild(moveLabel);
@@ -82,7 +81,7 @@ namespace Armada
 			sellStructure.AnchoredRect = AnchoredRect.CreateFixed(700, 166, 400, 80);
 			_labelContainer.AddChild(sellStructure);
 			Label sellLabel = new Label(this.Screen, Localization.Get(LocString.Help_Sell, ""), Anchor.Start);
-			sellLabel.Font = this.Screen.Style.Fonts[(int)UIFontId.Header];
+			sellLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
 			sellLabel.Color = sellLabel.BaseColor = labelColor;
 			sellStructure.AddChild(sellLabel);
 
@@ -91,7 +90,7 @@ namespace Armada
 			buildWarren.AnchoredRect = AnchoredRect.CreateFixed(700, 213, 400, 80);
 			_labelContainer.AddChild(buildWarren);
 			Label buildLabel = new Label(this.Screen, Localization.Get(LocString.Help_Build, ""), Anchor.Start);
-			buildLabel.Font = this.Screen.Style.Fonts[(int)UIFontId.Header];
+			buildLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
 			buildLabel.Color = buildLabel.BaseColor = labelColor;
 			buildWarren.AddChild(buildLabel);
 
@@ -101,7 +100,7 @@ namespace Armada
 			_labelContainer.AddChild(toggleBurrow);
 			Label burrowLabel = new Label(this.Screen, Localization.Get(LocString.Help_Burrow, ""), Anchor.Start);
 			// Burrow and structure cycling use a smaller font than the other callouts.
-			burrowLabel.Font = this.Screen.Style.Fonts[(int)UIFontId.DefaultLargeBold];
+			burrowLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28];
 			burrowLabel.Color = burrowLabel.BaseColor = labelColor;
 			toggleBurrow.AddChild(burrowLabel);
 
@@ -110,7 +109,7 @@ namespace Armada
 			cycleStructure.AnchoredRect = AnchoredRect.CreateFixed(700, 378, 400, 80);
 			_labelContainer.AddChild(cycleStructure);
 			Label structureLabel = new Label(this.Screen, Localization.Get(LocString.Help_SelectStructure, ""), Anchor.Start);
-			structureLabel.Font = this.Screen.Style.Fonts[(int)UIFontId.DefaultLargeBold];
+			structureLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28];
 			structureLabel.Color = structureLabel.BaseColor = labelColor;
 			cycleStructure.AddChild(structureLabel);
 		}

@@ -154,7 +154,7 @@ namespace Armada
         {
             DebugTools.WriteLine("CLC: LeaveLobby", DebugTools.Categories.None, importance: DebugTools.Importance.INFO);
 
-            if (args.Error != NetworkError.None)
+            if (args.Error != 0)
             {
                 ShowLobbyErrorMessage(args);
             }
@@ -250,7 +250,7 @@ namespace Armada
                     DebugTools.Warn(DebugTools.Categories.None)?.Emit("Lobby Timed Out!");
                     EventArgsNetwork networkArgs = new EventArgsNetwork
                     {
-                        Error = NetworkError.Custom,
+                        Error = 1,
                         ErrorString = Localization.Get(LocString.CL_ArenaOpponentTookTooLongToReadyUp)
                     };
                     if (_model.IsRankedLobby())
@@ -291,7 +291,7 @@ namespace Armada
             if (info == null) //IMPORTANT: If we don't return here, ServerSetPlayerState can change on us when we have local players!
             {
                 DebugTools.Warn(DebugTools.Categories.None)?.Emit("OnTimerComplete called, but _model.GetFirstLocalPlayer() was null!");
-                EventArgsNetwork timeoutArgs = new EventArgsNetwork { Error = NetworkError.Custom, ErrorString = "An error occurred" };
+                EventArgsNetwork timeoutArgs = new EventArgsNetwork { Error = 1, ErrorString = "An error occurred" };
                 LeaveLobby(timeoutArgs);
                 return;
             }
@@ -300,7 +300,7 @@ namespace Armada
             {
                 if (_model.PlayerSlotsAvailable())
                 {
-                    EventArgsNetwork timeoutArgs = new EventArgsNetwork {Error = NetworkError.Custom, ErrorString = Localization.Get(LocString.CL_ArenaOpponentTookTooLongToJoin)};
+                    EventArgsNetwork timeoutArgs = new EventArgsNetwork {Error = 1, ErrorString = Localization.Get(LocString.CL_ArenaOpponentTookTooLongToJoin)};
                     if (_model.IsRankedLobby())
                     {
                         MatchmakingStats.Use.RecordDraw(true);
@@ -308,11 +308,11 @@ namespace Armada
                     LeaveLobby(timeoutArgs);
                     return;
                 }
-                _netInterface.RequestSetPlayerData(info.Id, LobbyHashKeys.PlayerState, PlayerLobbyState.ChoosingDeck);
+                _netInterface.RequestSetPlayerData(info.Id, LobbyHashKeys.PLAYER_STATE, PlayerLobbyState.ChoosingDeck);
             }
             else if (_model.LobbyInfo.MatchProgress == MatchProgress.MP_ChoosingDecks)
             {
-                _netInterface.RequestSetPlayerData(info.Id, LobbyHashKeys.PlayerState, PlayerLobbyState.ChosenDeck);
+                _netInterface.RequestSetPlayerData(info.Id, LobbyHashKeys.PLAYER_STATE, PlayerLobbyState.Ready);
                 FillEmptyDeckSlotsFor(info);
             }
         }
@@ -535,12 +535,12 @@ namespace Armada
 
             List<KeyValuePair<LobbyHashKeys, object>> argList = new List<KeyValuePair<LobbyHashKeys, object>>
             {
-                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.WorldShowMapInUi, showMapInUi || world.Source != SessionDescription.SessionSource.Local),
-                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.WorldId, world.Id),
-                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.WorldDeckSize, world.DeckSize),
-                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.WorldSource, (int)world.Source),
-                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.WorldSeed, seed),
-                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.WorldTeamConfig, (int)world.TeamConfig),
+                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.SHOW_WORLD_IN_UI, showMapInUi || world.Source != SessionDescription.SessionSource.Local),
+                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.WORLD_ID, world.Id),
+                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.DECK_SIZE, world.DeckSize),
+                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.SESSION_SOURCE, (int)world.Source),
+                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.WORLD_RANDOM_SEED, seed),
+                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.GAME_TYPE, (int)world.TeamConfig),
             };
             if (world.Mod != null) { RequestSetMod(world.Mod); }
 
@@ -560,7 +560,7 @@ namespace Armada
             {
                 List<KeyValuePair<LobbyHashKeys, object>> argList = new List<KeyValuePair<LobbyHashKeys, object>>
                 {
-                    new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.WorldWorkshopId, modInfo.PublishedId.ToString())
+                    new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.MOD, modInfo.PublishedId.ToString())
                 };
 
                 _netInterface.RequestSetData(argList);
@@ -572,7 +572,7 @@ namespace Armada
             PlayerInfo info = _model.GetPlayerInfo(player);
             if (_model.IsValidStateChange(info, state))
             {
-                _netInterface.RequestSetPlayerData(player, LobbyHashKeys.PlayerState, state);
+                _netInterface.RequestSetPlayerData(player, LobbyHashKeys.PLAYER_STATE, state);
             }
         }
 
@@ -585,7 +585,7 @@ namespace Armada
                 type = PlayerType.Spectator;
             }
 
-            _netInterface.RequestSetPlayerData(player, LobbyHashKeys.IsSpectator, type);
+            _netInterface.RequestSetPlayerData(player, LobbyHashKeys.PLAYER_TYPE, type);
 
             if (type == PlayerType.Spectator)
             {
@@ -595,32 +595,32 @@ namespace Armada
 
         public void RequestSetFaction(PlayerId player, int faction)
         {
-            _netInterface.RequestSetPlayerData(player, LobbyHashKeys.PlayerFaction, faction);
+            _netInterface.RequestSetPlayerData(player, LobbyHashKeys.FACTION, faction);
         }
 
         public void RequestSetTeam(PlayerId player, int team)
         {
-            _netInterface.RequestSetPlayerData(player, LobbyHashKeys.PlayerTeam, team);
+            _netInterface.RequestSetPlayerData(player, LobbyHashKeys.PLAYER_TEAM, team);
         }
 
         public void RequestSetFlag(PlayerId player, int flag)
         {
-            _netInterface.RequestSetPlayerData(player, LobbyHashKeys.PlayerFlag, flag);
+            _netInterface.RequestSetPlayerData(player, LobbyHashKeys.FLAG, flag);
         }
 
         public void RequestSetPlatform(PlayerId player, int p)
         {
-            _netInterface.RequestSetPlayerData(player, LobbyHashKeys.PlayerPlatform, p);
+            _netInterface.RequestSetPlayerData(player, LobbyHashKeys.PLATFORM, p);
         }
 
         public void RequestSetPersonality(PlayerId id, int personality)
         {
-            _netInterface.RequestSetPlayerData(id, LobbyHashKeys.PlayerPersonality, personality);
+            _netInterface.RequestSetPlayerData(id, LobbyHashKeys.PERSONALITY, personality);
         }
 
         public void RequestSetDeck(PlayerId player, DeckData deck)
         {
-            _netInterface.RequestSetPlayerData(player, LobbyHashKeys.PlayerDeck, LobbyInterface.ConvertToArgs(deck));
+            _netInterface.RequestSetPlayerData(player, LobbyHashKeys.PLAYER_DECK, LobbyInterface.ConvertToArgs(deck));
         }
 
         public void RequestMatchStart()
@@ -637,7 +637,7 @@ namespace Armada
                             id.ToDebugString());
             _netInterface.RequestSetPlayerData(id, new List<KeyValuePair<LobbyHashKeys, object>>
                 {
-                    new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PlayerExists, false)
+                    new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_EXISTS, false)
                 }
             );
         }
@@ -647,13 +647,13 @@ namespace Armada
             int faction = _model.GetNextAvailableFaction();
             int playerSlot = (int)_model.GetNextAvailablePlayerSlot();
             var vars = new List<KeyValuePair<LobbyHashKeys, object>>();
-            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PlayerExists, true));
-            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PlayerSlot, playerSlot));
-            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.IsSpectator, PlayerType.Player));
-            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PlayerFaction, faction));
-            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PlayerTeam, _model.GetTeamSelectionRequired() ? 0 : faction));
-            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PlayerFlag, FlagData.GetIndex(OptionsData.Active.Other.ActiveFlag.Data)));
-            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PlayerPlatform, (int)Player.GetPlatform()));
+            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_EXISTS, true));
+            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_SLOT, playerSlot));
+            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_TYPE, PlayerType.Player));
+            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.FACTION, faction));
+            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_TEAM, _model.GetTeamSelectionRequired() ? 0 : faction));
+            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.FLAG, FlagData.GetIndex(OptionsData.Active.Other.ActiveFlag.Data)));
+            vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLATFORM, (int)Player.GetPlatform()));
                 
             _netInterface.RequestSetPlayerData(player, vars);
         }
@@ -661,7 +661,7 @@ namespace Armada
         #region Network Events
         private void OnLobbyCreated(object sender, EventArgsLobbyCreated e)
         {
-            if (e.Error != NetworkError.None)
+            if (e.Error != 0)
             {
                 DebugTools.Write("Custom Lobby: error occured trying to create lobby; error={0}, msg=\"{1}\"",
                                     (int)e.Error, e.ErrorString,
@@ -680,7 +680,7 @@ namespace Armada
         //Handle the current lobby state and add players based on it here
         private void OnLobbyEntered(object sender, EventArgsLobbyEntered e)
         {
-            if (e.Error != NetworkError.None)
+            if (e.Error != 0)
             {
                 DebugTools.Write("Custom Lobby: error occured trying to enter lobby; error={0}, msg=\"{1}\"",
                                     (int)e.Error, e.ErrorString,
@@ -872,8 +872,8 @@ namespace Armada
 
             if (IsLocalOwner)
             {
-                _netInterface.SetPlayerData(id, LobbyHashKeys.IsSpectator, PlayerType.None);
-                _netInterface.SetPlayerData(id, LobbyHashKeys.PlayerSlot, LobbyPlayerSlot.None);
+                _netInterface.SetPlayerData(id, LobbyHashKeys.PLAYER_TYPE, PlayerType.Pending);
+                _netInterface.SetPlayerData(id, LobbyHashKeys.PLAYER_SLOT, LobbyPlayerSlot.None);
                 if (_model.LobbyInfo.MatchProgress == MatchProgress.MP_ChoosingDecks & playerLeft)
                 {
                     ServerSetMatchProgress(MatchProgress.MP_ChoosingCommander);
@@ -897,7 +897,7 @@ namespace Armada
                 int numSlots = _model.GetNumPlayerSlotsAvailable();
                 if (numSlots != _model.LobbyInfo.PlayerSlotsAvailable)
                 {
-                    _netInterface.SetData(LobbyHashKeys.PlayerSlotsAvailable, numSlots);
+                    _netInterface.SetData(LobbyHashKeys.PLAYER_SLOTS_AVAILABLE, numSlots);
                 }
             }
         }
@@ -1103,7 +1103,7 @@ namespace Armada
                 int numSlots = _model.GetNumPlayerSlotsAvailable();
                 if (numSlots != _model.LobbyInfo.PlayerSlotsAvailable)
                 {
-                    _netInterface.SetData(LobbyHashKeys.PlayerSlotsAvailable, numSlots);
+                    _netInterface.SetData(LobbyHashKeys.PLAYER_SLOTS_AVAILABLE, numSlots);
                 }
             }
 
@@ -1276,7 +1276,7 @@ namespace Armada
                                 //Only request if this machine actually owns this player id
                                 if (!IsLocalOwner) { break; }
 
-                                _netInterface.SetPlayerData(sortedPlayers[i].Id, LobbyHashKeys.PlayerSlot, j);
+                                _netInterface.SetPlayerData(sortedPlayers[i].Id, LobbyHashKeys.PLAYER_SLOT, j);
                                 break;
                             }
                         }
@@ -1302,7 +1302,7 @@ namespace Armada
                                         //Only request if this machine actually owns this player id
                                         if (!IsLocalOwner) { break; }
 
-                                        _netInterface.SetPlayerData(sortedPlayers[j].Id, LobbyHashKeys.PlayerSlot, k);
+                                        _netInterface.SetPlayerData(sortedPlayers[j].Id, LobbyHashKeys.PLAYER_SLOT, k);
                                         break;
                                     }
                                 }
@@ -1344,7 +1344,7 @@ namespace Armada
                             }
                         }
 
-                        _netInterface.RequestSetPlayerData(playerInfo.Id, LobbyHashKeys.PlayerFaction, playerInfo.Faction);
+                        _netInterface.RequestSetPlayerData(playerInfo.Id, LobbyHashKeys.FACTION, playerInfo.Faction);
                     }
                 }
             }
@@ -1567,7 +1567,7 @@ namespace Armada
 
             if (args.Mod != null)
             {
-                _netInterface.SetData(LobbyHashKeys.WorldWorkshopId, args.Mod);
+                _netInterface.SetData(LobbyHashKeys.MOD, args.Mod);
             }
 
             if (args.PlayerExists != null)
@@ -1575,12 +1575,12 @@ namespace Armada
                 var requestedOperations = new List<KeyValuePair<LobbyHashKeys, object>>();
 
                 requestedOperations.Add(new KeyValuePair<LobbyHashKeys, object>(
-                    LobbyHashKeys.PlayerExists, args.PlayerExists == LocalPlayerRequest.Add));
+                    LobbyHashKeys.PLAYER_EXISTS, args.PlayerExists == LocalPlayerRequest.Add));
 
                 if (args.IsBot != null)
                 {
                     requestedOperations.Add(new KeyValuePair<LobbyHashKeys, object>(
-                        LobbyHashKeys.PlayerIsBot, args.IsBot.Value));
+                        LobbyHashKeys.IS_BOT, args.IsBot.Value));
                 }
 
                 _netInterface.SetPlayerData(args.Source.Value, requestedOperations);
@@ -1595,7 +1595,7 @@ namespace Armada
 
             if (args.PlayerSlot != null)
             {
-                _netInterface.SetPlayerData(args.Source.Value, LobbyHashKeys.PlayerSlot, args.PlayerSlot.Value);
+                _netInterface.SetPlayerData(args.Source.Value, LobbyHashKeys.PLAYER_SLOT, args.PlayerSlot.Value);
             }
 
             if (args.Platform != null)
@@ -1638,55 +1638,55 @@ namespace Armada
 
             if (args.LobbyType != null)
             {
-                _netInterface.SetData(LobbyHashKeys.LobbyType, args.LobbyType.Value);
+                _netInterface.SetData(LobbyHashKeys.LOBBY_TYPE, args.LobbyType.Value);
             }
 
             if (args.PlayerSlotsAvailable != null)
             {
-                _netInterface.SetData(LobbyHashKeys.PlayerSlotsAvailable, args.PlayerSlotsAvailable.Value);
+                _netInterface.SetData(LobbyHashKeys.PLAYER_SLOTS_AVAILABLE, args.PlayerSlotsAvailable.Value);
             }
 
             if (args.Accessibility != null)
             {
-                _netInterface.SetData(LobbyHashKeys.LobbyAccessibility, args.Accessibility.Value);
+                _netInterface.SetData(LobbyHashKeys.ACCESSIBILITY, args.Accessibility.Value);
             }
 
             if (args.LowEndInclusive != null)
             {
-                _netInterface.SetData(LobbyHashKeys.MatchmakeLowEnd, args.LowEndInclusive.Value);
+                _netInterface.SetData(LobbyHashKeys.LOW_END_INCLUSIVE, args.LowEndInclusive.Value);
             }
 
             if (args.HighEndInclusive != null)
             {
-                _netInterface.SetData(LobbyHashKeys.MatchmakeHighEnd, args.HighEndInclusive.Value);
+                _netInterface.SetData(LobbyHashKeys.HIGH_END_INCLUSIVE, args.HighEndInclusive.Value);
             }
 
             if (args.PlayerTier != null)
             {
-                _netInterface.SetPlayerData(args.Source.Value, LobbyHashKeys.MatchmakeTier, args.PlayerTier.Value);
+                _netInterface.SetPlayerData(args.Source.Value, LobbyHashKeys.PLAYER_TIER, args.PlayerTier.Value);
             }
 
             if (args.DisableCrossplay != null)
             {
-                _netInterface.SetData(LobbyHashKeys.DisableCrossplay, args.DisableCrossplay.Value);
+                _netInterface.SetData(LobbyHashKeys.DISABLE_CROSSPLAY, args.DisableCrossplay.Value);
             }
 
             if (args.LobbyPassword != null )
             {
                 if (args.LobbyPassword.Length == 0)
                 {
-                    _netInterface.SetData(LobbyHashKeys.LobbyPassword, LobbyInterface.DefaultPassword);
+                    _netInterface.SetData(LobbyHashKeys.LOBBY_PASSWORD, LobbyInterface.DefaultPassword);
                 }
                 else
                 {
-                    _netInterface.SetData(LobbyHashKeys.LobbyPassword, args.LobbyPassword);
+                    _netInterface.SetData(LobbyHashKeys.LOBBY_PASSWORD, args.LobbyPassword);
                 }
             }
         }
 
         private void ServerSetDeck(PlayerId player, DeckData deck)
         {
-            _netInterface.SetPlayerData(player, LobbyHashKeys.PlayerDeck, LobbyInterface.ConvertToArgs(deck));
+            _netInterface.SetPlayerData(player, LobbyHashKeys.PLAYER_DECK, LobbyInterface.ConvertToArgs(deck));
         }
 
         private void ServerSetFaction(PlayerId player, int faction)
@@ -1698,35 +1698,35 @@ namespace Armada
             {
                 return;
             }
-            _netInterface.SetPlayerData(player, LobbyHashKeys.PlayerFaction, faction);
+            _netInterface.SetPlayerData(player, LobbyHashKeys.FACTION, faction);
         }
 
         private void ServerSetTeam(PlayerId player, int team)
         {
             if (_model.LobbyInfo.MatchProgress >= MatchProgress.MP_ChoosingDecks) { return; }
-            _netInterface.SetPlayerData(player, LobbyHashKeys.PlayerTeam, team);
+            _netInterface.SetPlayerData(player, LobbyHashKeys.PLAYER_TEAM, team);
         }
 
         public void ServerSetPersonality(PlayerId player, int personality)
         {
-            _netInterface.SetPlayerData(player, LobbyHashKeys.PlayerPersonality, personality);
+            _netInterface.SetPlayerData(player, LobbyHashKeys.PERSONALITY, personality);
         }
 
         private void ServerSetFlag(PlayerId player, int flag)
         {
-            _netInterface.SetPlayerData(player, LobbyHashKeys.PlayerFlag, flag);
+            _netInterface.SetPlayerData(player, LobbyHashKeys.FLAG, flag);
         }
 
         private void ServerSetPlatform(PlayerId player, Player.Platform p)
         {
-            _netInterface.SetPlayerData(player, LobbyHashKeys.PlayerPlatform, p);
+            _netInterface.SetPlayerData(player, LobbyHashKeys.PLATFORM, p);
         }
 
         private void ServerSetAllPlayersUnready()
         {
             foreach (PlayerInfo info in _model.LobbyInfo.Players)
             {
-                _netInterface.SetPlayerData(info.Id, LobbyHashKeys.PlayerState, (int)PlayerLobbyState.ChoosingCommander);
+                _netInterface.SetPlayerData(info.Id, LobbyHashKeys.PLAYER_STATE, (int)PlayerLobbyState.ChoosingCommander);
             }
         }
 
@@ -1764,15 +1764,15 @@ namespace Armada
                 if (playerInfo != null && (playerInfo.IsSecondary || playerInfo.NetworkType == NetworkTypes.Bot))
                 {
                     Console.WriteLine("ServerSetPlayerSpectator - 1.1.1");
-                    _netInterface.SetPlayerData(pid, LobbyHashKeys.IsSpectator, PlayerType.Spectator);
-                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PlayerExists, false);
-                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PlayerSlot, LobbyPlayerSlot.None);
+                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PLAYER_TYPE, PlayerType.Spectator);
+                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PLAYER_EXISTS, false);
+                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PLAYER_SLOT, LobbyPlayerSlot.None);
                 }
                 else
                 {
                     Console.WriteLine("ServerSetPlayerSpectator - 1.1.2");
-                    _netInterface.SetPlayerData(pid, LobbyHashKeys.IsSpectator, targetPlayerType);
-                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PlayerSlot, LobbyPlayerSlot.None);
+                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PLAYER_TYPE, targetPlayerType);
+                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PLAYER_SLOT, LobbyPlayerSlot.None);
                     RequestSetPlayerState(pid, PlayerLobbyState.ChoosingCommander);
 
                     //Remove secondaries here; note that we set spectate above
@@ -1797,20 +1797,20 @@ namespace Armada
                 if (_model.PlayerSlotsAvailable())
                 {
                     Console.WriteLine("ServerSetPlayerSpectator - 1.2.1");
-                    _netInterface.SetPlayerData(pid, LobbyHashKeys.IsSpectator, targetPlayerType);
-                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PlayerSlot, _model.GetNextAvailablePlayerSlot());
+                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PLAYER_TYPE, targetPlayerType);
+                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PLAYER_SLOT, _model.GetNextAvailablePlayerSlot());
                 }
                 else
                 {
                     Console.WriteLine("ServerSetPlayerSpectator - 1.2.2");
-                    _netInterface.SetPlayerData(pid, LobbyHashKeys.IsSpectator, PlayerType.Spectator);
-                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PlayerSlot, LobbyPlayerSlot.None);
+                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PLAYER_TYPE, PlayerType.Spectator);
+                    _netInterface.SetPlayerData(pid, LobbyHashKeys.PLAYER_SLOT, LobbyPlayerSlot.None);
                 }
             }
             else
             {
                 Console.WriteLine("ServerSetPlayerSpectator - 1.3");
-                _netInterface.SetPlayerData(pid, LobbyHashKeys.IsSpectator, targetPlayerType);
+                _netInterface.SetPlayerData(pid, LobbyHashKeys.PLAYER_TYPE, targetPlayerType);
             }
 
             Console.WriteLine("ServerSetPlayerSpectator - 2");
@@ -1830,11 +1830,11 @@ namespace Armada
                 return;
             }
 
-            _netInterface.SetData(LobbyHashKeys.LobbyMatchProgress, (int)progress);
+            _netInterface.SetData(LobbyHashKeys.MATCH_PROGRESS, (int)progress);
 
             if (progress == MatchProgress.MP_InProgress)
             {
-                _netInterface.SetData(LobbyHashKeys.LobbyMatchTime, 0);
+                _netInterface.SetData(LobbyHashKeys.MATCH_TIME, 0);
             }
         }
 
@@ -1869,50 +1869,50 @@ namespace Armada
             }
 
             info.State = state;
-            _netInterface.SetPlayerData(player, LobbyHashKeys.PlayerState, state);
+            _netInterface.SetPlayerData(player, LobbyHashKeys.PLAYER_STATE, state);
         }
 
         private void ServerSetLobbyName(string name)
         {
-            _netInterface.SetData(LobbyHashKeys.LobbyName, name);
+            _netInterface.SetData(LobbyHashKeys.NAME, name);
         }
 
         private void ServerSetSessionSeed(int seed)
         {
-            _netInterface.SetData(LobbyHashKeys.LobbySessionSeed, seed);
+            _netInterface.SetData(LobbyHashKeys.SESSION_RANDOM_SEED, seed);
         }
 
         private void ServerSetDesyncInterval(int interval)
         {
-            _netInterface.SetData(LobbyHashKeys.LobbyDesyncInterval, interval);
+            _netInterface.SetData(LobbyHashKeys.DESYNC_CHECK_INTERVAL, interval);
         }
 
         private void ServerSetMatchTimer(int time)
         {
-            _netInterface.SetData(LobbyHashKeys.LobbyMatchTime, time);
+            _netInterface.SetData(LobbyHashKeys.MATCH_TIME, time);
         }
 
         private void ServerSetVersionHash(string hash)
         {
-            _netInterface.SetData(LobbyHashKeys.LobbyVersionHash, hash);
+            _netInterface.SetData(LobbyHashKeys.VERSION_HASH, hash);
             LobbyInfo lobbyInfo = _model.LobbyInfo;
             lobbyInfo.VersionHash = hash;
         }
 
         private void ServerSetRegion(OptionsData.NetworkOptions.Regions r)
         {
-            _netInterface.SetData(LobbyHashKeys.LobbyNetworkRegion, r);
+            _netInterface.SetData(LobbyHashKeys.REGION, r);
         }
 
         private void ServerSetWorld(SessionDescription world, string seed, bool showMapInUi)
         {
-            _netInterface.SetData(LobbyHashKeys.WorldShowMapInUi, showMapInUi || (int)world.Source != (int)SessionDescription.SessionSource.Local);
-            _netInterface.SetData(LobbyHashKeys.WorldId, world.Id);
-            _netInterface.SetData(LobbyHashKeys.WorldDeckSize, world.DeckSize);
-            _netInterface.SetData(LobbyHashKeys.WorldSource, (int)world.Source);
-            _netInterface.SetData(LobbyHashKeys.WorldTeamConfig, (int)world.TeamConfig);
+            _netInterface.SetData(LobbyHashKeys.SHOW_WORLD_IN_UI, showMapInUi || (int)world.Source != (int)SessionDescription.SessionSource.Local);
+            _netInterface.SetData(LobbyHashKeys.WORLD_ID, world.Id);
+            _netInterface.SetData(LobbyHashKeys.DECK_SIZE, world.DeckSize);
+            _netInterface.SetData(LobbyHashKeys.SESSION_SOURCE, (int)world.Source);
+            _netInterface.SetData(LobbyHashKeys.GAME_TYPE, (int)world.TeamConfig);
 
-            _netInterface.SetData(LobbyHashKeys.WorldSeed, seed);
+            _netInterface.SetData(LobbyHashKeys.WORLD_RANDOM_SEED, seed);
 
             LobbyInfo lobbyInfo = _model.LobbyInfo;
             lobbyInfo.WorldDescription = world;

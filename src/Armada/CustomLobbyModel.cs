@@ -151,7 +151,7 @@ namespace Armada
 				{
 					// If we've already picked a team and have too many, they are all chosen
 					// and this is invalid
-					if (kvp.Value.All(pi => pi.State > PlayerLobbyState.LockedFaction))
+					if (kvp.Value.All(pi => pi.State > PlayerLobbyState.ChoosingTeam))
 						return false;
 				}
 
@@ -171,7 +171,7 @@ namespace Armada
 			// all teams are < size. We have to double-check that solos won't break things too, ie. you
 			// have 0,1,2 on team 1, and 3 on team 2. This loop catches that case too by checking all group
 			// sizes.
-			int connectedPlayers = GetNonSpectators().Count(player => player.State > PlayerLobbyState.LockedFaction);
+			int connectedPlayers = GetNonSpectators().Count(player => player.State > PlayerLobbyState.ChoosingTeam);
 			// This second pass only runs for a pending change once enough players are locked: at
 			// least the first team's slot count minus 1, and never fewer than 2.
 			if (playerBreakingPair != null && valid == true && connectedPlayers >= Math.Max(WorldGenData.TeamConfigNumSlotsByTeam[config][0] - 1, 2))
@@ -426,7 +426,7 @@ namespace Armada
 		public bool IsFactionAvailable(int faction, PlayerId? me = default(PlayerId?))
 		{
 			return
-					!LobbyInfo.Players.Any(p => p.PlayerType == PlayerType.Player && p.State > PlayerLobbyState.Empty && p.Faction == faction && p.Id != me) &&
+					!LobbyInfo.Players.Any(p => p.PlayerType == PlayerType.Player && p.State > PlayerLobbyState.ChoosingCommander && p.Faction == faction && p.Id != me) &&
 					(LobbyInfo.WorldDescription.Players == null || LobbyInfo.WorldDescription.Players.Count == 0 || LobbyInfo.WorldDescription.Players.Any(p => (int)p.Faction.Data.Faction == faction));
 		}
 
@@ -654,10 +654,10 @@ namespace Armada
 				return false;
 
 			// Makse sure the player is not readying before selecting their faction
-			if ((state > PlayerLobbyState.Empty) && (IsFactionAvailable(playerInfo.Faction, playerInfo.Id) == false))
+			if ((state > PlayerLobbyState.ChoosingCommander) && (IsFactionAvailable(playerInfo.Faction, playerInfo.Id) == false))
 				return false;
 
-			if ((state > PlayerLobbyState.LockedFaction) && (GetTeamSelectionIsValid(playerInfo) == false))
+			if ((state > PlayerLobbyState.ChoosingTeam) && (GetTeamSelectionIsValid(playerInfo) == false))
 				return false;
 
 			return true;

@@ -9,8 +9,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using NuclearWinter.UI;
 using ArmadaData.Entities;
-using Armada.Network.Helpers;
-using Microsoft.Xna.Framework.GamerServices;
+using Armada.Utils;
 
 namespace Armada
 {
@@ -688,7 +687,7 @@ namespace Armada
                              new Point2( ( Manager.MenuScreen.Width - 411 ) / 2, ( Manager.MenuScreen.Height - 684 ) / 2 ),
                             ( string str ) =>
                             {
-                                _lobbyInterface.RequestSetData( LobbyHashKeys.MatchPassword, str );
+                                _lobbyInterface.RequestSetData( LobbyHashKeys.LOBBY_PASSWORD, str );
 
                                 if( !string.IsNullOrEmpty( str ) )
                                     _passwordButton.Text = str;

@@ -4,7 +4,7 @@ using System.Linq;
 using NuclearWinter.UI;
 using ArmadaData;
 using ArmadaData.Entities;
-using ArmadaData.Bindings;
+using static ArmadaData.Bindings;
 
 namespace Armada
 {
@@ -179,7 +179,7 @@ namespace Armada
 			NuclearWinter.UI.Label title = new NuclearWinter.UI.Label(Screen, "");
 			title.WrapText = true;
 			
-			title.Font = Screen.Style.Fonts[(int)FontSize.Title];
+			title.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold50];
 			title.BaseColor = title.Color = GUIManager.ButtonHoverColor;
 			
 			title.UseEllipsis = false;
@@ -198,7 +198,7 @@ namespace Armada
 			_unitStatsWidget.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(LEFT, -450, WIDTH, HEIGHT);
 			
 			_unitStatsTitle = new NuclearWinter.UI.Label(Screen, "");
-			_unitStatsTitle.Font = Screen.Style.Fonts[(int)FontSize.Title];
+			_unitStatsTitle.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold50];
 			
 			_unitStatsTitle.BaseColor = _unitStatsTitle.Color = GUIManager.ButtonHoverColor;
 			

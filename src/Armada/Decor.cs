@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using ArmadaData;
 using Armada.Graphics;
-using Armada.AI;
-using Armada.Core.Client;
-using ArmadaData.Input;
 using System.Xml.Serialization;
 using Armada.Audio;
 using Armada.Graphics.EntityRenderers;

@@ -391,6 +391,8 @@ namespace Armada
             const Keys consoleInputKey = Keys.OemTilde;
             if ( _game.InputMgr.WasKeyJustPressed( consoleInputKey ) )
             {
+                PrintDebugInfo();
+
                 if ( Visible == false )
                 {
                     Visible = true;
@@ -437,7 +439,7 @@ namespace Armada
             if ( gameTime.IsRunningSlowly )
                 _runningSlowly = true;
 
-            GraphicsManager.Begin( ArmadaGraphicsLayers.Overlay );
+            GraphicsManager.Begin( 0 );
 
             _drawY = 10;
 
@@ -614,7 +616,7 @@ namespace Armada
                 }
             }
 
-            GraphicsManager.End(ArmadaGraphicsLayers.Overlay);
+            GraphicsManager.End(0);
         }
 
         /// <summary>
@@ -631,8 +633,8 @@ namespace Armada
             int y = _drawY;
 
             int height = (int)size.Y;
-            GraphicsManager.Draw( ArmadaGraphicsLayers.Overlay, ArmadaData.TextureManager.SimpleTexture, new Rectangle( x - 1, _drawY, (int)size.X + 2, (int)size.Y ), null, Color.Black *0.5f );
-            GraphicsManager.DrawString( ArmadaGraphicsLayers.Overlay, font, text, new Vector2( x, _drawY ), color );
+            GraphicsManager.Draw( 0, ArmadaData.TextureManager.SimpleTexture, new Rectangle( x - 1, _drawY, (int)size.X + 2, (int)size.Y ), null, Color.Black *0.5f );
+            GraphicsManager.DrawString( 0, font, text, new Vector2( x, _drawY ), color );
             _drawY += height;
         }
 
@@ -652,8 +654,8 @@ namespace Armada
 
             int height = (int)size.Y;
             height -= height/10;
-            GraphicsManager.Draw( ArmadaGraphicsLayers.Overlay, ArmadaData.TextureManager.SimpleTexture, new Rectangle( x - 1, _drawY, (int)size.X + 2, height ), null, Color.Black *0.5f );
-            GraphicsManager.DrawString( ArmadaGraphicsLayers.Overlay, font, sb, new Vector2( x, _drawY ), color );
+            GraphicsManager.Draw( 0, ArmadaData.TextureManager.SimpleTexture, new Rectangle( x - 1, _drawY, (int)size.X + 2, height ), null, Color.Black *0.5f );
+            GraphicsManager.DrawString( 0, font, sb, new Vector2( x, _drawY ), color );
             _drawY += height;
             sb.Clear();
         }

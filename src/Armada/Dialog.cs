@@ -4,6 +4,7 @@ using ArmadaData;
 
 namespace Armada
 {
+#if false // repeats DialogType.cs, which is built and carries Talk and StoryRetryTalk
     public enum DialogType
     {
         Talk,
@@ -11,6 +12,7 @@ namespace Armada
         StoryRetryTalk,
         PersistentRetry
     }
+#endif
     /// <summary>
     /// XmlAttribute fields persist between sessions. XmlIgnore fields hold runtime typing state.
     /// </summary>

@@ -5,7 +5,7 @@ using System;
 using Armada.Graphics;
 using Armada.Graphics.EntityRenderers;
 using Armada.Utils;
-using ArmadaData.Bindings;
+using static ArmadaData.Bindings;
 using System.Collections;
 using ArmadaData;
 

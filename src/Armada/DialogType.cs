@@ -14,5 +14,11 @@ namespace Armada
         CommanderBarkRally = 6,
         CommanderBarkFlavor = 7,
         CommanderBarkAlert = 8,
+        Talk = 9,
+        StoryRetryTalk = 10,
+        /// <summary>
+        /// Shown to every player, whatever the dialog's faction.
+        /// </summary>
+        MessageCommunal = 11,
     }
 }

@@ -3,12 +3,13 @@ using System.Text;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using DiscordGameBridge;
+using static DiscordGameBridge;
 using Newtonsoft.Json;
 
 
 namespace Armada
 {
+#if false // repeats DiscordBotServiceWebRequest*.cs and DiscordBotServiceGet*WebRequest.cs, which are built
     public abstract class DiscordBotServiceWebRequest<T> where T : new()
     {
         protected const string API_BASE_URL = "https://matchbot.example";
@@ -145,5 +146,5 @@ namespace Armada
             return deserialized;
         }
     }
-
+#endif
 }

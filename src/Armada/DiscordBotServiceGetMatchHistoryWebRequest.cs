@@ -1,4 +1,4 @@
-using DiscordGameBridge;
+using static DiscordGameBridge;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Threading.Tasks;

@@ -1,9 +1,9 @@
 using Armada.Graphics;
-using Armada.Types;
 using ArmadaData;
 using NuclearWinter.Input;
 using System;
 using Armada.Utils;
+using Armada.Interfaces;
 using System.Xml.Serialization;
 
 namespace Armada
@@ -324,12 +324,12 @@ namespace Armada
 								int response = army.CanBuild(structureToBuild, buildPoint, true);
 								// Only a response made up solely of Paid bits is built. Any other
 								// bit is reported through its first flag.
-								if (response.HasOnly(Army.BuildResponse.Paid))
+								if (response.HasOnly((Army.BuildResponse.Valid | Army.BuildResponse.Queue)))
 								{
 									// Only an exact SufficientIncome result is built as paid now
 									// and queued. Otherwise it is built with the flag false and
 									// not queued.
-									if (response == (int)Army.BuildResponse.SufficientIncome)
+									if (response == (int)Army.BuildResponse.Queue)
 									{
 										Structure structure = army.Build(structureToBuild, buildPoint, true);
 										_session.World.Factions[_playerIndex].Army.BuildQueue.Enqueue(structure);

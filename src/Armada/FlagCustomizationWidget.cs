@@ -1,5 +1,4 @@
 using ArmadaData;
-using AnarchyArmada.AnarchyWorld;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;

@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using NuclearWinter.DeviceInput;
 using NuclearWinter.UI;
 using Glide;
 
@@ -77,7 +76,7 @@ namespace Armada
             if (_title == null)
             {
                 _title = new RotatedLabel(Screen, titleText, Anchor.Start);
-                _title.Font = Screen.Style.Fonts[(int)Style.eFontType.e28Bold];
+                _title.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28];
                 // 360/100 gives a tilt of -3.6 degrees, in radians.
                 _title.Angle = -MathHelper.ToRadians(360f / 100f);
                 _title.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(50, 100, 300, 200);
@@ -85,7 +84,7 @@ namespace Armada
                 _title.Opacity = 0f;
 
                 _titleShadow = new RotatedLabel(Screen, titleText, Anchor.Start);
-                _titleShadow.Font = Screen.Style.Fonts[(int)Style.eFontType.e28Bold];
+                _titleShadow.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28];
                 _titleShadow.Angle = -MathHelper.ToRadians(360f / 100f);
                 // Offset 2 px right and down from the title, in black, to act as its drop shadow.
                 _titleShadow.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(52, 102, 300, 200);
@@ -119,6 +118,7 @@ namespace Armada
             else
             {
                 _title.Text = titleText;
+                _titleShadow.Text = titleText;
             }
         }
    

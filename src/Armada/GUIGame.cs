@@ -9,12 +9,14 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 
 using NuclearWinter.UI;
+using Glide;
 
 using ArmadaDebug;
 using ArmadaData;
 using Armada;
 using Armada.SessionUtil;
 using Armada.GUI.Widgets;
+using Armada.GUI;
 using Armada.Utils;
 using Armada.Network;
 
@@ -159,7 +161,7 @@ namespace Armada
                                         new DataTexture("atlas", "ui", "match_timer_bg"),
                                         "0:00",
                                         GUIManager.MenuTextColor,
-                                        MenuScreen.Style.Fonts[(int)GUIManager.FontSize.MEDIUM],
+                                        MenuScreen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24],
                                         false);
             // The timer starts fully transparent and only appears once Show or ShowFast fades it
             // in.

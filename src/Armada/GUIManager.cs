@@ -4,11 +4,9 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using ArmadaGames;
 using ArmadaData;
 using NuclearWinter.UI;
 using Steamworks;
-using Red;
 
 namespace Armada
 {

@@ -4,7 +4,6 @@ using System.Linq;
 
 using ArmadaData;
 
-using GameInterface;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
@@ -13,7 +12,6 @@ using Microsoft.Xna.Framework.Input;
 
 using NuclearWinter.UI;
 
-using ArmadaDebug = ArmadaData.ArmadaDebug;
 
 namespace Armada
 {

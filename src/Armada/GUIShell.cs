@@ -1,5 +1,4 @@
 using Armada.GUI.Core;
-using Armada.Music;
 using Armada.Network;
 using Armada.Scripts;
 using ArmadaData;
@@ -190,10 +189,10 @@ namespace Armada
             // request is sent.
             PlayerId id = Party.Active.Members[0].Id;
 
-            netInterface.RequestSetPlayerData(id, LobbyHashKeys.PlayerType, spectator ? PlayerType.Spectator : PlayerType.Player);
-            netInterface.RequestSetPlayerData(id, LobbyHashKeys.EmpireIndex, OptionsData.Active.Player.ActiveFaction);
-            netInterface.RequestSetPlayerData(id, LobbyHashKeys.FlagIndex, FlagData.GetIndex(OptionsData.Active.Other.ActiveFlag.Data));
-			netInterface.RequestSetPlayerData(id, LobbyHashKeys.PlatformID, Player.GetPlatform());
+            netInterface.RequestSetPlayerData(id, LobbyHashKeys.PLAYER_TYPE, spectator ? PlayerType.Spectator : PlayerType.Player);
+            netInterface.RequestSetPlayerData(id, LobbyHashKeys.FACTION, OptionsData.Active.Player.ActiveFaction);
+            netInterface.RequestSetPlayerData(id, LobbyHashKeys.FLAG, FlagData.GetIndex(OptionsData.Active.Other.ActiveFlag.Data));
+			netInterface.RequestSetPlayerData(id, LobbyHashKeys.PLATFORM, Player.GetPlatform());
 
             bool hitCheck = true;
             // The flag ends up false whatever its first value, so false is always passed to the

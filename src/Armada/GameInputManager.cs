@@ -2,7 +2,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using NuclearWinter.Input;
 using ArmadaData;
-using ArmadaData.Bindings;
+using static ArmadaData.Bindings;
 
 namespace Armada {
   public class GameInputManager : Singleton<GameInputManager> {

@@ -117,12 +117,12 @@ namespace Armada
 
         public static bool IsWithinGridCircle(GameplayEntity center, GameplayEntity other, int radius)
         {
-            return Utils.IsWithinGridCircle(center.GetClosestTile(other), other.GetClosestTile(center), radius);
+            return ArmadaData.Utils.IsWithinGridCircle(center.GetClosestTile(other), other.GetClosestTile(center), radius);
         }
 
         public static bool IsWithinGridCircle(Point2 center, GameplayEntity other, int radius)
         {
-            return Utils.IsWithinGridCircle(center, other.GetClosestTile(center), radius);
+            return ArmadaData.Utils.IsWithinGridCircle(center, other.GetClosestTile(center), radius);
         }
 
         public static int ComputeHash(byte[] data)

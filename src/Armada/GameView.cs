@@ -1,7 +1,5 @@
 using Armada.Graphics;
-using Armada.Input;
 using ArmadaData;
-using ArmadaData.Utility;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;
@@ -248,7 +246,7 @@ namespace Armada
 
             // At Medium and above the scene goes to the temp target so the bloom pass can write
             // the final result into _bloomTarget. Lower settings draw straight into _bloomTarget.
-            if (quality >= GameQualityModes.Medium)
+            if (quality >= OptionsData.GraphicsQualityTypes.MEDIUM)
             {
                 UpdateBlur();
                 Screen.Game.GraphicsDevice.SetRenderTarget(_bloomTempTarget);
@@ -284,7 +282,7 @@ namespace Armada
 
             GraphicsManager.End(0);
 
-            if (OptionsData.Active.GetGFXQuality(_session.World.LocalPlayerCount) >= GameQualityModes.Low)
+            if (OptionsData.Active.GetGFXQuality(_session.World.LocalPlayerCount) >= OptionsData.GraphicsQualityTypes.LOW)
             {
                 Rectangle fullZoomRect = ActiveCamera.GetScreenWorldRectStandardZoomLastFrame();
                 float cutoff = (float)ActiveCamera.StandardZoom * 0.75f;
@@ -337,7 +335,7 @@ namespace Armada
 
             // Must use the same quality value as the earlier branch, otherwise the bloom would
             // read from a temp target that was never drawn this frame.
-            if (quality >= GameQualityModes.Medium)
+            if (quality >= OptionsData.GraphicsQualityTypes.MEDIUM)
             {
                 Screen.Game.GraphicsDevice.SetRenderTarget(_bloomTarget);
                 GraphicsManager.Bloom.Draw(

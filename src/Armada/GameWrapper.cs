@@ -18,23 +18,16 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Graphics.PackedVector;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
-using Armada.Configuration;
 using Armada.Audio;
-using Armada.Input;
 using Armada.Utils;
 using Armada.Graphics;
-using Armada.Structures;
-using Armada.Sessions;
 using Armada.Network;
 using Armada.SessionUtil;
 using Armada.GameStates;
-using Armada.Services;
 using NuclearWinter;
 using NuclearWinter.UI;
-using Armada.Serialize;
 using ArmadaData;
 using ArmadaData.Entities;
-using ArmadaData.Audio;
 using ArmadaDebug;
 
 namespace Armada {
@@ -126,7 +119,7 @@ namespace Armada {
             // OnLoadingEvent is static; this instance listens until OnExit stops it.
             OnLoadingEvent.Listen(OnLoadEvent);
 
-            AsyncOperationManager.Init();
+            Armada.Network.AsyncOperationManager.Init();
 
             // initialize Platform manager
             PlatformManager platform = null;
@@ -151,6 +144,7 @@ namespace Armada {
 
             FilesystemManager.Init();
             SessionIO.Init(this);
+            DiscordGameBridge.Use.Init();
 
             // set version information
             _version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
@@ -176,7 +170,9 @@ namespace Armada {
             Graphics.PreferredBackBufferHeight = OptionsData.Active.Graphics.ResolutionHeight;
             Graphics.PreferMultiSampling = true;
             Graphics.IsFullScreen = OptionsData.Active.Graphics.IsFullscreen();
-            Window.IsBorderlessEXT = OptionsData.Active.Graphics.Display == OptionsData.GraphicsOptions.WindowMode.BORDERLESS;
+            Window.IsBorderless = OptionsData.Active.Graphics.Display == OptionsData.GraphicsOptions.WindowMode.BORDERLESS;
+            Graphics.HardwareModeSwitch = false;
+            Graphics.GraphicsProfile = GraphicsProfile.HiDef;
 
             ScreenMode mode = new ScreenMode(OptionsData.Active.Graphics.ResolutionWidth, OptionsData.Active.Graphics.ResolutionHeight);
             // Falls back from the saved resolution to the desktop mode, then to the last mode the
@@ -468,11 +464,10 @@ namespace Armada {
             // we can detect here if we're trying to load from a hosting client's relative path, and not do that if so.
             ulong id;
 
-            // Identifiers that parse as an unsigned 64-bit number are treated as remote published
-            // ids and give an empty path. Anything else is taken as a local path as it stands.
+            // Identifiers that parse as an unsigned 64-bit number are workshop published ids and are
+            // looked up in the workshop. Anything else is taken as a local path as it stands.
             if (ulong.TryParse(modIdentifier, out id)) {
-                // we're trying to get a remote file path - return empty string to trigger retyring later
-                return "";
+                return SessionIO.LoadWorkshopModInfo(id, GameRules.Usage.Game, false).ModPath;
             }
             else {
                 return modIdentifier;
@@ -862,7 +857,7 @@ namespace Armada {
             GameStateMgr.UpdateCameras(dt);
             AudioManager.Use.Update(dt);
 
-            PrepDrawWorld(gameTime);
+            PrepDrawWorld(modifiedGameTimeTimeScaled);
 
             GameStateMgr.Draw(gameTime);
 

@@ -56,7 +56,7 @@ namespace Armada
             rallyLabel.DoLayout(new Rectangle(0, 0, 250, 80));
             rallyLabel.WrapText = true;
             rallyLabel.UseEllipsis = false;
-            rallyLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eCalloutFont];
+            rallyLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             rallyLabel.Color = rallyLabel.BaseColor = color;
             // The top is 85 minus the text height, so the text's bottom edge always sits at y 85.
             // For example, a 40 px tall label starts at y 45.
@@ -67,7 +67,7 @@ namespace Armada
             rallyArmyLabel.DoLayout(new Rectangle(0, 0, 250, 80));
             rallyArmyLabel.WrapText = true;
             rallyArmyLabel.UseEllipsis = false;
-            rallyArmyLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eCalloutFont];
+            rallyArmyLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             rallyArmyLabel.Color = rallyArmyLabel.BaseColor = color;
             // Same bottom alignment as the rally label, placed 260 px further right.
             rallyArmyLabel.AnchoredRect = AnchoredRect.CreateFixed(1175, 85 - rallyArmyLabel.ContentHeight, 250, 80);
@@ -80,7 +80,7 @@ namespace Armada
             _labelContainer.AddChild(group1);
 
             var borrowLabel = new Label(Screen, Localization.Get(LocString.Help_Burrow, ""), Anchor.End);            
-            borrowLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eCalloutFont];
+            borrowLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             borrowLabel.Color = borrowLabel.BaseColor = color;
             group1.AddChild(borrowLabel);
 
@@ -89,7 +89,7 @@ namespace Armada
             _labelContainer.AddChild(group2);
             
             var selectLabel = new Label(Screen, Localization.Get(LocString.Help_Select, ""), Anchor.End);
-            selectLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eCalloutFont];
+            selectLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             selectLabel.Color = selectLabel.BaseColor = color;
             group2.AddChild(selectLabel);
 
@@ -97,7 +97,7 @@ namespace Armada
             // The smaller secondary label is bottom-anchored in a 70 px tall slot, so it lines up
             // with the bottom of the larger label beside it.
             structureLabel2.AnchoredRect = AnchoredRect.CreateBottomAnchored(0, 0, 0, 70);
-            structureLabel2.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eCalloutFontSmall];
+            structureLabel2.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
             structureLabel2.Color = structureLabel2.BaseColor = color;
             group2.AddChild(structureLabel2);
 
@@ -108,13 +108,13 @@ namespace Armada
             _labelContainer.AddChild(group3);
 
             var moveLabel = new Label(Screen, Localization.Get(LocString.Help_Move, ""), Anchor.End);
-            moveLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eCalloutFont];
+            moveLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             moveLabel.Color = moveLabel.BaseColor = color;
             group3.AddChild(moveLabel);
 
             var playerLabel = new Label(Screen, Localization.Get(LocString.Help_Player, ""), Anchor.End);
             playerLabel.AnchoredRect = AnchoredRect.CreateBottomAnchored(0, 0, 0, 70);
-            playerLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eCalloutFontSmall];
+            playerLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
             playerLabel.Color = playerLabel.BaseColor = color;
             group3.AddChild(playerLabel);
 
@@ -123,13 +123,13 @@ namespace Armada
             _labelContainer.AddChild(group4);
             
             var buildLabel = new Label(Screen, Localization.Get(LocString.Help_Build, ""), Anchor.End);
-            buildLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eCalloutFont];
+            buildLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             buildLabel.Color = buildLabel.BaseColor = color;
             group4.AddChild(buildLabel);
 
             var structureLabel3 = new Label(Screen, Localization.Get(LocString.Help_Structure, ""), Anchor.End);
             structureLabel3.AnchoredRect = AnchoredRect.CreateBottomAnchored(0, 0, 0, 70);
-            structureLabel3.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eCalloutFontSmall];
+            structureLabel3.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
             structureLabel3.Color = structureLabel3.BaseColor = color;
             group4.AddChild(structureLabel3);
 
@@ -138,13 +138,13 @@ namespace Armada
             _labelContainer.AddChild(group5);
 
             var sellLabel = new Label(Screen, Localization.Get(LocString.Help_Sell, ""), Anchor.End);
-            sellLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eCalloutFont];
+            sellLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             sellLabel.Color = sellLabel.BaseColor = color;
             group5.AddChild(sellLabel);
 
             var structureLabel4 = new Label(Screen, Localization.Get(LocString.Help_Structure, ""), Anchor.End);
             structureLabel4.AnchoredRect = AnchoredRect.CreateBottomAnchored(0, 0, 0, 70);
-            structureLabel4.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eCalloutFontSmall];
+            structureLabel4.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
             structureLabel4.Color = structureLabel4.BaseColor = color;
             group5.AddChild(structureLabel4);
         }

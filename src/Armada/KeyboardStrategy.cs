@@ -1,7 +1,7 @@
 using NuclearWinter.Input;
 using System;
 using ArmadaData;
-using ArmadaData.Bindings;
+using static ArmadaData.Bindings;
 using Armada.Interfaces;
 using Microsoft.Xna.Framework;
 

@@ -8,14 +8,10 @@ using System.Collections.Generic;
 using Steamworks;
 using Armada.Network;
 using ArmadaData;
-using ArmadaData.States;
 using ArmadaData.Entities;
-using ArmadaData.StateMessages;
 using Galaxy.Api;
-using Armada.States.CustomLobbyStates;
 using Armada.GUI.Core;
-using NetGame;
-using ArmadaData.Bindings;
+using static ArmadaData.Bindings;
 namespace Armada
 {
 	/// <summary>

@@ -8,14 +8,10 @@ using System.Linq;
 using Steamworks;
 using Armada.Network;
 using ArmadaData;
-using ArmadaData.States;
 using ArmadaData.Entities;
-using ArmadaData.StateMessages;
 using Galaxy.Api;
-using Armada.States.CustomLobbyStates;
 using Armada.GUI.Core;
-using NetGame;
-using ArmadaData.Bindings;
+using static ArmadaData.Bindings;
 
 namespace Armada
 {
@@ -39,7 +35,7 @@ namespace Armada
 
             _mapLabel = new NuclearWinter.UI.Label(Screen, "", Anchor.Start);
             _mapLabel.AnchoredRect = AnchoredRect.CreateLeftAnchored(25, 0, 0, 300);
-            _mapLabel.Font = Screen.Style.Fonts[(int)GUIManager.FontNames.TextNormal];
+            _mapLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
             _mapLabel.Color = _mapLabel.BaseColor = GUIManager.MenuTextColor;
             AddChild(_mapLabel);
 

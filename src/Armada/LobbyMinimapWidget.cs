@@ -4,7 +4,6 @@ using ArmadaData;
 using ArmadaData.Entities;
 using Galaxy.Api;
 using Armada.GUI.Core;
-using NetGame;
 using Microsoft.Xna.Framework.Graphics;
 using System;
 using NuclearWinter;
@@ -65,25 +64,25 @@ namespace Armada
             var grayColor = GUIManager.GrayLabelColor;
 
             var modeLabel = new NuclearWinter.UI.Label(Screen, Localization.Get(LocString.CL_Mode), Anchor.Start);
-            modeLabel.Font = Screen.Style.Fonts[(int)GUIManager.FontNames.TextNormal];
+            modeLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
             modeLabel.Color = modeLabel.BaseColor = grayColor;
             modeLabel.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(25, 25, modeLabel.ContentWidth, modeLabel.ContentHeight);
             AddChild(modeLabel);
 
             _mode = new NuclearWinter.UI.Label(Screen, "", Anchor.Start);
-            _mode.Font = Screen.Style.Fonts[(int)GUIManager.FontNames.TextNormal];
+            _mode.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
             _mode.Color = _mode.BaseColor = labelColor;
             _mode.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(85, 12, 115, 70);
             AddChild(_mode);
 
             var locLabel = new NuclearWinter.UI.Label(Screen, Localization.Get(LocString.CL_Map), Anchor.Start);
-            locLabel.Font = Screen.Style.Fonts[(int)GUIManager.FontNames.TextNormal];
+            locLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
             locLabel.Color = locLabel.BaseColor = grayColor;
             locLabel.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(160, 25, locLabel.ContentWidth, locLabel.ContentHeight);
             AddChild(locLabel);
 
             _mapName = new NuclearWinter.UI.Label(Screen, "", Anchor.Start);
-            _mapName.Font = Screen.Style.Fonts[(int)GUIManager.FontNames.TextNormal];
+            _mapName.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
             _mapName.Color = _mapName.BaseColor = labelColor;
             _mapName.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(210, 12, 135, 70);
             AddChild(_mapName);

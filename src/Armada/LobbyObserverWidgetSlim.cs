@@ -25,7 +25,7 @@ namespace Armada
 
             _spectatorLabel = new NuclearWinter.UI.Label(Screen, "", Anchor.Start);
             _spectatorLabel.AnchoredRect = AnchoredRect.CreateLeftAnchored(20, 0, 0, 500);
-            _spectatorLabel.Font = Screen.Style.Fonts[(int)GUIManager.FontNames.TextNormal];
+            _spectatorLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
             _spectatorLabel.Color = _spectatorLabel.BaseColor = GUIManager.MenuTextColor;
             _spectatorLabel.UseEllipsis = true;
 

@@ -127,7 +127,7 @@ namespace Armada
 		public override void OnBackPressed(int gamepadIndex)
 		{
 			_unitPortrait.ShowCommander(true);
-			_deckDisplay.Highlight(null);
+			_deckDisplay.Highlight(null, false);
 			var user = PlatformManager.Use.GetLocalUser((PlayerIndex)gamepadIndex);
 
 			if (user == null)
@@ -172,7 +172,7 @@ namespace Armada
 
                 if (lastCard != null)
 				{
-					_deckDisplay.Highlight(lastCard.Data);
+					_deckDisplay.Highlight(lastCard.Data, false);
 					_deckDisplay.Activate();
 				}
 			}
@@ -237,7 +237,7 @@ namespace Armada
 			else if(_player.Deck.ContainsCard(data))
 			{
 				// Cards can only be removed before the match starts.
-				if (_model.LobbyInfo.MatchProgress < MatchProgress.MP_Started)
+				if (_model.LobbyInfo.MatchProgress < MatchProgress.MP_Starting)
 				{
 					_player.Deck.RemoveCard(data);
 					AudioManager.Use.PlayCue("event:/ui/menu_army_unit_deselect");

@@ -9,7 +9,6 @@ using ArmadaData.Entities;
 using Microsoft.Xna.Framework.Input;
 using Network = Armada.Network;
 using Armada.Graphics;
-using Armada.Http;
 using Steamworks;
 using NuclearWinter;
 
@@ -88,7 +87,7 @@ namespace Armada
 
 			// Player Name/Commander Text
 			_playerNameLabel = new Label(this.Screen, Localization.Get(LocString.LobbyView_WaitingForPlayer));
-			_playerNameLabel.Font = this.Screen.Style.Fonts[(int)UIFontType.Snow32];
+			_playerNameLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular32];
 			_playerNameLabel.Color = _playerNameLabel.BaseColor = GUIManager.MenuTextColor;
 			_playerNameLabel.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 0, 0, 80);
 			this.AddChild(_playerNameLabel);

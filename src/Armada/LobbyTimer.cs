@@ -31,8 +31,8 @@ namespace Armada
 			var form = (Form)Control.FromHandle(this.Screen.Game.Window.Handle);
 			form.Activate();
 
-			var bodyFont = Screen.Style.Fonts[(Int32)UIFontType.Snow21];
-			var headerFont = Screen.Style.Fonts[(Int32)UIFontType.Snow29];
+			var bodyFont = Screen.Style.Fonts[(Int32)FontManager.GameFont.SnowstormRegular22];
+			var headerFont = Screen.Style.Fonts[(Int32)FontManager.GameFont.SnowstormRegular28];
 
 			var measuredText = bodyFont.MeasureString(text);
 			

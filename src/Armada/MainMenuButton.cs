@@ -244,16 +244,16 @@ namespace Armada
                 Vector2 titlePosition = new Vector2(position.X, LayoutRect.Center.Y - (titleSize.Y + textSize.Y - 10f) / 2f);
                 position.Y = LayoutRect.Center.Y - (titleSize.Y + textSize.Y - 10f) / 2f + titleSize.Y - 5f;
 
-                GraphicsManager.DrawString(GraphicsPass.Overlay, FontManager.GetFont(_titleFont), Title, titlePosition, _titleColor, 0f, Vector2.Zero, Scale, SpriteEffects.None, 0f);
-                GraphicsManager.DrawString(GraphicsPass.Overlay, Font, Text, position, c * Opacity, 0f, Vector2.Zero, Scale, SpriteEffects.None, 0f);
+                GraphicsManager.DrawString(0, FontManager.GetFont(_titleFont), Title, titlePosition, _titleColor, 0f, Vector2.Zero, Scale, SpriteEffects.None, 0f);
+                GraphicsManager.DrawString(0, Font, Text, position, c * Opacity, 0f, Vector2.Zero, Scale, SpriteEffects.None, 0f);
             }
             else
             {
-                GraphicsManager.DrawString(GraphicsPass.Overlay, Font, Text, position, c * Opacity, 0f, Vector2.Zero, Scale, SpriteEffects.None, 0f);
+                GraphicsManager.DrawString(0, Font, Text, position, c * Opacity, 0f, Vector2.Zero, Scale, SpriteEffects.None, 0f);
             }
 
             // Draw menu button overlay
-            GraphicsManager.Draw(GraphicsPass.Overlay, _overlay.Get().Texture, destRect, null, (CanFocus ? Color.White : Color.Gray) * Opacity);
+            GraphicsManager.Draw(0, _overlay.Get().Texture, destRect, null, (CanFocus ? Color.White : Color.Gray) * Opacity);
 
             // Draw button tooltip
             if (!string.IsNullOrEmpty(Tooltip) && (IsHovered || HasFocus) && CanFocus && hover)
@@ -267,8 +267,8 @@ namespace Armada
                 // wide. After that it is inflated by 8 px on every side.
                 Rectangle tooltipRect = new Rectangle((int)tooltipPosition.X - (int)(tooltipSize.X * 0.025f), (int)tooltipPosition.Y - 3, (int)((float)tooltipSize.X * 1.1f), (int)tooltipSize.Y);
                 tooltipRect.Inflate(8, 8);
-                GraphicsManager.Draw(GraphicsPass.Overlay, GUIManager.Use.MainMenuButtonBackground.Get().Texture, tooltipRect, Color.White * Opacity);
-                GraphicsManager.DrawString(GraphicsPass.Overlay, TooltipFont, Tooltip, tooltipPosition, TooltipColor * Opacity, 0f, Vector2.Zero, Scale, SpriteEffects.None, 0f);
+                GraphicsManager.Draw(0, GUIManager.Use.MainMenuButtonBackground.Get().Texture, tooltipRect, Color.White * Opacity);
+                GraphicsManager.DrawString(0, TooltipFont, Tooltip, tooltipPosition, TooltipColor * Opacity, 0f, Vector2.Zero, Scale, SpriteEffects.None, 0f);
             }
 
             if (ShowPog)
@@ -278,11 +278,11 @@ namespace Armada
                 DataTexture pog = Locked ? PogLocked : Pog;
                 if ((IsHovered || HasFocus) && pogHighlight != null)
                 {
-                    GraphicsManager.Draw(GraphicsPass.Overlay, pogHighlight.Get().Texture, pogDestRect, null, Color.White * Opacity);
+                    GraphicsManager.Draw(0, pogHighlight.Get().Texture, pogDestRect, null, Color.White * Opacity);
                 }
                 else if (pog != null)
                 {
-                    GraphicsManager.Draw(GraphicsPass.Overlay, pog.Get().Texture, pogDestRect, null, Color.White * Opacity);
+                    GraphicsManager.Draw(0, pog.Get().Texture, pogDestRect, null, Color.White * Opacity);
                 }
             }
         }
@@ -327,7 +327,7 @@ namespace Armada
                 backgroundRect = LayoutRect;
             }
 
-            GraphicsManager.Draw(GraphicsPass.Overlay, _background.Get().Texture, backgroundRect, null, (CanFocus ? Color.White : Color.Gray) * Opacity);
+            GraphicsManager.Draw(0, _background.Get().Texture, backgroundRect, null, (CanFocus ? Color.White : Color.Gray) * Opacity);
         }
 
         protected internal override void OnActivateUp()

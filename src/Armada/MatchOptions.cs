@@ -1,7 +1,6 @@
 using ArmadaData;
 using Microsoft.Xna.Framework;
 using Armada.Graphics;
-using Path = ArmadaData.Path;
 
 namespace Armada
 {

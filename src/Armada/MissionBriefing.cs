@@ -180,7 +180,7 @@ namespace Armada
 
             var missionNameLbl = new Label(Screen, "", Anchor.Start);
             missionNameLbl.WrapText = true;
-            missionNameLbl.Font = Screen.Style.Fonts[(int)GUIManager.FontSize.Header];
+            missionNameLbl.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold40];
             missionNameLbl.BaseColor = missionNameLbl.Color = GUIManager.ButtonHoverColor;
             missionNameLbl.UseEllipsis = false;
             // The negative top places the mission name above the wooden box.
@@ -198,7 +198,7 @@ namespace Armada
             _unitStatsWidget.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(LEFT, -HEIGHT, WIDTH, HEIGHT);
             
             _unitStatsTitle = new Label(Screen, "", Anchor.Start);
-            _unitStatsTitle.Font = Screen.Style.Fonts[(int)GUIManager.FontSize.Header];
+            _unitStatsTitle.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold40];
             _unitStatsTitle.BaseColor = _unitStatsTitle.Color = GUIManager.ButtonHoverColor;
             _unitStatsTitle.UseEllipsis = false;
             // The title also sits above the stats panel, at a negative top offset.

@@ -5,7 +5,6 @@ using Armada.Graphics;
 using static ArmadaData.Localization;
 using NuclearWinter.UI;
 using Armada.Utils;
-using ArmadaData.Data;
 using Armada.Network;
 using static NuclearWinter.UI.AnchoredRect;
 

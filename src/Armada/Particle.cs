@@ -3,7 +3,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using ArmadaData;
-using Armada.Types;
 using Armada.Graphics;
 
 

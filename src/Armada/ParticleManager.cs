@@ -1,6 +1,5 @@
 #region Using Statements
 
-using Armada.Configuration;
 using ArmadaData;
 using ArmadaDebug;
 using Armada.Graphics;

@@ -1,7 +1,6 @@
 using Armada;
 using Microsoft.Xna.Framework;
 using System.Collections.Generic;
-using static Armada.FloatingTextManager;
 
 namespace Armada
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using ArmadaData;
 using ArmadaDebug;
-using ArmadaData.EventLog;
 
 namespace Armada {
   public class ReactionChat {

@@ -4,7 +4,6 @@ using NuclearWinter.UI;
 using ArmadaData;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Armada.Configuration;
 using Armada.GUI.Core;
 using Armada.GUI.Widgets;
 using Armada.Graphics;

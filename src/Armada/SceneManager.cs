@@ -80,7 +80,7 @@ namespace Armada
 						CameraBehavior cameraBehavior;
 						if(PreviousCameraBehaviors.TryGetValue(camera, out cameraBehavior))
 						{
-							camera.SetBehaviorEase(cameraBehavior.Target, camera.StandardZoom, EaseTime);
+							camera.SetBehaviorEase(cameraBehavior.Target, camera.StandardZoom, EaseTime, true);
 						}						
 					}
 				}
@@ -139,7 +139,7 @@ namespace Armada
 								StoreCameraBehavior(pair.Value.Camera);
 								// Zooms one step closer than standard while easing onto the
 								// destroyed structure.
-								pair.Value.Camera.SetBehaviorEase((DrawableEntity)e, pair.Value.Camera.StandardZoom - 1, EaseTime);
+								pair.Value.Camera.SetBehaviorEase((DrawableEntity)e, pair.Value.Camera.StandardZoom - 1, EaseTime, true);
 							}
 						}
 

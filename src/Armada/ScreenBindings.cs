@@ -69,9 +69,9 @@ namespace Armada
             Label gamepadLbl = new Label(Screen, Localization.Get(LocString.Bindings_Gamepad));
 
 
-            actionLbl.Font = GUIManager.Use.DefaultUIStyle.Fonts[(int)FontType.UI_Body_WeatherCountDown];
-            keyboardLbl.Font = GUIManager.Use.DefaultUIStyle.Fonts[(int)FontType.UI_Body_WeatherCountDown];
-            gamepadLbl.Font = GUIManager.Use.DefaultUIStyle.Fonts[(int)FontType.UI_Body_WeatherCountDown];
+            actionLbl.Font = GUIManager.Use.DefaultUIStyle.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
+            keyboardLbl.Font = GUIManager.Use.DefaultUIStyle.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
+            gamepadLbl.Font = GUIManager.Use.DefaultUIStyle.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
 
             actionLbl.AnchoredRect = AnchoredRect.CreateFixed(0, 30, 370, 40);
             keyboardLbl.AnchoredRect = AnchoredRect.CreateFixed(0, 30, 200, 40);
@@ -124,11 +124,13 @@ namespace Armada
                 if (action == GameActions.OBSERVER_CONTROLS)
                     continue;
 
+#if false // Bindings.GameActions has no SPACECRAFT_* actions to skip
                 // SPACECRAFT_1_SELECT_DIST .. SPACECRAFT_4_SELECT_HEALTH
                 if (action >= GameActions.SPACECRAFT_1_SELECT_DIST && action <= GameActions.SPACECRAFT_4_SELECT_HEALTH)
                 {
                     continue;
                 }
+#endif
 
                 // Exactly NUM_COLUMNS cells, with an image cell last. UpdateBindingRowCells
                 // ignores rows of any other length and casts cell 2 to ArmadaListViewImageCell.

@@ -66,7 +66,8 @@ namespace Armada
 
         /// <summary>
         /// Hidden above the screen and shown vertically centred. With a 1080 screen and 400 of
-        /// content, it shows at y = 340.
+        /// content, it shows at y = 340. Must run after all buttons are added, because the vertical
+        /// centre uses the final content height.
         /// </summary>
         public void CenterContentsOnScreen()
         {

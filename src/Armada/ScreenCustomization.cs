@@ -1,7 +1,6 @@
 using Armada.Scripts;
 using ArmadaData;
 using ArmadaData.Entities;
-using ArmadaData.Managers;
 using Glide;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

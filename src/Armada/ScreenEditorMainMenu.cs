@@ -1,14 +1,11 @@
-using Armada.Types;
 using ArmadaData;
-using ArmadaData.Net;
 using Glide;
 using Microsoft.Xna.Framework;
 using NuclearWinter.UI;
 using ArmadaData.Entities;
 using Armada.GUI;
 using Armada.GUI.Core;
-using ArmadaData.Net.Steam;
-using ArmadaData.Entities.WorldGenData;
+using static ArmadaData.Entities.WorldGenData;
 
 namespace Armada
 {

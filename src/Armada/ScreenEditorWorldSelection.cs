@@ -3,14 +3,10 @@ using ArmadaData;
 using System;
 using ArmadaData.Entities;
 using System.IO;
-using ArmadaData.Types;
-using Armada.Configuration;
 using Armada.GUI;
 using NuclearWinter.UI;
-using Armada.Types;
 using Armada.Graphics;
 using Microsoft.Xna.Framework;
-using Armada.Data.Static;
 using Armada.GameStates;
 
 namespace Armada

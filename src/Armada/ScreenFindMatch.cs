@@ -4,10 +4,7 @@ using System.Linq;
 using System.Collections.Generic;
 
 using Armada.Graphics;
-using Armada.Types;
-using Armada.Configuration;
 using Armada.Network;
-using Armada.Input;
 using Armada.Utils;
 
 using Microsoft.Xna.Framework;
@@ -15,7 +12,7 @@ using Microsoft.Xna.Framework.Input;
 using Armada.GameStates;
 
 using ArmadaData;
-using ArmadaData.Entities.WorldGenData;
+using static ArmadaData.Entities.WorldGenData;
 using Armada;
 
 
@@ -158,7 +155,7 @@ namespace Armada
 
             _noMatchesLabel = new Label(Screen, Localization.Get(LocString.MM_FindMatch_NoneFoundMessage), Anchor.Center);
             _noMatchesLabel.AnchoredRect = AnchoredRect.CreateCentered(550, 80);
-            _noMatchesLabel.Font = Screen.Style.Fonts[(int)FontName.MenuMenuHeading];
+            _noMatchesLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold38];
             _noMatchesLabel.BaseColor = _noMatchesLabel.Color = GUIManager.MenuTextColor;
 
             _contents.AddChild(_noMatchesLabel);
@@ -295,7 +292,7 @@ namespace Armada
         {
             // On error the label keeps the refreshing text. A null ErrorString shows no popup, but
             // the list is still updated from args.Lobbies below.
-            if (args.Error != LobbyError.None)
+            if (args.Error != 0)
             {
                 // If there's an error message, display it.
                 if (args.ErrorString != null)
@@ -329,8 +326,8 @@ namespace Armada
             if (currentLobby.WorldDescription != null)
             {
                 // Spectate when there are no free slots or the fight has already begun. Joining as
-                // a player is only attempted before FightingStarted.
-                bool spectate = currentLobby.PlayerSlotsAvailable <= 0 || currentLobby.MatchProgress >= MatchProgress.FightingStarted;
+                // a player is only attempted before MP_InProgress.
+                bool spectate = currentLobby.PlayerSlotsAvailable <= 0 || currentLobby.MatchProgress >= MatchProgress.MP_InProgress;
                 OnJoinLobbyPressed(currentLobby, spectate);
             }
         }
@@ -380,7 +377,7 @@ namespace Armada
         /// </summary>
         void OnLobbyCreated(EventArgsLobbyCreated args)
         {
-            if (args.Error != LobbyError.None)
+            if (args.Error != 0)
             {
                 ScreenMessage<GUIShell> error = new ScreenMessage<GUIShell>(Manager, args.ErrorString, PaneStyle.Error);
                 Manager.Push(error);

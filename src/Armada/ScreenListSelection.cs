@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework.Input;
 using System.Collections.Generic;
 using NuclearWinter.UI;
 using ArmadaData;
-using ArmadaGames;
 
 namespace Armada
 {

@@ -523,7 +523,7 @@ ArmadaDebug.DebugTools.Info( ArmadaDebug.Categories.None )?.Emit( "ScreenMainMen
 			GameWrapper globalContext = Screen.Game as GameWrapper;
 			// Leftover online state is cleaned up when the platform service is not online. This
 			// stops results from a previous match from showing up here.
-			if( PlatformManager.Service.ServiceState.Online != PlatformManager.Use.ServiceState && globalContext.StateShell.Started )
+			if( ServiceState.Using != PlatformManager.Use.ServiceState && globalContext.StateShell.Started )
 			{
 				globalContext.StateShell.CleanupNotOnline();
 			}
@@ -1174,7 +1174,7 @@ ArmadaDebug.DebugTools.Info( ArmadaDebug.Categories.None )?.Emit( "ScreenMainMen
 					ScreenMessageEvent<GUIShell, Armada.Network.LobbyListArgs>.EventFunc OnStatsRefreshed =
 						( object sender, Armada.Network.LobbyListArgs args ) => 
 					{
-						if( Armada.Network.ErrorCodes.Success != args.Error ) { msg.Close(); return; }
+						if( 0 != args.Error ) { msg.Close(); return; }
 
 						ScreenFindMatch findMatch = new ScreenFindMatch( Manager, netInterface );
 						// The list is fed directly from this result, so its own refresh on first

@@ -1,7 +1,5 @@
 using Microsoft.Xna.Framework;
-using Red;
 using Glide;
-using ArmadaGames;
 using ArmadaData;
 using Armada.Utils;
 

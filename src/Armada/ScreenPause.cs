@@ -132,7 +132,7 @@ namespace Armada
             Contents.AddButton(quitOption, AudioManager.ButtonStyle.Main, QuitGame);
             // Return-to-hub appears only in single-player campaign missions whose script allows
             // it.
-            if (_sessionManager.Session.Rules.CurrentSessionUsage == GameRules.Usage.SinglePlayer && sessionManager.Session.Description.MissionType == SessionDescription.MissionTypes.CampaignMission && sessionManager.Session.Script.ShowReturnToWarrens)
+            if (_sessionManager.Session.Rules.CurrentSessionUsage == GameRules.Usage.Game && sessionManager.Session.Description.MissionType == SessionDescription.MissionTypes.CampaignMission && sessionManager.Session.Script.ShowReturnToWarrens)
                 Contents.AddButton(ArmadaData.Localization.Get(ArmadaData.LocString.PM_ReturnToHub), AudioManager.ButtonStyle.Main, (btn) =>
                 {
                     if (Manager is GUIGame)

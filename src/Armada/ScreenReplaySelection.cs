@@ -1,17 +1,13 @@
 using Armada.GameStates;
 using ArmadaData;
 using ArmadaData.Entities;
-using ArmadaData.Particles;
-using ArmadaData.Types;
 using Microsoft.Xna.Framework;
 using System;
 using System.Linq;
 using System.IO;
 using NuclearWinter.UI;
 using Microsoft.Xna.Framework.Input;
-using ArmadaData.GameSettings;
 using Newtonsoft.Json;
-using Armada.Effects;
 using Glide;
 using Armada.Utils;
 

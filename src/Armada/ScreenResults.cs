@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System;
 using System.Linq;
 using Microsoft.Xna.Framework;
-using GameStateManagement;
 using Microsoft.Xna.Framework.Input;
 using NuclearWinter.UI;
 using Armada.GUI;
@@ -10,7 +9,6 @@ using Armada.GUI.Widgets;
 using Armada.SessionUtil;
 using Armada.Network;
 using ArmadaData;
-using Armada.Rendering;
 using Glide;
 
 namespace Armada

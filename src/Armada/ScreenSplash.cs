@@ -4,7 +4,6 @@ using Armada.GUI.Widgets;
 using Armada.Network;
 using Armada.Scripts;
 using ArmadaData;
-using ArmadaData.GameSettings;
 using Glide;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -137,7 +136,7 @@ namespace Armada
 
                         // Popups are pushed after the main menu, so the region prompt, and the
                         // corruption notice pushed after it, show above the menu.
-                        if (ArmadaData.OptionsData.Active.Network.Region == AdvNetworkSettings.MatchmakingServerRegion.Disabled)
+                        if (ArmadaData.OptionsData.Active.Network.Region == ArmadaData.OptionsData.NetworkOptions.Regions.Default)
                         {
                             Manager.Push(new ScreenMessage<GUIShell>(
                                 Manager,

@@ -2,14 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using ArmadaData;
-using ArmadaGUI;
-using ArmadaGUI.Tutorial;
 using Glide;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using NuclearWinter;
-using NuclearWinter.COMInterfaces;
 using Steamworks;
 using NuclearWinter.UI;
 

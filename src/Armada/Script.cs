@@ -1,6 +1,5 @@
 using ArmadaData;
-using ArmadaData.Bindings;
-using Armada.Utils.Events;
+using static ArmadaData.Bindings;
 using Armada.Scripts;
 using System;
 using System.Collections.Generic;

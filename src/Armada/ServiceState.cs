@@ -17,6 +17,10 @@ namespace Armada
         NotInUse = 0,
         Using,
         NoService,
-        NoInternet
+        NoInternet,
+        /// <summary>
+        /// The user logged off the service; platform state changes leave it as it is.
+        /// </summary>
+        LoggedOff
     }
 }

@@ -4,21 +4,13 @@ using System.Linq;
 using System.Diagnostics;
 using Microsoft.Xna.Framework;
 using ArmadaDebug;
-using ArmadaDebug.Network;
-using ArmadaSpacetime;
 using System.IO;
 using System.Xml.Serialization;
-using Armada.Game;
-using ArmadaSpacetime.Networking.Game;
 using System.Xml;
-using Armada.States;
 using ArmadaData;
 using Armada.Network;
-using Armada.Input;
-using ArmadaGraphics;
 using Armada.Graphics;
 using Glide;
-using Armada.Network.Relayed;
 
 namespace Armada
 {  

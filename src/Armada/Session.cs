@@ -119,7 +119,7 @@ namespace Armada
 
         bool _firstUpdate = true;
         Dictionary<int, Input> _botInputs = new Dictionary<int, Input>();
-        List<Task<Tuple<int, Armada.Input>>> _botTasks = new List<Task<Tuple<int, Input>>>();
+        List<Task<Tuple<int, Input>>> _botTasks = new List<Task<Tuple<int, Input>>>();
 
         /// <summary>
         /// Factions are only created when a World is already attached. Slot keys run from 0 to slot

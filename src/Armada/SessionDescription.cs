@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using ArmadaData;
 using ArmadaData.Entities;
-using ArmadaData.SaveData;
 
 namespace Armada
 {

@@ -5,12 +5,10 @@ using Microsoft.Xna.Framework.Input;
 using NuclearWinter;
 using NuclearWinter.UI;
 using ArmadaData;
-using Armada.Configuration;
 using Armada.GUI.Widgets;
 using Armada.GUI.Core;
 using Armada.Graphics;
 using Armada.SessionUtil;
-using Armada.Net;
 using NWFont = NuclearWinter.UI.UIFont;
 using Microsoft.Xna.Framework.Graphics;
 

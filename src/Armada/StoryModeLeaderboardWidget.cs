@@ -15,7 +15,6 @@ using ArmadaDebug;
 using Armada.Graphics;
 using Armada.Network;
 //alias
-using stringExt = Armada.Screens.MenuScreen;
 #endregion
 
 namespace Armada
@@ -127,7 +126,7 @@ namespace Armada
 			missionName = Localization.Get(_sessionDescription.Name, "");
 			// title
 			_leaderboardTitle = new Armada.GUI.Widgets.ImageLabel(this.Screen, new DataTexture("ui/menus/button_woodbg1"),
-													missionName, GUIManager.GameTextColor, this.Screen.Style.Fonts[(int)UIFontId.DefaultLargeBold], clipping: false);
+													missionName, GUIManager.GameTextColor, this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28], clipping: false);
 
 			_leaderboardTitle.AnchoredRect = AnchoredRect.CreateTopCentered(35, _leaderboardTitle.ContentWidth * 2, _leaderboardTitle.ContentHeight);
 
@@ -161,7 +160,7 @@ namespace Armada
 
 			_noScoresLabel = new Label(this.Screen, Localization.Get(LocString.MM_Arena_NoLeaderboardEntries, ""), Anchor.Center);
 			_noScoresLabel.AnchoredRect = AnchoredRect.CreateCentered(550, 80);
-			_noScoresLabel.Font = this.Screen.Style.Fonts[(int)UIFontId.LargerSubheading];
+			_noScoresLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold33];
 			_noScoresLabel.BaseColor = _noScoresLabel.Color = GUIManager.MenuTextColor;
 			_noScoresLabel.Visible = true;
 
@@ -173,7 +172,7 @@ namespace Armada
 				string score = _score.ToString();
 				_lastScore = new Armada.GUI.Widgets.ImageLabel(this.Screen, new DataTexture("ui/menus/button_woodbg1"),
 														Localization.Get(LocString.HUD_Time, "") + ": " + time + " " + Localization.Get(LocString.HUD_Food, "") + ": " + score, 
-														GUIManager.GameTextColor, this.Screen.Style.Fonts[(int)UIFontId.DefaultLargeBold], clipping: false);
+														GUIManager.GameTextColor, this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28], clipping: false);
 				_lastScore.AnchoredRect = AnchoredRect.CreateTopCentered(-25, _lastScore.ContentWidth * 2, _lastScore.ContentHeight);
 				AddChild(_lastScore);
 			}

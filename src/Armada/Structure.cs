@@ -5,9 +5,7 @@ using Microsoft.Xna.Framework;
 using ArmadaData;
 using Armada.Graphics;
 using Armada.Graphics.EntityRenderers;
-using Armada.Particles;
 using Armada.Behaviors;
-using Input;
 using System.Xml.Serialization;
 using static Armada.WorldEvents;
 

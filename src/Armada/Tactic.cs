@@ -329,7 +329,7 @@ namespace Armada
         public override bool IsValid()
         {
             int result = _brain.World.Factions[_brain.PlayerIndex].Army.CanBuild(BuildStructure.Data, Position);
-            return Utils.Bitwise.HasOnly(result, Army.BuildResponse.Success);
+            return Utils.Bitwise.HasOnly(result, Army.BuildResponse.Valid);
         }
 
         public override Input CollectInputs()

@@ -1,5 +1,4 @@
 using ArmadaData;
-using ArmadaData.Xml;
 using System;
 using System.Collections.Generic;
 using Armada.Graphics;

@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using NuclearWinter.UI;
 using ArmadaData;
-using ArmadaData.Player;
 
 namespace Armada {
   /// <summary>
@@ -94,7 +93,7 @@ namespace Armada {
       this.ContentWidth = background.ContentWidth;
       this.ContentHeight = background.ContentHeight;
 
-      UIFont headerFont = Screen.Style.Fonts[(int)FontManager.GameFont.Pixel_Header_White];
+      UIFont headerFont = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
       Label labelA = new Label(Screen, Localization.Get(LocString.LobbyView_Rabble));
       labelA.Font = headerFont;
       labelA.BaseColor = _textColor;

@@ -4,12 +4,10 @@ using System.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using ArmadaData;
-using ArmadaData.KDTree;
 using Armada.Graphics;
 using NuclearWinter;
 using NuclearWinter.UI;
 using NWFont = NuclearWinter.UI.UIFont;
-using Armada.Configuration;
 using Armada.GUI.Core;
 using Armada.GUI.Widgets;
 

@@ -8,7 +8,6 @@ using Armada.GUI.Widgets;
 using Armada.GUI;
 using Armada.Network;
 
-using stringExt = Armada.Screens.MenuScreen;
 #endregion
 
 namespace Armada
@@ -192,7 +191,7 @@ namespace Armada
 
 			_nameFont = FontManager.GameFont.SnowstormBold26;
 			_statNumberFont = FontManager.GameFont.SnowstormBold26;
-			_textFont = Screen.Style.Fonts[(int)UIFontId.DefaultSmallBold];
+			_textFont = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold26];
 
 			_descLabel = new Label(this.Screen, "", Anchor.Start);
 			_descLabel.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(22, 50, 390, 160);

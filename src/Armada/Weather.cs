@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Input;
 using ArmadaData;
 using Armada.Graphics.WorldRenderers;
 using Armada.Graphics;
-using Armada.ArmadaConfiguration;
 using static Armada.AudioManager;
 
 namespace Armada

@@ -1,4 +1,5 @@
 using ArmadaData;
+using Glide;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using NuclearWinter.UI;

@@ -2,8 +2,6 @@ using Armada.Graphics;
 using Armada.Network;
 using Armada.Utils;
 using ArmadaData;
-using ArmadaData.Data;
-using ArmadaData.Mod.LocalData;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;
@@ -91,7 +89,7 @@ namespace Armada
         private void OnPlayerAddedEvent(object sender, Player player)
         {
             //Won't show a message about a spectator if the player is connected in a singleplayer game or a digital warfare lobby session
-            if(this._session.Description.MissionType == MissionType.Multiplayer)
+            if(this._session.Description.MissionType == SessionDescription.MissionTypes.PVP)
             {
                 //Player is in silent mode that shouldn't show a message
                 if (OptionsData.Active.Network.SilentPlayerIDs.Contains(player.Identity.NetId.Handle))
@@ -110,7 +108,7 @@ namespace Armada
 
         private void OnPlayerRemovedEvent(object sender, Player player)
         {
-            if (this._session.Description.MissionType == MissionType.Multiplayer)
+            if (this._session.Description.MissionType == SessionDescription.MissionTypes.PVP)
             {
                 //Player is in silent mode that shouldn't show a message
                 if (OptionsData.Active.Network.SilentPlayerIDs.Contains(player.Identity.NetId.Handle))

@@ -45,7 +45,7 @@ namespace Armada
         public WidgetCommander(Screen screen) :
             base(screen)
         {
-            UIFont cargoFont = Screen.Style.Fonts[(int)ArmadaFonts.ModularBigFont];
+            UIFont cargoFont = Screen.Style.Fonts[(int)FontManager.GameFont.eLargeFont];
 
             //background
             _woodBG = new Armada.ArmadaImage(screen, new DataTexture("atlas", "ui", "commander_bg"), true);

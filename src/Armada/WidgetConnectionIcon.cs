@@ -74,7 +74,7 @@ namespace Armada
             }
 
             _alertLabel = new Label(Screen, _longestString, Anchor.Center);
-            _alertLabel.Font = Singleton<GUIManager>.Use.DefaultUIStyle.Fonts[(int)ArmadaFonts.ModularSmallFont];
+            _alertLabel.Font = Singleton<GUIManager>.Use.DefaultUIStyle.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
             _alertLabel.BaseColor = _alertLabel.Color = GUIManager.CalloutTextColor;
             Vector2 textSize = _alertLabel.Font.MeasureString(_alertLabel.Text);
             // Vertically centres the text on the icon: with a 40 pixel icon and 20 pixel text the

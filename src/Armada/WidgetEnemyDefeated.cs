@@ -7,7 +7,6 @@ using Color = Microsoft.Xna.Framework.Color;
 
 using NuclearWinter.UI;
 
-using Armada.Configuration;
 
 using ArmadaData;
 
@@ -43,7 +42,7 @@ namespace Armada
         public WidgetEnemyDefeated(Screen screen) :
             base(screen)
         {
-            UIFont wigglyWhite = Screen.Style.Fonts[(int)ArmadaFonts.ModularSmallFont];
+            UIFont wigglyWhite = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
 
             _mainBackground = new ArmadaImage(screen, "ui/menus/editarmy_armynamebg", true);
             // The 50 pixel left inset leaves room for the pog, which is anchored at -50 and

@@ -92,13 +92,13 @@ namespace Armada
                 Label foodFromLabel = new Label(Screen, Localization.Get(LocString.HUD_Food, ""), Anchor.Center);
                 foodFromLabel.AnchoredRect = AnchoredRect.CreateBottomLeftAnchored(260, 13, 150, 20);
                 foodFromLabel.BaseColor = foodFromLabel.Color = GUIManager.CalloutTextColor * 0.85f; 
-                foodFromLabel.Font = Screen.Style.Fonts[(int)ArmadaFonts.ModularVerySmallFont];
+                foodFromLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eTinyFont];
                 AddChild(foodFromLabel);
 
                 bgOverlay.DataTex = new DataTexture("atlas", "ui", "foodmap_numberoverlay");
                 bgOverlay.AnchoredRect = AnchoredRect.CreateFixed(365, 86, 215, 75);
                 _foodLabel.AnchoredRect = AnchoredRect.CreateFixed(365, 100, 300, 75);
-                _foodLabel.Font = Screen.Style.Fonts[(int)ArmadaFonts.ModularFoodFont];
+                _foodLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eNumberFoodFont];
                 _queuedGroup.AnchoredRect = AnchoredRect.CreateBottomLeftAnchored(400, 80, 231, 73);
                 _minimap = new Armada.GUI.Core.Minimap(Screen, 3, AnchoredRect.CreateBottomLeftAnchored(-30, -10, 450, 300));
             
@@ -112,7 +112,7 @@ namespace Armada
                     bgOverlay.DataTex = new DataTexture("atlas", "ui", "splitscreen_infoanchor_left_woodoverlay");
                     bgOverlay.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(0, 0, bgOverlay.ContentWidth, bgOverlay.ContentHeight);
                     _foodLabel.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(295, 0, 300, 95);
-                    _foodLabel.Font = Screen.Style.Fonts[(int)ArmadaFonts.ModularFoodFontLarge];
+                    _foodLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eNumberSplitScreenFood];
                     _queuedGroup.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(270, 80, 231, 73);
                     _minimap = new Armada.GUI.Core.Minimap(Screen, 3, AnchoredRect.CreateTopLeftAnchored(-15, -5, 300, 180));
                 }
@@ -126,7 +126,7 @@ namespace Armada
                     // edge.
                     _foodLabel.Anchor = Anchor.End;
                     _foodLabel.AnchoredRect = AnchoredRect.CreateTopRightAnchored(295, 0, 300, 95);
-                    _foodLabel.Font = Screen.Style.Fonts[(int)ArmadaFonts.ModularFoodFontLarge];
+                    _foodLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eNumberSplitScreenFood];
                     _queuedGroup.AnchoredRect = AnchoredRect.CreateTopRightAnchored(240, 80, 231, 73);
                     _minimap = new Armada.GUI.Core.Minimap(Screen, 3, AnchoredRect.CreateTopRightAnchored(-15, -5, 300, 180));
                 }
@@ -140,7 +140,7 @@ namespace Armada
                     bgOverlay.DataTex = new DataTexture("atlas", "ui", "splitscreen4_infoanchor_left_woodoverlay");
                     bgOverlay.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(0, 0, bgOverlay.ContentWidth, bgOverlay.ContentHeight);
                     _foodLabel.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(245, 0, 300, 75);
-                    _foodLabel.Font = Screen.Style.Fonts[(int)ArmadaFonts.ModularFoodFontMedium];
+                    _foodLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eNumberObserverFood];
                     _queuedGroup.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(205, 65, 231, 73);
                     _minimap = new Armada.GUI.Core.Minimap(Screen, 3, AnchoredRect.CreateTopLeftAnchored(-20, -10, 245, 160));
                 }
@@ -152,7 +152,7 @@ namespace Armada
                     bgOverlay.AnchoredRect = AnchoredRect.CreateTopRightAnchored(0, 0, bgOverlay.ContentWidth, bgOverlay.ContentHeight);
                     _foodLabel.Anchor = Anchor.End;
                     _foodLabel.AnchoredRect = AnchoredRect.CreateTopRightAnchored(245, 0, 300, 75);
-                    _foodLabel.Font = Screen.Style.Fonts[(int)ArmadaFonts.ModularFoodFontMedium];
+                    _foodLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eNumberObserverFood];
                     _queuedGroup.AnchoredRect = AnchoredRect.CreateTopRightAnchored(165, 65, 231, 73);
                     _minimap = new Armada.GUI.Core.Minimap(Screen, 3, AnchoredRect.CreateTopRightAnchored(-20, -10, 245, 160));
                 }

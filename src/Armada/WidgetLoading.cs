@@ -40,7 +40,7 @@ namespace Armada
             _baseText = Localization.Get(LocString.LOAD_Saving);
             _label = new Label(screen, _baseText, Anchor.Start, GUIManager.MenuTextColor);
             _label.AnchoredRect = AnchoredRect.CreateLeftAnchored(64, 6, 12, 200);
-            _label.Font = Screen.Style.Fonts[(int)GUIManager.GUIFonts.Brushes34];
+            _label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
             _label.Color = (_label.BaseColor = GUIManager.MenuTextColor);
             AddChild(_label);
             ArmadaImage armadaImage2 = new ArmadaImage(Screen, "ui/menus/lobbytimer_pog", true);

@@ -168,7 +168,7 @@ namespace Armada
             }
         }
 
-        private Session.SessionDescription _sessionDescription;
+        private SessionDescription _sessionDescription;
 
         private ButtonHint _missionHintButton;          // full-width button to show the hint.
 
@@ -178,7 +178,7 @@ namespace Armada
         /// <param name="screen"></param>
         /// <param name="sessionDescription"></param>
         /// <param name="showProgress">If true, show progress next to objectives. Otherwise, display the plain objective.</param>
-        public WidgetObjective(Screen screen, Session.SessionDescription sessionDescription, bool showProgress, bool isPrimaryComplete, bool isSecondaryComplete, Script script = null) : base(screen)
+        public WidgetObjective(Screen screen, SessionDescription sessionDescription, bool showProgress, bool isPrimaryComplete, bool isSecondaryComplete, Script script = null) : base(screen)
         {
             _sessionDescription = sessionDescription;
 

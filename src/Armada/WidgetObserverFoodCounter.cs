@@ -6,7 +6,6 @@ using NuclearWinter;
 using NuclearWinter.UI;
 using NWFont = NuclearWinter.UI.UIFont;
 using NWScreen = NuclearWinter.UI.Screen;
-using Armada.Configuration;
 using Armada.GUI.Core;
 using Armada.GUI.Widgets;
 

@@ -3,7 +3,6 @@ using NuclearWinter;
 using NuclearWinter.UI;
 using ArmadaData;
 using NWFont = NuclearWinter.UI.UIFont;
-using Armada.Configuration;
 using Armada.GUI.Core;
 using Armada.GUI.Widgets;
 using Armada.SessionUtil;

@@ -4,7 +4,6 @@ using ArmadaData;
 using ArmadaDebug;
 using NuclearWinter.UI;
 using System.Collections.Generic;
-using GameInterface;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 

@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
 using NuclearWinter;
 using NuclearWinter.UI;
-using ArmadaConfig;
 using ArmadaData;
 
 namespace Armada
@@ -76,14 +75,14 @@ namespace Armada
              label = new NuclearWinter.UI.Label(Screen, messageText, NuclearWinter.UI.Anchor.Start);
             label.WrapText = true;
             label.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(30, 30, 410, 25);
-            label.Font = Screen.Style.Fonts[(int)FontName.Clarendon18];
+            label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             label.Color = label.BaseColor = GUIManager.MenuTextColor;
             AddChild(label);
 
 			_textArea = new EditBox(Screen, defaultText, null);
 			_textArea.Frame = null;
             _textArea.EnableScrolling = false;
-			_textArea.Font = Screen.Style.Fonts[(int) FontName.Clarendon18];
+			_textArea.Font = Screen.Style.Fonts[(int) FontManager.GameFont.SnowstormRegular24];
 			_textArea.TextColor = GUIManager.MenuTextColor;
 			_textArea.AnchoredRect = AnchoredRect.CreateBottomLeftAnchored(40, 45, 321, 50);
 			// Input is capped at 22 characters. Setting MaxLength afterwards replaces this cap.

@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Audio;
 using NuclearWinter;
 using NuclearWinter.UI;
 using System.Linq;
-using SteamUtil;
 using System.Net.Http;
 using GalaxyCSharp;
 using Armada.GUI;

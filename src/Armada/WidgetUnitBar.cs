@@ -10,13 +10,11 @@ using Microsoft.Xna.Framework.Audio;
 using NuclearWinter;
 using NuclearWinter.UI;
 using System.Linq;
-using SteamUtil;
 using System.Text;
 using System.Net.Http;
 using GalaxyCSharp;
 using Armada.GUI;
-using ArmadaData.Bindings;
-using SpriteFontPlus.Texture2DExtensions;
+using static ArmadaData.Bindings;
 using Armada.Utils;
 
 namespace Armada
@@ -233,7 +231,7 @@ namespace Armada
 			for (int j = 0; j < 10; ++j)
 			{
 				Buttons b;
-				if (OptionsData.Active.Bindings.Gamepad.TryGetValue(GameActions.SelectStructure1 + j, out b))
+				if (OptionsData.Active.Bindings.Gamepad.TryGetValue(GameActions.SelectUnit1 + j, out b))
 				{
 					if (player.UnitBindings[j] == i)
 					{
@@ -427,7 +425,7 @@ namespace Armada
 			{
 				for (int i = 0; i < 9; ++i)
 				{
-					if (Singleton<GameInputManager>.Use.WasActionJustPressed(GameActions.SelectStructure1 + i, albro.GetGamepadIndex()) && albro.GetFaction(_session).Deck.GetCard(i) != null)
+					if (Singleton<GameInputManager>.Use.WasActionJustPressed(GameActions.SelectUnit1 + i, albro.GetGamepadIndex()) && albro.GetFaction(_session).Deck.GetCard(i) != null)
 					{
 						SelectIcon(i);
 					}
@@ -437,7 +435,7 @@ namespace Armada
 			{
 				for (int i = 0; i < 10; ++i)
 				{
-					if (Singleton<GameInputManager>.Use.WasKeyboardButtonJustPressed(GameActions.SelectStructure1 + i, albro.GetGamepadIndex()) && albro.GetFaction(_session).Deck.GetCard(i) != null)
+					if (Singleton<GameInputManager>.Use.WasKeyboardButtonJustPressed(GameActions.SelectUnit1 + i, albro.GetGamepadIndex()) && albro.GetFaction(_session).Deck.GetCard(i) != null)
 					{
 						if (i < _highlightIndex)
 						{
@@ -451,12 +449,12 @@ namespace Armada
 						SelectIcon(i);
 					}
 
-					if (Singleton<GameInputManager>.Use.WasControllerButtonJustPressed(GameActions.SelectStructure1 + i, albro.GetGamepadIndex()))
+					if (Singleton<GameInputManager>.Use.WasControllerButtonJustPressed(GameActions.SelectUnit1 + i, albro.GetGamepadIndex()))
 					{
 						_rebindTimer[i] = 0f;
 					}
 
-					if (Singleton<GameInputManager>.Use.IsControllerButtonPressed(GameActions.SelectStructure1 + i, albro.GetGamepadIndex()))
+					if (Singleton<GameInputManager>.Use.IsControllerButtonPressed(GameActions.SelectUnit1 + i, albro.GetGamepadIndex()))
 					{
 						// Holding a slot button for 0.5 s toggles the binding to the highlighted
 						// card. Once the timer passes 0.5 it stops counting, so one hold rebinds
@@ -495,7 +493,7 @@ namespace Armada
 							}
 						}
 					}
-					else if (Singleton<GameInputManager>.Use.WasControllerButtonJustReleased(GameActions.SelectStructure1 + i, albro.GetGamepadIndex()))
+					else if (Singleton<GameInputManager>.Use.WasControllerButtonJustReleased(GameActions.SelectUnit1 + i, albro.GetGamepadIndex()))
 					{
 						int sI = albro.UnitBindings[i];
 						if (sI != -1 && albro.GetFaction(_session).Deck.GetCard(sI) != null)

@@ -10,7 +10,6 @@ namespace Armada
     using Armada.Graphics.WorldRenderers;
     using Armada.Scripts;
     using Armada.Utils;
-    using Armada.Utils.FQuadTree;
     using ArmadaData;
     using ArmadaData.Entities;
     using ArmadaDebug;

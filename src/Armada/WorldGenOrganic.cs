@@ -1,4 +1,3 @@
-using ArmadaCommands;
 using ArmadaData;
 using ArmadaData.Entities;
 using ArmadaDebug;

@@ -18,7 +18,7 @@ namespace Armada.Behaviors
         {
             return new List<List<GameplayEntity>>()
             {
-                Me.Team.VisibleTargets[(int)BuildableManager.BuildableType.Default]
+                Me.Team.VisibleTargets[(int)Team.TargetClass.NonCommanders]
             };
         }
 
@@ -26,8 +26,8 @@ namespace Armada.Behaviors
         {
             return new List<List<GameplayEntity>>()
             {
-                Me.Team.VisibleTargets[(int)BuildableManager.BuildableType.Default],
-                Me.Team.VisibleTargets[(int)BuildableManager.BuildableType.Commander],
+                Me.Team.VisibleTargets[(int)Team.TargetClass.NonCommanders],
+                Me.Team.VisibleTargets[(int)Team.TargetClass.Commander],
             };
         }
         protected virtual Buildable.GetClosestEntityValidator _enemyFinder

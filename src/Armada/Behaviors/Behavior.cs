@@ -331,21 +331,21 @@ namespace Armada.Behaviors
             {
                 targetTypes = new List<List<GameplayEntity>>
                 {
-                    Me.Team.VisibleTargets[(int) TargetType.SHIP],
-                    Me.Team.VisibleTargets[(int) TargetType.COMMANDER]
+                    Me.Team.VisibleTargets[(int) Team.TargetClass.NonCommanders],
+                    Me.Team.VisibleTargets[(int) Team.TargetClass.Commander]
                 };
             }
             else
             {
                 targetTypes = new List<List<GameplayEntity>>
                 {
-                    Me.Team.VisibleTargets[(int) TargetType.SHIP]
+                    Me.Team.VisibleTargets[(int) Team.TargetClass.NonCommanders]
                 };
             }
 
             if (Me.GetData().Detector)
             {
-                targetTypes.Add(Me.Team.VisibleTargets[(int) TargetType.STEALTH]);
+                targetTypes.Add(Me.Team.VisibleTargets[(int) Team.TargetClass.Cloaked]);
             }
 
             

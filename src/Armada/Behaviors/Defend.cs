@@ -30,8 +30,8 @@ namespace Armada.Behaviors
 
             var targetTypes = new List<List<GameplayEntity>>
             {
-                Me.Team.VisibleTargets[(int) TargetType.SHIP],
-                Me.Team.VisibleTargets[(int) TargetType.COMMANDER]
+                Me.Team.VisibleTargets[(int) Team.TargetClass.NonCommanders],
+                Me.Team.VisibleTargets[(int) Team.TargetClass.Commander]
             };
 
 

@@ -1,7 +1,6 @@
 using System.IO;
 using Armada.Graphics;
 using Microsoft.Xna.Framework;
-using Path = ArmadaData.Path;
 
 namespace Armada.Core
 {

@@ -1,17 +1,13 @@
 using System;
 using System.Linq;
 using Armada.Graphics;
-using Armada.Menu;
-using Armada.Net;
 using Armada.Network;
 using Armada.SessionUtil;
-using Armada.Types;
 using ArmadaData;
 using ArmadaDebug;
 using Microsoft.Xna.Framework;
 using NuclearWinter.UI;
 using DiscordRPC;
-using GalaxyDiscord;
 using Microsoft.Xna.Framework.Media;
 using System.Collections.Generic;
 using Armada.Utils;

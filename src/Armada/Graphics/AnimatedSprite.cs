@@ -1,11 +1,11 @@
 using ArmadaData;
-using ArmadaData.Xml;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using static ArmadaData.SpriteData;
+using static Armada.Graphics.EntitySpriteBatcher;
 
 namespace Armada.Graphics
 {

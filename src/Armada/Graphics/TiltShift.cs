@@ -4,11 +4,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
 using Armada;
 using Armada.Graphics;
-using Armada.Configuration;
-using Armada.Types;
-using Armada.Game;
 using Armada.Utils;
-using Armada.IO;
 
 namespace Armada.Graphics
 {
@@ -16,7 +12,7 @@ namespace Armada.Graphics
     /// Gaussian weights and per-tap texture offsets for a separable blur, applied in two passes
     /// with the named shader.
     /// </summary>
-    public class TiltShift
+    public partial class TiltShift
     {
         /// <summary>
         /// Gaussian Blur shader

@@ -2,7 +2,7 @@ using System;
 using ArmadaData;
 using NuclearWinter.Input;
 using Microsoft.Xna.Framework;
-using ArmadaData.Bindings;
+using static ArmadaData.Bindings;
 
 namespace Armada.Interfaces
 {

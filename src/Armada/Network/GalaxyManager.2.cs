@@ -3,28 +3,28 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using ArmadaDebug;
-using ArmadaGame;
 using Galaxy.Api;
 using GalaxyManager = Armada.Network.GalaxyManager;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 using Steamworks;
-using ReachNetworkLib;
 using ArmadaData;
 
 namespace Armada.Network
 {
-	public class GalaxyManager : PlatformManager
+	public partial class GalaxyManager : PlatformManager
 	{
 		const uint STEAM_APP_ID_PLACEHOLDER = 0u;
 
+#if false // built from GalaxyManager.cs
 		bool _initialized = false;
 		bool _disposed = false;
 
 		bool _hasServiceConnection = false;
 		bool _allowOnline = false;
 		Armada.Utils.Censor _censor = null;
+#endif
 		bool _steamAPIOK = false;
 		Callback<GameLobbyJoinRequested_t> m_steamLobbyJoinCallback = null;
 
@@ -33,6 +33,7 @@ namespace Armada.Network
 		CallResult<EncryptedAppTicketResponse_t> m_steamAppTicketCallResult = null;
 		bool m_steamAppTicketRequesting = false;
 
+#if false // built from GalaxyManager.cs
 		public GalaxyManager(GameWrapper game) : base(game) {
 
 		}
@@ -63,6 +64,7 @@ namespace Armada.Network
 			_hasInternet = false;
 			_hasServiceConnection = false;
 		}
+#endif
 
 		void InitSteam()
 		{
@@ -152,6 +154,7 @@ namespace Armada.Network
 			_hasServiceConnection = GalaxyInstance.User().IsLoggedOn();
 		}
 
+#if false // built from GalaxyManager.cs
 		void OnAuthFailure(IAuthListener.FailureReason failureReason)
 		{
 			DebugTools.Write("GA_Log: Galaxy auth failure; failureReason={0}", failureReason);
@@ -212,6 +215,7 @@ namespace Armada.Network
 				PlatformLeaderboard.FindLeaderboards();
 			}
 		}
+#endif
 
 
 		public override void Dispose()
@@ -269,6 +273,7 @@ namespace Armada.Network
 		}
 
 
+#if false // built from GalaxyManager.cs
 		public static string GetPersonaName()
 		{
 			return Steamworks.SteamFriends.GetPersonaName();
@@ -404,6 +409,7 @@ namespace Armada.Network
 		}
 
 		float _lastUpdateTimestamp = 0.0f;
+#endif
 
 		public override void Update(float elapsedTime)
 		{
@@ -418,6 +424,7 @@ namespace Armada.Network
 			PlatformStats.Use.Update(elapsedTime);
 			PlatformLeaderboard.Update(elapsedTime);
 		}
+#if false // built from GalaxyManager.cs
 		public override bool GetIncomingPacket(out NetPlayerId from, out uint msgSize, out byte[] msg)
 		{
 			if (_apiOk)
@@ -448,6 +455,7 @@ namespace Armada.Network
 			from = NetPlayerId.Nil;
 			return false;
 		}
+#endif
 
 		public override void SetPlayedWith(List<Player> players)
 		{
@@ -470,6 +478,7 @@ namespace Armada.Network
 			}
 		}
 
+#if false // built from GalaxyManager.cs
 		public override uint GetPlatformTime()
 		{
 			if (_apiOk)
@@ -479,6 +488,7 @@ namespace Armada.Network
 			}
 			return 0;
 		}
+#endif
 
 		public override string GetLanguage()
 		{
@@ -527,6 +537,7 @@ namespace Armada.Network
 			return name;
 		}
 
+#if false // built from GalaxyManager.cs
 		public override Texture2D GetAvatar(PlayerId identity)
 		{
 			CSteamID steamId = SteamIDTracker.GetSteamID(identity.NetId.Native);
@@ -748,5 +759,6 @@ namespace Armada.Network
 				return "[no_name]:" + "PlayerIndex" + _gamepadIndex;
 			}
 		}
+#endif
 	}
 }

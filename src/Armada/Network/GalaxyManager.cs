@@ -12,7 +12,7 @@ namespace Armada.Network
 	/// <summary>
 	/// GalaxyManager handles integration with the Galaxy online service.
 	/// </summary>
-	public class GalaxyManager : PlatformManager
+	public partial class GalaxyManager : PlatformManager
 	{
 		private class SUser : User
 		{
@@ -177,6 +177,7 @@ namespace Armada.Network
 			// Reads the sign-in state right after requesting sign-in; OnOperationalStateChanged
 			// later overwrites these flags when the service reports a change.
 			Galaxy.Api.GalaxyInstance.Init(new InitParams("GALAXY_CLIENT_ID_PLACEHOLDER", "GALAXY_CLIENT_SECRET_PLACEHOLDER", ".", ".", true));
+			InitSteam();
             // The listeners are held in fields for the manager's lifetime.
             this.m_operationalStateChangeListener = GalaxyUtils.CreateOperationalStateChangeListener(new GalaxyUtils.OnOperationalStateChangedDelegate(this.OnOperationalStateChanged));
             this.m_authListener = GalaxyUtils.CreateAuthListener(new GalaxyUtils.OnAuthSuccessDelegate(this.OnAuthSucceeded), new GalaxyUtils.OnAuthLostDelegate(this.OnAuthLost), new GalaxyUtils.OnAuthFailureDelegate(this.OnAuthFailure));
@@ -239,12 +240,15 @@ namespace Armada.Network
 			if (loggedOn) {
 				// request our own stats right away
 				GalaxyInstance.Stats().RequestUserStatsAndAchievements();
+				// map the local Galaxy id to the Steam id for the name, profile and played-with lookups
+				SteamIDTracker.PutSteamID(GalaxyInstance.User().GetGalaxyID(), Steamworks.SteamUser.GetSteamID());
 
                 // preload any global leaderboards
                 PlatformLeaderboard.FindLeaderboards();
 			}
         }
 
+#if false // built from GalaxyManager.2.cs
 		public override void Dispose()
 		{
 			// Does nothing if Init never ran, and only the first call shuts down.
@@ -287,6 +291,7 @@ namespace Armada.Network
 			// Reached only when a Galaxy call threw.
 			return "<unknown>";
 		}
+#endif
 
 		public static string GetPersonaName()
 		{
@@ -415,6 +420,7 @@ namespace Armada.Network
 			Console.WriteLine(builder);
 		}
 
+#if false // built from GalaxyManager.2.cs
 		public override void Update(float elapsedTime)
 		{
 			// Accumulates elapsed time; ElapsedSinceRealtimeMultiplayerUsed measures against this
@@ -429,6 +435,7 @@ namespace Armada.Network
 			PlatformStats.Use.Update(elapsedTime);
 			PlatformLeaderboard.Update(elapsedTime);
 		}
+#endif
 
 		public override bool GetIncomingPacket(out NetPlayerId from, out UInt32 msgSize, out Byte[] msg)
 		{
@@ -464,6 +471,7 @@ namespace Armada.Network
 			return false;
 		}
 
+#if false // built from GalaxyManager.2.cs
 		public override void SetPlayedWith(List<Armada.Network.Player> players)
 		{
 		}
@@ -472,6 +480,7 @@ namespace Armada.Network
 		{
 		}
 
+#endif
 		public override uint GetPlatformTime()
 		{
 			if (this._apiOk)
@@ -482,6 +491,7 @@ namespace Armada.Network
 			return 0;
 		}
 
+#if false // built from GalaxyManager.2.cs
 		public override string GetLanguage()
 		{
 			// A user language override takes precedence over the platform's language.
@@ -514,6 +524,7 @@ namespace Armada.Network
 				return name;
 			}
 		}
+#endif
 
 		public override Texture2D GetAvatar(PlayerId identity)
 		{
@@ -593,7 +604,7 @@ namespace Armada.Network
 
 		public override bool SupportsWorkshop()
 		{
-			return false;
+			return _steamAPIOK;
 		}        
 
         #endregion

@@ -984,7 +984,7 @@ namespace Armada.Network
                 GalaxyInstance.Matchmaking().JoinLobby(lobbyId);
             }
 
-            public void CreateLobby(LobbyType lobbyType, uint maxMembers, bool joinable, LobbyTopologyType lobbyTopologyType)
+            public void CreateLobby(Galaxy.Api.LobbyType lobbyType, uint maxMembers, bool joinable, LobbyTopologyType lobbyTopologyType)
             {
                 Console.Write("GA_Log: CreateLobby(lobbyType={0},maxMembers={1},joinable={2},lobbyTopologyType={3}) called",lobbyType, maxMembers, joinable, lobbyTopologyType);
                 // Makes the next OnLobbyEntered adopt whatever lobby ID it reports.

@@ -3,15 +3,17 @@ using System.Collections.Generic;
 
 using ArmadaDebug;
 using ArmadaData;
-using Armada.Messages;
+using static Armada.Network.Messages;
 using Armada.Utils;
 
 namespace Armada.Network
 {
+#if false // repeat the delegates in Network/*Handler.cs, which are built
     public delegate void LobbyDataEntryUpdateHandler(PlayerId from, LobbyHashKeys type, string value);
     public delegate void InputReceivedHandler(PlayerId from, int playerIndex, FrameEvent.FrameEventInput e, ushort hash);
     public delegate void InputAckReceivedHandler(PlayerId from, int playerIndex, uint startTimeStamp, uint endTimeStamp);
     public delegate void PlayerRequestReceivedHandler(PlayerId id, byte[] data, int dataLength);
+#endif
     
     /// <summary>
     /// Singleton that queues outgoing messages per remote machine and parses incoming packets each

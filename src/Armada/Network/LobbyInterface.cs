@@ -7,6 +7,7 @@ using System.Globalization;
 
 namespace Armada.Network
 {
+#if false // repeats Network/EventArgs.cs and Network/EventMatchStateChangedArgs.cs
     /// <summary>
     /// Base carrying an error code and text, shared by the lobby event argument types below.
     /// </summary>
@@ -69,6 +70,7 @@ namespace Armada.Network
         public MatchProgress PreviousMatchProgress;
         public Action ControllerAction;
     }
+#endif
     
     /// <summary>
     /// Platform-neutral lobby contract. Subclasses implement the abstract members. The
@@ -381,7 +383,10 @@ namespace Armada.Network
 
         public bool IsCheater()
         {
-            return false;
+            // Compares the decimal text of the handle against two fixed ids.
+            var lhandle = this.Id.NetId.Handle;
+            return lhandle.ToString().Equals(@"100000000000000001") ||
+                lhandle.ToString().Equals(@"100000000000000002");
         }
     }
 

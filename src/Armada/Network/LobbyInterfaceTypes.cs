@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Armada.Graphics;
 using Armada.SessionUtil;
-using Armada.Types;
 using ArmadaData;
 
 namespace Armada.Network

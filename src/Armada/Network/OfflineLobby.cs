@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using ArmadaDebug;
 using ArmadaData.Core;
 using ArmadaData.Entities;
-using ReactionChat = Core.ReactionChat;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -77,7 +76,7 @@ namespace Armada.Network
 
         public override void CreateCustomLobby(PlayerId pid, MatchOptions options)
         {
-            EventLobbyCreated?.Invoke(this, new EventArgsLobbyCreated());
+            EventLobbyCreated.FireEvent(this, new EventArgsLobbyCreated());
 
             var plEvent = new EventArgsLobbyEntered();
             plEvent.PlayerEnterParams = new Dictionary<LobbyHashKeys, object>();
@@ -102,7 +101,7 @@ namespace Armada.Network
             plEvent.LobbyEnterParams = new Dictionary<LobbyHashKeys, object>
             {
                 // Active Lobby Keys
-                {LobbyHashKeys.WORLD_ORIGIN, (int) options.World.Source},
+                {LobbyHashKeys.SESSION_SOURCE, (int) options.World.Source},
                 {LobbyHashKeys.WORLD_ID, options.World.Id},
                 {LobbyHashKeys.LOBBY_TYPE, (int) options.LobbyType},
                 {LobbyHashKeys.GAME_TYPE, (int) options.World.TeamConfig},
@@ -128,7 +127,7 @@ namespace Armada.Network
             _lobbyId = new LobbyId(42);
             _isModTest = options.IsModTest;
 
-            EventLobbyEntered?.Invoke(this, plEvent);
+            EventLobbyEntered.FireEvent(this, plEvent);
         }
 
         public override void Update(float dt)
@@ -138,7 +137,7 @@ namespace Armada.Network
             if(_lobbyDataDirty){
                 _lobbyDataDirty = false;
                 var info = GetCurrentLobbyInfo();
-                EventLobbyDataUpdate?.Invoke(this, new EventArgsLobbyDataChanged()
+                EventLobbyDataUpdate.FireEvent(this, new EventArgsLobbyDataChanged()
                 {
                     NewInfo = info,
                     OldInfo = _oldLobbyInfo,
@@ -170,19 +169,19 @@ namespace Armada.Network
                     Type = chatType,
                     Team = team
                 };
-                EventLobbyChatMessage?.Invoke(this, args);
+                EventLobbyChatMessage.FireEvent(this, args);
             }
         }
         public override void RequestSetData(LobbyHashKeys key, object value)
         {
-            EventPlayerRequest?.Invoke(this, new RequestArgs(null, key, value));
+            EventPlayerRequest.FireEvent(this, new RequestArgs(null, key, value));
         }
 
         
 
         public override void RequestSetPlayerData(PlayerId player, LobbyHashKeys key, string value)
         {
-            EventPlayerRequest?.Invoke(this, new RequestArgs(player, key, value));
+            EventPlayerRequest.FireEvent(this, new RequestArgs(player, key, value));
         }
 
         public override void RequestSetPlayerData<T>(PlayerId player, LobbyHashKeys key, T value)
@@ -192,18 +191,18 @@ namespace Armada.Network
             Type type = value.GetType();
             if(type.IsEnum)
             {
-                EventPlayerRequest?.Invoke(this, new RequestArgs(player, key, value.ToInt32(CultureInfo.InvariantCulture)));
+                EventPlayerRequest.FireEvent(this, new RequestArgs(player, key, value.ToInt32(CultureInfo.InvariantCulture)));
             }
             else
             {
-                EventPlayerRequest?.Invoke(this, new RequestArgs(player, key, value.ToString(CultureInfo.InvariantCulture)));
+                EventPlayerRequest.FireEvent(this, new RequestArgs(player, key, value.ToString(CultureInfo.InvariantCulture)));
             }
             
         }
 
         public override void RequestSetData(List<KeyValuePair<LobbyHashKeys, object>> args)
         {
-            EventPlayerRequest?.Invoke(this, new RequestArgs(null, args));
+            EventPlayerRequest.FireEvent(this, new RequestArgs(null, args));
         }
 
         public override void SetData<T>(LobbyHashKeys key, T value)
@@ -247,12 +246,12 @@ namespace Armada.Network
             {
                 return;
             }
-            EventPlayerRequest?.Invoke(this, new RequestArgs(pid, key, value));
+            EventPlayerRequest.FireEvent(this, new RequestArgs(pid, key, value));
         }
 
         public override void RequestSetPlayerData(PlayerId pid, List<KeyValuePair<LobbyHashKeys, object>> args)
         {
-            EventPlayerRequest?.Invoke(this, new RequestArgs(pid, args));
+            EventPlayerRequest.FireEvent(this, new RequestArgs(pid, args));
         }
 
         public override void SetPlayerData(PlayerId pid, LobbyHashKeys key, object value)
@@ -341,7 +340,7 @@ namespace Armada.Network
             var endEvent = new EventArgsGameEnded();
             endEvent.winner = winningTeam;
             endEvent.Error = 0;
-            EventGameEnded?.Invoke(this, endEvent);
+            EventGameEnded.FireEvent(this, endEvent);
         }
 
         public override void LeaveLobby(LobbyId? lid = null)
@@ -355,7 +354,7 @@ namespace Armada.Network
                 _oldLobbyInfo = new LobbyInfo();
                 _lobbyData = new LobbyData();
 
-                EventLobbyLeft?.Invoke(this, new EventArgsLobbyLeft(lid.Value, "You left the lobby."));
+                EventLobbyLeft.FireEvent(this, new EventArgsLobbyLeft(lid.Value, "You left the lobby."));
 
                 // The mod is unloaded only after EventLobbyLeft has fired, so its handlers still
                 // run with the mod loaded.
@@ -385,9 +384,9 @@ namespace Armada.Network
         public void OnPlayerJoined(PlayerInfo info)
         {
             // Listeners get the join event before the lobby update that includes the new player.
-            this.EventPlayerJoined?.Invoke(this, new PlayerInfoArgs(info));
+            this.EventPlayerJoined.FireEvent(this, new PlayerInfoArgs(info));
             var info2 = GetCurrentLobbyInfo();
-            EventLobbyDataUpdate?.Invoke(this, new EventArgsLobbyDataChanged()
+            EventLobbyDataUpdate.FireEvent(this, new EventArgsLobbyDataChanged()
             {
                 NewInfo = info2,
                 OldInfo = _oldLobbyInfo,
@@ -409,12 +408,12 @@ namespace Armada.Network
 
             newInfo.Name = GetDataString(LobbyHashKeys.NAME, "");
             newInfo.VersionHash = GetDataString(LobbyHashKeys.VERSION_HASH, "");
-            newInfo.MatchProgress = (MatchProgress)GetDataInt(LobbyHashKeys.MATCH_PROGRESS, (int)MatchProgress.WaitingForPlayers);
-            newInfo.LobbyType = (LobbyType)GetDataInt(LobbyHashKeys.LOBBY_TYPE, (int)LobbyType.Singleplayer);
+            newInfo.MatchProgress = (MatchProgress)GetDataInt(LobbyHashKeys.MATCH_PROGRESS, (int)MatchProgress.MP_AwaitingMatchPartner);
+            newInfo.LobbyType = (LobbyType)GetDataInt(LobbyHashKeys.LOBBY_TYPE, (int)LobbyType.Custom);
 
             ulong worldId = GetDataULong(LobbyHashKeys.WORLD_ID, 0);
-            SessionDescription.SessionSource worldSource = (SessionDescription.SessionSource)GetDataInt(LobbyHashKeys.SESSION_SOURCE, (int)SessionDescription.SessionSource.None);
-            if (worldSource == SessionDescription.SessionSource.None)
+            SessionDescription.SessionSource worldSource = (SessionDescription.SessionSource)GetDataInt(LobbyHashKeys.SESSION_SOURCE, (int)SessionDescription.SessionSource.Random);
+            if (worldSource == SessionDescription.SessionSource.Random)
             {
                 // Deck size falls back to 6 when DECK_SIZE is absent or not an integer.
                 newInfo.WorldDescription = new SessionDescription(worldId, newInfo.WorldRandomSeed, GetDataInt(LobbyHashKeys.DECK_SIZE, 6));

@@ -134,7 +134,7 @@ namespace Armada.Network
 			{
 				// Host needs data required for ranked quick game joins.
 				RequestSetPlayerData(lobbyOwner, LobbyHashKeys.PLAYER_EXISTS, true);
-				RequestSetPlayerData(lobbyOwner, LobbyHashKeys.PLAYER_TYPE, (int)PlayerType.Human);
+				RequestSetPlayerData(lobbyOwner, LobbyHashKeys.PLAYER_TYPE, (int)PlayerType.Player);
 				RequestSetPlayerData(lobbyOwner, LobbyHashKeys.PLAYER_SLOT, (int)LobbyPlayerSlot.None);
 				RequestSetPlayerData(lobbyOwner, LobbyHashKeys.FACTION, OptionsData.Active.Player.ActiveFaction);
 				RequestSetPlayerData(lobbyOwner, LobbyHashKeys.FLAG, FlagData.GetIndex(OptionsData.Active.Other.ActiveFlag.Data));
@@ -144,13 +144,13 @@ namespace Armada.Network
 				RequestSetPlayerData(lobbyOwner, LobbyHashKeys.PLAYER_EXISTS, true);
 				RequestSetPlayerData(lobbyOwner, LobbyHashKeys.FLAG, FlagData.GetIndex(OptionsData.Active.Other.ActiveFlag.Data));
 				RequestSetPlayerData(lobbyOwner, LobbyHashKeys.PLATFORM, Player.GetPlatform());
-				if(options.OwnerRole == MatchOptionsData.Roles.Commander)
+				if(options.OwnerRole == LobbyOwnerRole.Player)
 				{
-					RequestSetPlayerData(lobbyOwner, LobbyHashKeys.PLAYER_TYPE, (int)PlayerType.Human);
+					RequestSetPlayerData(lobbyOwner, LobbyHashKeys.PLAYER_TYPE, (int)PlayerType.Player);
 					RequestSetPlayerData(lobbyOwner, LobbyHashKeys.FACTION, OptionsData.Active.Player.ActiveFaction);
 				} else
 				{
-					RequestSetPlayerData(lobbyOwner, LobbyHashKeys.PLAYER_TYPE, PlayerType.Observer);
+					RequestSetPlayerData(lobbyOwner, LobbyHashKeys.PLAYER_TYPE, PlayerType.Spectator);
 				}
 			}
 
@@ -163,10 +163,10 @@ namespace Armada.Network
 				new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.SHOW_WORLD_IN_UI, options.ShowWorldInUi)
 			});
 			RequestSetData(LobbyHashKeys.DECK_SIZE, options.World.DeckSize);
-			RequestSetData(LobbyHashKeys.TEAM_CONFIG, (int)(byte)options.World.TeamConfig);
+			RequestSetData(LobbyHashKeys.GAME_TYPE, (int)(byte)options.World.TeamConfig);
 			RequestSetData(LobbyHashKeys.PLAYER_SLOTS_AVAILABLE, options.World.NumMapSlots());
 			RequestSetData(LobbyHashKeys.LOBBY_TYPE, (int)options.LobbyType);
-			RequestSetData(LobbyHashKeys.MATCH_ACCESSIBILITY, ((int)options.Accessibility).ToString());
+			RequestSetData(LobbyHashKeys.ACCESSIBILITY, ((int)options.Accessibility).ToString());
 			RequestSetData(LobbyHashKeys.VERSION_HASH, GameWrapper.VersionHash);
 			RequestSetData(LobbyHashKeys.DESYNC_CHECK_INTERVAL, OptionsData.Active.Other.DesyncCheckInterval);
 			RequestSetData(LobbyHashKeys.REGION, PlatformMatchmaking.GetRegionInt(OptionsData.Active.Network.Region));
@@ -292,13 +292,13 @@ namespace Armada.Network
 			LobbyId lobbyId = GetLobbyId();
 			if(lobbyId.IsValid())
 			{
-				SetData(LobbyHashKeys.MATCH_ACCESSIBILITY, ((int)accessibility).ToString());
+				SetData(LobbyHashKeys.ACCESSIBILITY, ((int)accessibility).ToString());
 				// Must set lobby type to be 'public' or 'private'
 				bool isAccessible = (accessibility == MatchAccessibility.Public);
 				PlatformMatchmaking.SetLobbyAccess(lobbyId, isAccessible);
 			} else
 			{
-				RequestSetData(LobbyHashKeys.MATCH_ACCESSIBILITY, ((int)accessibility).ToString());
+				RequestSetData(LobbyHashKeys.ACCESSIBILITY, ((int)accessibility).ToString());
 			}
 		}
 
@@ -556,7 +556,7 @@ namespace Armada.Network
 					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.FLAG, newInfo.Flag),
 					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_STATE, (int)PlayerLobbyState.ChoosingCommander),
 					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_EXISTS, true),
-					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_TYPE, (int)PlayerType.Human),
+					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_TYPE, (int)PlayerType.Player),
 					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_SLOT, (int)playerSlot),
 					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PERSONALITY, (int)personality),
 					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.IS_BOT, true)
@@ -702,7 +702,7 @@ namespace Armada.Network
 
 		private bool TestSearchCriteria(LobbyId id, FilterMatchOptions op)
 		{
-			if(op.FriendsOnly == FilterMatchOptionsData.Friends.All)
+			if(op.FriendsOnly == FilterMatchOptions.FriendsOnlyType.No)
 			{
 				return true;
 			}
@@ -905,11 +905,11 @@ namespace Armada.Network
 			info.LobbyType = (LobbyType)GetDataInt(LobbyHashKeys.LOBBY_TYPE);
 			info.ArenaLobbyAge = GetDataInt(LobbyHashKeys.ARENA_LOBBY_AGE);
 			info.OwnerTier = GetDataInt(LobbyHashKeys.OWNER_TIER);
-			info.LowEndInclusive = GetDataInt(LobbyHashKeys.LOW_TIER_INCLUSIVE);
-			info.HighEndInclusive = GetDataInt(LobbyHashKeys.HIGH_TIER_INCLUSIVE);
+			info.LowEndInclusive = GetDataInt(LobbyHashKeys.LOW_END_INCLUSIVE);
+			info.HighEndInclusive = GetDataInt(LobbyHashKeys.HIGH_END_INCLUSIVE);
 			info.DesyncCheckInterval = GetDataInt(LobbyHashKeys.DESYNC_CHECK_INTERVAL);
 			info.MatchProgress = (MatchProgress)(byte)GetDataInt(LobbyHashKeys.MATCH_PROGRESS);
-			info.Accessibility = (MatchAccessibility)GetDataInt(LobbyHashKeys.MATCH_ACCESSIBILITY);
+			info.Accessibility = (MatchAccessibility)GetDataInt(LobbyHashKeys.ACCESSIBILITY);
 			info.PlayerSlotsAvailable = GetDataInt(LobbyHashKeys.PLAYER_SLOTS_AVAILABLE);
 			info.Name = GetDataString(LobbyHashKeys.NAME);
 			info.DisableCrossplay = GetDataBool(LobbyHashKeys.DISABLE_CROSSPLAY);
@@ -935,8 +935,8 @@ namespace Armada.Network
 				}
 				info.WorldDescription.Source = SessionDescription.SessionSource.Worskhop;
 				info.WorldDescription.Id = worldId;
-				info.WorldDescription.DeckSize = GetDataInt(LobbyHashKeys.DECK_SIZE, (int)DeckSizes.Six);
-				info.WorldDescription.TeamConfig = (WorldGenData.TeamConfig)(byte)GetDataInt(LobbyHashKeys.TEAM_CONFIG, (int)ArmadaData.Entities.WorldGenData.TeamConfig.TwoVTwo);
+				info.WorldDescription.DeckSize = GetDataInt(LobbyHashKeys.DECK_SIZE, 6);
+				info.WorldDescription.TeamConfig = (WorldGenData.TeamConfig)(byte)GetDataInt(LobbyHashKeys.GAME_TYPE, (int)ArmadaData.Entities.WorldGenData.TeamConfig.TwoVTwo);
 			} else
 			{
 				info.WorldDescription = SessionIO.Worlds[worldId];

@@ -47,6 +47,7 @@ namespace Armada.Network
         public int EntryCount;
     }
 
+#if false // repeats PlatformLeaderboard.cs (the Galaxy class), which is built
     /// <summary>
     /// This is a static wrapper over the Steam leaderboard calls. Results arrive asynchronously,
     /// through the CallResult handlers and the two public events.
@@ -415,4 +416,5 @@ namespace Armada.Network
         public static event EventHandler<UploadScoresEvent> UploadScoresHandler;
         #endregion
     }
+#endif
 }

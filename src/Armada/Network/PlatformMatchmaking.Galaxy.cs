@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Galaxy.Api;
-using LobbyUserTracker = GalaxyUtils.LobbyUserTracker;
+using LobbyUserTracker = Armada.Network.GalaxyUtils.LobbyUserTracker;
 
 namespace Armada.Network
 {

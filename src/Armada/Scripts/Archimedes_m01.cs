@@ -160,7 +160,7 @@ namespace Armada.Scripts
             ObjectivesPrimary[0].UpdateTitle();
 
             // Secondary
-            if (ObjectivesSecondary[0].State == ObjectiveState.NotCompleted)
+            if (ObjectivesSecondary[0].State == ObjectiveState.InProgress)
             {
                 // Update number of campfires
                 _progress = _campfires.Count(m =>

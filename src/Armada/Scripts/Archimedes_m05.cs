@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ArmadaConfigurations;
 using ArmadaData;
 using Armada.Utils;
 using Armada.Scripts;
@@ -161,7 +160,7 @@ namespace Armada.Scripts
 				// Searches outward, up to depth 10, for a cell where only the listed responses
 				// block building. Those cases are ignored for a script spawn. If no cell is found,
 				// no pig is added this interval.
-				if (World.DepthFirstSearch(pigSpawn, p => World.Factions[0].Army.CanBuild(summonPig, p).HasOnly(Army.BuildResponse.Wallet | Army.BuildResponse.Technology | Army.BuildResponse.Supply | Army.BuildResponse.Hull | Army.BuildResponse.Territory | Army.BuildResponse.Structure | Army.BuildResponse.Overlap), out pigResult, 10))
+				if (World.DepthFirstSearch(pigSpawn, p => World.Factions[0].Army.CanBuild(summonPig, p).HasOnly(Army.BuildResponse.NeedFood | Army.BuildResponse.NotAllowed | Army.BuildResponse.Queue | Army.BuildResponse.HQIncomplete | Army.BuildResponse.OutsideTerritory | Army.BuildResponse.MustBuildNextToHQ | Army.BuildResponse.BlockedByUnit), out pigResult, 10))
 				{
 					Structure pigSpawnPoint = this.SpawnStructure(summonPig.GetName(), pigResult, 0, true, false, "pigs");
 				}
@@ -301,7 +300,7 @@ namespace Armada.Scripts
 			{
 				StructureData structure = structures.Choose(this.World.Random);
 				Point2 position = _spawnPositions[next];
-				if (this.World.Factions[playerIndex].Army.CanBuild(structure, position).HasOnly(Army.BuildResponse.Wallet | Army.BuildResponse.Technology | Army.BuildResponse.Supply | Army.BuildResponse.Hull | Army.BuildResponse.Territory | Army.BuildResponse.Structure | Army.BuildResponse.Overlap))
+				if (this.World.Factions[playerIndex].Army.CanBuild(structure, position).HasOnly(Army.BuildResponse.NeedFood | Army.BuildResponse.NotAllowed | Army.BuildResponse.Queue | Army.BuildResponse.HQIncomplete | Army.BuildResponse.OutsideTerritory | Army.BuildResponse.MustBuildNextToHQ | Army.BuildResponse.BlockedByUnit))
 				{
 					Structure u = this.SpawnStructure(structure.GetName(), position, playerIndex, true, false, name);
 					// Spawned structures are 10 seconds from completion, or complete at once if

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ArmadaConfigurations;
 using ArmadaData;
 using Armada.Utils;
 using Armada.Scripts;

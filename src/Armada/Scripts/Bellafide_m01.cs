@@ -1,6 +1,6 @@
 using Armada.Behaviors;
 using ArmadaData;
-using ArmadaData.Bindings;
+using static ArmadaData.Bindings;
 using Microsoft.Xna.Framework;
 using NuclearWinter.UI;
 using System;

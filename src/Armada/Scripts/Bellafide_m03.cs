@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Armada.Components;
-using Armada.Configuration;
 using Armada.Network;
-using Armada.Types;
 using Armada.Utils;
 using ArmadaData;
 using BehaviorData = ArmadaData.BehaviorData;
-using Component = Armada.Components.Component;
 using StructureData = ArmadaData.StructureData;
-using Armada.Scripts.OnlineChallenge;
 
 namespace Armada.Scripts {
     /// <summary>
@@ -164,7 +159,7 @@ namespace Armada.Scripts {
                     _playerArmy.Commander.VoiceOver.Speak(LocString.BF_VO_Mission03_BuildDefense, DialogType.PersistentQuest);
                     var state = _playerArmy.Army.CanBuild(_playerArmy.FactionInputController.GetSelectedStructure_VIZ_ONLY(), 
                                                           _playerArmy.Commander.GridPosition);
-                    if (state.HasOnly(Army.BuildResponse.WALL | Army.BuildResponse.STRUCTURE)) {
+                    if (state.HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.Queue)) {
                         ButtonHintText = Localization.Get(LocString.GameView_BuildBulletHive);
                         ButtonHintAction = Bindings.GameActions.BuildStructure;
                     }
@@ -192,7 +187,7 @@ namespace Armada.Scripts {
                     if (!DoBurrowHint(dt)) {
                         if (_burrowHintTimer <= 0) {
                             var state = _playerArmy.Army.CanBuild(_playerArmy.FactionInputController.GetSelectedStructure_VIZ_ONLY(), _playerArmy.Commander.GridPosition);
-                            if (state.HasOnly(Army.BuildResponse.WALL | Army.BuildResponse.STRUCTURE)) {
+                            if (state.HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.Queue)) {
                                 ButtonHintText = Localization.Get(LocString.GameView_BuildBulletHive);
                                 ButtonHintAction = Bindings.GameActions.BuildStructure;
                             }

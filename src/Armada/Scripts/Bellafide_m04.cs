@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Armada.Components;
-using Armada.Configuration;
 using Armada.Network;
-using Armada.Types;
 using Armada.Utils;
 using ArmadaData;
 using BehaviorData = ArmadaData.BehaviorData;
-using Component = Armada.Components.Component;
 using StructureData = ArmadaData.StructureData;
-using Armada.Scripts.OnlineChallenge;
 
 namespace Armada.Scripts {
     /// <summary>

@@ -4,13 +4,7 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 
 using ArmadaData;
-using Armada.Configuration;
 using Armada.Graphics;
-using Armada.Navigation;
-using Armada.Types;
-using Armada.Services;
-using Armada.Managers;
-using Armada.Input;
 
 namespace Armada.Scripts
 {

@@ -33,19 +33,19 @@ namespace Armada.Scripts
             // Passing false to Load is the same for every world in the set.
             if (SessionIO.GetWorldByFilename(Filesystem.GetModFile("worlds/missions/bellafide_m01.xml")) == null)
             {
-                SessionIO.Load(Filesystem.GetModFile("worlds/missions/bellafide_m01.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/missions/bellafide_m02.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/missions/bellafide_m03.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/missions/bellafide_m04.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/missions/bellafide_m05.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/missions/bellafide_m06.xml"), global::GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/missions/bellafide_m01.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/missions/bellafide_m02.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/missions/bellafide_m03.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/missions/bellafide_m04.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/missions/bellafide_m05.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/missions/bellafide_m06.xml"), GameRules.Usage.Game, false);
 
-                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_capitalists.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_commoners.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_military.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_clergy.xml"), global::GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_capitalists.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_commoners.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_military.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_clergy.xml"), GameRules.Usage.Game, false);
 
-                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_testing.xml"), global::GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_testing.xml"), GameRules.Usage.Game, false);
             }
         }
 

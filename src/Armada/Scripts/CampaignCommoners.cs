@@ -31,19 +31,19 @@ namespace Armada.Scripts
 
             if (SessionIO.GetWorldByFilename("worlds/missions/hopper_m01.xml") == null)
             {
-                SessionIO.Load(Filesystem.GetModFile("worlds/missions/hopper_m01.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/missions/hopper_m02.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/missions/hopper_m03.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/missions/hopper_m04.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/missions/hopper_m05.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/missions/hopper_m06.xml"), global::GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/missions/hopper_m01.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/missions/hopper_m02.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/missions/hopper_m03.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/missions/hopper_m04.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/missions/hopper_m05.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/missions/hopper_m06.xml"), GameRules.Usage.Game, false);
 
-                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_capitalists.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_commoners.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_military.xml"), global::GameRules.Usage.Game, false);
-                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_clergy.xml"), global::GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_capitalists.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_commoners.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_military.xml"), GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_clergy.xml"), GameRules.Usage.Game, false);
 
-                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_testing.xml"), global::GameRules.Usage.Game, false);
+                SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_testing.xml"), GameRules.Usage.Game, false);
             }
         }
 

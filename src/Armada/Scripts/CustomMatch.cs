@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ArmadaData;
 using Armada.Behaviors;
-using Armada.Components.Orders;
 using ArmadaData.Entities;
 
 namespace Armada.Scripts

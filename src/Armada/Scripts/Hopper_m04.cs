@@ -1,5 +1,3 @@
-using Armada.Configuration;
-using Armada.Game;
 using ArmadaData;
 using System;
 using System.Collections.Generic;

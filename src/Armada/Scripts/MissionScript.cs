@@ -1,8 +1,7 @@
 using Armada.Network;
-using Armada.States;
 using Armada.Utils;
 using ArmadaData;
-using ArmadaData.Bindings;
+using static ArmadaData.Bindings;
 using Microsoft.Xna.Framework;
 using Steamworks;
 using System;
@@ -764,7 +763,7 @@ namespace Armada.Scripts
                     int error = faction.Army.CanBuild(data, pos);
                     // Cost, tech, mineral and uniqueness failures are ignored, because scripted
                     // spawns are not constrained by the player's economy.
-                    if (!Bitwise.HasOnly(error, Army.BuildResponse.Succeed | Army.BuildResponse.Mineral | Army.BuildResponse.Tech | Army.BuildResponse.Cost | Army.BuildResponse.Unique))
+                    if (!Bitwise.HasOnly(error, Army.BuildResponse.Valid | Army.BuildResponse.MustBuildOnMineral | Army.BuildResponse.NotAllowed | Army.BuildResponse.NeedFood | Army.BuildResponse.NotAllowed))
                         continue;
                     // A structure is not placed where it would already have an enemy within its
                     // attack range.
@@ -865,7 +864,7 @@ namespace Armada.Scripts
                         int error = faction.Army.CanBuild(structureType, gridPosition);
                         // Space is also tolerated here, unlike the Succeed/Mineral set in the
                         // territory defence spawn.
-                        if (Bitwise.HasOnly(error, Army.BuildResponse.Succeed | Army.BuildResponse.Mineral | Army.BuildResponse.Tech | Army.BuildResponse.Cost | Army.BuildResponse.Unique | Army.BuildResponse.Space))
+                        if (Bitwise.HasOnly(error, Army.BuildResponse.Valid | Army.BuildResponse.MustBuildOnMineral | Army.BuildResponse.NotAllowed | Army.BuildResponse.NeedFood | Army.BuildResponse.NotAllowed | Army.BuildResponse.OutsideTerritory))
                             buildableTiles.Add(gridPosition);
                     }
                 }
@@ -902,7 +901,7 @@ namespace Armada.Scripts
                         if (!_session.World.Teams.Any(a => a.Key != faction.Team && a.Value.Territory.IsInTerritory(newPos)))
                         {
                             int error = faction.Army.CanBuild(structureType, newPos);
-                            if (Bitwise.HasOnly(error, Army.BuildResponse.Succeed | Army.BuildResponse.Mineral | Army.BuildResponse.Tech | Army.BuildResponse.Cost | Army.BuildResponse.Unique | Army.BuildResponse.Space))
+                            if (Bitwise.HasOnly(error, Army.BuildResponse.Valid | Army.BuildResponse.MustBuildOnMineral | Army.BuildResponse.NotAllowed | Army.BuildResponse.NeedFood | Army.BuildResponse.NotAllowed | Army.BuildResponse.OutsideTerritory))
                             {
                                 startingPos = newPos;
                                 Structure structure = SpawnStructure(structureType.GetName(), newPos, playerIndex, true, true);
@@ -948,7 +947,7 @@ namespace Armada.Scripts
                     int error = faction.Army.CanBuild(structureData, spawnPoint);
                     // Unlike the territory path, Mineral and Unique failures still reject the tile
                     // here.
-                    if (Bitwise.HasOnly(error, Army.BuildResponse.Succeed | Army.BuildResponse.Tech | Army.BuildResponse.Cost | Army.BuildResponse.Space))
+                    if (Bitwise.HasOnly(error, Army.BuildResponse.Valid | Army.BuildResponse.NotAllowed | Army.BuildResponse.NeedFood | Army.BuildResponse.OutsideTerritory))
                     {
                         if (!structureData.Tiles.Any(tile => World.GetActors(spawnPoint + tile).Count > 0) && !AnyEnemiesInRange(team, spawnPoint, structureData.GetAttackRange()))
                         {
@@ -988,7 +987,7 @@ namespace Armada.Scripts
                 if ((corner - spawnPoint).LengthSquared() >= minSpawnDistSquared)
                 {
                     int error = faction.Army.CanBuild(structureData, spawnPoint);
-                    if (Bitwise.HasOnly(error, Army.BuildResponse.Succeed | Army.BuildResponse.Tech | Army.BuildResponse.Cost | Army.BuildResponse.Space))
+                    if (Bitwise.HasOnly(error, Army.BuildResponse.Valid | Army.BuildResponse.NotAllowed | Army.BuildResponse.NeedFood | Army.BuildResponse.OutsideTerritory))
                     {
                         if (!structureData.Tiles.Any(tile => World.GetActors(spawnPoint + tile).Count > 0) && !AnyEnemiesInRange(team, spawnPoint, structureData.GetAttackRange()))
                         {

@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Armada.Input;
 using Armada.Scripts;
 using Armada.Utils;
 using ArmadaData;

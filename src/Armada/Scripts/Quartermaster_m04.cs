@@ -3,35 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using ArmadaData;
 using Armada.Behaviors;
-using Armada.Controllers;
 using Armada.Graphics;
-using Armada.Input;
-using Armada.Logic;
-using Armada.Networking;
-using Armada.Navigation;
-using Armada.Overworld;
-using Armada.Services;
-using Armada.Short_Game;
-using Armada.Squad;
-using Armada.Squad.Squad_Types;
-using Armada.States;
-using Armada.Threading;
 using Armada.Utils;
-using Armada.Types;
 using Armada;
-using ArmadaShared;
 using GalaxyCSharp;
 using Glide;
 using Steamworks;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
-using Structure = Armada.Short_Game.Structure;
-using Projectile = Armada.Short_Game.Projectile;
 
 namespace Armada.Scripts
 {

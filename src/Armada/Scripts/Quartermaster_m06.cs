@@ -4,12 +4,7 @@ using System.Linq;
 using ArmadaData;
 using Armada.Behaviors;
 using Armada.Graphics;
-using Armada.Logic;
-using Armada.Overworld;
-using Armada.Short_Game;
 using Microsoft.Xna.Framework;
-using Structure = Armada.Short_Game.Structure;
-using Unit = Armada.Short_Game.Unit;
 
 namespace Armada.Scripts
 {

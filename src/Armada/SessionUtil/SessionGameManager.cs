@@ -2,7 +2,6 @@
 
 using Armada.Network;
 using Armada.Utils;
-using ArmadaCommon;
 using ArmadaDebug;
 using System;
 using System.Collections.Generic;
@@ -230,7 +229,7 @@ namespace Armada.SessionUtil
             _history.Results = results;
 
             // attempt to save official match replays
-            if (Session.Description.MissionType == MetaGameData.MissionType.VS)
+            if (Session.Description.MissionType == SessionDescription.MissionTypes.PVP)
             {
                 try
                 {

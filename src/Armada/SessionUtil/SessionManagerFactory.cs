@@ -1,8 +1,5 @@
-using Armada.AchievementsUtil;
-using Armada.Configuration;
 using ArmadaData;
 using ArmadaDebug;
-using System.Windows.Forms;
 
 namespace Armada.SessionUtil
 {

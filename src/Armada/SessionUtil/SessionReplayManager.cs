@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Armada.Configuration;
 using ArmadaData;
 
 namespace Armada.SessionUtil

@@ -1,13 +1,11 @@
 using System;
 using Armada;
 using Armada.Core;
-using Armada.Input;
 
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 
 using ArmadaData;
-using ArmadaData.ModData;
 using ArmadaData.Core;
 
 namespace Armada.Utils

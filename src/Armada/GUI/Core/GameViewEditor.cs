@@ -1,6 +1,5 @@
 using Armada.GUI;
 using NuclearWinter.UI;
-using NuclearWinter.Animations;
 using ArmadaData;
 using Glide;
 using Color = Microsoft.Xna.Framework.Color;

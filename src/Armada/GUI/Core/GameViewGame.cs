@@ -6,11 +6,11 @@ using Armada.Graphics;
 using Armada.Graphics.EntityRenderers;
 using Armada.Utils;
 using ArmadaData;
-using ArmadaData.Bindings;
+using static ArmadaData.Bindings;
 using Glide;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using NuclearWinter.Resolution;
+using static NuclearWinter.Resolution;
 using NuclearWinter.UI;
 using FPoint = ArmadaData.FPoint;
 using SpriteEffects = Microsoft.Xna.Framework.Graphics.SpriteEffects;
@@ -362,7 +362,7 @@ namespace Armada.GUI.Core
 					// no currently playable structures can be built more than once at any one position, so CanBuild failing should just entail checking if it's the same structure
 					int ceb = army.CanBuild(sdToBuild, pos);
 					// if this is a new structure and we can build it
-					if (sd != sdToBuild && sdToBuild != null && ceb.DoesntHaveAnythingBut<Army.BuildResponse>(Army.BuildResponse.Valid | Army.BuildResponse.InsufficientFood | Army.BuildResponse.Queue))
+					if (sd != sdToBuild && sdToBuild != null && ceb.DoesntHaveAnythingBut<Army.BuildResponse>(Army.BuildResponse.Valid | Army.BuildResponse.NeedFood | Army.BuildResponse.Queue))
 					{
 						if (ceb.Has<Army.BuildResponse>(Army.BuildResponse.Queue))
 							action2 = Localization.Format(LocString.GameView_Queue, DataSet.Active.FarmData.DisplayName);

@@ -1,13 +1,8 @@
 using System;
 using Microsoft.Xna.Framework;
 using NuclearWinter.UI;
-using Armada.Types;
-using Armada.Client;
-using Armada.Music;
 using Armada.Graphics;
-using Armada.Game;
 using Armada.GUI.Widgets;
-using Armada.Behavior;
 using ArmadaData;
 
 namespace Armada.GUI.Core

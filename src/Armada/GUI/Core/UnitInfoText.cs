@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NuclearWinter.UI;
-using Armada.Types;
-using Armada.Client;
-using Armada.Music;
 using Armada.Graphics;
-using Armada.Game;
 using Armada.GUI.Widgets;
 using ArmadaData;
 
@@ -48,7 +44,7 @@ namespace Armada.GUI.Core
         _title.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 15, 0, 55);
         _title.Padding = new Box(0, 0, 25, 0);
         _title.UseEllipsis = false;
-        _title.Font = Screen.Style.Fonts[(int)FontStyle.LargeBold];
+        _title.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold33];
         _content.AddChild(_title);
       }
 
@@ -60,7 +56,7 @@ namespace Armada.GUI.Core
       Group buildCost = new Group(Screen);
       statsGroup.AddChild(buildCost);
       DataTexture ctexture = new DataTexture("atlas", "ui", "portrait_iconcost");
-      _cost = new ImageLabel(Screen, ctexture, "240", GUIManager.GameTextColor, Screen.Style.Fonts[(int)FontStyle.Huge], false);
+      _cost = new ImageLabel(Screen, ctexture, "240", GUIManager.GameTextColor, Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold50], false);
       _cost.SetTextPosition(2, 15);
       buildCost.AddChild(_cost);
       // The group takes the icon's size so the caption laid over it and the stats that follow line
@@ -68,7 +64,7 @@ namespace Armada.GUI.Core
       buildCost.Width = _cost.ContentWidth;
       buildCost.Height = _cost.ContentHeight;
       Label buildCostLabel = new Label(Screen, Localization.Get(LocString.HUD_Cost), Anchor.Center);
-      buildCostLabel.Font = Screen.Style.Fonts[(int)FontStyle.Special];
+      buildCostLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
       buildCostLabel.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 0, 0, 20);
       buildCostLabel.BaseColor = buildCostLabel.Color = GUIManager.CalloutTextColor * 0.85f;
       buildCostLabel.UseEllipsis = false;
@@ -77,13 +73,13 @@ namespace Armada.GUI.Core
       Group buildTime = new Group(Screen);
       statsGroup.AddChild(buildTime);
       DataTexture ttexture = new DataTexture("atlas", "ui", "portrait_icontime");
-      _time = new ImageLabel(Screen, ttexture, "40", GUIManager.GameTextColor, Screen.Style.Fonts[(int)FontStyle.Huge], false);
+      _time = new ImageLabel(Screen, ttexture, "40", GUIManager.GameTextColor, Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold50], false);
       _time.SetTextPosition(2, 15);
       buildTime.AddChild(_time);
       buildTime.Width = _time.ContentWidth;
       buildTime.Height = _time.ContentHeight;
       Label buildTimeLabel = new Label(Screen, Localization.Get(LocString.HUD_Time), Anchor.Center);
-      buildTimeLabel.Font = Screen.Style.Fonts[(int)FontStyle.Special];
+      buildTimeLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
       buildTimeLabel.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 0, 0, 20);
       buildTimeLabel.BaseColor = buildTimeLabel.Color = GUIManager.CalloutTextColor * 0.85f;
       buildTimeLabel.UseEllipsis = false;
@@ -98,7 +94,7 @@ namespace Armada.GUI.Core
       unitCostLabel.BaseColor = unitCostLabel.Color = GUIManager.GrayLabelColor;
       unitCost.AddChild(unitCostLabel);
       _unitCost = new Label(Screen, "120", Anchor.Start);
-      _unitCost.Font = Screen.Style.Fonts[(int)FontStyle.MenuBody];
+      _unitCost.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
       _unitCost.BaseColor = _unitCost.Color = GUIManager.GameTextColor;
       unitCost.AddChild(_unitCost);
 
@@ -108,7 +104,7 @@ namespace Armada.GUI.Core
       supplyLabel.BaseColor = supplyLabel.Color = GUIManager.GrayLabelColor;
       supply.AddChild(supplyLabel);
       _supply = new Label(Screen, "3", Anchor.Start);
-      _supply.Font = Screen.Style.Fonts[(int)FontStyle.MenuBody];
+      _supply.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
       _supply.BaseColor = _supply.Color = GUIManager.GameTextColor;
       supply.AddChild(_supply);
       
@@ -140,16 +136,16 @@ namespace Armada.GUI.Core
         {
           _title.Text = _curData.LongName;
           // use a smaller font if the string is too big to fit the label
-          _title.Font = Screen.Style.Fonts[(int)FontStyle.LargeBold];
+          _title.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold33];
           // The measured width is multiplied by _scale because the text is drawn through the scale
           // matrix while LayoutRect stays unscaled. The fonts are tried in order LargeBold, Bold,
           // LargeHeadline; the last is used even if it is still too wide.
           if (_title.Font.MeasureString(_title.Text).X * _scale > _title.LayoutRect.Width)
           {
-            _title.Font = Screen.Style.Fonts[(int)FontStyle.Bold];
+            _title.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28];
             if (_title.Font.MeasureString(_title.Text).X * _scale > _title.LayoutRect.Width)
             {
-              _title.Font = Screen.Style.Fonts[(int)FontStyle.LargeHeadline];
+              _title.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold26];
             }
           }
         }
@@ -196,7 +192,7 @@ namespace Armada.GUI.Core
       }
 
       // otherwise we need to pause the current spritebatch and build a new custom one
-      GraphicsManager.End(SpriteBatchUse.GUI);
+      GraphicsManager.End(0);
 
       Matrix scaleToCenter = Matrix.Identity;
       // Move the centre to the origin, scale, then move it back, so the panel grows or shrinks
@@ -209,7 +205,7 @@ namespace Armada.GUI.Core
       scaleToCenter = scaleToCenter * Screen.Game.GameMatrix;
 
       // Uses the same scissor rasterizer as the GUI batch so clipping still works while scaled.
-      GraphicsManager.Begin(SpriteBatchUse.GUI,
+      GraphicsManager.Begin(0,
                                 SpriteSortMode.Deferred,
                                 null,
                                 null,
@@ -222,10 +218,10 @@ namespace Armada.GUI.Core
       base.Draw();
 
       // pause the scaled version
-      GraphicsManager.End(SpriteBatchUse.GUI);
+      GraphicsManager.End(0);
 
       // unpause the normal version
-      GraphicsManager.Begin(SpriteBatchUse.GUI,
+      GraphicsManager.Begin(0,
                                 SpriteSortMode.Deferred,
                                 null,
                                 null,

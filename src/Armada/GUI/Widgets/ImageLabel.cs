@@ -1,13 +1,8 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NuclearWinter.UI;
-using Armada.Types;
-using Armada.Client;
-using Armada.Music;
 using Armada.GUI.Core;
-using Armada.Game;
 using Armada.Graphics;
-using Armada.Sound;
 using ArmadaData;
 
 namespace Armada.GUI.Widgets

@@ -1,11 +1,10 @@
 using Armada.Behaviors;
 using Armada.Graphics;
 using ArmadaData;
-using ArmadaData.Bindings;
+using static ArmadaData.Bindings;
 using ArmadaDebug;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using NuclearWinter.Common;
 using NuclearWinter.UI;
 using System;
 using System.Threading;

@@ -2,7 +2,6 @@ using Armada.Graphics;
 using ArmadaData;
 using ArmadaDebug;
 using Microsoft.Xna.Framework;
-using NuclearWinter.Common;
 using NuclearWinter.UI;
 using System;
 

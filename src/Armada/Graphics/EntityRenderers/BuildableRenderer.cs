@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using ArmadaData;
-using ArmadaData.Bindings;
+using static ArmadaData.Bindings;
 using NuclearWinter.UI;
 
 using Microsoft.Xna.Framework;

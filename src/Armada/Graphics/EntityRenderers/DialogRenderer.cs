@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NuclearWinter;
 using NuclearWinter.UI;
-using NuclearWinter.Animation;
 
 namespace Armada.Graphics.EntityRenderers
 {
@@ -238,7 +237,7 @@ namespace Armada.Graphics.EntityRenderers
 							drawEnt = target;
 						}
 						
-						if (dialog.DialogType == DialogType.Quest)
+						if (dialog.DialogType == DialogType.PersistentQuest)
 						{
 							dt = _questTex;
 							var pulse = GameUtils.RenderPulse(4f);

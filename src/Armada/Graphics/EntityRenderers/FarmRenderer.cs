@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
 using ArmadaData;
-using ArmadaData.Saliconia;
 using NuclearWinter.UI;
 
 namespace Armada.Graphics.EntityRenderers

@@ -7,8 +7,6 @@ using Microsoft.Xna.Framework.Input;
 
 using Armada;
 using ArmadaData;
-using ArmadaData.Saliconia;
-using NuclearWinter.Comm;
 using NuclearWinter.UI;
 
 using Microsoft.Xna.Framework.Audio;

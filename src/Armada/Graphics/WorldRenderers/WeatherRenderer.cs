@@ -1,4 +1,3 @@
-using Armada.Configs;
 using Armada.Graphics;
 using ArmadaData;
 using Microsoft.Xna.Framework;

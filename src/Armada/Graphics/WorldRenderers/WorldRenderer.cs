@@ -4,20 +4,14 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Armada.Game;
 using Armada.Graphics;
 using Armada.Graphics.EntityRenderers;
-using Armada.Input;
-using Armada.Triggers;
-using Armada.Types;
 using Armada.Utils;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
 
-using Armada.Configuration;
 using ArmadaData;
-using ArmadaData.Settings;
 using ArmadaDebug;
 
 namespace Armada.Graphics.WorldRenderers

@@ -1,5 +1,4 @@
 using Armada.Core;
-using Armada.Input;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using ArmadaData;

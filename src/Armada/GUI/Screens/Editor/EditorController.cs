@@ -1,10 +1,9 @@
 namespace Armada.GUI.Screens.Editor
 {
     using ArmadaData;
-    using EditorUtils;
+    using static Armada.GUI.Screens.Editor.EditorUtils;
     using Armada;
     using Armada.Graphics;
-    using Armada.Types;
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Input;
     using NuclearWinter.UI;

@@ -1,10 +1,11 @@
 namespace Armada.GUI.Screens.Editor
 {
     using ArmadaData;
-    using Armada.Types;
     using Microsoft.Xna.Framework.Input;
 
+#if false // repeats ToolType.cs, which is built
     public enum ToolType { Paintbrush, EntityBrush, Elevation, Terraform, EntitySelect, Marquee, ParticleBrush }
+#endif
 
     /// <summary>
     /// Each tool is a single shared static instance, so its state persists when switching away and

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Armada.Game.Effect;
 using Armada.Graphics;
 using Armada.GUI.Core;
 using ArmadaData;

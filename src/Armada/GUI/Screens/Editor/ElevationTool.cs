@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using ArmadaData;
-using Armada.GUI.Screens.Editor.EditorActions;
+using static Armada.GUI.Screens.Editor.EditorActions;
 
 namespace Armada.GUI.Screens.Editor
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ArmadaData;
-using Armada.GUI.Screens.Editor.EditorActions;
+using static Armada.GUI.Screens.Editor.EditorActions;
 using Microsoft.Xna.Framework.Input;
 
 namespace Armada.GUI.Screens.Editor

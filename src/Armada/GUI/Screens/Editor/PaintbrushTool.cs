@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ArmadaData;
-using Armada.GUI.Screens.Editor.EditorActions;
+using static Armada.GUI.Screens.Editor.EditorActions;
 
 namespace Armada.GUI.Screens.Editor
 {

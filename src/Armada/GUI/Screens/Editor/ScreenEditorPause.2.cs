@@ -1,22 +1,15 @@
 #region
 
-using Armada.Entities;
-using Armada.Entities.Factions;
-using Armada.Entities.Worlds;
-using Armada.Entities.Worlds.MapConfig;
 using Armada.Graphics;
 using Armada.Network;
-using Armada.Stats;
 using ArmadaData;
-using ArmadaData.Bindings;
+using static ArmadaData.Bindings;
 using ArmadaData.Entities;
-using ArmadaData.Entities.ModelData;
-using ArmadaData.Entities.WorldGenData;
+using static ArmadaData.Entities.WorldGenData;
 using Glide;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using NuclearWinter.Extensions;
 using NuclearWinter.UI;
 using Steamworks;
 using System;
@@ -31,10 +24,12 @@ namespace Armada.GUI.Screens.Editor
     /// Pause menu over the map editor. Publishing goes through Steam UGC, and OnPublished is fired
     /// exactly once per attempt, on success or failure, so the "publishing" message can close.
     /// </summary>
-    public class ScreenEditorPause : ScreenButtonList<EditorView>
+    public partial class ScreenEditorPause : ScreenButtonList<EditorView>
     {
+#if false // built from ScreenEditorPause.cs
         Session _session;
         private EditorController _controller;
+#endif
         private SteamAPICall_t _createItemCall;
         private CallResult<CreateItemResult_t> _createItemCallback;
         private SteamAPICall_t _updateItemCall;
@@ -65,6 +60,7 @@ namespace Armada.GUI.Screens.Editor
             Contents.AnchoredRect = AnchoredRect.CreateTopCentered(Screen.Height + 200, 300, Screen.Height);
         }
 
+#if false // built from ScreenEditorPause.cs
         public override Tween Show()
         {
             // This fades the editor behind the menu and hides its HUD quickly. Hide and Dismiss
@@ -102,6 +98,7 @@ namespace Armada.GUI.Screens.Editor
                 name += "-map";
             _controller.DoSave(name);
         }
+#endif
 
         private void PublishToWorkshop(Button origin)
         {
@@ -226,6 +223,7 @@ namespace Armada.GUI.Screens.Editor
             }
         }
 
+#if false // built from ScreenEditorPause.cs
         protected override void Dismiss()
         {
             // The pause menu only closes when it is the topmost popup. This stops Escape or B from
@@ -260,5 +258,6 @@ namespace Armada.GUI.Screens.Editor
             }
             base.HandleInput(_fElapsedTime);
         }
+#endif
     }
 }

@@ -6,19 +6,17 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
 using NuclearWinter.UI;
 using ArmadaData;
-using ArmadaData.Bindings;
-using ArmadaGame.Worlds;
+using static ArmadaData.Bindings;
 using Glide;
-using GameData;
-using Armada.GUI.Maps;
 
 namespace Armada.GUI.Screens.Editor
 {
-    public class ScreenEditorPause : ScreenButtonList<EditorView>
+    public partial class ScreenEditorPause : ScreenButtonList<EditorView>
     {
         private Session _session;
         private EditorController _controller;
 
+#if false // built from ScreenEditorPause.2.cs
         public ScreenEditorPause(EditorView hud, EditorController controller, Session session) :
             base(hud, PaneStyle.Small, new Point2(0, 0), new Point2(350, 425), false, "")
         {
@@ -36,6 +34,7 @@ namespace Armada.GUI.Screens.Editor
             Contents.ReturnToPos = new Point2(325, Screen.Height + 200);
             Contents.AnchoredRect = AnchoredRect.CreateTopCentered(Screen.Height + 200, 300, Screen.Height);
         }
+#endif
 
         public override Tween Show()
         {
@@ -77,9 +76,11 @@ namespace Armada.GUI.Screens.Editor
             _controller.DoSave(name);
         }
 
+#if false // built from ScreenEditorPause.2.cs
         private void PublishToWorkshop(NuclearWinter.UI.Button origin)
         {
         }
+#endif
 
         protected override void Dismiss()
         {

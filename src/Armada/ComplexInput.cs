@@ -1,0 +1,14 @@
+using ArmadaData;
+
+namespace Armada
+{
+    /// <summary>
+    /// One player's input for a frame together with the simulation hash it was sent with.
+    /// </summary>
+    public struct ComplexInput
+    {
+        public Input Input;
+        public int Hash;
+        public sbyte PlayerIndex;
+    }
+}
