@@ -5,7 +5,6 @@ using NuclearWinter.UI;
 using ArmadaData;
 using Network = Armada.Network;
 using Armada.Graphics;
-using System.Windows.Forms;
 
 namespace Armada
 {
@@ -26,11 +25,6 @@ namespace Armada
 		)
 		 : base(screen)
 		{
-			// The game window is brought to the foreground when the timer is built; this needs the
-			// window handle to belong to a Windows Forms Form.
-			var form = (Form)Control.FromHandle(this.Screen.Game.Window.Handle);
-			form.Activate();
-
 			var bodyFont = Screen.Style.Fonts[(Int32)FontManager.GameFont.SnowstormRegular22];
 			var headerFont = Screen.Style.Fonts[(Int32)FontManager.GameFont.SnowstormRegular28];
 

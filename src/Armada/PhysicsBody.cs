@@ -42,14 +42,15 @@ namespace Armada
         }
 
         /// <summary>
-        /// Setting the cell puts the position at the centre of that tile and keeps its height.
+        /// Setting the cell moves the position by whole tiles, so its place within the tile and
+        /// its height stay the same.
         /// </summary>
         public Point2 GridPosition
         {
             get { return _gridPosition; }
             set
             {
-                _worldPosition = new FPoint(value.X + FIntConst.OneHalf, _worldPosition.Y, value.Z + FIntConst.OneHalf);
+                _worldPosition = new FPoint(_worldPosition.X + (value.X - _gridPosition.X), _worldPosition.Y, _worldPosition.Z + (value.Z - _gridPosition.Z));
                 SetCell(value);
             }
         }
