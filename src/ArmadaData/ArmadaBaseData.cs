@@ -81,9 +81,4 @@ namespace ArmadaData
             return DataHashUtils.GetDataHash(this, false);
         }
     }
-
-    public interface IDataHash
-    {
-        int GetDataHash();
-    }
 }

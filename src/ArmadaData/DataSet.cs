@@ -190,12 +190,6 @@ namespace ArmadaData {
       _modInfo = modInfo;
     }
 
-    public ModInfo SetMod(string modPath)
-    {
-      _modInfo = SessionIO.LoadModInfo(modPath);
-      return _modInfo;
-    }
-
     public ModInfo GetModInfo()
     {
       return _modInfo;

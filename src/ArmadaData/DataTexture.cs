@@ -42,7 +42,7 @@ namespace ArmadaData
       this.Name = System.IO.Path.GetFileNameWithoutExtension(path);
     }
 
-    public DataTexture(string path, string name, string atlas)
+    public DataTexture(string path, string name, string atlas = null)
     {
       this.Path = path;
       this.Name = name;

@@ -9,7 +9,12 @@ namespace ArmadaData
     public class FlagData : BaseData
     {
         public DataTexture Icon;
-        public Armada.AchievementsManager.AchievementType Achievement = Armada.AchievementsManager.AchievementType.Invalid;
+        /// <summary>
+        /// The name of the AchievementsManager.AchievementType that unlocks the flag; "Invalid"
+        /// means none. A name, because that enum lives in the game assembly, which this one
+        /// cannot see; the XML text is the same.
+        /// </summary>
+        public string Achievement = "Invalid";
 
         /// <summary>
         /// Index 0 means no flag; index n maps to the (n-1)th flag, so 3 returns flags[2]. Out of

@@ -1,5 +1,3 @@
-using Armada;
-
 namespace ArmadaData
 {
     /// <summary>

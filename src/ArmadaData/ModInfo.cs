@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using Armada.Utils;
 using ArmadaData;
 
 namespace Armada

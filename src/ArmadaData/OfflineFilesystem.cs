@@ -75,7 +75,7 @@ namespace ArmadaData
             {
                 if (System.IO.File.Exists(path))
                     System.IO.File.Delete(path);
-                else DebugTools.Error(Categories.None)?.Emit("Path '{0}' does not exist, cannot delete file", path);
+                else DebugTools.Error(DebugTools.Categories.None)?.Emit("Path '{0}' does not exist, cannot delete file", path);
             }
             catch (Exception e)
             {            

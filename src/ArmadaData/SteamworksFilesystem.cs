@@ -12,7 +12,6 @@ using System.Xml;
 using System.Xml.Serialization;
 
 using ArmadaData;
-using ArmadaData.Mod;
 
 namespace ArmadaData
 {

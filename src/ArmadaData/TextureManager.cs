@@ -38,10 +38,10 @@ namespace ArmadaData
 
         public static TextureAtlas TerrainMaskAtlas;
         /// <summary>
-        /// One slot per CubeMaterialType, plus one extra slot at index NUM_TYPES that holds the
+        /// One slot per SlopeData.SlopeType, plus one extra slot at index Invalid that holds the
         /// "invalid" mask, so an out-of-range material still has a rectangle.
         /// </summary>
-        public static Rectangle[] TerrainMaskRects = new Rectangle[(int)CubeMaterialType.NUM_TYPES + 1];
+        public static Rectangle[] TerrainMaskRects = new Rectangle[(int)SlopeData.SlopeType.Invalid + 1];
 
         /// <summary>
         /// Throws away every cached texture, then rebuilds the 1x1 white texture, the
@@ -80,23 +80,23 @@ namespace ArmadaData
             KbmButtonTexLarge = new DataTexture("ui/menus/buttonhint_keyboard_lg");
 
             TerrainMaskAtlas = TextureAtlas.Init("atlas/rampmasks");
-            TerrainMaskRects[(int)CubeMaterialType.FillCube] = TerrainMaskAtlas.GetRect("rampmask_fill");
-            // The N and S mask names are deliberately swapped here: S_Edge takes "rampmask_n" and
-            // N_Edge takes "rampmask_s". E and W are not swapped. Check the atlas art before
+            TerrainMaskRects[(int)SlopeData.SlopeType.Flat] = TerrainMaskAtlas.GetRect("rampmask_fill");
+            // The N and S mask names are deliberately swapped here: South takes "rampmask_n" and
+            // North takes "rampmask_s". E and W are not swapped. Check the atlas art before
             // "correcting" this.
-            TerrainMaskRects[(int)CubeMaterialType.S_Edge] = TerrainMaskAtlas.GetRect("rampmask_n");
-            TerrainMaskRects[(int)CubeMaterialType.E_Edge] = TerrainMaskAtlas.GetRect("rampmask_e");
-            TerrainMaskRects[(int)CubeMaterialType.N_Edge] = TerrainMaskAtlas.GetRect("rampmask_s");
-            TerrainMaskRects[(int)CubeMaterialType.W_Edge] = TerrainMaskAtlas.GetRect("rampmask_w");
-            TerrainMaskRects[(int)CubeMaterialType.NE_Neg] = TerrainMaskAtlas.GetRect("rampmask_ne_neg");
-            TerrainMaskRects[(int)CubeMaterialType.SE_Neg] = TerrainMaskAtlas.GetRect("rampmask_se_neg");
-            TerrainMaskRects[(int)CubeMaterialType.SW_Neg] = TerrainMaskAtlas.GetRect("rampmask_sw_neg");
-            TerrainMaskRects[(int)CubeMaterialType.NW_Neg] = TerrainMaskAtlas.GetRect("rampmask_nw_neg");
-            TerrainMaskRects[(int)CubeMaterialType.NE_Pos] = TerrainMaskAtlas.GetRect("rampmask_ne_pos");
-            TerrainMaskRects[(int)CubeMaterialType.SE_Pos] = TerrainMaskAtlas.GetRect("rampmask_se_pos");
-            TerrainMaskRects[(int)CubeMaterialType.SW_Pos] = TerrainMaskAtlas.GetRect("rampmask_sw_pos");
-            TerrainMaskRects[(int)CubeMaterialType.NW_Pos] = TerrainMaskAtlas.GetRect("rampmask_nw_pos");
-            TerrainMaskRects[(int)CubeMaterialType.NUM_TYPES] = TerrainMaskAtlas.GetRect("invalid");
+            TerrainMaskRects[(int)SlopeData.SlopeType.South] = TerrainMaskAtlas.GetRect("rampmask_n");
+            TerrainMaskRects[(int)SlopeData.SlopeType.East] = TerrainMaskAtlas.GetRect("rampmask_e");
+            TerrainMaskRects[(int)SlopeData.SlopeType.North] = TerrainMaskAtlas.GetRect("rampmask_s");
+            TerrainMaskRects[(int)SlopeData.SlopeType.West] = TerrainMaskAtlas.GetRect("rampmask_w");
+            TerrainMaskRects[(int)SlopeData.SlopeType.NorthEast] = TerrainMaskAtlas.GetRect("rampmask_ne_neg");
+            TerrainMaskRects[(int)SlopeData.SlopeType.SouthEast] = TerrainMaskAtlas.GetRect("rampmask_se_neg");
+            TerrainMaskRects[(int)SlopeData.SlopeType.SouthWest] = TerrainMaskAtlas.GetRect("rampmask_sw_neg");
+            TerrainMaskRects[(int)SlopeData.SlopeType.NorthWest] = TerrainMaskAtlas.GetRect("rampmask_nw_neg");
+            TerrainMaskRects[(int)SlopeData.SlopeType.NorthEastCorner] = TerrainMaskAtlas.GetRect("rampmask_ne_pos");
+            TerrainMaskRects[(int)SlopeData.SlopeType.SouthEastCorner] = TerrainMaskAtlas.GetRect("rampmask_se_pos");
+            TerrainMaskRects[(int)SlopeData.SlopeType.SouthWestCorner] = TerrainMaskAtlas.GetRect("rampmask_sw_pos");
+            TerrainMaskRects[(int)SlopeData.SlopeType.NorthWestCorner] = TerrainMaskAtlas.GetRect("rampmask_nw_pos");
+            TerrainMaskRects[(int)SlopeData.SlopeType.Invalid] = TerrainMaskAtlas.GetRect("invalid");
         }
 
         /// <summary>
