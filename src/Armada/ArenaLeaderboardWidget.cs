@@ -87,19 +87,19 @@ namespace Armada
 			header.AnchoredRect = AnchoredRect.CreateFull(35, 115, 35, 40);
 
 			header.AddColumn(
-				Localization.Get(LocString.ArenaView_LBPlace),
+				Localization.Get(ArmadaData.LocString.ArenaView_LBPlace),
 				color,
 				100,
 				NuclearWinter.UI.Anchor.Center
 			);
 			header.AddColumn(
-				Localization.Get(LocString.ArenaView_LBRank),
+				Localization.Get(ArmadaData.LocString.ArenaView_LBRank),
 				color,
 				100,
 				NuclearWinter.UI.Anchor.Center
 			);
 			header.AddColumn(
-				Localization.Get(LocString.ArenaView_LBName),
+				Localization.Get(ArmadaData.LocString.ArenaView_LBName),
 				color,
 				642,
 				NuclearWinter.UI.Anchor.Center

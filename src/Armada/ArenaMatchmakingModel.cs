@@ -39,14 +39,14 @@ namespace Armada
 		/// </summary>
 		private static readonly ReadOnlyCollection<TierDescription> TIER_DESCRIPTIONS = new List<TierDescription>
 		{
-			new TierDescription( Localization.Get( LocString.Rank_Malcontent ), 0, 0,   AchievementsManager.AchievementType.Invalid ),
-			new TierDescription( Localization.Get( LocString.Rank_Agitator ), 1, 100, AchievementsManager.AchievementType.ArenaCheckpoint1 ),
-			new TierDescription( Localization.Get( LocString.Rank_RabbleRouser ), 2, 200, AchievementsManager.AchievementType.ArenaCheckpoint2 ),
-			new TierDescription( Localization.Get( LocString.Rank_Militant ), 3, 300, AchievementsManager.AchievementType.ArenaCheckpoint3 ),
-			new TierDescription( Localization.Get( LocString.Rank_Firebrand ), 4, 400, AchievementsManager.AchievementType.ArenaCheckpoint4 ),
-			new TierDescription( Localization.Get( LocString.Rank_HeroOfTheHungry ), 5, 500, AchievementsManager.AchievementType.ArenaCheckpoint5 ),
-			new TierDescription( Localization.Get( LocString.Rank_TheGreatProvider ), 6, 600, AchievementsManager.AchievementType.ArenaCheckpoint6 ),
-			new TierDescription( Localization.Get( LocString.Rank_FuryOfTheFeast ), 7, 700, AchievementsManager.AchievementType.ArenaCheckpoint7 )
+			new TierDescription( Localization.Get( ArmadaData.LocString.Rank_Malcontent ), 0, 0,   AchievementsManager.AchievementType.Invalid ),
+			new TierDescription( Localization.Get( ArmadaData.LocString.Rank_Agitator ), 1, 100, AchievementsManager.AchievementType.ArenaCheckpoint1 ),
+			new TierDescription( Localization.Get( ArmadaData.LocString.Rank_RabbleRouser ), 2, 200, AchievementsManager.AchievementType.ArenaCheckpoint2 ),
+			new TierDescription( Localization.Get( ArmadaData.LocString.Rank_Militant ), 3, 300, AchievementsManager.AchievementType.ArenaCheckpoint3 ),
+			new TierDescription( Localization.Get( ArmadaData.LocString.Rank_Firebrand ), 4, 400, AchievementsManager.AchievementType.ArenaCheckpoint4 ),
+			new TierDescription( Localization.Get( ArmadaData.LocString.Rank_HeroOfTheHungry ), 5, 500, AchievementsManager.AchievementType.ArenaCheckpoint5 ),
+			new TierDescription( Localization.Get( ArmadaData.LocString.Rank_TheGreatProvider ), 6, 600, AchievementsManager.AchievementType.ArenaCheckpoint6 ),
+			new TierDescription( Localization.Get( ArmadaData.LocString.Rank_FuryOfTheFeast ), 7, 700, AchievementsManager.AchievementType.ArenaCheckpoint7 )
 		}.AsReadOnly();
 
 		public static int TIER_MAX = TIER_DESCRIPTIONS.Count - 1;

@@ -137,7 +137,7 @@ namespace Armada
 				{
 					_messageTimer = 3.0f;
 					var mh = _messageQueue.Dequeue();
-					_messageToDisplay = Localization.Format(LocString.ArenaView_MatchNews, mh.winner, mh.loser);
+					_messageToDisplay = Localization.Format(ArmadaData.LocString.ArenaView_MatchNews, mh.winner, mh.loser);
 					if (!_statusLabel.Visible)
 					{
 						ShowStatusLabel();
@@ -168,15 +168,15 @@ namespace Armada
 			_stats.Visible = false;
 
 			AddButtonHint( _backHint = new ButtonHint( Screen, Buttons.B, Localization.Get( LocString.MM_Back ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Back, OnBackHint ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
-			AddButtonHint( _playHint = new ButtonHint( Screen, Buttons.A, Localization.Get( LocString.ArenaView_Play ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Main, OnPlayHint ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
-			AddButtonHint( _statHint = new ButtonHint( Screen, Buttons.Back, Localization.Get( LocString.MM_ButtonStats ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Normal, OnStatHint ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
+			AddButtonHint( _playHint = new ButtonHint( Screen, Buttons.A, Localization.Get( ArmadaData.LocString.ArenaView_Play ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Main, OnPlayHint ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
+			AddButtonHint( _statHint = new ButtonHint( Screen, Buttons.Back, Localization.Get( ArmadaData.LocString.MM_ButtonStats ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Normal, OnStatHint ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
 			AddButtonHint( _helpHint = new ButtonHint( Screen, Buttons.Start, Localization.Get( LocString.MM_ButtonHelp ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Normal, OnHelpHint ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
 			AddButtonHint( _optionsHint = new ButtonHint( Screen, Buttons.RightTrigger, Localization.Get( LocString.MM_ButtonOptions ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Normal, OnGameOptionsPressed ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
 
-			_leaderboard.AddButtonHint( _lbHint = new ButtonHint( Screen, Buttons.X, Localization.Get( LocString.ArenaView_ChangeLeaderboard ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, OnLeaderboardHint ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
-			_leaderboard.AddButtonHint( _lbFilterHint = new ButtonHint( Screen, Buttons.Y, Localization.Get( LocString.ArenaView_FilterLeaderboard ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, OnLeaderboardFilterHint ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
-			_leaderboard.AddButtonHint( _pageDownHint = new ButtonHint( Screen, Buttons.LeftShoulder, Localization.Get( LocString.ArenaView_PreviousPage ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollLeft, OnLeaderboardPageDown ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
-			_leaderboard.AddButtonHint( _pageUpHint = new ButtonHint( Screen, Buttons.RightShoulder, Localization.Get( LocString.ArenaView_NextPage ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollRight, OnLeaderboardPageUp ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
+			_leaderboard.AddButtonHint( _lbHint = new ButtonHint( Screen, Buttons.X, Localization.Get( ArmadaData.LocString.ArenaView_ChangeLeaderboard ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, OnLeaderboardHint ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
+			_leaderboard.AddButtonHint( _lbFilterHint = new ButtonHint( Screen, Buttons.Y, Localization.Get( ArmadaData.LocString.ArenaView_FilterLeaderboard ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, OnLeaderboardFilterHint ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
+			_leaderboard.AddButtonHint( _pageDownHint = new ButtonHint( Screen, Buttons.LeftShoulder, Localization.Get( ArmadaData.LocString.ArenaView_PreviousPage ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollLeft, OnLeaderboardPageDown ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
+			_leaderboard.AddButtonHint( _pageUpHint = new ButtonHint( Screen, Buttons.RightShoulder, Localization.Get( ArmadaData.LocString.ArenaView_NextPage ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollRight, OnLeaderboardPageUp ), Anchor.Start, orientation: Orientation.Horizontal, verticalOffset: PLAY_BUTTON_TOP_OFFSET );
 
 			_helpHint.SetAltKey( Keys.H );
 			_optionsHint.SetAltKey( Keys.O );
@@ -240,7 +240,7 @@ namespace Armada
 			{
 				Manager.HideFade();
 			}
-			_statHint.SetHint( _stats.Visible ? Localization.Get( LocString.MM_ButtonLeaderboards ) : Localization.Get( LocString.MM_ButtonStats ) );
+			_statHint.SetHint( _stats.Visible ? Localization.Get( ArmadaData.LocString.MM_ButtonLeaderboards ) : Localization.Get( ArmadaData.LocString.MM_ButtonStats ) );
 		}
 
 		private void OnLeaderboardHint( Button btn, int gp )

@@ -93,31 +93,31 @@ namespace Armada
 
 			// Unit Rows
 			_unitList.AddColumn(
-				Localization.Get(LocString.ArenaView_Unit),
+				Localization.Get(ArmadaData.LocString.ArenaView_Unit),
                 color,
 				250,
 				NuclearWinter.UI.Anchor.Start
 			);
 			_unitList.AddColumn(
-				Localization.Get(LocString.ArenaView_PickRate),
+				Localization.Get(ArmadaData.LocString.ArenaView_PickRate),
                 color,
 				200,
 				NuclearWinter.UI.Anchor.Start
 			);
 			_unitList.AddColumn(
-				Localization.Get(LocString.ArenaView_WinRate),
+				Localization.Get(ArmadaData.LocString.ArenaView_WinRate),
                 color,
 				200,
 				NuclearWinter.UI.Anchor.Start
 			);
 			_unitList.AddColumn(
-				Localization.Get(LocString.ArenaView_GlobalPickRate),
+				Localization.Get(ArmadaData.LocString.ArenaView_GlobalPickRate),
                 color,
 				200,
 				NuclearWinter.UI.Anchor.Start
 			);
 			_unitList.AddColumn(
-				Localization.Get(LocString.ArenaView_GlobalWinRate),
+				Localization.Get(ArmadaData.LocString.ArenaView_GlobalWinRate),
                 color,
 				200,
 				NuclearWinter.UI.Anchor.Start
@@ -212,7 +212,7 @@ namespace Armada
 			_statList.Visible = true;
 			{
 				List<string> row = new List<string>();
-				row.Add(Localization.Get(LocString.ArenaView_TotalWins));
+				row.Add(Localization.Get(ArmadaData.LocString.ArenaView_TotalWins));
 				row.Add(GetStat(PlatformStats.StatType.arena_wins).ToString());
 				_statList.AddRow(row);
 			}

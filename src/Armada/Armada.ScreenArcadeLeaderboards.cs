@@ -21,7 +21,7 @@ namespace Armada
             HideBackground = true;
             Texture = null;
 
-            SetTitle(Localization.Get(LocString.MM_ButtonLeaderboards));
+            SetTitle(Localization.Get(ArmadaData.LocString.MM_ButtonLeaderboards));
 
 	        _missions = SessionIO.GetCampaignMissionWorlds();
 	        // Missions are ordered by SaveKey so that Next and Prev step through them in a fixed
@@ -44,20 +44,20 @@ namespace Armada
 
 	        if (_missions != null && _missions.Count > 0)
 	        {
-		        var filterHint = new ButtonHint(Screen, Buttons.Back, Localization.Get(LocString.ArenaView_FilterLeaderboard), GUIManager.ButtonHintTextColor,
+		        var filterHint = new ButtonHint(Screen, Buttons.Back, Localization.Get(ArmadaData.LocString.ArenaView_FilterLeaderboard), GUIManager.ButtonHintTextColor,
 			        AudioManager.ButtonStyle.Minor, OnLeaderboardFilterHint);
 		        filterHint.SetAltKey(Keys.W);
 		        AddButtonHint(filterHint, Anchor.Start);
 				AddButtonHint(new ButtonHint(Screen, Buttons.LeftShoulder, 
-                    Localization.Get(LocString.ArenaView_PreviousPage), GUIManager.ButtonHintTextColor,
+                    Localization.Get(ArmadaData.LocString.ArenaView_PreviousPage), GUIManager.ButtonHintTextColor,
                     AudioManager.ButtonStyle.ScrollLeft, OnLeaderboardPageDown), Anchor.Start);
-			    AddButtonHint(new ButtonHint(Screen, Buttons.RightShoulder, Localization.Get(LocString.ArenaView_NextPage), 
+			    AddButtonHint(new ButtonHint(Screen, Buttons.RightShoulder, Localization.Get(ArmadaData.LocString.ArenaView_NextPage), 
                     GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollRight, OnLeaderboardPageUp), Anchor.Start);
-		        var prevHint = new ButtonHint(Screen, Buttons.DPadLeft, Localization.Get(LocString.MM_Previous), GUIManager.ButtonHintTextColor,
+		        var prevHint = new ButtonHint(Screen, Buttons.DPadLeft, Localization.Get(ArmadaData.LocString.MM_Previous), GUIManager.ButtonHintTextColor,
 			        AudioManager.ButtonStyle.ScrollLeft, OnLeaderboardPrev);
 		        prevHint.SetAltKey(Keys.A);
 		        AddButtonHint(prevHint, Anchor.Start);
-		        var nextHint = new ButtonHint(Screen, Buttons.DPadRight, Localization.Get(LocString.MM_Next), GUIManager.ButtonHintTextColor,
+		        var nextHint = new ButtonHint(Screen, Buttons.DPadRight, Localization.Get(ArmadaData.LocString.MM_Next), GUIManager.ButtonHintTextColor,
 			        AudioManager.ButtonStyle.ScrollRight, OnLeaderboardNext);
 		        nextHint.SetAltKey(Keys.D);
 		        AddButtonHint(nextHint, Anchor.Start);

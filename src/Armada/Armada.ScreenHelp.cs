@@ -106,7 +106,7 @@ namespace Armada
             _rallyDetailsGroup.AnchoredRect = AnchoredRect.CreateBottomCentered(-RALLY_HELP_Y, Math.Min(1000, maxWidth), totalHeight);
             _container.AddChild(_rallyDetailsGroup);
 
-            SetTitle(Localization.Get(LocString.Help_Help));
+            SetTitle(Localization.Get(ArmadaData.LocString.Help_Help));
 
             ShowTitle(DEFAULT_TITLE_FADE_DURATION);
 

@@ -23,7 +23,7 @@ namespace Armada
         {
             _faded = addFade;
             
-            SetTitleText(Localization.Get(LocString.MM_HowToPlayTitle));
+            SetTitleText(Localization.Get(ArmadaData.LocString.MM_HowToPlayTitle));
             
             Layout();
 
@@ -62,7 +62,7 @@ namespace Armada
 
             _mainPane.AddChild(image);
             
-                     string strGet = Localization.Get(LocString.HTP_First);
+                     string strGet = Localization.Get(ArmadaData.LocString.HTP_First);
             var     firstText = new Label(Screen, strGet, Anchor.Start) { Color = GUIManager.ScreenTitleColor, BaseColor = GUIManager.ScreenTitleColor, 
                                                                             WrapText = true, Font = Screen.Style.Fonts[32] };
             Vector2 measure   = firstText.Font.MeasureString(strGet);
@@ -85,7 +85,7 @@ namespace Armada
             image.AnchoredRect = AnchoredRect.CreateFixed(imageY, (heightOffset + vertShift), imageSize, imageX);
             _mainPane.AddChild(image);
 
-                     strGet        = Localization.Get(LocString.HTP_Second);
+                     strGet        = Localization.Get(ArmadaData.LocString.HTP_Second);
             var secondText  = new Label(Screen, strGet, Anchor.Start) { Color = GUIManager.ScreenTitleColor, BaseColor = GUIManager.ScreenTitleColor,
                                                                          WrapText = true, Font = Screen.Style.Fonts[32] };
             measure         = secondText.Font.MeasureString(strGet);
@@ -101,7 +101,7 @@ namespace Armada
             image.AnchoredRect = AnchoredRect.CreateFixed(imageY, (heightOffset + vertShift), imageSize, imageX);
             _mainPane.AddChild(image);
 
-                     strGet      = Localization.Get(LocString.HTP_Third);
+                     strGet      = Localization.Get(ArmadaData.LocString.HTP_Third);
             var thirdText   = new Label(Screen, strGet, Anchor.Start) { WrapText = true, Color = GUIManager.ScreenTitleColor, BaseColor = GUIManager.ScreenTitleColor, 
                                                                         Font  = Screen.Style.Fonts[32] };
             measure         = thirdText.Font.MeasureString(strGet);
@@ -117,7 +117,7 @@ namespace Armada
             image.AnchoredRect = AnchoredRect.CreateFixed(imageY, (heightOffset + vertShift), imageSize, imageX);
             _mainPane.AddChild(image);
 
-                     strGet       = Localization.Get(LocString.HTP_Fourth);
+                     strGet       = Localization.Get(ArmadaData.LocString.HTP_Fourth);
             var fourthText  = new Label(Screen, strGet, Anchor.Start) { WrapText = true, Color = GUIManager.ScreenTitleColor, BaseColor = GUIManager.ScreenTitleColor,
                                                                         Font = Screen.Style.Fonts[32] };
             measure         = fourthText.Font.MeasureString(strGet);
@@ -135,7 +135,7 @@ namespace Armada
             // Pulls the closing callout 20 px up toward the last step.
             heightOffset -= 20;
             
-                     strGet      = Localization.Get(LocString.HTP_Fifth);
+                     strGet      = Localization.Get(ArmadaData.LocString.HTP_Fifth);
             var fifthText   = new Label(Screen, strGet, Anchor.Start) { WrapText = true, Color = GUIManager.CalloutTextColor, BaseColor = GUIManager.CalloutTextColor,
                                                                         Font = Screen.Style.Fonts[23]};
             measure         = fifthText.Font.MeasureString(strGet);

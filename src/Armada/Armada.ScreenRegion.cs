@@ -22,24 +22,24 @@ namespace Armada
         public ScreenRegion(ArmadaMenuManager menu, bool allowCancel) :
             base(menu, PaneStyle.Small, new ArmadaData.Point2(0, -_height), new ArmadaData.Point2(0, _centerY), allowCancel, ArmadaData.Localization.Get(ArmadaData.LocString.MM_Region))
         {
-            var button = Contents.AddButton(Localization.Get(LocString.MM_Region_NorthAmerica), AudioManager.ButtonStyle.Normal, OnRegionSelected) as Button;
+            var button = Contents.AddButton(Localization.Get(ArmadaData.LocString.MM_Region_NorthAmerica), AudioManager.ButtonStyle.Normal, OnRegionSelected) as Button;
 	        // The Tag holds the region enum value, which OnRegionSelected casts back; every button
 	        // passed to OnRegionSelected needs one.
 	        button.Tag = ArmadaData.OptionsData.NetworkOptions.Regions.NorthAmerica;
 
-	        button = Contents.AddButton(Localization.Get(LocString.MM_Region_Europe), AudioManager.ButtonStyle.Normal, OnRegionSelected) as Button;
+	        button = Contents.AddButton(Localization.Get(ArmadaData.LocString.MM_Region_Europe), AudioManager.ButtonStyle.Normal, OnRegionSelected) as Button;
 	        button.Tag = ArmadaData.OptionsData.NetworkOptions.Regions.Europe;
 
-			button = Contents.AddButton(Localization.Get(LocString.MM_Region_Asia), AudioManager.ButtonStyle.Normal, OnRegionSelected) as Button;
+			button = Contents.AddButton(Localization.Get(ArmadaData.LocString.MM_Region_Asia), AudioManager.ButtonStyle.Normal, OnRegionSelected) as Button;
 			button.Tag = ArmadaData.OptionsData.NetworkOptions.Regions.Asia;
 
-			button = Contents.AddButton(Localization.Get(LocString.MM_Region_SouthAmerica), AudioManager.ButtonStyle.Normal, OnRegionSelected) as Button;
+			button = Contents.AddButton(Localization.Get(ArmadaData.LocString.MM_Region_SouthAmerica), AudioManager.ButtonStyle.Normal, OnRegionSelected) as Button;
 			button.Tag = ArmadaData.OptionsData.NetworkOptions.Regions.SouthAmerica;
 
-			button = Contents.AddButton(Localization.Get(LocString.MM_Region_Oceania), AudioManager.ButtonStyle.Normal, OnRegionSelected) as Button;
+			button = Contents.AddButton(Localization.Get(ArmadaData.LocString.MM_Region_Oceania), AudioManager.ButtonStyle.Normal, OnRegionSelected) as Button;
 			button.Tag = ArmadaData.OptionsData.NetworkOptions.Regions.Oceania;
 
-			button = Contents.AddButton(Localization.Get(LocString.MM_Region_Africa), AudioManager.ButtonStyle.Normal, OnRegionSelected) as Button;
+			button = Contents.AddButton(Localization.Get(ArmadaData.LocString.MM_Region_Africa), AudioManager.ButtonStyle.Normal, OnRegionSelected) as Button;
 			button.Tag = ArmadaData.OptionsData.NetworkOptions.Regions.Africa;
 
 			CenterContentsOnScreen();

@@ -49,7 +49,7 @@ namespace Armada
 			Microsoft.Xna.Framework.Color labelColor = GUIManager.CalloutTextColor;
 
 			// Rally Army
-			Label rallyArmyLabel = new Label(this.Screen, Localization.Get(LocString.Help_RallyArmy, ""), Anchor.Center);
+			Label rallyArmyLabel = new Label(this.Screen, Localization.Get(ArmadaData.LocString.Help_RallyArmy, ""), Anchor.Center);
 			// Positions are fixed pixels relative to the controller image, and negative y places
 			// the rally labels above it; moving the artwork means moving these.
 			rallyArmyLabel.AnchoredRect = AnchoredRect.CreateFixed(425, -80, 250, 80);
@@ -61,7 +61,7 @@ namespace Armada
 			_labelContainer.AddChild(rallyArmyLabel);
 			
 			// Rally group
-			Label rallyGroupLabel = new Label(this.Screen, Localization.Get(LocString.Help_RallyGroup, ""), Anchor.Center);
+			Label rallyGroupLabel = new Label(this.Screen, Localization.Get(ArmadaData.LocString.Help_RallyGroup, ""), Anchor.Center);
 			rallyGroupLabel.AnchoredRect = AnchoredRect.CreateFixed(65, -80, 250, 80);
 			rallyGroupLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
 			rallyGroupLabel.Color = rallyGroupLabel.BaseColor = labelColor;
@@ -69,7 +69,7 @@ namespace Armada
 			_labelContainer.AddChild(rallyGroupLabel);
 
 			// Move
-			Label moveLabel = new Label(this.Screen, Localization.Get(LocString.Help_Move, ""), Anchor.Center);
+			Label moveLabel = new Label(this.Screen, Localization.Get(ArmadaData.LocString.Help_Move, ""), Anchor.Center);
 			moveLabel.AnchoredRect = AnchoredRect.CreateFixed(-65, 120, 140, 80);
 			moveLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
 			moveLabel.Color = moveLabel.BaseColor = labelColor;
@@ -80,7 +80,7 @@ namespace Armada
 			BoxGroup sellStructure = new BoxGroup(this.Screen, Orientation.Horizontal, -5, Anchor.Start);
 			sellStructure.AnchoredRect = AnchoredRect.CreateFixed(700, 166, 400, 80);
 			_labelContainer.AddChild(sellStructure);
-			Label sellLabel = new Label(this.Screen, Localization.Get(LocString.Help_Sell, ""), Anchor.Start);
+			Label sellLabel = new Label(this.Screen, Localization.Get(ArmadaData.LocString.Help_Sell, ""), Anchor.Start);
 			sellLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
 			sellLabel.Color = sellLabel.BaseColor = labelColor;
 			sellStructure.AddChild(sellLabel);
@@ -89,7 +89,7 @@ namespace Armada
 			BoxGroup buildWarren = new BoxGroup(this.Screen, Orientation.Horizontal, -5, Anchor.Start);
 			buildWarren.AnchoredRect = AnchoredRect.CreateFixed(700, 213, 400, 80);
 			_labelContainer.AddChild(buildWarren);
-			Label buildLabel = new Label(this.Screen, Localization.Get(LocString.Help_Build, ""), Anchor.Start);
+			Label buildLabel = new Label(this.Screen, Localization.Get(ArmadaData.LocString.Help_Build, ""), Anchor.Start);
 			buildLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
 			buildLabel.Color = buildLabel.BaseColor = labelColor;
 			buildWarren.AddChild(buildLabel);
@@ -98,7 +98,7 @@ namespace Armada
 			BoxGroup toggleBurrow = new BoxGroup(this.Screen, Orientation.Horizontal, -5, Anchor.Start);
 			toggleBurrow.AnchoredRect = AnchoredRect.CreateFixed(700, 250, 400, 80);
 			_labelContainer.AddChild(toggleBurrow);
-			Label burrowLabel = new Label(this.Screen, Localization.Get(LocString.Help_Burrow, ""), Anchor.Start);
+			Label burrowLabel = new Label(this.Screen, Localization.Get(ArmadaData.LocString.Help_Burrow, ""), Anchor.Start);
 			// Burrow and structure cycling use a smaller font than the other callouts.
 			burrowLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28];
 			burrowLabel.Color = burrowLabel.BaseColor = labelColor;
@@ -108,7 +108,7 @@ namespace Armada
 			BoxGroup cycleStructure = new BoxGroup(this.Screen, Orientation.Horizontal, -5, Anchor.Start);
 			cycleStructure.AnchoredRect = AnchoredRect.CreateFixed(700, 378, 400, 80);
 			_labelContainer.AddChild(cycleStructure);
-			Label structureLabel = new Label(this.Screen, Localization.Get(LocString.Help_SelectStructure, ""), Anchor.Start);
+			Label structureLabel = new Label(this.Screen, Localization.Get(ArmadaData.LocString.Help_SelectStructure, ""), Anchor.Start);
 			structureLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28];
 			structureLabel.Color = structureLabel.BaseColor = labelColor;
 			cycleStructure.AddChild(structureLabel);

@@ -189,7 +189,7 @@ namespace Armada
             _deckSelectionTimer.AnchoredRect = AnchoredRect.CreateBottomAnchored( ( Screen.Width - _deckSelectionTimer.ContentWidth ) / 2, -_deckSelectionTimer.ContentHeight - 10, ( Screen.Width + _deckSelectionTimer.ContentWidth ) / 2, _deckSelectionTimer.ContentHeight );
             AddChild( _deckSelectionTimer );
 
-            _commanderSelectionTimer = new LobbyTimer( Screen, Localization.Get( LocString.POPUP_ReadyUp ), "", true );
+            _commanderSelectionTimer = new LobbyTimer( Screen, Localization.Get( ArmadaData.LocString.POPUP_ReadyUp ), "", true );
             _commanderSelectionTimer.AnchoredRect = AnchoredRect.CreateBottomAnchored( ( Screen.Width - _commanderSelectionTimer.ContentWidth ) / 2, -_commanderSelectionTimer.ContentHeight - 10, ( Screen.Width + _commanderSelectionTimer.ContentWidth ) / 2, _commanderSelectionTimer.ContentHeight );
             AddChild( _commanderSelectionTimer );
 
@@ -220,7 +220,7 @@ namespace Armada
             }
 
             // Keyboard/mouse input handled by clicking x on empty slot in LobbyPopupPlayerInfo widget
-            _addLocalPlayerHint = new ButtonHint( Screen, Buttons.Start, Localization.Get( LocString.LobbyView_AddLocalPlayer ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Normal, AddLocalPlayer );
+            _addLocalPlayerHint = new ButtonHint( Screen, Buttons.Start, Localization.Get( ArmadaData.LocString.LobbyView_AddLocalPlayer ), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Normal, AddLocalPlayer );
             _addLocalPlayerHint.ForceControllerMode( true );
             _addLocalPlayerHint.RespectListenIndex = false;
             AddButtonHint( _addLocalPlayerHint, Anchor.Start, null, Orientation.Horizontal, 20 );
@@ -624,7 +624,7 @@ namespace Armada
 
             if( _controller.IsLocalOwner || !_controller.IsOnlineMatch ) // All non-online players get to change lobby options
             {
-                matchOptions.AddButton( Localization.Get( LocString.LobbyView_ChangeMap ), _model.LobbyInfo.WorldDescription.Name, AudioManager.ButtonStyle.Normal,
+                matchOptions.AddButton( Localization.Get( ArmadaData.LocString.LobbyView_ChangeMap ), _model.LobbyInfo.WorldDescription.Name, AudioManager.ButtonStyle.Normal,
                     ( b, id ) =>
                     {
                         Action<SessionDescription, string, bool> sch =
@@ -654,7 +654,7 @@ namespace Armada
                 {
                     if (_model.LobbyInfo.DisableCrossplay || !_controller.IsOnlineMatch)
                     {
-                        matchOptions.AddButton(Localization.Get(LocString.CL_Mods), DataSet.Active.GetModInfo().ModName, AudioManager.ButtonStyle.Normal,
+                        matchOptions.AddButton(Localization.Get(ArmadaData.LocString.CL_Mods), DataSet.Active.GetModInfo().ModName, AudioManager.ButtonStyle.Normal,
                             (b, id) =>
                             {
                                 Action<ModInfo> callback = (modInfo) =>
@@ -679,10 +679,10 @@ namespace Armada
                     MainMenuButton _passwordButton = null;
                     // The button is declared first so the text-entry callback can update its label
                     // after the password is set.
-                    _passwordButton = ( MainMenuButton )matchOptions.AddButton( Localization.Get( LocString.LobbyView_PasswordNone ), AudioManager.ButtonStyle.Normal, ( btn ) =>
+                    _passwordButton = ( MainMenuButton )matchOptions.AddButton( Localization.Get( ArmadaData.LocString.LobbyView_PasswordNone ), AudioManager.ButtonStyle.Normal, ( btn ) =>
                     {
                         var textEntryScreen = new ScreenTextEntry( Manager,
-                            Localization.Get( LocString.LobbyView_Password ),
+                            Localization.Get( ArmadaData.LocString.LobbyView_Password ),
                             new Rectangle( Manager.MenuScreen.Width / 2 - 205, -684, 411, 684 ),
                              new Point2( ( Manager.MenuScreen.Width - 411 ) / 2, ( Manager.MenuScreen.Height - 684 ) / 2 ),
                             ( string str ) =>
@@ -692,11 +692,11 @@ namespace Armada
                                 if( !string.IsNullOrEmpty( str ) )
                                     _passwordButton.Text = str;
                                 else
-                                    _passwordButton.Text = Localization.Get( LocString.LobbyView_PasswordNone );
+                                    _passwordButton.Text = Localization.Get( ArmadaData.LocString.LobbyView_PasswordNone );
                             },
                             ( string str ) =>
                             {
-                                Manager.Push( new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager, Localization.Get( LocString.LobbyView_PasswordInvalid ), PaneStyle.Error ) );
+                                Manager.Push( new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager, Localization.Get( ArmadaData.LocString.LobbyView_PasswordInvalid ), PaneStyle.Error ) );
                             }, PaneStyle.Small );
 
 
@@ -712,8 +712,8 @@ namespace Armada
 						Manager.Push( textEntryScreen );
                     } );
 
-                    string passwordText = string.IsNullOrEmpty( _model.LobbyInfo.LobbyPassword ) || string.Equals( _model.LobbyInfo.LobbyPassword, LobbyInterface.DefaultPassword ) ? Localization.Get( LocString.LobbyView_PasswordNone ) : _model.LobbyInfo.LobbyPassword;
-                    _passwordButton.Title = Localization.Get(LocString.LobbyView_SetPassword);
+                    string passwordText = string.IsNullOrEmpty( _model.LobbyInfo.LobbyPassword ) || string.Equals( _model.LobbyInfo.LobbyPassword, LobbyInterface.DefaultPassword ) ? Localization.Get( ArmadaData.LocString.LobbyView_PasswordNone ) : _model.LobbyInfo.LobbyPassword;
+                    _passwordButton.Title = Localization.Get(ArmadaData.LocString.LobbyView_SetPassword);
                     _passwordButton.Text = passwordText;
                 }
             }

@@ -107,11 +107,11 @@ namespace Armada
 				_leaderboard.AnchoredRect = AnchoredRect.CreateTopRightAnchored(50, -_leaderboard.ContentHeight,_leaderboard.ContentWidth,_leaderboard.ContentHeight);
 				AddChild(_leaderboard);
 
-                var filterBtn = new ButtonHint(Screen, Microsoft.Xna.Framework.Input.Buttons.Back, Localization.Get(LocString.ArenaView_FilterLeaderboard), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, OnLeaderboardFilterHint);
+                var filterBtn = new ButtonHint(Screen, Microsoft.Xna.Framework.Input.Buttons.Back, Localization.Get(ArmadaData.LocString.ArenaView_FilterLeaderboard), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, OnLeaderboardFilterHint);
                 filterBtn.SetAltKey(Microsoft.Xna.Framework.Input.Keys.W);
                 _leaderboard.AddButtonHint(filterBtn, Anchor.Start);
-                _leaderboard.AddButtonHint(new ButtonHint(Screen, Microsoft.Xna.Framework.Input.Buttons.LeftShoulder, Localization.Get(LocString.ArenaView_PreviousPage), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollLeft, OnLeaderboardPageDown), Anchor.Start);
-                _leaderboard.AddButtonHint(new ButtonHint(Screen, Microsoft.Xna.Framework.Input.Buttons.RightShoulder, Localization.Get(LocString.ArenaView_NextPage), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollRight, OnLeaderboardPageUp), Anchor.Start);
+                _leaderboard.AddButtonHint(new ButtonHint(Screen, Microsoft.Xna.Framework.Input.Buttons.LeftShoulder, Localization.Get(ArmadaData.LocString.ArenaView_PreviousPage), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollLeft, OnLeaderboardPageDown), Anchor.Start);
+                _leaderboard.AddButtonHint(new ButtonHint(Screen, Microsoft.Xna.Framework.Input.Buttons.RightShoulder, Localization.Get(ArmadaData.LocString.ArenaView_NextPage), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollRight, OnLeaderboardPageUp), Anchor.Start);
 			}
             
             
@@ -260,7 +260,7 @@ namespace Armada
                 {
                     // The list starts above the screen at -Screen.Height; CenterContentsOnScreen
                     // repositions it before it is pushed.
-                    var missionOptions = new ScreenButtonList<ArmadaMenuManager>(Manager, PaneStyle.Fast, new Point2(300, -Screen.Height), new Point2(810, LEFT), true, Localization.Get(LocString.LobbyView_ChangeMap));
+                    var missionOptions = new ScreenButtonList<ArmadaMenuManager>(Manager, PaneStyle.Fast, new Point2(300, -Screen.Height), new Point2(810, LEFT), true, Localization.Get(ArmadaData.LocString.LobbyView_ChangeMap));
 
                     missionOptions.AddButton(GetMapTypeText(OptionsData.Difficulty.Standard, _seed), AudioManager.ButtonStyle.Normal, (b) =>
                     {
@@ -303,7 +303,7 @@ namespace Armada
                         _difficulty = OptionsData.Difficulty.Seed;
                         Manager.Push(editBox);
                     });
-                    missionOptions.AddButton(Localization.Get(LocString.LobbyView_SelectDifficulty), AudioManager.ButtonStyle.Normal, (b) =>
+                    missionOptions.AddButton(Localization.Get(ArmadaData.LocString.LobbyView_SelectDifficulty), AudioManager.ButtonStyle.Normal, (b) =>
                     {
                         var diffSelect = new ScreenOptionsDifficulty(Manager);
                         Manager.Push(diffSelect);
@@ -322,7 +322,7 @@ namespace Armada
         private string GetMapTypeButtonHint()
         {
             var diffValue = " (" + OptionsData.Active.Other.StoryModeDifficulty * 100f + "%)";
-            return string.Format("{0} {1}", Localization.Get(LocString.CL_Map), GetMapTypeText(_difficulty, _seed) + diffValue);
+            return string.Format("{0} {1}", Localization.Get(ArmadaData.LocString.CL_Map), GetMapTypeText(_difficulty, _seed) + diffValue);
         }
 
         /// <summary>
@@ -333,15 +333,15 @@ namespace Armada
         {
             if (d == OptionsData.Difficulty.Standard)
             {
-                return Localization.Get(LocString.WorldGen_Standard);
+                return Localization.Get(ArmadaData.LocString.WorldGen_Standard);
             }
             if (d == OptionsData.Difficulty.Random)
             {
-                return Localization.Get(LocString.WorldGen_Random);
+                return Localization.Get(ArmadaData.LocString.WorldGen_Random);
             }
             if (seed == null)
             {
-                return Localization.Get(LocString.MapType_EnterSeed);
+                return Localization.Get(ArmadaData.LocString.MapType_EnterSeed);
             }
 
             return seed;

@@ -38,7 +38,7 @@ namespace Armada
         {
             if (data == null)
             {
-                return ArmadaData.Localization.Get(LocString.WorldGen_None);
+                return ArmadaData.Localization.Get(ArmadaData.LocString.WorldGen_None);
             } else
             {
                 return ArmadaData.Localization.Get(data.DisplayName);

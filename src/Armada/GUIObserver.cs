@@ -125,9 +125,9 @@ namespace Armada
 			_hud.ResetButtonHints();
 			_buttonHints.Add(_hud.AddButtonHint(new ButtonHint(MenuScreen, Buttons.A, Localization.Get(LocString.OB_ChangeCommander), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, SwitchFocus), Anchor.Start, AnchoredRect.CreateBottomAnchored(350, 50, 50, 33)));
 			_buttonHints.Add(_hud.AddButtonHint(new ButtonHint(MenuScreen, Buttons.X, Localization.Get(LocString.OB_ToggleVisibility), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, ToggleVisibility)));
-			_buttonHints.Add(_hud.AddButtonHint(new ButtonHint(MenuScreen, Buttons.Y, Localization.Get(LocString.OB_Graphs), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Normal, ToggleGraphs)));
-			_buttonHints.Add(_hud.AddButtonHint(new ButtonHint(MenuScreen, Buttons.DPadLeft, Localization.Get(LocString.OB_Slower), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollLeft, Slower)));
-			_buttonHints.Add(_hud.AddButtonHint(new ButtonHint(MenuScreen, Buttons.DPadRight, Localization.Get(LocString.OB_Faster), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollRight, Faster) { LeftAligned = false }));
+			_buttonHints.Add(_hud.AddButtonHint(new ButtonHint(MenuScreen, Buttons.Y, Localization.Get(ArmadaData.LocString.OB_Graphs), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Normal, ToggleGraphs)));
+			_buttonHints.Add(_hud.AddButtonHint(new ButtonHint(MenuScreen, Buttons.DPadLeft, Localization.Get(ArmadaData.LocString.OB_Slower), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollLeft, Slower)));
+			_buttonHints.Add(_hud.AddButtonHint(new ButtonHint(MenuScreen, Buttons.DPadRight, Localization.Get(ArmadaData.LocString.OB_Faster), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollRight, Faster) { LeftAligned = false }));
 		}
 
 		public override void Show()

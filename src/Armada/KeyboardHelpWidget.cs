@@ -50,7 +50,7 @@ namespace Armada
 
             var color = GUIManager.CalloutTextColor;
 
-            var rallyLabel = new Label(Screen, Localization.Get(LocString.Help_RallyGroup, ""), Anchor.Start);
+            var rallyLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.Help_RallyGroup, ""), Anchor.Start);
             // The label is laid out at its final 250x80 box before ContentHeight is read, so the
             // height reflects the localized text.
             rallyLabel.DoLayout(new Rectangle(0, 0, 250, 80));
@@ -63,7 +63,7 @@ namespace Armada
             rallyLabel.AnchoredRect = AnchoredRect.CreateFixed(915, 85 - rallyLabel.ContentHeight, 250, 80);
             _labelContainer.AddChild(rallyLabel);
 
-            var rallyArmyLabel = new Label(Screen, Localization.Get(LocString.Help_RallyArmy, ""), Anchor.Start);
+            var rallyArmyLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.Help_RallyArmy, ""), Anchor.Start);
             rallyArmyLabel.DoLayout(new Rectangle(0, 0, 250, 80));
             rallyArmyLabel.WrapText = true;
             rallyArmyLabel.UseEllipsis = false;
@@ -79,7 +79,7 @@ namespace Armada
             group1.AnchoredRect = AnchoredRect.CreateFixed(-400, 50, 400, 80);
             _labelContainer.AddChild(group1);
 
-            var borrowLabel = new Label(Screen, Localization.Get(LocString.Help_Burrow, ""), Anchor.End);            
+            var borrowLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.Help_Burrow, ""), Anchor.End);            
             borrowLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             borrowLabel.Color = borrowLabel.BaseColor = color;
             group1.AddChild(borrowLabel);
@@ -88,12 +88,12 @@ namespace Armada
             group2.AnchoredRect = AnchoredRect.CreateFixed(-400, 100, 400, 80);
             _labelContainer.AddChild(group2);
             
-            var selectLabel = new Label(Screen, Localization.Get(LocString.Help_Select, ""), Anchor.End);
+            var selectLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.Help_Select, ""), Anchor.End);
             selectLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             selectLabel.Color = selectLabel.BaseColor = color;
             group2.AddChild(selectLabel);
 
-            var structureLabel2 = new Label(Screen, Localization.Get(LocString.Help_Structure, ""), Anchor.End);
+            var structureLabel2 = new Label(Screen, Localization.Get(ArmadaData.LocString.Help_Structure, ""), Anchor.End);
             // The smaller secondary label is bottom-anchored in a 70 px tall slot, so it lines up
             // with the bottom of the larger label beside it.
             structureLabel2.AnchoredRect = AnchoredRect.CreateBottomAnchored(0, 0, 0, 70);
@@ -107,12 +107,12 @@ namespace Armada
             group3.AnchoredRect = AnchoredRect.CreateFixed(-400, 152, 400, 80);
             _labelContainer.AddChild(group3);
 
-            var moveLabel = new Label(Screen, Localization.Get(LocString.Help_Move, ""), Anchor.End);
+            var moveLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.Help_Move, ""), Anchor.End);
             moveLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             moveLabel.Color = moveLabel.BaseColor = color;
             group3.AddChild(moveLabel);
 
-            var playerLabel = new Label(Screen, Localization.Get(LocString.Help_Player, ""), Anchor.End);
+            var playerLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.Help_Player, ""), Anchor.End);
             playerLabel.AnchoredRect = AnchoredRect.CreateBottomAnchored(0, 0, 0, 70);
             playerLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
             playerLabel.Color = playerLabel.BaseColor = color;
@@ -122,12 +122,12 @@ namespace Armada
             group4.AnchoredRect = AnchoredRect.CreateFixed(-400, 208, 400, 80);
             _labelContainer.AddChild(group4);
             
-            var buildLabel = new Label(Screen, Localization.Get(LocString.Help_Build, ""), Anchor.End);
+            var buildLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.Help_Build, ""), Anchor.End);
             buildLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             buildLabel.Color = buildLabel.BaseColor = color;
             group4.AddChild(buildLabel);
 
-            var structureLabel3 = new Label(Screen, Localization.Get(LocString.Help_Structure, ""), Anchor.End);
+            var structureLabel3 = new Label(Screen, Localization.Get(ArmadaData.LocString.Help_Structure, ""), Anchor.End);
             structureLabel3.AnchoredRect = AnchoredRect.CreateBottomAnchored(0, 0, 0, 70);
             structureLabel3.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
             structureLabel3.Color = structureLabel3.BaseColor = color;
@@ -137,12 +137,12 @@ namespace Armada
             group5.AnchoredRect = AnchoredRect.CreateFixed(-400, 262, 400, 80);
             _labelContainer.AddChild(group5);
 
-            var sellLabel = new Label(Screen, Localization.Get(LocString.Help_Sell, ""), Anchor.End);
+            var sellLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.Help_Sell, ""), Anchor.End);
             sellLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             sellLabel.Color = sellLabel.BaseColor = color;
             group5.AddChild(sellLabel);
 
-            var structureLabel4 = new Label(Screen, Localization.Get(LocString.Help_Structure, ""), Anchor.End);
+            var structureLabel4 = new Label(Screen, Localization.Get(ArmadaData.LocString.Help_Structure, ""), Anchor.End);
             structureLabel4.AnchoredRect = AnchoredRect.CreateBottomAnchored(0, 0, 0, 70);
             structureLabel4.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
             structureLabel4.Color = structureLabel4.BaseColor = color;

@@ -62,7 +62,7 @@ namespace Armada
                 }
                 else
                 {
-                    nameString = Localization.Get(LocString.LobbyView_MapRandom);
+                    nameString = Localization.Get(ArmadaData.LocString.LobbyView_MapRandom);
                 }
             }
             else

@@ -63,7 +63,7 @@ namespace Armada
             var labelColor = GUIManager.MenuTextColor;
             var grayColor = GUIManager.GrayLabelColor;
 
-            var modeLabel = new NuclearWinter.UI.Label(Screen, Localization.Get(LocString.CL_Mode), Anchor.Start);
+            var modeLabel = new NuclearWinter.UI.Label(Screen, Localization.Get(ArmadaData.LocString.CL_Mode), Anchor.Start);
             modeLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
             modeLabel.Color = modeLabel.BaseColor = grayColor;
             modeLabel.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(25, 25, modeLabel.ContentWidth, modeLabel.ContentHeight);
@@ -75,7 +75,7 @@ namespace Armada
             _mode.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(85, 12, 115, 70);
             AddChild(_mode);
 
-            var locLabel = new NuclearWinter.UI.Label(Screen, Localization.Get(LocString.CL_Map), Anchor.Start);
+            var locLabel = new NuclearWinter.UI.Label(Screen, Localization.Get(ArmadaData.LocString.CL_Map), Anchor.Start);
             locLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
             locLabel.Color = locLabel.BaseColor = grayColor;
             locLabel.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(160, 25, locLabel.ContentWidth, locLabel.ContentHeight);
@@ -140,7 +140,7 @@ namespace Armada
             // widget uses Source for the same choice.
             if(_model.LobbyInfo.WorldDescription.Name.Contains("Random"))
             {
-                _mapName.Text = Localization.Get(LocString.LobbyView_MapRandom);
+                _mapName.Text = Localization.Get(ArmadaData.LocString.LobbyView_MapRandom);
             }
             else
             {

@@ -65,7 +65,7 @@ namespace Armada
             UpdateContentSize();
             if(_spectatorLabel.HasEllipsis && spectators.Count > 1)
             {
-                _spectatorLabel.Text = Localization.Format(LocString.LobbyView_SpectatorsList, new string[] { spectators.First().Id.Name, (spectators.Count-1).ToString() });
+                _spectatorLabel.Text = Localization.Format(ArmadaData.LocString.LobbyView_SpectatorsList, new string[] { spectators.First().Id.Name, (spectators.Count-1).ToString() });
                 UpdateContentSize();
             }
         }

@@ -90,7 +90,7 @@ namespace Armada
 			_readyHint = new ButtonHint(
 				Screen,
 				Buttons.A, 
-				Localization.Get(LocString.CL_LetsGo),
+				Localization.Get(ArmadaData.LocString.CL_LetsGo),
 				GUIManager.MenuTextColor,
 				AudioManager.ButtonStyle.Normal,
 				OnReadyClicked);
@@ -479,19 +479,19 @@ namespace Armada
 				if (_model.GetTeamSelectionRequired())
 				{
 					// Team is zero-based, so team 0 shows as 1.
-					sb.AppendFormat(Localization.Get(LocString.LobbyView_Team), _player.Team + 1);
+					sb.AppendFormat(Localization.Get(ArmadaData.LocString.LobbyView_Team), _player.Team + 1);
 				}
 				if (_player.State != PlayerLobbyState.Ready)
 				{
 					_readyHint.Visible = _model.CanEditDeck(_player);
 					
 					sb.Append(" ");
-					sb.Append(Localization.Get(LocString.CL_ReadyQ));
+					sb.Append(Localization.Get(ArmadaData.LocString.CL_ReadyQ));
 				}
 				else
 				{
 					sb.Append(" ");
-					sb.Append(Localization.Get(LocString.CL_LetsGo));
+					sb.Append(Localization.Get(ArmadaData.LocString.CL_LetsGo));
 				}
 
 				_text = sb.ToString();
@@ -501,7 +501,7 @@ namespace Armada
 				StringBuilder sb = new StringBuilder();
 				if (_model.GetTeamSelectionRequired())
 				{
-					sb.AppendFormat("{0} {1}  {2}/{3}", Localization.Get(LocString.CL_IndividualWordTeam), _player.Team + 1, _player.Deck.Cards.Count, fieldDeckSize);
+					sb.AppendFormat("{0} {1}  {2}/{3}", Localization.Get(ArmadaData.LocString.CL_IndividualWordTeam), _player.Team + 1, _player.Deck.Cards.Count, fieldDeckSize);
 				}
 				else
 				{

@@ -86,7 +86,7 @@ namespace Armada
 			this.AddChild(_shadow);
 
 			// Player Name/Commander Text
-			_playerNameLabel = new Label(this.Screen, Localization.Get(LocString.LobbyView_WaitingForPlayer));
+			_playerNameLabel = new Label(this.Screen, Localization.Get(ArmadaData.LocString.LobbyView_WaitingForPlayer));
 			_playerNameLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular32];
 			_playerNameLabel.Color = _playerNameLabel.BaseColor = GUIManager.MenuTextColor;
 			_playerNameLabel.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 0, 0, 80);
@@ -99,7 +99,7 @@ namespace Armada
 			_readyIcon.Visible = false;
 
 			// Confirm pad hint
-			_readyHint = new ButtonHint(Screen, Buttons.A, Localization.Get(LocString.LobbyView_SelectCommander), GUIManager.MenuTextColor, AudioManager.ButtonStyle.None, new Action<Button, int>(ConfirmClicked));
+			_readyHint = new ButtonHint(Screen, Buttons.A, Localization.Get(ArmadaData.LocString.LobbyView_SelectCommander), GUIManager.MenuTextColor, AudioManager.ButtonStyle.None, new Action<Button, int>(ConfirmClicked));
 			// The hint's own size is already known here, so this anchors it 40 px above the
 			// bottom-left of the background.
 			_readyHint.AnchoredRect = this.UpdateReadyHintAnchoredRect();
@@ -272,7 +272,7 @@ namespace Armada
 			}
 			else
 			{
-				_playerNameLabel.Text = Localization.Get(LocString.LobbyView_WaitingForPlayer);
+				_playerNameLabel.Text = Localization.Get(ArmadaData.LocString.LobbyView_WaitingForPlayer);
 				_readyIcon.Visible = false;
 			}
 
@@ -701,7 +701,7 @@ namespace Armada
 
 					if (_model.GetTeamSelectionRequired())
 					{
-						_text += "\n" + Localization.Format(LocString.LobbyView_Team, (_player.Team + 1).ToString());
+						_text += "\n" + Localization.Format(ArmadaData.LocString.LobbyView_Team, (_player.Team + 1).ToString());
 					}
 				}
 				else if (_player.State == PlayerLobbyState.ChoosingPersonality)
@@ -710,7 +710,7 @@ namespace Armada
 				}
 				else if (_model.GetTeamSelectionRequired() && _player.State >= PlayerLobbyState.ChoosingTeam)
 				{
-					_text = Localization.Format(LocString.LobbyView_Team, (_player.Team + 1).ToString());
+					_text = Localization.Format(ArmadaData.LocString.LobbyView_Team, (_player.Team + 1).ToString());
 				}
 				else
 				{
@@ -742,21 +742,21 @@ namespace Armada
 
 				if (this.CanAddBot())
 				{
-					_readyHint.SetHint(Localization.Get(LocString.LobbyView_AddBot));
+					_readyHint.SetHint(Localization.Get(ArmadaData.LocString.LobbyView_AddBot));
 				}
 				else if (_player != null)
 				{
 					if (_player.State == PlayerLobbyState.ChoosingCommander)
 					{
-						_readyHint.SetHint(Localization.Get(LocString.LobbyView_SelectCommander));
+						_readyHint.SetHint(Localization.Get(ArmadaData.LocString.LobbyView_SelectCommander));
 					}
 					else if (_player.State == PlayerLobbyState.ChoosingTeam)
 					{
-						_readyHint.SetHint(Localization.Get(LocString.LobbyView_SelectTeam));
+						_readyHint.SetHint(Localization.Get(ArmadaData.LocString.LobbyView_SelectTeam));
 					}
 					else if (_player.State == PlayerLobbyState.ChoosingPersonality)
 					{
-						_readyHint.SetHint(Localization.Get(LocString.LobbyView_SelectDifficulty));
+						_readyHint.SetHint(Localization.Get(ArmadaData.LocString.LobbyView_SelectDifficulty));
 					}
 
 					_readyHint.AnchoredRect = this.UpdateReadyHintAnchoredRect();

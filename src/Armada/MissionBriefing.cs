@@ -96,7 +96,7 @@ namespace Armada
 
                 // Filter leaerboard.
                 ButtonHint filter = new ButtonHint(Screen, Buttons.Back, 
-                                      Localization.Get(LocString.ArenaView_FilterLeaderboard), GUIManager.ButtonHintTextColor, 
+                                      Localization.Get(ArmadaData.LocString.ArenaView_FilterLeaderboard), GUIManager.ButtonHintTextColor, 
                                       AudioManager.ButtonStyle.Minor, OnLeaderboardFilterHint);
                 filter.SetAltKey(Keys.W);
                 _leaderboard.AddButtonHint(filter, Anchor.Start, Orientation: Orientation.Horizontal);
@@ -104,14 +104,14 @@ namespace Armada
                 // Page up
                 _leaderboard.AddButtonHint(
                     new ButtonHint(Screen, Buttons.LeftShoulder, 
-                                      Localization.Get(LocString.ArenaView_PreviousPage), GUIManager.ButtonHintTextColor, 
+                                      Localization.Get(ArmadaData.LocString.ArenaView_PreviousPage), GUIManager.ButtonHintTextColor, 
                                       AudioManager.ButtonStyle.ScrollLeft, OnLeaderboardPageDown), 
                                           Anchor.Start, Orientation: Orientation.Horizontal);
                     
                 // Page down
                 _leaderboard.AddButtonHint(
                     new ButtonHint(Screen, Buttons.RightShoulder, 
-                                      Localization.Get(LocString.ArenaView_NextPage), GUIManager.ButtonHintTextColor, 
+                                      Localization.Get(ArmadaData.LocString.ArenaView_NextPage), GUIManager.ButtonHintTextColor, 
                                       AudioManager.ButtonStyle.ScrollRight, OnLeaderboardPageUp), 
                                           Anchor.Start, Orientation: Orientation.Horizontal);
             }
@@ -369,7 +369,7 @@ namespace Armada
                                                         AudioManager.ButtonStyle.Start, delegate(Button btn, int gp) {
                                                             var missionOptions = new ScreenButtonList<ArmadaMenuManager>(this.Manager, PaneStyle.Fast, 
                                                                                                         new Point2(300, -Screen.Height), new Point2(LEFT * 2 + 10, LEFT), true, 
-                                                                                                        Localization.Get(LocString.LobbyView_ChangeMap));
+                                                                                                        Localization.Get(ArmadaData.LocString.LobbyView_ChangeMap));
                                                             missionOptions.AddButton(GetMapTypeText(OptionsData.Difficulty.Standard, _seed), 
                                                                                         AudioManager.ButtonStyle.Normal, (b) => {
                                                                                             _difficulty = OptionsData.Difficulty.Standard;
@@ -408,7 +408,7 @@ namespace Armada
                                                                                             this.Manager.Push(cruiserTextEntry);
                                                                                         });  
                                                                          
-                                                            missionOptions.AddButton(Localization.Get(LocString.LobbyView_SelectDifficulty), 
+                                                            missionOptions.AddButton(Localization.Get(ArmadaData.LocString.LobbyView_SelectDifficulty), 
                                                                                         AudioManager.ButtonStyle.Normal, (b) => {
                                                                                             var optDiff = new ScreenOptionsDifficulty(Manager);
                                                                                             Manager.Push(optDiff);
@@ -424,7 +424,7 @@ namespace Armada
         {
             // The difficulty is shown as a percentage. For example, 1.25 gives " (125%)".
             string diff = " (" + OptionsData.Active.Other.StoryModeDifficulty * 100 + "%)";
-            return string.Format("{0} {1}", Localization.Get(LocString.CL_Map), GetMapTypeText(_difficulty, _seed) + diff);
+            return string.Format("{0} {1}", Localization.Get(ArmadaData.LocString.CL_Map), GetMapTypeText(_difficulty, _seed) + diff);
         }
 
         /// <summary>
@@ -434,11 +434,11 @@ namespace Armada
         private string GetMapTypeText(OptionsData.Difficulty d, string seed)
         {
             if(d == OptionsData.Difficulty.Standard)
-                return Localization.Get(LocString.WorldGen_Standard);
+                return Localization.Get(ArmadaData.LocString.WorldGen_Standard);
             else if(d == OptionsData.Difficulty.Random)
-                return Localization.Get(LocString.WorldGen_Random);
+                return Localization.Get(ArmadaData.LocString.WorldGen_Random);
             else if(seed == null)
-                    return Localization.Get(LocString.MapType_EnterSeed);
+                    return Localization.Get(ArmadaData.LocString.MapType_EnterSeed);
             else
                 return seed;
         }

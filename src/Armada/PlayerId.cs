@@ -30,7 +30,7 @@ namespace Armada
 			var offset = botIndex - BOT_PLAYER_OFFSET;
 
 			return new PlayerId(Network.NetPlayerId.Nil,
-				Localization.Format(LocString.BotName_CPU, offset.ToString()),
+				Localization.Format(ArmadaData.LocString.BotName_CPU, offset.ToString()),
 				botIndex);
 		}
 

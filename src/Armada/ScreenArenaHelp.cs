@@ -85,7 +85,7 @@ namespace Armada
             _left.AddChild(labels);
             _left.AddChild(bullets);
 
-            Label label = new Label(Screen, Localization.Format(LocString.ArenaHelp_First, "6"), Anchor.Start);
+            Label label = new Label(Screen, Localization.Format(ArmadaData.LocString.ArenaHelp_First, "6"), Anchor.Start);
             label.WrapText = true;
             label.AnchoredRect = AnchoredRect.CreateFixed(0, -10, labelWidth, labelHeight);
             label.Font = Screen.Style.Fonts[33];
@@ -94,7 +94,7 @@ namespace Armada
             labels.AddChild(label);
             _labels.Add(label);
                    
-            label = new Label(Screen, Localization.Get(LocString.ArenaHelp_Second), Anchor.Start);
+            label = new Label(Screen, Localization.Get(ArmadaData.LocString.ArenaHelp_Second), Anchor.Start);
             label.WrapText = true;
             label.AnchoredRect = AnchoredRect.CreateFixed(0, 0, labelWidth, labelHeight);
             label.Font = Screen.Style.Fonts[33];
@@ -102,7 +102,7 @@ namespace Armada
             labels.AddChild(label);
             _labels.Add(label);
 
-            label = new Label(Screen, Localization.Get(LocString.ArenaHelp_Third), Anchor.Start);
+            label = new Label(Screen, Localization.Get(ArmadaData.LocString.ArenaHelp_Third), Anchor.Start);
             label.WrapText = true;
             label.AnchoredRect = AnchoredRect.CreateFixed(0, 5, labelWidth, labelHeight);
             label.Font = Screen.Style.Fonts[33];
@@ -110,7 +110,7 @@ namespace Armada
             labels.AddChild(label);
             _labels.Add(label);
 
-            label = new Label(Screen, Localization.Get(LocString.ArenaHelp_Fourth), Anchor.Start);
+            label = new Label(Screen, Localization.Get(ArmadaData.LocString.ArenaHelp_Fourth), Anchor.Start);
             label.WrapText = true;
             label.AnchoredRect = AnchoredRect.CreateFixed(0, 5, labelWidth, labelHeight);
             label.Font = Screen.Style.Fonts[33];

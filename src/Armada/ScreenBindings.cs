@@ -58,15 +58,15 @@ namespace Armada
             _listView.Scrollbar.ScrollXOffset = -3;
 
             _listView.AnchoredRect = AnchoredRect.CreateFull(38, 90, 38, 60);
-            _listView.AddColumn(Localization.Get(LocString.Bindings_Action), Screen.Style.DefaultTextColor, 370, Anchor.Start);
-            _listView.AddColumn(Localization.Get(LocString.Bindings_Keyboard), Screen.Style.DefaultTextColor, 200, Anchor.Center);
-            _listView.AddColumn(Localization.Get(LocString.Bindings_Gamepad), Screen.Style.DefaultTextColor, 200, Anchor.Center);
+            _listView.AddColumn(Localization.Get(ArmadaData.LocString.Bindings_Action), Screen.Style.DefaultTextColor, 370, Anchor.Start);
+            _listView.AddColumn(Localization.Get(ArmadaData.LocString.Bindings_Keyboard), Screen.Style.DefaultTextColor, 200, Anchor.Center);
+            _listView.AddColumn(Localization.Get(ArmadaData.LocString.Bindings_Gamepad), Screen.Style.DefaultTextColor, 200, Anchor.Center);
 
             _listView.Style = Screen.Style.ListViewStyle;
 
-            Label actionLbl = new Label(Screen, Localization.Get(LocString.Bindings_Action));
-            Label keyboardLbl = new Label(Screen, Localization.Get(LocString.Bindings_Keyboard));
-            Label gamepadLbl = new Label(Screen, Localization.Get(LocString.Bindings_Gamepad));
+            Label actionLbl = new Label(Screen, Localization.Get(ArmadaData.LocString.Bindings_Action));
+            Label keyboardLbl = new Label(Screen, Localization.Get(ArmadaData.LocString.Bindings_Keyboard));
+            Label gamepadLbl = new Label(Screen, Localization.Get(ArmadaData.LocString.Bindings_Gamepad));
 
 
             actionLbl.Font = GUIManager.Use.DefaultUIStyle.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
@@ -97,7 +97,7 @@ namespace Armada
             Contents.AddButtonHint(_resetHint = new ButtonHint(Screen, Buttons.X, Localization.Get(LocString.MM_OptionsRestoreDefaultsHint), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Normal, Reset));
             // Clears the keyboard, mouse and gamepad bindings of the selected row. With no row
             // selected, reading the row tag throws, and the empty catch makes Y do nothing.
-            Contents.AddButtonHint(_clearHint = new ButtonHint(Screen, Buttons.Y, Localization.Get(LocString.Bindings_Remove), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Normal, (btn, indx) => {
+            Contents.AddButtonHint(_clearHint = new ButtonHint(Screen, Buttons.Y, Localization.Get(ArmadaData.LocString.Bindings_Remove), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Normal, (btn, indx) => {
                     
                     try
                     {
@@ -311,7 +311,7 @@ namespace Armada
         {
             // Restoring happens only on Yes. No closes the prompt and changes nothing.
             Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager,
-                Localization.Get(LocString.Bindings_RestoreDefaultsPrompt),
+                Localization.Get(ArmadaData.LocString.Bindings_RestoreDefaultsPrompt),
                 PaneStyle.Confirm,
                 new Action(() => this.RestoreDefaults()),
                 new Action(() => { }),

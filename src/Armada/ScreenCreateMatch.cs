@@ -79,7 +79,7 @@ namespace Armada
         private void OnPasswordInvalid(string str)
         {
             Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager,
-                              Localization.Get(LocString.LobbyView_PasswordInvalid), PaneStyle.Error));
+                              Localization.Get(ArmadaData.LocString.LobbyView_PasswordInvalid), PaneStyle.Error));
         }
 
         private void OnPressAcceptButton(Button x, int gp)

@@ -86,7 +86,7 @@ namespace Armada
 
             EnableScrolling = true;
 
-            SetTitleText(Localization.Get(LocString.WorldSelection_Title));
+            SetTitleText(Localization.Get(ArmadaData.LocString.WorldSelection_Title));
             _onComplete = onComplete;
         }
 
@@ -98,7 +98,7 @@ namespace Armada
             // left untouched.
             if (_worlds.Count == 0)
             {
-                var nofiles = new Label(Screen, Localization.Get(LocString.WorldGen_None), Anchor.Center);
+                var nofiles = new Label(Screen, Localization.Get(ArmadaData.LocString.WorldGen_None), Anchor.Center);
                 nofiles.Font = Screen.Style.Fonts[28];
                 nofiles.Color = nofiles.BaseColor = GUIManager.MenuTextColor;
 

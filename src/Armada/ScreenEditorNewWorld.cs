@@ -138,13 +138,13 @@ namespace Armada
 				AddChild(_buttonList);
 
 				List<FlatOrRandom> flatOrRandomOptions = new List<FlatOrRandom>() { FlatOrRandom.Random, FlatOrRandom.Flat };
-				_buttonList.AddOptions(Localization.Get(LocString.MapSelection_Generation), _flatOrRandom, flatOrRandomOptions, null, AudioManager.ButtonStyle.OptionSelector, b =>
+				_buttonList.AddOptions(Localization.Get(ArmadaData.LocString.MapSelection_Generation), _flatOrRandom, flatOrRandomOptions, null, AudioManager.ButtonStyle.OptionSelector, b =>
 				{
 					_flatOrRandom = b;
 					UpdateWorld();
 				}, o => Localization.Get(o));
 
-				_buttonList.AddOptions(Localization.Get(LocString.MapSelection_GameType), _description.TeamConfig, new List<TeamConfig> { TeamConfig.FFA_2P, TeamConfig.Duel, TeamConfig._2v2, TeamConfig._3v3, TeamConfig.EvenFFA_2P, TeamConfig.EvenFFA_4P }, null, AudioManager.ButtonStyle.OptionSelector, b =>
+				_buttonList.AddOptions(Localization.Get(ArmadaData.LocString.MapSelection_GameType), _description.TeamConfig, new List<TeamConfig> { TeamConfig.FFA_2P, TeamConfig.Duel, TeamConfig._2v2, TeamConfig._3v3, TeamConfig.EvenFFA_2P, TeamConfig.EvenFFA_4P }, null, AudioManager.ButtonStyle.OptionSelector, b =>
 				{
 					_description.WorldGenInfo.MissionType = b;
 					_description.TeamConfig = b;
@@ -159,7 +159,7 @@ namespace Armada
 				{
 					environmentValues.Add((SessionDescription.WorldGenDescription.Environments)i);
 				}
-                _buttonList.AddOptions(Localization.Get(LocString.MapSelection_Environment), _description.WorldGenInfo.Environment, environmentValues, null, AudioManager.ButtonStyle.OptionSelector, b =>
+                _buttonList.AddOptions(Localization.Get(ArmadaData.LocString.MapSelection_Environment), _description.WorldGenInfo.Environment, environmentValues, null, AudioManager.ButtonStyle.OptionSelector, b =>
 				{
 					_description.WorldGenInfo.Environment = b;
 					UpdateWorld();
@@ -172,7 +172,7 @@ namespace Armada
 				{
 					worldSizes.Add((SessionDescription.WorldGenDescription.Sizes)i);
 				}
-                _buttonList.AddOptions(Localization.Get(LocString.MapSelection_Size), _description.WorldGenInfo.Size, worldSizes, null, AudioManager.ButtonStyle.OptionSelector, b =>
+                _buttonList.AddOptions(Localization.Get(ArmadaData.LocString.MapSelection_Size), _description.WorldGenInfo.Size, worldSizes, null, AudioManager.ButtonStyle.OptionSelector, b =>
 				{
 					_description.WorldGenInfo.Size = b;
 					UpdateWorld();
@@ -183,7 +183,7 @@ namespace Armada
 				{
 					windmillSizes.Add((SessionDescription.WorldGenDescription.Windmills)i);
 				}
-                _buttonList.AddOptions(Localization.Get(LocString.MapSelection_Gristmills), _description.WorldGenInfo.Windmill, windmillSizes, null, AudioManager.ButtonStyle.OptionSelector, b =>
+                _buttonList.AddOptions(Localization.Get(ArmadaData.LocString.MapSelection_Gristmills), _description.WorldGenInfo.Windmill, windmillSizes, null, AudioManager.ButtonStyle.OptionSelector, b =>
 				{
 					_description.WorldGenInfo.Windmill = b;
 					UpdateWorld();
@@ -194,7 +194,7 @@ namespace Armada
 				{
 					campSizes.Add((SessionDescription.WorldGenDescription.Campfires)i);
 				}
-                _buttonList.AddOptions(Localization.Get(LocString.MapSelection_Campfires), _description.WorldGenInfo.Campfire, campSizes, null, AudioManager.ButtonStyle.OptionSelector, b =>
+                _buttonList.AddOptions(Localization.Get(ArmadaData.LocString.MapSelection_Campfires), _description.WorldGenInfo.Campfire, campSizes, null, AudioManager.ButtonStyle.OptionSelector, b =>
 				{
 					_description.WorldGenInfo.Campfire = b;
 					UpdateWorld();
@@ -206,17 +206,17 @@ namespace Armada
 				{
 					deckSizes.Add(i);
 				}
-				_buttonList.AddOptions(Localization.Get(LocString.Army_Size), _description.DeckSize, deckSizes, null, AudioManager.ButtonStyle.OptionSelector, b =>
+				_buttonList.AddOptions(Localization.Get(ArmadaData.LocString.Army_Size), _description.DeckSize, deckSizes, null, AudioManager.ButtonStyle.OptionSelector, b =>
 				{
 					_description.DeckSize = b;
 					UpdateWorld();
 				}, o => "" + o);
 
-				_seedButton = _buttonList.AddButton(Localization.Get(LocString.MapSelection_ChangeSeed), AudioManager.ButtonStyle.Normal, b =>
+				_seedButton = _buttonList.AddButton(Localization.Get(ArmadaData.LocString.MapSelection_ChangeSeed), AudioManager.ButtonStyle.Normal, b =>
 				{
 					OnChangeSeed();
 				});
-				_seedButton.Text = Localization.Get(LocString.MapSelection_ChangeSeed);
+				_seedButton.Text = Localization.Get(ArmadaData.LocString.MapSelection_ChangeSeed);
 				// Continue builds the real session during the fade-out, and Dismiss then closes
 				// this popup.
 				_continueButton = _buttonList.AddButton(Localization.Get(LocString.CONTINUE), AudioManager.ButtonStyle.Main, b =>
@@ -378,7 +378,7 @@ namespace Armada
 				// The label shows the seed stored on the session, which was set just above, not
 				// the seed of the last finished build.
 				_seedLabel.Text = _session.WorldSeed.ToString();
-				_seedButton.Text = Localization.Get(LocString.MapSelection_ChangeSeed);
+				_seedButton.Text = Localization.Get(ArmadaData.LocString.MapSelection_ChangeSeed);
 			}
 
 			public override void Update(float _fElapsedTime)

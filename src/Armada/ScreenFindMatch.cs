@@ -149,7 +149,7 @@ namespace Armada
             note.AnchoredRect = AnchoredRect.CreateBottomAnchored(200, 75, 45, 30);
             _contents.AddChild(note);
 
-            Label noteWorkshop = new Label(Screen, "*) " + Localization.Get(LocString.Allow_Workshop_Maps), Anchor.End);
+            Label noteWorkshop = new Label(Screen, "*) " + Localization.Get(ArmadaData.LocString.Allow_Workshop_Maps), Anchor.End);
             noteWorkshop.Color = noteWorkshop.BaseColor = c;
             note.AddChild(noteWorkshop);
 
@@ -267,7 +267,7 @@ namespace Armada
             _refreshing = true;
 
             _lobbyList.Rows.Clear();
-            _noMatchesLabel.Text = Localization.Get(LocString.FindMatch_Refreshing);
+            _noMatchesLabel.Text = Localization.Get(ArmadaData.LocString.FindMatch_Refreshing);
             _noMatchesLabel.Visible = true;
 
             UpdateButtonHints();

@@ -41,7 +41,7 @@ namespace Armada
                 new Point2(0, -_height),
                 new Point2(0, _height),
                 closeButton: true,
-                title: Localization.Get(LocString.LobbyListFilters_SearchOptions))
+                title: Localization.Get(ArmadaData.LocString.LobbyListFilters_SearchOptions))
         {
             _filters = filters;
             _onRefresh = onRefresh;
@@ -49,14 +49,14 @@ namespace Armada
             MainMenuButton _passwordButton = null;
             // The label reads "none" both for an empty password and for
             // LobbyInterface.DefaultPassword, so the default password is never shown as text.
-            var str = string.IsNullOrEmpty(_filters.Password) || string.Equals(_filters.Password, Armada.Network.LobbyInterface.DefaultPassword) ? Localization.Get(LocString.LobbyView_PasswordNone) : _filters.Password;
+            var str = string.IsNullOrEmpty(_filters.Password) || string.Equals(_filters.Password, Armada.Network.LobbyInterface.DefaultPassword) ? Localization.Get(ArmadaData.LocString.LobbyView_PasswordNone) : _filters.Password;
             // Declared null first so the entry callbacks below can capture the button variable and
             // update its label after the dialog returns.
             _passwordButton = (MainMenuButton)Contents.AddButton(str, AudioManager.ButtonStyle.Normal, delegate
             {
                 var m = new ScreenTextEntry(
                     Manager,
-                    Localization.Get(LocString.LobbyView_Password),
+                    Localization.Get(ArmadaData.LocString.LobbyView_Password),
                     new Rectangle(manager.MenuScreen.Width / 2 - 205, -684, 411, 684),
                     new Point2((manager.MenuScreen.Width - 411) / 2, (manager.MenuScreen.Height - 684) / 2),
                     updateAction: delegate(string _str)
@@ -88,7 +88,7 @@ namespace Armada
                 Manager.Push(m);
             });
 
-            _passwordButton.Title = Localization.Get(LocString.LobbyView_EnterPassword);
+            _passwordButton.Title = Localization.Get(ArmadaData.LocString.LobbyView_EnterPassword);
 
             _optsPlayOrSpectate = this.Contents.AddOptions(
     Localization.Get(LocString.MM_LobbyListFilters_PlayOrSpectate),

@@ -593,7 +593,7 @@ ArmadaDebug.DebugTools.Info( ArmadaDebug.Categories.None )?.Emit( "ScreenMainMen
 		{
 			// Region, Version #
 			return string.Format( "{0} {1}",
-				 ArmadaData.OptionsData.Active.Network.Region == ArmadaData.OptionsData.NetworkOptions.Regions.Worldwide ? "" : ArmadaData.Localization.Get( ArmadaData.LocString.LB_Filter_FriendsOnly - 1 + ((int) ArmadaData.OptionsData.Active.Network.Region) ),
+				 ArmadaData.OptionsData.Active.Network.Region == ArmadaData.OptionsData.NetworkOptions.Regions.Default ? "" : ArmadaData.Localization.Get( ArmadaData.LocString.MM_Region_NorthAmerica - 1 + ((int) ArmadaData.OptionsData.Active.Network.Region) ),
 				 System.Reflection.Assembly.GetExecutingAssembly().GetName().Version);
 		}
 

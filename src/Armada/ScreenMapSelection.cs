@@ -112,7 +112,7 @@ namespace Armada
             _contents.AddButtonHint(selectButtonHint, Anchor.Start, orientation: Orientation.Horizontal);
             _worldPanel.EventSelectedItemInteracted.Listen((sender, wd) => { callback(_description, _seed, _showMapInUi); Dismiss(); });
 
-            _seedHint = new ButtonHint(Screen, Buttons.Y, Localization.Get(LocString.MapSelection_ChangeSeed), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, (btn, gp) => {
+            _seedHint = new ButtonHint(Screen, Buttons.Y, Localization.Get(ArmadaData.LocString.MapSelection_ChangeSeed), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, (btn, gp) => {
                 // With a preview on screen the Y button rolls a fresh seed and regenerates at
                 // once; otherwise it opens the text prompt so the player types a seed.
                 if (_showMapInUi)
@@ -141,7 +141,7 @@ namespace Armada
             }
             else
             {
-                _seedHint.SetButton(Buttons.Y, Localization.Get(LocString.MapSelection_ChangeSeed));
+                _seedHint.SetButton(Buttons.Y, Localization.Get(ArmadaData.LocString.MapSelection_ChangeSeed));
             }
 
             if (!_showMapInUi)
@@ -204,7 +204,7 @@ namespace Armada
                 UpdateButtonHintsAndSeedLabel();
             }
 
-            if (_description.Source == SessionDescription.SessionSource.Local)
+            if (_description.Source == SessionDescription.SessionSource.Editor)
             {
                 if (_showMapInUi)
                 {
@@ -270,7 +270,7 @@ namespace Armada
             // label update happens.
             _session.WorldSeed = _seed;
 
-            if (_description.Source != SessionDescription.SessionSource.Local)
+            if (_description.Source != SessionDescription.SessionSource.Editor)
             {
                 return;
             }
@@ -290,7 +290,7 @@ namespace Armada
             _seedLabel.Text = _showMapInUi ? _session.WorldSeed.ToString() : "???";
             // The placeholder is shown only for local worlds; Update recomputes this every frame
             // anyway.
-            _fakeMinimap.Visible = _session.Description.Source == SessionDescription.SessionSource.Local && _showMapInUi;
+            _fakeMinimap.Visible = _session.Description.Source == SessionDescription.SessionSource.Editor && _showMapInUi;
 
             if (_showMapInUi)
             {
@@ -298,7 +298,7 @@ namespace Armada
             }
             else
             {
-                _seedHint.SetButton(Buttons.Y, Localization.Get(LocString.MapSelection_ChangeSeed));
+                _seedHint.SetButton(Buttons.Y, Localization.Get(ArmadaData.LocString.MapSelection_ChangeSeed));
             }
         }
 

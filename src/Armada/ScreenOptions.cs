@@ -160,7 +160,7 @@ namespace Armada
         {
             // The empty cancel action is what makes the No button appear; defaults are only
             // restored on Yes and are not saved until Back.
-            Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager, Localization.Get(LocString.Bindings_RestoreDefaultsPrompt), PaneStyle.Confirm, () => { RestoreDefaults(); }, () => { }, Localization.Get(LocString.YES), Localization.Get(LocString.NO)));
+            Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager, Localization.Get(ArmadaData.LocString.Bindings_RestoreDefaultsPrompt), PaneStyle.Confirm, () => { RestoreDefaults(); }, () => { }, Localization.Get(LocString.YES), Localization.Get(LocString.NO)));
         }
 
         protected void OnDesyncIntervalSliderChange(Slider s)

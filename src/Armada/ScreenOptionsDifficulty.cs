@@ -73,12 +73,12 @@ namespace Armada
             // rewrite the text and re-anchor the label to its new width.
             if (_difficultyLabel == null)
             {
-                _difficultyLabel = CreateLabelRow(Localization.Get(LocString.LobbyView_SelectDifficulty) + ": "+ OptionsData.Active.Other.StoryModeDifficulty * 100.0f + "%");
+                _difficultyLabel = CreateLabelRow(Localization.Get(ArmadaData.LocString.LobbyView_SelectDifficulty) + ": "+ OptionsData.Active.Other.StoryModeDifficulty * 100.0f + "%");
                 CreateWidgetRow(s);
             }
             else
             {
-                _difficultyLabel.Text = Localization.Get(LocString.LobbyView_SelectDifficulty) + ": " + OptionsData.Active.Other.StoryModeDifficulty * 100.0f + "%";
+                _difficultyLabel.Text = Localization.Get(ArmadaData.LocString.LobbyView_SelectDifficulty) + ": " + OptionsData.Active.Other.StoryModeDifficulty * 100.0f + "%";
                 _difficultyLabel.AnchoredRect = AnchoredRect.CreateLeftAnchored(0, 0, 0, _difficultyLabel.ContentWidth);
             }
         }
@@ -90,7 +90,7 @@ namespace Armada
             // the base back still runs right after.
             if(OptionsData.Active.Other.StoryModeDifficulty != 1.0f)
             {
-                ScreenMessage<ArmadaMenuManager> sm = new ScreenMessage<ArmadaMenuManager>(this.Manager, Localization.Get(LocString.PM_No_Leaderboards), PaneStyle.Confirm, delegate() { this.Close(); });
+                ScreenMessage<ArmadaMenuManager> sm = new ScreenMessage<ArmadaMenuManager>(this.Manager, Localization.Get(ArmadaData.LocString.PM_No_Leaderboards), PaneStyle.Confirm, delegate() { this.Close(); });
                 Manager.Push(sm);
             }
             base.Back(origin, gamepadIndex);

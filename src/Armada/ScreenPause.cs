@@ -103,7 +103,7 @@ namespace Armada
                 {
                     // A PublishedId of 0 means the mod was never uploaded, so the label reads
                     // upload instead of update.
-                    string publishOption = DataSet.Active.GetModInfo().PublishedId == 0 ? Localization.Get(LocString.PM_Upload_Mod) : Localization.Get(LocString.PM_Update_Mod);
+                    string publishOption = DataSet.Active.GetModInfo().PublishedId == 0 ? Localization.Get(ArmadaData.LocString.PM_Upload_Mod) : Localization.Get(ArmadaData.LocString.PM_Update_Mod);
                     Contents.AddButton(publishOption, AudioManager.ButtonStyle.Normal, (btn) =>
                     {
                         _shouldUnfadeOnHide = false;

@@ -214,7 +214,7 @@ namespace Armada
             string file = _currentFile;
             if (!string.IsNullOrEmpty(file))
             {
-                Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager, Localization.Format(LocString.RP_DeletePromptParam, Path.GetFileNameWithoutExtension(file)),
+                Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager, Localization.Format(ArmadaData.LocString.RP_DeletePromptParam, Path.GetFileNameWithoutExtension(file)),
                     PaneStyle.Confirm, () =>
                     {
                         SessionIO.DeleteReplay(file);

@@ -580,7 +580,7 @@ namespace Armada
             _heroicLabelGroup.AnchoredRect = AnchoredRect.CreateTopAnchored(0, -300, 0, 250);
             AddChild(_heroicLabelGroup);
 
-            string heroicCredit = Localization.Get(LocString.HUD_HeroicAnimatedText);
+            string heroicCredit = Localization.Get(ArmadaData.LocString.HUD_HeroicAnimatedText);
             _heroicLabel = new ImageLabel(Screen, new DataTexture("ui/portraits/matchover/matchovertextbg"), heroicCredit, new Color(226, 176, 79), Screen.Style.Fonts[26], true);
             _heroicLabel.Text = heroicCredit;
             Vector2 size = _heroicLabel.Label.Font.MeasureString(heroicCredit);
@@ -680,11 +680,11 @@ namespace Armada
                         continueButton.SetAltKey(Keys.Escape);
                         _leaderboard.AddButtonHint(continueButton);
 
-                        ButtonHint leaderboardDifficultyFilter = new ButtonHint(Screen, Buttons.Back, Localization.Get(LocString.ArenaView_FilterLeaderboard), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, OnLeaderboardFilterHint);
+                        ButtonHint leaderboardDifficultyFilter = new ButtonHint(Screen, Buttons.Back, Localization.Get(ArmadaData.LocString.ArenaView_FilterLeaderboard), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, OnLeaderboardFilterHint);
                         leaderboardDifficultyFilter.SetAltKey(Keys.W);
                         _leaderboard.AddButtonHint(leaderboardDifficultyFilter);
-                        _leaderboard.AddButtonHint(new ButtonHint(Screen, Buttons.LeftShoulder, Localization.Get(LocString.ArenaView_PreviousPage), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollLeft, OnLeaderboardPageDown));
-                        _leaderboard.AddButtonHint(new ButtonHint(Screen, Buttons.RightShoulder, Localization.Get(LocString.ArenaView_NextPage), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollRight, OnLeaderboardPageUp));
+                        _leaderboard.AddButtonHint(new ButtonHint(Screen, Buttons.LeftShoulder, Localization.Get(ArmadaData.LocString.ArenaView_PreviousPage), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollLeft, OnLeaderboardPageDown));
+                        _leaderboard.AddButtonHint(new ButtonHint(Screen, Buttons.RightShoulder, Localization.Get(ArmadaData.LocString.ArenaView_NextPage), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.ScrollRight, OnLeaderboardPageUp));
                     }
                     else
                     {
@@ -856,7 +856,7 @@ namespace Armada
                     Manager.GameManager.StateShell.ReturnTo(ScreenMainMenu.Menu.Main);
 
                     ScreenMessage<ArmadaMenuManager> serviceUnavailableMessageScreen = new ScreenMessage<ArmadaMenuManager>(Manager,
-                        Localization.Get(LocString.RESULTS_ServiceUnavailable), PaneStyle.Error, () => { });
+                        Localization.Get(ArmadaData.LocString.RESULTS_ServiceUnavailable), PaneStyle.Error, () => { });
                     Manager.Push(serviceUnavailableMessageScreen);
                 }
             }

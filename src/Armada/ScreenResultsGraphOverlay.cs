@@ -111,7 +111,7 @@ namespace Armada
 				_menuStack.AddButton(Localization.Get(LocString.RP_SaveReplay), "", false,
 					MainMenuButtonStack.ButtonSize.Medium, 1, AudioManager.ButtonStyle.Normal, OnSaveReplayButton);
 
-				_menuStack.AddButton(Localization.Get(LocString.MM_MoreReplays), "", false,
+				_menuStack.AddButton(Localization.Get(ArmadaData.LocString.MM_MoreReplays), "", false,
 				MainMenuButtonStack.ButtonSize.Medium, 1, AudioManager.ButtonStyle.Main, ReturnToReplayList);
 			}
 
@@ -197,7 +197,7 @@ namespace Armada
 			if (_isOnlineLobby && !_isRanked)
 			{
 				ScreenMessage<ArmadaMenuManager> confirm = new ScreenMessage<ArmadaMenuManager>(Manager, 
-				Localization.Get(LocString.RP_LeaveLobbyWatchReplayPrompt), PaneStyle.Confirm, ()=>
+				Localization.Get(ArmadaData.LocString.RP_LeaveLobbyWatchReplayPrompt), PaneStyle.Confirm, ()=>
 				{
 					LobbyManager.Use.LeaveAllLobbies();
 					// The flag is set before RewatchReplay hides the screen, so Hide runs the
@@ -249,7 +249,7 @@ namespace Armada
 			if (_isOnlineLobby && !_isRanked && _returnToLobbyIsValid)
 			{
 				ScreenMessage<ArmadaMenuManager> confirm = new ScreenMessage<ArmadaMenuManager>(Manager, 
-				Localization.Get(LocString.RP_LeaveLobbyMainMenuPrompt), PaneStyle.Confirm, ()=>
+				Localization.Get(ArmadaData.LocString.RP_LeaveLobbyMainMenuPrompt), PaneStyle.Confirm, ()=>
 				{
 					LobbyManager.Use.LeaveAllLobbies();
 					_leavingScreen = true;

@@ -87,9 +87,9 @@ namespace Armada
 
             // Per-row vertical nudges (-10, 0, 5) line the labels up with the star positions
             // computed below.
-            AddStarRow(wrapWidth, wrapHeight, -10, box, Localization.Get(LocString.Welcome_First));
-            AddStarRow(wrapWidth, wrapHeight, 0, box, Localization.Get(LocString.Welcome_Second));
-            AddStarRow(wrapWidth, wrapHeight, 5, box, Localization.Get(LocString.Welcome_Third));
+            AddStarRow(wrapWidth, wrapHeight, -10, box, Localization.Get(ArmadaData.LocString.Welcome_First));
+            AddStarRow(wrapWidth, wrapHeight, 0, box, Localization.Get(ArmadaData.LocString.Welcome_Second));
+            AddStarRow(wrapWidth, wrapHeight, 5, box, Localization.Get(ArmadaData.LocString.Welcome_Third));
 
             // One star per label, so AddStarRow must be called before this loop and the two lists
             // stay the same length and order.

@@ -57,7 +57,7 @@ namespace Armada
             this._select = new ButtonHint(Screen, Buttons.A, Localization.Get(LocString.MM_ReplaySelection_Play), serifWhiteTextColor, AudioManager.ButtonStyle.Normal, this.SelectMod);
             this.AddButtonHint(_select, Anchor.Start, null, Orientation.Horizontal, 20);
 
-            ButtonHint browse = new ButtonHint(Screen, Buttons.X, Localization.Get(LocString.Browse_Workshop), serifWhiteTextColor, AudioManager.ButtonStyle.Normal, this.OnWorkshop);
+            ButtonHint browse = new ButtonHint(Screen, Buttons.X, Localization.Get(ArmadaData.LocString.Browse_Workshop), serifWhiteTextColor, AudioManager.ButtonStyle.Normal, this.OnWorkshop);
             this.AddButtonHint(browse, Anchor.Start, null, Orientation.Horizontal, 20);
 
             // Y rebuilds the whole list from scratch by calling Refresh.
@@ -93,10 +93,10 @@ namespace Armada
             });
 
             this.EnableScrolling = true;
-            this.SetTitleText(Localization.Get(LocString.Workshop));
+            this.SetTitleText(Localization.Get(ArmadaData.LocString.Workshop));
             this._onComplete = onComplete;
 
-            this._refreshing = new Label(Screen, Localization.Get(LocString.FindMatch_Refreshing), Anchor.Center);
+            this._refreshing = new Label(Screen, Localization.Get(ArmadaData.LocString.FindMatch_Refreshing), Anchor.Center);
             this._refreshing.Font = Screen.Style.Fonts[28];
             this._refreshing.Color = this._refreshing.BaseColor = GUIManager.MenuTextColor;
             this._refreshing.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);
@@ -132,7 +132,7 @@ namespace Armada
             // adds another one.
             if(mods.Count == 0)
             {
-                Label none = new Label(Screen, Localization.Get(LocString.WorldGen_None), Anchor.Center);
+                Label none = new Label(Screen, Localization.Get(ArmadaData.LocString.WorldGen_None), Anchor.Center);
                 none.Font = Screen.Style.Fonts[28];
                 none.Color = none.BaseColor = GUIManager.MenuTextColor;
                 none.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);

@@ -54,7 +54,7 @@ namespace Armada
             this._select = new ButtonHint(Screen, Buttons.A, Localization.Get(LocString.MM_ReplaySelection_Play), serifWhiteTextColor, AudioManager.ButtonStyle.Normal, this.SelectWorld);
             this.AddButtonHint(_select, Anchor.Start, null, Orientation.Horizontal, 20);
 
-            ButtonHint browse = new ButtonHint(Screen, Buttons.X, Localization.Get(LocString.Browse_Workshop), serifWhiteTextColor, AudioManager.ButtonStyle.Normal, this.OnWorkshop);
+            ButtonHint browse = new ButtonHint(Screen, Buttons.X, Localization.Get(ArmadaData.LocString.Browse_Workshop), serifWhiteTextColor, AudioManager.ButtonStyle.Normal, this.OnWorkshop);
             this.AddButtonHint(browse, Anchor.Start, null, Orientation.Horizontal, 20);
 
             this._refresh = new ButtonHint(Screen, Buttons.Y, Localization.Get(LocString.MM_FindMatch_Refresh), serifWhiteTextColor, AudioManager.ButtonStyle.Normal, delegate(Button b, int i) { Refresh(); } );
@@ -87,10 +87,10 @@ namespace Armada
             });
 
             this.EnableScrolling = true;
-            this.SetTitleText(Localization.Get(LocString.Workshop));
+            this.SetTitleText(Localization.Get(ArmadaData.LocString.Workshop));
             this._onComplete = onComplete;
 
-            this._refreshing = new Label(Screen, Localization.Get(LocString.FindMatch_Refreshing), Anchor.Center);
+            this._refreshing = new Label(Screen, Localization.Get(ArmadaData.LocString.FindMatch_Refreshing), Anchor.Center);
             this._refreshing.Font = Screen.Style.Fonts[28];
             this._refreshing.Color = this._refreshing.BaseColor = GUIManager.MenuTextColor;
             this._refreshing.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);
@@ -156,7 +156,7 @@ namespace Armada
             // passes null.
             if (this._worlds.Count == 0)
             {
-                this._refreshing.Text = Localization.Get(LocString.WorldGen_None);
+                this._refreshing.Text = Localization.Get(ArmadaData.LocString.WorldGen_None);
                 this._refreshing.Visible = true;
                 this._select.Visible = false;
                 _currentFile = null;

@@ -187,12 +187,12 @@ namespace Armada
             }
             else
             {
-                _seedButton.Text = Localization.Get(LocString.MapSelection_ChangeSeed);
+                _seedButton.Text = Localization.Get(ArmadaData.LocString.MapSelection_ChangeSeed);
             }
 
             _continueButton = _buttonList.AddButton(ArmadaData.Localization.Get(ArmadaData.LocString.CONTINUE), AudioManager.ButtonStyle.Main, (b) =>
             {
-                if(_description.Source == SessionDescription.SessionSource.Generated)
+                if(_description.Source == SessionDescription.SessionSource.Random)
                 {
                     _description.Id = currentWorldGen.GetCode();
                 }
@@ -310,7 +310,7 @@ namespace Armada
         {
             _description.WorldGenInfo.Environment = args.Item;
             // Non-generated maps are loaded from disk instead of generated, and are always shown.
-            if (_description.Source != SessionDescription.SessionSource.Generated)
+            if (_description.Source != SessionDescription.SessionSource.Random)
             {
                 if (_description.Source == SessionDescription.SessionSource.Worskhop)
                 {
@@ -334,7 +334,7 @@ namespace Armada
         public void OnPlayersSelected(object sender, PanelListItemSelectedArgs<WorldGenData.TeamConfig> args)
         {
             _description.WorldGenInfo.MissionType = args.Item;
-            if (_description.Source != SessionDescription.SessionSource.Generated)
+            if (_description.Source != SessionDescription.SessionSource.Random)
             {
                 if (_description.Source == SessionDescription.SessionSource.Worskhop)
                 {
@@ -384,7 +384,7 @@ namespace Armada
             _session.WorldSeed = _seed;
             // The seed is still recorded for non-generated sources, but only generated maps are
             // rebuilt.
-            if (_description.Source != SessionDescription.SessionSource.Generated)
+            if (_description.Source != SessionDescription.SessionSource.Random)
             {
                 return;
             }
@@ -401,7 +401,7 @@ namespace Armada
         {
             // Shows the seed only when the map is visible; otherwise it stays hidden as "???".
             _seedLabel.Text = _showMapInUi ? _session.WorldSeed.ToString() : "???";
-            _fakeMinimap.Visible = _session.Description.Source == SessionDescription.SessionSource.Generated && _showMapInUi;
+            _fakeMinimap.Visible = _session.Description.Source == SessionDescription.SessionSource.Random && _showMapInUi;
 
             if (_showMapInUi)
             {
@@ -409,7 +409,7 @@ namespace Armada
             }
             else
             {
-                _seedButton.Text = Localization.Get(LocString.MapSelection_ChangeSeed);
+                _seedButton.Text = Localization.Get(ArmadaData.LocString.MapSelection_ChangeSeed);
             }
         }
 

@@ -128,7 +128,7 @@ namespace Armada
             {
                 if (GetProgress != null)
                 {
-                    ProgressTitle = Localization.Format(LocString.Mission_Objective_Progress, GetProgress(), Title);
+                    ProgressTitle = Localization.Format(ArmadaData.LocString.Mission_Objective_Progress, GetProgress(), Title);
                 }
                 else
                 {
@@ -165,7 +165,7 @@ namespace Armada
                     string result = GetProgress(State);
                     if (result != null)
                     {
-                        ProgressTitle = Localization.Format(LocString.Mission_Objective_Progress, GetProgress(State), Title);
+                        ProgressTitle = Localization.Format(ArmadaData.LocString.Mission_Objective_Progress, GetProgress(State), Title);
                         return;
                     }
                 }

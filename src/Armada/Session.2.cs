@@ -779,8 +779,8 @@ namespace Armada
         /// </summary>
         public static Dictionary<StatTypes, string> StatTitle = new Dictionary<StatTypes, string>()
         {
-            { StatTypes.ArmyValue, Localization.Get( LocString.OB_StatChart_ArmyValue ) },
-            { StatTypes.Income, Localization.Get( LocString.OB_StatChart_Income ) },
+            { StatTypes.ArmyValue, Localization.Get( ArmadaData.LocString.OB_StatChart_ArmyValue ) },
+            { StatTypes.Income, Localization.Get( ArmadaData.LocString.OB_StatChart_Income ) },
         };
         public struct StatMoment
         {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using ArmadaData;
 using ArmadaData.Entities;
+using static ArmadaData.SaveData;
 
 namespace Armada
 {

@@ -65,9 +65,9 @@ namespace Armada
 			_chartTitle.AnchoredRect = AnchoredRect.CreateTopCentered(0, 400, 100);
 
 			_previousPage = new ButtonHint(Screen, Buttons.LeftShoulder, 
-				Localization.Get(LocString.MM_Previous), 
+				Localization.Get(ArmadaData.LocString.MM_Previous), 
 				GUIManager.MenuTextColor, AudioManager.ButtonStyle.ScrollLeft, PreviousPage);
-			_nextPage = new ButtonHint(Screen, Buttons.RightShoulder, Localization.Get(LocString.MM_Next),
+			_nextPage = new ButtonHint(Screen, Buttons.RightShoulder, Localization.Get(ArmadaData.LocString.MM_Next),
 				GUIManager.MenuTextColor, AudioManager.ButtonStyle.ScrollRight, NextPage);
 			int y = 26;
 			int xOffset = 60;

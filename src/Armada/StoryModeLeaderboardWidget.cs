@@ -136,10 +136,10 @@ namespace Armada
 
 			var columnHeader = new ListView(this.Screen);
 			columnHeader.AnchoredRect = AnchoredRect.CreateFull(35, 115, 35, 40);
-			columnHeader.AddColumn(Localization.Get(LocString.ArenaView_LBPlace, ""), color, 100, Anchor.Center);
-			columnHeader.AddColumn(Localization.Get(LocString.HUD_Time, ""), color, 100, Anchor.Center);
-			columnHeader.AddColumn(Localization.Get(LocString.HUD_Food, ""), color, 100, Anchor.Center);
-			columnHeader.AddColumn(Localization.Get(LocString.ArenaView_LBName, ""), color, 542, Anchor.Center);
+			columnHeader.AddColumn(Localization.Get(ArmadaData.LocString.ArenaView_LBPlace, ""), color, 100, Anchor.Center);
+			columnHeader.AddColumn(Localization.Get(ArmadaData.LocString.HUD_Time, ""), color, 100, Anchor.Center);
+			columnHeader.AddColumn(Localization.Get(ArmadaData.LocString.HUD_Food, ""), color, 100, Anchor.Center);
+			columnHeader.AddColumn(Localization.Get(ArmadaData.LocString.ArenaView_LBName, ""), color, 542, Anchor.Center);
 			AddChild(columnHeader);
 
 
@@ -171,7 +171,7 @@ namespace Armada
 				string time = new TimeSpan(_time * 10L * 10000L).ToString(@"m\:ss\.ff", System.Globalization.CultureInfo.InvariantCulture);
 				string score = _score.ToString();
 				_lastScore = new Armada.GUI.Widgets.ImageLabel(this.Screen, new DataTexture("ui/menus/button_woodbg1"),
-														Localization.Get(LocString.HUD_Time, "") + ": " + time + " " + Localization.Get(LocString.HUD_Food, "") + ": " + score, 
+														Localization.Get(ArmadaData.LocString.HUD_Time, "") + ": " + time + " " + Localization.Get(ArmadaData.LocString.HUD_Food, "") + ": " + score, 
 														GUIManager.GameTextColor, this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28], clipping: false);
 				_lastScore.AnchoredRect = AnchoredRect.CreateTopCentered(-25, _lastScore.ContentWidth * 2, _lastScore.ContentHeight);
 				AddChild(_lastScore);

@@ -94,22 +94,22 @@ namespace Armada {
       this.ContentHeight = background.ContentHeight;
 
       UIFont headerFont = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
-      Label labelA = new Label(Screen, Localization.Get(LocString.LobbyView_Rabble));
+      Label labelA = new Label(Screen, Localization.Get(ArmadaData.LocString.LobbyView_Rabble));
       labelA.Font = headerFont;
       labelA.BaseColor = _textColor;
       labelA.AnchoredRect = AnchoredRect.CreateTopAnchored(35, 10, 0, 55);
       AddChild(labelA);
-      Label labelB = new Label(Screen, Localization.Get(LocString.LobbyView_Militants));
+      Label labelB = new Label(Screen, Localization.Get(ArmadaData.LocString.LobbyView_Militants));
       labelB.Font = headerFont;
       labelB.BaseColor = _textColor;
       labelB.AnchoredRect = AnchoredRect.CreateTopAnchored(130, 10, 0, 55);
       AddChild(labelB);
-      Label labelC = new Label(Screen, Localization.Get(LocString.LobbyView_Heroes));
+      Label labelC = new Label(Screen, Localization.Get(ArmadaData.LocString.LobbyView_Heroes));
       labelC.Font = headerFont;
       labelC.BaseColor = _textColor;
       labelC.AnchoredRect = AnchoredRect.CreateTopAnchored(220, 10, 0, 55);
       AddChild(labelC);
-      Label labelD = new Label(Screen, Localization.Get(LocString.LobbyView_Defense));
+      Label labelD = new Label(Screen, Localization.Get(ArmadaData.LocString.LobbyView_Defense));
       labelD.Font = headerFont;
       labelD.BaseColor = _textColor;
       labelD.AnchoredRect = AnchoredRect.CreateTopAnchored(310, 10, 0, 55);

@@ -42,7 +42,7 @@ namespace Armada
 			resources.SetArmy(this._session, _playerIndex);
 			AddChild(resources);			
 
-			NuclearWinter.UI.Label foodHeader = new NuclearWinter.UI.Label(Screen, Localization.Get(LocString.HUD_Food), NuclearWinter.UI.Anchor.Center);
+			NuclearWinter.UI.Label foodHeader = new NuclearWinter.UI.Label(Screen, Localization.Get(ArmadaData.LocString.HUD_Food), NuclearWinter.UI.Anchor.Center);
 			foodHeader.BaseColor = foodHeader.Color = GUIManager.CalloutTextColor * .65f;
 			foodHeader.Font = Screen.Style.Fonts[2];
 			foodHeader.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(175, 105, 100, 20);
@@ -60,7 +60,7 @@ namespace Armada
 			_playerName.Font = Screen.Style.Fonts[10];
 			AddChild(_playerName);
 
-			_starving = new ImageLabel(screen, new DataTexture("atlas", "ui", "blackbg_buttontip"), Localization.Get(LocString.OB_StarvingNoParam), GUIManager.CalloutTextColor, Screen.Style.Fonts[10], true);
+			_starving = new ImageLabel(screen, new DataTexture("atlas", "ui", "blackbg_buttontip"), Localization.Get(ArmadaData.LocString.OB_StarvingNoParam), GUIManager.CalloutTextColor, Screen.Style.Fonts[10], true);
 			_starving.Label.Anchor = NuclearWinter.UI.Anchor.Start;
 			_starving.SetTextPosition(30, 0);
 			_starving.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(50, 5, 204, 40);
@@ -95,7 +95,7 @@ namespace Armada
 				{
 					// Seconds left before starvation ends, rounded up; with StarvationTime 30 and
 					// Progress 27.4 it shows 3.
-					this._starving.Text = Localization.Format(LocString.OB_StarvationProgressParam, 
+					this._starving.Text = Localization.Format(ArmadaData.LocString.OB_StarvationProgressParam, 
 						FInt.Ceiling(DataSet.Active.BalanceData.StarvationTime - (_session.World.Script.Starvation[_playerIndex].Progress)).ToString());
 				}
 			}
@@ -104,7 +104,7 @@ namespace Armada
 				// A dead faction always shows the banner, with the kitchens text in place of a
 				// countdown.
 				_starving.Visible = true;
-				_starving.Text = Localization.Get(LocString.OB_SentToKitchens);
+				_starving.Text = Localization.Get(ArmadaData.LocString.OB_SentToKitchens);
 			}
 		}
 	}

@@ -28,7 +28,7 @@ namespace Armada
 
             // This local only shadows the naming style of a field; the label is reachable only
             // through bgGroup.
-            Label _noSupplyLabel = new Label(Screen, Localization.Get(LocString.GameView_Burrowing), Anchor.Center);
+            Label _noSupplyLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.GameView_Burrowing), Anchor.Center);
             _noSupplyLabel.Color = GUIManager.GameTextColor;
             _noSupplyLabel.BaseColor = _noSupplyLabel.Color;
             _noSupplyLabel.Font = font;

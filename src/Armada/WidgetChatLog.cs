@@ -96,7 +96,7 @@ namespace Armada
                     return;
                 _messages.Insert(0, new Message()
                 {
-                    MessageText = Localization.Format(LocString.GameView_PlayerIsSpectating, player.Identity.Name),
+                    MessageText = Localization.Format(ArmadaData.LocString.GameView_PlayerIsSpectating, player.Identity.Name),
                     MessageColor = Color.Red,
                     SenderName = string.Empty
                 });
@@ -132,7 +132,7 @@ namespace Armada
                 {
                     _messages.Insert(0, new Message()
                     {
-                        MessageText = Localization.Format(LocString.GameView_PlayerLeftLobby, player.Identity.Name),
+                        MessageText = Localization.Format(ArmadaData.LocString.GameView_PlayerLeftLobby, player.Identity.Name),
                         MessageColor = Color.Red,
                         SenderName = string.Empty
                     });

@@ -66,8 +66,8 @@ namespace Armada
 
             // The label is sized once for the longer of the countdown text at its maximum value
             // and the connection-lost text, so later text changes never need a relayout.
-            _longestString = Localization.Format(LocString.RedPlug_Countdown, DISCONNECT_TIMER_TIME.ToString());
-            string connectionLost = Localization.Get(LocString.RedPlug_ConnectionLost, "");
+            _longestString = Localization.Format(ArmadaData.LocString.RedPlug_Countdown, DISCONNECT_TIMER_TIME.ToString());
+            string connectionLost = Localization.Get(ArmadaData.LocString.RedPlug_ConnectionLost, "");
             if (connectionLost.Length > _longestString.Length)
             {
                 _longestString = connectionLost;
@@ -135,7 +135,7 @@ namespace Armada
                 // also stops the countdown from ending the match.
                 if (!PlatformManager.Use.ServiceInUse)
                 {
-                    _alertLabel.Text = Localization.Get(LocString.RedPlug_ConnectionLost, "");
+                    _alertLabel.Text = Localization.Get(ArmadaData.LocString.RedPlug_ConnectionLost, "");
                     _connectionLost = true;
                 }
 
@@ -153,18 +153,18 @@ namespace Armada
                         GameResult.WinState winState = GameResult.WinState.DRAW;
                         Singleton<LobbyManager>.Use.CustomLobbyController.EndMatchLocally(winState);
 
-                        _alertLabel.Text = Localization.Get(LocString.RedPlug_ConnectionLost, "");
+                        _alertLabel.Text = Localization.Get(ArmadaData.LocString.RedPlug_ConnectionLost, "");
                         _connectionLost = true;
                     }
                     else if (_disconnectTimer >= 0)
                     {
                         // Rounded whole seconds; Max keeps a value near zero from showing as
                         // negative.
-                        _alertLabel.Text = Localization.Format(LocString.RedPlug_Countdown, ((int)Math.Round(Math.Max(0, _disconnectTimer))).ToString());
+                        _alertLabel.Text = Localization.Format(ArmadaData.LocString.RedPlug_Countdown, ((int)Math.Round(Math.Max(0, _disconnectTimer))).ToString());
                     }
                     else
                     {
-                        _alertLabel.Text = Localization.Get(LocString.RedPlug_ConnectionLost, "");
+                        _alertLabel.Text = Localization.Get(ArmadaData.LocString.RedPlug_ConnectionLost, "");
                     }
                 }
                 else //Hasn't been long enough in redplug to show the label yet

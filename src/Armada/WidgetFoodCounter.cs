@@ -71,7 +71,7 @@ namespace Armada
             // pixels to sit beside the farm pog.
             queuedBG.AnchoredRect = AnchoredRect.CreateFixed(30, 0, (int)(queuedBG.ContentWidth * 1.3f), queuedBG.ContentHeight);
             _queuedGroup.AddChild(queuedBG);
-            Label queuedLabel = new Label(screen, Localization.Get(LocString.GameView_FarmQueued, ""), Anchor.Center, GUIManager.MenuTextColor);
+            Label queuedLabel = new Label(screen, Localization.Get(ArmadaData.LocString.GameView_FarmQueued, ""), Anchor.Center, GUIManager.MenuTextColor);
             queuedLabel.AnchoredRect = AnchoredRect.CreateTopAnchored(10, 20, 0, 20);
             _queuedGroup.AddChild(queuedLabel);
             _farmPog = new CharacterIcon(screen, "unitbar_circlebg", null, SpriteData.GetData("timer_circle"), Point.Zero);
@@ -89,7 +89,7 @@ namespace Armada
                 background.DataTex = new DataTexture("atlas", "ui", "foodmap_woodbg");
                 background.AnchoredRect = AnchoredRect.CreateBottomLeftAnchored(0, 0, background.ContentWidth, background.ContentHeight);
 
-                Label foodFromLabel = new Label(Screen, Localization.Get(LocString.HUD_Food, ""), Anchor.Center);
+                Label foodFromLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.HUD_Food, ""), Anchor.Center);
                 foodFromLabel.AnchoredRect = AnchoredRect.CreateBottomLeftAnchored(260, 13, 150, 20);
                 foodFromLabel.BaseColor = foodFromLabel.Color = GUIManager.CalloutTextColor * 0.85f; 
                 foodFromLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eTinyFont];

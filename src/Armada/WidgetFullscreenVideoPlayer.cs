@@ -42,7 +42,7 @@ namespace Armada {
             
             // Gamepad skip hint, hidden by default; it stops the player even when EnableSkipping
             // is false.
-            _skipHint = new ButtonHint(Screen, Buttons.A, Localization.Get(LocString.MM_Skip), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, (Button btn, int gp) => {
+            _skipHint = new ButtonHint(Screen, Buttons.A, Localization.Get(ArmadaData.LocString.MM_Skip), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Minor, (Button btn, int gp) => {
                 _player.Stop();
             });
 

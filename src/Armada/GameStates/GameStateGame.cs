@@ -49,7 +49,7 @@ namespace Armada.GameStates {
                 var lobbyController = LobbyManager.Use.CustomLobbyController;
                 var lobbyModel = LobbyManager.Use.CustomLobbyModel;
 
-                if( lobbyModel.LobbyInfo.WorldDescription.Source == SessionDescription.SessionSource.Procedural ) {
+                if( lobbyModel.LobbyInfo.WorldDescription.Source == SessionDescription.SessionSource.Random ) {
                     _session = WorldGenOrganic.GenerateRandomWorld( lobbyModel.LobbyInfo.WorldRandomSeed, lobbyModel.LobbyInfo.WorldDescription );
                 } else if( lobbyModel.LobbyInfo.WorldDescription.Source == SessionDescription.SessionSource.Worskhop ) {
                     _session = SessionIO.LoadWorkshop( lobbyModel.LobbyInfo.WorldDescription.Id, GameRules.Usage.Game );

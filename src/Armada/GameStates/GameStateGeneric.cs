@@ -105,7 +105,7 @@ namespace Armada.GameStates {
                 return;
             }
             if( args.User == null && args.Prev != null ) {
-                string message = Localization.Get( LocString.ServiceStatus_ActiveUserLogout );
+                string message = Localization.Get( ArmadaData.LocString.ServiceStatus_ActiveUserLogout );
                 ReturnToSplashWithMessage( message );
             }
         }

@@ -32,7 +32,7 @@ namespace Armada.GameStates {
 
             // The map is rebuilt the same way it was for the match; only file-based maps load with
             // the replay usage rather than the game usage.
-            if( _history.Description.Source == SessionDescription.SessionSource.Procedural ) {
+            if( _history.Description.Source == SessionDescription.SessionSource.Random ) {
                 _session = WorldGenOrganic.GenerateRandomWorld( _history.WorldSeed, _history.Description );
             } else if( _history.Description.Source == SessionDescription.SessionSource.Worskhop ) {
                 _session = SessionIO.LoadWorkshop( _history.Description.MapId, GameRules.Usage.Game );
@@ -84,7 +84,7 @@ namespace Armada.GameStates {
                 Game.StateShell.TransitionToErrorMessage(LocString.MM_ReplaySelection_ReplayLoadError);
                 Game.GameStateMgr.SwitchState(Game.StateShell);
             } finally {
-                GameWrapper.FireLoadingEvent( this, Localization.Get( LocString.Loading ), true );
+                GameWrapper.FireLoadingEvent( this, Localization.Get( ArmadaData.LocString.Loading ), true );
             }
             DiscordGameBridge.Use.SetStateReplay();
         }

@@ -244,10 +244,10 @@ namespace Armada.GameStates
                     var message = "";
                     if(args.State == ServiceState.NoInternet)
                     {
-                        message = Localization.Get(LocString.ServiceStatus_NoInternet);
+                        message = Localization.Get(ArmadaData.LocString.ServiceStatus_NoInternet);
                     } else
                     {
-                        message = Localization.Get(LocString.ServiceStatus_NoServiceConnection);
+                        message = Localization.Get(ArmadaData.LocString.ServiceStatus_NoServiceConnection);
                     }
 
                     Game.StateShell.TransitionToErrorMessage(message);
@@ -323,7 +323,7 @@ namespace Armada.GameStates
                     }
                     else
                     {
-                        var screenMessage = new ScreenMessage<GUIShell>(GUIManager, Localization.Get(LocString.ServiceStatus_InviteFailedError), PaneStyle.Error);
+                        var screenMessage = new ScreenMessage<GUIShell>(GUIManager, Localization.Get(ArmadaData.LocString.ServiceStatus_InviteFailedError), PaneStyle.Error);
                         GUIManager.Push(screenMessage);
                     }
                 };

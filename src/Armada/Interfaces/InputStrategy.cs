@@ -1,4 +1,5 @@
 using NuclearWinter.Input;
+using ArmadaData;
 using Microsoft.Xna.Framework;
 
 namespace Armada.Interfaces

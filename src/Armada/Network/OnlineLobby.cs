@@ -920,7 +920,7 @@ namespace Armada.Network
 			ulong worldId = GetDataULong(LobbyHashKeys.WORLD_ID);
 			int sessionSource = GetDataInt(LobbyHashKeys.SESSION_SOURCE);
 
-			if(sessionSource == (int)SessionDescription.SessionSource.Procedural)
+			if(sessionSource == (int)SessionDescription.SessionSource.Random)
 			{
 				info.WorldDescription = new SessionDescription(worldId, info.WorldRandomSeed, GetDataInt(LobbyHashKeys.DECK_SIZE));
 			} else if(sessionSource == (int)SessionDescription.SessionSource.Worskhop)
@@ -1034,7 +1034,7 @@ namespace Armada.Network
 			string seed = PlatformMatchmaking.GetListLobbyData(lobbyId, LobbyHashKeys.WORLD_RANDOM_SEED);
 
 			SessionDescription desc;
-			if(sessSource == (int)SessionDescription.SessionSource.Procedural)
+			if(sessSource == (int)SessionDescription.SessionSource.Random)
 			{
 				int.TryParse(PlatformMatchmaking.GetListLobbyData(lobbyId, LobbyHashKeys.DECK_SIZE), out var deckSize);
 				desc = new SessionDescription(worldId, seed, deckSize);

@@ -31,10 +31,10 @@ namespace Armada.Scripts
         public Archimedes_m01()
             : base()
         {
-            AddSurvivalObjective(Localization.Get(LocString.Mission_Objective_Survive), _survivalTime);
+            AddSurvivalObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_Survive), _survivalTime);
 
             // Secondary
-            AddSecondaryObjective(Localization.Get(LocString.Mission_Objective_LightCampfires),
+            AddSecondaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_LightCampfires),
                 (state) => { return _progress.ToString() + "/" + _campfires.Count; },
                 Eval_LightFires,
                 Exec_LightFires);
@@ -42,7 +42,7 @@ namespace Armada.Scripts
             // Hidden
             AddHiddenObjective(Eval_DestroyPlayerHQs, Exec_DestroyHQs, true);
 
-            Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_AM_m01)));
+            Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_AM_m01)));
         }
 
         public override void OnSessionEnded(object sender, GameResult result)
@@ -174,7 +174,7 @@ namespace Armada.Scripts
             }
 
             // Timer
-            ShowObjectiveHUDTimer(Localization.Get(LocString.Mission_Objective_Survive), _session.MatchTime, _survivalTime - 10, _survivalTime, true);
+            ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_Objective_Survive), _session.MatchTime, _survivalTime - 10, _survivalTime, true);
 
             // Enemy Waves
             _migrateTimer -= dt;

@@ -32,20 +32,20 @@ namespace Armada.Scripts
         public Archimedes_m02()
             : base()
         {
-            AddPrimaryObjective(Localization.Get(LocString.Mission_Objective_AM_m02),
+            AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_AM_m02),
                 (state) => { return _rectruitables.Count.ToString(); },
                 Eval_Recruit,
                 Exec_Recruit);
 
             // Secondary
-            AddSecondaryObjective(Localization.Get(LocString.Mission_Objective_AM_m02_Heroic), null,
+            AddSecondaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_AM_m02_Heroic), null,
                 Eval_Secondary,
                 Exec_Secondary);
 
-            Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_WaterHeals)));
-            Rules.Add(new Rule(Localization.Format(LocString.Mission_Rule_FoodOverXSpoils, _spoilThreshold.ToString())));
-            Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_AM_m01)));
-            Rule rule = new Rule(Localization.Get(LocString.Mission_Rule_AM_m02), () => { return GetTimerString(DayNight.Timer); });
+            Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_WaterHeals)));
+            Rules.Add(new Rule(Localization.Format(ArmadaData.LocString.Mission_Rule_FoodOverXSpoils, _spoilThreshold.ToString())));
+            Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_AM_m01)));
+            Rule rule = new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_AM_m02), () => { return GetTimerString(DayNight.Timer); });
             Rules.Add(rule);
 
             // The two cycles alternate; day waves come from OnDay, and night turns visibility down
@@ -202,7 +202,7 @@ namespace Armada.Scripts
             SpoilFood(dt, _spoilThreshold);
 
             // The warning counts down the last 10 seconds of the current day.
-            ShowObjectiveHUDTimer(Localization.Get(LocString.Mission_AM_m02_Storm), _session.MatchTime, _session.MatchTime + DayNight.Timer - 10, _session.MatchTime + DayNight.Timer, false);
+            ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_AM_m02_Storm), _session.MatchTime, _session.MatchTime + DayNight.Timer - 10, _session.MatchTime + DayNight.Timer, false);
         }
 
         private void UpdateNight(FInt dt, World world)

@@ -35,17 +35,17 @@ namespace Armada.Scripts
         public Archimedes_m04()
         {
             //...... Objectives.
-            AddPrimaryObjective(Localization.Get(LocString.Mission_Objective_AM_m04), null, Eval_SlaughterEnemy, Exec_SlaughterEnemy, false);
-            AddSecondaryObjective(Localization.Get(LocString.Mission_Objective_AM_m04_heroic), null, Eval_Secondary, Exec_Secondary, false);
+            AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_AM_m04), null, Eval_SlaughterEnemy, Exec_SlaughterEnemy, false);
+            AddSecondaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_AM_m04_heroic), null, Eval_Secondary, Exec_Secondary, false);
 
             AddHiddenObjective(Eval_DestroyPlayerHQs, Exec_DestroyHQs, true);
 
             //...... Rules.
 
-            Rules.Add(new Script.Rule(Localization.Get(LocString.Mission_Rule_WaterHeals)));
-            Rules.Add(new Script.Rule(Localization.Get(LocString.Mission_Rule_MeatPickups)));
+            Rules.Add(new Script.Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_WaterHeals)));
+            Rules.Add(new Script.Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_MeatPickups)));
 
-            Rule rule = new Script.Rule(Localization.Get(LocString.Mission_Rule_AM_m02), () => { return GetTimerString(DayNight.Timer); });
+            Rule rule = new Script.Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_AM_m02), () => { return GetTimerString(DayNight.Timer); });
             Rules.Add(rule);
 
             //...... Day/Night.
@@ -618,7 +618,7 @@ namespace Armada.Scripts
         { 
             //...... Update overlay.
 
-            ShowObjectiveHUDTimer(Localization.Get(LocString.Mission_AM_m02_Storm), _session.MatchTime,
+            ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_AM_m02_Storm), _session.MatchTime,
                 _session.MatchTime + DayNight.Timer - 10,
                 _session.MatchTime + DayNight.Timer,
                 false

@@ -53,10 +53,10 @@ namespace Armada.Scripts
 		{
 			// The progress text shows the live pig count and the time left until the survival
 			// goal.
-			AddPrimaryObjective(Localization.Get(LocString.Mission_Objective_AM_m05), state => _pigs.Count + "/" + GetTimerString(_survivalTime - _session.MatchTime), EvalPrimary, ExecPrimary);
-			AddSecondaryObjective(Localization.Format(LocString.Mission_Objective_AM_m05_heroic, _pigSurvival.ToString()), state => _pigs.Count.ToString(), Eval_Secondary, Exec_Secondary);
-			Rules.Add(new Script.Rule(Localization.Get(LocString.Mission_Rule_BuildAnywhere), null));
-			Rules.Add(new Script.Rule(Localization.Get(LocString.Mission_Rule_AllUnitsSummoned), null));
+			AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_AM_m05), state => _pigs.Count + "/" + GetTimerString(_survivalTime - _session.MatchTime), EvalPrimary, ExecPrimary);
+			AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_AM_m05_heroic, _pigSurvival.ToString()), state => _pigs.Count.ToString(), Eval_Secondary, Exec_Secondary);
+			Rules.Add(new Script.Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_BuildAnywhere), null));
+			Rules.Add(new Script.Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_AllUnitsSummoned), null));
 			DayNight = new MissionScript.DayNightCycle()
 			{
 				Cycles = new List<MissionScript.DayNightCycle.Cycle>()
@@ -135,7 +135,7 @@ namespace Armada.Scripts
 		{
 			base.Update(dt);
 			
-			this.ShowObjectiveHUDTimer(Localization.Get(LocString.Mission_Objective_Survive), _session.MatchTime, _survivalTime - 10, _survivalTime, true);
+			this.ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_Objective_Survive), _session.MatchTime, _survivalTime - 10, _survivalTime, true);
 
 			_waveTimer -= dt;
 			if (_waveTimer <= 0)

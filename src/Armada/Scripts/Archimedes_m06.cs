@@ -55,8 +55,8 @@ namespace Armada.Scripts
 			// The mission ends the session itself, because control moves between factions when one
 			// dies.
 			EndGameWhenPlayerDies = false;
-			AddPrimaryObjective(Localization.Get(LocString.Mission_Objective_AM_m06));
-			AddSecondaryObjective(Localization.Get(LocString.Mission_Objective_AM_m06_heroic), null, EvalSecondary, ExecSecondary);
+			AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_AM_m06));
+			AddSecondaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_AM_m06_heroic), null, EvalSecondary, ExecSecondary);
 		}
 
 		public override void PostLoad(Session session, World world)

@@ -56,8 +56,8 @@ namespace Armada.Scripts
         public Bellafide_m01()
         {
             //Tutorial
-            AddPrimaryObjective(Localization.Get(LocString.Mission_Objective_BF_m01), null, Eval_DestroyHQs, Exec_DestroyHQs);
-            AddSecondaryObjective(Localization.Get(LocString.Mission_Objective_BF_m01_heroic),
+            AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_BF_m01), null, Eval_DestroyHQs, Exec_DestroyHQs);
+            AddSecondaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_BF_m01_heroic),
                 (s) =>
                 {
                     // The title shows destroyed over total, for example "2/5".
@@ -384,7 +384,7 @@ namespace Armada.Scripts
             {
                 Speak(LocString.BF_VO_Mission01_Spawn1, 1);
 
-                ButtonHintText = Localization.Get(LocString.GameView_Move);
+                ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_Move);
                 ButtonHintAction = GameActions.MoveUp;
 
                 if (_tutorialPauseTimer <= 0 && _wasdPressed)
@@ -412,7 +412,7 @@ namespace Armada.Scripts
                         Speak(LocString.BF_VO_Mission01_Spawn2, (int)Math.Max((float)_tutorialMinTimer, 1));
                     }
 
-                    ButtonHintText = Localization.Get(LocString.GameView_RallyArmy);
+                    ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_RallyArmy);
                     ButtonHintAction = GameActions.RallyGroup2;
 
                     if (_playerArmy.FactionInputController.GetCurrentFrameInput_VIZ_ONLY().GetAction(Input.ActionType.eRallyGroup2))
@@ -426,7 +426,7 @@ namespace Armada.Scripts
             }
             else if (_tutorialStage == TutorialStage.Stage1A)
             {
-                ButtonHintText = Localization.Get(LocString.GameView_RallyArmy);
+                ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_RallyArmy);
                 ButtonHintAction = GameActions.RallyGroup2;
 
                 if (_tutorialPauseTimer <= 0)
@@ -564,7 +564,7 @@ namespace Armada.Scripts
 
                     if (_playerArmy.Commander.GridPosition.X < (firstTurretLine - 2))
                     {
-                        ButtonHintText = Localization.Get(LocString.GameView_HoldToRetreat);
+                        ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_HoldToRetreat);
                         ButtonHintAction = GameActions.RallyGroup2;
 
                         if (_tutorialMinTimer <= 0)
@@ -616,7 +616,7 @@ namespace Armada.Scripts
                     //Player has target
                     else if (_playerArmy.FocusTarget == t)
                     {
-                        ButtonHintText = Localization.Get(LocString.GameView_HoldToFocus);
+                        ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_HoldToFocus);
                         ButtonHintAction = GameActions.RallyGroup2;
 
                         //Hold rally point around turret

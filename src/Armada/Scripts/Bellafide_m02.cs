@@ -41,13 +41,13 @@ namespace Armada.Scripts
         public Bellafide_m02()
         {
             AddPrimaryObjective(
-                Localization.Get(LocString.Mission_Objective_DestroyEnemyGristmills),
+                Localization.Get(ArmadaData.LocString.Mission_Objective_DestroyEnemyGristmills),
                 null,
                 new Trigger.EvaluationFunction(Eval_DestroyHQs),
                 new Trigger.ExecutionFunction(Exec_DestroyHQs));
 
             AddSecondaryObjective(
-                Localization.Format(LocString.Mission_Objective_BF_m02_heroic, _heroicWarrens.ToString()),
+                Localization.Format(ArmadaData.LocString.Mission_Objective_BF_m02_heroic, _heroicWarrens.ToString()),
                 null,
                 new Trigger.EvaluationFunction(Eval_FinishIn2),
                 new Trigger.ExecutionFunction(Exec_FinishIn2));
@@ -213,7 +213,7 @@ namespace Armada.Scripts
                 {
                     HighlightBuildableTerritory = true;
                     _playerArmy.Commander.VoiceOver.Speak(LocString.BF_VO_Mission02_BuildSquirrels, DialogType.PersistentQuest, 1.0f);
-                    ButtonHintText = Localization.Get(LocString.GameView_BuildWarren);
+                    ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_BuildWarren);
                     ButtonHintAction = Bindings.GameActions.BuildStructure;
                     // Building either warren type satisfies this stage, and the next stage then
                     // asks for whichever type is still missing.
@@ -241,7 +241,7 @@ namespace Armada.Scripts
                         HighlightBuildableTerritory = false;
                         BuildingAllowed = false;
                         // The hint names the warren type that is not currently selected.
-                        ButtonHintText = Localization.Format(LocString.GameView_SelectParameterized, otherWarren == _squirrelWarren ? _ferretWarren.LongName : _squirrelWarren.LongName);
+                        ButtonHintText = Localization.Format(ArmadaData.LocString.GameView_SelectParameterized, otherWarren == _squirrelWarren ? _ferretWarren.LongName : _squirrelWarren.LongName);
                         ButtonHintAction = Bindings.GameActions.SelectStructureRight;
                     }
                     else if (_playerArmy.Food >= otherWarren.BuildCost)
@@ -249,7 +249,7 @@ namespace Armada.Scripts
                         _playerArmy.Commander.VoiceOver.Speak(LocString.BF_VO_Mission02_BuildFerrets, DialogType.PersistentQuest, 1.0f);
                         HighlightBuildableTerritory = true;
                         BuildingAllowed = true;
-                        ButtonHintText = Localization.Get(LocString.GameView_BuildWarren);
+                        ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_BuildWarren);
                         ButtonHintAction = Bindings.GameActions.BuildStructure;
                     }
                     else
@@ -289,7 +289,7 @@ namespace Armada.Scripts
                     _playerArmy.Commander.VoiceOver.Speak(LocString.BF_VO_Mission03_RallyArmy, DialogType.PersistentQuest, 5.0f);
                     // gm is dereferenced here without a null check, so this stage expects a
                     // structure to be selected.
-                    ButtonHintText = Localization.Format(LocString.GameView_RallyParameterized, gm.LongName);
+                    ButtonHintText = Localization.Format(ArmadaData.LocString.GameView_RallyParameterized, gm.LongName);
                     ButtonHintAction = Bindings.GameActions.RallyGroup1;
 
                     if (_playerArmy.FactionInputController.GetCurrentFrameInput_VIZ_ONLY().GetAction(Input.ActionType.eRallyGroup1))

@@ -33,11 +33,11 @@ namespace Armada.Scripts {
 
         public Bellafide_m03() {
             // The survival objective runs for _survivalTime, 180 seconds.
-            AddSurvivalObjective(Localization.Get(LocString.Mission_Objective_BF_m03, ""), _survivalTime);
+            AddSurvivalObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_BF_m03, ""), _survivalTime);
 
             // The title lambda reports the current farm count; the heroic needs 16 farms at the
             // end.
-            AddSecondaryObjective(Localization.Format(LocString.Mission_Objective_BF_m03_heroic, _farmerCount.ToString()), state => _playerArmy.Farms.Count.ToString(),
+            AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_BF_m03_heroic, _farmerCount.ToString()), state => _playerArmy.Farms.Count.ToString(),
                 Eval_RecruitFarmers, Exec_RecruitFarmers);
             AddHiddenObjective(Eval_DestroyHQs, Exec_DestroyHQs, true);
         }
@@ -96,7 +96,7 @@ namespace Armada.Scripts {
 
             // Shows the survival countdown, with its threshold ten seconds before the end (170 of
             // 180 seconds).
-            ShowObjectiveHUDTimer(Localization.Get(LocString.Mission_Objective_Survive), _session.MatchTime, _survivalTime - 10, _survivalTime, true);
+            ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_Objective_Survive), _session.MatchTime, _survivalTime - 10, _survivalTime, true);
 
             if (_tutorialPauseTimer > 0) {
                 _tutorialPauseTimer -= dt;
@@ -133,7 +133,7 @@ namespace Armada.Scripts {
                         _playerArmy.Commander.VoiceOver.Speak(LocString.BF_VO_Mission03_Burrow, DialogType.PersistentQuest);
 
                         if (_playerArmy.Commander.IsPostureInactive(PostureType.BURROW_HOME) && _burrowHintTimer <= 0) {
-                            ButtonHintText = Localization.Get(LocString.GameView_HoldToBurrow);
+                            ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_HoldToBurrow);
                             ButtonHintAction = Bindings.GameActions.WarpHome;
                         }
 
@@ -160,7 +160,7 @@ namespace Armada.Scripts {
                     var state = _playerArmy.Army.CanBuild(_playerArmy.FactionInputController.GetSelectedStructure_VIZ_ONLY(), 
                                                           _playerArmy.Commander.GridPosition);
                     if (state.HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.Queue)) {
-                        ButtonHintText = Localization.Get(LocString.GameView_BuildBulletHive);
+                        ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_BuildBulletHive);
                         ButtonHintAction = Bindings.GameActions.BuildStructure;
                     }
                     Faction.DeckStat deckstat;
@@ -188,7 +188,7 @@ namespace Armada.Scripts {
                         if (_burrowHintTimer <= 0) {
                             var state = _playerArmy.Army.CanBuild(_playerArmy.FactionInputController.GetSelectedStructure_VIZ_ONLY(), _playerArmy.Commander.GridPosition);
                             if (state.HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.Queue)) {
-                                ButtonHintText = Localization.Get(LocString.GameView_BuildBulletHive);
+                                ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_BuildBulletHive);
                                 ButtonHintAction = Bindings.GameActions.BuildStructure;
                             }
                         }

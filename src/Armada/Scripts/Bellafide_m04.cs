@@ -39,10 +39,10 @@ namespace Armada.Scripts {
         #endregion
 
         public Bellafide_m04() {
-            AddPrimaryObjective(Localization.Get(LocString.Mission_Objective_DestroyEnemyGristmills), null, Eval_DestroyHQs, Exec_DestroyHQs);
+            AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_DestroyEnemyGristmills), null, Eval_DestroyHQs, Exec_DestroyHQs);
 
             // Shows "owned/6" until completed, then the title shows no count.
-            AddSecondaryObjective(Localization.Format(LocString.Mission_Objective_BF_m04_heroic, _millsRequired.ToString()), 
+            AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_BF_m04_heroic, _millsRequired.ToString()), 
                 s => { return s == Script.ObjectiveState.Completed ? null : _playerArmy.Gristmills.Count + "/" + _millsRequired; },
                 Eval_Secondary, Exec_Secondary);
         }

@@ -33,8 +33,8 @@ namespace Armada.Scripts
             // Passing true makes this the hidden win condition, so the visible primary objective
             // stays the survival timer.
             AddHiddenObjective(new EvaluationFunction(Eval_DestroyHQs), new ExecutionFunction(Exec_DestroyHQs), true);
-            AddSurvivalObjective(ArmadaData.Localization.Get(LocString.Mission_Objective_Survive), _survivalTime);
-            AddSecondaryObjective(ArmadaData.Localization.Get(LocString.Mission_Objective_DestroyEnemyGristmills),
+            AddSurvivalObjective(ArmadaData.Localization.Get(ArmadaData.LocString.Mission_Objective_Survive), _survivalTime);
+            AddSecondaryObjective(ArmadaData.Localization.Get(ArmadaData.LocString.Mission_Objective_DestroyEnemyGristmills),
                 null, new EvaluationFunction(Eval_FinishNoFarms), Exec_FinishNoFarms);
         }
 
@@ -133,7 +133,7 @@ namespace Armada.Scripts
             ObjectivesPrimary[0].UpdateTitle();
             // The HUD timer runs for the last 10 seconds of survival; showTimer is true when it is
             // not shown.
-            bool showTimer = !ShowObjectiveHUDTimer(ArmadaData.Localization.Get(LocString.Mission_Objective_Survive), _session.MatchTime, _survivalTime - 10, _survivalTime);
+            bool showTimer = !ShowObjectiveHUDTimer(ArmadaData.Localization.Get(ArmadaData.LocString.Mission_Objective_Survive), _session.MatchTime, _survivalTime - 10, _survivalTime);
 
             if (IsStarving(0))
             {
@@ -190,12 +190,12 @@ namespace Armada.Scripts
                         // The first line is used before any sale and the second as a running
                         // count; the singular name is chosen when one is left.
                         _playerArmy.Commander.VoiceOver.Speak(LocString.BF_VO_Mission05_SellTurret1, DialogType.PersistentQuest, 1f,
-                            new string[] { turretCount.ToString(), turretCount == 1 ? ArmadaData.Localization.Get(LocString.Unit_MachineGun_LongName) : ArmadaData.Localization.Get(LocString.Unit_MachineGun_LongName_Plural) });
+                            new string[] { turretCount.ToString(), turretCount == 1 ? ArmadaData.Localization.Get(ArmadaData.LocString.Unit_MachineGun_LongName) : ArmadaData.Localization.Get(ArmadaData.LocString.Unit_MachineGun_LongName_Plural) });
                     }
                     else if (turretCount > 0)
                     {
                         _playerArmy.Commander.VoiceOver.Speak(LocString.BF_VO_Mission05_SellTurret2, DialogType.PersistentQuest, 1f,
-                            new string[] { turretCount.ToString(), turretCount == 1 ? ArmadaData.Localization.Get(LocString.Unit_MachineGun_LongName) : ArmadaData.Localization.Get(LocString.Unit_MachineGun_LongName_Plural) });
+                            new string[] { turretCount.ToString(), turretCount == 1 ? ArmadaData.Localization.Get(ArmadaData.LocString.Unit_MachineGun_LongName) : ArmadaData.Localization.Get(ArmadaData.LocString.Unit_MachineGun_LongName_Plural) });
                     }
 
                     if ( turretCount <= 0)

@@ -22,11 +22,11 @@ namespace Armada.Scripts
         {
             // Applied to all sight; the Rule below only tells the player about it.
             VisibilityModifier = -3;
-            AddPrimaryObjective(ArmadaData.Localization.Get(LocString.Mission_Objective_DestroyEnemyGristmills),
+            AddPrimaryObjective(ArmadaData.Localization.Get(ArmadaData.LocString.Mission_Objective_DestroyEnemyGristmills),
                 null, new EvaluationFunction(Eval_DestroyHQs), Exec_DestroyHQs);
-            AddSecondaryObjective(ArmadaData.Localization.Get(LocString.Mission_Objective_BF_m06_heroic), null,
+            AddSecondaryObjective(ArmadaData.Localization.Get(ArmadaData.LocString.Mission_Objective_BF_m06_heroic), null,
                 new EvaluationFunction(Eval_RecruitAllMercs), Exec_RecruitAllMercs);
-            Rules.Add(new Rule(ArmadaData.Localization.Get(LocString.Mission_Rule_VisibilityPoor)));
+            Rules.Add(new Rule(ArmadaData.Localization.Get(ArmadaData.LocString.Mission_Rule_VisibilityPoor)));
         }
 
         public override void OnSessionEnded(object sender, GameResult result)

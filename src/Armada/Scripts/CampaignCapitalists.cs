@@ -128,12 +128,12 @@ namespace Armada.Scripts
             if (_playerArmy?.ClosestInteractive?.DialogComponent?.GetCurrentDialog()?.DialogType == DialogType.PersistentRetry && !_playerArmy.ClosestInteractive.DialogComponent.IsDialogActive)
             {
                 ButtonHintAction = ArmadaData.Bindings.GameActions.BuildStructure;
-                ButtonHintText = Localization.Get(LocString.GameView_ReplayMissionHint, "");
+                ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_ReplayMissionHint, "");
             }
             else if (_playerArmy?.ClosestInteractive?.DialogComponent?.GetCurrentDialog()?.DialogType == DialogType.PersistentWarp && !_playerArmy.ClosestInteractive.DialogComponent.IsDialogActive)
             {
                 ButtonHintAction = ArmadaData.Bindings.GameActions.BuildStructure;
-                ButtonHintText = Localization.Get(LocString.GameView_WarpHint, "");
+                ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_WarpHint, "");
             }
             else if (!SaveData.IsUnlocked(SaveData.SaveDataKey.BF_m02_Complete))
             {
@@ -143,11 +143,11 @@ namespace Armada.Scripts
                 {
                     if (_playerArmy?.ClosestInteractive is Actor)
                     {
-                        ButtonHintText = Localization.Get(LocString.GameView_Talk, "");
+                        ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_Talk, "");
                     }
                     else if (_playerArmy?.ClosestInteractive != null)
                     {
-                        ButtonHintText = Localization.Get(LocString.GameView_Inspect, "");
+                        ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_Inspect, "");
                     }
                 }
             }

@@ -113,12 +113,12 @@ namespace Armada.Scripts
             if (_playerArmy?.ClosestInteractive?.DialogComponent?.GetCurrentDialog()?.DialogType == DialogType.PersistentRetry && !_playerArmy.ClosestInteractive.DialogComponent.IsDialogActive)
             {
                 ButtonHintAction = ArmadaData.Bindings.GameActions.BuildStructure;
-                ButtonHintText = Localization.Get(LocString.GameView_ReplayMissionHint, "");
+                ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_ReplayMissionHint, "");
             }
             else if (_playerArmy?.ClosestInteractive?.DialogComponent?.GetCurrentDialog()?.DialogType == DialogType.PersistentWarp && !_playerArmy.ClosestInteractive.DialogComponent.IsDialogActive)
             {
                 ButtonHintAction = ArmadaData.Bindings.GameActions.BuildStructure;
-                ButtonHintText = Localization.Get(LocString.GameView_WarpHint, "");
+                ButtonHintText = Localization.Get(ArmadaData.LocString.GameView_WarpHint, "");
             }
         }
     }

@@ -35,11 +35,11 @@ namespace Armada.Scripts
             : base()
         {
             // Progress shows freed camps as dead guards over total guards, for example "2/7".
-            this.AddPrimaryObjective(Localization.Get(LocString.Mission_Objective_HR_m01), ((state) => _guards.Count(g => !g.Alive) + "/" + _guards.Count), new Trigger.EvaluationFunction(this.Eval_FreePrisoners), new Trigger.ExecutionFunction(this.Exec_FreePrisoners));
+            this.AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_HR_m01), ((state) => _guards.Count(g => !g.Alive) + "/" + _guards.Count), new Trigger.EvaluationFunction(this.Eval_FreePrisoners), new Trigger.ExecutionFunction(this.Exec_FreePrisoners));
             // The heroic goal fails as soon as the combined value of the player's and neutral
             // units drops below 1500, so losing or spending units mid-mission can fail it.
-            this.AddSecondaryObjective(Localization.Format(LocString.Mission_Objective_HR_m01_heroic, _requiredNetWorth.ToString()), this.GetSecondaryProgressText, new Trigger.EvaluationFunction(this.Eval_DoItFast), new Trigger.ExecutionFunction(this.Exec_DoItFast));
-            Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_WaterHeals), null));
+            this.AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_HR_m01_heroic, _requiredNetWorth.ToString()), this.GetSecondaryProgressText, new Trigger.EvaluationFunction(this.Eval_DoItFast), new Trigger.ExecutionFunction(this.Exec_DoItFast));
+            Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_WaterHeals), null));
         }
 
         public override void OnSessionEnded(object sender, GameResult result)
@@ -56,11 +56,11 @@ namespace Armada.Scripts
         {
             if (state == ObjectiveState.Failed)
             {
-                return Localization.Get(LocString.Mission_Failed);
+                return Localization.Get(ArmadaData.LocString.Mission_Failed);
             }
             else if (state == ObjectiveState.Completed)
             {
-                return Localization.Get(LocString.Mission_Complete);
+                return Localization.Get(ArmadaData.LocString.Mission_Complete);
             }
             else
             {

@@ -26,11 +26,11 @@ namespace Armada.Scripts
             : base()
         {
             // Shows the time remaining until 360 seconds of match time have passed.
-            this.AddPrimaryObjective(Localization.Get(LocString.Mission_Objective_HR_m02), state => GetTimerString(this._survivalTime - _session.MatchTime), new Trigger.EvaluationFunction(this.Eval_Survive5), new Trigger.ExecutionFunction(this.Exec_Survive5));
+            this.AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_HR_m02), state => GetTimerString(this._survivalTime - _session.MatchTime), new Trigger.EvaluationFunction(this.Eval_Survive5), new Trigger.ExecutionFunction(this.Exec_Survive5));
             // Progress shows army net worth plus banked food, the same sum that is checked against
             // 3000 at the end.
-            this.AddSecondaryObjective(Localization.Format(LocString.Mission_Objective_HR_m01_heroic, _netWorthRequired.ToString()), state => (_playerArmy.NetWorth + _playerArmy.Food).ToString(), new Trigger.EvaluationFunction(this.Eval_NetWorth), new Trigger.ExecutionFunction(this.Exec_NetWorth));
-            Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_WaterHeals), null));
+            this.AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_HR_m01_heroic, _netWorthRequired.ToString()), state => (_playerArmy.NetWorth + _playerArmy.Food).ToString(), new Trigger.EvaluationFunction(this.Eval_NetWorth), new Trigger.ExecutionFunction(this.Exec_NetWorth));
+            Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_WaterHeals), null));
         }
 
         public override void OnSessionEnded(object sender, GameResult result)
@@ -94,7 +94,7 @@ namespace Armada.Scripts
         {
             base.Update(dt);
 
-            ShowObjectiveHUDTimer(Localization.Get(LocString.Mission_Objective_Survive), this._session.MatchTime, this._survivalTime - 10, this._survivalTime, true);
+            ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_Objective_Survive), this._session.MatchTime, this._survivalTime - 10, this._survivalTime, true);
             this.ObjectivesPrimary[0].UpdateTitle();
 
             // Food income for both enemy factions grows with match time: at 60s on difficulty 1

@@ -23,12 +23,12 @@ namespace Armada.Scripts
         public Hopper_m03()
             : base()
         {
-            this.AddPrimaryObjective(Localization.Get(LocString.Mission_Objective_DestroyEnemyGristmills), null, new Trigger.EvaluationFunction(this.Eval_DestroyHQs), new Trigger.ExecutionFunction(this.Exec_DestroyHQs));
-            this.AddSecondaryObjective(Localization.Format(LocString.Mission_Objective_HR_m03, _killsRequired.ToString()), this.GetSecondaryObjectiveProgress, new Trigger.EvaluationFunction(this.Eval_KillWithKasha), new Trigger.ExecutionFunction(this.Exec_KillWithKasha));
+            this.AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_DestroyEnemyGristmills), null, new Trigger.EvaluationFunction(this.Eval_DestroyHQs), new Trigger.ExecutionFunction(this.Exec_DestroyHQs));
+            this.AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_HR_m03, _killsRequired.ToString()), this.GetSecondaryObjectiveProgress, new Trigger.EvaluationFunction(this.Eval_KillWithKasha), new Trigger.ExecutionFunction(this.Exec_KillWithKasha));
 
-            Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_WaterHeals), null));
-            Rules.Add(new Rule(Localization.Format(LocString.Mission_Rule_FoodOverXSpoils, _spoilThreshold.ToString()), null));
-            Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_HotSand), null));
+            Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_WaterHeals), null));
+            Rules.Add(new Rule(Localization.Format(ArmadaData.LocString.Mission_Rule_FoodOverXSpoils, _spoilThreshold.ToString()), null));
+            Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_HotSand), null));
         }
 
         public override void OnSessionEnded(object sender, GameResult result)
@@ -58,11 +58,11 @@ namespace Armada.Scripts
             }
             else if (state == ObjectiveState.Completed)
             {
-                return Localization.Get(LocString.Mission_Complete);
+                return Localization.Get(ArmadaData.LocString.Mission_Complete);
             }
             else
             {
-                return Localization.Get(LocString.Mission_Failed);
+                return Localization.Get(ArmadaData.LocString.Mission_Failed);
             }
         }
 

@@ -38,18 +38,18 @@ namespace Armada.Scripts
 			_meatData = StructureData.GetData("food_pickup");
 
 			AddPrimaryObjective(
-				Localization.Get(LocString.Mission_Objective_HR_m04),
+				Localization.Get(ArmadaData.LocString.Mission_Objective_HR_m04),
 				null,
 				Eval_DestroyHQs, Exec_DestroyHQs);
 
 			AddSecondaryObjective(
-				Localization.Format(LocString.Mission_Objective_HR_m04_heroic, _finishInMinutes.ToString()),
-				state => (state == Script.ObjectiveState.Failed ? Localization.Get(LocString.Mission_Failed) : (string.Empty + GetTimerString(_finishInSeconds - _session.MatchTime))),
+				Localization.Format(ArmadaData.LocString.Mission_Objective_HR_m04_heroic, _finishInMinutes.ToString()),
+				state => (state == Script.ObjectiveState.Failed ? Localization.Get(ArmadaData.LocString.Mission_Failed) : (string.Empty + GetTimerString(_finishInSeconds - _session.MatchTime))),
 				EvalDontDie, ExecDontDie);
 
-			Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_WaterHeals)));
-			Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_CantCaptureGristmills)));
-			Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_MeatPickups)));
+			Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_WaterHeals)));
+			Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_CantCaptureGristmills)));
+			Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_MeatPickups)));
 		}
 
 		public override void OnSessionEnded(object sender, GameResult result)
@@ -187,16 +187,16 @@ namespace Armada.Scripts
 			this.ObjectivesSecondary[0].UpdateTitle();
 			if (ObjectivesSecondary[0].State == Script.ObjectiveState.InProgress)
 			{
-				ShowObjectiveHUDTimer(Localization.Get(LocString.Mission_Objective_Heroic), _session.MatchTime, 350, _finishInSeconds);
+				ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_Objective_Heroic), _session.MatchTime, 350, _finishInSeconds);
 			}
 			else if (ObjectivesSecondary[0].State == Script.ObjectiveState.Completed || ObjectivesSecondary[0].State == Script.ObjectiveState.Failed)
 			{
 				// once objective is completed, remove counter
-				ShowObjectiveHUDTimer(Localization.Get(LocString.Mission_Objective_Heroic), 0, 0,0);
+				ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_Objective_Heroic), 0, 0,0);
 			}
 			else
 			{
-				ShowObjectiveHUDTimer(Localization.Get(LocString.Mission_Objective_Heroic), 0, 0,0);
+				ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_Objective_Heroic), 0, 0,0);
 			}
 
 			// Food only regrows while the merchant lives and its previous pickup is gone; the cell

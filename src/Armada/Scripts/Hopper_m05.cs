@@ -43,18 +43,18 @@ namespace Armada.Scripts
 		{
 
 			AddPrimaryObjective(
-				Localization.Get(LocString.Mission_Objective_HR_m05),
+				Localization.Get(ArmadaData.LocString.Mission_Objective_HR_m05),
 				state => GetTimerString(_survivalTime - _session.MatchTime),
 				Eval_ProtectMerchants, Exec_ProtectMerchants);
 
 			AddSecondaryObjective(
-				Localization.Format(LocString.Mission_Objective_HR_m05_heroic, _foodCollection.ToString()),
+				Localization.Format(ArmadaData.LocString.Mission_Objective_HR_m05_heroic, _foodCollection.ToString()),
 				state => ((int)_foodCollected).ToString(),
 				Eval_Secondary, Exec_Secondary);
 
-			Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_WaterHeals)));
-			Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_BuildAnywhere)));
-			Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_MeatPickups)));
+			Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_WaterHeals)));
+			Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_BuildAnywhere)));
+			Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_MeatPickups)));
 		}
 
 		public override void OnSessionEnded(object sender, GameResult result)
@@ -217,7 +217,7 @@ namespace Armada.Scripts
 
 			base.Update(dt);
 			ObjectivesPrimary[0].UpdateTitle();
-			ShowObjectiveHUDTimer(Localization.Get(LocString.Mission_Objective_Survive), _session.MatchTime, 350, _survivalTime, true);
+			ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_Objective_Survive), _session.MatchTime, 350, _survivalTime, true);
 
 			// Spawn waves
 			WaveTimer -= dt;

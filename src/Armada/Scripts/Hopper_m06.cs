@@ -24,12 +24,12 @@ namespace Armada.Scripts
 
         public Hopper_m06()
         {
-            AddPrimaryObjective(Localization.Get(LocString.Mission_Objective_DestroyEnemyGristmills), null,
+            AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_DestroyEnemyGristmills), null,
                 Eval_DestroyHQs, Exec_DestroyHQs);
-            AddSecondaryObjective(Localization.Get(LocString.Mission_Objective_HR_m06_heroic), null, Eval_ProtectHome,
+            AddSecondaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_HR_m06_heroic), null, Eval_ProtectHome,
                 Exec_ProtectHome);
-            Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_HeavyWind)));
-            Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_FalconWaves),
+            Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_HeavyWind)));
+            Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_FalconWaves),
                 () => GetTimerString(WaveTimer)));
         }
 
@@ -174,7 +174,7 @@ namespace Armada.Scripts
             Rules[1].UpdateTitle();
             // The warning bar runs from the current time and reaches its warning point 10 seconds
             // before the next wave.
-            ShowObjectiveHUDTimer(Localization.Get(LocString.Mission_Rule_FalconsIncoming), _session.MatchTime,
+            ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_Rule_FalconsIncoming), _session.MatchTime,
                 _session.MatchTime + WaveTimer - 10,
                 _session.MatchTime + WaveTimer);
         }

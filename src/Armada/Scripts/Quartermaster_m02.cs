@@ -15,10 +15,10 @@ namespace Armada.Scripts
         private bool _killedAPig;
         public Quartermaster_m02()
         {
-            AddPrimaryObjective(Localization.Get(LocString.Mission_Objective_DestroyEnemyGristmills), null, Eval_DestroyHQs, Exec_DestroyHQs);
-            AddSecondaryObjective(Localization.Get(LocString.Mission_Objective_QM_m02_heroic), null, Eval_WinNoFarmDeath,
+            AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_DestroyEnemyGristmills), null, Eval_DestroyHQs, Exec_DestroyHQs);
+            AddSecondaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_QM_m02_heroic), null, Eval_WinNoFarmDeath,
                 Exec_WinNoFarmDeath);
-            Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_AllUnitsSummoned)));
+            Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_AllUnitsSummoned)));
         }
 
         public override void OnSessionEnded(object sender, GameResult result)

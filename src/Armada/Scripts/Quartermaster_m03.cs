@@ -21,9 +21,9 @@ namespace Armada.Scripts
         private int _totalToHeal = 100;
         public Quartermaster_m03()
         {
-            AddPrimaryObjective(Localization.Get(LocString.Mission_Objective_QM_m03), null, Eval_DestroyHQs, Exec_DestroyHQs);
-            AddSecondaryObjective(Localization.Format(LocString.Mission_Objective_QM_m03_heroic, _totalToHeal.ToString()), s=> ((int)_totalHealed).ToString(), Eval_Heal, Exec_Heal);
-            Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_AllUnitsSummoned)));
+            AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_QM_m03), null, Eval_DestroyHQs, Exec_DestroyHQs);
+            AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_QM_m03_heroic, _totalToHeal.ToString()), s=> ((int)_totalHealed).ToString(), Eval_Heal, Exec_Heal);
+            Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_AllUnitsSummoned)));
         }
 
         public override void OnSessionEnded(object sender, GameResult result)

@@ -45,12 +45,12 @@ namespace Armada.Scripts
 : base()
 		{
 			//Create the objectives
-			this.AddSurvivalObjective(Localization.Get(LocString.Mission_Objective_Survive), _survivalTime);
+			this.AddSurvivalObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_Survive), _survivalTime);
 			// Hidden loss condition, checked alongside the survival timer.
 			this.AddHiddenObjective(Eval_DestroyPlayerHQs, Exec_DestroyHQs, true);
-			this.AddSecondaryObjective(Localization.Get(LocString.Mission_Objective_QM_m04_heroic), null, Eval_Secondary, Exec_Secondary, false);
+			this.AddSecondaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_QM_m04_heroic), null, Eval_Secondary, Exec_Secondary, false);
 
-			Rules.Add(new Rule(Localization.Get(LocString.Mission_Rule_AllUnitsSummoned), null));
+			Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_AllUnitsSummoned), null));
 
 			_prisonerFaction = 1;
 		}
@@ -146,7 +146,7 @@ namespace Armada.Scripts
 			// Music is forced to tier 3 for the first _intenseMusicTime seconds. After that, -1
 			// hands control back to GetSkirmishMusicTier.
 			MusicIntensityOverride = _session.MatchTime < _intenseMusicTime ? 3 : -1;
-			ShowObjectiveHUDTimer(Localization.Get(LocString.Mission_Objective_Survive),
+			ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_Objective_Survive),
 				_session.MatchTime, _survivalTime - 10, _survivalTime, true);
 
 			//The rate towers gather food

@@ -35,9 +35,9 @@ namespace Armada.Scripts
 : base()
 		{
 			//Create the objectives
-			this.AddPrimaryObjective(Localization.Get(LocString.Mission_Objective_DestroyEnemyGristmills), null, Eval_DestroyHQs, Exec_DestroyHQs);
+			this.AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_DestroyEnemyGristmills), null, Eval_DestroyHQs, Exec_DestroyHQs);
 			// The second argument supplies the progress text as the kill count by other enemies.
-			this.AddSecondaryObjective(Localization.Format(LocString.Mission_Objective_QM_m05_heroic, _enemiesToKill.ToString()), (state) => _damageFromEnemies.ToString(), Eval_StarveAllEnemies, Exec_StarveAllEnemies);
+			this.AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_QM_m05_heroic, _enemiesToKill.ToString()), (state) => _damageFromEnemies.ToString(), Eval_StarveAllEnemies, Exec_StarveAllEnemies);
 		}
 
 		public override void OnSessionEnded(Object sender, GameResult result)

@@ -36,9 +36,9 @@ namespace Armada.Scripts
 
 			//Create the objectives
 			this.AddHiddenObjective(Eval_DestroyPlayerHQs, Exec_DestroyHQs, true);
-			this.AddPrimaryObjective(Localization.Format(LocString.Mission_Objective_QM_m06, _killsRequired.ToString())
+			this.AddPrimaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_QM_m06, _killsRequired.ToString())
 				, (state) => _killCount.ToString(), Eval_LightFires, Exec_LightFires, false);
-			this.AddSecondaryObjective(Localization.Format(LocString.Mission_Objective_QM_m06_heroic, _sugarKillsRequired.ToString()),
+			this.AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_QM_m06_heroic, _sugarKillsRequired.ToString()),
 				(state) => _sugarKillCount.ToString(), Eval_KillCount, Exec_KillCount, false);
 		}
 
@@ -152,7 +152,7 @@ namespace Armada.Scripts
 		{
 			base.Update(dt);
 
-			ShowObjectiveHUDTimer(Localization.Get(LocString.Mission_Objective_Kill),
+			ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_Objective_Kill),
 				_killCount, _killsRequired - 20, _killsRequired, true);
 
 			// Example: at 270 s on difficulty 1, 2 + 270/90 = 5 food per second for each enemy

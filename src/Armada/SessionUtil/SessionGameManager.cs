@@ -3,6 +3,7 @@
 using Armada.Network;
 using Armada.Utils;
 using ArmadaDebug;
+using ArmadaData;
 using System;
 using System.Collections.Generic;
 using System.IO;

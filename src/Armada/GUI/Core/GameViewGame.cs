@@ -137,7 +137,7 @@ namespace Armada.GUI.Core
 
 				dText.color = GUIManager.CalloutTextColor;
 				dText.number += args.Damage;
-				dText.text = Localization.Get(LocString.GameView_Crit);
+				dText.text = Localization.Get(ArmadaData.LocString.GameView_Crit);
 				dText.pos = args.DamageTo.WorldPosition;
 			}
 			else if (args.DamageType != WeaponData.DamageType.POISON && args.DamageType != WeaponData.DamageType.ENVIRONMENT && args.DamageType != WeaponData.DamageType.FREEZING)
@@ -316,7 +316,7 @@ namespace Armada.GUI.Core
 					var s = faction.ClosestInteractive as Buildable;
 					if (s != null && s.CanRecruit)
 					{
-						action2 = Localization.Get(LocString.GameView_Recruit);
+						action2 = Localization.Get(ArmadaData.LocString.GameView_Recruit);
 						if (!faction.InfiniteFood)
 							cost = s.GetSellCost();
 
@@ -340,12 +340,12 @@ namespace Armada.GUI.Core
 						// replace the hint if we're hovering over a structure that is queued for construction
 						if (bToSell is Structure && army.BuildQueue.Contains(bToSell as Structure))
 						{
-							action2 = Localization.Format(LocString.GameView_Cancel, new string[] { structureDataToBuild.DisplayName });
+							action2 = Localization.Format(ArmadaData.LocString.GameView_Cancel, new string[] { structureDataToBuild.DisplayName });
 							action = GameActions.SellStructure;
 						}
 						else
 						{
-							action2 = Localization.Format(LocString.GameView_Sell, new string[] {structureDataToBuild.DisplayName});
+							action2 = Localization.Format(ArmadaData.LocString.GameView_Sell, new string[] {structureDataToBuild.DisplayName});
 							action = GameActions.SellStructure;
 						}
 					}
@@ -365,11 +365,11 @@ namespace Armada.GUI.Core
 					if (sd != sdToBuild && sdToBuild != null && ceb.DoesntHaveAnythingBut<Army.BuildResponse>(Army.BuildResponse.Valid | Army.BuildResponse.NeedFood | Army.BuildResponse.Queue))
 					{
 						if (ceb.Has<Army.BuildResponse>(Army.BuildResponse.Queue))
-							action2 = Localization.Format(LocString.GameView_Queue, DataSet.Active.FarmData.DisplayName);
+							action2 = Localization.Format(ArmadaData.LocString.GameView_Queue, DataSet.Active.FarmData.DisplayName);
 						else if (sdToBuild == DataSet.Active.GristmillData)
-							action2 = Localization.Format(LocString.GameView_Claim, DataSet.Active.GristmillData.DisplayName);
+							action2 = Localization.Format(ArmadaData.LocString.GameView_Claim, DataSet.Active.GristmillData.DisplayName);
 						else
-						    action2 = Localization.Format(LocString.GameView_Build, sdToBuild.DisplayName);
+						    action2 = Localization.Format(ArmadaData.LocString.GameView_Build, sdToBuild.DisplayName);
 
                         action = GameActions.BuildStructure;
 						cost = faction.GetBuildCost(sdToBuild, pos);

@@ -63,7 +63,7 @@ namespace Armada.GUI.Core
       // up with the icon.
       buildCost.Width = _cost.ContentWidth;
       buildCost.Height = _cost.ContentHeight;
-      Label buildCostLabel = new Label(Screen, Localization.Get(LocString.HUD_Cost), Anchor.Center);
+      Label buildCostLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.HUD_Cost), Anchor.Center);
       buildCostLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
       buildCostLabel.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 0, 0, 20);
       buildCostLabel.BaseColor = buildCostLabel.Color = GUIManager.CalloutTextColor * 0.85f;
@@ -78,7 +78,7 @@ namespace Armada.GUI.Core
       buildTime.AddChild(_time);
       buildTime.Width = _time.ContentWidth;
       buildTime.Height = _time.ContentHeight;
-      Label buildTimeLabel = new Label(Screen, Localization.Get(LocString.HUD_Time), Anchor.Center);
+      Label buildTimeLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.HUD_Time), Anchor.Center);
       buildTimeLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular20];
       buildTimeLabel.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 0, 0, 20);
       buildTimeLabel.BaseColor = buildTimeLabel.Color = GUIManager.CalloutTextColor * 0.85f;
@@ -90,7 +90,7 @@ namespace Armada.GUI.Core
 
       BoxGroup unitCost = new BoxGroup(Screen, Orientation.Horizontal, -8, Anchor.Start);
       statsValues.AddChild(unitCost);
-      Label unitCostLabel = new Label(Screen, Localization.Get(LocString.Help_UnitCost), Anchor.Start);
+      Label unitCostLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.Help_UnitCost), Anchor.Start);
       unitCostLabel.BaseColor = unitCostLabel.Color = GUIManager.GrayLabelColor;
       unitCost.AddChild(unitCostLabel);
       _unitCost = new Label(Screen, "120", Anchor.Start);
@@ -100,7 +100,7 @@ namespace Armada.GUI.Core
 
       BoxGroup supply = new BoxGroup(Screen, Orientation.Horizontal, -8, Anchor.Start);
       statsValues.AddChild(supply);
-      Label supplyLabel = new Label(Screen, Localization.Get(LocString.Help_Supply), Anchor.Start);
+      Label supplyLabel = new Label(Screen, Localization.Get(ArmadaData.LocString.Help_Supply), Anchor.Start);
       supplyLabel.BaseColor = supplyLabel.Color = GUIManager.GrayLabelColor;
       supply.AddChild(supplyLabel);
       _supply = new Label(Screen, "3", Anchor.Start);

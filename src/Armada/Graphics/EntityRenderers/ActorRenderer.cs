@@ -476,7 +476,7 @@ namespace Armada.Graphics.EntityRenderers
                 if (Entity.RemoveTimer > 0 && Entity.IsPostureActive(PostureType.BURROW_HOME) 
                     && _entity.World.Script.RespawnTime > Entity.GetData().DeathWarpHomeTime)
                 {
-                    _buttonTimerText = Localization.Get(LocString.HUD_Respawning);
+                    _buttonTimerText = Localization.Get(ArmadaData.LocString.HUD_Respawning);
                     _buttonTimerAlpha = 1;
                     _buttonTimerTime = (float)(Entity.RemoveTimer / (Entity.World.Script.RespawnTime-Entity.GetData().DeathWarpHomeTime));
                     _buttonTimerAction = null;
@@ -485,7 +485,7 @@ namespace Armada.Graphics.EntityRenderers
                 }
                 else if (Entity.IsPostureActive(PostureType.BURROW_HOME) && (showAction || Entity.BurrowHomeTimer <= 0))
                 {
-                    _buttonTimerText = Localization.Get(LocString.HUD_Emerge);
+                    _buttonTimerText = Localization.Get(ArmadaData.LocString.HUD_Emerge);
                     _buttonTimerAlpha = 1;
                     _buttonTimerTime = -1;
                     _buttonTimerAction = GameActions.BuildStructure;
@@ -505,7 +505,7 @@ namespace Armada.Graphics.EntityRenderers
                 }
                 else if (Entity.SellProgress > 0 && Entity.GetData().SellTime > 0)
                 {                        
-                    _buttonTimerText = Localization.Get(LocString.HUD_Selling);
+                    _buttonTimerText = Localization.Get(ArmadaData.LocString.HUD_Selling);
                     _buttonTimerAlpha = 1;
                     _buttonTimerAction = null;
                     // Sell progress runs from 1 down to 0 as selling advances, capped at 1.

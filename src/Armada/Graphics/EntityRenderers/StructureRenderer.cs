@@ -333,7 +333,7 @@ namespace Armada.Graphics.EntityRenderers
             int hudOffset = 0;
             if (Entity.SellProgress > 0)
             {
-                _buttonTimerText = Localization.Get(LocString.HUD_Selling, "");
+                _buttonTimerText = Localization.Get(ArmadaData.LocString.HUD_Selling, "");
                 _buttonTimerAlpha = 1f;
                 _buttonTimerAction = null;
                 // Fraction of sell time remaining, capped at 1; e.g. SellTime 4 with progress 1
@@ -379,14 +379,14 @@ namespace Armada.Graphics.EntityRenderers
                     else
                     {
                         SpriteFont font = FontManager.GetFont(FontManager.GameFont.SnowstormRegular24);
-                        Vector2 textSize = font.MeasureString(Localization.Get(LocString.HUD_Queued, ""));
+                        Vector2 textSize = font.MeasureString(Localization.Get(ArmadaData.LocString.HUD_Queued, ""));
                         Vector3 screenPos = camera.GetScreenPosition(Entity.DrawPosition);
                         RectTexture background = DataTextureExtensions.Get(new DataTexture("atlas", "ui", "blackbg_keymessage"), true);
                         Point boxSize = new Point((int)(textSize.X + 52f), 40);
                         Point boxPos = new Point((int)screenPos.X, (int)screenPos.Z - (int)(Entity.GetData().HealthBarYOffset * camera.Zoom) - boxSize.Y / 2);
                         float depth = camera.GetScreenDepth(screenPos.Y);
                         spriteBatch.Draw(background.Texture, new Rectangle(boxPos.X, boxPos.Y, boxSize.X, boxSize.Y), background.SrcRect, Color.White * fadeAlpha, 0f, Vector2.Zero, SpriteEffects.None, depth);
-                        spriteBatch.DrawString(font, Localization.Get(LocString.HUD_Queued, ""), new Vector2(boxPos.X + 30, boxPos.Y + 8), GUIManager.MenuTextColor * fadeAlpha);
+                        spriteBatch.DrawString(font, Localization.Get(ArmadaData.LocString.HUD_Queued, ""), new Vector2(boxPos.X + 30, boxPos.Y + 8), GUIManager.MenuTextColor * fadeAlpha);
                     }
                     if (Entity.GetData() == DataSet.Active.GristmillData)
                     {

@@ -47,7 +47,7 @@ namespace Armada.GUI.Screens.Editor
 
             Contents.AddButton(Localization.Get(LocString.PM_ResumeGame), AudioManager.ButtonStyle.Normal, ResumeGame);
             Contents.AddButton(Localization.Get(LocString.ED_SaveWorld), AudioManager.ButtonStyle.Normal, SaveWorld);
-            Contents.AddButton(_session.PublishedId != 0 ? Localization.Get(LocString.UpdatePublishedMap) : Localization.Get(LocString.PublishToWorkshop), AudioManager.ButtonStyle.Normal, PublishToWorkshop);
+            Contents.AddButton(_session.PublishedId != 0 ? Localization.Get(ArmadaData.LocString.UpdatePublishedMap) : Localization.Get(ArmadaData.LocString.PublishToWorkshop), AudioManager.ButtonStyle.Normal, PublishToWorkshop);
             Contents.AddButton(Localization.Get(LocString.PM_Quit), AudioManager.ButtonStyle.Main, QuitGame);
 
             // Removing and re-adding Contents puts the button list last among the children.
@@ -107,7 +107,7 @@ namespace Armada.GUI.Screens.Editor
             if (!PlatformManager.Use.APIOkay)
             {
                 ScreenMessage<EditorView> errorMessage = new ScreenMessage<EditorView>(Manager,
-                    Localization.Get(LocString.Login_to_publish),
+                    Localization.Get(ArmadaData.LocString.Login_to_publish),
                     PaneStyle.Error,
                     () => { });
                 Manager.Push(errorMessage);
@@ -117,7 +117,7 @@ namespace Armada.GUI.Screens.Editor
             if (string.IsNullOrEmpty(_session.Description.Filename))
             {
                 ScreenMessage<EditorView> errorMessage = new ScreenMessage<EditorView>(Manager,
-                    Localization.Get(LocString.Save_to_publish),
+                    Localization.Get(ArmadaData.LocString.Save_to_publish),
                     PaneStyle.Error,
                     () => { });
                 Manager.Push(errorMessage);
@@ -128,7 +128,7 @@ namespace Armada.GUI.Screens.Editor
             // pane is the topmost popup, so reversing the order would leave the pause menu open
             // behind it.
             Dismiss();
-            var working = new ScreenMessageEvent<EditorView, EventArgsNetwork>(Manager, Localization.Get(LocString.Publishing), false, OnPublished, (s, a) => { }, () => { });
+            var working = new ScreenMessageEvent<EditorView, EventArgsNetwork>(Manager, Localization.Get(ArmadaData.LocString.Publishing), false, OnPublished, (s, a) => { }, () => { });
 
             var publishedId = new PublishedFileId_t(_session.PublishedId);
             // A nonzero PublishedId means this map was already published. That item is updated in
