@@ -253,7 +253,7 @@ namespace Armada
                     {
                         if(BurrowHomeTimer <= 0)
                         {
-                            TransitionPosture(PostureType.BURROW_HOME);
+                            TransitionPosture(PostureType.BURROW_HOME, false);
                         }
                     }
                 }
@@ -276,12 +276,12 @@ namespace Armada
 						// Position is HQ world position plus spawn offset. OnWarpHome instead
 						// builds it from the HQ grid tile centre.
 						WorldPosition   = hq.WorldPosition + new FPoint(hq.SpawnOffset.X, 0, hq.SpawnOffset.Z);
-                        Faction.Camera.SetBehaviorEase(WorldPosition, 2, 0.125);
+                        Faction.Camera.SetBehaviorEase(WorldPosition, 2, 0.125, false);
 					}
 					else
 					{
 						WorldPosition = _world.GetWorldPosition(HomePosition);
-                        Faction.Camera.SetBehaviorEase(WorldPosition, 2, 0.125);
+                        Faction.Camera.SetBehaviorEase(WorldPosition, 2, 0.125, false);
 					}
 					SetInvincibleTimer(GetData().SpawnInvincibleTime);
 					Respawn();
@@ -296,7 +296,7 @@ namespace Armada
                     // burrow-home and respawned.
                     if (Faction != null && Faction.Commander == this && Faction.Alive)
                     {
-                        TransitionPosture(PostureType.BURROW_HOME);
+                        TransitionPosture(PostureType.BURROW_HOME, false);
                         ExecuteEvent(EventType.OnRespawn, null);
                     }
                     else
@@ -361,7 +361,7 @@ namespace Armada
 					{
 						// Once fully frozen, the DOT is max health divided by ColdKillTime.
 						// Example: 100 health and a kill time of 5 give 20 per application.
-						ApplyDOT(GetMaxHealth() / World.Script.ColdKillTime, WeaponData.DamageType.FREEZING);
+						ApplyDOT(GetMaxHealth() / World.Script.ColdKillTime, WeaponData.DamageType.FREEZING, null);
 						HealTimer = FInt.Min(HealTimer, 2);
 						if (Faction != null && Faction.PlayerControlled && Faction.IsLocal)
 						{
@@ -383,7 +383,7 @@ namespace Armada
                 if(Effects.HasEffect(DataSet.Active.Burning))
                 {
                     (Renderer as ActorRenderer).SetTintOverride(Microsoft.Xna.Framework.Color.Pink);
-                    ApplyDOT(World.Script.OutsideTerritoryDamageRate, WeaponData.DamageType.ENVIRONMENT);
+                    ApplyDOT(World.Script.OutsideTerritoryDamageRate, WeaponData.DamageType.ENVIRONMENT, null);
 					HealTimer = FInt.Min(HealTimer, 2);
 					if (Faction != null && GetData().IsCommander && Faction.PlayerControlled && Faction.IsLocal)
 					{
@@ -740,7 +740,7 @@ namespace Armada
                                 if(inst != null)
                                 {
                                     inst.Emitter.SetParameter("surface_index", tdata.FootstepIndex);
-                                    Singleton<AudioManager>.Use.PlayEmitter(inst);
+                                    Singleton<AudioManager>.Use.PlayEmitter(inst, 1f);
                                 }
                             }
                         }
@@ -1406,7 +1406,7 @@ namespace Armada
             // damage.
             if(IsPostureEntering(PostureType.BURROW_HOME) && damageType != WeaponData.DamageType.POISON && damageType != WeaponData.DamageType.ENVIRONMENT && damageType != WeaponData.DamageType.FREEZING)
             {
-                TransitionPosture(PostureType.BURROW_HOME);
+                TransitionPosture(PostureType.BURROW_HOME, false);
             }
             // Any qualifying damage cancels a sell in progress.
             if(SellProgress > 0)
@@ -1445,7 +1445,7 @@ namespace Armada
                 }
 
                 (Renderer as ActorRenderer).DamageEvent(d, damageType, from);
-                if(damageType == WeaponData.DamageType.NORMAL ||
+                if(damageType == WeaponData.DamageType.BULLET ||
 		           damageType == WeaponData.DamageType.CRIT ||
 		           damageType == WeaponData.DamageType.MELEE)
 			    {
@@ -1702,31 +1702,31 @@ namespace Armada
 
 		private static void EventPlayVocalSoundWithBubble(Entity e, ActionData f, FInt value, Entity target)
 		{
-			AudioManager.VisibilityAdjustment visibilityAdjustment = f.MuteForVisibility ? AudioManager.VisibilityAdjustment.MuteForVisibility : (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.AdjustForVisibility : AudioManager.VisibilityAdjustment.None);
+			AudioManager.VisibilityAdjustment visibilityAdjustment = f.MuteForVisibility ? AudioManager.VisibilityAdjustment.Mute : (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.Volume : AudioManager.VisibilityAdjustment.None);
 			(e as Actor).VoiceOver.PlayVocalAudioWithBubble(e.GetData().EntitySoundPrefix + f.Data, (int)f.Value, visibilityAdjustment);
 		}
 
         private static void EventPlaySingleVocalSound(Entity e, ActionData f, FInt value, Entity target)
         {
-            AudioManager.VisibilityAdjustment visibilityAdjustment = f.MuteForVisibility ? AudioManager.VisibilityAdjustment.MuteForVisibility : (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.AdjustForVisibility : AudioManager.VisibilityAdjustment.None);
+            AudioManager.VisibilityAdjustment visibilityAdjustment = f.MuteForVisibility ? AudioManager.VisibilityAdjustment.Mute : (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.Volume : AudioManager.VisibilityAdjustment.None);
             (e as Actor).VoiceOver.PlaySingleVocalAudio(e.GetData().EntitySoundPrefix + f.Data, (int)f.Value, visibilityAdjustment);
         }
 
         private static void EventPlayBattleVocalSound(Entity e, ActionData f, FInt value, Entity target)
         {
-            AudioManager.VisibilityAdjustment visibilityAdjustment = f.MuteForVisibility ? AudioManager.VisibilityAdjustment.MuteForVisibility : (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.AdjustForVisibility : AudioManager.VisibilityAdjustment.None);
+            AudioManager.VisibilityAdjustment visibilityAdjustment = f.MuteForVisibility ? AudioManager.VisibilityAdjustment.Mute : (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.Volume : AudioManager.VisibilityAdjustment.None);
             (e as Actor).VoiceOver.PlayBattleVocalAudio(e.GetData().EntitySoundPrefix + f.Data, (int)f.Value, visibilityAdjustment);
         }
 
         private static void EventPlayVocalSound(Entity e, ActionData f, FInt value, Entity target)
         {
-            AudioManager.VisibilityAdjustment visibilityAdjustment = f.MuteForVisibility ? AudioManager.VisibilityAdjustment.MuteForVisibility : (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.AdjustForVisibility : AudioManager.VisibilityAdjustment.None);
+            AudioManager.VisibilityAdjustment visibilityAdjustment = f.MuteForVisibility ? AudioManager.VisibilityAdjustment.Mute : (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.Volume : AudioManager.VisibilityAdjustment.None);
             (e as Actor).VoiceOver.PlayVocalAudio(e.GetData().EntitySoundPrefix + f.Data, (int)f.Value, visibilityAdjustment);
         }
 
         private static void EventPlayVictorySound(Entity e, ActionData f, FInt value, Entity target)
         {
-            AudioManager.VisibilityAdjustment visibilityAdjustment = f.MuteForVisibility ? AudioManager.VisibilityAdjustment.MuteForVisibility : (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.AdjustForVisibility : AudioManager.VisibilityAdjustment.None);
+            AudioManager.VisibilityAdjustment visibilityAdjustment = f.MuteForVisibility ? AudioManager.VisibilityAdjustment.Mute : (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.Volume : AudioManager.VisibilityAdjustment.None);
             Actor a = target as Actor;
             if (a != null)
             {

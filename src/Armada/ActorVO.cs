@@ -65,6 +65,11 @@ namespace Armada
             _suppressErrorSpeech = suppressError;
         }
 
+        public void SuppressSpeech(bool suppress)
+        {
+            SuppressSpeech(suppress, suppress);
+        }
+
         /// <summary>
         /// Updates vocalization timers.
         /// </summary>

@@ -1052,7 +1052,7 @@ namespace Armada
                             {
                                 localString = "AM_" + localString;
                             }
-                            else if (args.Faction.Data.Faction == FactionData.FactionType.Hoarders)
+                            else if (args.Faction.Data.Faction == FactionData.FactionType.Commoners)
                             {
                                 localString = "HR_" + localString;
                             }

@@ -87,7 +87,7 @@ namespace Armada
 
     public void OnPreLoss(object sender, int curStreak)
     {
-      ArmadaDebug.DebugTools.Write<string>("AMMC: PreLoss", ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.INFO);
+      ArmadaDebug.DebugTools.Write("AMMC: PreLoss", ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.INFO);
       this._model.PreviousRank = curStreak;
     }
 
@@ -223,7 +223,7 @@ namespace Armada
         this._model.SearchesAtThisTolerance = this._model.SearchesAtThisTolerance + 1;
         this._unresponsiveSearches = 0;
         this._awaitingLobbySearchResponse = false;
-        ArmadaDebug.DebugTools.Write<string>("AMMC: returning from OnLobbyListUpdated", ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
+        ArmadaDebug.DebugTools.Write("AMMC: returning from OnLobbyListUpdated", ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
       }
     }
 
@@ -333,7 +333,7 @@ namespace Armada
 
     private void OnLobbyDataUpdate(object sender, EventArgsLobbyDataChanged e)
     {
-      ArmadaDebug.DebugTools.Write<string>("AMMC: OnLobbyDataUpdate", ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.INFO);
+      ArmadaDebug.DebugTools.Write("AMMC: OnLobbyDataUpdate", ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.INFO);
       MatchProgress matchProgress2 = e.NewInfo.MatchProgress;
       // Updates for a lobby other than the one the model tracks are dropped, so stale events from
       // a lobby already left cannot start a match.
@@ -577,11 +577,11 @@ namespace Armada
       // raises a service-unavailable error.
       if (this._awaitingLobbySearchResponse)
       {
-        ArmadaDebug.DebugTools.Write<string>("Additional arena lobby search performed before first search's results.", ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.WARNING);
+        ArmadaDebug.DebugTools.Write("Additional arena lobby search performed before first search's results.", ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.WARNING);
         ++this._unresponsiveSearches;
         if (this._unresponsiveSearches > 5)
         {
-          ArmadaDebug.DebugTools.Write<string>("Matchmaking canceled. Cannot currently find lobbies.", ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.ERROR);
+          ArmadaDebug.DebugTools.Write("Matchmaking canceled. Cannot currently find lobbies.", ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.ERROR);
           this._model.Error(ArmadaData.Localization.Get(ArmadaData.LocString.AMMC_Error_ServiceUnavailable));
         }
       }
@@ -597,7 +597,7 @@ namespace Armada
           MyTier = this._model.CurrentTier,
           MinimumLobbyAge = this._model.ArenaLobbyAge,
           PlayOrSpectate = FilterMatchOptions.PlayOrSpectateType.PlayOnly,
-          Region = this._model.SearchRange == 1 ? FilterMatchOptions.RegionType.THIS_REGION : FilterMatchOptions.RegionType.SAME_COUNTRY,
+          Region = this._model.SearchRange == 1 ? FilterMatchOptions.RegionType.Near : FilterMatchOptions.RegionType.Default,
           FriendsOnly = FilterMatchOptions.FriendsOnlyType.No,
           Version = GameWrapper.VersionHash
         };

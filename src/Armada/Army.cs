@@ -832,7 +832,7 @@ namespace Armada
                     {
                         foreach (var decor in _world.GetDecor(p))
                         {
-                            decor.Wiggle();
+                            decor.Wiggle(false);
                         }
                     }
                 }

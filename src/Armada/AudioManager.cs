@@ -566,7 +566,7 @@ namespace Armada
         /// Sounds with no entity start at the world origin. Volume and pitch are set only when they
         /// differ from the event's default of 1.
         /// </summary>
-        public void PlayEmitter(AudioInstance emitter, float volume, float pitch = 1f)
+        public void PlayEmitter(AudioInstance emitter, float volume = 1f, float pitch = 1f)
         {
             if (!emitter.Emitter.EventInstance.isValid())
                 return;

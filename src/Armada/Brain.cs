@@ -1350,7 +1350,7 @@ namespace Armada
 
       private FInt GetReadySafety(StructureData structureToBuild)
       {
-         FInt framesPerSecond = FInt.Create(80);
+         FInt framesPerSecond = FInt.CreateWithMultiple(80);
          // attack / defense multipler if we built the given structureToBuild right now
          FInt touringFramesPerSecond = (structureToBuild.BuildTime + (structureToBuild.GetBehavior<BehaviorDataProduction>() != null ? structureToBuild.ProductionTime : 0)) / framesPerSecond;
          FInt u = Blackboard.ArmyPotential[Blackboard.StrongestEnemyOffense].Uncertainty;
@@ -1452,7 +1452,7 @@ namespace Armada
                int ii = Random.Next(attempts.Count);
                // Each territory cell is drawn at most once, so the loop ends once TestPositions
                // sites are found or the territory runs out.
-               destPos = attempts.FastListRemove(ii);
+               destPos = GameUtils.FastListRemove(attempts, ii);
                StructureData d = data;
                Factions[PlayerIndex].Army.GetBuildStructure(ref destPos, ref d);
                if (d == data)
@@ -1585,7 +1585,7 @@ namespace Armada
          while (ret.Count < testPositions && friendlies.Count > 0)
          {
             int i = Random.Next(friendlies.Count);
-            ret.Add(friendlies.FastListRemove(i));
+            ret.Add(GameUtils.FastListRemove(friendlies, i));
          }
          return ret;
       }
@@ -1609,7 +1609,7 @@ namespace Armada
             while (ret.Count < positionalWeights.TestPositions && attempts.Count > 0)
             {
                int i = Random.Next(attempts.Count);
-               ret.Add(attempts.FastListRemove(i));
+               ret.Add(GameUtils.FastListRemove(attempts, i));
             }
          }
          return ret;

@@ -1078,7 +1078,7 @@ namespace Armada
             }
             MaxHealth += GetData().HealthBonusPerLevel;
             HUDTimer = Math.Max(HUDTimer, 2.0f);
-            World.Particles.CreateSystem("RallySunRayFastEmitter", WorldPosition.ToVector3());
+            World.Particles.CreateSystem("RallySunRayFastEmitter", WorldPosition.ToVector3(), 0, 0, null, Vector3.Zero);
 
             World.Events.HUDTextEvents.FireEvent(this, new WorldEvents.EventArgsHUDText() { PlayerIndex = PlayerIndex, Entity = this, Text = ArmadaData.Localization.Format(ArmadaData.LocString.HUD_HPUp, GetData().HealthBonusPerLevel.ToString()), Color = GUIManager.GameTextColor, Size = 1, AllowRedundant = true, UponRedundantRefreshTimer = false, Time = 2.0f });
         }

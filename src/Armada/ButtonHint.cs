@@ -5,6 +5,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using NuclearWinter.UI;
+using ArmadaData;
 
 namespace Armada
 {
@@ -33,6 +34,7 @@ namespace Armada
         /// revealed the hint cannot also trigger it; Update clears it one frame later.
         /// </summary>
         private bool _ignoreOneFrame = true;
+        private bool _visible = true;
         private bool _forceControllerMode = false;
         private bool _hideButtonHintInKeyboardMode = false;
         private Keys? _altKey;

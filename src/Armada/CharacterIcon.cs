@@ -2,6 +2,7 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NuclearWinter.UI;
+using ArmadaData;
 
 namespace Armada
 {
@@ -48,7 +49,7 @@ namespace Armada
             Tab3
         }
 
-        public CharacterIcon(Screen screen, string backgroundTex, string tabTexture, ArmadaData.SpriteData spriteData, Point timerOffset, Vector2? scaleOffset, Vector2? tabOffset = null, bool displayNumber = false) : base(screen)
+        public CharacterIcon(Screen screen, string backgroundTex, string tabTexture = null, ArmadaData.SpriteData spriteData = null, Point timerOffset = default, Vector2? scaleOffset = null, Vector2? tabOffset = null, bool displayNumber = false) : base(screen)
         {
             if(backgroundTex != null)
             {

@@ -374,7 +374,7 @@ namespace Armada
             }
             else
             {
-                localPlayerIndex = (int)Player.PlayerIndex.None;
+                localPlayerIndex = PlayerId.PLAYER_IN_CHARGE_NETWORK_GAMEPAD;
             }
 
             PlayerId pid = PlayerId.PlayerEx(nid, user.Name, localPlayerIndex);
@@ -391,7 +391,7 @@ namespace Armada
                                 DebugTools.Categories.CustomLobbyEvents,
                                 DebugTools.Importance.VERBOSE);
 
-            if (localPlayerIndex == (int)Player.PlayerIndex.None && IsOnlineMatch)
+            if (localPlayerIndex == PlayerId.PLAYER_IN_CHARGE_NETWORK_GAMEPAD && IsOnlineMatch)
             {
                 Party.Member pendingPartyMember = new Party.Member(pid, (int)user.PlayerIndex, true);
                 Party.Active.AddPending(pendingPartyMember);
@@ -644,7 +644,7 @@ namespace Armada
 
         private void RequestAddLocalPlayer(PlayerId player)
         {
-            int faction = _model.GetNextAvailableFaction();
+            int faction = _model.GetNextAvailableFaction(-1);
             int playerSlot = (int)_model.GetNextAvailablePlayerSlot();
             var vars = new List<KeyValuePair<LobbyHashKeys, object>>();
             vars.Add(new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_EXISTS, true));

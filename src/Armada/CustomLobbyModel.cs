@@ -266,9 +266,9 @@ namespace Armada
 
 		public bool GetTeamSelectionRequired()
 		{
-			// Team selection is needed only for configs that come after PICK_ONES in the enum.
-			// PICK_ONES means free-for-all, where each player forms its own team.
-			return LobbyInfo.WorldDescription.TeamConfig > WorldGenData.TeamConfig.PICK_ONES;
+			// Team selection is needed only for configs that come after FFA_4P in the enum.
+			// The FFA configs are free-for-all, where each player forms its own team.
+			return LobbyInfo.WorldDescription.TeamConfig > WorldGenData.TeamConfig.FFA_4P;
 		}
 
 		public int GetTeam(Network.PlayerInfo player)

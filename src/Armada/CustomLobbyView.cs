@@ -4,6 +4,7 @@ using System.Linq;
 using Armada.Network;
 using ArmadaData;
 using ArmadaDebug;
+using static ArmadaDebug.DebugTools;
 using Glide;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;

@@ -95,13 +95,13 @@ namespace Armada
 				_characterPortrait.AnchoredRect = AnchoredRect.CreateBottomRightAnchored(-_characterPortrait.ContentWidth, 0, _characterPortrait.ContentWidth, _characterPortrait.Texture.Height);
 				AddChild(_characterPortrait);
 			
-				_portrait = new UnitPortraitWidget(Screen);
+				_portrait = new UnitPortraitWidget(Screen, null, 1);
 				_portrait.AnchoredRect = AnchoredRect.CreateTopRightAnchored(-WIDTH, Screen.Height / 2 - HEIGHT, 600, 800);
 				AddChild(_portrait);
 			}
 			else
             {
-				_leaderboard = new StoryModeLeaderboardWidget(Screen, _missionDescription);
+				_leaderboard = new StoryModeLeaderboardWidget(Screen, _missionDescription, false);
 				// Starts above the screen, at negative content height; Show slides it down to
 				// vertical centre and Hide slides it back up.
 				_leaderboard.AnchoredRect = AnchoredRect.CreateTopRightAnchored(50, -_leaderboard.ContentHeight,_leaderboard.ContentWidth,_leaderboard.ContentHeight);
@@ -755,7 +755,7 @@ namespace Armada
 					SessionDescription.PlayerDescription player = _missionDescription.Players[index];
 					
 					// First add in the faction pog. Use this player's faction.
-					DeckSelectionPog pogBg = new DeckSelectionPog(Screen);
+					DeckSelectionPog pogBg = new DeckSelectionPog(Screen, null);
 					
 					// The list is replaced, not cleared, so index 0 is always this faction pog for
 					// the current player.

@@ -13,6 +13,7 @@ using FMOD.Studio;
 using FMODUnity;
 
 using ArmadaDebug;
+using static ArmadaDebug.DebugTools;
 
 using Armada.Graphics;
 using Armada.Utils;
@@ -447,16 +448,16 @@ namespace Armada
             sb.Clear();
 
             var user = PlatformManager.Use.GetActiveUser();
-            sb.AppendFormatEx( "USER: {0}", user != null ? user.Name : "" );
+            sb.AppendFormat( "USER: {0}", user != null ? user.Name : "" );
             DrawLine( Color.Gray, sb, 10 );
 
-            sb.AppendFormatEx( "VERSION: {0}", GameWrapper.VersionHash );
+            sb.AppendFormat( "VERSION: {0}", GameWrapper.VersionHash );
             DrawLine( Color.Gray, sb, 10 );
 
-            sb.AppendFormatEx( "CROSSPLAY: {0}", true );
+            sb.AppendFormat( "CROSSPLAY: {0}", true );
             DrawLine( Color.Gray, sb, 10 );
 
-            sb.AppendFormatEx( "ASSETS: {0}", GameWrapper.AssetHash );
+            sb.AppendFormat( "ASSETS: {0}", GameWrapper.AssetHash );
             DrawLine( Color.Gray, sb, 10 );
 
             _drawY += FontManager.GetFont( _font ).LineSpacing;
@@ -496,9 +497,9 @@ namespace Armada
             }
 
             // The collection count is shown modulo 1000, so 12345 reads 345.
-            sb.AppendFormatEx( "FPS: {0}   GC: {1} ({2:0.0}/Sec)", (int)Math.Round(_fps), _lastCollection % 1000, (float)Math.Round(_collectionRate, 1) );
+            sb.AppendFormat( "FPS: {0}   GC: {1} ({2:0.0}/Sec)", (int)Math.Round(_fps), _lastCollection % 1000, (float)Math.Round(_collectionRate, 1) );
             var bytesSinceLastCollect = bytesOverall - _lastBaseMB;
-            sb.AppendFormatEx( "   {0:0.00}MB   +{1:0.00}MB", (float)_lastBaseMB, bytesSinceLastCollect );
+            sb.AppendFormat( "   {0:0.00}MB   +{1:0.00}MB", (float)_lastBaseMB, bytesSinceLastCollect );
             Color metricsColor = Color.Yellow;
 
             if (_runningSlowly)
@@ -522,7 +523,7 @@ namespace Armada
                 // timestamp 95 gives 500/100 = 5. Max(1, ...) avoids dividing by zero at session
                 // start.
                 long missedFramesPercentage = (100 * _missedFrames) / Math.Max( 1, _sessionManager.GetTimeStamp() + _missedFrames );
-                sb.AppendFormatEx( "MISSED FRAMES: {0}/{1}({2:0.0}%)", _missedFrames, _sessionManager.GetTimeStamp(), missedFramesPercentage );
+                sb.AppendFormat( "MISSED FRAMES: {0}/{1}({2:0.0}%)", _missedFrames, _sessionManager.GetTimeStamp(), missedFramesPercentage );
                 DrawLine( Color.Yellow, sb, 10 );
             }
 
@@ -540,14 +541,14 @@ namespace Armada
                     _fmodUpdateTimer += 60f;
                 }
 
-                sb.AppendFormatEx("FMOD - dsp: {0:0.0} geo: {1:0.0} stream: {2:0.0} studio: {3:0.0}  update: {4:0.0}",
+                sb.AppendFormat("FMOD - dsp: {0:0.0} geo: {1:0.0} stream: {2:0.0} studio: {3:0.0}  update: {4:0.0}",
                                  (float)Math.Round(_fmodCPU.dspusage, 1), (float)Math.Round(_fmodCPU.geometryusage, 1),
                                  (float)Math.Round(_fmodCPU.streamusage, 1), (float)Math.Round(_fmodCPU.studiousage, 1),
                                  (float)Math.Round(_fmodCPU.updateusage, 1));
                 DrawLine(Color.White, sb, 10);
 
                 var commandQueue = _fmodBuffer.studiocommandqueue;
-                sb.AppendFormatEx("FMOD - buffer: {0} max: {1} stalls: {2}", 
+                sb.AppendFormat("FMOD - buffer: {0} max: {1} stalls: {2}", 
                                  commandQueue.currentusage, commandQueue.peakusage, commandQueue.stallcount);
                 DrawLine(Color.White, sb, 10);
             }

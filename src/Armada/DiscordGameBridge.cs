@@ -123,11 +123,11 @@ public class DiscordGameBridge : Singleton<DiscordGameBridge>
     #region Bot service
 
     /// <summary>
-    /// Announces a starting match through the bot service.
+    /// Shows a starting ranked match and its two players in the rich presence.
     /// </summary>
     public void BroadcastMatchBegin(string player1, string player2)
     {
-        LogFailure("BroadcastMatchBegin", DiscordBotServicePostMatchBeginWebRequest.Execute(player1, player2));
+        SetPresence("Playing a ranked match", player1 + " vs " + player2, true);
     }
 
     /// <summary>

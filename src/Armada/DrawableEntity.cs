@@ -603,7 +603,7 @@ namespace Armada
         {
             var ent = e as DrawableEntity;
             AudioManager.VisibilityAdjustment visAdjustment = f.MuteForVisibility ? AudioManager.VisibilityAdjustment.Mute :
-                (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.Visible : AudioManager.VisibilityAdjustment.Normal);
+                (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.Volume : AudioManager.VisibilityAdjustment.None);
 
             float simSpeed = f.AdjustForSimulationSpeed ? (float)(e as GameplayEntity).SimSpeed : 1.0f;
             Singleton<AudioManager>.Use.PlayCue(f.Data, ent.WorldPosition, simSpeed, visAdjustment, (float)(ArmadaData.FInt)f.Attenuation);
@@ -613,7 +613,7 @@ namespace Armada
         {
             var ent = e as DrawableEntity;
             AudioManager.VisibilityAdjustment visAdjustment = f.MuteForVisibility ? AudioManager.VisibilityAdjustment.Mute :
-                (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.Visible : AudioManager.VisibilityAdjustment.Normal);
+                (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.Volume : AudioManager.VisibilityAdjustment.None);
             float simSpeed = f.AdjustForSimulationSpeed ? (float)(e as GameplayEntity).SimSpeed : 1.0f;
             ent.PlayPersistentSound(f.Data, visAdjustment, (int)f.Value, simSpeed, (float)(ArmadaData.FInt)f.Attenuation, f.Lookahead);
         }

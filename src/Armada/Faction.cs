@@ -10,13 +10,13 @@ namespace Armada
 {
     public class Faction
     {
-        public PlayerId Identity = null;
+        public PlayerId Identity = PlayerId.Nil;
         public bool UseVisibility = true;
         public bool PlayerControlled = false;
         public int Team = 0;
         public bool Active = false;
         [XmlElement("Camera")]
-        public EntityReference<Camera> CameraRef = null;
+        public EntityReference<Camera> CameraRef = new EntityReference<Camera>(null);
         public bool InfiniteFood = false;
         [XmlIgnore]
         public int FarmBonus = 0;
@@ -531,7 +531,7 @@ namespace Armada
             //Clear team entity lists
             foreach (var team in world.Teams.Values)
             {
-                for (int i = 0; i < (int)Team.TargetClass.NumTargetClasses; ++i)
+                for (int i = 0; i < (int)Armada.Team.TargetClass.NumTargetClasses; ++i)
                 {
                     team.VisibleTargets[i].Clear();
                 }
@@ -596,16 +596,16 @@ namespace Armada
                         {
                             if (team.TeamIndex == structFaction.Team)
                             {
-                                team.VisibleTargets[(int)Team.TargetClass.Friendly].Add(entStructure);
+                                team.VisibleTargets[(int)Armada.Team.TargetClass.Friendly].Add(entStructure);
                             }
                             else if (team.IsVisible(entStructure))
                             {
-                                team.VisibleTargets[(int)Team.TargetClass.Enemy].Add(entStructure);
-                                team.VisibleTargets[(int)Team.TargetClass.NonCommanders].Add(entStructure);
+                                team.VisibleTargets[(int)Armada.Team.TargetClass.Enemy].Add(entStructure);
+                                team.VisibleTargets[(int)Armada.Team.TargetClass.NonCommanders].Add(entStructure);
                             }
                             else if(entStructure.IsPostureActive(PostureType.CLOAK))
                             {
-                                team.VisibleTargets[(int)Team.TargetClass.Cloaked].Add(entStructure);
+                                team.VisibleTargets[(int)Armada.Team.TargetClass.Cloaked].Add(entStructure);
                             }
                         }
 
@@ -741,27 +741,27 @@ namespace Armada
                             // use their faction's Team.
                             if (team.TeamIndex == actor.TeamIndex)
                             {
-                                team.VisibleTargets[(int)Team.TargetClass.Friendly].Add(actor);
+                                team.VisibleTargets[(int)Armada.Team.TargetClass.Friendly].Add(actor);
                             }
                             else if (team.IsVisible(actor))
                             {
-                                team.VisibleTargets[(int)Team.TargetClass.Enemy].Add(actor);
+                                team.VisibleTargets[(int)Armada.Team.TargetClass.Enemy].Add(actor);
 
                                 // Visible commanders go to a separate list and are left out of
                                 // VISIBLE, so focus and target searches on VISIBLE never return a
                                 // commander.
                                 if (actor.GetData().IsCommander)
                                 {
-                                    team.VisibleTargets[(int)Team.TargetClass.Commander].Add(actor);
+                                    team.VisibleTargets[(int)Armada.Team.TargetClass.Commander].Add(actor);
                                 }
                                 else
                                 {
-                                    team.VisibleTargets[(int)Team.TargetClass.NonCommanders].Add(actor);
+                                    team.VisibleTargets[(int)Armada.Team.TargetClass.NonCommanders].Add(actor);
                                 }
                             }
                             else if (actor.IsPostureActive(PostureType.CLOAK))
                             {
-                                team.VisibleTargets[(int)Team.TargetClass.Cloaked].Add(actor);
+                                team.VisibleTargets[(int)Armada.Team.TargetClass.Cloaked].Add(actor);
                             }
                         }
 
@@ -840,8 +840,8 @@ namespace Armada
                 {
                     if (commander != null)
                     {
-                        var visibleEnemies = world.Teams[faction.Team].VisibleTargets[(int)Team.TargetClass.NonCommanders];
-                        var visibleCommanders = world.Teams[faction.Team].VisibleTargets[(int)Team.TargetClass.Commander];
+                        var visibleEnemies = world.Teams[faction.Team].VisibleTargets[(int)Armada.Team.TargetClass.NonCommanders];
+                        var visibleCommanders = world.Teams[faction.Team].VisibleTargets[(int)Armada.Team.TargetClass.Commander];
 
                         // While eRallyGroup2 is held, no potential target is shown.
                         if (faction.FactionInputController.GetCurrentFrameInput_VIZ_ONLY().GetAction(Input.ActionType.eRallyGroup2))
@@ -888,7 +888,7 @@ namespace Armada
         /// </summary>
         public GameplayEntity GetFocusTarget(FPoint position)
         {
-            return Buildable.GetClosestToPosition<GameplayEntity>(Commander.WorldPosition, Commander, _session.World.Teams[Team].VisibleTargets[(int)Team.TargetClass.NonCommanders], Buildable.EntitiesFocusableEnemiesVisible, DataSet.Active.BalanceData.FocusFireRange);
+            return Buildable.GetClosestToPosition<GameplayEntity>(Commander.WorldPosition, Commander, _session.World.Teams[Team].VisibleTargets[(int)Armada.Team.TargetClass.NonCommanders], Buildable.EntitiesFocusableEnemiesVisible, DataSet.Active.BalanceData.FocusFireRange);
         }
 
         /// <summary>
@@ -897,7 +897,7 @@ namespace Armada
         /// </summary>
         public GameplayEntity GetFocusTarget(FPoint position, Buildable source)
         {
-            return Buildable.GetClosestToPosition<GameplayEntity>(Commander.WorldPosition, source, _session.World.Teams[Team].VisibleTargets[(int)Team.TargetClass.NonCommanders], Buildable.EntitiesFocusableValidTarget, DataSet.Active.BalanceData.FocusFireRange);
+            return Buildable.GetClosestToPosition<GameplayEntity>(Commander.WorldPosition, source, _session.World.Teams[Team].VisibleTargets[(int)Armada.Team.TargetClass.NonCommanders], Buildable.EntitiesFocusableValidTarget, DataSet.Active.BalanceData.FocusFireRange);
         }
 
         public void AddCard(StructureData data)

@@ -97,6 +97,16 @@ namespace Armada
 			return _gameInput;
 		}
 
+		/// <summary>
+		/// The text key named after the enum type and member, e.g. BuildResponse_NeedFood; null
+		/// when no such key exists.
+		/// </summary>
+		private static LocString? GetEnum<T>(T value) where T : struct, Enum
+		{
+			LocString text;
+			return Enum.TryParse(typeof(T).Name + "_" + value, out text) ? text : (LocString?)null;
+		}
+
 		public void ClearCurrentInputs()
 		{
 			_currentFrameInput_VIZ_ONLY = new Input();
@@ -308,7 +318,7 @@ namespace Armada
 						else if (!_session.World.Script.BuildingAllowed)
 						{
 							_faction.Commander.VoiceOver.Speak(
-								Localization.GetEnum<Army.BuildResponse>(Army.BuildResponse.NotAllowed) ?? LocString.MissingString,
+								GetEnum<Army.BuildResponse>(Army.BuildResponse.NotAllowed) ?? LocString.MissingString,
 								DialogType.CommanderBarkError);
 						}
 						else
@@ -346,7 +356,7 @@ namespace Armada
 									if (_faction.IsLocal)
 									{
 										LocString responseString =
-											Localization.GetEnum<Army.BuildResponse>(response.First()) ?? LocString.MissingString;
+											GetEnum<Army.BuildResponse>((Army.BuildResponse)(response & -response)) ?? LocString.MissingString;
 										_faction.Commander.VoiceOver.Speak(responseString, DialogType.CommanderBarkError);
 									}
 								}

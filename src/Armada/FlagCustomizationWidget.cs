@@ -172,11 +172,11 @@ namespace Armada
         private bool IsLocked(FlagData data)
         {
             // The no-flag entry and flags tied to no achievement are never locked.
-            if (data == null || data.Achievement == AchievementsManager.AchievementType.Invalid)
+            if (data == null || data.Achievement == AchievementsManager.AchievementType.Invalid.ToString())
             {
                 return false;
             }
-            return !AchievementsManager.Use.IsAchievementUnlocked(data.Achievement);
+            return !AchievementsManager.Use.IsAchievementUnlocked(Enum.Parse<AchievementsManager.AchievementType>(data.Achievement));
         }
 
         #endregion // StructureData Lock

@@ -20,6 +20,7 @@ namespace Armada
         protected PaneStyle _paneStyle;
 
         bool _cancelInputs;
+        protected bool _dismissed;
 
         /// <summary>
         /// Button hints are shown only while input is accepted.

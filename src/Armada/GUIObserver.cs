@@ -134,7 +134,7 @@ namespace Armada
 		{
 			_hud.Show();
 			SetGraphsVisible(_graphsVisible);
-			_gameView.FadeIn(1);
+			_gameView.FadeIn(1, null);
 		}
 
 		public override void ShowFast()
@@ -188,7 +188,7 @@ namespace Armada
 
 		protected virtual void OnGameEnd()
 		{
-			_screenResults = new ScreenResults(this, _sessionManager, IsOnlineLobby);
+			_screenResults = new ScreenResults(this, _sessionManager, IsOnlineLobby, false);
 			Push(_screenResults);
 		}
 

@@ -115,7 +115,7 @@ namespace Armada
             get { return _background.IsFadingIn; }
         }
 
-        public void SetScene(MenuBackground.Scene scene, bool changeCommanderPortrait = true)
+        public void SetScene(MenuBackground.Scene scene, bool changeCommanderPortrait = true, bool immediate = false)
         {
             // SetScene assumes the session world's script is a MenuBackground; any other script
             // makes it null here.
@@ -123,8 +123,8 @@ namespace Armada
             {
                 var script = _sessionManager.Session.World.Script as MenuBackground;
                 // The override starts as true, so the camera does not warp until Start clears it;
-                // the script gets the inverse.
-                script.SetScene(scene, _camera, !_cameraTransitionOverride);
+                // the script gets the inverse. An immediate change always warps.
+                script.SetScene(scene, _camera, !_cameraTransitionOverride && !immediate);
                 if (changeCommanderPortrait)
                 {
                     if (scene == MenuBackground.Scene.Home)
@@ -155,7 +155,7 @@ namespace Armada
                 _portraitShown = true;
                 _characterPortrait.DataTex = DataSet.Active.Factions[index].MenuPortrait;
                 float posX = 0;
-                _characterPortrait.AnimateTo(posX,0, 0.4f).Ease(Ease.CubeOut);
+                _characterPortrait.AnimateTo((int)posX,0, 0.4f).Ease(Ease.CubeOut);
                 return _characterPortrait.FadeIn(0.4f).Ease(Ease.CubeOut);
             }
             return null;

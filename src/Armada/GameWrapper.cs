@@ -483,7 +483,7 @@ namespace Armada {
             if (baseData != null) {
                 loadInto = baseData.Clone() as DataSet;
             }
-            loadInto.SetMod(modDirectory);
+            loadInto.SetModInfo(SessionIO.LoadModInfo(modDirectory));
 
             List<string> paths = new List<string>();
 

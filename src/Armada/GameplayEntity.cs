@@ -773,7 +773,7 @@ namespace Armada
 
             if (description == null)
             {
-                DebugTools.Warn(Categories.None)?.Emit("EventStartMission: '{0}' was not found in the session cache and should've been preloaded by the hub!", f.Data.ToLowerInvariant());
+                DebugTools.Warn(DebugTools.Categories.None)?.Emit("EventStartMission: '{0}' was not found in the session cache and should've been preloaded by the hub!", f.Data.ToLowerInvariant());
                 // Falls back to loading the world file directly; if that also fails, the start
                 // event is still fired, with a null description.
                 Session session = SessionIO.Load(Filesystem.GetModFile("worlds/" + f.Data.ToLowerInvariant() + ".xml"), GameRules.Usage.Game, false);

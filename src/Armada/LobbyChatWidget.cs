@@ -30,7 +30,7 @@ namespace Armada
         private WidgetChatLog _chatLog;
 
 
-        public LobbyChatWidget(Screen screen, LobbyInterface netInterface) :
+        public LobbyChatWidget(Screen screen, LobbyInterface netInterface, Session session) :
             base(screen)
         {
             _font = Screen.Style.Fonts[10];
@@ -45,7 +45,7 @@ namespace Armada
             // The scrolling panel is hidden; the log widget fills the same area instead.
             _chatLogPanel.Visible = false;
 
-            _chatLog = new WidgetChatLog(Screen);
+            _chatLog = new WidgetChatLog(Screen, session);
             _chatLog.AnchoredRect = AnchoredRect.CreateFull(0, 0, 0, 40);
             AddChild(_chatLog);
 

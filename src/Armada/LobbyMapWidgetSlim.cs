@@ -54,7 +54,7 @@ namespace Armada
             string nameString;
             // A random world shows its seed only when ShowMapInUi is set. Otherwise it shows the
             // localized random-map text.
-            if (_model.LobbyInfo.WorldDescription.Source == WorldGenData.GenType.Random)
+            if (_model.LobbyInfo.WorldDescription.Source == SessionDescription.SessionSource.Random)
             {
                 if (_model.LobbyInfo.ShowMapInUi)
                 {

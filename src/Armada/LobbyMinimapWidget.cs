@@ -149,7 +149,7 @@ namespace Armada
             // When ShowMapInUi is set but the source is not random, visibility is left unchanged.
             if (_model.LobbyInfo.ShowMapInUi)
             {
-                if (_model.LobbyInfo.WorldDescription.Source == WorldGenData.GenType.Random)
+                if (_model.LobbyInfo.WorldDescription.Source == SessionDescription.SessionSource.Random)
                 {
                     _fakeMinimap.Visible = false;
                     _minimap.Visible = true;

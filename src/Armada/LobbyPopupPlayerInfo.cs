@@ -552,7 +552,7 @@ namespace Armada
 			{
 				// An empty slot's confirm adds a bot with a random free faction and the stored
 				// default difficulty.
-				_controller.AddBot(_model.GetRandomAvailableFaction(), 1, OptionsData.Active.Player.Difficulty, _slot);
+				_controller.AddBot(_model.GetRandomAvailableFaction(null), 1, OptionsData.Active.Player.Difficulty, _slot);
 			}
 			else if (_player.State < PlayerLobbyState.Ready)
 			{

@@ -81,7 +81,7 @@ namespace Armada
         private Action _blurOrMouseOutHandler;
         private Action _focusOrMouseEnterHandler;
         public MainMenuButton(Screen screen, string text, string title, FontManager.GameFont fontStyle, FontManager.GameFont titleFont, AudioManager.ButtonStyle audioType, DataTexture pog, DataTexture lockPog, DataTexture pogHighlight,
-            bool scaleBackground, int heightVersion) : base(screen, "", null)
+            bool scaleBackground, int heightVersion = 0) : base(screen, "", null)
         {
 
             _buttonAudioStyle = audioType;

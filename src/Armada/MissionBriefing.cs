@@ -99,21 +99,21 @@ namespace Armada
                                       Localization.Get(ArmadaData.LocString.ArenaView_FilterLeaderboard), GUIManager.ButtonHintTextColor, 
                                       AudioManager.ButtonStyle.Minor, OnLeaderboardFilterHint);
                 filter.SetAltKey(Keys.W);
-                _leaderboard.AddButtonHint(filter, Anchor.Start, Orientation: Orientation.Horizontal);
+                _leaderboard.AddButtonHint(filter, Anchor.Start, orientation: Orientation.Horizontal);
 
                 // Page up
                 _leaderboard.AddButtonHint(
                     new ButtonHint(Screen, Buttons.LeftShoulder, 
                                       Localization.Get(ArmadaData.LocString.ArenaView_PreviousPage), GUIManager.ButtonHintTextColor, 
                                       AudioManager.ButtonStyle.ScrollLeft, OnLeaderboardPageDown), 
-                                          Anchor.Start, Orientation: Orientation.Horizontal);
+                                          Anchor.Start, orientation: Orientation.Horizontal);
                     
                 // Page down
                 _leaderboard.AddButtonHint(
                     new ButtonHint(Screen, Buttons.RightShoulder, 
                                       Localization.Get(ArmadaData.LocString.ArenaView_NextPage), GUIManager.ButtonHintTextColor, 
                                       AudioManager.ButtonStyle.ScrollRight, OnLeaderboardPageUp), 
-                                          Anchor.Start, Orientation: Orientation.Horizontal);
+                                          Anchor.Start, orientation: Orientation.Horizontal);
             }
             
             // Restores the map type saved from the last mission start. A saved seed is only loaded

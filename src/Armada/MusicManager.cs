@@ -323,7 +323,7 @@ namespace Armada
 			// the campaign hub.
 			if(_session != null && _session.World != null && _session.Results == null && _session.Description.MissionType != SessionDescription.MissionTypes.CampaignHub)
 			{
-				if (_session.Rules.CurrentSessionUsage == GameRules.Usage.Session ||
+				if (_session.Rules.CurrentSessionUsage == GameRules.Usage.Game ||
 				    _session.Rules.CurrentSessionUsage == GameRules.Usage.Replay) 
 				{
 					int index = AudioManager.Use.GetLocalAudioSource ();

@@ -129,7 +129,7 @@ namespace Armada
 				var overrideFrameTime = (FInt)(_lifeTimeTotal / numFrames);
 				Sprite.OverrideFrameTime = true;
 				Sprite.CustomFrameTime = overrideFrameTime;
-				Sprite.PlayAnimation();
+				Sprite.PlayAnimation(Sprite.SpriteData.Animations.First().Name);
 
 			}
 			else

@@ -627,9 +627,9 @@ namespace Armada
             TerrainData terrainData = null;
             foreach (ParticleEmitterData emitterData in data.Emitters)
             {
-                // Emitters whose class is not pathable spawn only on terrain of the matching
+                // Emitters with a particle class other than None spawn only on terrain of the matching
                 // particle class. The terrain is looked up once, lazily, for the whole system.
-                if (data != null && emitterData.ParticleClass != Terrain.ParticlePathable)
+                if (data != null && emitterData.ParticleClass != TerrainData.ParticleClasses.None)
                 {
                     if (terrainData == null)
                         terrainData = World.GetTerrainData((int)pos.X, (int)pos.Z);

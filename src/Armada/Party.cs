@@ -80,7 +80,7 @@ namespace Armada
 			// Check for existing
 			if (_Exists(member))
 			{
-				var level = ArmadaDebug.DebugTools.Error(ArmadaDebug.Categories.None);
+				var level = ArmadaDebug.DebugTools.Error(ArmadaDebug.DebugTools.Categories.None);
 				if (level.HasValue)
 				{
 					level.Value.Emit("Tried to add a member to party that was already contained (member={0}).", member.ToDebugString());

@@ -13,6 +13,7 @@ namespace Armada {
         [STAThread]
         public static void Main(string[] args) {
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+            Core.Main.Start(args, game => { });
         }
     }
 }

@@ -53,6 +53,11 @@ namespace Armada
             }
         }
 
+        public bool CanReserve( Point2 pos, Actor user )
+        {
+            return CanReserve( pos, user, (int)FInt.Ceiling( (FInt)Point2.TileDistanceSquared( pos, user.GridPosition ) ) );
+        }
+
         /// <summary>
         /// Only answers the question and changes no state. The bounds check must come first because
         /// later steps index _reserved.

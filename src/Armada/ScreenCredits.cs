@@ -476,7 +476,7 @@ namespace Armada
 
                             if (pane.Scene != null && Manager is GUIShell)
                             {
-                                (Manager as GUIShell).SetScene(pane.Scene.Value, discludeEffects: false);
+                                (Manager as GUIShell).SetScene(pane.Scene.Value, false);
                             }
                         })
                         .OnComplete(() =>
@@ -527,7 +527,7 @@ namespace Armada
 
                             if (pane.Scene != null && Manager is GUIShell)
                             {
-                                (Manager as GUIShell).SetScene(pane.Scene.Value, discludeEffects: false);
+                                (Manager as GUIShell).SetScene(pane.Scene.Value, false);
                             }
                         })
                         .OnComplete(() =>
@@ -684,7 +684,7 @@ namespace Armada
                 {
                     // At the campaign ending the game view fades out instead of undimming, because
                     // OnCovered then leaves for the shell.
-                    guig.Fade(DEFAULT_TITLE_FADE_DURATION);
+                    guig.Fade(DEFAULT_TITLE_FADE_DURATION, null);
                 }
             }
             else

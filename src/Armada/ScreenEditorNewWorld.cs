@@ -144,7 +144,7 @@ namespace Armada
 					UpdateWorld();
 				}, o => Localization.Get(o));
 
-				_buttonList.AddOptions(Localization.Get(ArmadaData.LocString.MapSelection_GameType), _description.TeamConfig, new List<TeamConfig> { TeamConfig.FFA_2P, TeamConfig.Duel, TeamConfig._2v2, TeamConfig._3v3, TeamConfig.EvenFFA_2P, TeamConfig.EvenFFA_4P }, null, AudioManager.ButtonStyle.OptionSelector, b =>
+				_buttonList.AddOptions(Localization.Get(ArmadaData.LocString.MapSelection_GameType), _description.TeamConfig, new List<TeamConfig> { TeamConfig.FFA_2P, TeamConfig.Team_2v1, TeamConfig.Team_2v2, TeamConfig.Team_3v1, TeamConfig.FFA_3P, TeamConfig.FFA_4P }, null, AudioManager.ButtonStyle.OptionSelector, b =>
 				{
 					_description.WorldGenInfo.MissionType = b;
 					_description.TeamConfig = b;
@@ -212,7 +212,7 @@ namespace Armada
 					UpdateWorld();
 				}, o => "" + o);
 
-				_seedButton = _buttonList.AddButton(Localization.Get(ArmadaData.LocString.MapSelection_ChangeSeed), AudioManager.ButtonStyle.Normal, b =>
+				_seedButton = (Button)_buttonList.AddButton(Localization.Get(ArmadaData.LocString.MapSelection_ChangeSeed), AudioManager.ButtonStyle.Normal, b =>
 				{
 					OnChangeSeed();
 				});
@@ -363,7 +363,7 @@ namespace Armada
 
 				// Descriptions from any source other than Editor only store the seed; no preview
 				// is generated for them.
-				if (_description.Source != SessionDescription.Sources.Editor)
+				if (_description.Source != SessionDescription.SessionSource.Editor)
 				{
 					return;
 				}

@@ -40,7 +40,7 @@ namespace Armada
                 PaneStyle.Fast,
                 new Point2(0, -_height),
                 new Point2(0, _height),
-                closeButton: true,
+                showBackHint: true,
                 title: Localization.Get(ArmadaData.LocString.LobbyListFilters_SearchOptions))
         {
             _filters = filters;
@@ -59,7 +59,7 @@ namespace Armada
                     Localization.Get(ArmadaData.LocString.LobbyView_Password),
                     new Rectangle(manager.MenuScreen.Width / 2 - 205, -684, 411, 684),
                     new Point2((manager.MenuScreen.Width - 411) / 2, (manager.MenuScreen.Height - 684) / 2),
-                    updateAction: delegate(string _str)
+                    onConfirm: delegate(string _str)
                     {
                         _filters.Password = _str;
                         if (!string.IsNullOrEmpty(_str))
@@ -68,16 +68,17 @@ namespace Armada
                         }
                         else
                         {
-                            _passwordButton.Text = Localization.Get(LocString.LobbyView_PasswordNone);
+                            _passwordButton.Text = Localization.Get(ArmadaData.LocString.LobbyView_PasswordNone);
                         }
                         // Closing this pane right after a password is accepted runs Dismiss, which
                         // hands the new filters to the refresh callback.
                         this.Dismiss();
                     },
-                    errorAction: delegate(string _str)
+                    onInvalid: delegate(string _str)
                     {
-                        Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager, Localization.Get(LocString.LobbyView_PasswordInvalid), PaneStyle.Error));
-                    });
+                        Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager, Localization.Get(ArmadaData.LocString.LobbyView_PasswordInvalid), PaneStyle.Error));
+                    },
+                    paneStyle: PaneStyle.Small);
                 // Caps typed input at 12 characters; a stored password is still copied into the
                 // field as is.
                 m.Contents.MaxLength = 12;

@@ -57,7 +57,7 @@ namespace Armada
 
                     // _firstMission must already hold the session built by StartNewCampaign's
                     // worker. Reaching here before it is set would pass null into the game state.
-                    Manager.GameManager.GameStateMgr.SwitchState(new Armada.GameStates.GameStateGame(Manager.GameManager, null, _firstMission, PlayerGroup.Active, worldSeed, 0, false, GameRules.Usage.Game));
+                    Manager.GameManager.GameStateMgr.SwitchState(new Armada.GameStates.GameStateGame(Manager.GameManager, null, _firstMission, PlayerGroup.Active, worldSeed, 0, false, GameRules.Usage.Game, true));
 
                     // This must come after the state switch. The stinger started in
                     // OnIntroVideoFinished is advanced once the mission state is live.
@@ -277,7 +277,7 @@ namespace Armada
             AddButtonHint(_backHint, NuclearWinter.UI.Anchor.Start);
             _patchNotesHint = new ButtonHint(Screen, Microsoft.Xna.Framework.Input.Buttons.X, ArmadaData.Localization.Get(ArmadaData.LocString.MM_PatchNotes), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Normal, (NuclearWinter.UI.Button btn, int gp) =>
             {
-                System.Diagnostics.Process.Start("http://blog.examplestudio.example/tagged/patch-notes");
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://blog.examplestudio.example/tagged/patch-notes") { UseShellExecute = true });
             });
             _patchNotesHint.Visible = true;
             AddButtonHint(_patchNotesHint, NuclearWinter.UI.Anchor.Start);
@@ -399,10 +399,11 @@ namespace Armada
 			if( null == GameWrapper.VideoPlayer && ArmadaData.OptionsData.Active.Graphics.CinematicQuality != ArmadaData.OptionsData.GraphicsOptions.CinematicQualitySetting.Disabled)
 			{
                 try {
-				    // A missing native media library throws DllNotFoundException. The menu then
-				    // continues without a video player, and _videoPlayer stays null.
+				    // A missing native media library throws DllNotFoundException, and a platform
+				    // without video playback NotImplementedException. The menu then continues
+				    // without a video player, and _videoPlayer stays null.
 				    GameWrapper.VideoPlayer = new Microsoft.Xna.Framework.Media.VideoPlayer();
-                } catch (System.DllNotFoundException) { }
+                } catch (System.DllNotFoundException) { } catch (System.NotImplementedException) { }
 			}
 			if( null != GameWrapper.VideoPlayer )
 			{
@@ -420,7 +421,7 @@ namespace Armada
 				ArmadaData.Localization.Get( ArmadaData.LocString.MM_ButtonCommunityOpenBrowserPrompt),
 				PaneStyle.Confirm,
 				() => {
-					System.Diagnostics.Process.Start( url );
+					System.Diagnostics.Process.Start( new System.Diagnostics.ProcessStartInfo( url ) { UseShellExecute = true } );
 				},
 				() => {},
 				ArmadaData.Localization.Get( ArmadaData.LocString.YES ),
@@ -517,7 +518,7 @@ namespace Armada
 
 		public override Glide.Tween Show()
 		{
-ArmadaDebug.DebugTools.Info( ArmadaDebug.Categories.None )?.Emit( "ScreenMainMenu.Show called.");
+ArmadaDebug.DebugTools.Info( ArmadaDebug.DebugTools.Categories.None )?.Emit( "ScreenMainMenu.Show called.");
 
 			// Reset the services here so that if we were on a recent match screen we don't puke up results
 			GameWrapper globalContext = Screen.Game as GameWrapper;
@@ -688,7 +689,7 @@ ArmadaDebug.DebugTools.Info( ArmadaDebug.Categories.None )?.Emit( "ScreenMainMen
 				} ).ContinueWith((task) => {
                     if (null != task.Exception)
                     {
-                        ArmadaDebug.DebugTools.Error(ArmadaDebug.Categories.None)?.Emit("GameStateGame worker thread crashed while trying to transition to a new GameStateGame.");
+                        ArmadaDebug.DebugTools.Error(ArmadaDebug.DebugTools.Categories.None)?.Emit("GameStateGame worker thread crashed while trying to transition to a new GameStateGame.");
                         // Rethrowing inside ContinueWith faults the continuation task instead of
                         // reaching the main thread. The loading state is left as it is.
                         throw task.Exception;
@@ -701,14 +702,14 @@ ArmadaDebug.DebugTools.Info( ArmadaDebug.Categories.None )?.Emit( "ScreenMainMen
 					game.GameStateMgr.QueueActionToMainThread( (()=> {
 						players.Reset(); // Clear out any previously setup players
 										 // settings for human player
-						Player human = Player.Create(party.Members[0].Id, true, Player.GetPlatform(), (int)session.World.Factions[0].Data.Faction, ArmadaData.FlagData.GetIndex(ArmadaData.OptionsData.Active.Other.ActiveFlag.Data), new ArmadaData.DeckData(), teamNumber: 0);
+						Player human = Player.Create(party.Members[0].Id, true, Player.GetPlatform(), (int)session.World.Factions[0].Data.Faction, ArmadaData.FlagData.GetIndex(ArmadaData.OptionsData.Active.Other.ActiveFlag.Data), new ArmadaData.DeckData(), team: 0, observer: false);
 						players.Add(human);
 
 						// PostLoad must run before the state is built from the session.
 						session.PostLoad( game, GameRules.Usage.Game );
 
                         // Seed 0 is passed here. The loaded session supplies its own world.
-                        var g = new Armada.GameStates.GameStateGame(game, null, session, PlayerGroup.Active, 0, 0, false, GameRules.Usage.Game);
+                        var g = new Armada.GameStates.GameStateGame(game, null, session, PlayerGroup.Active, 0, 0, false, GameRules.Usage.Game, true);
 						game.GameStateMgr.SwitchState(g);
 					}));
 				});
@@ -1082,7 +1083,7 @@ ArmadaDebug.DebugTools.Info( ArmadaDebug.Categories.None )?.Emit( "ScreenMainMen
                     PlayerId pid = PlayerId.Player(nid, user.Name);
                     ArmadaDebug.DebugTools.Write("GA_Log:      nid={0}", nid , ArmadaDebug.DebugTools.Categories.CustomLobbyEvents );
                     ArmadaDebug.DebugTools.Write("GA_Log:      pid={0}", pid , ArmadaDebug.DebugTools.Categories.CustomLobbyEvents );
-					ArmadaDebug.DebugTools.Info( ArmadaDebug.Categories.None )?.Emit( "Member.Id was {0} changed to {1}", member.Id.ToDebugString(), pid.ToDebugString());
+					ArmadaDebug.DebugTools.Info( ArmadaDebug.DebugTools.Categories.None )?.Emit( "Member.Id was {0} changed to {1}", member.Id.ToDebugString(), pid.ToDebugString());
 					// The member's id is replaced so lobby code sees the online identity.
 					member.Id = pid;
 
@@ -1164,7 +1165,7 @@ ArmadaDebug.DebugTools.Info( ArmadaDebug.Categories.None )?.Emit( "ScreenMainMen
 					PlatformManager.Use.BeginServiceUsage();
 					Armada.Network.NetPlayerId nid = Armada.Network.NetPlayerId.Online(user.OnlineHandle);
 					PlayerId pid = PlayerId.Player(nid, user.Name);
-					ArmadaDebug.DebugTools.Info( ArmadaDebug.Categories.None )?.Emit( "Member.Id was {0} changed to {1}", member.Id.ToDebugString(), pid.ToDebugString());
+					ArmadaDebug.DebugTools.Info( ArmadaDebug.DebugTools.Categories.None )?.Emit( "Member.Id was {0} changed to {1}", member.Id.ToDebugString(), pid.ToDebugString());
 					member.Id = pid;
 					Armada.Network.LobbyInterface netInterface = Manager.GameManager.StateShell.SetNetInterface( Armada.Network.LobbyInterfaceTypes.Online, false );
 
@@ -1366,12 +1367,12 @@ ArmadaDebug.DebugTools.Info( ArmadaDebug.Categories.None )?.Emit( "ScreenMainMen
 
 		void OnTwitterPressed( NuclearWinter.UI.Button origin)
 		{
-			System.Diagnostics.Process.Start("http://www.twitter.com/ExampleStudio");
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://www.twitter.com/ExampleStudio") { UseShellExecute = true });
 		}
 
 		void OnTwitchPressed( NuclearWinter.UI.Button origin)
 		{
-			System.Diagnostics.Process.Start("http://www.twitter.com/ExampleStudio");
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://www.twitter.com/ExampleStudio") { UseShellExecute = true });
 		}
 		
 		public enum Menu

@@ -87,8 +87,8 @@ namespace Armada
             }
             else
             {
-                // The map seed label is shown only for offline skirmish sessions.
-                if (_sessionManager.Session.Description.Source == SessionDescription.Sources.Skirmish)
+                // The map seed label is shown only for generated (random) worlds.
+                if (_sessionManager.Session.Description.Source == SessionDescription.SessionSource.Random)
                 {
                     Label mapSeed = new Label(Screen, ArmadaData.Localization.Format(ArmadaData.LocString.MM_MatchStats_MapSeed, _sessionManager.Session.WorldSeed.ToString()), GUIManager.MenuTextColor);
                     mapSeed.Font = Screen.Style.Fonts[28];

@@ -62,7 +62,7 @@ namespace Armada
                 buttonTextColor,
                 AudioManager.ButtonStyle.Back,
                 Back);
-            AddButtonHint(back, Anchor.Start, horizontalLayout: 20);
+            AddButtonHint(back, Anchor.Start, spacing: 20);
 
             _delete = new ButtonHint(Screen,
                 Buttons.X,
@@ -71,7 +71,7 @@ namespace Armada
                 AudioManager.ButtonStyle.Normal,
                 DeleteFile);
 
-            AddButtonHint(_delete, Anchor.Start, horizontalLayout: 20);
+            AddButtonHint(_delete, Anchor.Start, spacing: 20);
 
             _rename = new ButtonHint(Screen,
                 Buttons.Y,
@@ -80,7 +80,7 @@ namespace Armada
                 AudioManager.ButtonStyle.Minor,
                 RenameFile);
 
-            AddButtonHint(_rename, Anchor.Start, horizontalLayout: 20);
+            AddButtonHint(_rename, Anchor.Start, spacing: 20);
 
             _select = new ButtonHint(Screen,
                 Buttons.A,
@@ -89,7 +89,7 @@ namespace Armada
                 AudioManager.ButtonStyle.Normal,
                 SelectWorld);
 
-            AddButtonHint(_select, Anchor.Start, horizontalLayout: 20);
+            AddButtonHint(_select, Anchor.Start, spacing: 20);
 
             // Items carry the full replay path while the text shown is the bare file name.
             _fileList = new PanelList<string>(Screen, FontManager.GameFont.SnowstormBold34, true);

@@ -546,10 +546,10 @@ namespace Armada
             else
             {
                 Faction faction = GetFactionFromResultsIndex(winners[0]);
-                // A team message is shown only for several winners in a Standard mission. Team is
+                // A team message is shown only for several winners in a PVP mission. Team is
                 // shown plus one, so team 0 reads as "1". Other mission types name the first
                 // winner's faction.
-                if (winners.Count > 1 && _sessionManager.Session.Description.MissionType == SessionDescription.MissionTypes.Standard)
+                if (winners.Count > 1 && _sessionManager.Session.Description.MissionType == SessionDescription.MissionTypes.PVP)
                 {
                     dispString = Localization.Format(LocString.GR_TeamWins, (faction.Team + 1).ToString());
                 }

@@ -218,7 +218,7 @@ namespace Armada
 			_leavingScreen = true;
 			Hide().OnComplete(() =>
 			{
-				GameWrapper.FireLoadingEvent(this, Localization.Get(LocString.LOAD_Loading));
+				GameWrapper.FireLoadingEvent(this, Localization.Get(LocString.LOAD_Loading), false);
                 Screen.Game.GameStateMgr.SwitchState(new GameStateReplay(Screen.Game as GameWrapper, _history, _cameFromReplayList));
 			});
 			_lastButtonFocused = b;
@@ -319,12 +319,12 @@ namespace Armada
 
 			_menuStack.Show();
 			float posXStack = 100;
-			_menuStack.AnimateTo(posXStack, _menuStack.Y, 0.25f, 0).Ease(UIUtils.EaseBounce);
+			_menuStack.AnimateTo((int)posXStack, _menuStack.Y, 0.25f, 0).Ease(UIUtils.EaseBounce);
 
 			float posXChart = 100;
 
 			_statChart.SetActive(true);
-			_statChart.AnimateTo(_statChart.X, posXChart, 0.4f, 0).Ease(UIUtils.EaseBounce);
+			_statChart.AnimateTo(_statChart.X, (int)posXChart, 0.4f, 0).Ease(UIUtils.EaseBounce);
 
 			// Input is only allowed after the 0.4 s tween, so buttons cannot be pressed while the
 			// widgets are still sliding in.
@@ -337,7 +337,7 @@ namespace Armada
 			// on top, just slides the widgets away.
 			if (_leavingScreen)
 			{
-				GameWrapper.FireLoadingEvent(this, Localization.Get(LocString.LOAD_Loading));
+				GameWrapper.FireLoadingEvent(this, Localization.Get(LocString.LOAD_Loading), false);
 				_menuStack.Hide();
 				_fadeOverlay.FadeIn(0.4f, 0).Ease(Ease.QuadIn);
 			}

@@ -133,7 +133,7 @@ namespace Armada
                         // files in the same item are ignored.
                         if (Path.GetExtension(file) == ".xml" && !Path.GetFileName(file).Equals("mod.xml"))
                         {
-                            Session sess = SessionIO.Load(file);
+                            Session sess = SessionIO.Load(file, GameRules.Usage.Game, false);
                             // Marks the world as workshop-sourced and tags it with the published
                             // file id, so it can be told apart from local sessions.
                             sess.Description.Source = SessionDescription.SessionSource.Worskhop;

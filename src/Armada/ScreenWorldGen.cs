@@ -34,7 +34,7 @@ namespace Armada
         Task _pendingTask;
         Image _fakeMinimap;
         Image _generatingIcon;
-        public ScreenWorldGen(GUIShell manager, SessionDescription defaultSelected, string defaultSeed, bool showMap, Action<SessionDescription, string, bool> callback) : base(manager)
+        public ScreenWorldGen(GUIShell manager, SessionDescription defaultSelected, string defaultSeed, bool showMap, Action<SessionDescription, string, bool> callback) : base(manager, PaneStyle.Fast)
         {
             _description = defaultSelected;
             ArmadaData.Point2 ButtonListSize = new Point2(600, 400);
@@ -89,7 +89,7 @@ namespace Armada
             // _description below and feed GetCode on Continue.
             var currentWorldGen = _description.WorldGenInfo ?? new SessionDescription.WorldGenDescription();
 
-            _buttonList.AddOptions(ArmadaData.Localization.Get(ArmadaData.LocString.MapSelection_GameType), _description.TeamConfig, new List<WorldGenData.TeamConfig> { ArmadaData.Entities.WorldGenData.TeamConfig.OnevOne, ArmadaData.Entities.WorldGenData.TeamConfig.CoOp, ArmadaData.Entities.WorldGenData.TeamConfig.twovtwo, ArmadaData.Entities.WorldGenData.TeamConfig.threevthree, ArmadaData.Entities.WorldGenData.TeamConfig.FourVFour, ArmadaData.Entities.WorldGenData.TeamConfig.OnevThree }, null, AudioManager.ButtonStyle.OptionSelector, (b) =>
+            _buttonList.AddOptions(ArmadaData.Localization.Get(ArmadaData.LocString.MapSelection_GameType), _description.TeamConfig, new List<WorldGenData.TeamConfig> { ArmadaData.Entities.WorldGenData.TeamConfig.FFA_2P, ArmadaData.Entities.WorldGenData.TeamConfig.Team_2v1, ArmadaData.Entities.WorldGenData.TeamConfig.Team_2v2, ArmadaData.Entities.WorldGenData.TeamConfig.FFA_3P, ArmadaData.Entities.WorldGenData.TeamConfig.FFA_4P, ArmadaData.Entities.WorldGenData.TeamConfig.Team_3v1 }, null, AudioManager.ButtonStyle.OptionSelector, (b) =>
             {
                 currentWorldGen.MissionType = b;
                 _description.TeamConfig = b;
@@ -99,8 +99,8 @@ namespace Armada
             _buttonList.AnchoredRect = AnchoredRect.CreateFixed(0, -Screen.Height, Screen.Width, Screen.Height);
 
             List<SessionDescription.WorldGenDescription.Environments> envValues = new List<SessionDescription.WorldGenDescription.Environments>();
-            // Lists every value below the Max entry, which itself is never offered.
-            for(int envCounter = 0; envCounter < (int)SessionDescription.WorldGenDescription.Environments.EnvironmentsMax; ++envCounter)
+            // Lists every value below the count entry, which itself is never offered.
+            for(int envCounter = 0; envCounter < (int)SessionDescription.WorldGenDescription.Environments.NumEnvironments; ++envCounter)
             {
                 envValues.Add((SessionDescription.WorldGenDescription.Environments)envCounter);
             }
@@ -115,7 +115,7 @@ namespace Armada
             }, (o) => Localization.Get(o));
 
             List<SessionDescription.WorldGenDescription.Sizes> sizeValues = new List<SessionDescription.WorldGenDescription.Sizes>();
-            for(int sizeCounter = 0; sizeCounter < (int)SessionDescription.WorldGenDescription.Sizes.SizesMax; ++sizeCounter)
+            for(int sizeCounter = 0; sizeCounter < (int)SessionDescription.WorldGenDescription.Sizes.NumSizes; ++sizeCounter)
             {
                 sizeValues.Add((SessionDescription.WorldGenDescription.Sizes)sizeCounter);
             }
@@ -128,7 +128,7 @@ namespace Armada
             }, (o) => Localization.Get(o));
 
             List<SessionDescription.WorldGenDescription.Windmills> windmillValues = new List<SessionDescription.WorldGenDescription.Windmills>();
-            for(int windCounter = 0; windCounter < (int)SessionDescription.WorldGenDescription.Windmills.WindmillsMax; ++windCounter)
+            for(int windCounter = 0; windCounter < (int)SessionDescription.WorldGenDescription.Windmills.NumWindmills; ++windCounter)
             {
                 windmillValues.Add((SessionDescription.WorldGenDescription.Windmills)windCounter);
             }
@@ -141,7 +141,7 @@ namespace Armada
             }, (o) => Localization.Get(o));
 
             List<SessionDescription.WorldGenDescription.Campfires> campfireValues = new List<SessionDescription.WorldGenDescription.Campfires>();
-            for(int campCounter = 0; campCounter < (int)SessionDescription.WorldGenDescription.Campfires.CampfiresMax; ++campCounter)
+            for(int campCounter = 0; campCounter < (int)SessionDescription.WorldGenDescription.Campfires.NumCampfires; ++campCounter)
             {
                 campfireValues.Add((SessionDescription.WorldGenDescription.Campfires)campCounter);
             }
@@ -167,7 +167,7 @@ namespace Armada
 
 
             //generate a new world 
-            _seedButton = _buttonList.AddButton(ArmadaData.Localization.Get(ArmadaData.LocString.MapSelection_ChangeSeed), AudioManager.ButtonStyle.Normal, (b) =>
+            _seedButton = (Button)_buttonList.AddButton(ArmadaData.Localization.Get(ArmadaData.LocString.MapSelection_ChangeSeed), AudioManager.ButtonStyle.Normal, (b) =>
             {
                 // With the map shown, a random seed is applied at once; otherwise the player types
                 // one in.

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Diagnostics;
 using Microsoft.Xna.Framework;
 using ArmadaDebug;
+using static ArmadaDebug.DebugTools;
 using System.IO;
 using System.Xml.Serialization;
 using System.Xml;
@@ -387,7 +388,7 @@ namespace Armada
         }
 
         /// <summary>Attempts to download and load a Steam workshop world.</summary>
-        public static Session LoadWorkshop( ulong id, GameRules.Usage usage, bool sleepWhileDownloading )
+        public static Session LoadWorkshop( ulong id, GameRules.Usage usage, bool sleepWhileDownloading = true )
         {
             Steamworks.PublishedFileId_t fileId = new Steamworks.PublishedFileId_t( id );
 

@@ -293,7 +293,7 @@ namespace Armada
             return Rules;
         }
 
-        public void Draw(float dt, bool drawUI)
+        public void Draw(float dt, bool drawUI = true)
         {
             if (IsStopped || World == null) return;
 
@@ -306,7 +306,7 @@ namespace Armada
             World.Draw(dt, drawUI);
         }
 
-        public void UpdateCameras(float dt, bool drawUI)
+        public void UpdateCameras(float dt, bool drawUI = true)
         {
             if (IsStopped || World == null) return;
 
@@ -316,7 +316,7 @@ namespace Armada
             World.UpdateCameras(dt);            
         }
 
-        public void PrepDraw(float dt, bool drawUI)
+        public void PrepDraw(float dt, bool drawUI = true)
         {
             if (GameWrapper.IntroVideoPlaying)
                 return;

@@ -126,7 +126,8 @@ namespace Armada
 			missionName = Localization.Get(_sessionDescription.Name, "");
 			// title
 			_leaderboardTitle = new Armada.GUI.Widgets.ImageLabel(this.Screen, new DataTexture("ui/menus/button_woodbg1"),
-													missionName, GUIManager.GameTextColor, this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28], clipping: false);
+													missionName, GUIManager.GameTextColor, this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28]);
+			_leaderboardTitle.Label.UseEllipsis = false;
 
 			_leaderboardTitle.AnchoredRect = AnchoredRect.CreateTopCentered(35, _leaderboardTitle.ContentWidth * 2, _leaderboardTitle.ContentHeight);
 
@@ -172,7 +173,8 @@ namespace Armada
 				string score = _score.ToString();
 				_lastScore = new Armada.GUI.Widgets.ImageLabel(this.Screen, new DataTexture("ui/menus/button_woodbg1"),
 														Localization.Get(ArmadaData.LocString.HUD_Time, "") + ": " + time + " " + Localization.Get(ArmadaData.LocString.HUD_Food, "") + ": " + score, 
-														GUIManager.GameTextColor, this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28], clipping: false);
+														GUIManager.GameTextColor, this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28]);
+				_lastScore.Label.UseEllipsis = false;
 				_lastScore.AnchoredRect = AnchoredRect.CreateTopCentered(-25, _lastScore.ContentWidth * 2, _lastScore.ContentHeight);
 				AddChild(_lastScore);
 			}

@@ -468,10 +468,10 @@ namespace Armada
     {
       base.UpdateTargetType ();
 
-      TargetType |= (int)WeaponData.TargetType.STRUCTURE;
+      TargetType |= (int)WeaponData.TargetType.Structure;
 
       if (BuildProgress < DataSet.Active.BalanceData.EstablishedTime)
-        TargetType |= (int)WeaponData.TargetType.UNESTABLISHED;
+        TargetType |= (int)WeaponData.TargetType.NewStructure;
 
       if (IsOperational())
       {
@@ -489,7 +489,7 @@ namespace Armada
       {
         // Below 25% health one smoke system is lit and below 12.5% a second one. Each goes out
         // again once health recovers above its threshold.
-        if (Health / GetMaxHealth () < new FInt (.25))
+        if (Health / GetMaxHealth () < (FInt).25)
         {
           if (_damageSystems[0] == null)
           {
@@ -504,7 +504,7 @@ namespace Armada
           _damageSystems[0] = null;
         }
 
-        if (Health / GetMaxHealth () < new FInt (.125))
+        if (Health / GetMaxHealth () < (FInt).125)
         {
           if (_damageSystems[1] == null)
           {

@@ -101,7 +101,7 @@ namespace Armada
             if (Me.IsFlying())
             {
                 // Flyers aim 4 units above the ground elevation at the target cell.
-                desiredPos.Y = _brain.World.GetElevation((int)desiredPos.X, (int)desiredPos.Z) + FInt.Create(4);
+                desiredPos.Y = _brain.World.GetElevation((int)desiredPos.X, (int)desiredPos.Z) + FInt.CreateWithMultiple(4);
             }
             thrust = desiredPos - Me.WorldPosition;
             return true;

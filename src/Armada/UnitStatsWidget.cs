@@ -130,7 +130,7 @@ namespace Armada
 			ArmadaImage bg = new ArmadaImage(Screen, "ui/menus/custommatch_woodbg_med", true);
 			AddChild(bg);
 
-			_unitStats = new UnitInfoText(Screen, 1.0f);
+			_unitStats = new UnitInfoText(Screen, 1.0f, false);
 			_unitStats.AnchoredRect = AnchoredRect.CreateTopAnchored(45, curHeight, 25, 65);
 			AddChild(_unitStats);
 			curHeight += _unitStats.AnchoredRect.Height + 10;
@@ -174,9 +174,9 @@ namespace Armada
 			// Damage, Health and vision.
 			if (behaviorProduction != null)
 			{
-				damage = (int)behaviorProduction.GetProductionData().Damage;
-				health = (int)behaviorProduction.GetProductionData().Health;
-				visibility = behaviorProduction.GetProductionData().VisibilityRange;
+				damage = (int)(behaviorProduction.GetProductionData() as BuildableData).Damage;
+				health = (int)(behaviorProduction.GetProductionData() as BuildableData).Health;
+				visibility = (behaviorProduction.GetProductionData() as BuildableData).VisibilityRange;
 			}
 			else
 			{

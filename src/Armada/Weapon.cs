@@ -15,6 +15,7 @@ namespace Armada
         /// times the seconds between attacks.
         /// </summary>
         public const int DPSInterval = 1;
+        private const float FireRevealTime = 1f;
 
         public EntityReference<DrawableEntity> Target;
         /// <summary>
@@ -269,7 +270,7 @@ namespace Armada
             // calls give the same result.
             ValidTargets = 0;
             WeaponData w = GetData();
-            for (int i = 0; i < w.ValidTargets.Length; ++i)
+            for (int i = 0; i < w.ValidTargets.Count; ++i)
             {
                 ValidTargets |= (int)w.ValidTargets[i];
             }
@@ -497,7 +498,7 @@ namespace Armada
                                              w.WorldPosition, w.TargetPosition, actionData.AngleOffset, w.GetData().AttackRange);
             if (e.Parent.Get(e.World) is DrawableEntity)
             {
-                ((e.Parent.Get(e.World) as DrawableEntity).Renderer as Graphics.EntityRenderers.EntityCoreRenderer).SetTempVisTimer();
+                ((e.Parent.Get(e.World) as DrawableEntity).Renderer as Graphics.EntityRenderers.EntityCoreRenderer).SetTempVisTimer(FireRevealTime);
             }
         }
 
@@ -527,7 +528,7 @@ namespace Armada
                                              startPos, startPos, actionData.AngleOffset, w.GetData().AttackRange);
             if (e.Parent.Get(e.World) is DrawableEntity)
             {
-                ((e.Parent.Get(e.World) as DrawableEntity).Renderer as Graphics.EntityRenderers.EntityCoreRenderer).SetTempVisTimer();
+                ((e.Parent.Get(e.World) as DrawableEntity).Renderer as Graphics.EntityRenderers.EntityCoreRenderer).SetTempVisTimer(FireRevealTime);
             }
         }
 
@@ -550,7 +551,7 @@ namespace Armada
                                              w.WorldPosition, w.TargetPosition, actionData.AngleOffset, w.GetData().AttackRange);
             if (e.Parent.Get(e.World) is DrawableEntity)
             {
-                ((e.Parent.Get(e.World) as DrawableEntity).Renderer as Graphics.EntityRenderers.EntityCoreRenderer).SetTempVisTimer();
+                ((e.Parent.Get(e.World) as DrawableEntity).Renderer as Graphics.EntityRenderers.EntityCoreRenderer).SetTempVisTimer(FireRevealTime);
             }
         }
 
@@ -642,14 +643,14 @@ namespace Armada
                 {
                     var a = target as Actor;
 
-                    a.Heal(actionData.Value, WeaponData.DamageType.MEDIC);
+                    a.Heal(actionData.Value, WeaponData.DamageType.MEDIC, owner);
 
                     a.Effects.RemoveAll(DataSet.Active.Poisoned, owner);
                 }
                 else if (target is Structure)
                 {
                     var s = target as Structure;
-                    s.Heal(actionData.Value, WeaponData.DamageType.MEDIC);
+                    s.Heal(actionData.Value, WeaponData.DamageType.MEDIC, owner);
 
                     s.Effects.RemoveAll(DataSet.Active.Poisoned, owner);
                 }

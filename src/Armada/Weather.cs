@@ -91,7 +91,7 @@ namespace Armada
             // Create any precipitation
             if (Data.Precipitation.Data != null && Precipitation.Count == 0)
             {
-                Precipitation = _world.Particles.CreateSystem(Data.Precipitation.Data, new Vector3(0, Data.PrecipitationHeight, 0));
+                Precipitation = _world.Particles.CreateSystem(Data.Precipitation.Data, new Vector3(0, Data.PrecipitationHeight, 0), 0, 0, null, Vector3.Zero);
             }
 
             // Base wind direction is random on every load and is not saved.
@@ -264,7 +264,7 @@ namespace Armada
             if (data.Precipitation.Data != null)
             {
                 // Height comes from the current Data, not the target preset.
-                Precipitation = _world.Particles.CreateSystem(data.Precipitation.Data, new Vector3(0, Data.PrecipitationHeight, 0));
+                Precipitation = _world.Particles.CreateSystem(data.Precipitation.Data, new Vector3(0, Data.PrecipitationHeight, 0), 0, 0, null, Vector3.Zero);
             }
 
             if (data.LightningTimeMax > 0)

@@ -30,6 +30,7 @@ namespace Armada
 
         private const float MAX_FADE = 0.8f;
         private const float TIME_TO_FADE = 8;
+        public const int DEFAULT_HEIGHT = 180;
 
         /// <summary>
         /// Runs from 0 to MAX_FADE once the timer has expired. Draw maps it to alpha = 1 - fade /
@@ -151,7 +152,7 @@ namespace Armada
                 return;
             }
 
-            if (args.MessageType == WorldEvents.WorldMessageType.System || args.MessageType == WorldEvents.WorldMessageType.AI)
+            if (args.MessageType == WorldEvents.WorldMessageType.Developer || args.MessageType == WorldEvents.WorldMessageType.AI)
             {
                 if (!OptionsData.Active.Debugging.ShowDeveloperText)
                 {

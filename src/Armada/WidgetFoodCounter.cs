@@ -20,6 +20,8 @@ namespace Armada
     {
         #region Fields
 
+        public const int FOOD_COUNTER_WIDTH = 188;
+
         Armada.GUI.Core.Minimap _minimap = null;
         Session _session = null;
         Label _foodLabel = null;

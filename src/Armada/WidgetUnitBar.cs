@@ -57,6 +57,7 @@ namespace Armada
 
 		private const int ICON_POSITION_Y = 30;
 		private const int ICON_MARGIN_WIDTH = 30;
+		public const int BAR_HEIGHT = ICON_POSITION_Y + 130;
 		private int _size;
 		private bool _left;
 		private CharacterIcon _selectedIcon;
@@ -153,7 +154,7 @@ namespace Armada
 					}
 
 					// Bindings
-					AnimatedImage binding = new AnimatedImage(Screen, null);
+					AnimatedImage binding = new AnimatedImage(Screen, null, 1f);
 					binding.AnchoredRect = AnchoredRect.CreateBottomLeftAnchored(position + 60, ICON_POSITION_Y + 10, 30, 30);
 					_bindings.Add(binding);
 

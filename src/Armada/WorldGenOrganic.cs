@@ -617,7 +617,7 @@ namespace Armada
                 d.OnCreate(_session.World, edgeDecor, -1, edge.Position);
                 d.Spawn();
                 if (edgeDecor.CanFlipHorizontal)
-                    d.Angle = FInt.Create(_random.Next(360)) / 360 * FIntConst.TwoPi;
+                    d.Angle = FInt.CreateWithMultiple(_random.Next(360)) / 360 * FIntConst.TwoPi;
             }
         }
 
@@ -691,7 +691,7 @@ namespace Armada
                             d.OnCreate(_session.World, data.FillerDecor.Data, -1, decorAt);
                             d.Spawn();
                             if (data.FillerDecor.Data.CanFlipHorizontal)
-                                d.Angle = FInt.Create(_random.Next(360)) / 360 * FIntConst.TwoPi;
+                                d.Angle = FInt.CreateWithMultiple(_random.Next(360)) / 360 * FIntConst.TwoPi;
                         }
                     }
                 }
@@ -1723,11 +1723,11 @@ namespace Armada
                 // Set to -1 because this has no team, and is just decoration
                 d.OnCreate(_session.World, decorData, -1, pos);
                 // Scale is 1 − k/10·0.2 with k in 0..9, giving 1.0 down to 0.82.
-                d.Scale = FIntConst.OneF - (FInt.Create(_random.Next(10)) / 10 * FInt.Create(0.2f));
+                d.Scale = FIntConst.OneF - (FInt.CreateWithMultiple(_random.Next(10)) / 10 * FInt.Create(0.2f));
                 d.Spawn();
 
                 if (decorData.CanFlipHorizontal)
-                    d.Angle = FInt.Create(_random.Next(360)) / 360 * FIntConst.TwoPi;
+                    d.Angle = FInt.CreateWithMultiple(_random.Next(360)) / 360 * FIntConst.TwoPi;
 
                 // If we can walk through the decor, make it a bit random
                 // so it's not always in the middle of the tile
@@ -1904,11 +1904,11 @@ namespace Armada
                                     Decor d = new Decor();
                                     // Set to -1 because this has no team, and is just decoration
                                     d.OnCreate(_session.World, decorData, -1, current);
-                                    d.Scale = FIntConst.OneF - (FInt.Create(_random.Next(10)) / 10 * FInt.Create(0.2f));
+                                    d.Scale = FIntConst.OneF - (FInt.CreateWithMultiple(_random.Next(10)) / 10 * FInt.Create(0.2f));
                                     d.Spawn();
 
                                     if (decorData.CanFlipHorizontal)
-                                        d.Angle = FInt.Create(_random.Next(360)) / 360 * FIntConst.TwoPi;
+                                        d.Angle = FInt.CreateWithMultiple(_random.Next(360)) / 360 * FIntConst.TwoPi;
 
                                     if (!decorData.BlockMovement)
                                     {
@@ -1934,10 +1934,10 @@ namespace Armada
                                         Decor d = new Decor();
                                         // Set to -1 because this has no team, and is just decoration
                                         d.OnCreate(_session.World, decorData, -1, current);
-                                        d.Scale = FIntConst.OneF - (FInt.Create(_random.Next(10)) / 10 * FInt.Create(0.2f));
+                                        d.Scale = FIntConst.OneF - (FInt.CreateWithMultiple(_random.Next(10)) / 10 * FInt.Create(0.2f));
 
                                         if (decorData.CanFlipHorizontal)
-                                            d.Angle = FInt.Create(_random.Next(360)) / 360 * FIntConst.TwoPi;
+                                            d.Angle = FInt.CreateWithMultiple(_random.Next(360)) / 360 * FIntConst.TwoPi;
 
                                         d.Spawn();
 
@@ -2032,9 +2032,9 @@ namespace Armada
                                 Decor d = new Decor();
                                 // Set to -1 because this has no team, and is just decoration
                                 d.OnCreate(_session.World, decorData, -1, current);
-                                d.Scale = FIntConst.OneF - (FInt.Create(_random.Next(10)) / 10 * FInt.Create(0.2f));
+                                d.Scale = FIntConst.OneF - (FInt.CreateWithMultiple(_random.Next(10)) / 10 * FInt.Create(0.2f));
                                 if (decorData.CanFlipHorizontal)
-                                    d.Angle = FInt.Create(_random.Next(360)) / 360 * FIntConst.TwoPi;
+                                    d.Angle = FInt.CreateWithMultiple(_random.Next(360)) / 360 * FIntConst.TwoPi;
                                 d.Spawn();
 
                                 // If we can walk through the decor, make it a bit random
@@ -2181,10 +2181,10 @@ namespace Armada
                         Decor d2 = new Decor();
                         // Set to -1 because this has no team, and is just decoration
                         d2.OnCreate(_session.World, decorData, -1, randPos);
-                        d2.Scale = FIntConst.OneF - (FInt.Create(_random.Next(10)) / 10 * FInt.Create(0.2f));
+                        d2.Scale = FIntConst.OneF - (FInt.CreateWithMultiple(_random.Next(10)) / 10 * FInt.Create(0.2f));
 
                         if (decorData.CanFlipHorizontal)
-                            d2.Angle = FInt.Create(_random.Next(360)) / 360 * FIntConst.TwoPi;
+                            d2.Angle = FInt.CreateWithMultiple(_random.Next(360)) / 360 * FIntConst.TwoPi;
                         
                         d2.WorldPosition = p;
                         d2.UpdateDrawInfo();

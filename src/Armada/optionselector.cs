@@ -45,7 +45,7 @@ namespace Armada
 		private FontManager.GameFont _titleFont;
 		private FontManager.GameFont _optionFont;
 
-		public OptionSelector (NuclearWinter.UI.Screen screen, string title, FontManager.GameFont titleFont, FontManager.GameFont optionFont, AudioManager.ButtonStyle audioType, bool scaleBackground, int heightVersion)			
+		public OptionSelector (NuclearWinter.UI.Screen screen, string title, FontManager.GameFont titleFont, FontManager.GameFont optionFont, AudioManager.ButtonStyle audioType, bool scaleBackground, int heightVersion = 0)			
 			: base(screen, "", null, titleFont, FontManager.GameFont.SnowstormRegular22, audioType, Singleton<GUIManager>.Use.OptionSelectorPog, Singleton<GUIManager>.Use.LargeButtonLockPog, Singleton<GUIManager>.Use.OptionSelectorPogHighlight, scaleBackground, heightVersion)
 		{
 			_title = title;

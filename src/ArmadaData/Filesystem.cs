@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework.Graphics;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml.Serialization;
 
@@ -162,50 +161,6 @@ namespace ArmadaData
                     fs.Close();
             }
         }
-
-        /// <summary>
-        /// A round trip through the short (8.3) path and back to the long one gives the path's
-        /// spelling as it is stored on disk. Returns null when the lookup fails, for example when
-        /// the path does not exist.
-        /// </summary>
-        protected static string GetWindowsPhysicalPath(string path)
-        {
-            StringBuilder builder = new StringBuilder(255);
-
-            // names with long extension can cause the short name to be actually larger than
-            // the long name.
-            GetShortPathName(path, builder, builder.Capacity);
-            path = builder.ToString();
-
-            uint result = GetLongPathName(path, builder, builder.Capacity);
-
-            if (result > 0 && result < builder.Capacity)
-            {
-                //Success retrieved long file name
-                return builder.ToString(0, (int)result);
-            }
-            if (result > 0)
-            {
-                //Need more capacity in the buffer
-                //specified in the result variable
-                builder = new StringBuilder((int)result);
-                result = GetLongPathName(path, builder, builder.Capacity);
-                // Only the branch that retries with a larger buffer lowercases the first
-                // character, such as a drive letter.
-                builder[0] = Char.ToLower(builder[0]);
-                return builder.ToString(0, (int)result);
-            }
-
-            return null;
-        }
-
-        [DllImport("kernel32.dll")]
-        static extern uint GetShortPathName(string longpath,
-        StringBuilder sb, int buffer);
-
-        [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        static extern uint GetLongPathName(string ShortPath,
-        StringBuilder sb, int buffer);
 
         public static bool DirectoryExists(string inpath)
         {

@@ -27,8 +27,8 @@ namespace Armada.Audio
 
         public void Start()
         {
-            ArmadaDebug.DebugTools.Write<string>("GA_Log: AmbienceManager.Start() called", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
-            ArmadaDebug.DebugTools.Write<string>("GA_Log: _world.Events.WindmillDiscovered.Listen(OnWindmillDiscovered);", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
+            ArmadaDebug.DebugTools.Write("GA_Log: AmbienceManager.Start() called", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
+            ArmadaDebug.DebugTools.Write("GA_Log: _world.Events.WindmillDiscovered.Listen(OnWindmillDiscovered);", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
             // The playing set is cleared before sources are registered; SetupScatterSounds appends
             // to _scatterSounds, which this method does not clear.
             _world.Events.WindmillDiscovered.Listen(OnWindmillDiscovered);

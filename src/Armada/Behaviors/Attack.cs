@@ -87,7 +87,7 @@ namespace Armada.Behaviors
                         Me.World.Reservations[(int) GetReservationType()].CanReserve(Me.GridPosition, Me as Actor))
                     {
                         target = GetTarget(_world, Buildable.GetClosestToPositionWithinRangeOfEntity<GameplayEntity>,
-                            _enemyFinder, Me, aggroPoint, GetAttackRange(), GetTargetTypes());
+                            _enemyFinder, Me, aggroPoint, GetAttackRange(null), GetTargetTypes());
                         if (target != null)
                         {
                             if (Path != null)

@@ -15,14 +15,14 @@ namespace Armada.GUI
     /// </summary>
     public class AnimatedImage : ScaledImage
     {
-        public AnimatedImage(Screen screen, DataTexture textureFile, float scale)
-            : base(screen, textureFile, scale)
+        public AnimatedImage(Screen screen, DataTexture textureFile, float renderScale = 1f)
+            : base(screen, textureFile, renderScale)
         {
             _tweener = new Tweener();
             UpdateContentSize();
         }
 
-        public AnimatedImage(Screen screen, Color color, AnchoredRect ar, float scale)
+        public AnimatedImage(Screen screen, Color color, AnchoredRect ar, float scale = 1f)
             : base(screen, DataTexture.WhitePixel, scale)
         {
             this.Color = color;

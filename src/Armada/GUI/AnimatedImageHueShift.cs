@@ -1,4 +1,5 @@
 using Microsoft.Xna.Framework;
+using ArmadaData;
 using NuclearWinter.UI;
 
 namespace Armada.GUI

@@ -395,7 +395,7 @@ namespace Armada.GameStates {
                 // A failed load is logged and the exception rethrown inside the continuation, so
                 // no state switch happens.
                 if( task.Exception != null ) {
-                    ArmadaDebug.DebugTools.Error( ArmadaDebug.Categories.None )?.Emit( "GameStateGame worker thread crashed while trying to transition to a new GameStateGame." );
+                    ArmadaDebug.DebugTools.Error( ArmadaDebug.DebugTools.Categories.None )?.Emit( "GameStateGame worker thread crashed while trying to transition to a new GameStateGame." );
                     throw task.Exception;
                 } else {
                     // Team assignment, PostLoad and the state switch run on the main thread; the

@@ -77,7 +77,8 @@ namespace Armada.GameStates {
             try {
                 _sessionManager = SessionManagerFactory.StartNewReplaySession(game,
                                                                              _history,
-                                                                             _session);
+                                                                             _session,
+                                                                             false);
 
                 GUIManager = new GUIReplay( game, Content, _sessionManager, _cameFromReplayList );
             } catch {

@@ -5,6 +5,7 @@ using Armada.Network;
 using Armada.SessionUtil;
 using ArmadaData;
 using ArmadaDebug;
+using static ArmadaDebug.DebugTools;
 using Microsoft.Xna.Framework;
 using NuclearWinter.UI;
 using DiscordRPC;
@@ -62,7 +63,7 @@ namespace Armada.GameStates
 
 			GUIManager = new GUIShell(Game, Content, _sessionManager, _freeCamera);
 
-			GUIManager.FadeIn();
+			GUIManager.FadeIn(1.0f);
 
 			var main_menu = new ScreenMainMenu(GUIManager);
             GUIManager.SetCameraShouldWarp(true);
@@ -346,7 +347,7 @@ namespace Armada.GameStates
         private void JoinLobby(LobbyId lobbyId)
         {
             var netInterface = SetNetInterface(LobbyInterfaceTypes.Online, false);
-            GUIManager.JoinCustomLobby(lobbyId, netInterface);
+            GUIManager.JoinCustomLobby(lobbyId, netInterface, false);
         }
 
 		public override void Stop()

@@ -165,7 +165,7 @@ namespace Armada.Graphics
                 {
                     if (evt.Time == Frame)
                     {
-                        (_parent as GameplayEntity).ExecuteEvent(evt);
+                        (_parent as GameplayEntity).ExecuteEvent(evt, FIntConst.OneF);
                     }
                 }
             }
@@ -354,7 +354,7 @@ namespace Armada.Graphics
                         {
                             if (evt.Time == Frame)
                             {
-                                (_parent as GameplayEntity).ExecuteEvent(evt);
+                                (_parent as GameplayEntity).ExecuteEvent(evt, FIntConst.OneF);
                             }
                         }
                     }
@@ -423,7 +423,7 @@ namespace Armada.Graphics
             Rectangle sourceRect = SpriteData.GetFrameRect(Frame);
             Vector2 destSize = new Vector2(sourceRect.Width, sourceRect.Height) * scale;
             Rectangle destRect = new Rectangle((int)screenPos.X, (int)screenPos.Z, (int)destSize.X, (int)destSize.Y);
-            EntitySpriteBatcher.Use.QueueSprite(spriteType, cameraTeam, texture, tintMap, destRect, sourceRect, color, tint, rotation, SpriteData.Pivot.ToVector(), (Angle == 1 && SpriteData != null && !SpriteData.MustUseCorrectAngle) ? SpriteEffects.FlipHorizontally : SpriteEffects.None, depth - drawElevation, pixelElevation, flyingElevation, drawReflection);
+            EntitySpriteBatcher.Use.QueueSprite(spriteType, cameraTeam, texture, tintMap, destRect, sourceRect, color, tint, rotation, SpriteData.Pivot.ToVector(), (Angle == 1 && SpriteData != null && !SpriteData.MustUseCorrectAngle) ? SpriteEffects.FlipHorizontally : SpriteEffects.None, depth - drawElevation, pixelElevation, flyingElevation, drawReflection, null);
         }
 
         public void DrawFloorAligned(int spriteBatchIndex, Vector3 screenPos, float drawElevation, Color color, float scale, float depth)

@@ -14,11 +14,11 @@ namespace Armada.Graphics
     {
         const int _defaultReferenceAlpha = 10;
 
-        public void Begin(int spriteBatchIndex, SpriteSortMode sortMode, BlendState bs = null, DepthStencilState depthStencilState = null, int referenceAlpha = _defaultReferenceAlpha, bool clampToPixel = true, Effect shader = null)
+        public void Begin(int spriteBatch, SpriteSortMode sortMode, BlendState blendState = null, DepthStencilState depthStencilState = null, int zDepth = _defaultReferenceAlpha, bool smooth = false, Effect shader = null)
         {
-            // clampToPixel picks point sampling, which keeps texels sharp, over linear filtering.
+            // smooth picks linear filtering over point sampling, which keeps texels sharp.
             // Both clamp at texture edges, and culling is off so flipped sprites still draw.
-            GraphicsManager.Begin(spriteBatchIndex, sortMode, bs, clampToPixel ? SamplerState.PointClamp : SamplerState.LinearClamp, depthStencilState, RasterizerState.CullNone, shader);
+            GraphicsManager.Begin(spriteBatch, sortMode, blendState, smooth ? SamplerState.LinearClamp : SamplerState.PointClamp, depthStencilState, RasterizerState.CullNone, shader);
         }
 
         public void Begin(int spriteBatchIndex, BlendState bs = null, DepthStencilState depthStencilState = null, int referenceAlpha = _defaultReferenceAlpha, bool clampToPixel = true, Effect shader = null)
@@ -31,9 +31,9 @@ namespace Armada.Graphics
             GraphicsManager.Begin(spriteBatchIndex, SpriteSortMode.Deferred, bs, SamplerState.PointClamp, null, RasterizerState.CullNone, null);
         }
 
-        public void End(int spriteBatchIndex)
+        public void End(int spriteBatch)
         {
-            GraphicsManager.End(spriteBatchIndex);
+            GraphicsManager.End(spriteBatch);
         }
 
         public void Draw(int spriteBatchIndex, Texture2D tex, Rectangle destRect, Rectangle? src,

@@ -194,17 +194,17 @@ namespace Armada.Network
 
         private void OnAuthLost()
         {
-            ArmadaDebug.DebugTools.Write<string>("GA_Log: Galaxy auth lost", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
+            ArmadaDebug.DebugTools.Write("GA_Log: Galaxy auth lost", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
         }
 
         private void OnAuthSucceeded()
         {
-            ArmadaDebug.DebugTools.Write<string>("GA_Log: Galaxy auth succeeded", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
+            ArmadaDebug.DebugTools.Write("GA_Log: Galaxy auth succeeded", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
         }
 
         private void OnAuthChanged(bool authSuccess, bool callSuccess, Galaxy.Api.IAuthListener.FailureReason failureReason)
 		{
-			ArmadaDebug.DebugTools.Write<string>("GA_Log: OnAuthChanged", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
+			ArmadaDebug.DebugTools.Write("GA_Log: OnAuthChanged", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
 			this._apiOk = Galaxy.Api.GalaxyInstance.User().SignedIn();
 			if (this._apiOk)
 			{
@@ -217,7 +217,7 @@ namespace Armada.Network
 
         private void OnOperationalStateChanged(bool signedIn, bool loggedOn)
         {
-            ArmadaDebug.DebugTools.Write<string>("GA_Log: OnOperationalStateChanged", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
+            ArmadaDebug.DebugTools.Write("GA_Log: OnOperationalStateChanged", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
             this._apiOk = signedIn;
             this._hasServiceConnection = loggedOn;
             this._allowOnline = loggedOn;
@@ -376,7 +376,7 @@ namespace Armada.Network
 
 		public override void ClearActiveUser(object sender)
 		{
-			ArmadaDebug.DebugTools.Write<string>("GA_Log: GalaxyManager.ClearActiveUsers called.", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
+			ArmadaDebug.DebugTools.Write("GA_Log: GalaxyManager.ClearActiveUsers called.", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
             base.SetActiveUser(-1, sender);
             // The decrement and increment cancel out, so i stays 0: each pass removes the first
             // entry until the list is empty.

@@ -224,6 +224,12 @@ namespace Armada.Network
             public OnLobbyDataRetrieveSuccessDelegate m_onLobbyDataRetrieveSuccess;
             public OnLobbyDataRetrieveFailureDelegate m_onLobbyDataRetrieveFailure;
 
+            public LobbyDataRetrieveListener(OnLobbyDataRetrieveSuccessDelegate onLobbyDataRetrieveSuccess, OnLobbyDataRetrieveFailureDelegate onLobbyDataRetrieveFailure)
+            {
+                m_onLobbyDataRetrieveSuccess = onLobbyDataRetrieveSuccess;
+                m_onLobbyDataRetrieveFailure = onLobbyDataRetrieveFailure;
+            }
+
             public override void OnLobbyDataRetrieveFailure(GalaxyID lobbyID, ILobbyDataRetrieveListener.FailureReason failureReason)
             {
                 m_onLobbyDataRetrieveFailure?.Invoke(new GalaxyID(lobbyID.ToUint64()), failureReason);

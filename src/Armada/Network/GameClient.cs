@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using ArmadaDebug;
+using static ArmadaDebug.DebugTools;
 using ArmadaData;
 using static Armada.Network.Messages;
 using Armada.Utils;

@@ -252,7 +252,7 @@ namespace Armada.Network
 			int oldStreak;
 			PlatformStats.Use.GetStat(PlatformStats.StatType.CurrentStreak, out oldStreak);
 
-			DebugTools.Warn(ArmadaDebug.Categories.ArenaEvents)?.Emit("Uploading...\nstreak: {0} -> {1}\nwins:   {2} -> {3}\n",
+			DebugTools.Warn(ArmadaDebug.DebugTools.Categories.ArenaEvents)?.Emit("Uploading...\nstreak: {0} -> {1}\nwins:   {2} -> {3}\n",
 				oldStreak, CurrentStreak, oldWins, _arenaWins);
 
 			PlatformStats.Use.SetStat(PlatformStats.StatType.CurrentStreak, CurrentStreak);

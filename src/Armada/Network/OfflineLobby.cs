@@ -436,7 +436,7 @@ namespace Armada.Network
                 newInfo.WorldDescription.Source = SessionDescription.SessionSource.Worskhop;
                 newInfo.WorldDescription.Id = worldId;
                 newInfo.WorldDescription.DeckSize = GetDataInt(LobbyHashKeys.DECK_SIZE, 6);
-                newInfo.WorldDescription.TeamConfig = (WorldGenData.TeamConfig)GetDataInt(LobbyHashKeys.GAME_TYPE, (int)WorldGenData.TeamConfig.FFA);
+                newInfo.WorldDescription.TeamConfig = (WorldGenData.TeamConfig)GetDataInt(LobbyHashKeys.GAME_TYPE, (int)WorldGenData.TeamConfig.FFA_2P);
             }
             else
             {

@@ -9,6 +9,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 
 using ArmadaDebug;
+using static ArmadaDebug.DebugTools;
 using Steamworks;
 
 namespace Armada.Network
@@ -404,7 +405,7 @@ namespace Armada.Network
 				}
 				byte[] data = EncodeChatMessage(encodedMessage);
 				DebugTools.Write<string>("sending lobbychatmsg [RequestSetData]: =\n{0}", encodedMessage, DebugTools.Categories.NetworkInterfaceLayer, DebugTools.Importance.VERBOSE);
-				Singleton<GameClient>.Use.SendPlayerRequest(PlayerId.Player(lobbyOwner), data, data.Length); // SteamId of the lobby's primary player.
+				Singleton<GameClient>.Use.SendPlayerRequest(PlayerId.Player(lobbyOwner, PlayerId.UnknownName), data, data.Length); // SteamId of the lobby's primary player.
 			}
 		}
 
@@ -470,7 +471,7 @@ namespace Armada.Network
 				DebugTools.Write<string>("sending lobbychatmsg [RequestSetPlayerData]: =\n{0}", encodedMessage, DebugTools.Categories.NetworkInterfaceLayer, DebugTools.Importance.VERBOSE);
 
 				NetPlayerId lobbyOwner = PlatformMatchmaking.GetLobbyOwner(lobbyId);
-				Singleton<GameClient>.Use.SendPlayerRequest(PlayerId.Player(lobbyOwner), data, data.Length); // SteamId of the lobby's primary player.
+				Singleton<GameClient>.Use.SendPlayerRequest(PlayerId.Player(lobbyOwner, PlayerId.UnknownName), data, data.Length); // SteamId of the lobby's primary player.
 			}
 		}
 
@@ -936,7 +937,7 @@ namespace Armada.Network
 				info.WorldDescription.Source = SessionDescription.SessionSource.Worskhop;
 				info.WorldDescription.Id = worldId;
 				info.WorldDescription.DeckSize = GetDataInt(LobbyHashKeys.DECK_SIZE, 6);
-				info.WorldDescription.TeamConfig = (WorldGenData.TeamConfig)(byte)GetDataInt(LobbyHashKeys.GAME_TYPE, (int)ArmadaData.Entities.WorldGenData.TeamConfig.TwoVTwo);
+				info.WorldDescription.TeamConfig = (WorldGenData.TeamConfig)(byte)GetDataInt(LobbyHashKeys.GAME_TYPE, (int)ArmadaData.Entities.WorldGenData.TeamConfig.Team_2v2);
 			} else
 			{
 				info.WorldDescription = SessionIO.Worlds[worldId];
@@ -999,7 +1000,7 @@ namespace Armada.Network
 			}
 
 			// Diagnostics.
-			DebugTools.Write<string>("GA_Log: lobby info ++++++++++++++++++++++++++++++++++++++++++++++", DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
+			DebugTools.Write("GA_Log: lobby info ++++++++++++++++++++++++++++++++++++++++++++++", DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
 			DebugTools.Write<MatchAccessibility>("GA_Log: info.Accessibility={0}", info.Accessibility, DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
 			DebugTools.Write<string>("GA_Log: info.LobbyPassword={0}", String.IsNullOrEmpty(info.LobbyPassword) ? "<none>" : "<set>", DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
 			DebugTools.Write<LobbyType>("GA_Log: info.LobbyType={0}", info.LobbyType, DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
@@ -1019,7 +1020,7 @@ namespace Armada.Network
 			DebugTools.Write<int>("GA_Log: info.ArenaLobbyAge={0}", info.ArenaLobbyAge, DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
 			DebugTools.Write<int>("GA_Log: info.HighEndInclusive={0}", info.HighEndInclusive, DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
 			DebugTools.Write<int>("GA_Log: info.LowEndInclusive={0}", info.LowEndInclusive, DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
-			DebugTools.Write<string>("GA_Log: info -----------------------------------------------", DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
+			DebugTools.Write("GA_Log: info -----------------------------------------------", DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
 
 			return info;
 		}

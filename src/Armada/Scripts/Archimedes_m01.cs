@@ -228,7 +228,7 @@ namespace Armada.Scripts
                 cards.Add(card.Data);
             }
 
-            var list = SpawnDefensiveStructuresAnywhere(playerIndex, food, cards, forceBuild: true);
+            var list = SpawnDefensiveStructuresAnywhere(playerIndex, food, cards, spawnComplete: true);
         }
 
         protected override void OnUnitDeath(object source, Buildable unit)
@@ -240,7 +240,7 @@ namespace Armada.Scripts
             {
                 _playerArmy.AddFood((unit as Actor).GetData().GetProductionCost(), unit);
 
-                World.Particles.CreateSystem("unitsoldemitter", unit.WorldPosition.ToVector3());
+                World.Particles.CreateSystem("unitsoldemitter", unit.WorldPosition.ToVector3(), 0, 0, null, Vector3.Zero);
 
                 Singleton<AudioManager>.Use.PlayCue("event:/sfx/story/04_archimedes/kill_gulp");
             }

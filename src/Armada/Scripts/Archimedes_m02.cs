@@ -129,7 +129,7 @@ namespace Armada.Scripts
             var structuresFood = 120;
             var structures = new List<StructureData>();
             structures.Add(StructureData.GetData("warren_lizard"));
-            var list = SpawnDefensiveStructuresAnywhere(team, structuresFood, structures, forceBuild: true, spawnGroup: "spawners");
+            var list = SpawnDefensiveStructuresAnywhere(team, structuresFood, structures, spawnComplete: true, group: "spawners");
             foreach (var item in list)
             {
                 // Each warren is made to produce three times at once, so every spawner starts with
@@ -139,7 +139,7 @@ namespace Armada.Scripts
                     item.GetBehavior<Behaviors.Production>().Produce();
                 }
             }
-            SpawnDefensiveStructuresAnywhere(1, 800, new List<StructureData>() { StructureData.GetData("structure_landmine") }, forceBuild: true); // We're generous with landmines because they aren't placed efficiently
+            SpawnDefensiveStructuresAnywhere(1, 800, new List<StructureData>() { StructureData.GetData("structure_landmine") }, spawnComplete: true); // We're generous with landmines because they aren't placed efficiently
 
             (_playerArmy.Commander.VoiceOver as ActorVOCommander).SuppressTooMuchFood = true;
         }
@@ -167,7 +167,7 @@ namespace Armada.Scripts
                 cards.Add(card.Data);
             }
 
-            var list = SpawnDefensiveStructuresAnywhere(playerIndex, food, cards, spawnGroup: "spawners");
+            var list = SpawnDefensiveStructuresAnywhere(playerIndex, food, cards, group: "spawners");
         }
         private void OnNight()
         {
@@ -289,7 +289,7 @@ namespace Armada.Scripts
                 // and 1.6/1.6 = 1 at d = 1, 2.6/1.6 at d = 0.
                 _playerArmy.AddFood(((unit as Actor).GetData().GetProductionCost() * ((FInt)2.6 - difficulty) / (FInt)1.6).IntValue, unit);
 
-                World.Particles.CreateSystem("unitsoldemitter", unit.WorldPosition.ToVector3());
+                World.Particles.CreateSystem("unitsoldemitter", unit.WorldPosition.ToVector3(), 0, 0, null, Vector3.Zero);
             }
 
             if (unit.GetData() == ActorData.GetData("boar"))

@@ -280,7 +280,7 @@ namespace Armada.Scripts
             if (this._millsDiscovered == this._totalMills)
             {
                 if (this._session.Results != null 
-                    && this._session.Results.WinningTeam == (int)Team.A)
+                    && this._session.Results.WinningTeam == 0)
                 {
                     return Script.ObjectiveState.Completed;
                 }

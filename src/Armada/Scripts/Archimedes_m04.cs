@@ -681,7 +681,7 @@ namespace Armada.Scripts
         private void UpdateNight(FInt dt, World world)
         {
             //...... Remove timer.
-            ShowObjectiveHUDTimer(null, _session.MatchTime);
+            ShowObjectiveHUDTimer(null, _session.MatchTime, 0, 0);
             if (_rallyPositionsCapitalists.Count > 0)
             {
                 foreach (GameplayEntity g in GetGroup("owl-spawns"))
@@ -747,8 +747,8 @@ namespace Armada.Scripts
                         merchant.Meat.Spawn();
                         merchant.Meat.IsObjective = true;
 
-                        World.Particles.CreateSystem("unitspawnemitter", Vector3.Zero, merchant.Meat);
-                        World.Particles.CreateSystem("meatcollectionemitter", Vector3.Zero, merchant.Meat);
+                        World.Particles.CreateSystem("unitspawnemitter", Vector3.Zero, 0, 0, null, Vector3.Zero, merchant.Meat);
+                        World.Particles.CreateSystem("meatcollectionemitter", Vector3.Zero, 0, 0, null, Vector3.Zero, merchant.Meat);
                     }
                 }
             }

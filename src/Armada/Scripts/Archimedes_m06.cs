@@ -55,7 +55,7 @@ namespace Armada.Scripts
 			// The mission ends the session itself, because control moves between factions when one
 			// dies.
 			EndGameWhenPlayerDies = false;
-			AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_AM_m06));
+			AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_AM_m06), null, null, null);
 			AddSecondaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_AM_m06_heroic), null, EvalSecondary, ExecSecondary);
 		}
 
@@ -237,7 +237,7 @@ namespace Armada.Scripts
 								_pigFaction %= 4;
 							} while (_pigFaction == _playerIndex);
 							Point2 position;
-							FindOpenPosition(out position, new List<int> { 0, 1, 2, 3 });
+							FindOpenPosition(out position, new List<int> { 0, 1, 2, 3 }, 1);
 							SpawnStructure("proxy_pig", position, _pigFaction, true, false, "pigs");
 							_pigsSpawned++;
 						}
@@ -306,7 +306,7 @@ namespace Armada.Scripts
 			// A 3-second delay before the camera eases out and the credits start.
 			this._creditsTweener.Tween<Archimedes_m06>(this, null, 0f, 3f).OnComplete(delegate
 			{
-				_playerArmy.Camera.SetBehaviorEase(_playerArmy.Camera.WorldPosition, 1, 0.5);
+				_playerArmy.Camera.SetBehaviorEase(_playerArmy.Camera.WorldPosition, 1, 0.5, false);
 				_session.CreditsEvent.FireEvent(this, new Session.CreditsEventArgs
 				{
 					OnSceneChange = delegate

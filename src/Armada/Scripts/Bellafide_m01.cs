@@ -301,7 +301,7 @@ namespace Armada.Scripts
                 World.Particles.CreateSystem("StructureDeathEmitter", Vector3.Zero, 0, 0, Color.White, Vector3.Zero, t);
                 World.Particles.CreateSystem("HQdebrisTrailPSystem", Vector3.Zero, 0, 0, Color.White, Vector3.Zero, t);
 
-                Singleton<AudioManager>.Use.PlayCue("event:/sfx/unit/structures/shared/destroy_main", t.WorldPosition);
+                Singleton<AudioManager>.Use.PlayCue("event:/sfx/unit/structures/shared/destroy_main", t.WorldPosition, 1f, AudioManager.VisibilityAdjustment.None);
             }
         }
 

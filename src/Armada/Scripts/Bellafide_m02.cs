@@ -254,7 +254,7 @@ namespace Armada.Scripts
                     }
                     else
                     {
-                        _playerArmy.Commander.VoiceOver.Speak(LocString.BF_VO_Mission02_WaitForFood, DialogType.PersistentQuest, 1.0f, otherWarren.BuildCost.ToString());
+                        _playerArmy.Commander.VoiceOver.Speak(LocString.BF_VO_Mission02_WaitForFood, DialogType.PersistentQuest, 1.0f, new[] { otherWarren.BuildCost.ToString() });
                     }
 
                     // Move on once both warrens are present
@@ -510,7 +510,7 @@ namespace Armada.Scripts
                         }
                         else if (selectedBuildable != null) // don't mention "no units to rally" if player has Warren selected
                         {
-                            _playerArmy.Commander.VoiceOver.Speak(LocString.VO_Rally_NoUnitsToRallyParameterized, DialogType.CommanderBarkRally, 3f, selectedBuildable.DisplayName);
+                            _playerArmy.Commander.VoiceOver.Speak(LocString.VO_Rally_NoUnitsToRallyParameterized, DialogType.CommanderBarkRally, 3f, new[] { selectedBuildable.DisplayName });
                         }
                         _holdYourFireTimer = 0.0f;
                     }                    

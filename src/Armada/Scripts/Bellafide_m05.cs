@@ -32,10 +32,10 @@ namespace Armada.Scripts
         {
             // Passing true makes this the hidden win condition, so the visible primary objective
             // stays the survival timer.
-            AddHiddenObjective(new EvaluationFunction(Eval_DestroyHQs), new ExecutionFunction(Exec_DestroyHQs), true);
+            AddHiddenObjective(new Trigger.EvaluationFunction(Eval_DestroyHQs), new Trigger.ExecutionFunction(Exec_DestroyHQs), true);
             AddSurvivalObjective(ArmadaData.Localization.Get(ArmadaData.LocString.Mission_Objective_Survive), _survivalTime);
             AddSecondaryObjective(ArmadaData.Localization.Get(ArmadaData.LocString.Mission_Objective_DestroyEnemyGristmills),
-                null, new EvaluationFunction(Eval_FinishNoFarms), Exec_FinishNoFarms);
+                null, new Trigger.EvaluationFunction(Eval_FinishNoFarms), Exec_FinishNoFarms);
         }
 
         public override void OnSessionEnded(object sender, GameResult result)

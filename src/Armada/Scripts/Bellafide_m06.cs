@@ -23,9 +23,9 @@ namespace Armada.Scripts
             // Applied to all sight; the Rule below only tells the player about it.
             VisibilityModifier = -3;
             AddPrimaryObjective(ArmadaData.Localization.Get(ArmadaData.LocString.Mission_Objective_DestroyEnemyGristmills),
-                null, new EvaluationFunction(Eval_DestroyHQs), Exec_DestroyHQs);
+                null, new Trigger.EvaluationFunction(Eval_DestroyHQs), Exec_DestroyHQs);
             AddSecondaryObjective(ArmadaData.Localization.Get(ArmadaData.LocString.Mission_Objective_BF_m06_heroic), null,
-                new EvaluationFunction(Eval_RecruitAllMercs), Exec_RecruitAllMercs);
+                new Trigger.EvaluationFunction(Eval_RecruitAllMercs), Exec_RecruitAllMercs);
             Rules.Add(new Rule(ArmadaData.Localization.Get(ArmadaData.LocString.Mission_Rule_VisibilityPoor)));
         }
 

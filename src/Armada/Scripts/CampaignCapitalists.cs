@@ -60,7 +60,7 @@ namespace Armada.Scripts
             // stored for this hub and still lies inside the play area. Otherwise the commander
             // keeps the position SpawnCommander gave it.
             FPoint worldPosition = SaveData.GetCommanderWorldPosition();
-            Actor commander = SpawnCommander(faction: 0, notifyHud: true);
+            Actor commander = SpawnCommander(0, true);
             if (worldPosition != FPoint.Zero && SaveData.GetActiveHub() == SaveData.Hub.BELLAFIDE && World.IsInPlayArea(World.GetGridPosition(worldPosition)))
             {
                 commander.WorldPosition = worldPosition;

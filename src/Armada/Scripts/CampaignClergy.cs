@@ -55,7 +55,7 @@ namespace Armada.Scripts
             base.StartOnce(description);
 
             FPoint worldPosition = SaveData.GetCommanderWorldPosition();
-            Actor commander = SpawnCommander(faction: 0, notifyHud: true);
+            Actor commander = SpawnCommander(0, true);
             // A zero position means nothing was saved. The position must also come from this hub
             // and sit in the play area, or the spawn point is kept.
             if (worldPosition != FPoint.Zero && SaveData.GetActiveHub() == SaveData.Hub.ARCHIMEDES && World.IsInPlayArea(World.GetGridPosition(worldPosition)))

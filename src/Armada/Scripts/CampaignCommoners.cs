@@ -54,7 +54,7 @@ namespace Armada.Scripts
             base.StartOnce(description);
 
             FPoint worldPosition = SaveData.GetCommanderWorldPosition();
-            Actor commander = SpawnCommander(faction: 0, notifyHud: true);
+            Actor commander = SpawnCommander(0, true);
             // The saved spot applies only if it is non-zero, was stored in this hub and maps to a
             // cell inside the play area.
             if (worldPosition != FPoint.Zero && SaveData.GetActiveHub() == SaveData.Hub.HOPPER && World.IsInPlayArea(World.GetGridPosition(worldPosition)))

@@ -89,7 +89,7 @@ namespace Armada.Scripts
             base.StartOnce(description);
 
             FPoint worldPosition = SaveData.GetCommanderWorldPosition();
-            Actor commander = SpawnCommander(faction: 0, notifyHud: true);
+            Actor commander = SpawnCommander(0, true);
             // A zero saved position means none. It is also ignored if saved in another hub or
             // outside the play area.
             if (worldPosition != FPoint.Zero && SaveData.GetActiveHub() == SaveData.Hub.QUARTERMASTER && World.IsInPlayArea(World.GetGridPosition(worldPosition)))

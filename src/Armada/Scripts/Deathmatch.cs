@@ -117,7 +117,7 @@ namespace Armada.Scripts
                             levels.Add(l.Personality.Name);
                         }
                     }
-                    if (_session.Description.TeamConfig == WorldGenData.TeamConfig.FreeForAll && levels.Count > 0)
+                    if (_session.Description.TeamConfig == WorldGenData.TeamConfig.FFA_2P && levels.Count > 0)
                     {
                         if(levels[0].Equals("medium"))
                         {

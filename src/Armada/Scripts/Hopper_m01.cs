@@ -311,7 +311,7 @@ namespace Armada.Scripts
                 // on.
                 if (_guards.Count(g => !g.Alive) % 3 == 0)
                 {
-                    MusicIntensityOverride = (int)MusicManager.ScoreIntensities.Skirmish;
+                    MusicIntensityOverride = (int)MusicManager.ScoreEvents.Skirmish;
                     // The override lasts five seconds, then Update clears it.
                     _skirmishMusicTimer = 5;
                     Singleton<MusicManager>.Use.PlayScore(MusicManager.ScoreEvents.Destroy_Enemy_HQ);

@@ -81,8 +81,8 @@ namespace Armada.Scripts
             SpawnHQAndFarms(0, _windmills[0], (int) (6.4 - 2.4*difficulty), true, BalanceData.SpawnFarmLayouts.L);
             var p1HQ = SpawnHQAndFarms(1, _windmills.Last(), 4, true, BalanceData.SpawnFarmLayouts.L);
 
-            SpawnStructure("structure_machinegun", p1HQ.GridPosition + new Point2(-2, 4));
-            SpawnStructure("structure_machinegun", p1HQ.GridPosition + new Point2(3, 4));
+            SpawnStructure("structure_machinegun", p1HQ.GridPosition + new Point2(-2, 4), 1);
+            SpawnStructure("structure_machinegun", p1HQ.GridPosition + new Point2(3, 4), 1);
 
             var farmer = SpawnCommander(0, true);
             SpawnCommander(1, true); // Spawn enemy commander for range detection
@@ -101,7 +101,7 @@ namespace Armada.Scripts
             {
                 int currWallSpawn = Math.Min(wallTimer, World.Random.Next(3, 7));
                 wallTimer -= currWallSpawn;
-                SpawnDefensiveWallsAnywhere(1, currWallSpawn*20, StructureData.GetData("structure_barbedwire"), anyPlayerArea: false);
+                SpawnDefensiveWallsAnywhere(1, currWallSpawn*20, StructureData.GetData("structure_barbedwire"), allowInsideEnemyTerritory: false);
             }
 
             for (var i = 0; i < 3; i++)

@@ -1094,7 +1094,7 @@ namespace Armada.Scripts
                     );
                 }
                 recruiter.VoiceOver.Speak(LocString.VO_Recruit, DialogType.PersistentQuest);
-                _session.World.Particles.CreateSystem("questcompleteemitter", recruit.WorldPosition.ToVector3());
+                _session.World.Particles.CreateSystem("questcompleteemitter", recruit.WorldPosition.ToVector3(), 0, 0, null, Vector3.Zero);
             }
             else
             {
@@ -1866,7 +1866,7 @@ namespace Armada.Scripts
             return edge;
         }
 
-        protected bool ShowObjectiveHUDTimer(string text, FInt currentTime, FInt minTime, FInt maxTime, bool overrideStarving)
+        protected bool ShowObjectiveHUDTimer(string text, FInt currentTime, FInt minTime, FInt maxTime, bool overrideStarving = true)
         {
             // The countdown sound starts only when this text is new to the HUD, and is restarted
             // if the previous cue finished.
@@ -1876,7 +1876,7 @@ namespace Armada.Scripts
                 {
                     if (_timerCue == null || _timerCue.Emitter == null || _timerCue.Emitter.HasFinished())
                     {
-                        _timerCue = AudioManager.Use.PlayPersistentCue("event:/sfx/story/general/timer_countdown");
+                        _timerCue = AudioManager.Use.PlayPersistentCue("event:/sfx/story/general/timer_countdown", 1f);
                     }
                 }
             }

@@ -41,7 +41,7 @@ namespace Armada.Scripts
 
             // Hidden objective that handles losing the player's HQs; the visible win is the food
             // goal.
-            AddHiddenObjective(Eval_DestroyPlayerHQs, Exec_DestroyHQs, hidden: true);
+            AddHiddenObjective(Eval_DestroyPlayerHQs, Exec_DestroyHQs);
             AddPrimaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_HR_m05_heroic, _foodToGather.ToString()), state => FoodGathered.ToString(), Eval_CollectFood, Exec_CollectFood);
             AddSecondaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_AM_m04_heroic), null, Eval_Secondary, Exec_Secondary);
             Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_FreezeOutsideTerritory)));
@@ -137,7 +137,7 @@ namespace Armada.Scripts
         {
             base.Update(dt);
 
-            ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_Objective_Survive), FoodGathered, _foodToGather - 100, _foodToGather, ShowBuildCost: true);
+            ShowObjectiveHUDTimer(Localization.Get(ArmadaData.LocString.Mission_Objective_Survive), FoodGathered, _foodToGather - 100, _foodToGather, overrideStarving: true);
 
             WaveTimer -= dt;
             // WaveTimer starts at zero, so the first wave spawns on the first update.

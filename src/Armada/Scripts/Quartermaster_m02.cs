@@ -44,8 +44,8 @@ namespace Armada.Scripts
             World.Factions[1].StarvationEnabled = true;
 
             // Difficulty 1 gives 240 points of landmines and 360 of machine guns.
-            SpawnDefensiveStructuresInTerritory(1, (240 * difficulty).IntValue, new List<StructureData> { StructureData.GetData("structure_landmine") }, exclusive: false);
-            SpawnDefensiveStructuresInTerritory(1, (360 * difficulty).IntValue, new List<StructureData> { StructureData.GetData("structure_machinegun") }, exclusive: false);
+            SpawnDefensiveStructuresInTerritory(1, (240 * difficulty).IntValue, new List<StructureData> { StructureData.GetData("structure_landmine") });
+            SpawnDefensiveStructuresInTerritory(1, (360 * difficulty).IntValue, new List<StructureData> { StructureData.GetData("structure_machinegun") });
             
             SkirmishMusicTransitions[2] = 0.35f;
             SkirmishMusicTransitions[3] = 0.17f;

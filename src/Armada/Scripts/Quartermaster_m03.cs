@@ -61,7 +61,7 @@ namespace Armada.Scripts
 
             // Dividing by difficulty gives player 3 more balloons on easier settings. Difficulty
             // must not be zero.
-            SpawnDefensiveStructuresInTerritory(3, (240 / difficulty).IntValue, new List<StructureData> { StructureData.GetData("structure_balloon") }, exclusive: false);
+            SpawnDefensiveStructuresInTerritory(3, (240 / difficulty).IntValue, new List<StructureData> { StructureData.GetData("structure_balloon") });
 
             AddCampfireRecruits(new List<Tuple<int, string>>
             {

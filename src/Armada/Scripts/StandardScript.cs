@@ -68,7 +68,7 @@ namespace Armada.Scripts
                             Starvation[faction.Key].Progress += dt;
                             if (Starvation[faction.Key].Progress >= DataSet.Active.BalanceData.StarvationTime)
                             {
-                                faction.Value.Die(null);
+                                faction.Value.Die();
                             }
                         }
                         else
@@ -117,7 +117,7 @@ namespace Armada.Scripts
                 if (faction.Commander != null && !World.EntityStructures.Any(a => (a.GetData() == DataSet.Active.GristmillData || a.GetData() == DataSet.Active.CampfireData) && a.Faction == faction && a.BuildProgress >= a.GetData().BuildTime && a.Alive))
                 {
                     // This is the HQ or the campfire and it has been destroyed.  Kill the faction!
-                    faction.Die(null);
+                    faction.Die();
                 }
             }
 
@@ -508,7 +508,7 @@ namespace Armada.Scripts
         {
             Faction faction = World.Factions[playerIndex];
             Actor cmdr = new Actor();
-            cmdr.OnCreate(World, ActorData.GetData(faction.Data.Commander), playerIndex, position);
+            cmdr.OnCreate(World, ActorData.GetData(faction.Data.Commander), playerIndex, position, null);
 
             if (spawn)
                 cmdr.Spawn();

@@ -3,6 +3,7 @@
 using Armada.Network;
 using Armada.Utils;
 using ArmadaDebug;
+using static ArmadaDebug.DebugTools;
 using ArmadaData;
 using System;
 using System.Collections.Generic;
@@ -579,7 +580,7 @@ namespace Armada.SessionUtil
 
         bool ShouldCollectGameHash(uint frame)
         {
-            return Session != null && Session.Rules.CurrentSessionUsage == GameRules.Usage.DEFAULT && _history != null && !Complete && _history.InputDelay > 0 && frame > _history.InputDelay + 10u &&
+            return Session != null && Session.Rules.CurrentSessionUsage == GameRules.Usage.Game && _history != null && !Complete && _history.InputDelay > 0 && frame > _history.InputDelay + 10u &&
                 (Session.DesyncCheckInterval == 0 || frame % Session.DesyncCheckInterval == 0 || frame == _history.InputDelay + 10u + 1);
         }
 

@@ -118,7 +118,7 @@ namespace Armada.SessionUtil
             // stepping with empty frames after the last event.
             if (_replayIndex <= _history.History.Events.Count)
             {
-                this.Session.Update(frameEvents, _timeStamp);
+                this.Session.Update(frameEvents, _timeStamp, null);
                 _timeStamp++;
             }
         }

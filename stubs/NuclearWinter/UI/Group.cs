@@ -84,6 +84,7 @@ namespace NuclearWinter.UI
         public override void DoLayout( Rectangle _containerRect )
         {
             base.DoLayout( _containerRect );
+            UpdateButtonHintPositions();
             LayoutChildren();
         }
 
@@ -98,6 +99,83 @@ namespace NuclearWinter.UI
             {
                 child.DoLayout( inner );
             }
+        }
+
+        //----------------------------------------------------------------------
+        // Button hints: one row of hint widgets, made on first use. Without a rect of its own the row
+        // runs along the bottom of the group, _buttonHintLeftPadding in from the sides and
+        // _buttonHintTopPadding plus the vertical offset up from the bottom edge. Start-anchored
+        // hints follow one another from the row's start, End-anchored ones from its end; hidden
+        // hints leave no gap.
+        protected Group _buttonHints;
+        protected int _buttonHintLeftPadding;
+        protected int _buttonHintTopPadding;
+
+        readonly Dictionary<Widget, Anchor> mdButtonHintAnchors = new Dictionary<Widget, Anchor>();
+        bool mbButtonHintRectGiven;
+        Orientation mButtonHintOrientation;
+        int miButtonHintSpacing;
+        int miButtonHintVerticalOffset;
+
+        public Widget AddButtonHint( Widget hint, Anchor anchor = Anchor.Start, AnchoredRect rect = null, Orientation orientation = Orientation.Horizontal, int spacing = 10, int verticalOffset = 0 )
+        {
+            if( _buttonHints == null )
+            {
+                _buttonHints = new Group( Screen );
+                AddChild( _buttonHints );
+            }
+            if( rect != null )
+            {
+                _buttonHints.AnchoredRect = rect;
+                mbButtonHintRectGiven = true;
+            }
+            mButtonHintOrientation = orientation;
+            miButtonHintSpacing = spacing;
+            miButtonHintVerticalOffset = verticalOffset;
+
+            mdButtonHintAnchors[hint] = anchor;
+            _buttonHints.AddChild( hint );
+            UpdateButtonHintPositions();
+            return hint;
+        }
+
+        public void UpdateButtonHintPositions()
+        {
+            if( _buttonHints == null ) return;
+
+            bool bHorizontal = mButtonHintOrientation == Orientation.Horizontal;
+            int iStart = 0, iEnd = 0, iCross = 0;
+            foreach( Widget hint in _buttonHints.mlChildren )
+            {
+                if( !hint.Visible ) continue;
+
+                bool bEnd = mdButtonHintAnchors[hint] == Anchor.End;
+                int? iFromStart = bEnd ? (int?)null : iStart;
+                int? iFromEnd = bEnd ? iEnd : (int?)null;
+                hint.AnchoredRect = bHorizontal
+                    ? new AnchoredRect( iFromStart, 0, iFromEnd, null, hint.ContentWidth, hint.ContentHeight )
+                    : new AnchoredRect( 0, iFromStart, null, iFromEnd, hint.ContentWidth, hint.ContentHeight );
+
+                int iStep = ( bHorizontal ? hint.ContentWidth : hint.ContentHeight ) + miButtonHintSpacing;
+                if( bEnd ) iEnd += iStep; else iStart += iStep;
+                iCross = System.Math.Max( iCross, bHorizontal ? hint.ContentHeight : hint.ContentWidth );
+            }
+
+            if( !mbButtonHintRectGiven )
+            {
+                int iBottom = _buttonHintTopPadding + miButtonHintVerticalOffset;
+                _buttonHints.AnchoredRect = bHorizontal
+                    ? AnchoredRect.CreateBottomAnchored( _buttonHintLeftPadding, iBottom, _buttonHintLeftPadding, iCross )
+                    : AnchoredRect.CreateBottomLeftAnchored( _buttonHintLeftPadding, iBottom, iCross, iStart + iEnd );
+            }
+        }
+
+        public void ResetButtonHints()
+        {
+            if( _buttonHints == null ) return;
+
+            _buttonHints.Clear();
+            mdButtonHintAnchors.Clear();
         }
 
         //----------------------------------------------------------------------

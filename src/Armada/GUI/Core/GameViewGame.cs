@@ -362,9 +362,9 @@ namespace Armada.GUI.Core
 					// no currently playable structures can be built more than once at any one position, so CanBuild failing should just entail checking if it's the same structure
 					int ceb = army.CanBuild(sdToBuild, pos);
 					// if this is a new structure and we can build it
-					if (sd != sdToBuild && sdToBuild != null && ceb.DoesntHaveAnythingBut<Army.BuildResponse>(Army.BuildResponse.Valid | Army.BuildResponse.NeedFood | Army.BuildResponse.Queue))
+					if (sd != sdToBuild && sdToBuild != null && ceb.HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.NeedFood | Army.BuildResponse.Queue))
 					{
-						if (ceb.Has<Army.BuildResponse>(Army.BuildResponse.Queue))
+						if ((ceb & (int)Army.BuildResponse.Queue) != 0)
 							action2 = Localization.Format(ArmadaData.LocString.GameView_Queue, DataSet.Active.FarmData.DisplayName);
 						else if (sdToBuild == DataSet.Active.GristmillData)
 							action2 = Localization.Format(ArmadaData.LocString.GameView_Claim, DataSet.Active.GristmillData.DisplayName);
@@ -648,7 +648,7 @@ namespace Armada.GUI.Core
 			}
 
 			// Draw the damage indicator fullscreen mask thingy
-			if (_session.Rules.CurrentSessionUsage == GameRules.Usage.Command || _session.Rules.CurrentSessionUsage == GameRules.Usage.Replay)
+			if (_session.Rules.CurrentSessionUsage == GameRules.Usage.Game || _session.Rules.CurrentSessionUsage == GameRules.Usage.Replay)
 			{
 				GraphicsManager.Begin(0, SpriteSortMode.Deferred, BlendState.NonPremultiplied, null, null, Screen.Game.ScissorRasterizerState, null, Screen.Game.GameMatrix);
 				if (!_session.Rules.HideHud && _damageAlpha > 0)

@@ -13,13 +13,17 @@ namespace Armada.GUI.Core
   /// </summary>
   public class UnitInfoPortrait : AnimatedGroup
   {
+    public const int PORTRAIT_WIDTH = 200;
+    public const int PORTRAIT_HEIGHT = 200;
+    public const int PORTRAIT_STAT_BOX_WIDTH = 200;
+
     AnimatedImageHueShift _portrait;
     StructureData _curData;
     bool _animateFromLeft; 
 
-    public UnitInfoPortrait(Screen screen, float scale, bool animateFromLeft) : base(screen)
+    public UnitInfoPortrait(Screen screen, float scale, bool flip = false) : base(screen)
     {
-      _animateFromLeft = animateFromLeft;
+      _animateFromLeft = flip;
       Scale = scale;
       _portrait = new AnimatedImageHueShift(Screen, null, 1, true);
       AddChild(_portrait);

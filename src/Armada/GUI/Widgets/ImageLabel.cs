@@ -63,7 +63,7 @@ namespace Armada.GUI.Widgets
       {
         // The overlay loads on demand and blocks until loaded, so the first draw with it can
         // stall.
-        var overlayTex = Overlay.Get(waitUntilLoaded: true);
+        var overlayTex = Overlay.Get();
         // The overlay follows the image's layout: centred at its natural size when not stretched,
         // otherwise filling the padded layout rect.
         if (!Image.Stretch)

@@ -128,7 +128,7 @@ namespace Armada.GUI.Widgets
 
 			// Reaction chat and commander panels go on this widget rather than _hudGroup, so
 			// Rules.HideHud does not hide them.
-			_reactChat = new WidgetReactionChat(screen, 0f, 140);
+			_reactChat = new WidgetReactionChat(screen, 0, 140);
 			AddChild(_reactChat);
 			_reactChat.Visible = false;
 

@@ -74,7 +74,7 @@ namespace Armada.Graphics.EntityRenderers
             {
                 // Direct hits push along the attacker's travel direction, flattened to the ground
                 // plane.
-                if( damageType == WeaponData.DamageType.RED || damageType == WeaponData.DamageType.CRIT )
+                if( damageType == WeaponData.DamageType.BULLET || damageType == WeaponData.DamageType.CRIT )
                 {
                     _nudgeTimer = NUDGE_TIME;
                     _nudge = from.Velocity;
@@ -444,19 +444,19 @@ namespace Armada.Graphics.EntityRenderers
 
             // Own actors at 10 health or less hide their bar unless the script forces it; enemies
             // always show theirs.
-            bool showHealth = _entity.World.Script.ShowActorHealth || _entity.Health > 10 || camera.Team != Entity.Team;
+            bool showHealth = _entity.World.Script.ShowActorHealth || Entity.Health > 10 || camera.Team != Entity.Team;
 
             if ( alpha > 0 || (healthPerc < maxHealth && maxHealth > 0) )
             {
                 if ((_entity.World.GetVisible(camera.TeamIndex, new Point2((int)_entity.WorldPosition.X, (int)_entity.WorldPosition.Z))))
                 {
-                    if (_entity.Alive && _entity.IsVisible(camera.Team, true) && showHealth && camera.Zoom > 0)
+                    if (Entity.Alive && _entity.IsVisible(camera.Team, true) && showHealth && camera.Zoom > 0)
                     {
                         // The returned height is in screen pixels, so dividing by zoom keeps the
                         // offset in unscaled units.
-                        _hudYOffset += (int)(DrawHealthBar(spriteBatch, camera, _entity.GUIPosition, GetHealthBarSize(camera),
+                        _hudYOffset += (int)(DrawHealthBar(spriteBatch, camera, Entity.GUIPosition, GetHealthBarSize(camera),
                                                 (int)(_entity.GetData().HealthBarYOffset * camera.Zoom + _hudYOffset), healthPerc / maxHealth,
-                                                _entity.GetColor(), scale, alpha, GetHealthText(), FontManager.GameFont.eNumberFarmFont) / camera.Zoom);
+                                                _entity.GetColor(), scale, alpha, GetHealthText(), FontManager.GameFont.eNumberFarmFont, null, null, false) / camera.Zoom);
                     }
                 }
             }

@@ -64,10 +64,10 @@ namespace Armada.Graphics.EntityRenderers
             _depth = Entity.World.GetWorldDepth(Entity.DrawPosition);
 
             // Order matters: obscuring beats stenciled, and blockers or unshadowed decor fall back
-            // to Default before Shadowed is chosen.
-            _spriteType = data.ObscuresOtherEntities ? EntitySpriteBatcher.SpriteType.Obscuring
-                : data.CanBeStenciled ? EntitySpriteBatcher.SpriteType.Stenciled
-                : (data.BlockMovement || !data.ApplyShadow) ? EntitySpriteBatcher.SpriteType.Default
+            // to Simple before Shadowed is chosen.
+            _spriteType = data.ObscuresOtherEntities ? EntitySpriteBatcher.SpriteType.Obscurer
+                : data.CanBeStenciled ? EntitySpriteBatcher.SpriteType.Outlined
+                : (data.BlockMovement || !data.ApplyShadow) ? EntitySpriteBatcher.SpriteType.Simple
                 : EntitySpriteBatcher.SpriteType.Shadowed;
 
             // UpdateQuadTree sets _drawPos, which the _destRect below uses.
@@ -206,7 +206,7 @@ namespace Armada.Graphics.EntityRenderers
             if (data.WiggleInWind && Entity.World.GetVisible(team, Entity.GridPosition))
                 angle = WiggleAngle;
 
-            EntitySpriteBatcher.SpriteType decalType = pureTint ? EntitySpriteBatcher.SpriteType.DecalPureTint : EntitySpriteBatcher.SpriteType.Decal;
+            EntitySpriteBatcher.SpriteType decalType = pureTint ? EntitySpriteBatcher.SpriteType.PureTint : EntitySpriteBatcher.SpriteType.Decal;
             EntitySpriteBatcher.SpriteType spriteType = pureTint ? EntitySpriteBatcher.SpriteType.PureTint : _spriteType;
 
             int cameraIndex = CameraTeam(team);

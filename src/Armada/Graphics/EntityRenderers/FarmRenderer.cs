@@ -108,7 +108,7 @@ namespace Armada.Graphics.EntityRenderers
       base.Update(dt);
       // Reset every tick so a removed or rebuilt neighbouring HQ is picked up fresh.
       _currentGristmill = null;
-      Mineral hq = _entity.GetNeighboringHQ();
+      Mineral hq = Entity.GetNeighboringHQ();
       _builtWindmill = false;
       bool hqInBuild = false;
 
@@ -147,13 +147,13 @@ namespace Armada.Graphics.EntityRenderers
       {
         // The order of these branches is the priority: depleted wins over everything, then idle or
         // unclaimed when no farm stands, then built, then construction.
-        if (_entity.Minerals == 0)
+        if (Entity.Minerals == 0)
         {
           SetAnimationState(FarmAnims[_farmType][FarmAnimation.barren]);
         }
-        else if (_farm == null && _entity.Minerals == _entity.GetData().StartingMinerals && ownedFarm)
+        else if (_farm == null && Entity.Minerals == Entity.GetData().StartingMinerals && ownedFarm)
           SetAnimationState(FarmAnims[_farmType][FarmAnimation.idle]);
-        else if (_farm == null && (_currentGristmill == null || ((!ownedFarm && _entity.Minerals == _entity.GetData().StartingMinerals))))
+        else if (_farm == null && (_currentGristmill == null || ((!ownedFarm && Entity.Minerals == Entity.GetData().StartingMinerals))))
           SetAnimationState(FarmAnims[_farmType][FarmAnimation.unclaimed]);        
         else if (_farm != null && _farm.BuildComplete)
           SetAnimationState(FarmAnims[_farmType][FarmAnimation.built]);
@@ -180,7 +180,7 @@ namespace Armada.Graphics.EntityRenderers
       // Returning early when the state already plays keeps the sparkle and emitter logic from
       // rerunning every tick.
       if (anim.IsAnimationPlaying(state)) return;
-      if (_farm == null && _entity.Minerals > 0 && IsLocallyOwned())
+      if (_farm == null && Entity.Minerals > 0 && IsLocallyOwned())
       {
         // _triggeredParticles is never reset, so the four corner sparkles spawn at most once per
         // renderer.
@@ -208,7 +208,7 @@ namespace Armada.Graphics.EntityRenderers
       
       bool explored = false;
       bool visible = false;
-      foreach (var p in _entity.GetData().Tiles)
+      foreach (var p in Entity.GetData().Tiles)
       {
         if (this.Entity.World.GetVisible(team, this.Entity.GridPosition + p))
         {
@@ -246,7 +246,7 @@ namespace Armada.Graphics.EntityRenderers
       }
 
       // Nothing draws before build progress starts or after minerals run out.
-      if(_maxBuildProgress == 0 || _entity.Minerals == 0)
+      if(_maxBuildProgress == 0 || Entity.Minerals == 0)
       {
         return;
       }
@@ -262,7 +262,7 @@ namespace Armada.Graphics.EntityRenderers
       // Calls the base Draw, which returns early for farms, so only the shared base work runs.
       base.Draw(team);
       bool visible = false;
-      foreach (var p in _entity.GetData().Tiles)
+      foreach (var p in Entity.GetData().Tiles)
       {
         if (this.Entity.World.GetVisible(team, this.Entity.GridPosition + p))
         {
@@ -359,7 +359,7 @@ namespace Armada.Graphics.EntityRenderers
                               this.Entity.World.GetWorldDepth(pos),
                               (int)(2 * _entity.DrawPosition.Y * 6 - sprite.SpriteData.FrameHeight + sprite.SpriteData.Pivot.ToVector().Y),//drawOrder,
                               0, //finalRotation
-                              false,
+                              0,
                               true);
           }
         }

@@ -34,7 +34,7 @@ namespace Armada.Graphics.EntityRenderers
 
       bool visible = false;
       bool explored = false;
-      foreach (var p in _entity.GetData().Tiles)
+      foreach (var p in Entity.GetData().Tiles)
       {
         if (this.Entity.World.GetVisible(team, this.Entity.GridPosition + p))
         {
@@ -64,7 +64,7 @@ namespace Armada.Graphics.EntityRenderers
                            sprite.SpriteData.DrawElevation,
                            (int)(2 * _entity.DrawPosition.Y * 6 - sprite.SpriteData.FrameHeight + sprite.SpriteData.Pivot.ToVector().Y),//drawOrder,
                            0, //finalRotation                         
-                           false,
+                           0,
                            true);
       }
     }
@@ -73,7 +73,7 @@ namespace Armada.Graphics.EntityRenderers
     {
       if (!IsOnScreen) return;
       bool visible = false;
-      foreach (var p in _entity.GetData().Tiles)
+      foreach (var p in Entity.GetData().Tiles)
       {
         if (this.Entity.World.GetVisible(team, this.Entity.GridPosition + p))
         {
@@ -99,7 +99,7 @@ namespace Armada.Graphics.EntityRenderers
                            sprite.SpriteData.DrawElevation,
                            (int)(2 * _entity.DrawPosition.Y * 6 - sprite.SpriteData.FrameHeight + sprite.SpriteData.Pivot.ToVector().Y),//drawOrder,
                            0, //finalRotation                         
-                           false,
+                           0,
                            true);
       }
     }
@@ -143,7 +143,7 @@ namespace Armada.Graphics.EntityRenderers
         }
       }
 
-      foreach (var p in _entity.GetData().Tiles)
+      foreach (var p in Entity.GetData().Tiles)
       {
         if (this.Entity.World.GetVisible(team, this.Entity.GridPosition + p))
         {
@@ -201,7 +201,7 @@ namespace Armada.Graphics.EntityRenderers
       if (!onscreen) return;
 
       bool visible = false;
-      foreach (var p in _entity.GetData().Tiles)
+      foreach (var p in Entity.GetData().Tiles)
       {
         if (this.Entity.World.GetVisible(team, this.Entity.GridPosition + p))
         {
@@ -246,7 +246,7 @@ namespace Armada.Graphics.EntityRenderers
       
         // Obscuring entities draw plain, stencil-capable ones use the stencil pass, the rest draw
         // with shadow.
-        EntitySpriteBatcher.SpriteType type = this.Entity.GetData().ObscuresOtherEntities ? EntitySpriteBatcher.SpriteType.Simple : this.Entity.GetData().CanBeStenciled ? EntitySpriteBatcher.SpriteType.Stencil : EntitySpriteBatcher.SpriteType.SimpleShadow;
+        EntitySpriteBatcher.SpriteType type = this.Entity.GetData().ObscuresOtherEntities ? EntitySpriteBatcher.SpriteType.Simple : this.Entity.GetData().CanBeStenciled ? EntitySpriteBatcher.SpriteType.Outlined : EntitySpriteBatcher.SpriteType.Shadowed;
         sprite.QueueSprite(type,
                           cameraTeam,
                           _drawPos,
@@ -257,7 +257,7 @@ namespace Armada.Graphics.EntityRenderers
                           this.Entity.World.GetWorldDepth(_entity.DrawPosition),
                           (int)(2 * this.Entity.DrawPosition.Y * 6 - sprite.SpriteData.FrameHeight + sprite.SpriteData.Pivot.ToVector().Y),//drawOrder,
                           0, //finalRotation
-                          false,
+                          0,
                           true);
 
         if(this.Entity.World.Script.ShouldDrawShadows)

@@ -125,9 +125,9 @@ namespace Armada.Graphics.EntityRenderers
             float depth = Entity.World.GetWorldDepth(Entity.DrawPosition);
             // Priority is pure tint, then obscuring, then stenciled, otherwise normal.
             EntitySpriteBatcher.SpriteType spriteType = pureTint ? EntitySpriteBatcher.SpriteType.PureTint
-                : Entity.GetData().ObscuresOtherEntities ? EntitySpriteBatcher.SpriteType.Obscuring
-                : Entity.GetData().CanBeStenciled ? EntitySpriteBatcher.SpriteType.Stenciled
-                : EntitySpriteBatcher.SpriteType.Normal;
+                : Entity.GetData().ObscuresOtherEntities ? EntitySpriteBatcher.SpriteType.Obscurer
+                : Entity.GetData().CanBeStenciled ? EntitySpriteBatcher.SpriteType.Outlined
+                : EntitySpriteBatcher.SpriteType.Simple;
             Color tint = _tintOverride ?? Entity.GetColor();
             // Draws at _drawPos as last assigned; DrawGhost sets it just before calling here.
             sprite.QueueSprite(spriteType, cameraTeam, _drawPos, 0f, color, tint, Vector2.One * scale, depth,

@@ -220,9 +220,9 @@ namespace Armada.Graphics.WorldRenderers
       GraphicsManager.Draw(ReflectionTarget, new Rectangle(0, 0, TerrainTarget.Width, TerrainTarget.Height), new Rectangle(0, 0, TerrainTarget.Width, TerrainTarget.Height), Color.White);
       GraphicsManager.End();
 
-      SpriteRenderer.Use.Begin(depthState: _depthReadWrite);
+      SpriteRenderer.Use.Begin(0, depthStencilState: _depthReadWrite);
       DrawSlopes();
-      SpriteRenderer.Use.End();
+      SpriteRenderer.Use.End(0);
 
       if (_world.Weather.Data.TerrainColorShifts.Count > 0)
       {
@@ -389,7 +389,7 @@ namespace Armada.Graphics.WorldRenderers
             continue;
 
           SlopeData.SlopeType slopeType = _world.GetSlopeType(x, z);
-          if (slopeType == SlopeData.SlopeType.None)
+          if (slopeType == SlopeData.SlopeType.Flat)
             continue;
 
           // x + z picks a texture variant per tile, so neighbouring diagonals differ while the
@@ -411,7 +411,7 @@ namespace Armada.Graphics.WorldRenderers
           // far corner.
           float depthScale = 1f - (x + z) / (float)(_world.Dimensions.X + _world.Dimensions.Z);
 
-          SpriteRenderer.Use.Draw(
+          SpriteRenderer.Use.Draw(0,
             texture,
             textureRect,
             new Rectangle(0, 0, texture.Width, texture.Height),
@@ -551,7 +551,7 @@ namespace Armada.Graphics.WorldRenderers
 
       // The Max blend makes overlapping mask sprites merge into full white instead of stacking, so
       // the mask stays in the 0..1 range before blurring.
-      SpriteRenderer.Use.Begin(blendState: _allWhiteBlend);
+      SpriteRenderer.Use.Begin(0, _allWhiteBlend);
       for (int x = 0; x < _world.Dimensions.X; x++)
       {
         for (int z = 0; z < _world.Dimensions.Z; z++)
@@ -567,16 +567,16 @@ namespace Armada.Graphics.WorldRenderers
             Vector3 maskPos = _world.GetWorldPixelPosition(new FPoint(x + FIntConst.OneHalf, elevation, z + FIntConst.OneHalf));
             Rectangle destRect = new Rectangle((int)maskPos.X - slopeMaskRect.Width / 2, (int)maskPos.Z - slopeMaskRect.Height / 2, slopeMaskRect.Width, slopeMaskRect.Height);
 
-            SpriteRenderer.Use.Draw(
+            SpriteRenderer.Use.Draw(0,
               TextureManager.TerrainMaskAtlas.Get(),
               destRect,
               slopeMaskRect,
-              Color.White
+              Color.White, 0f, Vector2.Zero, SpriteEffects.None, 0f
             );
           }
         }
       }
-      SpriteRenderer.Use.End();
+      SpriteRenderer.Use.End(0);
 
       GraphicsManager.TerrainBlur.ComputeKernel(blurRadius, blurAmount);
       GraphicsManager.TerrainBlur.ComputeOffsets(maskTarget.Width, maskTarget.Height);

@@ -1012,7 +1012,7 @@ namespace Armada.Graphics.WorldRenderers
                         GraphicsManager.Clear(ClearOptions.Target | ClearOptions.DepthBuffer,
                             Color.Transparent, 1f, 0);
                         Singleton<EntitySpriteBatcher>.Use.FlushFlipSprites(0, teamIndex);
-                        if (ArmadaData.OptionsData.Active.GetGFXQuality(_world.LocalPlayerCount) >= ArmadaData.OptionsData.GraphicsQuality.High)
+                        if (ArmadaData.OptionsData.Active.GetGFXQuality(_world.LocalPlayerCount) >= ArmadaData.OptionsData.GraphicsQualityTypes.HIGH)
                         {
                             DrawParticles(team, true, 5);
                             EndDrawParticles(5);
@@ -1367,7 +1367,7 @@ namespace Armada.Graphics.WorldRenderers
             /*
              *  Draw cloud and lighting
              */
-            if (ArmadaData.OptionsData.Active.GetGFXQuality(_world.LocalPlayerCount) >= ArmadaData.OptionsData.GraphicsQuality.Medium)
+            if (ArmadaData.OptionsData.Active.GetGFXQuality(_world.LocalPlayerCount) >= ArmadaData.OptionsData.GraphicsQualityTypes.MEDIUM)
             {
                 _world.Weather.Renderer.UpdateCloudShader(elapsedTime, GraphicsManager.CloudShader);
 
@@ -1481,7 +1481,7 @@ namespace Armada.Graphics.WorldRenderers
             }
             GraphicsManager.End(0);
 
-            if (ArmadaData.OptionsData.Active.GetGFXQuality(_world.LocalPlayerCount) >= ArmadaData.OptionsData.GraphicsQuality.Medium)
+            if (ArmadaData.OptionsData.Active.GetGFXQuality(_world.LocalPlayerCount) >= ArmadaData.OptionsData.GraphicsQualityTypes.MEDIUM)
             {
                 // Increment offset
                 _normalMapOffset += _world.Weather.GetWaterVelocity() * elapsedTime;
@@ -1648,11 +1648,11 @@ namespace Armada.Graphics.WorldRenderers
                             // The marker is shown only when the response contains nothing except
                             // Valid, a full queue or a reached limit. A full queue is shown in
                             // yellow.
-                            if (response.HasOnly(Army.BuildQueueFull | Army.BuildLimitReached | Army.Valid))
+                            if (response.HasOnly(Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue | Army.BuildResponse.Valid))
                             {
                                 Color color = new Color(0.0f, 1.0f, 0.0f, 1.0f);
                                 Color colorResponse = color;
-                                if (response.Has(Army.BuildResponse.BuildQueueFull))
+                                if ((response & (int)Army.BuildResponse.BuildQueueFull) != 0)
                                 {
                                     colorResponse = Color.Yellow;
                                 }
@@ -1887,7 +1887,7 @@ namespace Armada.Graphics.WorldRenderers
                                     int response = rally.CanBuild(structureData, inputGridPosition);
 
                                     // While the position we are building on is valid for the selected structure...
-                                    if (response.HasOnly(Army.BuildQueueFull | Army.BuildLimitReached | Army.Valid))
+                                    if (response.HasOnly(Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue | Army.BuildResponse.Valid))
                                     {
                                         // A change of build response restarts the fade, so the
                                         // highlight pulses again.
@@ -1902,7 +1902,7 @@ namespace Armada.Graphics.WorldRenderers
 
                                         Color color = new Color(0.0f, 1.0f, 0.0f, 1.0f);
                                         Color colorResponse = color;
-                                        if (response.Has(Army.BuildResponse.BuildQueueFull))
+                                        if ((response & (int)Army.BuildResponse.BuildQueueFull) != 0)
                                         {
                                             colorResponse = Color.Yellow;
                                         }
@@ -1922,7 +1922,7 @@ namespace Armada.Graphics.WorldRenderers
                             else if (structureData != null)
                             {
                                 // If we've got something other than a mineral under the cursor...
-                                if (rally.CanBuild(structureData, inputGridPosition).DoesntHave(Army.BuildResponse.Valid))
+                                if ((rally.CanBuild(structureData, inputGridPosition) & (int)Army.BuildResponse.Valid) == 0)
                                 {
                                     if (padIndex == -1)
                                     {
@@ -1934,7 +1934,7 @@ namespace Armada.Graphics.WorldRenderers
                                         && currentFrameInput.GetAction(Input.ActionType.eBuildStructure) == true
                                         && lastFrameInput.GetAction(Input.ActionType.eBuildStructure) == false)
                                     {
-                                        if (rally.CanBuild(structureData, inputGridPosition).HasAny(Army.BuildRestricted | Army.OutOfTerritory | Army.NotEnoughTerritory | Army.NotEnoughFunds))
+                                        if ((rally.CanBuild(structureData, inputGridPosition) & (int)(Army.BuildResponse.NotAllowed | Army.BuildResponse.OutsideTerritory | Army.BuildResponse.MustBuildNextToHQ | Army.BuildResponse.NeedFood)) != 0)
                                         {
                                             // Restricted, out-of-territory, short-territory or
                                             // unaffordable placements flash in the callout color
@@ -2009,12 +2009,12 @@ namespace Armada.Graphics.WorldRenderers
                                             for (int x = friendlyStructure.GridPosition.X + curBounds.Left; x <= friendlyStructure.GridPosition.X + curBounds.Right; x++)
                                             {
                                                 Point2 pos = new Point2(x, friendlyStructure.GridPosition.Z + curBounds.Top - 1);
-                                                if (rally.CanBuild(structureData, pos).DoesntHaveAnythingBut(Army.BuildQueueFull | Army.BuildLimitReached))
+                                                if (rally.CanBuild(structureData, pos).HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue))
                                                 {
                                                     destTileColors[pos] = buildableColor * 0.5f;
                                                 }
                                                 pos = new Point2(x, friendlyStructure.GridPosition.Z + curBounds.Bottom + 1);
-                                                if (rally.CanBuild(structureData, pos).DoesntHaveAnythingBut(Army.BuildQueueFull | Army.BuildLimitReached))
+                                                if (rally.CanBuild(structureData, pos).HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue))
                                                 {
                                                     destTileColors[pos] = buildableColor * 0.5f;
                                                 }
@@ -2023,12 +2023,12 @@ namespace Armada.Graphics.WorldRenderers
                                             for (int z = friendlyStructure.GridPosition.Z + curBounds.Top; z <= friendlyStructure.GridPosition.Z + curBounds.Bottom; z++)
                                             {
                                                 Point2 pos = new Point2(friendlyStructure.GridPosition.X + curBounds.Left - 1, z);
-                                                if (rally.CanBuild(structureData, pos).DoesntHaveAnythingBut(Army.BuildQueueFull | Army.BuildLimitReached))
+                                                if (rally.CanBuild(structureData, pos).HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue))
                                                 {
                                                     destTileColors[pos] = buildableColor * 0.5f;
                                                 }
                                                 pos = new Point2(friendlyStructure.GridPosition.X + curBounds.Right + 1, z);
-                                                if (rally.CanBuild(structureData, pos).DoesntHaveAnythingBut(Army.BuildQueueFull | Army.BuildLimitReached))
+                                                if (rally.CanBuild(structureData, pos).HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue))
                                                 {
                                                     destTileColors[pos] = buildableColor * 0.5f;
                                                 }
@@ -2213,7 +2213,7 @@ namespace Armada.Graphics.WorldRenderers
                     int response = rally.CanBuild(structureData, inputGridPosition);
 
                     // Range is shown only when the response contains one of these two flags.
-                    if (response.HasAny(Army.BuildQueueFull | Army.BuildLimitReached)) {
+                    if ((response & (int)(Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue)) != 0) {
                         BehaviorDataAttack attackData = structureData.GetBehavior<BehaviorDataAttack>();
 
                         if (attackData != null)
@@ -2301,7 +2301,7 @@ namespace Armada.Graphics.WorldRenderers
 
         private void UpdateEntityRenderers(float elapsedTime)
         {
-            foreach (var e in _world.EntityNonDecor)
+            foreach (DrawableEntity e in _world.EntityNonDecor)
             {
                 if (e.ShouldDraw() 
                     && e.Renderer != null)
@@ -2325,7 +2325,7 @@ namespace Armada.Graphics.WorldRenderers
         /// </summary>
         private void DrawEntities(Team team)
         {
-            foreach (var e in _world.EntityNonDecor)
+            foreach (DrawableEntity e in _world.EntityNonDecor)
             {
                 if (e.ShouldDraw() && e.Renderer != null)
                 {

@@ -118,7 +118,7 @@ namespace Armada.GUI.Screens.Editor
 
         /// <summary>
         /// Disposes the previous session before adopting the new one. The new session is started
-        /// with spawning and then paused, so the world renders without simulating.
+        /// with pausing allowed and then paused, so the world renders without simulating.
         /// </summary>
         public void SetSession(Session session)
         {
@@ -129,7 +129,7 @@ namespace Armada.GUI.Screens.Editor
 
             this.Session = session;
             this.Session.PostLoad(_game, GameRules.Usage.Editor);
-            this.Session.Start(spawn: true);
+            this.Session.Start(true);
             this.Session.SetPaused(true);
 
             Session.World.DrawUnspawned = true;
@@ -544,7 +544,7 @@ namespace Armada.GUI.Screens.Editor
                 filename = Session.Description.Filename;
             }
 
-            var session = SessionIO.Load(filename, GameRules.Usage.Editor, search: true);
+            var session = SessionIO.Load(filename, GameRules.Usage.Editor, true);
 
             if (session != null)
             {
