@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Threading.Tasks;
 using ArmadaDebug;
 
@@ -6,6 +7,25 @@ namespace Armada
 {
     public static class TaskExtensions
     {
+        // MonoGame's OpenGL device makes textures only on the game's thread: a task that loads one
+        // waits for that thread to run its queue, so the game thread runs the queue while it waits.
+        private static readonly Type _graphicsThreading = typeof(Microsoft.Xna.Framework.Game).Assembly.GetType("Microsoft.Xna.Framework.Threading");
+        private static readonly Func<bool> _onGraphicsThread = (Func<bool>)_graphicsThreading.GetMethod("IsOnUIThread", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).CreateDelegate(typeof(Func<bool>));
+        private static readonly Action _runGraphicsQueue = (Action)_graphicsThreading.GetMethod("Run", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).CreateDelegate(typeof(Action));
+
+        private static void Wait(Task task)
+        {
+            if (!_onGraphicsThread())
+            {
+                task.Wait();
+                return;
+            }
+            while (!task.Wait(1))
+            {
+                _runGraphicsQueue();
+            }
+        }
+
         /// <summary>
         /// Executes Wait() but traps AggregateException and ObjectDisposedException without crashing
         /// </summary>
@@ -16,7 +36,7 @@ namespace Armada
             // return true.
             try
             {
-                task.Wait();
+                Wait(task);
             }
             catch (AggregateException aE)
             {
@@ -39,7 +59,7 @@ namespace Armada
         {
             try
             {
-                task.Wait();
+                Wait(task);
             }
             catch (AggregateException aE)
             {

@@ -43,6 +43,9 @@ namespace NuclearWinter
         {
             mbUseFixedInternalMode = _bUseFixedInternalMode;
             Graphics = new GraphicsDeviceManager( this );
+            // XNA's half-pixel convention, which the game's effects were written against; it also
+            // hands shaders the viewport size (posFixup), which the placeholder effects draw by.
+            Graphics.PreferHalfPixelOffset = true;
             Content.RootDirectory = "Content";
         }
 

@@ -164,6 +164,10 @@ namespace NuclearWinter.UI
         {
             MenuScreen.Root.PreDraw( _fElapsedTime );
             PopupScreen.Root.PreDraw( _fElapsedTime );
+
+            // Widgets draw into their own render targets while they pre-draw; the screens draw on
+            // the back buffer.
+            GameManager.GraphicsDevice.SetRenderTarget( null );
         }
 
         public virtual void Draw( float _fElapsedTime )
