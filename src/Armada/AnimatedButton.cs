@@ -120,11 +120,11 @@ namespace Armada
             {
                 if (AnchoredRect.Left != null)
                     X = AnchoredRect.Left.Value;
-                else
+                else if (AnchoredRect.Right != null)
                     X = AnchoredRect.Right.Value;
                 if (AnchoredRect.Top != null)
                     Y = AnchoredRect.Top.Value;
-                else
+                else if (AnchoredRect.Bottom != null)
                     Y = AnchoredRect.Bottom.Value;
             }
         }

@@ -1,7 +1,9 @@
 // Stand-in for NuclearWinter's Group: a widget holding child widgets laid out by their own anchored rects.
+using System;
 using System.Collections.Generic;
 
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 
 namespace NuclearWinter.UI
 {
@@ -176,6 +178,38 @@ namespace NuclearWinter.UI
 
             _buttonHints.Clear();
             mdButtonHintAnchors.Clear();
+        }
+
+        /// <summary>A key the group's widgets leave goes to the button hints in the group, its own
+        /// and those of the groups inside it; each hint answers only its own key.</summary>
+        protected internal override bool OnKeyPress( Keys _key )
+        {
+            return OfferToButtonHints( hint => hint.OnKeyPress( _key ) ) || base.OnKeyPress( _key );
+        }
+
+        /// <summary>Likewise for gamepad buttons.</summary>
+        protected internal override bool OnPadButtonPressed( Buttons _button, int _iGamepadIndex )
+        {
+            return OfferToButtonHints( hint => hint.OnPadButtonPressed( _button, _iGamepadIndex ) ) || base.OnPadButtonPressed( _button, _iGamepadIndex );
+        }
+
+        bool OfferToButtonHints( Func<Widget, bool> _offer )
+        {
+            if( !Visible ) return false;
+
+            if( _buttonHints != null && _buttonHints.Visible )
+            {
+                foreach( Widget hint in _buttonHints.mlChildren.ToArray() )
+                {
+                    if( _offer( hint ) ) return true;
+                }
+            }
+
+            foreach( Widget child in mlChildren.ToArray() )
+            {
+                if( child != _buttonHints && child is Group group && group.OfferToButtonHints( _offer ) ) return true;
+            }
+            return false;
         }
 
         //----------------------------------------------------------------------
