@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Armada.Tests
 {
+    [Collection("Game")]
     public class SaveDataTests
     {
         [Fact]
@@ -13,6 +14,8 @@ namespace Armada.Tests
             // The user data folder is pointed at a temporary one for the test.
             string oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             string folder = Path.Combine(Path.GetTempPath(), "savedatatest-" + Guid.NewGuid().ToString("N"));
+            // GetFolderPath gives "" for a folder that does not exist yet.
+            Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
             try
             {

@@ -1,0 +1,56 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using ArmadaDebug;
+using Xunit;
+
+// The game keeps its state in statics (active data set, user folder, managers): tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Armada.Tests
+{
+    /// <summary>
+    /// Starts the game once, as Program.Main and Core.Main.Start do, and runs its frames until the
+    /// menu world has started: that loads the shipped content. The user folder is a temporary one.
+    /// </summary>
+    public sealed class GameFixture : IDisposable
+    {
+        private readonly string _oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        private readonly string _userFolder = Path.Combine(Path.GetTempPath(), "armadatest-" + Guid.NewGuid().ToString("N"));
+
+        public GameWrapper Game { get; }
+
+        public GameFixture()
+        {
+            // GetFolderPath gives "" for a folder that does not exist yet.
+            Directory.CreateDirectory(_userFolder);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _userFolder);
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+            DebugTools.Init();
+            Game = new GameWrapper(LobbyId.Nil, game => { });
+            bool menuStarted = false;
+            Game.SessionStartedEvent.ListenOnce((sender, manager) => menuStarted = true);
+            Stopwatch clock = Stopwatch.StartNew();
+            while (!menuStarted && clock.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                Game.RunOneFrame();
+            }
+            Assert.True(menuStarted, "The menu world did not start.");
+        }
+
+        public void Dispose()
+        {
+            Game.Dispose();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _oldConfig);
+            Directory.Delete(_userFolder, true);
+        }
+    }
+
+    /// <summary>
+    /// Tests that run the game or change the user folder.
+    /// </summary>
+    [CollectionDefinition("Game")]
+    public class GameCollection : ICollectionFixture<GameFixture>
+    {
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+using Armada.Scripts;
+using ArmadaData;
+using ArmadaData.Entities;
+using Xunit;
+
+namespace Armada.Tests
+{
+    [Collection("Game")]
+    public class StartTests
+    {
+        private readonly GameWrapper _game;
+
+        public StartTests(GameFixture fixture)
+        {
+            _game = fixture.Game;
+        }
+
+        [Fact]
+        public void TheShippedDataAndMenuWorldHoldWhatTheMenuLooksUp()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            DataSet data = DataSet.Active;
+
+            Assert.NotNull(data.BalanceData);
+            Assert.Same(FactionData.GetData("commoners"), data.Factions[0]);
+            Assert.All(data.Factions, faction => Assert.NotNull(faction));
+            Assert.NotNull(data.NeutralFaction);
+            Assert.True(data.Factions[0].MenuPortrait.Height > 0);
+            Assert.NotNull(data.Stim);
+            Assert.NotNull(CameraData.GetData("orthographiccamera"));
+            Assert.NotNull(SpriteData.GetData("spinningcircle"));
+            Assert.NotNull(TerrainData.GetData("grass"));
+            Assert.NotNull(TerrainLayerData.GetData("autumn_elevation0"));
+            for (var env = SessionDescription.WorldGenDescription.Environments.WorldGen_Vyeshal; env < SessionDescription.WorldGenDescription.Environments.NumEnvironments; env++)
+            {
+                Assert.NotNull(WorldGenData.GetData(env.ToString()).Forests);
+            }
+
+            Session menu = SessionIO.Load(Filesystem.GetModFile("worlds/menubackground.xml"), GameRules.Usage.Menu);
+            Assert.IsType<MenuBackground>(menu.World.Script);
+            Assert.Same(WeatherData.GetData("daytime"), menu.World.Weather.WeatherData.Data);
+        }
+    }
+}
