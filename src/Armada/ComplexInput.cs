@@ -5,7 +5,7 @@ namespace Armada
     /// <summary>
     /// One player's input for a frame together with the simulation hash it was sent with.
     /// </summary>
-    public struct ComplexInput
+    public class ComplexInput
     {
         public Input Input;
         public int Hash;

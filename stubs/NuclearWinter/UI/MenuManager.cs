@@ -16,6 +16,10 @@ namespace NuclearWinter.UI
         public Screen PopupScreen { get; private set; }
 
         protected Stack<Panel> mPopupStack = new Stack<Panel>();
+
+        /// <summary>Times the popups on their way out.</summary>
+        Glide.Tweener mPopTweener = new Glide.Tweener();
+        const float sfPopDuration = 0.25f;
         public Stack<Panel> PopupStack
         {
             get { return mPopupStack; }
@@ -56,9 +60,12 @@ namespace NuclearWinter.UI
             PushPopup( _popup );
         }
 
+        /// <summary>Hides the popup and pops it once the hide has played; it stays in the stack
+        /// meanwhile, so a screen it leads to can be pushed above it first.</summary>
         public void Pop( Panel _popup )
         {
-            PopPopup( _popup );
+            _popup.Hide();
+            mPopTweener.Timer( sfPopDuration ).OnComplete( () => PopPopup( _popup ) );
         }
 
         /// <summary>Puts a popup on top: it alone takes input until popped.</summary>
@@ -149,6 +156,7 @@ namespace NuclearWinter.UI
 
             MenuScreen.Update( _fElapsedTime );
             PopupScreen.Update( _fElapsedTime );
+            mPopTweener.Update( _fElapsedTime );
 
             // Popups waiting lower in the stack are off screen, but their tweens still run out.
             foreach( Panel panel in mPopupStack.ToArray() )

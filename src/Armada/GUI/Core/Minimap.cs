@@ -390,7 +390,13 @@ namespace Armada.GUI.Core
                 return;
             }
 
-            lock (_minimapSessionLock)
+            // A session being set on another thread holds the lock while its render targets are
+            // made on this thread, so this frame is skipped rather than waited for.
+            if (!Monitor.TryEnter(_minimapSessionLock))
+            {
+                return;
+            }
+            try
             {
                 // Stash the original target(s), so we can get back to them later
                 RenderTargetBinding[] original = Screen.Game.GraphicsDevice.GetRenderTargets();
@@ -549,6 +555,10 @@ namespace Armada.GUI.Core
 
                 GraphicsManager.End();
 
+            }
+            finally
+            {
+                Monitor.Exit(_minimapSessionLock);
             }
         }
 
