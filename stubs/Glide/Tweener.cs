@@ -15,6 +15,10 @@ namespace Glide
     {
         private readonly List<Tween> _tweens = new List<Tween>();
 
+        // Tweens made since the last Update; Cancel leaves them be, so a caller can start a tween,
+        // cancel the ones running and start another in the same frame.
+        private readonly List<Tween> _added = new List<Tween>();
+
         /// <summary>
         /// True while any tween, delayed or running, is pending.
         /// </summary>
@@ -67,6 +71,8 @@ namespace Glide
         /// </summary>
         public void Update(float elapsedSeconds)
         {
+            _added.Clear();
+
             // Callbacks may add or cancel tweens, so walk a copy.
             foreach (Tween tween in _tweens.ToArray())
             {
@@ -78,12 +84,15 @@ namespace Glide
         }
 
         /// <summary>
-        /// Stops every tween where it is. No OnComplete runs.
+        /// Stops every tween where it is, but those made since the last Update. No OnComplete runs.
         /// </summary>
         public void Cancel()
         {
             foreach (Tween tween in _tweens.ToArray())
-                tween.Cancel();
+            {
+                if (!_added.Contains(tween))
+                    tween.Cancel();
+            }
             UpdateIsTweening();
         }
 
@@ -126,12 +135,14 @@ namespace Glide
         private void Add(Tween tween)
         {
             _tweens.Add(tween);
+            _added.Add(tween);
             IsTweening = true;
         }
 
         internal void Remove(Tween tween)
         {
             _tweens.Remove(tween);
+            _added.Remove(tween);
         }
 
         private static IEnumerable<MemberInfo> ReadableMembers(Type type)

@@ -82,6 +82,9 @@ namespace NuclearWinter.UI
 
         public void Focus( Widget _widget, int _iGamepadIndex )
         {
+            // -1 stands for the player in charge, as in Focus( _widget ).
+            if( _iGamepadIndex == -1 ) _iGamepadIndex = (int)( Game.PlayerInCharge ?? PlayerIndex.One );
+
             Widget previous = FocusedWidget[_iGamepadIndex];
             if( previous == _widget ) return;
 
