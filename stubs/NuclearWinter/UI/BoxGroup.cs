@@ -27,16 +27,8 @@ namespace NuclearWinter.UI
             int iCount = 0;
             foreach( Widget child in mlChildren )
             {
-                if( mOrientation == Orientation.Horizontal )
-                {
-                    iMain += child.ContentWidth;
-                    iCross = Math.Max( iCross, child.ContentHeight );
-                }
-                else
-                {
-                    iMain += child.ContentHeight;
-                    iCross = Math.Max( iCross, child.ContentWidth );
-                }
+                iMain += Extent( child );
+                iCross = Math.Max( iCross, mOrientation == Orientation.Horizontal ? child.ContentHeight : child.ContentWidth );
                 iCount++;
             }
             if( iCount > 1 ) iMain += miSpacing * ( iCount - 1 );
@@ -55,6 +47,17 @@ namespace NuclearWinter.UI
             if( Parent != null ) Parent.UpdateContentSize();
         }
 
+        /// <summary>A child's extent along the stack: the size its rect fixes, else its natural size.</summary>
+        int Extent( Widget _child )
+        {
+            AnchoredRect rect = _child.AnchoredRect;
+            if( mOrientation == Orientation.Horizontal )
+            {
+                return ( rect != null && !( rect.Left.HasValue && rect.Right.HasValue ) && rect.Width > 0 ) ? rect.Width : _child.ContentWidth;
+            }
+            return ( rect != null && !( rect.Top.HasValue && rect.Bottom.HasValue ) && rect.Height > 0 ) ? rect.Height : _child.ContentHeight;
+        }
+
         /// <summary>Children follow one another along the stack and fill the padded rect across it;
         /// the content anchor places the whole run.</summary>
         protected override void LayoutChildren()
@@ -68,7 +71,7 @@ namespace NuclearWinter.UI
             int iCount = 0;
             foreach( Widget child in mlChildren )
             {
-                iTotal += bHorizontal ? child.ContentWidth : child.ContentHeight;
+                iTotal += Extent( child );
                 iCount++;
             }
             if( iCount > 1 ) iTotal += miSpacing * ( iCount - 1 );
@@ -86,13 +89,13 @@ namespace NuclearWinter.UI
             {
                 if( bHorizontal )
                 {
-                    child.DoLayout( new Rectangle( iPos, inner.Y, child.ContentWidth, inner.Height ) );
-                    iPos += child.ContentWidth + miSpacing;
+                    child.DoLayout( new Rectangle( iPos, inner.Y, Extent( child ), inner.Height ) );
+                    iPos += Extent( child ) + miSpacing;
                 }
                 else
                 {
-                    child.DoLayout( new Rectangle( inner.X, iPos, inner.Width, child.ContentHeight ) );
-                    iPos += child.ContentHeight + miSpacing;
+                    child.DoLayout( new Rectangle( inner.X, iPos, inner.Width, Extent( child ) ) );
+                    iPos += Extent( child ) + miSpacing;
                 }
             }
         }
