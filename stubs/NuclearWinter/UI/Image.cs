@@ -73,6 +73,14 @@ namespace NuclearWinter.UI
         }
 
         //----------------------------------------------------------------------
+        /// <summary>An image only shows; the mouse reaches the widgets under it, such as a
+        /// transparent fade laid over a screen's buttons.</summary>
+        public override Widget HitTest( Point _point )
+        {
+            return null;
+        }
+
+        //----------------------------------------------------------------------
         public override void Draw()
         {
             if( !Visible || mTexture == null ) return;
