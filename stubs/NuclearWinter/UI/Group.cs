@@ -14,9 +14,12 @@ namespace NuclearWinter.UI
         /// <summary>When set, the group's natural height follows its children.</summary>
         public bool HasDynamicHeight;
 
+        /// <summary>A plain group only holds its children: the mouse goes through it to the widgets under it.
+        /// Groups that take clicks of their own (panels, button hints) set CanHover.</summary>
         public Group( Screen _screen )
             : base( _screen )
         {
+            CanHover = false;
         }
 
         //----------------------------------------------------------------------

@@ -78,6 +78,8 @@ namespace NuclearWinter.UI
         public Label( Screen _screen, string _strText, Anchor _anchor, Color _color )
             : base( _screen )
         {
+            // A label only shows text: the mouse goes through it to the widgets under it.
+            CanHover = false;
             mstrText = _strText ?? "";
             mFont = _screen.Style.LargeFont;
             Anchor = _anchor;

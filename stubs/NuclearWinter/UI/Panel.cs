@@ -27,6 +27,7 @@ namespace NuclearWinter.UI
         public Panel( Screen _screen, Texture2D _texture = null, int _iCornerSize = 0 )
             : base( _screen )
         {
+            CanHover = true;
             Texture = _texture;
             miCornerSize = _iCornerSize;
             Scrollbar = new Scrollbar( _screen );
