@@ -184,7 +184,8 @@ namespace NuclearWinter.UI
         }
 
         /// <summary>A key the group's widgets leave goes to the button hints in the group, its own
-        /// and those of the groups inside it; each hint answers only its own key.</summary>
+        /// and those of the groups inside it, and to the groups inside it that take no focus (such
+        /// as a hint a popup holds as a plain child); each hint answers only its own key.</summary>
         protected internal override bool OnKeyPress( Keys _key )
         {
             return OfferToButtonHints( hint => hint.OnKeyPress( _key ) ) || base.OnKeyPress( _key );
@@ -210,7 +211,8 @@ namespace NuclearWinter.UI
 
             foreach( Widget child in mlChildren.ToArray() )
             {
-                if( child != _buttonHints && child is Group group && group.OfferToButtonHints( _offer ) ) return true;
+                if( child == _buttonHints || !( child is Group group ) || !child.Visible ) continue;
+                if( group.CanFocus ? group.OfferToButtonHints( _offer ) : _offer( group ) ) return true;
             }
             return false;
         }
