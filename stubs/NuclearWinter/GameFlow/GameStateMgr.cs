@@ -96,6 +96,15 @@ namespace NuclearWinter.GameFlow
             }
 
             CurrentState.Start();
+            if( mPendingState != null )
+            {
+                // The state asked for another while starting, as after a failed setup: it is left
+                // at once, without loading its content.
+                mNextState = mPendingState;
+                mPendingState = null;
+                BeginLoading();
+                return;
+            }
             CurrentState.LoadContent();
             mPhase = ( CurrentState is IFadeTransition ) ? Phase.FadeIn : Phase.Idle;
 

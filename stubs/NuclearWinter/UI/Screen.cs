@@ -284,15 +284,20 @@ namespace NuclearWinter.UI
             foreach( Keys key in input.KeysJustPressed )
             {
                 Widget target = keyboardWidget ?? DefaultInputTarget;
-                for( Widget w = target; w != null; w = w.Parent )
+                bool bHandled = false;
+                for( Widget w = target; w != null && !bHandled; w = w.Parent )
                 {
                     if( !w.IsShown() ) continue;
                     if( w.OnKeyPress( key ) )
                     {
                         mKeyPressedWidgets[key] = w;
-                        break;
+                        bHandled = true;
                     }
                 }
+
+                // An arrow key no widget takes moves the focus of the keyboard's player, as a pad does.
+                Direction? move = ArrowDirection( key );
+                if( !bHandled && move.HasValue ) MoveFocus( move.Value, KeyboardIndex );
             }
 
             foreach( Keys key in input.KeysJustReleased )
@@ -304,6 +309,32 @@ namespace NuclearWinter.UI
                     w.OnKeyRelease( key );
                 }
             }
+        }
+
+        static Direction? ArrowDirection( Keys _key )
+        {
+            switch( _key )
+            {
+                case Keys.Up: return Direction.Up;
+                case Keys.Down: return Direction.Down;
+                case Keys.Left: return Direction.Left;
+                case Keys.Right: return Direction.Right;
+                default: return null;
+            }
+        }
+
+        /// <summary>The focused widget moves the focus on; with nothing focused, the screen's first
+        /// focusable widget in that direction takes it.</summary>
+        void MoveFocus( Direction _direction, int _iGamepadIndex )
+        {
+            Widget focused = FocusedWidget[_iGamepadIndex];
+            if( focused != null )
+            {
+                focused.OnPadMove( _direction, _iGamepadIndex );
+                return;
+            }
+            Widget first = Root.GetFirstFocusableDescendant( _direction, _iGamepadIndex );
+            if( first != null ) Focus( first, _iGamepadIndex );
         }
 
         static readonly Buttons[] saPadButtons = {
@@ -323,9 +354,9 @@ namespace NuclearWinter.UI
                 PlayerIndex player = (PlayerIndex)i;
 
                 Direction? move = input.GetPadMove( player );
-                if( move.HasValue && focused != null )
+                if( move.HasValue )
                 {
-                    focused.OnPadMove( move.Value, i );
+                    MoveFocus( move.Value, i );
                     focused = FocusedWidget[i];
                 }
 
