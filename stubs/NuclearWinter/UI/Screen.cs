@@ -201,7 +201,7 @@ namespace NuclearWinter.UI
             // Hover follows the mouse when it moves or clicks, or when the hovered widget went away.
             if( bMoved || bAnyPress || ( HoveredWidget != null && !HoveredWidget.IsShown() ) )
             {
-                Widget hit = Root.HitTest( point );
+                Widget hit = OpenListHitTest( point ) ?? Root.HitTest( point );
                 if( hit != HoveredWidget )
                 {
                     StopHovering( point );
@@ -257,6 +257,16 @@ namespace NuclearWinter.UI
             {
                 HoveredWidget.OnMouseWheel( point, iWheel );
             }
+        }
+
+        /// <summary>An open drop-down list is drawn over every other widget, so it takes the mouse first.</summary>
+        Widget OpenListHitTest( Point _point )
+        {
+            foreach( Widget focused in FocusedWidget )
+            {
+                if( focused is DropDownBox box && box.IsOpen && box.Screen == this && box.IsShown() && box.HitTest( _point ) != null ) return box;
+            }
+            return null;
         }
 
         /// <summary>Where key and button presses start when nothing has the focus: the top child of the root.</summary>
