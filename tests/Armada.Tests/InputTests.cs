@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using ArmadaData;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using NuclearWinter.GameFlow;
+using NuclearWinter.UI;
+using Xunit;
+
+namespace Armada.Tests
+{
+    /// <summary>
+    /// How the menus route the mouse and the keys, through the game's own screens on the running shell.
+    /// </summary>
+    [Collection("Game")]
+    public class InputTests
+    {
+        private readonly GameWrapper _game;
+
+        public InputTests(GameFixture fixture)
+        {
+            _game = fixture.Game;
+        }
+
+        private GUIShell Shell
+        {
+            get
+            {
+                IGameState state = _game.GameStateMgr.CurrentState;
+                return (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
+            }
+        }
+
+        private void RunFrames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                _game.RunOneFrame();
+            }
+        }
+
+        /// <summary>Holds the keys down as the window's keyboard reports them, for a few frames, then lets go.</summary>
+        private void Press(Keys key)
+        {
+            var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            keys.Add(key);
+            RunFrames(3);
+            keys.Remove(key);
+            RunFrames(3);
+        }
+
+        [Fact]
+        public void AClickAnywhereOnTheSplashReachesTheSplashThroughTheGroupsImagesAndLabelsOnIt()
+        {
+            GUIShell shell = Shell;
+            var splash = new ScreenSplash(shell);
+            shell.Push(splash);
+            RunFrames(2);
+            try
+            {
+                Assert.Same(splash, shell.PopupScreen.Root.HitTest(new Point(shell.PopupScreen.Width / 2, shell.PopupScreen.Height / 2)));
+            }
+            finally
+            {
+                shell.PopPopup(splash);
+            }
+        }
+
+        [Fact]
+        public void ArrowKeysFocusTheDifficultySliderAndStepIt()
+        {
+            GUIShell shell = Shell;
+            OptionsData.Active.Other.StoryModeDifficulty = 1.0f;
+            var options = (Panel)Activator.CreateInstance(typeof(GUIShell).Assembly.GetType("Armada.ScreenOptionsDifficulty"), shell);
+            shell.Push(options);
+            RunFrames(60);
+            try
+            {
+                Press(Keys.Down);
+                Assert.IsType<Slider>(shell.PopupScreen.KeyboardFocusedWidget);
+                Press(Keys.Right);
+                Assert.Equal(1.2f, OptionsData.Active.Other.StoryModeDifficulty, 3);
+                Press(Keys.Left);
+                Press(Keys.Left);
+                Assert.Equal(0.8f, OptionsData.Active.Other.StoryModeDifficulty, 3);
+            }
+            finally
+            {
+                shell.PopPopup(options);
+                OptionsData.Active.Other.StoryModeDifficulty = 1.0f;
+            }
+        }
+
+        [Fact]
+        public void AReplayWhoseSetupFailsGoesBackToTheShellWithoutLoadingItsContent()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            var history = new EventHistory { Description = new SessionDescription() };
+            history.Description.Source = SessionDescription.SessionSource.Editor;
+            history.Description.Filename = "worlds/nosuchworld.xml";
+            var replay = (IGameState)Activator.CreateInstance(typeof(GUIShell).Assembly.GetType("Armada.GameStates.GameStateReplay"), _game, history, false);
+
+            _game.GameStateMgr.SwitchState(replay);
+            for (int i = 0; i < 600 && _game.GameStateMgr.CurrentState != shell; i++)
+            {
+                _game.RunOneFrame();
+            }
+            RunFrames(10);
+
+            Assert.Same(shell, _game.GameStateMgr.CurrentState);
+        }
+    }
+}
