@@ -141,7 +141,7 @@ namespace Armada
             RemoveAllBots();
             _localActiveTimer = TIMER_CHOOSE_DECKS;
 
-            if (_model.LobbyInfo.WorldDescription.Source == SessionDescription.SessionSource.Editor &&
+            if (_model.LobbyInfo.WorldDescription.Source == SessionDescription.SessionSource.Random &&
                 !_model.LobbyInfo.ShowMapInUi)
             {
                 ServerSetWorld(_model.LobbyInfo.WorldDescription, GameUtils.NextRandomSeed(), false);
@@ -535,7 +535,7 @@ namespace Armada
 
             List<KeyValuePair<LobbyHashKeys, object>> argList = new List<KeyValuePair<LobbyHashKeys, object>>
             {
-                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.SHOW_WORLD_IN_UI, showMapInUi || world.Source != SessionDescription.SessionSource.Editor),
+                new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.SHOW_WORLD_IN_UI, showMapInUi || world.Source != SessionDescription.SessionSource.Random),
                 new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.WORLD_ID, world.Id),
                 new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.DECK_SIZE, world.DeckSize),
                 new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.SESSION_SOURCE, (int)world.Source),
@@ -1545,7 +1545,7 @@ namespace Armada
                 ulong argsWorldId = args.WorldId.Value;
 
                 SessionDescription newSession;
-                if (args.UseRandomWorld == SessionDescription.SessionSource.Editor)
+                if (args.UseRandomWorld == SessionDescription.SessionSource.Random)
                 {
                     newSession = new SessionDescription(argsWorldId, args.RandomWorldSeed, deckSize);
                 }
@@ -1906,7 +1906,7 @@ namespace Armada
 
         private void ServerSetWorld(SessionDescription world, string seed, bool showMapInUi)
         {
-            _netInterface.SetData(LobbyHashKeys.SHOW_WORLD_IN_UI, showMapInUi || (int)world.Source != (int)SessionDescription.SessionSource.Editor);
+            _netInterface.SetData(LobbyHashKeys.SHOW_WORLD_IN_UI, showMapInUi || (int)world.Source != (int)SessionDescription.SessionSource.Random);
             _netInterface.SetData(LobbyHashKeys.WORLD_ID, world.Id);
             _netInterface.SetData(LobbyHashKeys.DECK_SIZE, world.DeckSize);
             _netInterface.SetData(LobbyHashKeys.SESSION_SOURCE, (int)world.Source);
