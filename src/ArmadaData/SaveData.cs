@@ -19,7 +19,11 @@ namespace ArmadaData
             BF_m01_Complete, BF_m02_Complete, BF_m03_Complete, BF_m04_Complete, BF_m05_Complete, BF_m06_Complete,
             HR_m01_Complete, HR_m02_Complete, HR_m03_Complete, HR_m04_Complete, HR_m05_Complete, HR_m06_Complete,
             QM_m01_Complete, QM_m02_Complete, QM_m03_Complete, QM_m04_Complete, QM_m05_Complete, QM_m06_Complete,
-            AM_m01_Complete, AM_m02_Complete, AM_m03_Complete, AM_m04_Complete, AM_m05_Complete, AM_m06_Complete
+            AM_m01_Complete, AM_m02_Complete, AM_m03_Complete, AM_m04_Complete, AM_m05_Complete, AM_m06_Complete,
+            BF_m01_Heroic, BF_m02_Heroic, BF_m03_Heroic, BF_m04_Heroic, BF_m05_Heroic, BF_m06_Heroic,
+            HR_m01_Heroic, HR_m02_Heroic, HR_m03_Heroic, HR_m04_Heroic, HR_m05_Heroic, HR_m06_Heroic,
+            QM_m01_Heroic, QM_m02_Heroic, QM_m03_Heroic, QM_m04_Heroic, QM_m05_Heroic, QM_m06_Heroic,
+            AM_m01_Heroic, AM_m02_Heroic, AM_m03_Heroic, AM_m04_Heroic, AM_m05_Heroic, AM_m06_Heroic
         }
 
         /// <summary>
@@ -105,11 +109,23 @@ namespace ArmadaData
         }
 
         /// <summary>
+        /// The campaign world of each hub, as the hub scripts preload them.
+        /// </summary>
+        private static readonly Dictionary<Hub, string> HubFiles = new Dictionary<Hub, string>
+        {
+            { Hub.BELLAFIDE, "campaign_capitalists" },
+            { Hub.HOPPER, "campaign_commoners" },
+            { Hub.QUARTERMASTER, "campaign_military" },
+            { Hub.ARCHIMEDES, "campaign_clergy" },
+            { Hub.WARP_ZONE, "campaign_testing" }
+        };
+
+        /// <summary>
         /// The world file of a hub, found in the mod folders like the mission worlds.
         /// </summary>
         public static string GetHubFile(Hub hub)
         {
-            return Filesystem.GetModFile(Path.Combine("worlds", "hubs", hub.ToString().ToLowerInvariant() + ".xml"));
+            return Filesystem.GetModFile("worlds/campaign/" + HubFiles[hub] + ".xml");
         }
 
         public static void SetCommanderPosition(FPoint position)
