@@ -1,10 +1,13 @@
 // Stand-in for the GOG Galaxy SDK's entry point (Galaxy.Api.GalaxyInstance). No service is
-// reached: one local user signs in at once, lobbies, P2P packets, stats and leaderboards live in
-// this process, and listener callbacks are queued and delivered from ProcessData, as the SDK
-// delivers them. Only the members the game calls are here.
+// reached: one local user signs in at once; lobbies, users, stats and leaderboards are kept in the
+// shared place (SharedPlace.cs), P2P packets go over loopback UDP to the other instances, and
+// listener callbacks are queued and delivered from ProcessData, as the SDK delivers them. Only
+// the members the game calls are here.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
 
 namespace Galaxy.Api
 {
@@ -46,9 +49,13 @@ namespace Galaxy.Api
             _user.SignOut();
         }
 
-        /// <summary>Delivers the callbacks queued so far; ones queued meanwhile wait for the next call.</summary>
+        /// <summary>
+        /// Raises what other users changed in the joined lobbies, then delivers the callbacks
+        /// queued so far; ones queued meanwhile wait for the next call.
+        /// </summary>
         public static void ProcessData()
         {
+            _matchmaking.Poll();
             int count;
             lock (_pending)
                 count = _pending.Count;
@@ -207,9 +214,16 @@ namespace Galaxy.Api
             _id = new GalaxyID((2UL << 56) | (hash & 0xFFFFFFFFFFFFUL) | 1UL);
         }
 
-        /// <summary>Signs the local user in at once; the auth and state listeners hear of it on ProcessData.</summary>
+        /// <summary>
+        /// Signs the local user in at once and records its name and P2P port in the shared place;
+        /// lobbies a run of the same user left behind are left. The auth and state listeners hear
+        /// of it on ProcessData.
+        /// </summary>
         public void SignIn(bool silent)
         {
+            int port = GalaxyInstance.Networking().Open();
+            SharedPlace.Update<UserRecord>("users/" + _id, u => new UserRecord { Name = IFriends.LocalName(), Port = port });
+            GalaxyInstance.Matchmaking().LeaveAll();
             _signedIn = true;
             GalaxyInstance.Post<IAuthListener>(l => l.OnAuthSuccess());
             GalaxyInstance.Post<IOperationalStateChangeListener>(l => l.OnOperationalStateChanged(1u | 2u));
@@ -245,8 +259,7 @@ namespace Galaxy.Api
 
         internal static string LocalName()
         {
-            string name = Environment.UserName;
-            return string.IsNullOrEmpty(name) ? "Player" : name;
+            return SharedPlace.UserName();
         }
 
         public string GetPersonaName()
@@ -258,6 +271,9 @@ namespace Galaxy.Api
         {
             if (userID == GalaxyInstance.User().GetGalaxyID())
                 return LocalName();
+            UserRecord user = SharedPlace.Read<UserRecord>("users/" + userID);
+            if (user != null)
+                return user.Name;
             throw new GalaxyInstance.Error("No persona data for user " + userID);
         }
 
@@ -289,29 +305,97 @@ namespace Galaxy.Api
         }
     }
 
-    /// <summary>P2P packets sent to the local user arrive on its own queue; packets to anyone else are dropped.</summary>
+    /// <summary>
+    /// P2P packets to the local user arrive on its own queue. With a shared place each user has a
+    /// loopback UDP port, recorded there, and a packet to another user is sent to its port with
+    /// the sender's id in its first 8 bytes.
+    /// </summary>
     public class INetworking
     {
         readonly Queue<KeyValuePair<GalaxyID, byte[]>> _incoming = new Queue<KeyValuePair<GalaxyID, byte[]>>();
+        readonly Dictionary<GalaxyID, IPEndPoint> _peers = new Dictionary<GalaxyID, IPEndPoint>();
+        Socket _socket;
 
         internal INetworking()
         {
         }
 
+        /// <summary>Opens the user's UDP port on first call, when there is a shared place; returns it, or 0.</summary>
+        internal int Open()
+        {
+            if (_socket == null && SharedPlace.Shared)
+            {
+                _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                _socket.ReceiveBufferSize = 4 << 20;
+                _socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            }
+            return _socket == null ? 0 : ((IPEndPoint)_socket.LocalEndPoint).Port;
+        }
+
         public bool SendP2PPacket(GalaxyID galaxyID, byte[] data, uint dataSize, P2PSendType sendType)
         {
             GalaxyID self = GalaxyInstance.User().GetGalaxyID();
-            if (galaxyID != self)
+            if (galaxyID == self)
+            {
+                byte[] copy = new byte[dataSize];
+                Array.Copy(data, copy, dataSize);
+                lock (_incoming)
+                    _incoming.Enqueue(new KeyValuePair<GalaxyID, byte[]>(self, copy));
+                return true;
+            }
+            IPEndPoint peer;
+            if (_socket == null || !_peers.TryGetValue(galaxyID, out peer))
+            {
+                UserRecord user = SharedPlace.Read<UserRecord>("users/" + galaxyID);
+                if (_socket == null || user == null || user.Port == 0)
+                    return false;
+                _peers[galaxyID] = peer = new IPEndPoint(IPAddress.Loopback, user.Port);
+            }
+            byte[] packet = new byte[8 + dataSize];
+            BitConverter.GetBytes(self.ToUint64()).CopyTo(packet, 0);
+            Array.Copy(data, 0, packet, 8, dataSize);
+            try
+            {
+                _socket.SendTo(packet, peer);
+            }
+            catch (SocketException)
+            {
                 return false;
-            byte[] copy = new byte[dataSize];
-            Array.Copy(data, copy, dataSize);
-            lock (_incoming)
-                _incoming.Enqueue(new KeyValuePair<GalaxyID, byte[]>(self, copy));
+            }
             return true;
+        }
+
+        /// <summary>Moves the packets waiting on the UDP port to the queue.</summary>
+        void Receive()
+        {
+            if (_socket == null)
+                return;
+            byte[] buffer = new byte[65536];
+            while (_socket.Available > 0)
+            {
+                EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                int length;
+                try
+                {
+                    length = _socket.ReceiveFrom(buffer, ref from);
+                }
+                catch (SocketException)
+                {
+                    // A port that went away answered an earlier packet.
+                    continue;
+                }
+                if (length < 8)
+                    continue;
+                byte[] payload = new byte[length - 8];
+                Array.Copy(buffer, 8, payload, 0, payload.Length);
+                lock (_incoming)
+                    _incoming.Enqueue(new KeyValuePair<GalaxyID, byte[]>(new GalaxyID(BitConverter.ToUInt64(buffer, 0)), payload));
+            }
         }
 
         public bool IsP2PPacketAvailable(ref uint outMsgSize)
         {
+            Receive();
             lock (_incoming)
             {
                 if (_incoming.Count == 0)
@@ -323,6 +407,7 @@ namespace Galaxy.Api
 
         public bool ReadP2PPacket(byte[] dest, uint destSize, ref uint outMsgSize, ref GalaxyID outGalaxyID)
         {
+            Receive();
             KeyValuePair<GalaxyID, byte[]> packet;
             lock (_incoming)
             {

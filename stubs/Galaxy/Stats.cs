@@ -1,6 +1,7 @@
-// Stand-in for the GOG Galaxy SDK's stats, achievements and leaderboards. Values the local user
-// sets are kept in this process and read back; leaderboards rank the scores set here, highest
-// first. Results reach the listeners from GalaxyInstance.ProcessData.
+// Stand-in for the GOG Galaxy SDK's stats, achievements and leaderboards. The local user's stats
+// and achievements are read from its record in the shared place (SharedPlace.cs), set here and
+// written back when stored; leaderboards are records there too, ranking every user's score,
+// highest first. Results reach the listeners from GalaxyInstance.ProcessData.
 using System;
 using System.Collections.Generic;
 
@@ -10,14 +11,18 @@ namespace Galaxy.Api
     {
         class Entry
         {
-            public GalaxyID User;
+            public ulong User;
             public int Score;
             public byte[] Details;
         }
 
-        readonly Dictionary<string, int> _stats = new Dictionary<string, int>();
-        readonly Dictionary<string, uint> _achievementUnlockTimes = new Dictionary<string, uint>();
-        readonly Dictionary<string, List<Entry>> _leaderboards = new Dictionary<string, List<Entry>>();
+        class UserStats
+        {
+            public Dictionary<string, int> Stats = new Dictionary<string, int>();
+            public Dictionary<string, uint> AchievementUnlockTimes = new Dictionary<string, uint>();
+        }
+
+        UserStats _user;
         List<KeyValuePair<uint, Entry>> _requestedEntries = new List<KeyValuePair<uint, Entry>>();
 
         internal IStats()
@@ -31,8 +36,27 @@ namespace Galaxy.Api
 
         #region Stats and achievements
 
+        /// <summary>The local user's stats and achievements, read from the shared place on first use and on each request.</summary>
+        Dictionary<string, int> _stats
+        {
+            get { return User().Stats; }
+        }
+
+        Dictionary<string, uint> _achievementUnlockTimes
+        {
+            get { return User().AchievementUnlockTimes; }
+        }
+
+        UserStats User()
+        {
+            if (_user == null)
+                _user = SharedPlace.Read<UserStats>("stats/" + Self()) ?? new UserStats();
+            return _user;
+        }
+
         public void RequestUserStatsAndAchievements()
         {
+            _user = null;
             GalaxyID self = Self();
             GalaxyInstance.Post<IUserStatsAndAchievementsRetrieveListener>(l => l.OnUserStatsAndAchievementsRetrieveSuccess(self));
         }
@@ -63,6 +87,8 @@ namespace Galaxy.Api
 
         public void StoreStatsAndAchievements()
         {
+            UserStats user = User();
+            SharedPlace.Update<UserStats>("stats/" + Self(), u => user);
             GalaxyInstance.Post<IStatsAndAchievementsStoreListener>(l => l.OnUserStatsAndAchievementsStoreSuccess());
         }
 
@@ -70,15 +96,12 @@ namespace Galaxy.Api
 
         #region Leaderboards
 
-        /// <summary>The board's entries, best first; a board is made on first use.</summary>
-        List<Entry> Board(string name)
+        /// <summary>The board's entries in the shared place, best first; a board with no record has none.</summary>
+        static List<Entry> Board(string name)
         {
             if (name == null)
                 throw new GalaxyInstance.InvalidArgumentError("Leaderboard name is null");
-            List<Entry> board;
-            if (!_leaderboards.TryGetValue(name, out board))
-                _leaderboards[name] = board = new List<Entry>();
-            return board;
+            return SharedPlace.Read<List<Entry>>("leaderboards/" + name) ?? new List<Entry>();
         }
 
         public void FindLeaderboard(string name)
@@ -97,14 +120,14 @@ namespace Galaxy.Api
         public void RequestLeaderboardEntriesAroundUser(string name, uint countBefore, uint countAfter)
         {
             List<Entry> board = Board(name);
-            long index = board.FindIndex(e => e.User == Self());
+            long index = board.FindIndex(e => e.User == Self().ToUint64());
             DeliverEntries(name, board, i => index >= 0 && i >= index - countBefore && i <= index + countAfter);
         }
 
         public void RequestLeaderboardEntriesForUsers(string name, ref GalaxyID[] userArray)
         {
             List<Entry> board = Board(name);
-            var users = new List<GalaxyID>(userArray);
+            var users = new List<GalaxyID>(userArray).ConvertAll(u => u.ToUint64());
             DeliverEntries(name, board, i => users.Contains(board[i].User));
         }
 
@@ -133,7 +156,7 @@ namespace Galaxy.Api
             score = entry.Score;
             outDetailsSize = Math.Min(detailsSize, (uint)entry.Details.Length);
             Array.Copy(entry.Details, details, outDetailsSize);
-            userID = new GalaxyID(entry.User.ToUint64());
+            userID = new GalaxyID(entry.User);
         }
 
         public void SetLeaderboardScore(string name, int score, bool forceUpdate)
@@ -144,21 +167,30 @@ namespace Galaxy.Api
         /// <summary>Without forceUpdate only a higher score replaces the user's entry.</summary>
         public void SetLeaderboardScoreWithDetails(string name, int score, byte[] details, uint detailsSize, bool forceUpdate)
         {
-            List<Entry> board = Board(name);
-            int oldIndex = board.FindIndex(e => e.User == Self());
-            if (oldIndex >= 0 && !forceUpdate && board[oldIndex].Score >= score)
+            if (name == null)
+                throw new GalaxyInstance.InvalidArgumentError("Leaderboard name is null");
+            ulong self = Self().ToUint64();
+            int oldIndex = -1, newIndex = -1;
+            SharedPlace.Update<List<Entry>>("leaderboards/" + name, board => {
+                board = board ?? new List<Entry>();
+                oldIndex = board.FindIndex(e => e.User == self);
+                if (oldIndex >= 0 && !forceUpdate && board[oldIndex].Score >= score)
+                    return board;
+                if (oldIndex >= 0)
+                    board.RemoveAt(oldIndex);
+                var entry = new Entry { User = self, Score = score, Details = new byte[detailsSize] };
+                Array.Copy(details, entry.Details, detailsSize);
+                newIndex = board.FindIndex(e => e.Score < score);
+                if (newIndex < 0)
+                    newIndex = board.Count;
+                board.Insert(newIndex, entry);
+                return board;
+            });
+            if (newIndex < 0)
             {
                 GalaxyInstance.Post<ILeaderboardScoreUpdateListener>(l => l.OnLeaderboardScoreUpdateFailure(name, score, ILeaderboardScoreUpdateListener.FailureReason.FAILURE_REASON_NO_IMPROVEMENT));
                 return;
             }
-            if (oldIndex >= 0)
-                board.RemoveAt(oldIndex);
-            var entry = new Entry { User = Self(), Score = score, Details = new byte[detailsSize] };
-            Array.Copy(details, entry.Details, detailsSize);
-            int newIndex = board.FindIndex(e => e.Score < score);
-            if (newIndex < 0)
-                newIndex = board.Count;
-            board.Insert(newIndex, entry);
             uint oldRank = (uint)(oldIndex + 1);
             uint newRank = (uint)(newIndex + 1);
             GalaxyInstance.Post<ILeaderboardScoreUpdateListener>(l => l.OnLeaderboardScoreUpdateSuccess(name, score, oldRank, newRank));

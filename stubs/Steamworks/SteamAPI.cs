@@ -17,8 +17,15 @@ namespace Steamworks
             return false;
         }
 
+        /// <summary>Succeeds; with a shared place the local user's name is recorded there for the others.</summary>
         public static bool Init()
         {
+            string file = SteamFriends.UserFile(SteamUser.GetSteamID());
+            if (file != null)
+            {
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+                System.IO.File.WriteAllText(file, SteamFriends.GetPersonaName());
+            }
             return true;
         }
 

@@ -1,9 +1,12 @@
-// Stand-in for the Steamworks API's user, friends, utils and apps interfaces. The one known user
-// is this machine's: its name is the login name and its language the machine's. Overlay calls
+// Stand-in for the Steamworks API's user, friends, utils and apps interfaces. The local user's
+// name is ARMADA_ONLINE_USER, else the login name, and its language the machine's. Other users'
+// names are read from the shared place that ARMADA_ONLINE_DIR names (one file per user under
+// steamusers/, written by SteamAPI.Init), as the Galaxy stand-in shares its users. Overlay calls
 // show nothing; avatars are plain squares of a colour taken from the id.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 
 namespace Steamworks
 {
@@ -41,13 +44,25 @@ namespace Steamworks
 
         public static string GetPersonaName()
         {
-            string name = Environment.UserName;
+            string name = Environment.GetEnvironmentVariable("ARMADA_ONLINE_USER");
+            if (string.IsNullOrEmpty(name))
+                name = Environment.UserName;
             return string.IsNullOrEmpty(name) ? "Player" : name;
+        }
+
+        /// <summary>The file that holds a user's name in the shared place, or null without one.</summary>
+        internal static string UserFile(CSteamID steamID)
+        {
+            string folder = Environment.GetEnvironmentVariable("ARMADA_ONLINE_DIR");
+            return string.IsNullOrEmpty(folder) ? null : Path.Combine(folder, "steamusers", steamID.m_SteamID.ToString());
         }
 
         public static string GetFriendPersonaName(CSteamID steamIDFriend)
         {
-            return steamIDFriend.m_SteamID == SteamUser.GetSteamID().m_SteamID ? GetPersonaName() : "";
+            if (steamIDFriend.m_SteamID == SteamUser.GetSteamID().m_SteamID)
+                return GetPersonaName();
+            string file = UserFile(steamIDFriend);
+            return file != null && File.Exists(file) ? File.ReadAllText(file) : "";
         }
 
         /// <summary>Returns false: everything known about a user is known at once, so no request is made.</summary>
