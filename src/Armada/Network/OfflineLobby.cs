@@ -685,9 +685,9 @@ namespace Armada.Network
             data[LobbyHashKeys.PLAYER_TEAM] = newPlayer.Team.ToString();
             data[LobbyHashKeys.FLAG] = newPlayer.Flag.ToString();
             data[LobbyHashKeys.PLAYER_TYPE] = ((int)PlayerType.Player).ToString();
-            // The joined event carries ChoosingCommander from newPlayer, while the stored data,
-            // and so every later report, shows Ready.
-            data[LobbyHashKeys.PLAYER_STATE] = ((int)PlayerLobbyState.Ready).ToString();
+            // The bot starts choosing its commander, as the joined event says, so the lobby steps it
+            // to Ready and gives it its random army there.
+            data[LobbyHashKeys.PLAYER_STATE] = ((int)newPlayer.State).ToString();
             data[LobbyHashKeys.PLAYER_SLOT] = ((int)playerSlot).ToString();
             data[LobbyHashKeys.PLAYER_EXISTS] = true.ToString();
             data[LobbyHashKeys.PERSONALITY] = personality.ToString();
