@@ -66,11 +66,10 @@ namespace ArmadaData
             {
                 filename += ".png";
             }
-            // GetModFile returns the plain relative path when no mod supplies the file, so a
-            // non-null result can still point to a missing file, and File.OpenRead below would
-            // then throw.
+            // GetModFile returns the plain relative path when no mod supplies the file, so that
+            // path is tested for a file.
             var path = Filesystem.GetModFile(Path.Combine(TEXTURE_ROOT, pathFromTextureRoot, filename));
-            if (path == null)
+            if (!File.Exists(path))
             {
                 DebugTools.Write("Warning: Texture file '{0}' does not exist.", Path.Combine(TEXTURE_ROOT, pathFromTextureRoot, filename), DebugTools.Categories.Initialization, DebugTools.Importance.WARNING);
                 return null;
