@@ -145,7 +145,46 @@ namespace Armada {
       return key == ChatType.TYPE_Right || key == ChatType.TYPE_Left || key == ChatType.TYPE_Up || key == ChatType.TYPE_Down;
     }
 
+    /// <summary>
+    /// A first direction pressed opens its category (shown by GetCurrentChatOptions), a second one
+    /// sends that category's message for the direction, e.g. Up then Right sends 0x13 "Help Me!".
+    /// The open category closes unsent after CHAT_TIMEOUT seconds, or once the match has results.
+    /// </summary>
     public static void Update(FInt dt, int gamepadIndex, Session session) {
+      if (_chord != 0) {
+        _chatTimer -= dt;
+        if (_chatTimer <= FInt.Zero || session.Results != null) {
+          _chord = 0;
+        }
+      }
+
+      var actions = new Bindings.GameActions[4];
+      actions[UP] = Bindings.GameActions.ReactionChatUp;
+      actions[RIGHT] = Bindings.GameActions.ReactionChatRight;
+      actions[DOWN] = Bindings.GameActions.ReactionChatDown;
+      actions[LEFT] = Bindings.GameActions.ReactionChatLeft;
+      var categories = new ChatType[4];
+      categories[UP] = ChatType.TYPE_Up;
+      categories[RIGHT] = ChatType.TYPE_Right;
+      categories[DOWN] = ChatType.TYPE_Down;
+      categories[LEFT] = ChatType.TYPE_Left;
+
+      for (var direction = 0; direction < 4; direction++) {
+        if (session.Results != null || !Singleton<GameInputManager>.Use.WasActionJustPressed(actions[direction], gamepadIndex)) {
+          continue;
+        }
+        var nibble = (byte)((int)categories[direction] >> 4);
+        if (_chord == 0) {
+          _chord = nibble;
+          _chatTimer = CHAT_TIMEOUT;
+        } else {
+          var message = EncodeChatMessage((byte)((_chord << 4) | nibble));
+          _chord = 0;
+          DebugTools.Info("Reaction chat: " + message, DebugTools.Categories.NetworkInterfaceLayer);
+          EventReactionChatMessage?.Invoke(gamepadIndex, message);
+        }
+        return;
+      }
     }
   }
 }

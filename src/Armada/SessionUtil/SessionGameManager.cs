@@ -571,6 +571,7 @@ namespace Armada.SessionUtil
                         }
 
                         faction.FactionInputController.CollectInputs(playerIndex, gamepadIndex, ref currentInput, freshInput);
+                        ReactionChat.Update((float)GameWrapper.TickTime / TimeSpan.TicksPerSecond, gamepadIndex, Session);
                     }
                 }
             }
