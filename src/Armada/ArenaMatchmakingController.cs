@@ -297,6 +297,8 @@ namespace Armada
       this._netInterface.SetPlayerData<bool>(id, LobbyHashKeys.PLAYER_STATE, true);
       this._netInterface.SetPlayerData<PlayerType>(id, LobbyHashKeys.PLAYER_TYPE, PlayerType.Player);
       this._netInterface.SetPlayerData<LobbyPlayerSlot>(id, LobbyHashKeys.PLAYER_SLOT, LobbyPlayerSlot.Second);
+      // The owner's lobby was created with no slot of its own (OnlineLobby.CreateCustomLobby, ranked), so it takes the first.
+      this._netInterface.SetPlayerData<LobbyPlayerSlot>(Party.PrimaryLocalPlayer, LobbyHashKeys.PLAYER_SLOT, LobbyPlayerSlot.First);
     }
 
     private void OnPlayerLeft(object sender, PlayerIdArgs e)
