@@ -91,8 +91,9 @@ namespace Armada.SessionUtil
             }
 
             // if we find some events for this time-step, then take a session-global hash and see if it
-            // checks out with what the server had back then
-            if (_hashIndex < _history.History.Events.Count && _history.History.Events[_hashIndex].Event.TimeStamp == _timeStamp)
+            // checks out with what the server had back then; the match sends 0 on the frames it took
+            // no hash of, and on every frame of an offline match
+            if (_hashIndex < _history.History.Events.Count && _history.History.Events[_hashIndex].Event.TimeStamp == _timeStamp && _history.History.Events[_hashIndex].Hash != 0)
             {
                 var hash = CollectGameHash();
                 if (hash != _history.History.Events[_hashIndex].Hash)

@@ -1,0 +1,93 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Armada.SessionUtil;
+using ArmadaData;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Armada.Tests
+{
+    [Collection("Game")]
+    public class MatchTests
+    {
+        private readonly GameWrapper _game;
+
+        public MatchTests(GameFixture fixture)
+        {
+            _game = fixture.Game;
+        }
+
+        private static SessionManager StartFromFactory(string method, params object[] args)
+        {
+            Type factory = typeof(SessionManager).Assembly.GetType("Armada.SessionUtil.SessionManagerFactory");
+            return (SessionManager)factory.GetMethod(method).Invoke(null, args);
+        }
+
+        private static int StateHash(SessionManager manager)
+        {
+            return (int)typeof(SessionManager).GetMethod("CollectGameHash", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(manager, null);
+        }
+
+        /// <summary>
+        /// A random army from the world's options, as the lobby builds one.
+        /// </summary>
+        private static DeckData RandomDeck(SessionDescription description, int faction)
+        {
+            var options = GameUtils.DeterminePlayerDeckOptions(description, new Network.PlayerInfo { Faction = faction });
+            int size = Math.Min(options.Count(), description.DeckSize);
+            return GameUtils.CreateRandomDeck(new NetRandom(faction), options, size, 1, size);
+        }
+
+        private static void RunUntilEnd(SessionManager manager)
+        {
+            for (int frame = 0; frame < 2000 && manager.Session.Results == null; frame++)
+            {
+                manager.Update(new GameTime());
+            }
+            Assert.NotNull(manager.Session.Results);
+        }
+
+        /// <summary>
+        /// An offline match of a player against a bot on a generated world, as the lobby starts it:
+        /// the player surrenders from the pause menu after a while. Its replay, saved as
+        /// LastReplay.xml, is played back as the replay state builds and runs it.
+        /// </summary>
+        [Fact]
+        public void AReplayEndsWithTheResultAndStateOfItsMatch()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            OptionsData.Active.Other.AutosaveReplays = false;
+            string seed = "match replay";
+            Session session = WorldGenOrganic.GenerateRandomWorld(seed, new SessionDescription(0, seed, Session.DEFAULT_DECK_SIZE));
+            PlayerGroup.Active.Reset();
+            PlayerId human = PlayerId.Player(Network.NetPlayerId.Offline(1), "player");
+            Party.Active.Add(new Party.Member(human, 0, true));
+            Player.Create(human, true, Player.Platform.PC, 0, 0, RandomDeck(session.Description, 0), 0, false).ArmyIndex = 0;
+            Player.Create(PlayerId.Bot(5), false, Player.Platform.PC, 1, 0, RandomDeck(session.Description, 1), 1, false, true, PersonalityData.GetPersonalityByIndex(1)).ArmyIndex = 1;
+            session.PostLoad(_game, GameRules.Usage.Game);
+            SessionManager match = StartFromFactory("StartNewGameSession", _game, session, PlayerGroup.Active, 31, 0u, false, GameRules.Usage.Game, true);
+            for (int frame = 0; frame < 600; frame++)
+            {
+                match.Update(new GameTime());
+            }
+            PlayerGroup.Active.LocalPlayer.GetFaction(match.Session).FactionInputController.Surrender();
+            RunUntilEnd(match);
+            GameResult result = match.Session.Results;
+            int hash = StateHash(match);
+            match.Dispose();
+            Party.Active.Remove(human);
+
+            EventHistory history = SessionIO.LoadReplay("replays/LastReplay.xml");
+            Session replayed = WorldGenOrganic.GenerateRandomWorld(history.WorldSeed, history.Description);
+            SessionManager replay = StartFromFactory("StartNewReplaySession", _game, history, replayed, false);
+            RunUntilEnd(replay);
+
+            Assert.Equal(result.GetWinners(), replay.Session.Results.GetWinners());
+            Assert.Equal(result.GetLosers(), replay.Session.Results.GetLosers());
+            Assert.Equal(hash, StateHash(replay));
+            Assert.Contains(history.History.Events, e => ((FrameEvent.FrameEventInput)e.Event).GameInput.GetAction(Input.ActionType.eSurrender));
+            replay.Dispose();
+        }
+    }
+}
