@@ -361,9 +361,9 @@ namespace Armada
 				_seed = seed;
 				_session.WorldSeed = _seed;
 
-				// Descriptions from any source other than Editor only store the seed; no preview
-				// is generated for them.
-				if (_description.Source != SessionDescription.SessionSource.Editor)
+				// Only a world generated on this machine gets a preview; descriptions from any
+				// other source only store the seed.
+				if (_description.Source != SessionDescription.SessionSource.Random)
 				{
 					return;
 				}

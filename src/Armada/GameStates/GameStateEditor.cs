@@ -84,9 +84,10 @@ namespace Armada.GameStates {
 
             if( _controller.CurrentTool != null && _controller.CurrentTool.DrawTileHighlight ) {
                 // A faint black pass is drawn first and a stronger magenta pass on top of it, so
-                // the hovered tile stays visible on both light and dark ground.
-                _controller.Session.World.Renderer.DrawDottedTileHighlight( 0, _controller.MouseGridPosition, Color.Black * .15f );
-                _controller.Session.World.Renderer.DrawDottedTileHighlight( 0, _controller.MouseGridPosition, Color.Magenta * .8f, 1.0f, true );
+                // the hovered tile stays visible on both light and dark ground. Both go into the
+                // decal batch of the editor's single camera (14 + 13 * 0), which PrepDraw leaves open.
+                _controller.Session.World.Renderer.DrawDottedTileHighlight( 14, _controller.MouseGridPosition, Color.Black * .15f );
+                _controller.Session.World.Renderer.DrawDottedTileHighlight( 14, _controller.MouseGridPosition, Color.Magenta * .8f, 1.0f, true );
             }
 
             if( _controller.HighlightTiles.Count > 0 ) {
@@ -95,7 +96,7 @@ namespace Armada.GameStates {
                     if( _session.World.IsInWorld( tuple.Item1 ) ) {
                         // The third tuple item chooses between the outline texture (true) and the
                         // filled texture (false).
-                        _controller.Session.World.Renderer.DrawHighlight( 0, tuple.Item1, tuple.Item2, (tuple.Item3) ? TextureManager.GetTexture( "ui/world/tile_highlight" ) : TextureManager.GetTexture( "ui/world/tile_full" ) );
+                        _controller.Session.World.Renderer.DrawHighlight( 14, tuple.Item1, tuple.Item2, (tuple.Item3) ? TextureManager.GetTexture( "ui/world/tile_highlight" ) : TextureManager.GetTexture( "ui/world/tile_full" ) );
                     }
                 }
             }
