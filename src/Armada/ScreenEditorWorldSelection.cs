@@ -22,8 +22,12 @@ namespace Armada
 
 		protected override void RefreshList()
 		{
+			// The world cache is keyed by place in the folder listing, so it is dropped for the
+			// list to show a rename or a deletion at once.
+			SessionIO.ClearWorldCache();
 			// 2000ul is passed through to SessionIO.GetCustomWorlds as given.
 			_worlds = SessionIO.GetCustomWorlds(2000ul);
+			_fileList.ClearItems();
 
 			if (_worlds.Count == 0)
 			{
@@ -40,13 +44,29 @@ namespace Armada
 
 			else
 			{
-				_fileList.ClearItems();
 				foreach (var file in _worlds)
 				{
 					// The list key is the full filename and the shown text has no extension, so
 					// renames compare against the bare name.
 					_fileList.Add(file.Filename, Path.GetFileNameWithoutExtension(file.Filename), false);
 				}
+				_currentFile = _worlds[0].Filename;
+			}
+		}
+		protected override void DeleteFile(Button origin, int gamepad)
+		{
+			// Saved worlds are deleted from their own folder; the inherited delete looks in
+			// replays.
+			string file = _currentFile;
+			if (!string.IsNullOrEmpty(file))
+			{
+				Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager, Localization.Format(ArmadaData.LocString.RP_DeletePromptParam, Path.GetFileNameWithoutExtension(file)),
+					PaneStyle.Confirm, () =>
+					{
+						SessionIO.DeleteFile(file);
+						RefreshList();
+					}, () => { },
+					Localization.Get(LocString.YES), Localization.Get(LocString.NO), -1, ""));
 			}
 		}
 		protected override void SelectWorld(Button origin, int gamepead)

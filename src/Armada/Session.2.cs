@@ -549,8 +549,12 @@ namespace Armada
             return session;
         }
 
-        public static Session Load( string filename, GameRules.Usage usage, bool initializeSession = true )
+        public static Session Load( string filename, GameRules.Usage usage, bool initializeSession = true, bool search = false )
         {
+            // With search, a name that is not a file, such as the bare name SaveSession keeps, is
+            // looked up in the saved worlds folder.
+            if ( search && !File.Exists( filename ) )
+                filename = Path.Combine( FilesystemManager.CurrentFileystem.GetLocalSavePath(), "worlds", Path.GetFileNameWithoutExtension( filename ) + ".xml" );
             DebugTools.Write( "SessionIO::Load( filename= {0} )", filename );
             XmlSerializer serialize = new XmlSerializer(typeof(Session));
             Session session = LoadFromXml<Session>( filename, serialize );

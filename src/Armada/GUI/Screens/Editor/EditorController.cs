@@ -511,7 +511,7 @@ namespace Armada.GUI.Screens.Editor
             // frame.
             ResetAnimations();
 
-            if (filename != Session.Description.Filename)
+            if (filename != Path.GetFileNameWithoutExtension(Session.Description.Filename))
             {
                 // If we're saving as a completely different file, make sure
                 // we're not publishing to the workshop as that world.
@@ -544,7 +544,7 @@ namespace Armada.GUI.Screens.Editor
                 filename = Session.Description.Filename;
             }
 
-            var session = SessionIO.Load(filename, GameRules.Usage.Editor, true);
+            var session = SessionIO.Load(filename, GameRules.Usage.Editor, search: true);
 
             if (session != null)
             {
