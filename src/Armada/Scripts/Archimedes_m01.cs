@@ -98,7 +98,7 @@ namespace Armada.Scripts
             {
                 // Create empty campfire
                 var campfire = new Structure();
-                campfire.OnCreate(World, DataSet.Active.CampfireData, 0, GameUtils.SelectRandomAndRemove(World.Random, spawns).GridPosition);
+                campfire.OnCreate(World, DataSet.Active.CampfireData, 0, GameUtils.SelectRandomAndRemove(World.Random, spawns).GridPosition, true);
                 campfire.ExecuteEvent(EventType.OnBuildComplete, null);
                 // The entity list is committed before Spawn so the new campfire is in the world
                 // when it spawns.

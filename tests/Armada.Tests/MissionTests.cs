@@ -1,0 +1,97 @@
+using System.Collections.Generic;
+using System.Linq;
+using ArmadaData;
+using Armada.Scripts;
+using Armada.SessionUtil;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Armada.Tests
+{
+    [Collection("Game")]
+    public class MissionTests
+    {
+        private readonly GameWrapper _game;
+
+        public MissionTests(GameFixture fixture)
+        {
+            _game = fixture.Game;
+        }
+
+        private static readonly string[] Commanders = { "bellafide", "hopper", "quartermaster", "archimedes" };
+
+        /// <summary>
+        /// Steps a session one frame at a time with no inputs, as the replay manager does.
+        /// </summary>
+        private class Mission : SessionManager
+        {
+            public Mission(GameWrapper game, Session session)
+            {
+                Init(game);
+                Session = session;
+                Session.PostLoad(game, GameRules.Usage.Game);
+                // The players of the description take their armies as GameStateGame and
+                // SessionGameManager hand them on.
+                for (int i = 0; i < session.Description.Players.Count; i++)
+                {
+                    SessionDescription.PlayerDescription p = session.Description.Players[i];
+                    Session.World.Factions[i].SetPlayer(new Player { ArmyIndex = i, FactionId = (int)p.Faction.Data.Faction, Team = p.Team, Deck = p.Deck.Clone(), IsBot = p.Bot, Local = true, Personality = p.Personality ?? new DataReference<PersonalityData>() });
+                }
+                Session.Start(false);
+            }
+
+            protected override void UpdateFrame()
+            {
+                Session.Update(null, _timeStamp++, null);
+            }
+
+            protected override void CollectPendingInputs()
+            {
+            }
+
+            protected override void RecordUnappliedInputs()
+            {
+            }
+
+            protected override bool EndSession(GameResult results) => false;
+
+            public override void Dispose() => Session.Dispose();
+        }
+
+        /// <summary>
+        /// Loads each shipped mission world as the briefing does, generates it from its own seed and
+        /// runs its script's opening: the records the scripts spawn by name must all be there.
+        /// </summary>
+        [Fact]
+        public void EachMissionRunsItsOpening()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.SinglePlayer);
+            List<string> failures = new List<string>();
+            foreach (string commander in Commanders)
+            {
+                for (int m = 1; m <= 6; m++)
+                {
+                    string file = Filesystem.GetModFile("worlds/missions/" + commander + "_m0" + m + ".xml");
+                    try
+                    {
+                        SessionDescription description = SessionIO.Load(file, GameRules.Usage.Game, false).Description;
+                        Mission mission = new Mission(_game, WorldGenOrganic.GenerateRandomWorld(description.Seed.ToString(), description));
+                        MissionScript script = Assert.IsAssignableFrom<MissionScript>(mission.Session.Script);
+                        for (int i = 0; i < 300; i++)
+                        {
+                            mission.Update(new GameTime());
+                        }
+                        Assert.NotEmpty(script.ObjectivesPrimary.Concat(script.ObjectivesSecondary));
+                        Assert.True(mission.Session.Results == null, "the mission ended by itself at " + mission.Session.MatchTime);
+                        mission.Dispose();
+                    }
+                    catch (System.Exception e)
+                    {
+                        failures.Add(file + ": " + e.GetType().Name + " " + e.Message + " " + e.StackTrace.Split('\n').First(l => l.Contains(" Armada.")).Trim());
+                    }
+                }
+            }
+            Assert.True(failures.Count == 0, string.Join("\n", failures));
+        }
+    }
+}
