@@ -61,7 +61,11 @@ namespace Armada
 
     #region Properties
 
-    protected const string API_BASE_URL = "https://game-service.example";
+    /// <summary>
+    /// The bot service's address; the environment variable ARMADA_BOT_SERVICE_URL points it
+    /// elsewhere, e.g. at the stand-in in stubs/DiscordBotService.
+    /// </summary>
+    protected static readonly string API_BASE_URL = System.Environment.GetEnvironmentVariable("ARMADA_BOT_SERVICE_URL") ?? "https://game-service.example";
     private const string URI_ARGS = "";
 
     protected readonly string uri;
