@@ -65,7 +65,10 @@ namespace Armada
     /// The bot service's address; the environment variable ARMADA_BOT_SERVICE_URL points it
     /// elsewhere, e.g. at the stand-in in stubs/DiscordBotService.
     /// </summary>
-    protected static readonly string API_BASE_URL = System.Environment.GetEnvironmentVariable("ARMADA_BOT_SERVICE_URL") ?? "https://game-service.example";
+    protected static string API_BASE_URL
+    {
+      get { return System.Environment.GetEnvironmentVariable("ARMADA_BOT_SERVICE_URL") ?? "https://game-service.example"; }
+    }
     private const string URI_ARGS = "";
 
     protected readonly string uri;
