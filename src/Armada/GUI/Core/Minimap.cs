@@ -108,26 +108,26 @@ namespace Armada.GUI.Core
             ContentHeight = _playArea.Height * _pointSize;
 
             _terrainTarget?.Dispose();
-            _terrainTarget = new RenderTarget2D(Screen.Game.GraphicsDevice, ContentWidth, ContentHeight, false, SurfaceFormat.Color, DepthFormat.None, 1, RenderTargetUsage.PreserveContents)
+            _terrainTarget = new RenderTarget2D(Screen.Game.GraphicsDevice, ContentWidth, ContentHeight, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents)
             { Name = "Minimap_terrainTarget" };
 
             _renderTarget?.Dispose();
-            _renderTarget = new RenderTarget2D(Screen.Game.GraphicsDevice, ContentWidth, ContentHeight, false, SurfaceFormat.Color, DepthFormat.Depth16, 1, RenderTargetUsage.PreserveContents)
+            _renderTarget = new RenderTarget2D(Screen.Game.GraphicsDevice, ContentWidth, ContentHeight, false, SurfaceFormat.Color, DepthFormat.Depth16, 0, RenderTargetUsage.PreserveContents)
             { Name = "Minimap_renderTarget" };
 
             _rotatedTarget?.Dispose();
             // The rotated target is about sqrt(2) times the content size, so the square map still
             // fits at any angle. With 80x80 cells at 5 px the content is 400x400 and this target
             // is 565x565.
-            _rotatedTarget = new RenderTarget2D(Screen.Game.GraphicsDevice, (int)(ContentWidth * 1.414f), (int)(ContentHeight * 1.414f), false, SurfaceFormat.Color, DepthFormat.None, 1, RenderTargetUsage.PreserveContents)
+            _rotatedTarget = new RenderTarget2D(Screen.Game.GraphicsDevice, (int)(ContentWidth * 1.414f), (int)(ContentHeight * 1.414f), false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents)
             { Name = "Minimap_rotatedTarget" };
 
             _terrainMask?.Dispose();
-            _terrainMask = new RenderTarget2D(Screen.Game.GraphicsDevice, _playArea.Width, _playArea.Height, false, SurfaceFormat.Color, DepthFormat.None, 1, RenderTargetUsage.PreserveContents)
+            _terrainMask = new RenderTarget2D(Screen.Game.GraphicsDevice, _playArea.Width, _playArea.Height, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents)
             { Name = "Minimap_terrainMask" };
 
             _maskBlur?.Dispose();
-            _maskBlur = new RenderTarget2D(Screen.Game.GraphicsDevice, _playArea.Width, _playArea.Height, false, SurfaceFormat.Color, DepthFormat.None, 1, RenderTargetUsage.PreserveContents)
+            _maskBlur = new RenderTarget2D(Screen.Game.GraphicsDevice, _playArea.Width, _playArea.Height, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents)
             { Name = "Minimap_maskBlur" };
 
             _maskDirty = true;
@@ -718,16 +718,16 @@ namespace Armada.GUI.Core
 
             // These temporary targets are created on every rebuild and never disposed in this
             // method.
-            RenderTarget2D pixelTerrain = new RenderTarget2D(Screen.Game.GraphicsDevice, _playArea.Width, _playArea.Height, false, SurfaceFormat.Color, DepthFormat.None, 1, RenderTargetUsage.PreserveContents)
+            RenderTarget2D pixelTerrain = new RenderTarget2D(Screen.Game.GraphicsDevice, _playArea.Width, _playArea.Height, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents)
             { Name = "Minimap.DrawTerrain_pixelTerrain1" };
 
-            RenderTarget2D terrainHolder2 = new RenderTarget2D(Screen.Game.GraphicsDevice, _playArea.Width * pixelSize, _playArea.Height * pixelSize, false, SurfaceFormat.Color, DepthFormat.None, 1, RenderTargetUsage.PreserveContents)
+            RenderTarget2D terrainHolder2 = new RenderTarget2D(Screen.Game.GraphicsDevice, _playArea.Width * pixelSize, _playArea.Height * pixelSize, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents)
             { Name = "Minimap.DrawTerrain_pixelTerrain2" };
 
-            RenderTarget2D terrainHolder3 = new RenderTarget2D(Screen.Game.GraphicsDevice, _playArea.Width * pixelSize, _playArea.Height * pixelSize, false, SurfaceFormat.Color, DepthFormat.None, 1, RenderTargetUsage.PreserveContents)
+            RenderTarget2D terrainHolder3 = new RenderTarget2D(Screen.Game.GraphicsDevice, _playArea.Width * pixelSize, _playArea.Height * pixelSize, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents)
             { Name = "Minimap.DrawTerrain_pixelTerrain3" };
 
-            RenderTarget2D terrainHolder4 = new RenderTarget2D(Screen.Game.GraphicsDevice, _playArea.Width * pixelSize, _playArea.Height * pixelSize, false, SurfaceFormat.Color, DepthFormat.None, 1, RenderTargetUsage.PreserveContents)
+            RenderTarget2D terrainHolder4 = new RenderTarget2D(Screen.Game.GraphicsDevice, _playArea.Width * pixelSize, _playArea.Height * pixelSize, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents)
             { Name = "Minimap.DrawTerrain_pixelTerrain4" };
 
             // Works from the highest elevation down to the lowest, one layer per height level
