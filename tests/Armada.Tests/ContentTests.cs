@@ -1,0 +1,72 @@
+using System.Linq;
+using System.Reflection;
+using ArmadaData;
+using ArmadaData.Entities;
+using FMOD.Studio;
+using Xunit;
+
+namespace Armada.Tests
+{
+    [Collection("Game")]
+    public class ContentTests
+    {
+        private readonly GameWrapper _game;
+
+        public ContentTests(GameFixture fixture)
+        {
+            _game = fixture.Game;
+        }
+
+        /// <summary>
+        /// Textures, the atlas rectangle and records that renderers, the HUD and screens name,
+        /// literally or by a pattern (the arena tier posters), load through the game's loaders: a
+        /// missing file throws, a missing rectangle or record gives null.
+        /// </summary>
+        [Fact]
+        public void WhatTheScreensRenderersAndHudNameIsShipped()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            string[] paths =
+            {
+                "ui/world/exclamation", "ui/world/speech_bubble", "ui/world/speech_chat", "ui/world/speech_lock",
+                "ui/world/speech_mission", "ui/world/speech_recruit", "ui/world/speech_retry", "ui/world/speech_talk",
+                "ui/world/speech_warp", "ui/fullscreen/fullscreendamage", "ui/menus/armyselection_pip",
+                "ui/menus/button_arrow_left", "ui/menus/button_arrow_right", "ui/minimap/alert_icon", "ui/minimap/flag",
+            };
+            foreach (string path in paths.Concat(Enumerable.Range(0, 8).Select(tier => "ui/portraits/arena/tier" + tier)))
+            {
+                Assert.True(new DataTexture(path).Get(false) != null, path);
+            }
+            Assert.NotNull(new DataTexture("atlas", "ui", "commander_portrait_military").Get());
+
+            foreach (string name in new[] { "warren_pigeon", "warren_snake", "structure_barbedwire", "structure_landmine", "structure_balloon", "structure_artillery" })
+            {
+                Assert.True(StructureData.GetData(name) != null, name);
+            }
+            Assert.NotNull(TileEffectData.GetData("trigger"));
+        }
+
+        [Fact]
+        public void TheSoundOptionsReachTheVolumeControlsOfTheShippedBanks()
+        {
+            AudioManager audio = Singleton<AudioManager>.Use;
+            audio.SetCategoryVolume(AudioManager.AudioCategory.MUSIC, 0.25f);
+
+            VCA[] vcas = (VCA[])typeof(AudioManager).GetField("_audioVCAs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(audio);
+            Assert.NotNull(vcas);
+            vcas[(int)AudioManager.AudioCategory.MUSIC].getVolume(out float volume);
+            Assert.Equal(0.25f, volume);
+        }
+
+        [Fact]
+        public void TheMenuWorldHasFactionsWithUnitsAndStructures()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            Session menu = SessionIO.Load(Filesystem.GetModFile("worlds/menubackground.xml"), GameRules.Usage.Menu);
+
+            Assert.Equal(new[] { "commoners", "capitalists", "clergy", "military" }.Select(FactionData.GetData), menu.World.Factions.Values.Select(f => f.Data));
+            Assert.Contains(menu.World.UnspawnedEntityList, e => e is Actor actor && actor.PlayerIndex == 1);
+            Assert.Contains(menu.World.UnspawnedEntityList, e => e is Structure structure && structure.PlayerIndex == 0);
+        }
+    }
+}
