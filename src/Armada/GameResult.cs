@@ -63,7 +63,7 @@ namespace Armada
             bool anyLocal = false;
             foreach (FactionResult result in FactionResults.Values)
             {
-                if (result.Faction != null && result.Faction.IsLocal)
+                if (result.Faction != null && result.Faction.IsLocal && result.Faction.PlayerControlled)
                 {
                     if (result.Team == WinningTeam)
                     {

@@ -404,7 +404,7 @@ namespace Armada
         {
             if (Triggers.TryGetValue(index, out var trigger))
             {
-                trigger.Execute(state);
+                trigger.Execute?.Invoke(state);
 
                 var objective = ObjectivesPrimary.FirstOrDefault(o => o.Id == index);
 

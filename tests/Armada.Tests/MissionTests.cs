@@ -58,6 +58,28 @@ namespace Armada.Tests
             public override void Dispose() => Session.Dispose();
         }
 
+        private Mission Start(SessionDescription description, int ticks)
+        {
+            Mission mission = new Mission(_game, WorldGenOrganic.GenerateRandomWorld(description.Seed.ToString(), description));
+            for (int i = 0; i < ticks; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            return mission;
+        }
+
+        private GameResult.WinState Cheat(Mission mission, GameRules.CheatType cheat)
+        {
+            mission.Session.Rules.Cheat(cheat);
+            for (int i = 0; i < 30 && mission.Session.Results == null; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            GameResult.WinState state = mission.Session.Results?.GetLocalWinState() ?? GameResult.WinState.DRAW;
+            mission.Dispose();
+            return state;
+        }
+
         /// <summary>
         /// Loads each shipped mission world as the briefing does, generates it from its own seed and
         /// runs its script's opening: the records the scripts spawn by name must all be there.
@@ -75,15 +97,22 @@ namespace Armada.Tests
                     try
                     {
                         SessionDescription description = SessionIO.Load(file, GameRules.Usage.Game, false).Description;
-                        Mission mission = new Mission(_game, WorldGenOrganic.GenerateRandomWorld(description.Seed.ToString(), description));
+                        Mission mission = Start(description, 300);
                         MissionScript script = Assert.IsAssignableFrom<MissionScript>(mission.Session.Script);
-                        for (int i = 0; i < 300; i++)
-                        {
-                            mission.Update(new GameTime());
-                        }
                         Assert.NotEmpty(script.ObjectivesPrimary.Concat(script.ObjectivesSecondary));
                         Assert.True(mission.Session.Results == null, "the mission ended by itself at " + mission.Session.MatchTime);
-                        mission.Dispose();
+                        // Archimedes m06's primary objective only shows its goal: the mission ends with its credits.
+                        if (description.Script != "Archimedes_m06")
+                        {
+                            // F9 and F10 with cheats enabled.
+                            Assert.Equal(GameResult.WinState.WIN, Cheat(mission, GameRules.CheatType.Win));
+                            Assert.True(SaveData.IsUnlocked(description.SaveKey.Value));
+                            Assert.Equal(GameResult.WinState.LOSE, Cheat(Start(description, 30), GameRules.CheatType.Lose));
+                        }
+                        else
+                        {
+                            mission.Dispose();
+                        }
                     }
                     catch (System.Exception e)
                     {

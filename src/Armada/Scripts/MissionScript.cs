@@ -1127,9 +1127,9 @@ namespace Armada.Scripts
                 },
                 (state) =>
                 {
-                    // On completion the session ends with faction 0 as the result's winner
-                    // argument.
-                    GameResult result = new GameResult(0, World.Factions);
+                    // On completion the session ends with team 0 as the winner, on failure with
+                    // team 1.
+                    GameResult result = new GameResult(state == ObjectiveState.Completed ? 0 : 1, World.Factions);
                     EndSession(result);
                 });
         }

@@ -214,7 +214,7 @@ namespace Armada.Scripts
         #region Executions
         protected void Exec_CollectFood(ObjectiveState objectiveState)
         {
-            GameResult result = new GameResult(0, World.Factions);
+            GameResult result = new GameResult(objectiveState == ObjectiveState.Completed ? 0 : 1, World.Factions);
             EndSession(result);
         }
 

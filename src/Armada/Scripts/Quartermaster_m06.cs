@@ -188,7 +188,7 @@ namespace Armada.Scripts
 		/// </summary>
 		protected void Exec_LightFires(ObjectiveState objectiveState)
 		{
-			GameResult result = new GameResult(0, World.Factions);
+			GameResult result = new GameResult(objectiveState == ObjectiveState.Completed ? 0 : 1, World.Factions);
 			EndSession(result);
 		}
 

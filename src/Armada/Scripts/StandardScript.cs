@@ -160,6 +160,12 @@ namespace Armada.Scripts
                 }
             }
 
+            // A failed objective (the Lose cheat) is lost by the players.
+            if (state == Script.ObjectiveState.Failed)
+            {
+                winners.RemoveAll(f => f.PlayerControlled);
+            }
+
             int winningTeam = -1;
             if (winners.Count > 0)
             {
