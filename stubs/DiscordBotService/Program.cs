@@ -1,8 +1,9 @@
 // Stand-in for the game's Discord bot web service (DiscordBotServiceWebRequest* in the game),
 // a game server that cannot be had. It listens on localhost (http://localhost:8765/ unless the
 // first argument names another prefix), records each match end posted to /post_match_end/v1 and
-// prints its fields, answers /get_match_history/v1 with the matches whose winner and loser have
-// both posted, and /get_news/v1 with the text of news.txt (or the file the second argument names).
+// prints its fields, answers /get_match_history/v1 (printing how many) with the matches whose
+// winner and loser have both posted, and /get_news/v1 with the text of news.txt (or of the file
+// the second argument names).
 // Point the game at it with ARMADA_BOT_SERVICE_URL=http://localhost:8765.
 using System;
 using System.Collections.Generic;
@@ -42,6 +43,7 @@ namespace DiscordBotService
                 }
                 else if (path == "/get_match_history/v1")
                 {
+                    Console.WriteLine("match history asked: " + History(matchEnds).Count + " matches");
                     answer = new { count = History(matchEnds).Count, event_counter = matchEnds.Count, history = History(matchEnds) };
                 }
                 else if (path == "/get_news/v1")
