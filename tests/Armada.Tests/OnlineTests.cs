@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using Microsoft.Xna.Framework.Input;
+using NuclearWinter.Input;
 using Xunit;
 
 namespace Armada.Tests
@@ -41,6 +44,59 @@ namespace Armada.Tests
             {
                 Environment.SetEnvironmentVariable("ARMADA_BOT_SERVICE_URL", oldUrl);
                 service.Stop();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The reaction chat as a match's input step runs it for the keyboard player: keys Z, X, C and
+    /// V are up, left, right and down.
+    /// </summary>
+    [Collection("Game")]
+    public class OnlineReactionChatTests
+    {
+        private readonly GameFixture _fixture;
+
+        public OnlineReactionChatTests(GameFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        /// <summary>One input step with the key just pressed (none for a step with no key), after dt seconds.</summary>
+        private static void Step(InputManager input, int keyboardPad, Session session, float dt, params Keys[] keys)
+        {
+            typeof(InputManager).GetProperty("PreviousKeyboardState").SetValue(input, new KeyboardState());
+            typeof(InputManager).GetProperty("KeyboardState").SetValue(input, new KeyboardState(keys));
+            ReactionChat.Update(dt, keyboardPad, session);
+        }
+
+        [Fact]
+        public void ChordSendsTheChosenMessageAndTimesOut()
+        {
+            InputManager input = _fixture.Game.InputMgr;
+            int pad = (int)input.KeyboardPlayerIndex.Value;
+            var session = new Session();
+            var sent = new List<string>();
+            ReactionChatHandler onMessage = (gamepad, message) => sent.Add(message);
+            ReactionChat.EventReactionChatMessage += onMessage;
+            try
+            {
+                Step(input, pad, session, 0.1f, Keys.Z);
+                Assert.Equal(5, ReactionChat.GetCurrentChatOptions().Count);
+                Step(input, pad, session, 0.1f, Keys.C);
+                Assert.Equal(new[] { "13" }, sent);
+                Assert.Empty(ReactionChat.GetCurrentChatOptions());
+
+                Step(input, pad, session, 0.1f, Keys.X);
+                Step(input, pad, session, 6f);
+                Assert.Empty(ReactionChat.GetCurrentChatOptions());
+                Step(input, pad, session, 0.1f, Keys.C);
+                Assert.Single(sent);
+            }
+            finally
+            {
+                ReactionChat.EventReactionChatMessage -= onMessage;
+                Step(input, pad, session, 6f);
             }
         }
     }
