@@ -51,6 +51,7 @@ namespace NuclearWinter.UI
 
             MenuScreen = new Screen( _game, _style, Resolution.InternalMode.Width, Resolution.InternalMode.Height );
             PopupScreen = new Screen( _game, _style, Resolution.InternalMode.Width, Resolution.InternalMode.Height );
+            PopupScreen.MoveFocusesFirstWidget = true;
             mControlMode = MenuScreen.CurrentControlMode;
         }
 

@@ -333,8 +333,12 @@ namespace NuclearWinter.UI
             }
         }
 
-        /// <summary>The focused widget moves the focus on; with nothing focused, the screen's first
-        /// focusable widget in that direction takes it.</summary>
+        /// <summary>Set on the popup screen, where the menus are: with nothing focused, a move focuses
+        /// its first focusable widget. The screen under it (a match's HUD, the editor) is left alone,
+        /// as the game binds the arrows there.</summary>
+        internal bool MoveFocusesFirstWidget;
+
+        /// <summary>The focused widget moves the focus on.</summary>
         void MoveFocus( Direction _direction, int _iGamepadIndex )
         {
             Widget focused = FocusedWidget[_iGamepadIndex];
@@ -343,7 +347,7 @@ namespace NuclearWinter.UI
                 focused.OnPadMove( _direction, _iGamepadIndex );
                 return;
             }
-            Widget first = Root.GetFirstFocusableDescendant( _direction, _iGamepadIndex );
+            Widget first = MoveFocusesFirstWidget ? Root.GetFirstFocusableDescendant( _direction, _iGamepadIndex ) : null;
             if( first != null ) Focus( first, _iGamepadIndex );
         }
 
