@@ -1645,6 +1645,12 @@ namespace Armada
                     entity.Update(dt);
                 }
             }
+
+            // Dialogs type their lines and fire their completion events.
+            for (int i = 0; i < this.EntityDialog.Count; i++)
+            {
+                this.EntityDialog[i].Update(dt);
+            }
         }
 
         public void UpdateEditorVisuals(FInt dt)

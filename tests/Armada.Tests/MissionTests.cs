@@ -122,5 +122,35 @@ namespace Armada.Tests
             }
             Assert.True(failures.Count == 0, string.Join("\n", failures));
         }
+
+        /// <summary>
+        /// In the warp zone hub the commander talks to the nearest mission giver until its line is
+        /// typed out: the giver's completion event starts its mission.
+        /// </summary>
+        [Fact]
+        public void TalkingToAMissionGiverStartsItsMission()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.SinglePlayer);
+            SessionDescription hub = SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_testing.xml"), GameRules.Usage.Game, false).Description;
+            Mission mission = new Mission(_game, SessionIO.Load(hub.Filename, GameRules.Usage.Game, false));
+            SessionDescription started = null;
+            mission.Session.World.Events.MissionStartEvent.Listen((sender, description) => started = description);
+            Faction player = mission.Session.World.Factions[0];
+            Actor giver = mission.Session.World.EntityActors.Where(a => a != player.Commander).OrderBy(a => (a.WorldPosition - player.Commander.WorldPosition).LengthXZ()).First();
+            player.Commander.WorldPosition = giver.WorldPosition + new FPoint(1, 0, 0);
+            for (int i = 0; i < 300 && started == null; i++)
+            {
+                // Space once the giver is the closest one to talk to.
+                if (i == 5)
+                {
+                    Assert.Same(giver, player.ClosestInteractive);
+                    giver.Interact(player.Commander);
+                }
+                mission.Update(new GameTime());
+            }
+            Assert.NotNull(started);
+            Assert.StartsWith("content/worlds/missions/", started.Filename);
+            mission.Dispose();
+        }
     }
 }
