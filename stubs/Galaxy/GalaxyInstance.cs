@@ -215,14 +215,14 @@ namespace Galaxy.Api
         }
 
         /// <summary>
-        /// Signs the local user in at once and records its name and P2P port in the shared place;
-        /// lobbies a run of the same user left behind are left. The auth and state listeners hear
+        /// Signs the local user in at once and records its name, P2P port and process in the shared
+        /// place; lobbies a run of the same user left behind are left. The auth and state listeners hear
         /// of it on ProcessData.
         /// </summary>
         public void SignIn(bool silent)
         {
             int port = GalaxyInstance.Networking().Open();
-            SharedPlace.Update<UserRecord>("users/" + _id, u => new UserRecord { Name = IFriends.LocalName(), Port = port });
+            SharedPlace.Update<UserRecord>("users/" + _id, u => new UserRecord { Name = IFriends.LocalName(), Port = port, Process = Environment.ProcessId });
             GalaxyInstance.Matchmaking().LeaveAll();
             _signedIn = true;
             GalaxyInstance.Post<IAuthListener>(l => l.OnAuthSuccess());

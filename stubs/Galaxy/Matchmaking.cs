@@ -90,6 +90,7 @@ namespace Galaxy.Api
         readonly Dictionary<ulong, LobbyRecord> _lobbies = new Dictionary<ulong, LobbyRecord>();
         readonly List<Filter> _filters = new List<Filter>();
         readonly Stopwatch _sincePoll = Stopwatch.StartNew();
+        readonly Stopwatch _sinceConnectionCheck = Stopwatch.StartNew();
         List<GalaxyID> _lobbyList = new List<GalaxyID>();
 
         internal IMatchmaking()
@@ -156,6 +157,11 @@ namespace Galaxy.Api
             foreach (string name in SharedPlace.List("lobbies"))
             {
                 LobbyRecord lobby = SharedPlace.Read<LobbyRecord>(name);
+                if (lobby != null && !lobby.Members.TrueForAll(UserRecord.Connected))
+                {
+                    Drop(lobby.Id, m => !UserRecord.Connected(m));
+                    lobby = SharedPlace.Read<LobbyRecord>(name);
+                }
                 if (lobby != null && lobby.Type == LobbyType.LOBBY_TYPE_PUBLIC && lobby.Joinable && _filters.TrueForAll(f => Matches(lobby, f)))
                 {
                     if (!_lobbies.ContainsKey(lobby.Id) || !_lobbies[lobby.Id].Members.Contains(Self().ToUint64()))
@@ -282,12 +288,19 @@ namespace Galaxy.Api
         static void Leave(ulong lobbyID)
         {
             ulong self = Self().ToUint64();
+            Drop(lobbyID, m => m == self);
+        }
+
+        /// <summary>Takes the members out of the lobby's record; the owner passes to the next member, and an empty lobby is deleted.</summary>
+        static void Drop(ulong lobbyID, Predicate<ulong> members)
+        {
             SharedPlace.Update<LobbyRecord>(RecordName(lobbyID), l => {
                 if (l == null)
                     return null;
-                l.Members.Remove(self);
-                l.MemberData.Remove(self);
-                if (l.Owner == self && l.Members.Count > 0)
+                foreach (ulong member in l.Members.FindAll(members))
+                    l.MemberData.Remove(member);
+                l.Members.RemoveAll(members);
+                if (!l.Members.Contains(l.Owner) && l.Members.Count > 0)
                     l.Owner = l.Members[0];
                 return l.Members.Count == 0 ? null : l;
             });
@@ -426,8 +439,9 @@ namespace Galaxy.Api
         #region Other users' changes
 
         /// <summary>
-        /// Every 50 ms, reads the records of the lobbies the local user is in and raises, against
-        /// its copies, the members who entered or left, a new owner, changed lobby or member data
+        /// Every 50 ms, reads the records of the lobbies the local user is in (every second first
+        /// dropping the members whose game ended without leaving) and raises, against its copies,
+        /// the members who entered or left, a new owner, changed lobby or member data
         /// and the other users' new messages; the records become the new copies.
         /// </summary>
         internal void Poll()
@@ -436,11 +450,19 @@ namespace Galaxy.Api
                 return;
             _sincePoll.Restart();
             ulong self = Self().ToUint64();
+            bool checkConnections = _sinceConnectionCheck.ElapsedMilliseconds >= 1000;
+            if (checkConnections)
+                _sinceConnectionCheck.Restart();
             foreach (LobbyRecord old in _lobbies.Values.Where(l => l.Members.Contains(self)).ToList())
             {
                 LobbyRecord now = SharedPlace.Read<LobbyRecord>(RecordName(old.Id));
                 if (now == null || !now.Members.Contains(self))
                     continue;
+                if (checkConnections && !now.Members.TrueForAll(UserRecord.Connected))
+                {
+                    Drop(now.Id, m => !UserRecord.Connected(m));
+                    now = SharedPlace.Read<LobbyRecord>(RecordName(old.Id));
+                }
                 _lobbies[now.Id] = now;
                 var id = new GalaxyID(now.Id);
                 foreach (ulong member in now.Members.Except(old.Members))

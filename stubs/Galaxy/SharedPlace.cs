@@ -157,10 +157,27 @@ namespace Galaxy.Api
         }
     }
 
-    /// <summary>A user's record: the name others see and the loopback port its P2P packets reach it on.</summary>
+    /// <summary>A user's record: the name others see, the loopback port its P2P packets reach it on and its process.</summary>
     internal class UserRecord
     {
         public string Name;
         public int Port;
+        public int Process;
+
+        /// <summary>Whether the user's game is still running; a user of a game that ended without leaving is disconnected.</summary>
+        internal static bool Connected(ulong user)
+        {
+            if (!SharedPlace.Shared)
+                return true;
+            UserRecord record = SharedPlace.Read<UserRecord>("users/" + user);
+            try
+            {
+                return record != null && record.Process > 0 && !System.Diagnostics.Process.GetProcessById(record.Process).HasExited;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
+        }
     }
 }
