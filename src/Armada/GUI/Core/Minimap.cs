@@ -69,7 +69,7 @@ namespace Armada.GUI.Core
 
         private DepthStencilState _depthState = new DepthStencilState
         {
-            DepthBufferFunction = CompareFunction.Greater
+            DepthBufferFunction = CompareFunction.GreaterEqual
         };
 
         Dictionary<int, Alert> _alerts;
@@ -416,7 +416,7 @@ namespace Armada.GUI.Core
                     Rectangle rect;
 
                     Screen.Game.GraphicsDevice.SetRenderTarget(_renderTarget);
-                    // Depth is cleared to 0 and _depthState draws only where depth is Greater, so
+                    // Depth is cleared to 0 and _depthState draws where depth is not below it, so
                     // sprite layer depth decides what ends up on top of what.
                     Screen.Game.GraphicsDevice.Clear(ClearOptions.Target | ClearOptions.DepthBuffer, Color.Transparent, 0, 0);
                     GraphicsManager.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, _depthState, RasterizerState.CullNone, null);
