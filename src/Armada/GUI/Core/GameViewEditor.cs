@@ -88,6 +88,8 @@ namespace Armada.GUI.Core
             // The held button is remembered so mouse moves can tell the controller which button
             // drags.
             _lastMouseButton = _iButton;
+            // A click on the world gives it the keys, so the tools' keys reach OnKeyPress.
+            Screen.Focus(this);
             _controller.OnMouseDown(_hitPoint, _iButton);
 
             return base.OnMouseDown(_hitPoint, _iButton);
@@ -120,6 +122,11 @@ namespace Armada.GUI.Core
         {
             _controller.OnKeyPress(_key);
             return base.OnKeyPress(_key);
+        }
+
+        // The world has no neighbours to hand the focus to: the arrow keys stay with the tools.
+        protected internal override void OnPadMove(NuclearWinter.UI.Direction _direction, int _iGamepadIndex)
+        {
         }
     }
     
