@@ -30,7 +30,9 @@ namespace Armada.Tests
             try
             {
                 Task<DiscordBotServiceGetMatchHistoryWebRequest.Response> request = DiscordBotServiceGetMatchHistoryWebRequest.Execute();
-                HttpListenerContext context = service.GetContext();
+                Task<HttpListenerContext> asked = service.GetContextAsync();
+                Assert.True(asked.Wait(TimeSpan.FromSeconds(20)), "The request did not reach the service the setting names.");
+                HttpListenerContext context = asked.Result;
                 Assert.Equal("/get_match_history/v1", context.Request.Url.AbsolutePath);
                 byte[] answer = Encoding.UTF8.GetBytes("{\"count\":1,\"event_counter\":2,\"history\":[{\"winner\":\"bob\",\"loser\":\"alice\"}]}");
                 context.Response.OutputStream.Write(answer, 0, answer.Length);
