@@ -58,6 +58,28 @@ namespace Armada.Tests
             public override void Dispose() => Session.Dispose();
         }
 
+        private Mission Start(SessionDescription description, int ticks)
+        {
+            Mission mission = new Mission(_game, WorldGenOrganic.GenerateRandomWorld(description.Seed.ToString(), description));
+            for (int i = 0; i < ticks; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            return mission;
+        }
+
+        private GameResult.WinState Cheat(Mission mission, GameRules.CheatType cheat)
+        {
+            mission.Session.Rules.Cheat(cheat);
+            for (int i = 0; i < 30 && mission.Session.Results == null; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            GameResult.WinState state = mission.Session.Results?.GetLocalWinState() ?? GameResult.WinState.DRAW;
+            mission.Dispose();
+            return state;
+        }
+
         /// <summary>
         /// Loads each shipped mission world as the briefing does, generates it from its own seed and
         /// runs its script's opening: the records the scripts spawn by name must all be there.
@@ -75,15 +97,22 @@ namespace Armada.Tests
                     try
                     {
                         SessionDescription description = SessionIO.Load(file, GameRules.Usage.Game, false).Description;
-                        Mission mission = new Mission(_game, WorldGenOrganic.GenerateRandomWorld(description.Seed.ToString(), description));
+                        Mission mission = Start(description, 300);
                         MissionScript script = Assert.IsAssignableFrom<MissionScript>(mission.Session.Script);
-                        for (int i = 0; i < 300; i++)
-                        {
-                            mission.Update(new GameTime());
-                        }
                         Assert.NotEmpty(script.ObjectivesPrimary.Concat(script.ObjectivesSecondary));
                         Assert.True(mission.Session.Results == null, "the mission ended by itself at " + mission.Session.MatchTime);
-                        mission.Dispose();
+                        // Archimedes m06's primary objective only shows its goal: the mission ends with its credits.
+                        if (description.Script != "Archimedes_m06")
+                        {
+                            // F9 and F10 with cheats enabled.
+                            Assert.Equal(GameResult.WinState.WIN, Cheat(mission, GameRules.CheatType.Win));
+                            Assert.True(SaveData.IsUnlocked(description.SaveKey.Value));
+                            Assert.Equal(GameResult.WinState.LOSE, Cheat(Start(description, 30), GameRules.CheatType.Lose));
+                        }
+                        else
+                        {
+                            mission.Dispose();
+                        }
                     }
                     catch (System.Exception e)
                     {
@@ -92,6 +121,36 @@ namespace Armada.Tests
                 }
             }
             Assert.True(failures.Count == 0, string.Join("\n", failures));
+        }
+
+        /// <summary>
+        /// In the warp zone hub the commander talks to the nearest mission giver until its line is
+        /// typed out: the giver's completion event starts its mission.
+        /// </summary>
+        [Fact]
+        public void TalkingToAMissionGiverStartsItsMission()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.SinglePlayer);
+            SessionDescription hub = SessionIO.Load(Filesystem.GetModFile("worlds/campaign/campaign_testing.xml"), GameRules.Usage.Game, false).Description;
+            Mission mission = new Mission(_game, SessionIO.Load(hub.Filename, GameRules.Usage.Game, false));
+            SessionDescription started = null;
+            mission.Session.World.Events.MissionStartEvent.Listen((sender, description) => started = description);
+            Faction player = mission.Session.World.Factions[0];
+            Actor giver = mission.Session.World.EntityActors.Where(a => a != player.Commander).OrderBy(a => (a.WorldPosition - player.Commander.WorldPosition).LengthXZ()).First();
+            player.Commander.WorldPosition = giver.WorldPosition + new FPoint(1, 0, 0);
+            for (int i = 0; i < 300 && started == null; i++)
+            {
+                // Space once the giver is the closest one to talk to.
+                if (i == 5)
+                {
+                    Assert.Same(giver, player.ClosestInteractive);
+                    giver.Interact(player.Commander);
+                }
+                mission.Update(new GameTime());
+            }
+            Assert.NotNull(started);
+            Assert.StartsWith("content/worlds/missions/", started.Filename);
+            mission.Dispose();
         }
     }
 }
