@@ -76,7 +76,7 @@ namespace Armada
             // Replays get no chat log.
             if (_sessionManager.Session.Rules.CurrentSessionUsage != GameRules.Usage.Replay)
             {
-                WidgetChatLog chatLog = new WidgetChatLog(Screen, _sessionManager.Session);
+                WidgetChatLog chatLog = new WidgetChatLog(Screen, _sessionManager.Session, netInterface);
                 chatLog.AnchoredRect = AnchoredRect.CreateLeftAnchored(0, 543, 776, 367);
 
                 AddChild(chatLog);

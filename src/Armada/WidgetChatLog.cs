@@ -46,7 +46,7 @@ namespace Armada
         private Session _session;
         private LobbyInterface _netInterface;
 
-        public WidgetChatLog(Screen screen, Session session) : base(screen)
+        public WidgetChatLog(Screen screen, Session session, LobbyInterface netInterface = null) : base(screen)
         {
             if (session == null)
             {
@@ -55,17 +55,18 @@ namespace Armada
             _session = session;
 
             _session.World.Events.MessageEvents.Listen(OnWorldMessage);
-            // Listeners on the player group and the world are removed only when the session is
+            // Listeners on the player group, the world and the lobby are removed only when the session is
             // disposed, not when this widget goes away.
             _session.SessionDisposedEvent.Listen(OnSessionDisposed);
             PlayerGroup.Active.OnAddPlayer.Listen(OnPlayerAddedEvent);
             PlayerGroup.Active.OnRemovePlayer.Listen(OnPlayerRemovedEvent);
+            _netInterface = netInterface;
+            ReSubscribeToNetworkEvents();
         }
 
         public void UnsubscribeFromNetworkEvents()
         {
-            // Nothing in this class sets _netInterface, so both subscription methods do nothing
-            // unless it is assigned.
+            // Both subscription methods do nothing when the log was made without a lobby interface.
             if (_netInterface != null)
             {
                 _netInterface.EventLobbyChatMessage.StopListening(OnLobbyChatMessage);
@@ -85,6 +86,7 @@ namespace Armada
             PlayerGroup.Active.OnAddPlayer.StopListening(OnPlayerAddedEvent);
             PlayerGroup.Active.OnRemovePlayer.StopListening(OnPlayerRemovedEvent);
             _session.World.Events.MessageEvents.StopListening(OnWorldMessage);
+            UnsubscribeFromNetworkEvents();
         }
 
         private void OnPlayerAddedEvent(object sender, Player player)

@@ -1204,7 +1204,9 @@ namespace Armada.Network
 					string messageContent;
 					String args = cmdPair[1].Substring(cmdPair[1].LastIndexOf(":") + 1);
 					ReactionChat.DecodeChatMessage(args, out messageType, out messageTeam, out messageContent);
-					MessageArgs chatMsg = new MessageArgs { Id = pid, Message = messageContent, Type = messageType, Team = messageTeam };
+					// The sender's team is that of its player in the match; the decoded team is the message code.
+					Player sender = PlayerGroup.Active.Players.Find(p => p.Identity.NetId.Equals(pid.NetId));
+					MessageArgs chatMsg = new MessageArgs { Id = sender != null ? sender.Identity : pid, Message = messageContent, Type = messageType, Team = sender != null ? sender.Team : (int?)null };
 					EventLobbyChatMessage.FireEvent(this, chatMsg);
 				}
 			}

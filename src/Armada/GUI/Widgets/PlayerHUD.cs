@@ -253,7 +253,7 @@ namespace Armada.GUI.Widgets
 				_unitBarContainer.AddChild(_unitBar);
 			}
 
-			_chatLog = new WidgetChatLog(screen, _sessionManager.Session);
+			_chatLog = new WidgetChatLog(screen, _sessionManager.Session, netInterface);
 			_chatLog.AnchoredRect = IsLeft() ? AnchoredRect.CreateLeftAnchored(40, 360, 360, WidgetChatLog.DEFAULT_HEIGHT * 2) : AnchoredRect.CreateRightAnchored(50, 360, 360, WidgetChatLog.DEFAULT_HEIGHT);
 			_hudGroup.AddChild(_chatLog);
 
