@@ -89,5 +89,21 @@ namespace Armada.Tests
             Assert.Contains(history.History.Events, e => ((FrameEvent.FrameEventInput)e.Event).GameInput.GetAction(Input.ActionType.eSurrender));
             replay.Dispose();
         }
+
+        /// <summary>
+        /// A bot added to the offline lobby waits in the commander choice, so the lobby steps it to
+        /// Ready and gives it its random army there.
+        /// </summary>
+        [Fact]
+        public void ABotJoinsTheOfflineLobbyChoosingItsCommander()
+        {
+            Network.OfflineLobby lobby = new Network.OfflineLobby(_game);
+            lobby.Start();
+            PlayerId bot = lobby.AddBot(1, 1, 1, Network.LobbyPlayerSlot.Second);
+
+            Network.PlayerInfo info = lobby.GetCurrentLobbyInfo().Players.Single(p => p.Id == bot);
+            Assert.Equal(PlayerLobbyState.ChoosingCommander, info.State);
+            Assert.Empty(info.Deck.Cards);
+        }
     }
 }
