@@ -201,7 +201,7 @@ namespace NuclearWinter.UI
             // Hover follows the mouse when it moves or clicks, or when the hovered widget went away.
             if( bMoved || bAnyPress || ( HoveredWidget != null && !HoveredWidget.IsShown() ) )
             {
-                Widget hit = Root.HitTest( point );
+                Widget hit = OpenListHitTest( point ) ?? Root.HitTest( point );
                 if( hit != HoveredWidget )
                 {
                     StopHovering( point );
@@ -259,6 +259,16 @@ namespace NuclearWinter.UI
             }
         }
 
+        /// <summary>An open drop-down list is drawn over every other widget, so it takes the mouse first.</summary>
+        Widget OpenListHitTest( Point _point )
+        {
+            foreach( Widget focused in FocusedWidget )
+            {
+                if( focused is DropDownBox box && box.IsOpen && box.Screen == this && box.IsShown() && box.HitTest( _point ) != null ) return box;
+            }
+            return null;
+        }
+
         /// <summary>Where key and button presses start when nothing has the focus: the top child of the root.</summary>
         Widget DefaultInputTarget
         {
@@ -284,15 +294,20 @@ namespace NuclearWinter.UI
             foreach( Keys key in input.KeysJustPressed )
             {
                 Widget target = keyboardWidget ?? DefaultInputTarget;
-                for( Widget w = target; w != null; w = w.Parent )
+                bool bHandled = false;
+                for( Widget w = target; w != null && !bHandled; w = w.Parent )
                 {
                     if( !w.IsShown() ) continue;
                     if( w.OnKeyPress( key ) )
                     {
                         mKeyPressedWidgets[key] = w;
-                        break;
+                        bHandled = true;
                     }
                 }
+
+                // An arrow key no widget takes moves the focus of the keyboard's player, as a pad does.
+                Direction? move = ArrowDirection( key );
+                if( !bHandled && move.HasValue ) MoveFocus( move.Value, KeyboardIndex );
             }
 
             foreach( Keys key in input.KeysJustReleased )
@@ -304,6 +319,36 @@ namespace NuclearWinter.UI
                     w.OnKeyRelease( key );
                 }
             }
+        }
+
+        static Direction? ArrowDirection( Keys _key )
+        {
+            switch( _key )
+            {
+                case Keys.Up: return Direction.Up;
+                case Keys.Down: return Direction.Down;
+                case Keys.Left: return Direction.Left;
+                case Keys.Right: return Direction.Right;
+                default: return null;
+            }
+        }
+
+        /// <summary>Set on the popup screen, where the menus are: with nothing focused, a move focuses
+        /// its first focusable widget. The screen under it (a match's HUD, the editor) is left alone,
+        /// as the game binds the arrows there.</summary>
+        internal bool MoveFocusesFirstWidget;
+
+        /// <summary>The focused widget moves the focus on.</summary>
+        void MoveFocus( Direction _direction, int _iGamepadIndex )
+        {
+            Widget focused = FocusedWidget[_iGamepadIndex];
+            if( focused != null )
+            {
+                focused.OnPadMove( _direction, _iGamepadIndex );
+                return;
+            }
+            Widget first = MoveFocusesFirstWidget ? Root.GetFirstFocusableDescendant( _direction, _iGamepadIndex ) : null;
+            if( first != null ) Focus( first, _iGamepadIndex );
         }
 
         static readonly Buttons[] saPadButtons = {
@@ -323,9 +368,9 @@ namespace NuclearWinter.UI
                 PlayerIndex player = (PlayerIndex)i;
 
                 Direction? move = input.GetPadMove( player );
-                if( move.HasValue && focused != null )
+                if( move.HasValue )
                 {
-                    focused.OnPadMove( move.Value, i );
+                    MoveFocus( move.Value, i );
                     focused = FocusedWidget[i];
                 }
 
