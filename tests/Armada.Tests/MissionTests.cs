@@ -150,6 +150,13 @@ namespace Armada.Tests
             }
             Assert.NotNull(started);
             Assert.StartsWith("content/worlds/missions/", started.Filename);
+            // The giver keeps to its post.
+            Point2 post = giver.GridPosition;
+            for (int i = 0; i < 300; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            Assert.True(Point2.TileDistance(post, giver.GridPosition) <= 1, "the giver walked to " + giver.GridPosition);
             mission.Dispose();
         }
     }
