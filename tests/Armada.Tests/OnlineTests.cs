@@ -1,9 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using Armada.Network;
 using Microsoft.Xna.Framework.Input;
 using NuclearWinter.Input;
 using Xunit;
@@ -99,6 +102,43 @@ namespace Armada.Tests
             {
                 ReactionChat.EventReactionChatMessage -= onMessage;
                 Step(input, pad, session, 6f);
+            }
+        }
+
+        /// <summary>
+        /// A reaction chat that reaches the lobby a match runs on shows in the match's chat log,
+        /// from the sender and from an ally, but not from an opponent.
+        /// </summary>
+        [Fact]
+        public void AReactionChatShowsInTheChatLogOfTheSendersTeam()
+        {
+            _fixture.Game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            string seed = "reaction chat";
+            Session session = WorldGenOrganic.GenerateRandomWorld(seed, new SessionDescription(0, seed, Session.DEFAULT_DECK_SIZE));
+            int team = session.World.Factions[0].Team;
+            session.World.Factions[0].Alive = true;
+            PlayerGroup.Active.Reset();
+            PlayerGroup.Active.Players.Add(new Player { Identity = PlayerId.Player(NetPlayerId.Offline(1), "alice"), Local = true, ArmyIndex = 0, Team = team });
+            PlayerGroup.Active.Players.Add(new Player { Identity = PlayerId.Player(NetPlayerId.Offline(2), "bob"), ArmyIndex = 1, Team = team });
+            PlayerGroup.Active.Players.Add(new Player { Identity = PlayerId.Player(NetPlayerId.Offline(3), "carol"), ArmyIndex = 2, Team = team + 1 });
+            NuclearWinter.GameFlow.IGameState state = _fixture.Game.GameStateMgr.CurrentState;
+            var shell = (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
+            var lobby = new OnlineLobby(_fixture.Game);
+            var log = new WidgetChatLog(shell.MenuScreen, session, lobby);
+            var messages = (IList)typeof(WidgetChatLog).GetField("_messages", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(log);
+            MethodInfo receive = typeof(OnlineLobby).GetMethod("OnPlayerRequestReceived", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(NetPlayerId), typeof(LobbyId), typeof(string) }, null);
+            Func<int, string> sender = index => (string)messages[index].GetType().GetField("SenderName").GetValue(messages[index]);
+            try
+            {
+                receive.Invoke(lobby, new object[] { NetPlayerId.Offline(3), lobby.GetLobbyId(), "0@x:13" });
+                Assert.Empty(messages);
+                receive.Invoke(lobby, new object[] { NetPlayerId.Offline(2), lobby.GetLobbyId(), "0@x:13" });
+                receive.Invoke(lobby, new object[] { NetPlayerId.Offline(1), lobby.GetLobbyId(), "0@x:11" });
+                Assert.Equal(new[] { "[TEAM]You: ", "[TEAM]bob: " }, new[] { sender(0), sender(1) });
+            }
+            finally
+            {
+                PlayerGroup.Active.Reset();
             }
         }
     }
