@@ -55,8 +55,8 @@ namespace Armada
             _session = session;
 
             _session.World.Events.MessageEvents.Listen(OnWorldMessage);
-            // Listeners on the player group, the world and the lobby are removed only when the session is
-            // disposed, not when this widget goes away.
+            // Listeners on the player group, the world and the lobby are removed only when the session
+            // is disposed, not when this widget goes away.
             _session.SessionDisposedEvent.Listen(OnSessionDisposed);
             PlayerGroup.Active.OnAddPlayer.Listen(OnPlayerAddedEvent);
             PlayerGroup.Active.OnRemovePlayer.Listen(OnPlayerRemovedEvent);
