@@ -108,13 +108,11 @@ namespace ArmadaData
             Graphics = graphics;
             _content = content;
 
-            // Release all textures before the reload
+            // The cache is emptied before the reload. Textures are not disposed: data sets that
+            // still hold them would reload them while drawing on a worker thread, which waits on
+            // the UI thread that waits on the draw.
             if (_textures != null)
             {
-                foreach (Texture2D tex in _textures.Values)
-                {
-                    tex.Dispose();
-                }
                 _textures.Clear();
             }
         }
