@@ -414,7 +414,7 @@ namespace Galaxy.Api
             GalaxyID sender = Self();
             uint messageID = (uint)lobby.Messages.Count - 1;
             uint length = (uint)Encoding.UTF8.GetByteCount(msg);
-            GalaxyInstance.Post<ILobbyMessageListener>(l => l.OnLobbyMessageReceived(id, sender, messageID, length));
+            GalaxyInstance.Post<ILobbyMessageListener>(l => { if (_lobbies.ContainsKey(lobby.Id)) l.OnLobbyMessageReceived(id, sender, messageID, length); });
             return true;
         }
 
@@ -486,7 +486,7 @@ namespace Galaxy.Api
                     KeyValuePair<ulong, string> message = now.Messages[i];
                     uint messageID = (uint)i;
                     if (message.Key != self)
-                        GalaxyInstance.Post<ILobbyMessageListener>(l => l.OnLobbyMessageReceived(id, new GalaxyID(message.Key), messageID, (uint)Encoding.UTF8.GetByteCount(message.Value)));
+                        GalaxyInstance.Post<ILobbyMessageListener>(l => { if (_lobbies.ContainsKey(now.Id)) l.OnLobbyMessageReceived(id, new GalaxyID(message.Key), messageID, (uint)Encoding.UTF8.GetByteCount(message.Value)); });
                 }
             }
         }

@@ -18,11 +18,15 @@ namespace Armada.Utils
 
         private readonly List<Entry> _entries = new List<Entry>();
 
+        /// <summary>
+        /// A handler already listening is not added again, so subscribing twice fires it once.
+        /// </summary>
         public void Listen(EventDel handler)
         {
             lock (_entries)
             {
-                _entries.Add(new Entry { Handler = handler, Once = false });
+                if (!_entries.Exists(e => e.Handler == handler))
+                    _entries.Add(new Entry { Handler = handler, Once = false });
             }
         }
 
@@ -35,7 +39,7 @@ namespace Armada.Utils
         }
 
         /// <summary>
-        /// Removes the first registration of the handler; one added twice must be removed twice.
+        /// Removes the first registration of the handler.
         /// </summary>
         public void StopListening(EventDel handler)
         {
