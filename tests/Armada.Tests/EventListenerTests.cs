@@ -22,7 +22,7 @@ namespace Armada.Tests
         }
 
         [Fact]
-        public void StopListeningRemovesOneRegistration()
+        public void ListeningTwiceFiresOnceAndOneStopEndsIt()
         {
             var channel = new EventListener<int>();
             int calls = 0;
@@ -30,8 +30,9 @@ namespace Armada.Tests
             channel.Listen(handler);
             channel.Listen(handler);
 
-            channel.StopListening(handler);
             channel.FireEvent(null, 1);
+            channel.StopListening(handler);
+            channel.FireEvent(null, 2);
 
             Assert.Equal(1, calls);
         }
