@@ -23,7 +23,7 @@ namespace Armada.Tests
         /// <summary>
         /// Steps a session one frame at a time with no inputs, as the replay manager does.
         /// </summary>
-        private class Mission : SessionManager
+        internal class Mission : SessionManager
         {
             public Mission(GameWrapper game, Session session)
             {
@@ -58,7 +58,7 @@ namespace Armada.Tests
             public override void Dispose() => Session.Dispose();
         }
 
-        private Mission Start(SessionDescription description, int ticks)
+        internal Mission Start(SessionDescription description, int ticks)
         {
             Mission mission = new Mission(_game, WorldGenOrganic.GenerateRandomWorld(description.Seed.ToString(), description));
             for (int i = 0; i < ticks; i++)
