@@ -1,3 +1,4 @@
+using System.Linq;
 using ArmadaData;
 using Microsoft.Xna.Framework;
 using Xunit;
@@ -14,6 +15,22 @@ namespace Armada.Tests
         {
             _game = fixture.Game;
             _missions = new MissionTests(fixture);
+        }
+
+        /// <summary>
+        /// Only You opens with the enemy's landmines and machine guns in its territory, though the
+        /// enemy cannot afford them: scripted defences pay nothing.
+        /// </summary>
+        [Fact]
+        public void OnlyYouSpawnsTheEnemyDefences()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.SinglePlayer);
+            SessionDescription description = SessionIO.Load(Filesystem.GetModFile("worlds/missions/quartermaster_m02.xml"), GameRules.Usage.Game, false).Description;
+            MissionTests.Mission mission = _missions.Start(description, 1);
+            string[] defences = mission.Session.World.EntityStructures.Where(s => s.PlayerIndex == 1).Select(s => s.GetData().GetName()).ToArray();
+            mission.Dispose();
+            Assert.Contains("structure_landmine", defences);
+            Assert.Contains("structure_machinegun", defences);
         }
 
         /// <summary>
