@@ -23,7 +23,7 @@ namespace Armada.Tests
         /// <summary>
         /// Steps a session one frame at a time with no inputs, as the replay manager does.
         /// </summary>
-        private class Mission : SessionManager
+        internal class Mission : SessionManager
         {
             public Mission(GameWrapper game, Session session)
             {
