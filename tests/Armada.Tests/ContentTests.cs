@@ -44,6 +44,8 @@ namespace Armada.Tests
                 Assert.True(StructureData.GetData(name) != null, name);
             }
             Assert.NotNull(TileEffectData.GetData("trigger"));
+            // A commander's button timer picks its frame from this sprite's first animation.
+            Assert.NotEmpty(SpriteData.GetData("refund_timer").Animations);
         }
 
         [Fact]

@@ -23,7 +23,7 @@ namespace Armada.Tests
         /// <summary>
         /// Steps a session one frame at a time with no inputs, as the replay manager does.
         /// </summary>
-        internal class Mission : SessionManager
+        private class Mission : SessionManager
         {
             public Mission(GameWrapper game, Session session)
             {
@@ -58,7 +58,7 @@ namespace Armada.Tests
             public override void Dispose() => Session.Dispose();
         }
 
-        internal Mission Start(SessionDescription description, int ticks)
+        private Mission Start(SessionDescription description, int ticks)
         {
             Mission mission = new Mission(_game, WorldGenOrganic.GenerateRandomWorld(description.Seed.ToString(), description));
             for (int i = 0; i < ticks; i++)
@@ -66,6 +66,12 @@ namespace Armada.Tests
                 mission.Update(new GameTime());
             }
             return mission;
+        }
+
+        private SessionDescription Load(string world)
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.SinglePlayer);
+            return SessionIO.Load(Filesystem.GetModFile("worlds/missions/" + world + ".xml"), GameRules.Usage.Game, false).Description;
         }
 
         private GameResult.WinState Cheat(Mission mission, GameRules.CheatType cheat)
@@ -157,6 +163,96 @@ namespace Armada.Tests
                 mission.Update(new GameTime());
             }
             Assert.True(Point2.TileDistance(post, giver.GridPosition) <= 1, "the giver walked to " + giver.GridPosition);
+            mission.Dispose();
+        }
+
+        /// <summary>
+        /// The farm tutorials of Bellafide m03 and m05 open on bare gristmills: five seconds in, the
+        /// commander still asks for the first farm with the spawn line.
+        /// </summary>
+        [Theory]
+        [InlineData("bellafide_m03", LocString.BF_VO_Mission03_Spawn)]
+        [InlineData("bellafide_m05", LocString.BF_VO_Mission05_Spawn)]
+        public void FarmTutorialWaitsForTheFirstFarm(string world, LocString spawnLine)
+        {
+            Mission mission = Start(Load(world), 0);
+            LocString? lastLine = null;
+            mission.Session.World.Events.CommanderDialogEvent.Listen((sender, args) => lastLine = args.Text);
+            for (int i = 0; i < 150; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            mission.Dispose();
+            Assert.Equal(spawnLine, lastLine);
+        }
+
+        /// <summary>
+        /// Quartermaster m02 opens with the enemy's landmines and machine guns in its territory,
+        /// though the enemy cannot afford them: scripted defences pay nothing.
+        /// </summary>
+        [Fact]
+        public void ScriptedDefencesAreSpawned()
+        {
+            Mission mission = Start(Load("quartermaster_m02"), 1);
+            string[] defences = mission.Session.World.EntityStructures.Where(s => s.PlayerIndex == 1).Select(s => s.GetData().GetName()).ToArray();
+            mission.Dispose();
+            Assert.Contains("structure_landmine", defences);
+            Assert.Contains("structure_machinegun", defences);
+        }
+
+        /// <summary>
+        /// In Quartermaster m03 the player defends an ally on the player's own team: the mission is
+        /// lost when the ally falls.
+        /// </summary>
+        [Fact]
+        public void QuartermasterM03IsLostWhenTheAllyFalls()
+        {
+            Mission mission = Start(Load("quartermaster_m03"), 30);
+            mission.Session.World.Factions[3].Die();
+            for (int i = 0; i < 30 && mission.Session.Results == null; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            GameResult.WinState? state = mission.Session.Results?.GetLocalWinState();
+            mission.Dispose();
+            Assert.Equal(GameResult.WinState.LOSE, state);
+        }
+
+        /// <summary>
+        /// Archimedes m01's script lights five campsites itself; the heroic objective asks for every
+        /// campsite, so the world must leave some unlit.
+        /// </summary>
+        [Fact]
+        public void ArchimedesM01HeroicLeavesCampsitesToLight()
+        {
+            Mission mission = Start(Load("archimedes_m01"), 300);
+            MissionScript script = (MissionScript)mission.Session.Script;
+            Assert.Equal(Script.ObjectiveState.InProgress, script.ObjectivesSecondary[0].State);
+            mission.Dispose();
+        }
+
+        /// <summary>
+        /// The Starve cheat (minus with cheats enabled) starves every faction of Archimedes m06 at
+        /// once: the last stage finds the player without spawn points, the credits start and the
+        /// mission's key is saved.
+        /// </summary>
+        [Fact]
+        public void ArchimedesM06EndsInTheCredits()
+        {
+            Mission mission = Start(Load("archimedes_m06"), 0);
+            bool credits = false;
+            mission.Session.CreditsEvent.Listen((sender, e) => credits = true);
+            for (int i = 0; i < 30; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            mission.Session.Rules.Cheat(GameRules.CheatType.Starve);
+            for (int i = 0; i < 3000 && !credits; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            Assert.True(credits, "no credits by " + mission.Session.MatchTime);
+            Assert.True(SaveData.IsUnlocked(SaveData.SaveDataKey.AM_m06_Complete));
             mission.Dispose();
         }
     }

@@ -32,6 +32,8 @@ namespace Armada.Tests
                 Assert.Equal(session.Description.Script, session.Script.GetType().Name);
                 Assert.Single(session.Description.Players);
                 Assert.Equal(session.Description.Players[0].Faction.Data, session.World.Factions[0].Data);
+                // The pause menu shows the seed of a generated world; a hand-placed hub has none.
+                Assert.NotEqual(SessionDescription.SessionSource.Random, session.Description.Source);
             }
         }
 
