@@ -42,9 +42,7 @@ namespace Armada
         {
             foreach (string directory in OptionsData.Active.Other.ModDirectories)
             {
-                // Plain concatenation, so each mod directory string must end with a path
-                // separator.
-                string fullPath = directory + _pivotFileName;
+                string fullPath = Path.Combine(directory, _pivotFileName);
                 if (Directory.Exists(Path.GetDirectoryName(fullPath)))
                 {
                     if (File.Exists(fullPath))
@@ -94,7 +92,7 @@ namespace Armada
             //Save it to file
             try
             {
-                FileStream fs = new FileStream(Filesystem.CONTENT_ROOT + _pivotFileName, FileMode.Create);
+                FileStream fs = new FileStream(Path.Combine(Filesystem.CONTENT_ROOT, _pivotFileName), FileMode.Create);
                 // Saved as a List while loading reads a DataList, so the root element must match
                 // for files to load back.
                 XmlSerializer ser = new XmlSerializer(typeof(System.Collections.Generic.List<PivotData>));

@@ -111,5 +111,35 @@ namespace Armada.Tests
             }
             Assert.Equal(shipped, DataSet.Active.BalanceData.StarvationTime);
         }
+
+        /// <summary>
+        /// A pivot that the select tool's arrow keys move is saved to content/pivotdata.xml and is
+        /// in effect again once the overrides are loaded, as at the next start.
+        /// </summary>
+        [Fact]
+        public void MovedPivotIsSavedAndLoadedBack()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            SpriteData sprite = SpriteData.GetData("ferret_sprite0");
+            Point2 shipped = sprite.Pivot;
+            string file = Path.Combine(Filesystem.CONTENT_ROOT, "pivotdata.xml");
+            try
+            {
+                sprite.Pivot += new Point2(1, 0);
+                sprite.PivotOverride = sprite.Pivot;
+                PivotManager.Use.SavePivots();
+                Assert.True(File.Exists(file));
+                sprite.Pivot = shipped;
+                sprite.PivotOverride = null;
+                PivotManager.Use.LoadPivotOverrides();
+                Assert.Equal(shipped + new Point2(1, 0), sprite.Pivot);
+            }
+            finally
+            {
+                sprite.Pivot = shipped;
+                sprite.PivotOverride = null;
+                File.Delete(file);
+            }
+        }
     }
 }
