@@ -88,14 +88,25 @@ namespace ArmadaData
             return Get(KeyName(key), language);
         }
 
+        /// <summary>
+        /// Formats the key's text with the arguments. A key with no text reads as its name
+        /// followed by its arguments, so what the caller computed still shows.
+        /// </summary>
         public static string Format(string key, params object[] args)
         {
-            return string.Format(Get(key), args);
+            string text;
+            if (key != null && (TryGet(_primaryLanguage, key, out text) || TryGet(DefaultLanguage, key, out text)))
+            {
+                return string.Format(text, args);
+            }
+            List<object> parts = new List<object> { Get(key) };
+            parts.AddRange(args);
+            return string.Join(" ", parts);
         }
 
         public static string Format<T>(T key, params object[] args) where T : struct, Enum
         {
-            return string.Format(Get(key), args);
+            return Format(KeyName(key), args);
         }
 
         private static string KeyName(Enum key)

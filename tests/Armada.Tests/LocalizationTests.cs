@@ -13,9 +13,19 @@ namespace Armada.Tests
             Assert.Equal("Keys_Space", Localization.Get(Keys.Space));
             Assert.Equal("any_key", Localization.Get("any_key"));
             Assert.Equal(Localization.MISSING_STRING, Localization.Get(LocString.LOAD_Loading, "fmod"));
-            Assert.Equal("1 of 2", Localization.Format("{0} of {1}", 1, 2));
             Assert.Equal(Localization.DefaultLanguage, Localization.SanitizeLanguageStringFromPlatform(" "));
             Assert.Equal("german", Localization.SanitizeLanguageStringFromPlatform(" German "));
+        }
+
+        /// <summary>
+        /// A key with no text still shows what its caller computed: the key followed by its
+        /// arguments, as the results banner names the winner.
+        /// </summary>
+        [Fact]
+        public void FormatWithoutTextShowsTheKeyAndItsArguments()
+        {
+            Assert.Equal("GR_PlayerWins Faction_Commonfolk_Name", Localization.Format(LocString.GR_PlayerWins, "Faction_Commonfolk_Name"));
+            Assert.Equal("MM_MatchStats_MapSeed 42", Localization.Format("MM_MatchStats_MapSeed", 42));
         }
     }
 }
