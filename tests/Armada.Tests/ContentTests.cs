@@ -1,8 +1,12 @@
+using System;
 using System.Linq;
 using System.Reflection;
 using ArmadaData;
+using Armada.GUI.Widgets;
 using ArmadaData.Entities;
 using FMOD.Studio;
+using Microsoft.Xna.Framework;
+using NuclearWinter.UI;
 using Xunit;
 
 namespace Armada.Tests
@@ -69,6 +73,38 @@ namespace Armada.Tests
             Assert.Equal(new[] { "commoners", "capitalists", "clergy", "military" }.Select(FactionData.GetData), menu.World.Factions.Values.Select(f => f.Data));
             Assert.Contains(menu.World.UnspawnedEntityList, e => e is Actor actor && actor.PlayerIndex == 1);
             Assert.Contains(menu.World.UnspawnedEntityList, e => e is Structure structure && structure.PlayerIndex == 0);
+        }
+
+        /// <summary>
+        /// The four factions name themselves and their commanders by string keys, which the
+        /// lobby, the results banner and the players' names show.
+        /// </summary>
+        [Fact]
+        public void FactionsNameThemselvesAndTheirCommandersByKeys()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            for (var type = FactionData.FactionType.Commoners; type < FactionData.FactionType.NumFactionTypes; type++)
+            {
+                FactionData faction = FactionData.GetData(type);
+                Assert.True(Enum.IsDefined(typeof(ArmadaData.LocString), faction.DisplayName), faction.DisplayName);
+                Assert.True(Enum.IsDefined(typeof(ArmadaData.LocString), faction.CommanderName), faction.CommanderName);
+            }
+        }
+
+        /// <summary>
+        /// New World's seed label is as wide as its background, so the background holds the
+        /// longest seed in the label's font without cutting it.
+        /// </summary>
+        [Fact]
+        public void TheSeedBackgroundHoldsTheLongestSeed()
+        {
+            object state = _game.GameStateMgr.CurrentState;
+            Screen screen = ((GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state)).MenuScreen;
+            var background = new DataTexture("ui/menus/mapselection_seedbg");
+            var seed = new ImageLabel(screen, background, int.MinValue.ToString(), Color.White, screen.Style.Fonts[18]);
+            seed.AnchoredRect = AnchoredRect.CreateFixed(0, 0, background.Width, 50);
+            seed.DoLayout(new Rectangle(0, 0, screen.Width, screen.Height));
+            Assert.False(seed.Label.HasEllipsis);
         }
     }
 }
