@@ -239,9 +239,9 @@ namespace Armada
                     arg = args[ i ];
 
                     var achievementType = AchievementsManager.AchievementType.Invalid;
-                    // The argument is tried first as an AchievementType name, ignoring case, and
-                    // only then as an integer.
-                    if ( !System.Enum.TryParse( arg, true, out achievementType ) )
+                    // The argument is tried first as an AchievementType name, ignoring case; a
+                    // number goes to the range check below.
+                    if ( int.TryParse( arg, out _ ) || !System.Enum.TryParse( arg, true, out achievementType ) )
                     {
                         int parseInt;
                         if ( !int.TryParse( arg, out parseInt ) )

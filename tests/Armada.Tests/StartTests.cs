@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 using Armada.Scripts;
 using ArmadaData;
 using ArmadaData.Entities;
+using Microsoft.Xna.Framework;
 using Xunit;
 
 namespace Armada.Tests
@@ -40,6 +43,28 @@ namespace Armada.Tests
             Session menu = SessionIO.Load(Filesystem.GetModFile("worlds/menubackground.xml"), GameRules.Usage.Menu);
             Assert.IsType<MenuBackground>(menu.World.Script);
             Assert.Same(WeatherData.GetData("daytime"), menu.World.Weather.WeatherData.Data);
+        }
+
+        /// <summary>
+        /// The console's unlock records the achievement a number names; a number that names none
+        /// is refused by the range check and nothing is recorded under it.
+        /// </summary>
+        [Fact]
+        public void ConsoleUnlockRecordsOnlyANumberThatNamesAnAchievement()
+        {
+            var commands = (List<string>)typeof(DevConsole).GetField("_inputCommands", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_game.DevConsole);
+            lock (commands)
+            {
+                commands.Add("unlock 99");
+                commands.Add("unlock 3");
+            }
+            _game.DevConsole.Update(new GameTime());
+
+            bool unlocked = false;
+            uint unlockTime = 0;
+            Galaxy.Api.GalaxyInstance.Stats().GetAchievement("99", ref unlocked, ref unlockTime);
+            Assert.False(unlocked);
+            Assert.True(AchievementsManager.Use.IsAchievementUnlocked(AchievementsManager.AchievementType.ArenaCheckpoint3));
         }
     }
 }
