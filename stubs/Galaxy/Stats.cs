@@ -1,9 +1,11 @@
 // Stand-in for the GOG Galaxy SDK's stats, achievements and leaderboards. The local user's stats
 // and achievements are read from its record in the shared place (SharedPlace.cs), set here and
-// written back when stored; leaderboards are records there too, ranking every user's score,
-// highest first. Results reach the listeners from GalaxyInstance.ProcessData.
+// written back when stored; leaderboards are records there too, ranking every user's score in
+// the order the backend defines for the board (below). Results reach the listeners from
+// GalaxyInstance.ProcessData.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Galaxy.Api
 {
@@ -96,6 +98,21 @@ namespace Galaxy.Api
 
         #region Leaderboards
 
+        /// <summary>
+        /// The boards the backend defines as ranking the lowest score first: the story boards, one
+        /// a mission, named by its save key (BF_m01_Complete to AM_m06_Complete), where the game
+        /// packs a faster run into a lower score. Every other board (the Arena's) ranks the
+        /// highest score first.
+        /// </summary>
+        static readonly HashSet<string> _lowestFirst = new HashSet<string>(
+            from hero in new[] { "BF", "HR", "QM", "AM" } from mission in Enumerable.Range(1, 6) select hero + "_m0" + mission + "_Complete");
+
+        /// <summary>Whether score ranks above other on the board.</summary>
+        static bool Better(string name, int score, int other)
+        {
+            return _lowestFirst.Contains(name) ? score < other : score > other;
+        }
+
         /// <summary>The board's entries in the shared place, best first; a board with no record has none.</summary>
         static List<Entry> Board(string name)
         {
@@ -164,7 +181,7 @@ namespace Galaxy.Api
             SetLeaderboardScoreWithDetails(name, score, new byte[0], 0, forceUpdate);
         }
 
-        /// <summary>Without forceUpdate only a higher score replaces the user's entry.</summary>
+        /// <summary>Without forceUpdate only a better score (by the board's order) replaces the user's entry.</summary>
         public void SetLeaderboardScoreWithDetails(string name, int score, byte[] details, uint detailsSize, bool forceUpdate)
         {
             if (name == null)
@@ -174,13 +191,13 @@ namespace Galaxy.Api
             SharedPlace.Update<List<Entry>>("leaderboards/" + name, board => {
                 board = board ?? new List<Entry>();
                 oldIndex = board.FindIndex(e => e.User == self);
-                if (oldIndex >= 0 && !forceUpdate && board[oldIndex].Score >= score)
+                if (oldIndex >= 0 && !forceUpdate && !Better(name, score, board[oldIndex].Score))
                     return board;
                 if (oldIndex >= 0)
                     board.RemoveAt(oldIndex);
                 var entry = new Entry { User = self, Score = score, Details = new byte[detailsSize] };
                 Array.Copy(details, entry.Details, detailsSize);
-                newIndex = board.FindIndex(e => e.Score < score);
+                newIndex = board.FindIndex(e => Better(name, score, e.Score));
                 if (newIndex < 0)
                     newIndex = board.Count;
                 board.Insert(newIndex, entry);
