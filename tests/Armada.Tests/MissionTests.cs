@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using ArmadaData;
+using Armada.Network;
 using Armada.Scripts;
 using Armada.SessionUtil;
 using Microsoft.Xna.Framework;
@@ -254,6 +256,112 @@ namespace Armada.Tests
             Assert.True(credits, "no credits by " + mission.Session.MatchTime);
             Assert.True(SaveData.IsUnlocked(SaveData.SaveDataKey.AM_m06_Complete));
             mission.Dispose();
+        }
+            /// <summary>
+        /// Quartermaster m04 sets its prison camps, guarded by the player's machine guns, on the
+        /// bases that hold no windmill: the heroic (keep every guard) fails when a guard falls, and
+        /// a win with every guard standing saves its key.
+        /// </summary>
+        [Fact]
+        public void QuartermasterM04HeroicKeepsThePrisonCampGuards()
+        {
+            SaveData.StartNewCampaign();
+            SessionDescription description = Load("quartermaster_m04");
+            Mission mission = Start(description, 1);
+            Structure guard = mission.Session.World.EntityStructures.First(s => s.PlayerIndex == 0 && s.Group != null && s.Group.StartsWith("camp_") && s.GetData().GetName() == "structure_machinegun");
+            guard.Die(null, WeaponData.DamageType.MELEE);
+            mission.Update(new GameTime());
+            Assert.Equal(Script.ObjectiveState.Failed, ((MissionScript)mission.Session.Script).ObjectivesSecondary[0].State);
+            Assert.Equal(GameResult.WinState.WIN, Cheat(mission, GameRules.CheatType.Win));
+            Assert.False(SaveData.IsUnlocked(SaveData.SaveDataKey.QM_m04_Heroic));
+            // The heroic is met on the frame after the win, when the results name the player's team.
+            mission = Start(description, 1);
+            mission.Session.Rules.Cheat(GameRules.CheatType.Win);
+            for (int i = 0; i < 30; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            mission.Dispose();
+            Assert.True(SaveData.IsUnlocked(SaveData.SaveDataKey.QM_m04_Heroic));
+        }
+
+        /// <summary>
+        /// The heroics that count the work of one kind of unit or spell: the player builds it from
+        /// the mission's deck, a unit of the given player is put beside it, and the heroic's
+        /// progress moves (fox kills in Hopper m03, sugar-spell kills in Quartermaster m06, heals
+        /// of the ally's units in Quartermaster m03).
+        /// </summary>
+        [Theory]
+        [InlineData("hopper_m03", "warren_fox", 1)]
+        [InlineData("quartermaster_m06", "spell_sugar", 1)]
+        [InlineData("quartermaster_m03", "warren_pigeon", 3)]
+        public void HeroicCountsTheWorkOfADeckCard(string world, string card, int targetPlayer)
+        {
+            Mission mission = Start(Load(world), 1);
+            World w = mission.Session.World;
+            Faction player = w.Factions[0];
+            StructureData data = player.Deck.Cards.Select(c => c.Data).First(d => d.GetName() == card);
+            player.Food = 1000;
+            Point2 spot = Enumerable.Range(0, 81).Select(i => player.Commander.GridPosition + new Point2(i % 9 - 4, i / 9 - 4))
+                .First(p => player.Army.CanBuild(data, p, true) == (int)Army.BuildResponse.Valid);
+            Structure built = player.Army.Build(data, spot, false);
+            BehaviorDataProduction production = data.GetBehavior<BehaviorDataProduction>();
+            GameplayEntity worker = built;
+            for (int i = 0; i < 3000 && (!built.BuildComplete || worker == built && production != null); i++)
+            {
+                mission.Update(new GameTime());
+                worker = (GameplayEntity)w.EntityActors.FirstOrDefault(a => a.PlayerIndex == 0 && a.GetData() == production?.GetProductionData()) ?? built;
+            }
+            Actor target = new Actor();
+            target.OnCreate(w, ActorData.GetData("squirrel"), targetPlayer, worker.WorldPosition + new FPoint(2, 0, 0), null);
+            target.Spawn();
+            target.Health /= 2;
+            Script.Objective heroic = ((MissionScript)mission.Session.Script).ObjectivesSecondary[0];
+            string before = heroic.GetProgress(heroic.State);
+            for (int i = 0; i < 600 && heroic.GetProgress(heroic.State) == before; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            string after = heroic.GetProgress(heroic.State);
+            mission.Dispose();
+            Assert.NotEqual(before, after);
+        }
+
+        /// <summary>
+        /// An uncheated win on the mission's own map uploads the run (through the Galaxy stand-in)
+        /// to the board named by its save key; a story board keeps the faster run: a faster win
+        /// replaces a slower one, a slower one leaves it.
+        /// </summary>
+        [Fact]
+        public void StoryWinKeepsTheFastestRunOnItsBoard()
+        {
+            SessionDescription description = Load("bellafide_m02");
+            int BoardTime(int ticks)
+            {
+                Mission mission = Start(description, ticks);
+                mission.Session.World.Factions[1].Die();
+                for (int i = 0; i < 30 && mission.Session.Results == null; i++)
+                {
+                    mission.Update(new GameTime());
+                }
+                Assert.Equal(GameResult.WinState.WIN, mission.Session.Results.GetLocalWinState());
+                mission.Dispose();
+                int? time = null;
+                EventHandler<DownloadScoresEvent> scores = (sender, e) => time = e.Entries.First().Details[0];
+                PlatformLeaderboard.DownloadScoresHandler += scores;
+                Galaxy.Api.GalaxyInstance.ProcessData();
+                PlatformLeaderboard.FindLeaderboard(description.SaveKey.ToString(), (board, failure) => PlatformLeaderboard.DownloadScores(board, PlatformLeaderboard.LBFilter.Global, 1, 11));
+                for (int i = 0; i < 3 && time == null; i++)
+                {
+                    Galaxy.Api.GalaxyInstance.ProcessData();
+                }
+                PlatformLeaderboard.DownloadScoresHandler -= scores;
+                return time.Value;
+            }
+            int slow = BoardTime(150);
+            int fast = BoardTime(30);
+            Assert.True(fast < slow, fast + " is not faster than " + slow);
+            Assert.Equal(fast, BoardTime(90));
         }
     }
 }
