@@ -90,25 +90,12 @@ namespace ArmadaData
 
         public static string Format(string key, params object[] args)
         {
-            return FormatText(Get(key), key, args);
+            return string.Format(Get(key), args);
         }
 
         public static string Format<T>(T key, params object[] args) where T : struct, Enum
         {
-            return FormatText(Get(key), KeyName(key), args);
-        }
-
-        /// <summary>
-        /// A key that reads as its own name is followed by the arguments, so the values (an
-        /// objective's progress, a count) still show without a table.
-        /// </summary>
-        private static string FormatText(string text, string key, object[] args)
-        {
-            if (text == key && !key.Contains("{") && args.Length > 0)
-            {
-                return key + " " + string.Join(" ", args);
-            }
-            return string.Format(text, args);
+            return string.Format(Get(key), args);
         }
 
         private static string KeyName(Enum key)
