@@ -1295,7 +1295,7 @@ namespace Armada
             if( playersControlled.Count == 0 )
                 return -1;
 
-            Predicate<Armada.Network.PlayerInfo> commandersPredicate = (p) => p.PlayerType == PlayerType.Player && p.State < PlayerLobbyState.Ready;
+            Predicate<Armada.Network.PlayerInfo> commandersPredicate = (p) => p.PlayerType == PlayerType.Player && p.State < PlayerLobbyState.ChoosingDeck;
             if ( _model.LobbyInfo.MatchProgress == MatchProgress.MP_ChoosingCommander )
             {
                 Armada.Network.PlayerInfo playerToHoldReadyBox = playersControlled.Find( commandersPredicate );

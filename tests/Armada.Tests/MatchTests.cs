@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Armada.SessionUtil;
 using ArmadaData;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 namespace Armada.Tests
@@ -37,6 +39,14 @@ namespace Armada.Tests
             var options = GameUtils.DeterminePlayerDeckOptions(description, new Network.PlayerInfo { Faction = faction });
             int size = Math.Min(options.Count(), description.DeckSize);
             return GameUtils.CreateRandomDeck(new NetRandom(faction), options, size, 1, size);
+        }
+
+        private void RunFrames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                _game.RunOneFrame();
+            }
         }
 
         private static void RunUntilEnd(SessionManager manager)
@@ -104,6 +114,56 @@ namespace Armada.Tests
             Network.PlayerInfo info = lobby.GetCurrentLobbyInfo().Players.Single(p => p.Id == bot);
             Assert.Equal(PlayerLobbyState.ChoosingCommander, info.State);
             Assert.Empty(info.Deck.Cards);
+        }
+    
+
+        /// <summary>
+        /// In the offline lobby as the main menu opens it, once the player has chosen a commander
+        /// and added a bot, the arrow keys step the bot's commander and then its difficulty.
+        /// </summary>
+        [Fact]
+        public void TheArrowKeysStepTheCommanderAndDifficultyOfTheBotBeingChosen()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            _game.SetPlayerInCharge(_game.InputMgr.KeyboardPlayerIndex.Value);
+            NuclearWinter.GameFlow.IGameState state = _game.GameStateMgr.CurrentState;
+            var shell = (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
+            Network.LobbyInterface lobby = Network.LobbyManager.Use.SetLobbyInterface(Network.LobbyInterfaceTypes.Local, shell, false);
+            var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Action<Keys> press = key =>
+            {
+                keys.Add(key);
+                RunFrames(3);
+                keys.Remove(key);
+                RunFrames(3);
+            };
+            CustomLobbyModel model = Network.LobbyManager.Use.CustomLobbyModel;
+            Func<Network.PlayerInfo> bot = () => model.LobbyInfo.Players.SingleOrDefault(p => p.NetworkType == Network.NetworkTypes.Bot);
+            try
+            {
+                lobby.CreateCustomLobby(Party.PrimaryLocalPlayer, new MatchOptions { World = new SessionDescription(0, "lobby bot", 6), WorldSeed = "lobby bot", LobbyType = Network.LobbyType.Custom, OwnerRole = LobbyOwnerRole.Player });
+                RunFrames(60);
+                press(Keys.Space);
+                press(Keys.Space);
+                Assert.Equal(PlayerLobbyState.ChoosingCommander, bot().State);
+                int faction = bot().Faction;
+                press(Keys.Right);
+                Assert.NotEqual(faction, bot().Faction);
+                press(Keys.Space);
+                Assert.Equal(PlayerLobbyState.ChoosingPersonality, bot().State);
+                int personality = bot().Personality;
+                press(Keys.Left);
+                Assert.NotEqual(personality, bot().Personality);
+            }
+            finally
+            {
+                Network.LobbyManager.Use.LeaveAllLobbies();
+                foreach (CustomLobbyView view in shell.PopupStack.OfType<CustomLobbyView>().ToList())
+                {
+                    shell.PopPopup(view);
+                }
+                _game.ClearPlayerInCharge();
+            }
         }
     }
 }
