@@ -1,7 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using Armada.Scripts;
 using ArmadaData;
 using ArmadaData.Entities;
+using Microsoft.Xna.Framework.Input;
+using NuclearWinter.GameFlow;
+using NuclearWinter.UI;
 using Xunit;
 
 namespace Armada.Tests
@@ -40,6 +46,85 @@ namespace Armada.Tests
             Session menu = SessionIO.Load(Filesystem.GetModFile("worlds/menubackground.xml"), GameRules.Usage.Menu);
             Assert.IsType<MenuBackground>(menu.World.Script);
             Assert.Same(WeatherData.GetData("daytime"), menu.World.Weather.WeatherData.Data);
+        }
+
+        private GUIShell Shell
+        {
+            get
+            {
+                IGameState state = _game.GameStateMgr.CurrentState;
+                return (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
+            }
+        }
+
+        private void RunFrames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                _game.RunOneFrame();
+            }
+        }
+
+        /// <summary>Holds the key down as the window's keyboard reports it for a few frames, then lets go.</summary>
+        private void Press(Keys key)
+        {
+            var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            keys.Add(key);
+            RunFrames(3);
+            keys.Remove(key);
+            RunFrames(3);
+        }
+
+        /// <summary>
+        /// With no region saved, Space on the splash opens the main menu with the region prompt;
+        /// the region picked is written to Options.xml and shown in the main menu's corner.
+        /// </summary>
+        [Fact]
+        public void TheRegionPickedAfterTheSplashIsSavedAndShown()
+        {
+            GUIShell shell = Shell;
+            var before = new HashSet<Panel>(shell.PopupStack);
+            OptionsData.NetworkOptions.Regions oldRegion = OptionsData.Active.Network.Region;
+            OptionsData.Active.Network.Region = OptionsData.NetworkOptions.Regions.Default;
+            shell.Push(new ScreenSplash(shell));
+            try
+            {
+                RunFrames(30);
+                Press(Keys.Space);
+                for (int i = 0; i < 300 && !(shell.TopMostPopup is ScreenMessage<GUIShell>); i++)
+                {
+                    _game.RunOneFrame();
+                }
+                ScreenMainMenu menu = shell.PopupStack.OfType<ScreenMainMenu>().First(m => !before.Contains(m));
+                RunFrames(30);
+                Press(Keys.Space);
+                RunFrames(30);
+                Assert.Equal("ScreenRegion", shell.TopMostPopup.GetType().Name);
+                // The second button is Europe.
+                Press(Keys.Down);
+                Press(Keys.Down);
+                Press(Keys.Space);
+                RunFrames(30);
+
+                OptionsData saved = null;
+                for (int i = 0; i < 300 && saved?.Network.Region != OptionsData.NetworkOptions.Regions.Europe; i++)
+                {
+                    _game.RunOneFrame();
+                    saved = FilesystemManager.CurrentFileystem.LoadXMLUserData<OptionsData>("", "Options.xml");
+                }
+                Assert.Equal(OptionsData.NetworkOptions.Regions.Europe, saved.Network.Region);
+                var label = (Label)typeof(ScreenMainMenu).GetField("_versionLabel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(menu);
+                Assert.StartsWith(Localization.Get(ArmadaData.LocString.MM_Region_Europe) + " ", label.Text);
+            }
+            finally
+            {
+                foreach (Panel panel in shell.PopupStack.Where(p => !before.Contains(p)).ToList())
+                {
+                    shell.PopPopup(panel);
+                }
+                OptionsData.Active.Network.Region = oldRegion;
+                SessionIO.SaveOptions();
+            }
         }
     }
 }
