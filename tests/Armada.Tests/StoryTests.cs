@@ -1,7 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using ArmadaData;
 using ArmadaData.Entities;
+using Armada.SessionUtil;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using NuclearWinter.GameFlow;
+using NuclearWinter.UI;
 using Xunit;
 
 namespace Armada.Tests
@@ -58,6 +65,164 @@ namespace Armada.Tests
                 Assert.Equal(prefix + name.Substring(name.Length - 4) + "_Heroic", description.HeroicKey.ToString());
                 Assert.Equal(WorldGenData.TeamConfigNumSlots[description.TeamConfig], description.Players.Count);
                 Assert.NotNull(description.WorldGen);
+            }
+        }
+
+        private void RunFrames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                _game.RunOneFrame();
+            }
+        }
+
+        /// <summary>Holds the key down as the window's keyboard reports it for a few frames, then lets go.</summary>
+        private void Press(Keys key)
+        {
+            var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            keys.Add(key);
+            RunFrames(3);
+            keys.Remove(key);
+            RunFrames(3);
+        }
+
+        /// <summary>The session of the game state running now; null in the shell.</summary>
+        private Session RunningSession()
+        {
+            IGameState state = _game.GameStateMgr.CurrentState;
+            FieldInfo field = state.GetType().BaseType.GetField("_sessionManager", BindingFlags.NonPublic | BindingFlags.Instance);
+            return state.GetType().Name == "GameStateGame" ? ((SessionManager)field.GetValue(state))?.Session : null;
+        }
+
+        /// <summary>Runs frames until a game other than the one running before starts a session of the given type.</summary>
+        private Session WaitForSession(SessionDescription.MissionTypes type, Session before)
+        {
+            Session session = null;
+            for (int i = 0; i < 3000 && (session == null || session == before || session.Description.MissionType != type); i++)
+            {
+                _game.RunOneFrame();
+                session = RunningSession();
+            }
+            Assert.True(session != null && session != before && session.Description.MissionType == type, "no new " + type + " started");
+            return session;
+        }
+
+        private ArmadaMenuManager GameMenus
+        {
+            get
+            {
+                IGameState state = _game.GameStateMgr.CurrentState;
+                return (ArmadaMenuManager)state.GetType().GetProperty("GUIManager").GetValue(state);
+            }
+        }
+
+        /// <summary>
+        /// Story Mode → Continue on the main menu: the hub of the campaign save starts.
+        /// </summary>
+        private Session ContinueToHub()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.SinglePlayer);
+            if (Party.PrimaryLocalPlayer == PlayerId.Nil)
+            {
+                _game.SetPlayerInCharge(_game.InputMgr.KeyboardPlayerIndex.GetValueOrDefault());
+            }
+            var shell = (GUIShell)GameMenus;
+            var menu = new ScreenMainMenu(shell);
+            shell.Push(menu);
+            typeof(ScreenMainMenu).GetMethod("OnContinuePressed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(menu, new object[] { null });
+            return WaitForSession(SessionDescription.MissionTypes.CampaignHub, null);
+        }
+
+        private void BackTo(IGameState shell)
+        {
+            _game.GameStateMgr.SwitchState(shell);
+            for (int i = 0; i < 600 && _game.GameStateMgr.CurrentState != shell; i++)
+            {
+                _game.RunOneFrame();
+            }
+            RunFrames(10);
+        }
+
+        private static SessionDescription Mission(string name)
+        {
+            return SessionIO.Load(Filesystem.GetModFile("worlds/missions/" + name + ".xml"), GameRules.Usage.Game, false).Description;
+        }
+
+        /// <summary>Runs frames until the popup on top is of the named type and takes input.</summary>
+        private void WaitForInput(string popup)
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                Panel top = GameMenus.TopMostPopup;
+                if (top != null && top.GetType().Name == popup && !(bool)top.GetType().GetProperty("CancelInputs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(top))
+                {
+                    return;
+                }
+                _game.RunOneFrame();
+            }
+            Assert.Fail(popup + " did not open");
+        }
+
+        /// <summary>
+        /// A mission giver's briefing opens over the running game; X lists the map types (Standard,
+        /// Random, Seed), the one at the given place is picked, Seed asks for the seed, and Space
+        /// starts the mission.
+        /// </summary>
+        private Session StartFromBriefing(Session running, SessionDescription mission, int choice, string seed)
+        {
+            running.World.Events.MissionStartEvent.FireEvent(this, mission);
+            WaitForInput("MissionBriefing");
+            Press(Keys.X);
+            WaitForInput("ScreenButtonList`1");
+            for (int i = 0; i < choice; i++)
+            {
+                Press(Keys.Down);
+            }
+            Press(Keys.Space);
+            if (seed != null)
+            {
+                WaitForInput("ScreenTextEntry");
+                var typed = (MulticastDelegate)typeof(GameWindow).GetField("TextInput", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_game.Window);
+                foreach (char c in seed)
+                {
+                    typed.DynamicInvoke(_game.Window, new TextInputEventArgs(c));
+                }
+                Press(Keys.Enter);
+            }
+            WaitForInput("MissionBriefing");
+            Press(Keys.Space);
+            return WaitForSession(SessionDescription.MissionTypes.CampaignMission, running);
+        }
+
+        /// <summary>
+        /// The briefing's map choice names the seed the mission's world is made from: a typed seed,
+        /// a fresh random one, or the mission's own.
+        /// </summary>
+        [Fact]
+        public void TheBriefingsMapChoiceStartsTheMissionOnItsSeed()
+        {
+            OptionsData.Difficulty oldMapType = OptionsData.Active.Other.StoryModeMapType;
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            try
+            {
+                Session session = ContinueToHub();
+                SessionDescription mission = Mission("bellafide_m02");
+
+                session = StartFromBriefing(session, mission, 3, "armada");
+                Assert.Equal("armada", session.WorldSeed);
+
+                session = StartFromBriefing(session, mission, 2, null);
+                Assert.False(session.IsStandard);
+                Assert.True(int.TryParse(session.WorldSeed, out int _), session.WorldSeed);
+
+                session = StartFromBriefing(session, mission, 1, null);
+                Assert.True(session.IsStandard);
+                Assert.Equal(OptionsData.Difficulty.Standard, OptionsData.Active.Other.StoryModeMapType);
+            }
+            finally
+            {
+                BackTo(shell);
+                OptionsData.Active.Other.StoryModeMapType = oldMapType;
             }
         }
     }
