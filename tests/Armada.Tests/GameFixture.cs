@@ -25,6 +25,8 @@ namespace Armada.Tests
             // GetFolderPath gives "" for a folder that does not exist yet.
             Directory.CreateDirectory(_userFolder);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _userFolder);
+            // The online stand-ins' shared place, where a second game process (OnlineUser.Main) meets this one.
+            Environment.SetEnvironmentVariable("ARMADA_ONLINE_DIR", Path.Combine(_userFolder, "online"));
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             DebugTools.Init();
             Game = new GameWrapper(LobbyId.Nil, game => { });

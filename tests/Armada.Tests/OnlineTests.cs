@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -139,6 +140,53 @@ namespace Armada.Tests
             finally
             {
                 PlayerGroup.Active.Reset();
+            }
+        }
+    }
+}
+
+namespace Armada.Tests
+{
+    /// <summary>
+    /// Two users through the Galaxy stand-in: this game and a second game process (OnlinePeer)
+    /// meet in the tests' online folder.
+    /// </summary>
+    [Collection("Game")]
+    public class OnlineLobbyTests
+    {
+        private readonly OnlineUser _user;
+
+        public OnlineLobbyTests(GameFixture fixture)
+        {
+            _user = new OnlineUser(fixture.Game);
+        }
+
+        /// <summary>
+        /// A lobby made with a password is not listed without it or with another one; the
+        /// filters' password lists it, and Join takes the user into it beside its owner.
+        /// </summary>
+        [Fact]
+        public void APasswordLobbyIsFoundOnlyWithItsPasswordAndJoined()
+        {
+            using (var owner = new OnlinePeer("bob"))
+            {
+                try
+                {
+                    _user.GoOnline(false);
+                    owner.Await(_user, "online");
+                    owner.Tell("host secret");
+                    var lobby = new LobbyId(ulong.Parse(owner.Await(_user, "lobby")));
+
+                    Assert.DoesNotContain(_user.Find(""), l => l.Id == lobby);
+                    Assert.DoesNotContain(_user.Find("other"), l => l.Id == lobby);
+                    Assert.Contains(_user.Find("secret"), l => l.Id == lobby);
+                    _user.Join(lobby);
+                    Assert.Equal(new[] { "bob", _user.Me().Id.Name }.OrderBy(n => n), LobbyManager.Use.CustomLobbyModel.LobbyInfo.Players.Select(p => p.Id.Name).OrderBy(n => n));
+                }
+                finally
+                {
+                    _user.Leave();
+                }
             }
         }
     }
