@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Armada.Network;
+using Armada.SessionUtil;
 using Microsoft.Xna.Framework.Input;
 using NuclearWinter.Input;
 using Xunit;
@@ -182,6 +183,44 @@ namespace Armada.Tests
                     Assert.Contains(_user.Find("secret"), l => l.Id == lobby);
                     _user.Join(lobby);
                     Assert.Equal(new[] { "bob", _user.Me().Id.Name }.OrderBy(n => n), LobbyManager.Use.CustomLobbyModel.LobbyInfo.Players.Select(p => p.Id.Name).OrderBy(n => n));
+                }
+                finally
+                {
+                    _user.Leave();
+                }
+            }
+        }
+
+        /// <summary>
+        /// A custom match between this game and the lobby's owner in another: both ready up, the
+        /// match runs in lockstep until this side surrenders, and both end with the same winner,
+        /// loser and state.
+        /// </summary>
+        [Fact]
+        public void ACustomMatchRunsInLockstepToTheSameResultOnBoth()
+        {
+            using (var owner = new OnlinePeer("bob"))
+            {
+                try
+                {
+                    _user.GoOnline(false);
+                    owner.Await(_user, "online");
+                    owner.Tell("host");
+                    _user.Join(new LobbyId(ulong.Parse(owner.Await(_user, "lobby"))));
+                    owner.Tell("commander");
+                    owner.Await(_user, "done commander");
+                    _user.TakeCommander();
+                    owner.Tell("army");
+                    owner.Tell("wait");
+                    _user.ChooseArmy();
+                    SessionGameManager match = _user.AwaitMatch();
+                    _user.RunUntil(() => match.GetTimeStamp() > 120, "the match running");
+                    _user.Surrender();
+                    _user.RunUntil(() => match.Session.Results != null, "the match ending");
+
+                    int winner = Assert.Single(match.Session.Results.GetWinners());
+                    Assert.False(match.Session.Results.FactionResults[winner].Faction.IsLocal);
+                    Assert.Equal(OnlineUser.Outcome(match), owner.Await(_user, "outcome"));
                 }
                 finally
                 {

@@ -64,7 +64,10 @@ namespace Armada.Tests
             while (!done())
             {
                 if (clock.Elapsed > TimeSpan.FromSeconds(seconds))
-                    throw new TimeoutException(Party.PrimaryLocalPlayer.Name + ": " + what);
+                {
+                    LobbyInfo? lobby = LobbyManager.Use.CustomLobbyModel?.LobbyInfo;
+                    throw new TimeoutException(Party.PrimaryLocalPlayer.Name + ": " + what + (lobby == null ? "" : "; lobby " + lobby.Value.MatchProgress + ": " + string.Join(", ", lobby.Value.Players.Select(p => p.Id.Name + " " + p.PlayerType + " " + p.State + " faction " + p.Faction + " deck " + p.Deck.Count))));
+                }
                 Game.RunOneFrame();
             }
         }
@@ -146,17 +149,25 @@ namespace Armada.Tests
         }
 
         /// <summary>
-        /// Picks the commander (CustomLobbyView), then once the lobby asks for armies a random army
-        /// and "Let's go" (LobbyPopupDeckOptions); the game starts once every player is ready.
+        /// Picks a commander no one else holds (LobbyPopupPlayerInfo) and confirms it (CustomLobbyView)
+        /// once the lobby is full.
         /// </summary>
-        public void Ready()
+        public void TakeCommander()
         {
             CustomLobbyModel model = LobbyManager.Use.CustomLobbyModel;
-            RunUntil(() => model.IsValidStateChange(Me(), PlayerLobbyState.ChoosingDeck), "taking a commander");
+            RunUntil(() => model.GetNonSpectators().Count == model.LobbyInfo.WorldDescription.NumMapSlots(), "the lobby filling");
+            if (!model.IsFactionAvailable(Me().Faction, Me().Id))
+                Controller.RequestSetFaction(Me().Id, model.GetNextAvailableFaction(Me().Faction));
+            RunUntil(() => model.IsValidStateChange(Me(), PlayerLobbyState.ChoosingDeck), "a free commander");
             Controller.RequestSetPlayerState(Me().Id, PlayerLobbyState.ChoosingDeck);
-            RunUntil(() => model.LobbyInfo.MatchProgress >= MatchProgress.MP_ChoosingDecks || Match != null, "everyone choosing a commander");
-            if (Match != null)
-                return;
+            RunUntil(() => Me().State >= PlayerLobbyState.ChoosingDeck || model.LobbyInfo.MatchProgress >= MatchProgress.MP_ChoosingDecks, "taking a commander");
+        }
+
+        /// <summary>Once everyone has a commander: Random army and Let's go (LobbyPopupDeckOptions).</summary>
+        public void ChooseArmy()
+        {
+            CustomLobbyModel model = LobbyManager.Use.CustomLobbyModel;
+            RunUntil(() => model.LobbyInfo.MatchProgress >= MatchProgress.MP_ChoosingDecks, "everyone taking a commander");
             SessionDescription world = model.LobbyInfo.WorldDescription;
             var options = GameUtils.DeterminePlayerDeckOptions(world, Me());
             int size = Math.Min(options.Count(), world.DeckSize);
@@ -207,7 +218,7 @@ namespace Armada.Tests
 
         /// <summary>
         /// The second user: a game process of its own that the test runs by lines on its input
-        /// ("host [password] [teams]", "bot", "ready", "wait end", "join id") and that answers on
+        /// ("host [password] [teams]", "join id", "bot", "commander", "army", "wait") and that answers on
         /// its output ("lobby id", "outcome ...", "error ..."). It stops when its input closes.
         /// </summary>
         public static int Main(string[] args)
@@ -255,9 +266,11 @@ namespace Armada.Tests
                             case "bot":
                                 user.AddBot();
                                 break;
-                            case "ready":
-                                user.RunUntil(() => LobbyManager.Use.CustomLobbyModel.GetNonSpectators().Count == LobbyManager.Use.CustomLobbyModel.LobbyInfo.WorldDescription.NumMapSlots(), "the lobby filling");
-                                user.Ready();
+                            case "commander":
+                                user.TakeCommander();
+                                break;
+                            case "army":
+                                user.ChooseArmy();
                                 break;
                             case "wait":
                                 user.AwaitMatch();
