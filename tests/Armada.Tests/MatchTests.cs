@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Armada.SessionUtil;
 using ArmadaData;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using NuclearWinter.GameFlow;
+using NuclearWinter.UI;
 using Xunit;
 
 namespace Armada.Tests
@@ -104,6 +108,180 @@ namespace Armada.Tests
             Network.PlayerInfo info = lobby.GetCurrentLobbyInfo().Players.Single(p => p.Id == bot);
             Assert.Equal(PlayerLobbyState.ChoosingCommander, info.State);
             Assert.Empty(info.Deck.Cards);
+        }
+
+        private static readonly Type GameStateGame = typeof(GameWrapper).Assembly.GetType("Armada.GameStates.GameStateGame");
+
+        private void RunFrames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                _game.RunOneFrame();
+            }
+        }
+
+        /// <summary>Holds the keys down as the window's keyboard reports them, for a few frames, then lets go.</summary>
+        private void Press(params Keys[] keys)
+        {
+            var down = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            down.AddRange(keys);
+            try
+            {
+                RunFrames(3);
+            }
+            finally
+            {
+                down.RemoveAll(keys.Contains);
+            }
+            RunFrames(3);
+        }
+
+        private static object GUIManager(IGameState state)
+        {
+            return state.GetType().GetProperty("GUIManager").GetValue(state);
+        }
+
+        private static SessionManager SessionManagerOf(IGameState state)
+        {
+            return (SessionManager)GameStateGame.BaseType.GetField("_sessionManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(state);
+        }
+
+        /// <summary>
+        /// The local player against a bot on a generated world, started as the lobby's StartMatch
+        /// does: a GameStateGame on the state manager, unranked and with pausing allowed.
+        /// </summary>
+        private IGameState StartMatch(string seed)
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            OptionsData.Active.Other.AutosaveReplays = false;
+            Session session = WorldGenOrganic.GenerateRandomWorld(seed, new SessionDescription(0, seed, Session.DEFAULT_DECK_SIZE));
+            PlayerGroup.Active.Reset();
+            PlayerId human = PlayerId.Player(Network.NetPlayerId.Offline(1), "player");
+            Party.Active.Add(new Party.Member(human, (int)_game.InputMgr.KeyboardPlayerIndex.GetValueOrDefault(), true));
+            Player.Create(human, true, Player.Platform.PC, 0, 0, RandomDeck(session.Description, 0), 0, false).ArmyIndex = 0;
+            Player.Create(PlayerId.Bot(5), false, Player.Platform.PC, 1, 0, RandomDeck(session.Description, 1), 1, false, true, PersonalityData.GetPersonalityByIndex(1)).ArmyIndex = 1;
+            session.PostLoad(_game, GameRules.Usage.Game);
+            var state = (IGameState)Activator.CreateInstance(GameStateGame, _game, null, session, PlayerGroup.Active, 31, 0u, false, GameRules.Usage.Game, true);
+            _game.GameStateMgr.SwitchState(state);
+            for (int i = 0; i < 600 && _game.GameStateMgr.CurrentState != state; i++)
+            {
+                _game.RunOneFrame();
+            }
+            RunFrames(30);
+            Assert.Same(state, _game.GameStateMgr.CurrentState);
+            return state;
+        }
+
+        /// <summary>Back to the menus, as Quit does, and the player leaves the party again.</summary>
+        private void EndMatch(IGameState shell)
+        {
+            _game.GameStateMgr.SwitchState(shell);
+            for (int i = 0; i < 600 && _game.GameStateMgr.CurrentState != shell; i++)
+            {
+                _game.RunOneFrame();
+            }
+            Party.Active.Remove(Party.Active.Members.Single(m => m.Id.Name == "player").Id);
+            PlayerGroup.Active.Reset();
+        }
+
+        private static Button FindButton(Widget widget, string text)
+        {
+            if (widget is Button button && button.Text == text)
+            {
+                return button;
+            }
+            return (widget as Group)?.mlChildren.Select(child => FindButton(child, text)).FirstOrDefault(found => found != null);
+        }
+
+        /// <summary>
+        /// Surrender in the pause menu (Esc) of a match against a bot ends the match with the bot's
+        /// side winning: the results screen opens on a result that names the bot's team, and the
+        /// match's stat series hold both factions.
+        /// </summary>
+        [Fact]
+        public void SurrenderFromThePauseMenuGivesTheOtherSideTheWin()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            IGameState state = StartMatch("surrender");
+            try
+            {
+                var gui = (ArmadaMenuManager)GUIManager(state);
+                Press(Keys.Escape);
+                var pause = Assert.IsType<ScreenPause>(gui.TopMostPopup);
+                FindButton(pause, Localization.Get(LocString.PM_Surrender)).ClickHandler(null);
+                Session session = SessionManagerOf(state).Session;
+                for (int i = 0; i < 600 && !(gui.TopMostPopup is ScreenResults); i++)
+                {
+                    _game.RunOneFrame();
+                }
+
+                Assert.IsType<ScreenResults>(gui.TopMostPopup);
+                Assert.Equal(new[] { 1 }, session.Results.GetWinners());
+                Assert.Contains(0, session.Results.GetLosers());
+                Assert.All(new[] { 0, 1 }, army => Assert.NotEmpty(session.Stats.Stats[army][(int)SessionStats.StatTypes.Income]));
+            }
+            finally
+            {
+                EndMatch(shell);
+            }
+        }
+
+        /// <summary>
+        /// The match's test keys do nothing with Enable Cheats off; with it on, Home grants food,
+        /// End finishes the structure the commander started (Space) and O opens the observer view.
+        /// </summary>
+        [Fact]
+        public void CheatKeysActOnlyWithCheatsOn()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            IGameState state = StartMatch("cheats");
+            Faction player = SessionManagerOf(state).Session.World.Factions[0];
+            try
+            {
+                OptionsData.Active.Other.EnableCheats = false;
+                FInt food = player.Food;
+                Press(Keys.Home);
+                Press(Keys.O);
+                Assert.True(player.Food < food + 5000);
+                Assert.IsType<GUIGame>(GUIManager(state));
+
+                OptionsData.Active.Other.EnableCheats = true;
+                Press(Keys.Home);
+                Assert.True(player.Food >= food + 5000);
+                Press(Keys.Space);
+                Structure building = Assert.Single(SessionManagerOf(state).Session.World.EntityStructures, s => s.Faction == player && !s.BuildComplete);
+                Press(Keys.End);
+                Assert.True(building.BuildComplete);
+                Press(Keys.O);
+                Assert.IsType<GUIObserver>(GUIManager(state));
+            }
+            finally
+            {
+                OptionsData.Active.Other.EnableCheats = false;
+                EndMatch(shell);
+            }
+        }
+
+        /// <summary>
+        /// Holding both Ctrl and both Alt keys throws from the running state only while the options
+        /// show developer text.
+        /// </summary>
+        [Fact]
+        public void ForcedCrashKeysThrowOnlyWithDeveloperText()
+        {
+            Keys[] chord = { Keys.RightControl, Keys.RightAlt, Keys.LeftControl, Keys.LeftAlt };
+            try
+            {
+                OptionsData.Active.Debugging.ShowDeveloperText = false;
+                Press(chord);
+                OptionsData.Active.Debugging.ShowDeveloperText = true;
+                Assert.Equal("Control-Alt-Control-Alt - Force Crash", Assert.Throws<Exception>(() => Press(chord)).Message);
+            }
+            finally
+            {
+                OptionsData.Active.Debugging.ShowDeveloperText = false;
+                RunFrames(3);
+            }
         }
     }
 }
