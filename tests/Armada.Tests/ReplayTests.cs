@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using ArmadaData;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 namespace Armada.Tests
@@ -8,6 +12,13 @@ namespace Armada.Tests
     [Collection("Game")]
     public class ReplayTests
     {
+        private readonly GameWrapper _game;
+
+        public ReplayTests(GameFixture fixture)
+        {
+            _game = fixture.Game;
+        }
+
         [Fact]
         public void ReplaySurvivesSaveAndLoad()
         {
@@ -74,6 +85,76 @@ namespace Armada.Tests
                 {
                     Directory.Delete(folder, true);
                 }
+            }
+        }
+
+        private class ReplayList : ScreenReplaySelection
+        {
+            public ReplayList(GUIShell manager) : base(manager) { }
+            public void Select(string file) { _currentFile = file; }
+            public void Rename() { RenameFile(null, 0); }
+            public void Delete() { DeleteFile(null, 0); }
+        }
+
+        /// <summary>Presses a key as the window's keyboard reports it for one frame, shorter than its repeat delay, then lets go.</summary>
+        private void Press(Keys key)
+        {
+            var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            keys.Add(key);
+            RunFrames(1);
+            keys.Remove(key);
+            RunFrames(3);
+        }
+
+        private void RunFrames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                _game.RunOneFrame();
+            }
+        }
+
+        /// <summary>
+        /// In the replays list, Rename saves the replay under the name typed and removes the old
+        /// file, and Delete removes the file once its prompt is confirmed.
+        /// </summary>
+        [Fact]
+        public void ReplayListRenamesAndDeletesTheReplay()
+        {
+            var history = new EventHistory { WorldSeed = "seed", Description = new SessionDescription(), Results = new GameResult() };
+            SessionIO.SaveReplay("replays/listtest.xml", history);
+            string old = SessionIO.GetReplays().Single(f => Path.GetFileName(f) == "listtest.xml");
+            string renamed = Path.Combine(Path.GetDirectoryName(old), "listtest2.xml");
+            object state = _game.GameStateMgr.CurrentState;
+            var shell = (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
+            var list = new ReplayList(shell);
+            shell.Push(list);
+            RunFrames(30);
+            try
+            {
+                list.Select(old);
+                list.Rename();
+                RunFrames(30);
+                var entry = Assert.IsType<ScreenTextEntry>(shell.TopMostPopup);
+                entry.Contents.Text = "listtest2";
+                Press(Keys.Enter);
+                Assert.False(File.Exists(old));
+                Assert.Equal("seed", SessionIO.LoadReplay(renamed).WorldSeed);
+
+                list.Select(renamed);
+                RunFrames(30);
+                list.Delete();
+                RunFrames(30);
+                Press(Keys.Space);
+                Assert.False(File.Exists(renamed));
+                RunFrames(30);
+                Assert.Same(list, shell.TopMostPopup);
+            }
+            finally
+            {
+                shell.PopPopup(list);
+                File.Delete(old);
+                File.Delete(renamed);
             }
         }
     }
