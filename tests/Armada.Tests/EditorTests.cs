@@ -1,8 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Armada.GUI;
+using Armada.GUI.Screens.Editor;
 using ArmadaData;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using NuclearWinter.GameFlow;
+using NuclearWinter.UI;
 using Xunit;
 
 namespace Armada.Tests
@@ -110,6 +117,163 @@ namespace Armada.Tests
                 _game.Content.RootDirectory = root;
             }
             Assert.Equal(shipped, DataSet.Active.BalanceData.StarvationTime);
+        }
+
+        private static readonly Type GameStateEditor = typeof(GameWrapper).Assembly.GetType("Armada.GameStates.GameStateEditor");
+
+        private void RunFrames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                _game.RunOneFrame();
+            }
+        }
+
+        /// <summary>Presses the keys together as the window's keyboard reports them, for one frame, then lets go.</summary>
+        private void Press(params Keys[] keys)
+        {
+            var down = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            down.AddRange(keys);
+            RunFrames(1);
+            down.RemoveAll(keys.Contains);
+            RunFrames(3);
+        }
+
+        /// <summary>The editor on a world, as the worlds list opens it: a GameStateEditor on the state manager.</summary>
+        private IGameState StartEditor(Session session)
+        {
+            var state = (IGameState)Activator.CreateInstance(GameStateEditor, _game, session);
+            _game.GameStateMgr.SwitchState(state);
+            for (int i = 0; i < 600 && GUIManager(state) == null; i++)
+            {
+                _game.RunOneFrame();
+            }
+            RunFrames(10);
+            Assert.Same(state, _game.GameStateMgr.CurrentState);
+            return state;
+        }
+
+        private void Leave(IGameState shell)
+        {
+            _game.GameStateMgr.SwitchState(shell);
+            for (int i = 0; i < 600 && (_game.GameStateMgr.CurrentState != shell || GUIManager(shell) == null); i++)
+            {
+                _game.RunOneFrame();
+            }
+        }
+
+        /// <summary>The state's menus, made when it has started.</summary>
+        private static object GUIManager(IGameState state)
+        {
+            return state.GetType().GetProperty("GUIManager").GetValue(state);
+        }
+
+        private static EditorController ControllerOf(IGameState editor)
+        {
+            return (EditorController)GameStateEditor.GetField("_controller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor);
+        }
+
+        /// <summary>
+        /// A structure placed with a click and terrain painted with a click in the middle of the
+        /// view are taken back by Ctrl+Z, latest first, and put back by Ctrl+Y.
+        /// </summary>
+        [Fact]
+        public void PlacedStructureAndPaintedTerrainAreUndoneAndRedone()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            EditorController controller = ControllerOf(StartEditor(NewWorld()));
+            try
+            {
+                World world = controller.Session.World;
+                var centre = new Point(_game.GraphicsDevice.Viewport.Width / 2, _game.GraphicsDevice.Viewport.Height / 2);
+                Action click = () =>
+                {
+                    controller.OnMouseMove(centre, false, 0);
+                    controller.OnMouseDown(centre, 0);
+                    controller.OnMouseUp(centre, 0);
+                };
+                StructureData warren = StructureData.GetData("warren_squirrel");
+                controller.SetTool(ToolType.EntityBrush, warren);
+                click();
+                Point2 tile = controller.MouseGridPosition;
+                TerrainData before = world.GetTerrainData(tile.X, tile.Z);
+                TerrainData cobblestone = TerrainData.GetData("cobblestone");
+                controller.SetTool(ToolType.Paintbrush, cobblestone);
+                click();
+                Func<bool> placed = () => world.GetUnspawnedGridEntity(tile).Any(e => (e as GameplayEntity)?.GetData() == warren);
+                Assert.True(placed());
+                Assert.Same(cobblestone, world.GetTerrainData(tile.X, tile.Z));
+
+                Press(Keys.LeftControl, Keys.Z);
+                Assert.Same(before, world.GetTerrainData(tile.X, tile.Z));
+                Assert.True(placed());
+                Press(Keys.LeftControl, Keys.Z);
+                Assert.False(placed());
+                Press(Keys.LeftControl, Keys.Y);
+                Press(Keys.LeftControl, Keys.Y);
+                Assert.True(placed());
+                Assert.Same(cobblestone, world.GetTerrainData(tile.X, tile.Z));
+            }
+            finally
+            {
+                Leave(shell);
+            }
+        }
+
+        private static Button FindButton(Widget widget, string text)
+        {
+            if (widget is Button button && button.Text == text)
+            {
+                return button;
+            }
+            return (widget as Group)?.mlChildren.Select(child => FindButton(child, text)).FirstOrDefault(found => found != null);
+        }
+
+        private class WorkshopList : ScreenWorkshopSelection
+        {
+            public WorkshopList(GUIShell manager) : base(manager, null) { }
+            public SessionDescription Current { get { return _currentFile; } }
+        }
+
+        /// <summary>
+        /// Publish in the editor's pause menu (Esc) stages the saved world in workshop/&lt;name&gt;/
+        /// with its preview beside it, makes the workshop item and writes the item's id back into
+        /// the world file; the lobby's Workshop maps then offer the item, and the match loads it.
+        /// </summary>
+        [Fact]
+        public void PublishedWorldIsOfferedAmongTheWorkshopMaps()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            string written = SessionIO.SaveSession(NewWorld(), "worlds", "publishtest");
+            string workshop = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(written)), "workshop");
+            IGameState editor = StartEditor(SessionIO.Load(written, GameRules.Usage.Editor, true));
+            ulong id = 0;
+            try
+            {
+                var view = (EditorView)GUIManager(editor);
+                Press(Keys.Escape);
+                var pause = Assert.IsType<ScreenEditorPause>(view.TopMostPopup);
+                FindButton(pause, Localization.Get(ArmadaData.LocString.PublishToWorkshop)).ClickHandler(null);
+                RunFrames(10);
+                Leave(shell);
+
+                id = SessionIO.Load(written, GameRules.Usage.Game, false).PublishedId;
+                Assert.NotEqual(0ul, id);
+                Assert.True(File.Exists(Path.Combine(workshop, "publishtest", "publishtest.xml")));
+                Assert.True(File.Exists(Path.Combine(workshop, "publishtest.png")));
+
+                var list = new WorkshopList((GUIShell)GUIManager(shell));
+                Assert.Equal(SessionDescription.SessionSource.Worskhop, list.Current.Source);
+                Assert.Equal(id, list.Current.Id);
+                Assert.Equal(id, SessionIO.LoadWorkshop(list.Current.Id, GameRules.Usage.Game).PublishedId);
+            }
+            finally
+            {
+                Leave(shell);
+                File.Delete(written);
+                Directory.Delete(workshop, true);
+                Directory.Delete(Path.Combine(Path.GetDirectoryName(workshop), "ugc"), true);
+            }
         }
     }
 }

@@ -163,7 +163,7 @@ namespace Armada.Tests
             session.PostLoad(_game, GameRules.Usage.Game);
             var state = (IGameState)Activator.CreateInstance(GameStateGame, _game, null, session, PlayerGroup.Active, 31, 0u, false, GameRules.Usage.Game, true);
             _game.GameStateMgr.SwitchState(state);
-            for (int i = 0; i < 600 && _game.GameStateMgr.CurrentState != state; i++)
+            for (int i = 0; i < 600 && GUIManager(state) == null; i++)
             {
                 _game.RunOneFrame();
             }
@@ -176,11 +176,11 @@ namespace Armada.Tests
         private void EndMatch(IGameState shell)
         {
             _game.GameStateMgr.SwitchState(shell);
-            for (int i = 0; i < 600 && _game.GameStateMgr.CurrentState != shell; i++)
+            for (int i = 0; i < 600 && (_game.GameStateMgr.CurrentState != shell || GUIManager(shell) == null); i++)
             {
                 _game.RunOneFrame();
             }
-            Party.Active.Remove(Party.Active.Members.Single(m => m.Id.Name == "player").Id);
+            Party.Active.Remove(PlayerId.Player(Network.NetPlayerId.Offline(1), "player"));
             PlayerGroup.Active.Reset();
         }
 
