@@ -1,6 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using ArmadaData;
+using Microsoft.Xna.Framework.Input;
+using NuclearWinter.GameFlow;
+using NuclearWinter.UI;
 using Xunit;
 
 namespace Armada.Tests
@@ -8,6 +14,83 @@ namespace Armada.Tests
     [Collection("Game")]
     public class SaveDataTests
     {
+        private readonly GameWrapper _game;
+
+        public SaveDataTests(GameFixture fixture)
+        {
+            _game = fixture.Game;
+        }
+
+        private void RunFrames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                _game.RunOneFrame();
+            }
+        }
+
+        /// <summary>Holds the key down as the window's keyboard reports it, for a few frames, then lets go.</summary>
+        private void Press(Keys key)
+        {
+            var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            keys.Add(key);
+            RunFrames(3);
+            keys.Remove(key);
+            RunFrames(3);
+        }
+
+        private static IEnumerable<Widget> Descendants(Widget widget)
+        {
+            return new[] { widget }.Concat(((widget as Group)?.mlChildren ?? new List<Widget>()).SelectMany(Descendants));
+        }
+
+        /// <summary>
+        /// A box ticked on Options → Graphics and on Options → Other, and a flag picked on
+        /// Customization, are written to Options.xml as each screen closes, and read back from it.
+        /// </summary>
+        [Fact]
+        public void GraphicsOtherAndFlagChoicesAreSavedToOptionsXmlAndReadBack()
+        {
+            IGameState state = _game.GameStateMgr.CurrentState;
+            var shell = (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
+            OptionsData original = OptionsData.Active;
+            bool fog = original.Graphics.MapFogOfWarActive, blood = original.Other.Blood;
+            Type selectType = typeof(GUIShell).Assembly.GetType("Armada.ScreenOptionsSelect");
+            var select = (Panel)Activator.CreateInstance(selectType, shell);
+            shell.Push(select);
+            try
+            {
+                foreach ((string open, string box) in new[] { ("OpenGraphicsOptions", "MM_Minimap_FogOfWar"), ("OpenGameplayOptions", "MM_OtherOptions_Blood") })
+                {
+                    selectType.GetMethod(open).Invoke(select, new object[] { null });
+                    RunFrames(10);
+                    Descendants(shell.TopMostPopup).OfType<CheckBox>().Single(b => b.Text == box).OnClick();
+                    Press(Keys.Escape);
+                    RunFrames(20);
+                    Assert.Same(select, shell.TopMostPopup);
+                }
+                var customization = new ScreenCustomization(shell, shell.GetWorld());
+                shell.Push(customization);
+                RunFrames(10);
+                Button flag = Descendants(customization).OfType<Button>().Single(b => 1.Equals(b.Tag));
+                flag.ClickHandler(flag);
+                Press(Keys.Escape);
+                RunFrames(20);
+                Assert.Same(select, shell.TopMostPopup);
+
+                SessionIO.LoadOptions();
+                Assert.NotSame(original, OptionsData.Active);
+                Assert.Equal(!fog, OptionsData.Active.Graphics.MapFogOfWarActive);
+                Assert.Equal(!blood, OptionsData.Active.Other.Blood);
+                Assert.Same(FlagData.GetFlagData(1), OptionsData.Active.Other.ActiveFlag.Data);
+            }
+            finally
+            {
+                shell.PopPopup(select);
+                OptionsData.Active = original;
+            }
+        }
+
         [Fact]
         public void CampaignSurvivesSaveAndReloadAndACorruptFileStartsAfresh()
         {
