@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using Armada.GUI.Screens.Editor;
 using ArmadaData;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -109,6 +110,58 @@ namespace Armada.Tests
             RunFrames(10);
 
             Assert.Same(shell, _game.GameStateMgr.CurrentState);
+        }
+
+        /// <summary>A new world as the editor makes one.</summary>
+        private Session BlankWorld()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            var description = new SessionDescription(new SessionDescription.WorldGenDescription().GetCode(), "42", 6);
+            description.Script = "CustomMatch";
+            return WorldGenOrganic.GenerateBlankEditorGame(description);
+        }
+
+        /// <summary>
+        /// In the editor, Escape ([Esc] Menu, EditorController.ShowPauseMenu) opens the pause menu, and a
+        /// second Escape closes it: the press that closes the menu does not open it again.
+        /// </summary>
+        [Fact]
+        public void EscapeClosesTheEditorPauseMenuAndItStaysClosed()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            var editor = (IGameState)Activator.CreateInstance(typeof(GUIShell).Assembly.GetType("Armada.GameStates.GameStateEditor"), _game, BlankWorld());
+            _game.GameStateMgr.SwitchState(editor);
+            try
+            {
+                for (int i = 0; i < 600 && _game.GameStateMgr.CurrentState != editor; i++)
+                {
+                    _game.RunOneFrame();
+                }
+                RunFrames(10);
+                var view = (EditorView)editor.GetType().GetProperty("GUIManager").GetValue(editor);
+
+                // Each press is held for one frame only: a held Escape repeats the pause action.
+                var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                keys.Add(Keys.Escape);
+                RunFrames(1);
+                keys.Remove(Keys.Escape);
+                RunFrames(20);
+                Assert.IsType<ScreenEditorPause>(view.TopMostPopup);
+                keys.Add(Keys.Escape);
+                RunFrames(1);
+                keys.Remove(Keys.Escape);
+                RunFrames(20);
+                Assert.Null(view.TopMostPopup);
+            }
+            finally
+            {
+                _game.GameStateMgr.SwitchState(shell);
+                for (int i = 0; i < 600 && _game.GameStateMgr.CurrentState != shell; i++)
+                {
+                    _game.RunOneFrame();
+                }
+                RunFrames(10);
+            }
         }
     }
 }

@@ -250,9 +250,13 @@ namespace NuclearWinter.UI
             }
         }
 
-        /// <summary>Per-frame input for popups; a plain group has none of its own.</summary>
+        /// <summary>Per-frame input for popups and widgets that poll it; a plain group passes it to the groups inside it.</summary>
         public virtual void HandleInput( float _fElapsedTime )
         {
+            foreach( Widget child in mlChildren.ToArray() )
+            {
+                ( child as Group )?.HandleInput( _fElapsedTime );
+            }
         }
 
         //----------------------------------------------------------------------
