@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using Armada.GUI.Screens.Editor;
 using ArmadaData;
@@ -119,6 +120,41 @@ namespace Armada.Tests
             var description = new SessionDescription(new SessionDescription.WorldGenDescription().GetCode(), "42", 6);
             description.Script = "CustomMatch";
             return WorldGenOrganic.GenerateBlankEditorGame(description);
+        }
+
+        /// <summary>
+        /// Workshop → Editor → Load World: the first Down moves the highlighted world on, Up moves it
+        /// back, and the world that Space loads follows it.
+        /// </summary>
+        [Fact]
+        public void DownAndUpMoveTheWorldThatLoadWorldLoads()
+        {
+            Session world = BlankWorld();
+            string first = SessionIO.SaveSession(world, "worlds", "keylist1");
+            string second = SessionIO.SaveSession(world, "worlds", "keylist2");
+            GUIShell shell = Shell;
+            // The title screen gives the menus to the player who pressed start.
+            PlayerIndex? inCharge = _game.PlayerInCharge;
+            _game.PlayerInCharge = PlayerIndex.One;
+            var list = new ScreenEditorWorldSelection(shell);
+            FieldInfo current = typeof(ScreenReplaySelection).GetField("_currentFile", BindingFlags.NonPublic | BindingFlags.Instance);
+            shell.Push(list);
+            RunFrames(60);
+            try
+            {
+                List<SessionDescription> worlds = SessionIO.GetCustomWorlds(2000ul);
+                Press(Keys.Down);
+                Assert.Equal(worlds[1].Filename, current.GetValue(list));
+                Press(Keys.Up);
+                Assert.Equal(worlds[0].Filename, current.GetValue(list));
+            }
+            finally
+            {
+                shell.PopPopup(list);
+                _game.PlayerInCharge = inCharge;
+                File.Delete(first);
+                File.Delete(second);
+            }
         }
 
         /// <summary>
