@@ -1,14 +1,18 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Armada.Network;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
+using NuclearWinter.GameFlow;
 using NuclearWinter.Input;
+using NuclearWinter.UI;
 using Xunit;
 
 namespace Armada.Tests
@@ -121,7 +125,7 @@ namespace Armada.Tests
             PlayerGroup.Active.Players.Add(new Player { Identity = PlayerId.Player(NetPlayerId.Offline(1), "alice"), Local = true, ArmyIndex = 0, Team = team });
             PlayerGroup.Active.Players.Add(new Player { Identity = PlayerId.Player(NetPlayerId.Offline(2), "bob"), ArmyIndex = 1, Team = team });
             PlayerGroup.Active.Players.Add(new Player { Identity = PlayerId.Player(NetPlayerId.Offline(3), "carol"), ArmyIndex = 2, Team = team + 1 });
-            NuclearWinter.GameFlow.IGameState state = _fixture.Game.GameStateMgr.CurrentState;
+            IGameState state = _fixture.Game.GameStateMgr.CurrentState;
             var shell = (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
             var lobby = new OnlineLobby(_fixture.Game);
             var log = new WidgetChatLog(shell.MenuScreen, session, lobby);
@@ -139,6 +143,64 @@ namespace Armada.Tests
             finally
             {
                 PlayerGroup.Active.Reset();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The unranked lobby list as the main menu opens it with the lobbies the service found.
+    /// </summary>
+    [Collection("Game")]
+    public class OnlineLobbyListTests
+    {
+        private readonly GameWrapper _game;
+
+        public OnlineLobbyListTests(GameFixture fixture)
+        {
+            _game = fixture.Game;
+        }
+
+        private void RunFrames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                _game.RunOneFrame();
+            }
+        }
+
+        /// <summary>
+        /// The rows, column headings, filters and notes stand inside the list's panel, and the
+        /// panel on the screen, each with room of its own.
+        /// </summary>
+        [Fact]
+        public void TheLobbyListStandsInsideItsPanelOnTheScreen()
+        {
+            RunFrames(30);
+            IGameState state = _game.GameStateMgr.CurrentState;
+            var shell = (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
+            var screen = new ScreenFindMatch(shell, new OfflineLobby(_game)) { SuppressNextRefreshOnShown = true };
+            var lobbies = new List<LobbyDescription>();
+            foreach (string owner in new[] { "alice", "bob" })
+            {
+                lobbies.Add(new LobbyDescription { Name = owner, PlayerSlotsAvailable = 1, WorldDescription = new SessionDescription(0, owner, 6) });
+            }
+            shell.Push(screen);
+            try
+            {
+                screen.OnLobbyList(this, new LobbyListArgs { Lobbies = lobbies });
+                RunFrames(120);
+
+                var panel = (Group)typeof(ScreenFindMatch).GetField("_contents", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(screen);
+                Assert.Contains(panel.mlChildren, part => part is ListView list && list.Rows.Count == 2);
+                Assert.True(new Rectangle(0, 0, screen.Screen.Width, screen.Screen.Height).Contains(panel.LayoutRect));
+                foreach (Widget part in panel.mlChildren.Where(part => part.Visible && !(part is Image)))
+                {
+                    Assert.True(part.LayoutRect.Width > 0 && part.LayoutRect.Height > 0 && panel.LayoutRect.Contains(part.LayoutRect), part.GetType().Name + " at " + part.LayoutRect);
+                }
+            }
+            finally
+            {
+                shell.PopPopup(screen);
             }
         }
     }

@@ -439,14 +439,30 @@ namespace NuclearWinter.UI
         {
         }
 
+        string mstrShown;
+        Tuple<string, int, UIFont> mShownFor;
+
+        /// <summary>Text too wide for its column is cut and ends with "...", as a label's is.</summary>
         protected internal override void Draw( Point _location )
         {
             UIFont font = mView.Style.RowFont ?? mView.Screen.Style.ParagraphFont;
             if( font == null || font.SpriteFont == null || string.IsNullOrEmpty( Text ) ) return;
 
-            int iX = AlignX( _location, (int)font.MeasureString( Text ).X );
+            var key = Tuple.Create( Text, miWidth, font );
+            if( !key.Equals( mShownFor ) )
+            {
+                mShownFor = key;
+                mstrShown = Text;
+                int iRoom = miWidth - 2 * mView.Style.CellHorizontalPadding;
+                for( int iLength = Text.Length; iLength > 0 && font.MeasureString( mstrShown ).X > iRoom; iLength-- )
+                {
+                    mstrShown = Text.Substring( 0, iLength - 1 ).TrimEnd() + "...";
+                }
+            }
+
+            int iX = AlignX( _location, (int)font.MeasureString( mstrShown ).X );
             int iY = _location.Y + ( miHeight - font.LineSpacing ) / 2 + font.YOffset;
-            mView.Screen.Game.DrawString( font, Text, new Vector2( iX, iY ), mColor );
+            mView.Screen.Game.DrawString( font, mstrShown, new Vector2( iX, iY ), mColor );
         }
     }
 
