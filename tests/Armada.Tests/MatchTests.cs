@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using Armada.SessionUtil;
@@ -148,16 +149,18 @@ namespace Armada.Tests
 
         /// <summary>
         /// The local player against a bot on a generated world, started as the lobby's StartMatch
-        /// does: a GameStateGame on the state manager, unranked and with pausing allowed.
+        /// does: a GameStateGame on the state manager, unranked and with pausing allowed. The lobby,
+        /// when given, is set up once the player is in the party.
         /// </summary>
-        private IGameState StartMatch(string seed)
+        private IGameState StartMatch(string seed, Action lobby = null)
         {
             _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
             OptionsData.Active.Other.AutosaveReplays = false;
-            Session session = WorldGenOrganic.GenerateRandomWorld(seed, new SessionDescription(0, seed, Session.DEFAULT_DECK_SIZE));
-            PlayerGroup.Active.Reset();
             PlayerId human = PlayerId.Player(Network.NetPlayerId.Offline(1), "player");
             Party.Active.Add(new Party.Member(human, (int)_game.InputMgr.KeyboardPlayerIndex.GetValueOrDefault(), true));
+            lobby?.Invoke();
+            Session session = WorldGenOrganic.GenerateRandomWorld(seed, new SessionDescription(0, seed, Session.DEFAULT_DECK_SIZE));
+            PlayerGroup.Active.Reset();
             Player.Create(human, true, Player.Platform.PC, 0, 0, RandomDeck(session.Description, 0), 0, false).ArmyIndex = 0;
             Player.Create(PlayerId.Bot(5), false, Player.Platform.PC, 1, 0, RandomDeck(session.Description, 1), 1, false, true, PersonalityData.GetPersonalityByIndex(1)).ArmyIndex = 1;
             session.PostLoad(_game, GameRules.Usage.Game);
@@ -281,6 +284,50 @@ namespace Armada.Tests
             {
                 OptionsData.Active.Debugging.ShowDeveloperText = false;
                 RunFrames(3);
+            }
+        }
+
+        /// <summary>
+        /// In a match of a Test &amp; Upload Mods lobby with a local mod chosen, Upload Mod in the pause
+        /// menu makes the workshop item from the mod's folder and writes the item's id into its
+        /// mod.xml.
+        /// </summary>
+        [Fact]
+        public void UploadModWritesTheItemIdToModXml()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            string root = _game.Content.RootDirectory;
+            string user = FilesystemManager.CurrentFileystem.GetLocalSavePath();
+            string mod = Path.Combine(user, "uploadtest");
+            Directory.CreateDirectory(mod);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data/editor/testmod/mod.xml"), Path.Combine(mod, "mod.xml"));
+            IGameState state = StartMatch("upload", () =>
+            {
+                // Workshop → Test & Upload Mods, then Match Options → Mods.
+                Network.LobbyInterface lobby = Network.LobbyManager.Use.SetLobbyInterface(Network.LobbyInterfaceTypes.Local, (GUIShell)GUIManager(shell), false);
+                lobby.CreateCustomLobby(Party.PrimaryLocalPlayer, new MatchOptions { World = new SessionDescription(0, "upload", Session.DEFAULT_DECK_SIZE), WorldSeed = "upload", IsModTest = true });
+                SessionIO.LoadMod(mod);
+            });
+            try
+            {
+                var gui = (ArmadaMenuManager)GUIManager(state);
+                Press(Keys.Escape);
+                var pause = Assert.IsType<ScreenPause>(gui.TopMostPopup);
+                FindButton(pause, Localization.Get(ArmadaData.LocString.PM_Upload_Mod)).ClickHandler(null);
+                RunFrames(10);
+
+                ulong id = SessionIO.LoadModInfo(mod).PublishedId;
+                Assert.NotEqual(0ul, id);
+                Assert.True(File.Exists(Path.Combine(user, "ugc", id.ToString(), "mod.xml")));
+            }
+            finally
+            {
+                EndMatch(shell);
+                Network.LobbyManager.Use.ClearLobbyInterface();
+                SessionIO.LoadMod("0");
+                _game.Content.RootDirectory = root;
+                Directory.Delete(mod, true);
+                Directory.Delete(Path.Combine(user, "ugc"), true);
             }
         }
     }
