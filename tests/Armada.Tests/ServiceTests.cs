@@ -292,7 +292,7 @@ namespace Armada.Tests
                 }
                 Assert.Equal("GameStateGame", _game.GameStateMgr.CurrentState.GetType().Name);
                 Assert.True(shown > 0.5f, "The loading indicator did not show while the hub loaded.");
-                RunFrames(60);
+                RunFrames(30);
                 Assert.Equal(0f, _game.LoadingWidget.Opacity);
             }
             finally
