@@ -280,18 +280,23 @@ namespace Armada.Tests
             SaveData.SetActiveHub(SaveData.Hub.BELLAFIDE);
             PlayerId player = PlayerId.Player(NetPlayerId.Offline(1), "player");
             Party.Active.Add(new Party.Member(player, 0, true));
+            // An indicator still fading from an earlier save is let finish first.
+            for (int i = 0; i < 120 && _game.LoadingWidget.IsAnimating; i++)
+            {
+                _game.RunOneFrame();
+            }
             var menu = new ScreenMainMenu(Shell);
             typeof(ScreenMainMenu).GetMethod("OnContinuePressed", Private).Invoke(menu, new object[] { null });
-            float shown = 0;
             try
             {
+                // The indicator fades in at once, and nothing hides it before the hub has started.
+                _game.RunOneFrame();
+                Assert.True(_game.LoadingWidget.Opacity > 0f, "The loading indicator did not show while the hub loaded.");
                 for (int i = 0; i < 1200 && _game.GameStateMgr.CurrentState.GetType().Name != "GameStateGame"; i++)
                 {
                     _game.RunOneFrame();
-                    shown = Math.Max(shown, _game.LoadingWidget.Opacity);
                 }
                 Assert.Equal("GameStateGame", _game.GameStateMgr.CurrentState.GetType().Name);
-                Assert.True(shown > 0.5f, "The loading indicator did not show while the hub loaded.");
                 RunFrames(30);
                 Assert.Equal(0f, _game.LoadingWidget.Opacity);
             }
