@@ -109,7 +109,7 @@ namespace Armada.Tests
             Assert.True(((System.Collections.IList)typeof(ScreenCredits).GetField("_creditPanes", Private).GetValue(credits)).Count > 5);
 
             OptionsData.Active.Other.FirstTimeSeeingArena = true;
-            Assert.Superset(new HashSet<string> { "ArenaHelp_First", "ArenaHelp_Second", "ArenaHelp_Third", "ArenaHelp_Fourth" }, Open(new ScreenArenaHelp(shell)).ToHashSet());
+            Assert.Superset(new HashSet<string> { Localization.Format(ArmadaData.LocString.ArenaHelp_First, "6"), "ArenaHelp_Second", "ArenaHelp_Third", "ArenaHelp_Fourth" }, Open(new ScreenArenaHelp(shell)).ToHashSet());
             Assert.False(OptionsData.Active.Other.FirstTimeSeeingArena);
         }
 
