@@ -57,7 +57,17 @@ namespace Armada.Tests
 
             protected override bool EndSession(GameResult results) => false;
 
-            public override void Dispose() => Session.Dispose();
+            /// <summary>
+            /// The session's render targets are freed once their finalizers have run and the game
+            /// has drawn a frame, as it does between matches; the tests run many sessions without one.
+            /// </summary>
+            public override void Dispose()
+            {
+                Session.Dispose();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                _gameManager.RunOneFrame();
+            }
         }
 
         private Mission Start(SessionDescription description, int ticks)
