@@ -313,7 +313,6 @@ namespace Galaxy.Api
     public class INetworking
     {
         readonly Queue<KeyValuePair<GalaxyID, byte[]>> _incoming = new Queue<KeyValuePair<GalaxyID, byte[]>>();
-        readonly Dictionary<GalaxyID, IPEndPoint> _peers = new Dictionary<GalaxyID, IPEndPoint>();
         Socket _socket;
 
         internal INetworking()
@@ -343,14 +342,11 @@ namespace Galaxy.Api
                     _incoming.Enqueue(new KeyValuePair<GalaxyID, byte[]>(self, copy));
                 return true;
             }
-            IPEndPoint peer;
-            if (_socket == null || !_peers.TryGetValue(galaxyID, out peer))
-            {
-                UserRecord user = SharedPlace.Read<UserRecord>("users/" + galaxyID);
-                if (_socket == null || user == null || user.Port == 0)
-                    return false;
-                _peers[galaxyID] = peer = new IPEndPoint(IPAddress.Loopback, user.Port);
-            }
+            // The port is read at each send, so a user whose game started again on a new port is reached there.
+            UserRecord user = SharedPlace.Read<UserRecord>("users/" + galaxyID);
+            if (_socket == null || user == null || user.Port == 0)
+                return false;
+            var peer = new IPEndPoint(IPAddress.Loopback, user.Port);
             byte[] packet = new byte[8 + dataSize];
             BitConverter.GetBytes(self.ToUint64()).CopyTo(packet, 0);
             Array.Copy(data, 0, packet, 8, dataSize);
