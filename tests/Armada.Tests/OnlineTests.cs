@@ -216,11 +216,46 @@ namespace Armada.Tests
                     SessionGameManager match = _user.AwaitMatch();
                     _user.RunUntil(() => match.GetTimeStamp() > 120, "the match running");
                     _user.Surrender();
-                    _user.RunUntil(() => match.Session.Results != null, "the match ending");
+                    _user.RunUntil(() => match.GetHistory().Results != null, "the match ending");
 
                     int winner = Assert.Single(match.Session.Results.GetWinners());
                     Assert.False(match.Session.Results.FactionResults[winner].Faction.IsLocal);
                     Assert.Equal(OnlineUser.Outcome(match), owner.Await(_user, "outcome"));
+                }
+                finally
+                {
+                    _user.Leave();
+                }
+            }
+        }
+
+        /// <summary>
+        /// In a three-way match with the lobby's owner and a bot, this side surrenders: its
+        /// faction falls while the other human's lives, so the match goes on in the observer view.
+        /// </summary>
+        [Fact]
+        public void AHumanWhoseFactionFallsWhileAnotherHumanLivesBecomesAnObserver()
+        {
+            using (var owner = new OnlinePeer("bob"))
+            {
+                try
+                {
+                    _user.GoOnline(false);
+                    owner.Await(_user, "online");
+                    owner.Tell("host  FFA_3P");
+                    _user.Join(new LobbyId(ulong.Parse(owner.Await(_user, "lobby"))));
+                    owner.Tell("bot");
+                    owner.Tell("commander");
+                    owner.Await(_user, "done commander");
+                    _user.TakeCommander();
+                    owner.Tell("army");
+                    _user.ChooseArmy();
+                    SessionGameManager match = _user.AwaitMatch();
+                    _user.RunUntil(() => match.GetTimeStamp() > 120, "the match running");
+                    Assert.False(_user.Observing);
+                    _user.Surrender();
+                    _user.RunUntil(() => _user.Observing, "the observer view", 30);
+                    Assert.Null(match.Session.Results);
                 }
                 finally
                 {

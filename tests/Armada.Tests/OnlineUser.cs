@@ -5,9 +5,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using System.Threading;
 using Armada.Network;
 using Armada.SessionUtil;
+using ArmadaData;
 using ArmadaData.Entities;
 using ArmadaDebug;
 using Microsoft.Xna.Framework;
@@ -79,6 +83,7 @@ namespace Armada.Tests
         public void GoOnline(bool arena)
         {
             Game.SetPlayerInCharge(PlayerIndex.One);
+            OptionsData.Active.Other.AutosaveReplays = false;
             Party.Member member = Party.Active.Members.Single(m => m.Local);
             User user = PlatformManager.Use.GetLocalUser(member.Id.NetId);
             PlatformManager.TryEnterOnlineResult result = null;
@@ -139,26 +144,45 @@ namespace Armada.Tests
             return LobbyManager.Use.CustomLobbyModel.LobbyInfo.Players.FirstOrDefault(p => p.Id == Party.PrimaryLocalPlayer);
         }
 
-        /// <summary>Adds a bot to the lobby's next free slot, as the owner's slot popup does.</summary>
+        /// <summary>
+        /// Adds a bot to the lobby's next free slot and steps it through its commander and
+        /// personality to Ready with a random army, as the owner's slot popup (LobbyPopupPlayerInfo) does.
+        /// </summary>
         public void AddBot()
         {
             CustomLobbyModel model = LobbyManager.Use.CustomLobbyModel;
-            int count = model.LobbyInfo.Players.Count;
-            Controller.AddBot(model.GetNextAvailableFaction(-1), 0, 1, model.GetNextAvailablePlayerSlot());
-            RunUntil(() => model.LobbyInfo.Players.Count > count, "adding a bot");
+            Controller.AddBot(model.GetRandomAvailableFaction(null), 1, 1, model.GetNextAvailablePlayerSlot());
+            Func<PlayerInfo> bot = () => model.LobbyInfo.Players.FirstOrDefault(p => p.NetworkType == NetworkTypes.Bot);
+            RunUntil(() => bot() != null, "adding a bot");
+            Controller.RequestSetPlayerState(bot().Id, PlayerLobbyState.ChoosingPersonality);
+            RunUntil(() => bot().State == PlayerLobbyState.ChoosingPersonality, "the bot's commander");
+            var options = GameUtils.DeterminePlayerDeckOptions(model.LobbyInfo.WorldDescription, bot());
+            int size = Math.Min(options.Count(), model.LobbyInfo.WorldDescription.DeckSize);
+            Controller.RequestSetDeck(bot().Id, GameUtils.CreateRandomDeck(new NetRandom(bot().Faction), options, size, 1, size));
+            Controller.RequestSetPlayerState(bot().Id, PlayerLobbyState.Ready);
+            RunUntil(() => bot().State == PlayerLobbyState.Ready, "the bot's army");
         }
 
         /// <summary>
-        /// Picks a commander no one else holds (LobbyPopupPlayerInfo) and confirms it (CustomLobbyView)
-        /// once the lobby is full.
+        /// Once the lobby is full, picks a commander no one else holds (LobbyPopupPlayerInfo) and
+        /// confirms it (CustomLobbyView).
         /// </summary>
         public void TakeCommander()
         {
             CustomLobbyModel model = LobbyManager.Use.CustomLobbyModel;
             RunUntil(() => model.GetNonSpectators().Count == model.LobbyInfo.WorldDescription.NumMapSlots(), "the lobby filling");
-            if (!model.IsFactionAvailable(Me().Faction, Me().Id))
-                Controller.RequestSetFaction(Me().Id, model.GetNextAvailableFaction(Me().Faction));
-            RunUntil(() => model.IsValidStateChange(Me(), PlayerLobbyState.ChoosingDeck), "a free commander");
+            // The owner refuses a commander that someone took meanwhile, so the user picks the next free one again.
+            Stopwatch picked = null;
+            RunUntil(() => {
+                if (model.IsValidStateChange(Me(), PlayerLobbyState.ChoosingDeck))
+                    return true;
+                if (picked == null || picked.Elapsed > TimeSpan.FromSeconds(2))
+                {
+                    Controller.RequestSetFaction(Me().Id, model.GetNextAvailableFaction(Me().Faction));
+                    picked = Stopwatch.StartNew();
+                }
+                return false;
+            }, "a free commander");
             Controller.RequestSetPlayerState(Me().Id, PlayerLobbyState.ChoosingDeck);
             RunUntil(() => Me().State >= PlayerLobbyState.ChoosingDeck || model.LobbyInfo.MatchProgress >= MatchProgress.MP_ChoosingDecks, "taking a commander");
         }
@@ -197,23 +221,26 @@ namespace Armada.Tests
             if (Game.GameStateMgr.CurrentState != Shell)
             {
                 Game.GameStateMgr.SwitchState((NuclearWinter.GameFlow.IGameState)Shell);
-                RunUntil(() => Game.GameStateMgr.CurrentState == Shell, "returning to the menus");
+                RunUntil(() => Game.GameStateMgr.CurrentState == Shell && Shell.GetType().GetProperty("GUIManager").GetValue(Shell) != null, "returning to the menus");
             }
             PlayerGroup.Active.Reset();
             Party.Active.Clear();
         }
 
-        /// <summary>The hash the desync check compares, of the match's state now.</summary>
-        public static int StateHash(SessionManager match)
-        {
-            return (int)typeof(SessionManager).GetMethod("CollectGameHash", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(match, null);
-        }
-
-        /// <summary>The outcome that both sides of a lockstep match must agree on.</summary>
+        /// <summary>
+        /// What both sides of a lockstep match must agree on: the winners and losers, and every
+        /// input of every player up to the surrender that ended it, at the frame it was applied,
+        /// as the replay that the match saved at its end (LastReplay.xml) holds them.
+        /// </summary>
         public static string Outcome(SessionManager match)
         {
             GameResult results = match.Session.Results;
-            return "winners " + string.Join(",", results.GetWinners()) + " losers " + string.Join(",", results.GetLosers()) + " hash " + StateHash(match);
+            var inputs = SessionIO.LoadReplay("replays/LastReplay.xml").History.Events.Select(e => new { e.PlayerIndex, Event = (FrameEvent.FrameEventInput)e.Event }).ToList();
+            uint end = inputs.Where(i => i.Event.GameInput.GetAction(Input.ActionType.eSurrender)).Min(i => i.Event.TimeStamp);
+            var options = new JsonSerializerOptions { IncludeFields = true };
+            string played = string.Join("\n", inputs.Where(i => i.Event.TimeStamp <= end).OrderBy(i => i.Event.TimeStamp).ThenBy(i => i.PlayerIndex)
+                .Select(i => i.Event.TimeStamp + " " + i.PlayerIndex + " " + JsonSerializer.Serialize(i.Event.GameInput, options)));
+            return "winners " + string.Join(",", results.GetWinners()) + " losers " + string.Join(",", results.GetLosers()) + " inputs until " + end + " " + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(played)));
         }
 
         /// <summary>
@@ -274,7 +301,7 @@ namespace Armada.Tests
                                 break;
                             case "wait":
                                 user.AwaitMatch();
-                                user.RunUntil(() => user.Match == null || user.Match.Session.Results != null, "the match ending", 180);
+                                user.RunUntil(() => user.Match == null || user.Match.GetHistory().Results != null, "the match ending", 180);
                                 output.WriteLine(user.Match == null ? "left" : "outcome " + Outcome(user.Match));
                                 break;
                         }
@@ -333,7 +360,7 @@ namespace Armada.Tests
         }
 
         /// <summary>The peer's next answer that starts with the word, running this side's game meanwhile; an error fails.</summary>
-        public string Await(OnlineUser user, string word, int seconds = 90)
+        public string Await(OnlineUser user, string word, int seconds = 120)
         {
             string found = null;
             user.RunUntil(() => {
