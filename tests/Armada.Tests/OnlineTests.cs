@@ -174,7 +174,8 @@ namespace Armada.Tests
                 try
                 {
                     _user.GoOnline(false);
-                    owner.Await(_user, "online");
+                    owner.Tell("online");
+                    owner.Await(_user, "done online");
                     owner.Tell("host secret");
                     var lobby = new LobbyId(ulong.Parse(owner.Await(_user, "lobby")));
 
@@ -204,7 +205,8 @@ namespace Armada.Tests
                 try
                 {
                     _user.GoOnline(false);
-                    owner.Await(_user, "online");
+                    owner.Tell("online");
+                    owner.Await(_user, "done online");
                     owner.Tell("host");
                     _user.Join(new LobbyId(ulong.Parse(owner.Await(_user, "lobby"))));
                     owner.Tell("commander");
@@ -241,7 +243,8 @@ namespace Armada.Tests
                 try
                 {
                     _user.GoOnline(false);
-                    owner.Await(_user, "online");
+                    owner.Tell("online");
+                    owner.Await(_user, "done online");
                     owner.Tell("host  FFA_3P");
                     _user.Join(new LobbyId(ulong.Parse(owner.Await(_user, "lobby"))));
                     owner.Tell("bot");
@@ -256,6 +259,47 @@ namespace Armada.Tests
                     _user.Surrender();
                     _user.RunUntil(() => _user.Observing, "the observer view", 30);
                     Assert.Null(match.Session.Results);
+                }
+                finally
+                {
+                    _user.Leave();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Arena: both users search and are matched into a ranked lobby; the opponent surrenders,
+        /// and this side's win is recorded once: one ranked win and the stars the match promised.
+        /// </summary>
+        [Fact]
+        public void AnArenaWinChangesTheWinnersRatingOnce()
+        {
+            using (var opponent = new OnlinePeer("bob"))
+            {
+                try
+                {
+                    Func<int> wins = () => { int won; PlatformStats.Use.GetStat(PlatformStats.StatType.ranked_games_won, out won); return won; };
+                    opponent.Tell("arena");
+                    _user.SearchArena();
+                    int streak = MatchmakingStats.Use.CurrentStreak;
+                    int won = wins();
+                    _user.RunUntil(() => LobbyManager.Use.ArenaMatchmakingModel.IsMatched, "being matched", 120);
+                    opponent.Tell("commander");
+                    opponent.Await(_user, "done commander");
+                    _user.TakeCommander();
+                    opponent.Tell("army");
+                    opponent.Tell("surrender");
+                    opponent.Tell("wait");
+                    _user.ChooseArmy();
+                    SessionGameManager match = _user.AwaitMatch();
+                    _user.RunUntil(() => match.GetHistory().Results != null, "the match ending");
+                    opponent.Await(_user, "outcome");
+                    _user.RunUntil(() => wins() > won, "the win being recorded", 30);
+                    var more = System.Diagnostics.Stopwatch.StartNew();
+                    _user.RunUntil(() => more.Elapsed > TimeSpan.FromSeconds(3), "a while after");
+
+                    Assert.Equal(won + 1, wins());
+                    Assert.True(MatchmakingStats.Use.CurrentStreak > streak);
                 }
                 finally
                 {

@@ -92,7 +92,24 @@ namespace Armada.Tests
             Assert.True(result.Success);
             PlatformManager.Use.BeginServiceUsage();
             member.Id = PlayerId.Player(NetPlayerId.Online(user.OnlineHandle), user.Name);
+            if (arena)
+            {
+                bool fetched = false;
+                PlatformStats.Use.StatsRefreshed.ListenOnce((sender, args) => fetched = args.Success);
+                MatchmakingStats.Use.Start();
+                RunUntil(() => fetched, "fetching the stats");
+            }
             Lobby = (LobbyInterface)Shell.GetType().GetMethod("SetNetInterface").Invoke(Shell, new object[] { LobbyInterfaceTypes.Online, arena });
+        }
+
+        /// <summary>Multiplayer → Arena, then Play in the Arena view (ArenaMatchmakingView.OnPlayHint): the search for an opponent starts.</summary>
+        public void SearchArena()
+        {
+            GoOnline(true);
+            var gui = (GUIShell)Shell.GetType().GetProperty("GUIManager").GetValue(Shell);
+            var view = new ArenaMatchmakingView(gui, LobbyManager.Use.ArenaMatchmakingModel, Lobby);
+            gui.Push(view);
+            typeof(ArenaMatchmakingView).GetMethod("OnPlayHint", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { null, 0 });
         }
 
         /// <summary>Create Match (ScreenFindMatch.CreateMatch): a public custom lobby on a random world of the team config.</summary>
@@ -245,8 +262,8 @@ namespace Armada.Tests
 
         /// <summary>
         /// The second user: a game process of its own that the test runs by lines on its input
-        /// ("host [password] [teams]", "join id", "bot", "commander", "army", "wait") and that answers on
-        /// its output ("lobby id", "outcome ...", "error ..."). It stops when its input closes.
+        /// ("online", "arena", "host [password] [teams]", "join id", "bot", "commander", "army", "surrender", "wait") and that answers on
+        /// its output ("done command", "lobby id", "outcome ...", "error ..."). It stops when its input closes.
         /// </summary>
         public static int Main(string[] args)
         {
@@ -267,9 +284,6 @@ namespace Armada.Tests
                 game.SessionStartedEvent.ListenOnce((sender, manager) => menuStarted = true);
                 var user = new OnlineUser(game);
                 user.RunUntil(() => menuStarted, "the menu world starting");
-                user.GoOnline(false);
-                output.WriteLine("online");
-                output.Flush();
                 try
                 {
                     while (!lines.IsCompleted)
@@ -283,6 +297,17 @@ namespace Armada.Tests
                         string[] words = line.Split(' ');
                         switch (words[0])
                         {
+                            case "online":
+                                user.GoOnline(false);
+                                break;
+                            case "arena":
+                                user.SearchArena();
+                                break;
+                            case "surrender":
+                                SessionGameManager match = user.AwaitMatch();
+                                user.RunUntil(() => match.GetTimeStamp() > 120, "the match running");
+                                user.Surrender();
+                                break;
                             case "host":
                                 LobbyId lobby = user.Host(words.Length > 1 ? words[1] : "", words.Length > 2 ? Enum.Parse<WorldGenData.TeamConfig>(words[2]) : WorldGenData.TeamConfig.FFA_2P);
                                 output.WriteLine("lobby " + lobby.Handle);
