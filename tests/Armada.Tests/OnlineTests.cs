@@ -235,7 +235,8 @@ namespace Armada.Tests
                 try
                 {
                     _user.GoOnline(false);
-                    owner.Await(_user, "online");
+                    owner.Tell("online");
+                    owner.Await(_user, "done online");
                     owner.Tell("host secret");
                     var lobby = new LobbyId(ulong.Parse(owner.Await(_user, "lobby")));
 
@@ -265,7 +266,8 @@ namespace Armada.Tests
                 try
                 {
                     _user.GoOnline(false);
-                    owner.Await(_user, "online");
+                    owner.Tell("online");
+                    owner.Await(_user, "done online");
                     owner.Tell("host");
                     _user.Join(new LobbyId(ulong.Parse(owner.Await(_user, "lobby"))));
                     owner.Tell("commander");
@@ -277,11 +279,88 @@ namespace Armada.Tests
                     SessionGameManager match = _user.AwaitMatch();
                     _user.RunUntil(() => match.GetTimeStamp() > 120, "the match running");
                     _user.Surrender();
-                    _user.RunUntil(() => match.Session.Results != null, "the match ending");
+                    _user.RunUntil(() => match.GetHistory().Results != null, "the match ending");
 
                     int winner = Assert.Single(match.Session.Results.GetWinners());
                     Assert.False(match.Session.Results.FactionResults[winner].Faction.IsLocal);
                     Assert.Equal(OnlineUser.Outcome(match), owner.Await(_user, "outcome"));
+                }
+                finally
+                {
+                    _user.Leave();
+                }
+            }
+        }
+
+        /// <summary>
+        /// In a three-way match with the lobby's owner and a bot, this side surrenders: its
+        /// faction falls while the other human's lives, so the match goes on in the observer view.
+        /// </summary>
+        [Fact]
+        public void AHumanWhoseFactionFallsWhileAnotherHumanLivesBecomesAnObserver()
+        {
+            using (var owner = new OnlinePeer("bob"))
+            {
+                try
+                {
+                    _user.GoOnline(false);
+                    owner.Tell("online");
+                    owner.Await(_user, "done online");
+                    owner.Tell("host  FFA_3P");
+                    _user.Join(new LobbyId(ulong.Parse(owner.Await(_user, "lobby"))));
+                    owner.Tell("bot");
+                    owner.Tell("commander");
+                    owner.Await(_user, "done commander");
+                    _user.TakeCommander();
+                    owner.Tell("army");
+                    _user.ChooseArmy();
+                    SessionGameManager match = _user.AwaitMatch();
+                    _user.RunUntil(() => match.GetTimeStamp() > 120, "the match running");
+                    Assert.False(_user.Observing);
+                    _user.Surrender();
+                    _user.RunUntil(() => _user.Observing, "the observer view", 30);
+                    Assert.Null(match.Session.Results);
+                }
+                finally
+                {
+                    _user.Leave();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Arena: both users search and are matched into a ranked lobby; the opponent surrenders,
+        /// and this side's win is recorded once: one ranked win and the stars the match promised.
+        /// </summary>
+        [Fact]
+        public void AnArenaWinChangesTheWinnersRatingOnce()
+        {
+            using (var opponent = new OnlinePeer("bob"))
+            {
+                try
+                {
+                    Func<int> wins = () => { int won; PlatformStats.Use.GetStat(PlatformStats.StatType.ranked_games_won, out won); return won; };
+                    opponent.Tell("arena");
+                    _user.SearchArena();
+                    int streak = MatchmakingStats.Use.CurrentStreak;
+                    int won = wins();
+                    _user.RunUntil(() => LobbyManager.Use.ArenaMatchmakingModel.IsMatched, "being matched", 120);
+                    opponent.Tell("commander");
+                    opponent.Await(_user, "done commander");
+                    _user.TakeCommander();
+                    opponent.Tell("army");
+                    opponent.Tell("surrender");
+                    opponent.Tell("wait");
+                    _user.ChooseArmy();
+                    SessionGameManager match = _user.AwaitMatch();
+                    _user.RunUntil(() => match.GetHistory().Results != null, "the match ending");
+                    opponent.Await(_user, "outcome");
+                    _user.RunUntil(() => wins() > won, "the win being recorded", 30);
+                    var more = System.Diagnostics.Stopwatch.StartNew();
+                    _user.RunUntil(() => more.Elapsed > TimeSpan.FromSeconds(3), "a while after");
+
+                    Assert.Equal(won + 1, wins());
+                    Assert.True(MatchmakingStats.Use.CurrentStreak > streak);
                 }
                 finally
                 {
