@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
 using Armada.Network;
@@ -23,18 +24,33 @@ namespace Armada.Tests
     /// </summary>
     public class OnlineTests
     {
-        [Fact]
-        public void MatchHistoryIsAskedOfTheServiceTheSettingNames()
+        /// <summary>
+        /// The game reads the setting once per kind of request, when the first is made, as at its
+        /// start; so the whole run points the setting at this port before any test makes one.
+        /// </summary>
+        private static readonly int BotServicePort = FreePort();
+
+        [ModuleInitializer]
+        internal static void PointTheBotServiceSettingAtThisMachine()
+        {
+            Environment.SetEnvironmentVariable("ARMADA_BOT_SERVICE_URL", "http://localhost:" + BotServicePort);
+        }
+
+        private static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void MatchHistoryIsAskedOfTheServiceTheSettingNames()
+        {
             var service = new HttpListener();
-            service.Prefixes.Add("http://localhost:" + port + "/");
+            service.Prefixes.Add("http://localhost:" + BotServicePort + "/");
             service.Start();
-            string oldUrl = Environment.GetEnvironmentVariable("ARMADA_BOT_SERVICE_URL");
-            Environment.SetEnvironmentVariable("ARMADA_BOT_SERVICE_URL", "http://localhost:" + port);
             try
             {
                 Task<DiscordBotServiceGetMatchHistoryWebRequest.Response> request = DiscordBotServiceGetMatchHistoryWebRequest.Execute();
@@ -52,7 +68,6 @@ namespace Armada.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("ARMADA_BOT_SERVICE_URL", oldUrl);
                 service.Stop();
             }
         }
