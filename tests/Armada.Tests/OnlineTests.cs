@@ -194,8 +194,8 @@ namespace Armada.Tests
 
         /// <summary>
         /// A custom match between this game and the lobby's owner in another: both ready up, the
-        /// match runs in lockstep until this side surrenders, and both end with the same winner,
-        /// loser and state.
+        /// match runs in lockstep until this side surrenders, and both end with the same winner
+        /// and loser and the same inputs applied at the same frames.
         /// </summary>
         [Fact]
         public void ACustomMatchRunsInLockstepToTheSameResultOnBoth()
@@ -269,7 +269,7 @@ namespace Armada.Tests
 
         /// <summary>
         /// Arena: both users search and are matched into a ranked lobby; the opponent surrenders,
-        /// and this side's win is recorded once: one ranked win and the stars the match promised.
+        /// and this side's win is recorded once: one ranked win more and a higher streak.
         /// </summary>
         [Fact]
         public void AnArenaWinChangesTheWinnersRatingOnce()
