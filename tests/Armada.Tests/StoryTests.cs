@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using ArmadaData;
 using ArmadaData.Entities;
@@ -94,11 +95,16 @@ namespace Armada.Tests
             return state.GetType().Name == "GameStateGame" ? ((SessionManager)field.GetValue(state))?.Session : null;
         }
 
-        /// <summary>Runs frames until a game other than the one running before starts a session of the given type.</summary>
+        /// <summary>
+        /// Runs frames until a game other than the one running before starts a session of the given
+        /// type, and its fade in is over: the state takes no input before.
+        /// </summary>
         private Session WaitForSession(SessionDescription.MissionTypes type, Session before)
         {
             Session session = null;
-            for (int i = 0; i < 3000 && (session == null || session == before || session.Description.MissionType != type); i++)
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            FieldInfo phase = _game.GameStateMgr.GetType().GetField("mPhase", BindingFlags.NonPublic | BindingFlags.Instance);
+            while (clock.Elapsed < TimeSpan.FromSeconds(120) && (session == null || session == before || session.Description.MissionType != type || phase.GetValue(_game.GameStateMgr).ToString() != "Idle"))
             {
                 _game.RunOneFrame();
                 session = RunningSession();
@@ -223,6 +229,80 @@ namespace Armada.Tests
             {
                 BackTo(shell);
                 OptionsData.Active.Other.StoryModeMapType = oldMapType;
+            }
+        }
+
+        /// <summary>
+        /// From the hub's briefing: a mission won with F9 saves its key and the hub opens as
+        /// usual; a mission lost with F10, and one left from the pause menu's Return to Warrens,
+        /// save no key and the hub opens that mission's briefing again.
+        /// </summary>
+        [Fact]
+        public void AWonALostAndALeftMissionEachReturnToTheHub()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            bool oldCheats = OptionsData.Active.Other.EnableCheats;
+            OptionsData.Active.Other.EnableCheats = true;
+            Func<string> briefed = () => ((SessionDescription)typeof(MissionBriefing).GetField("_missionDescription", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(GameMenus.TopMostPopup)).Filename;
+            try
+            {
+                SaveData.StartNewCampaign();
+                Session hub = ContinueToHub();
+                SessionDescription won = Mission("bellafide_m02");
+                SessionDescription lost = Mission("bellafide_m03");
+
+                Session session = StartFromBriefing(hub, won, 1, null);
+                Press(Keys.F9);
+                hub = WaitForSession(SessionDescription.MissionTypes.CampaignHub, session);
+                for (int i = 0; i < 600 && hub.MatchTime < 1; i++)
+                {
+                    _game.RunOneFrame();
+                }
+                Assert.IsNotType<MissionBriefing>(GameMenus.TopMostPopup);
+
+                session = StartFromBriefing(hub, lost, 1, null);
+                Press(Keys.F10);
+                hub = WaitForSession(SessionDescription.MissionTypes.CampaignHub, session);
+                WaitForInput("MissionBriefing");
+                Assert.Equal(lost.Filename, briefed());
+
+                // Space starts it again from the briefing; Escape pauses it.
+                Press(Keys.Space);
+                session = WaitForSession(SessionDescription.MissionTypes.CampaignMission, hub);
+                // Pause waits for the views to fade in.
+                for (int i = 0; i < 600 && ((GUIGame)GameMenus).IsFading; i++)
+                {
+                    _game.RunOneFrame();
+                }
+                Press(Keys.Escape);
+                WaitForInput("ScreenPause");
+                string returnToHub = Localization.Get(ArmadaData.LocString.PM_ReturnToHub);
+                GameMenus.PopupScreen.Focus(Widgets(GameMenus.TopMostPopup).OfType<Button>().Single(b => b.Text == returnToHub));
+                Press(Keys.Space);
+                WaitForSession(SessionDescription.MissionTypes.CampaignHub, session);
+                WaitForInput("MissionBriefing");
+                Assert.Equal(lost.Filename, briefed());
+
+                SaveData.LoadSync();
+                Assert.True(SaveData.IsUnlocked(won.SaveKey.Value));
+                Assert.False(SaveData.IsUnlocked(lost.SaveKey.Value));
+            }
+            finally
+            {
+                BackTo(shell);
+                OptionsData.Active.Other.EnableCheats = oldCheats;
+            }
+        }
+
+        private static IEnumerable<Widget> Widgets(Widget widget)
+        {
+            yield return widget;
+            foreach (Widget child in (widget as Group)?.mlChildren ?? new List<Widget>())
+            {
+                foreach (Widget inner in Widgets(child))
+                {
+                    yield return inner;
+                }
             }
         }
     }
