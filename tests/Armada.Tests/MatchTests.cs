@@ -292,8 +292,10 @@ namespace Armada.Tests
                 OptionsData.Active.Other.EnableCheats = true;
                 Press(Keys.Home);
                 Assert.True(player.Food >= food + 5000);
+                // The starting farms may still be growing: the building is the one Space starts.
+                List<Structure> growing = SessionManagerOf(state).Session.World.EntityStructures.Where(s => !s.BuildComplete).ToList();
                 Press(Keys.Space);
-                Structure building = Assert.Single(SessionManagerOf(state).Session.World.EntityStructures, s => s.Faction == player && !s.BuildComplete);
+                Structure building = Assert.Single(SessionManagerOf(state).Session.World.EntityStructures, s => s.Faction == player && !s.BuildComplete && !growing.Contains(s));
                 Press(Keys.End);
                 Assert.True(building.BuildComplete);
                 Press(Keys.O);
