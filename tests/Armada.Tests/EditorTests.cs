@@ -151,24 +151,6 @@ namespace Armada.Tests
 
         private static readonly Type GameStateEditor = typeof(GameWrapper).Assembly.GetType("Armada.GameStates.GameStateEditor");
 
-        private void RunFrames(int count)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                _game.RunOneFrame();
-            }
-        }
-
-        /// <summary>Presses the keys together as the window's keyboard reports them, for one frame, then lets go.</summary>
-        private void Press(params Keys[] keys)
-        {
-            var down = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            down.AddRange(keys);
-            RunFrames(1);
-            down.RemoveAll(keys.Contains);
-            RunFrames(3);
-        }
-
         /// <summary>The editor on a world, as the worlds list opens it: a GameStateEditor on the state manager.</summary>
         private IGameState StartEditor(Session session)
         {
@@ -178,7 +160,7 @@ namespace Armada.Tests
             {
                 _game.RunOneFrame();
             }
-            RunFrames(10);
+            _game.RunFrames(10);
             Assert.Same(state, _game.GameStateMgr.CurrentState);
             return state;
         }
@@ -234,13 +216,13 @@ namespace Armada.Tests
                 Assert.True(placed());
                 Assert.Same(cobblestone, world.GetTerrainData(tile.X, tile.Z));
 
-                Press(Keys.LeftControl, Keys.Z);
+                _game.Press(1, Keys.LeftControl, Keys.Z);
                 Assert.Same(before, world.GetTerrainData(tile.X, tile.Z));
                 Assert.True(placed());
-                Press(Keys.LeftControl, Keys.Z);
+                _game.Press(1, Keys.LeftControl, Keys.Z);
                 Assert.False(placed());
-                Press(Keys.LeftControl, Keys.Y);
-                Press(Keys.LeftControl, Keys.Y);
+                _game.Press(1, Keys.LeftControl, Keys.Y);
+                _game.Press(1, Keys.LeftControl, Keys.Y);
                 Assert.True(placed());
                 Assert.Same(cobblestone, world.GetTerrainData(tile.X, tile.Z));
             }
@@ -281,10 +263,10 @@ namespace Armada.Tests
             try
             {
                 var view = (EditorView)GUIManager(editor);
-                Press(Keys.Escape);
+                _game.Press(1, Keys.Escape);
                 var pause = Assert.IsType<ScreenEditorPause>(view.TopMostPopup);
                 FindButton(pause, Localization.Get(ArmadaData.LocString.PublishToWorkshop)).ClickHandler(null);
-                RunFrames(10);
+                _game.RunFrames(10);
                 Leave(shell);
 
                 id = SessionIO.Load(written, GameRules.Usage.Game, false).PublishedId;

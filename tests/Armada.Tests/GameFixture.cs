@@ -1,7 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using ArmadaDebug;
+using Microsoft.Xna.Framework.Input;
+using NuclearWinter.GameFlow;
 using Xunit;
 
 // The game keeps its state in statics (active data set, user folder, managers): tests run one at a time.
@@ -54,5 +59,51 @@ namespace Armada.Tests
     [CollectionDefinition("Game")]
     public class GameCollection : ICollectionFixture<GameFixture>
     {
+    }
+
+    /// <summary>
+    /// What the tests do to the running game as a user does: run its frames, press keys on the
+    /// window's keyboard and find the shell's screens.
+    /// </summary>
+    public static class GameDriving
+    {
+        public static void RunFrames(this GameWrapper game, int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                game.RunOneFrame();
+            }
+        }
+
+        /// <summary>
+        /// Holds the keys down as the window's keyboard reports them for holdFrames frames, then
+        /// lets go; one frame keeps a slow frame from repeating a key.
+        /// </summary>
+        public static void Press(this GameWrapper game, int holdFrames, params Keys[] keys)
+        {
+            var down = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            down.AddRange(keys);
+            try
+            {
+                game.RunFrames(holdFrames);
+            }
+            finally
+            {
+                down.RemoveAll(keys.Contains);
+            }
+            game.RunFrames(3);
+        }
+
+        public static void Press(this GameWrapper game, params Keys[] keys)
+        {
+            game.Press(3, keys);
+        }
+
+        /// <summary>The menus of the state running now.</summary>
+        public static GUIShell Shell(this GameWrapper game)
+        {
+            IGameState state = game.GameStateMgr.CurrentState;
+            return (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
+        }
     }
 }

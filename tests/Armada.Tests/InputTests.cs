@@ -25,40 +25,13 @@ namespace Armada.Tests
             _game = fixture.Game;
         }
 
-        private GUIShell Shell
-        {
-            get
-            {
-                IGameState state = _game.GameStateMgr.CurrentState;
-                return (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
-            }
-        }
-
-        private void RunFrames(int count)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                _game.RunOneFrame();
-            }
-        }
-
-        /// <summary>Holds the keys down as the window's keyboard reports them, for a few frames, then lets go.</summary>
-        private void Press(Keys key)
-        {
-            var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            keys.Add(key);
-            RunFrames(3);
-            keys.Remove(key);
-            RunFrames(3);
-        }
-
         [Fact]
         public void AClickAnywhereOnTheSplashReachesTheSplashThroughTheGroupsImagesAndLabelsOnIt()
         {
-            GUIShell shell = Shell;
+            GUIShell shell = _game.Shell();
             var splash = new ScreenSplash(shell);
             shell.Push(splash);
-            RunFrames(2);
+            _game.RunFrames(2);
             try
             {
                 Assert.Same(splash, shell.PopupScreen.Root.HitTest(new Point(shell.PopupScreen.Width / 2, shell.PopupScreen.Height / 2)));
@@ -72,19 +45,19 @@ namespace Armada.Tests
         [Fact]
         public void ArrowKeysFocusTheDifficultySliderAndStepIt()
         {
-            GUIShell shell = Shell;
+            GUIShell shell = _game.Shell();
             OptionsData.Active.Other.StoryModeDifficulty = 1.0f;
             var options = (Panel)Activator.CreateInstance(typeof(GUIShell).Assembly.GetType("Armada.ScreenOptionsDifficulty"), shell);
             shell.Push(options);
-            RunFrames(60);
+            _game.RunFrames(60);
             try
             {
-                Press(Keys.Down);
+                _game.Press(Keys.Down);
                 Assert.IsType<Slider>(shell.PopupScreen.KeyboardFocusedWidget);
-                Press(Keys.Right);
+                _game.Press(Keys.Right);
                 Assert.Equal(1.2f, OptionsData.Active.Other.StoryModeDifficulty, 3);
-                Press(Keys.Left);
-                Press(Keys.Left);
+                _game.Press(Keys.Left);
+                _game.Press(Keys.Left);
                 Assert.Equal(0.8f, OptionsData.Active.Other.StoryModeDifficulty, 3);
             }
             finally
@@ -108,7 +81,7 @@ namespace Armada.Tests
             {
                 _game.RunOneFrame();
             }
-            RunFrames(10);
+            _game.RunFrames(10);
 
             Assert.Same(shell, _game.GameStateMgr.CurrentState);
         }
@@ -132,20 +105,20 @@ namespace Armada.Tests
             Session world = BlankWorld();
             string first = SessionIO.SaveSession(world, "worlds", "keylist1");
             string second = SessionIO.SaveSession(world, "worlds", "keylist2");
-            GUIShell shell = Shell;
+            GUIShell shell = _game.Shell();
             // The title screen gives the menus to the player who pressed start.
             PlayerIndex? inCharge = _game.PlayerInCharge;
             _game.PlayerInCharge = PlayerIndex.One;
             var list = new ScreenEditorWorldSelection(shell);
             FieldInfo current = typeof(ScreenReplaySelection).GetField("_currentFile", BindingFlags.NonPublic | BindingFlags.Instance);
             shell.Push(list);
-            RunFrames(60);
+            _game.RunFrames(60);
             try
             {
                 List<SessionDescription> worlds = SessionIO.GetCustomWorlds(2000ul);
-                Press(Keys.Down);
+                _game.Press(Keys.Down);
                 Assert.Equal(worlds[1].Filename, current.GetValue(list));
-                Press(Keys.Up);
+                _game.Press(Keys.Up);
                 Assert.Equal(worlds[0].Filename, current.GetValue(list));
             }
             finally
@@ -173,20 +146,15 @@ namespace Armada.Tests
                 {
                     _game.RunOneFrame();
                 }
-                RunFrames(10);
+                _game.RunFrames(10);
                 var view = (EditorView)editor.GetType().GetProperty("GUIManager").GetValue(editor);
 
                 // Each press is held for one frame only: a held Escape repeats the pause action.
-                var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-                keys.Add(Keys.Escape);
-                RunFrames(1);
-                keys.Remove(Keys.Escape);
-                RunFrames(20);
+                _game.Press(1, Keys.Escape);
+                _game.RunFrames(20);
                 Assert.IsType<ScreenEditorPause>(view.TopMostPopup);
-                keys.Add(Keys.Escape);
-                RunFrames(1);
-                keys.Remove(Keys.Escape);
-                RunFrames(20);
+                _game.Press(1, Keys.Escape);
+                _game.RunFrames(20);
                 Assert.Null(view.TopMostPopup);
             }
             finally
@@ -196,7 +164,7 @@ namespace Armada.Tests
                 {
                     _game.RunOneFrame();
                 }
-                RunFrames(10);
+                _game.RunFrames(10);
             }
         }
     }

@@ -44,14 +44,6 @@ namespace Armada.Tests
             return GameUtils.CreateRandomDeck(new NetRandom(faction), options, size, 1, size);
         }
 
-        private void RunFrames(int count)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                _game.RunOneFrame();
-            }
-        }
-
         private static void RunUntilEnd(SessionManager manager)
         {
             for (int frame = 0; frame < 2000 && manager.Session.Results == null; frame++)
@@ -136,17 +128,17 @@ namespace Armada.Tests
             try
             {
                 lobby.CreateCustomLobby(Party.PrimaryLocalPlayer, new MatchOptions { World = new SessionDescription(0, "lobby bot", 6), WorldSeed = "lobby bot", LobbyType = Network.LobbyType.Custom, OwnerRole = LobbyOwnerRole.Player });
-                RunFrames(60);
-                Press(Keys.Space);
-                Press(Keys.Space);
+                _game.RunFrames(60);
+                _game.Press(Keys.Space);
+                _game.Press(Keys.Space);
                 Assert.Equal(PlayerLobbyState.ChoosingCommander, bot().State);
                 int faction = bot().Faction;
-                Press(Keys.Right);
+                _game.Press(Keys.Right);
                 Assert.NotEqual(faction, bot().Faction);
-                Press(Keys.Space);
+                _game.Press(Keys.Space);
                 Assert.Equal(PlayerLobbyState.ChoosingPersonality, bot().State);
                 int personality = bot().Personality;
-                Press(Keys.Left);
+                _game.Press(Keys.Left);
                 Assert.NotEqual(personality, bot().Personality);
             }
             finally
@@ -161,22 +153,6 @@ namespace Armada.Tests
         }
 
         private static readonly Type GameStateGame = typeof(GameWrapper).Assembly.GetType("Armada.GameStates.GameStateGame");
-
-        /// <summary>Holds the keys down as the window's keyboard reports them, for a few frames, then lets go.</summary>
-        private void Press(params Keys[] keys)
-        {
-            var down = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            down.AddRange(keys);
-            try
-            {
-                RunFrames(3);
-            }
-            finally
-            {
-                down.RemoveAll(keys.Contains);
-            }
-            RunFrames(3);
-        }
 
         private static object GUIManager(IGameState state)
         {
@@ -211,7 +187,7 @@ namespace Armada.Tests
             {
                 _game.RunOneFrame();
             }
-            RunFrames(30);
+            _game.RunFrames(30);
             Assert.Same(state, _game.GameStateMgr.CurrentState);
             return state;
         }
@@ -250,7 +226,7 @@ namespace Armada.Tests
             try
             {
                 var gui = (ArmadaMenuManager)GUIManager(state);
-                Press(Keys.Escape);
+                _game.Press(Keys.Escape);
                 var pause = Assert.IsType<ScreenPause>(gui.TopMostPopup);
                 FindButton(pause, Localization.Get(LocString.PM_Surrender)).ClickHandler(null);
                 Session session = SessionManagerOf(state).Session;
@@ -284,21 +260,21 @@ namespace Armada.Tests
             {
                 OptionsData.Active.Other.EnableCheats = false;
                 FInt food = player.Food;
-                Press(Keys.Home);
-                Press(Keys.O);
+                _game.Press(Keys.Home);
+                _game.Press(Keys.O);
                 Assert.True(player.Food < food + 5000);
                 Assert.IsType<GUIGame>(GUIManager(state));
 
                 OptionsData.Active.Other.EnableCheats = true;
-                Press(Keys.Home);
+                _game.Press(Keys.Home);
                 Assert.True(player.Food >= food + 5000);
                 // The starting farms may still be growing: the building is the one Space starts.
                 List<Structure> growing = SessionManagerOf(state).Session.World.EntityStructures.Where(s => !s.BuildComplete).ToList();
-                Press(Keys.Space);
+                _game.Press(Keys.Space);
                 Structure building = Assert.Single(SessionManagerOf(state).Session.World.EntityStructures, s => s.Faction == player && !s.BuildComplete && !growing.Contains(s));
-                Press(Keys.End);
+                _game.Press(Keys.End);
                 Assert.True(building.BuildComplete);
-                Press(Keys.O);
+                _game.Press(Keys.O);
                 Assert.IsType<GUIObserver>(GUIManager(state));
             }
             finally
@@ -319,14 +295,14 @@ namespace Armada.Tests
             try
             {
                 OptionsData.Active.Debugging.ShowDeveloperText = false;
-                Press(chord);
+                _game.Press(chord);
                 OptionsData.Active.Debugging.ShowDeveloperText = true;
-                Assert.Equal("Control-Alt-Control-Alt - Force Crash", Assert.Throws<Exception>(() => Press(chord)).Message);
+                Assert.Equal("Control-Alt-Control-Alt - Force Crash", Assert.Throws<Exception>(() => _game.Press(chord)).Message);
             }
             finally
             {
                 OptionsData.Active.Debugging.ShowDeveloperText = false;
-                RunFrames(3);
+                _game.RunFrames(3);
             }
         }
 
@@ -354,10 +330,10 @@ namespace Armada.Tests
             try
             {
                 var gui = (ArmadaMenuManager)GUIManager(state);
-                Press(Keys.Escape);
+                _game.Press(Keys.Escape);
                 var pause = Assert.IsType<ScreenPause>(gui.TopMostPopup);
                 FindButton(pause, Localization.Get(ArmadaData.LocString.PM_Upload_Mod)).ClickHandler(null);
-                RunFrames(10);
+                _game.RunFrames(10);
 
                 ulong id = SessionIO.LoadModInfo(mod).PublishedId;
                 Assert.NotEqual(0ul, id);

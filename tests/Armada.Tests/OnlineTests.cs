@@ -176,14 +176,6 @@ namespace Armada.Tests
             _game = fixture.Game;
         }
 
-        private void RunFrames(int count)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                _game.RunOneFrame();
-            }
-        }
-
         /// <summary>
         /// The rows, column headings, filters and notes stand inside the list's panel, and the
         /// panel on the screen, each with room of its own.
@@ -191,7 +183,7 @@ namespace Armada.Tests
         [Fact]
         public void TheLobbyListStandsInsideItsPanelOnTheScreen()
         {
-            RunFrames(30);
+            _game.RunFrames(30);
             IGameState state = _game.GameStateMgr.CurrentState;
             var shell = (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
             var screen = new ScreenFindMatch(shell, new OfflineLobby(_game)) { SuppressNextRefreshOnShown = true };
@@ -204,7 +196,7 @@ namespace Armada.Tests
             try
             {
                 screen.OnLobbyList(this, new LobbyListArgs { Lobbies = lobbies });
-                RunFrames(120);
+                _game.RunFrames(120);
 
                 var panel = (Group)typeof(ScreenFindMatch).GetField("_contents", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(screen);
                 Assert.Contains(panel.mlChildren, part => part is ListView list && list.Rows.Count == 2);

@@ -96,24 +96,6 @@ namespace Armada.Tests
             public void Delete() { DeleteFile(null, 0); }
         }
 
-        /// <summary>Presses a key as the window's keyboard reports it for one frame, shorter than its repeat delay, then lets go.</summary>
-        private void Press(Keys key)
-        {
-            var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            keys.Add(key);
-            RunFrames(1);
-            keys.Remove(key);
-            RunFrames(3);
-        }
-
-        private void RunFrames(int count)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                _game.RunOneFrame();
-            }
-        }
-
         /// <summary>
         /// In the replays list, Rename saves the replay under the name typed and removes the old
         /// file, and Delete removes the file once its prompt is confirmed.
@@ -129,25 +111,25 @@ namespace Armada.Tests
             var shell = (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
             var list = new ReplayList(shell);
             shell.Push(list);
-            RunFrames(30);
+            _game.RunFrames(30);
             try
             {
                 list.Select(old);
                 list.Rename();
-                RunFrames(30);
+                _game.RunFrames(30);
                 var entry = Assert.IsType<ScreenTextEntry>(shell.TopMostPopup);
                 entry.Contents.Text = "listtest2";
-                Press(Keys.Enter);
+                _game.Press(1, Keys.Enter);
                 Assert.False(File.Exists(old));
                 Assert.Equal("seed", SessionIO.LoadReplay(renamed).WorldSeed);
 
                 list.Select(renamed);
-                RunFrames(30);
+                _game.RunFrames(30);
                 list.Delete();
-                RunFrames(30);
-                Press(Keys.Space);
+                _game.RunFrames(30);
+                _game.Press(1, Keys.Space);
                 Assert.False(File.Exists(renamed));
-                RunFrames(30);
+                _game.RunFrames(30);
                 Assert.Same(list, shell.TopMostPopup);
             }
             finally

@@ -21,24 +21,6 @@ namespace Armada.Tests
             _game = fixture.Game;
         }
 
-        private void RunFrames(int count)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                _game.RunOneFrame();
-            }
-        }
-
-        /// <summary>Holds the key down as the window's keyboard reports it, for a few frames, then lets go.</summary>
-        private void Press(Keys key)
-        {
-            var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            keys.Add(key);
-            RunFrames(3);
-            keys.Remove(key);
-            RunFrames(3);
-        }
-
         private static IEnumerable<Widget> Descendants(Widget widget)
         {
             return new[] { widget }.Concat(((widget as Group)?.mlChildren ?? new List<Widget>()).SelectMany(Descendants));
@@ -63,19 +45,19 @@ namespace Armada.Tests
                 foreach ((string open, string box) in new[] { ("OpenGraphicsOptions", "MM_Minimap_FogOfWar"), ("OpenGameplayOptions", "MM_OtherOptions_Blood") })
                 {
                     selectType.GetMethod(open).Invoke(select, new object[] { null });
-                    RunFrames(10);
+                    _game.RunFrames(10);
                     Descendants(shell.TopMostPopup).OfType<CheckBox>().Single(b => b.Text == box).OnClick();
-                    Press(Keys.Escape);
-                    RunFrames(20);
+                    _game.Press(Keys.Escape);
+                    _game.RunFrames(20);
                     Assert.Same(select, shell.TopMostPopup);
                 }
                 var customization = new ScreenCustomization(shell, shell.GetWorld());
                 shell.Push(customization);
-                RunFrames(10);
+                _game.RunFrames(10);
                 Button flag = Descendants(customization).OfType<Button>().Single(b => 1.Equals(b.Tag));
                 flag.ClickHandler(flag);
-                Press(Keys.Escape);
-                RunFrames(20);
+                _game.Press(Keys.Escape);
+                _game.RunFrames(20);
                 Assert.Same(select, shell.TopMostPopup);
 
                 SessionIO.LoadOptions();

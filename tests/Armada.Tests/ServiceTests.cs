@@ -33,23 +33,6 @@ namespace Armada.Tests
             _game = fixture.Game;
         }
 
-        private GUIShell Shell
-        {
-            get
-            {
-                IGameState state = _game.GameStateMgr.CurrentState;
-                return (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
-            }
-        }
-
-        private void RunFrames(int count)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                _game.RunOneFrame();
-            }
-        }
-
         private static IEnumerable<Widget> Descendants(Widget widget)
         {
             yield return widget;
@@ -70,9 +53,9 @@ namespace Armada.Tests
         /// <summary>Pushes a screen as its menu entry does, lets it show, and reads its labels.</summary>
         private List<string> Open(Panel screen)
         {
-            GUIShell shell = Shell;
+            GUIShell shell = _game.Shell();
             shell.Push(screen);
-            RunFrames(2);
+            _game.RunFrames(2);
             try
             {
                 return Labels(screen);
@@ -92,7 +75,7 @@ namespace Armada.Tests
         public void EachHelpScreenOpensFromItsEntryWithItsEntries()
         {
             _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
-            GUIShell shell = Shell;
+            GUIShell shell = _game.Shell();
 
             Assert.Superset(new HashSet<string> { "HTP_First", "HTP_Second", "HTP_Third", "HTP_Fourth", "HTP_Fifth" }, Open(new ScreenHowToPlay(shell, true)).ToHashSet());
             foreach (UIControlMode mode in new[] { UIControlMode.KeyboardMouse, UIControlMode.Gamepad })
@@ -133,7 +116,7 @@ namespace Armada.Tests
                     typed.Add("fire nointernet");
                     typed.Add("DOOR");
                 }
-                RunFrames(2);
+                _game.RunFrames(2);
                 Assert.Equal(ServiceState.NoInternet, Assert.Single(changes).State);
                 Assert.All(keys, key => Assert.True(SaveData.IsUnlocked(key)));
 
@@ -141,7 +124,7 @@ namespace Armada.Tests
                 {
                     typed.Add("door");
                 }
-                RunFrames(2);
+                _game.RunFrames(2);
                 Assert.Equal(before, keys.Select(SaveData.IsUnlocked).ToArray());
             }
             finally
@@ -159,11 +142,11 @@ namespace Armada.Tests
         {
             _game.SetActiveDataSet(GameWrapper.DataSets.SinglePlayer);
             PlatformLeaderboard.UploadScore("BF_m01_Complete", 5000, new[] { 6150, 42 }, PlatformLeaderboard.UploadMethod.KeepBest);
-            RunFrames(5);
-            GUIShell shell = Shell;
+            _game.RunFrames(5);
+            GUIShell shell = _game.Shell();
             var screen = new ScreenLeaderboards(shell);
             shell.Push(screen);
-            RunFrames(10);
+            _game.RunFrames(10);
             try
             {
                 object widget = typeof(ScreenLeaderboards).GetField("_leaderboard", Private).GetValue(screen);
@@ -285,7 +268,7 @@ namespace Armada.Tests
             {
                 _game.RunOneFrame();
             }
-            var menu = new ScreenMainMenu(Shell);
+            var menu = new ScreenMainMenu(_game.Shell());
             typeof(ScreenMainMenu).GetMethod("OnContinuePressed", Private).Invoke(menu, new object[] { null });
             try
             {
@@ -297,17 +280,17 @@ namespace Armada.Tests
                     _game.RunOneFrame();
                 }
                 Assert.Equal("GameStateGame", _game.GameStateMgr.CurrentState.GetType().Name);
-                RunFrames(30);
+                _game.RunFrames(30);
                 Assert.Equal(0f, _game.LoadingWidget.Opacity);
             }
             finally
             {
                 _game.GameStateMgr.SwitchState(shellState);
-                for (int i = 0; i < 600 && (_game.GameStateMgr.CurrentState != shellState || Shell == null); i++)
+                for (int i = 0; i < 600 && (_game.GameStateMgr.CurrentState != shellState || _game.Shell() == null); i++)
                 {
                     _game.RunOneFrame();
                 }
-                RunFrames(10);
+                _game.RunFrames(10);
                 PlayerGroup.Active.Reset();
                 Party.Active.Remove(player);
             }

@@ -69,24 +69,6 @@ namespace Armada.Tests
             }
         }
 
-        private void RunFrames(int count)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                _game.RunOneFrame();
-            }
-        }
-
-        /// <summary>Holds the key down as the window's keyboard reports it for a few frames, then lets go.</summary>
-        private void Press(Keys key)
-        {
-            var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            keys.Add(key);
-            RunFrames(3);
-            keys.Remove(key);
-            RunFrames(3);
-        }
-
         /// <summary>The session of the game state running now; null in the shell.</summary>
         private Session RunningSession()
         {
@@ -146,7 +128,7 @@ namespace Armada.Tests
             {
                 _game.RunOneFrame();
             }
-            RunFrames(10);
+            _game.RunFrames(10);
         }
 
         private static SessionDescription Mission(string name)
@@ -178,13 +160,13 @@ namespace Armada.Tests
         {
             running.World.Events.MissionStartEvent.FireEvent(this, mission);
             WaitForInput("MissionBriefing");
-            Press(Keys.X);
+            _game.Press(Keys.X);
             WaitForInput("ScreenButtonList`1");
             for (int i = 0; i < choice; i++)
             {
-                Press(Keys.Down);
+                _game.Press(Keys.Down);
             }
-            Press(Keys.Space);
+            _game.Press(Keys.Space);
             if (seed != null)
             {
                 WaitForInput("ScreenTextEntry");
@@ -193,10 +175,10 @@ namespace Armada.Tests
                 {
                     typed.DynamicInvoke(_game.Window, new TextInputEventArgs(c));
                 }
-                Press(Keys.Enter);
+                _game.Press(Keys.Enter);
             }
             WaitForInput("MissionBriefing");
-            Press(Keys.Space);
+            _game.Press(Keys.Space);
             return WaitForSession(SessionDescription.MissionTypes.CampaignMission, running);
         }
 
@@ -252,7 +234,7 @@ namespace Armada.Tests
                 SessionDescription lost = Mission("bellafide_m03");
 
                 Session session = StartFromBriefing(hub, won, 1, null);
-                Press(Keys.F9);
+                _game.Press(Keys.F9);
                 hub = WaitForSession(SessionDescription.MissionTypes.CampaignHub, session);
                 for (int i = 0; i < 600 && hub.MatchTime < 1; i++)
                 {
@@ -261,24 +243,24 @@ namespace Armada.Tests
                 Assert.IsNotType<MissionBriefing>(GameMenus.TopMostPopup);
 
                 session = StartFromBriefing(hub, lost, 1, null);
-                Press(Keys.F10);
+                _game.Press(Keys.F10);
                 hub = WaitForSession(SessionDescription.MissionTypes.CampaignHub, session);
                 WaitForInput("MissionBriefing");
                 Assert.Equal(lost.Filename, briefed());
 
                 // Space starts it again from the briefing; Escape pauses it.
-                Press(Keys.Space);
+                _game.Press(Keys.Space);
                 session = WaitForSession(SessionDescription.MissionTypes.CampaignMission, hub);
                 // Pause waits for the views to fade in.
                 for (int i = 0; i < 600 && ((GUIGame)GameMenus).IsFading; i++)
                 {
                     _game.RunOneFrame();
                 }
-                Press(Keys.Escape);
+                _game.Press(Keys.Escape);
                 WaitForInput("ScreenPause");
                 string returnToHub = Localization.Get(ArmadaData.LocString.PM_ReturnToHub);
                 GameMenus.PopupScreen.Focus(Widgets(GameMenus.TopMostPopup).OfType<Button>().Single(b => b.Text == returnToHub));
-                Press(Keys.Space);
+                _game.Press(Keys.Space);
                 WaitForSession(SessionDescription.MissionTypes.CampaignHub, session);
                 WaitForInput("MissionBriefing");
                 Assert.Equal(lost.Filename, briefed());
