@@ -269,6 +269,69 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// Launched with "+connect_lobby" naming no lobby, the game shows the error and leaves the
+        /// user at the main menu; naming the owner's lobby, it takes the user into it.
+        /// </summary>
+        [Fact]
+        public void ConnectLobbyAtStartJoinsThatLobbyAndAnUnknownIdLeavesTheMainMenu()
+        {
+            using (var owner = new OnlinePeer("bob"))
+            {
+                try
+                {
+                    owner.Tell("online");
+                    owner.Tell("host");
+                    var lobby = new LobbyId(ulong.Parse(owner.Await(_user, "lobby")));
+
+                    _user.StartConnectingTo(new LobbyId(lobby.Handle + 1000));
+                    Func<Panel> top = () => _user.Menus?.TopMostPopup;
+                    _user.RunUntil(() => top() is ScreenMessage<GUIShell> message && !(message is ScreenMessageEvent<GUIShell, EventArgsLobbyEntered>), "the error", 30);
+                    Assert.Equal(ArmadaData.Localization.Get(ArmadaData.LocString.LobbyEnteredResponse_LobbyDoesNotExist), ((ScreenMessage<GUIShell>)top()).Contents.Text);
+                    typeof(ScreenMessage<GUIShell>).GetMethod("Confirm", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(top(), null);
+                    _user.RunUntil(() => top() is ScreenMainMenu, "the main menu", 10);
+
+                    _user.StartConnectingTo(lobby);
+                    _user.RunUntil(() => LobbyManager.Use.CustomLobbyModel?.LobbyInfo.Players.Count == 2, "joining the lobby");
+                    Assert.Equal(new[] { "bob", Party.PrimaryLocalPlayer.Name }.OrderBy(n => n), LobbyManager.Use.CustomLobbyModel.LobbyInfo.Players.Select(p => p.Id.Name).OrderBy(n => n));
+                }
+                finally
+                {
+                    _user.Leave();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The user in the lobby quits from the main menu: the game exits, leaving the lobby and
+        /// shutting the platform down, before its process ends.
+        /// </summary>
+        [Fact]
+        public void QuitLeavesTheLobbyAndShutsThePlatformDown()
+        {
+            using (var member = new OnlinePeer("bob"))
+            {
+                try
+                {
+                    _user.GoOnline(false);
+                    LobbyId lobby = _user.Host("", ArmadaData.Entities.WorldGenData.TeamConfig.FFA_2P);
+                    member.Tell("online");
+                    member.Tell("join " + lobby.Handle);
+                    member.Await(_user, "done join");
+                    _user.RunUntil(() => LobbyManager.Use.CustomLobbyModel.LobbyInfo.Players.Count == 2, "the member arriving");
+
+                    member.Tell("quit");
+                    Assert.Equal("False", member.Await(_user, "quit signed in", 30));
+                    // The member's process still runs, so only its own leaving takes it out of the lobby.
+                    _user.RunUntil(() => LobbyManager.Use.CustomLobbyModel.LobbyInfo.Players.Count == 1, "the member leaving", 10);
+                }
+                finally
+                {
+                    _user.Leave();
+                }
+            }
+        }
+
+        /// <summary>
         /// A custom match between this game and the lobby's owner in another: both ready up, the
         /// match runs in lockstep until this side surrenders, and both end with the same winner
         /// and loser and the same inputs applied at the same frames.

@@ -45,6 +45,12 @@ namespace Armada.Tests
             get { return typeof(GameWrapper).GetProperty("StateShell", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Game); }
         }
 
+        /// <summary>The menus' screens, or null while the shell is stopped.</summary>
+        public GUIShell Menus
+        {
+            get { return (GUIShell)Shell.GetType().GetProperty("GUIManager").GetValue(Shell); }
+        }
+
         /// <summary>The running match, or null outside one.</summary>
         public SessionGameManager Match
         {
@@ -106,10 +112,30 @@ namespace Armada.Tests
         public void SearchArena()
         {
             GoOnline(true);
-            var gui = (GUIShell)Shell.GetType().GetProperty("GUIManager").GetValue(Shell);
+            var gui = Menus;
             var view = new ArenaMatchmakingView(gui, LobbyManager.Use.ArenaMatchmakingModel, Lobby);
             gui.Push(view);
             typeof(ArenaMatchmakingView).GetMethod("OnPlayHint", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { null, 0 });
+        }
+
+        /// <summary>
+        /// The menus start as when the game is launched with "+connect_lobby id": Main.Start hands
+        /// the id through GameWrapper to the shell, and the shell's Start joins that lobby.
+        /// </summary>
+        public void StartConnectingTo(LobbyId lobby)
+        {
+            Shell.GetType().GetField("_connectLobbyId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Shell, lobby);
+            Game.GameStateMgr.SwitchState((NuclearWinter.GameFlow.IGameState)Shell);
+        }
+
+        /// <summary>Quit on the main menu that Space on the splash opens, then Yes (ScreenMainMenu.OnQuitPressed): the game exits when it next draws.</summary>
+        public void Quit()
+        {
+            GUIShell gui = Menus;
+            var menu = new ScreenMainMenu(gui);
+            gui.Push(menu);
+            typeof(ScreenMainMenu).GetMethod("OnQuitPressed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(menu, new object[] { null });
+            typeof(ScreenMessage<GUIShell>).GetMethod("Confirm", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(gui.TopMostPopup, null);
         }
 
         /// <summary>Create Match (ScreenFindMatch.CreateMatch): a public custom lobby on a random world of the team config.</summary>
@@ -151,7 +177,7 @@ namespace Armada.Tests
         public void Join(LobbyId lobby)
         {
             Controller.SubscribeToNetworkEvents(Lobby);
-            ((GUIShell)Shell.GetType().GetProperty("GUIManager").GetValue(Shell)).JoinCustomLobby(lobby, Lobby, false);
+            Menus.JoinCustomLobby(lobby, Lobby, false);
             RunUntil(() => Me() != null, "joining the lobby");
         }
 
@@ -232,13 +258,17 @@ namespace Armada.Tests
         /// <summary>Leaves the lobbies and the match, back to the menus with no one in charge, as other tests expect the game.</summary>
         public void Leave()
         {
+            // The lobby's view closes with the lobby, so the shell finds none when the service's end reaches it.
+            GUIShell menus = Menus;
+            foreach (CustomLobbyView view in menus?.PopupStack.OfType<CustomLobbyView>().ToList() ?? new List<CustomLobbyView>())
+                menus.PopPopup(view);
             LobbyManager.Use.LeaveAllLobbies();
             LobbyManager.Use.ClearLobbyInterface();
             PlatformManager.Use.EndServiceUsage();
             if (Game.GameStateMgr.CurrentState != Shell)
             {
                 Game.GameStateMgr.SwitchState((NuclearWinter.GameFlow.IGameState)Shell);
-                RunUntil(() => Game.GameStateMgr.CurrentState == Shell && Shell.GetType().GetProperty("GUIManager").GetValue(Shell) != null, "returning to the menus");
+                RunUntil(() => Game.GameStateMgr.CurrentState == Shell && Menus != null, "returning to the menus");
             }
             PlayerGroup.Active.Reset();
             Party.Active.Clear();
@@ -262,8 +292,8 @@ namespace Armada.Tests
 
         /// <summary>
         /// The second user: a game process of its own that the test runs by lines on its input
-        /// ("online", "arena", "host [password] [teams]", "join id", "bot", "commander", "army", "surrender", "wait") and that answers on
-        /// its output ("done command", "lobby id", "outcome ...", "error ..."). It stops when its input closes.
+        /// ("online", "arena", "host [password] [teams]", "join id", "bot", "commander", "army", "surrender", "wait", "quit") and that answers on
+        /// its output ("done command", "lobby id", "outcome ...", "quit signed in ...", "error ..."). It stops when its input closes.
         /// </summary>
         public static int Main(string[] args)
         {
@@ -324,6 +354,14 @@ namespace Armada.Tests
                             case "army":
                                 user.ChooseArmy();
                                 break;
+                            case "quit":
+                                // The game's own loop runs, as Main.Start runs it, until the game exits; the peer then answers and waits for its input to close.
+                                user.Quit();
+                                game.Run();
+                                output.WriteLine("quit signed in " + Galaxy.Api.GalaxyInstance.User().SignedIn());
+                                output.Flush();
+                                lines.GetConsumingEnumerable().Count();
+                                return 0;
                             case "wait":
                                 user.AwaitMatch();
                                 user.RunUntil(() => user.Match == null || user.Match.GetHistory().Results != null, "the match ending", 180);
