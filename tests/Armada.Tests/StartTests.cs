@@ -71,33 +71,6 @@ namespace Armada.Tests
             Assert.True(AchievementsManager.Use.IsAchievementUnlocked(AchievementsManager.AchievementType.ArenaCheckpoint3));
         }
 
-        private GUIShell Shell
-        {
-            get
-            {
-                IGameState state = _game.GameStateMgr.CurrentState;
-                return (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
-            }
-        }
-
-        private void RunFrames(int count)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                _game.RunOneFrame();
-            }
-        }
-
-        /// <summary>Holds the key down as the window's keyboard reports it for a few frames, then lets go.</summary>
-        private void Press(Keys key)
-        {
-            var keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            keys.Add(key);
-            RunFrames(3);
-            keys.Remove(key);
-            RunFrames(3);
-        }
-
         /// <summary>
         /// With no region saved, Space on the splash opens the main menu with the region prompt;
         /// the region picked is written to Options.xml and shown in the main menu's corner.
@@ -105,29 +78,29 @@ namespace Armada.Tests
         [Fact]
         public void TheRegionPickedAfterTheSplashIsSavedAndShown()
         {
-            GUIShell shell = Shell;
+            GUIShell shell = _game.Shell();
             var before = new HashSet<Panel>(shell.PopupStack);
             OptionsData.NetworkOptions.Regions oldRegion = OptionsData.Active.Network.Region;
             OptionsData.Active.Network.Region = OptionsData.NetworkOptions.Regions.Default;
             shell.Push(new ScreenSplash(shell));
             try
             {
-                RunFrames(30);
-                Press(Keys.Space);
+                _game.RunFrames(30);
+                _game.Press(Keys.Space);
                 for (int i = 0; i < 300 && !(shell.TopMostPopup is ScreenMessage<GUIShell>); i++)
                 {
                     _game.RunOneFrame();
                 }
                 ScreenMainMenu menu = shell.PopupStack.OfType<ScreenMainMenu>().First(m => !before.Contains(m));
-                RunFrames(30);
-                Press(Keys.Space);
-                RunFrames(30);
+                _game.RunFrames(30);
+                _game.Press(Keys.Space);
+                _game.RunFrames(30);
                 Assert.Equal("ScreenRegion", shell.TopMostPopup.GetType().Name);
                 // The second button is Europe.
-                Press(Keys.Down);
-                Press(Keys.Down);
-                Press(Keys.Space);
-                RunFrames(30);
+                _game.Press(Keys.Down);
+                _game.Press(Keys.Down);
+                _game.Press(Keys.Space);
+                _game.RunFrames(30);
 
                 OptionsData saved = null;
                 for (int i = 0; i < 300 && saved?.Network.Region != OptionsData.NetworkOptions.Regions.Europe; i++)
