@@ -24,14 +24,6 @@ namespace Armada.Tests
             _game = fixture.Game;
         }
 
-        private Session NewWorld()
-        {
-            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
-            var description = new SessionDescription(new SessionDescription.WorldGenDescription().GetCode(), "42", 6);
-            description.Script = "CustomMatch";
-            return WorldGenOrganic.GenerateBlankEditorGame(description);
-        }
-
         /// <summary>
         /// Save World keeps the bare name, and F9 (EditorController.DoLoad) finds it again in the
         /// worlds folder with what the editor set; without the search the bare name is no file.
@@ -39,7 +31,7 @@ namespace Armada.Tests
         [Fact]
         public void SavedWorldReloadsByItsBareName()
         {
-            Session session = NewWorld();
+            Session session = _game.NewEditorWorld();
             session.PublishedId = 42;
             string written = SessionIO.SaveSession(session, "worlds", "editortest");
             try
@@ -74,7 +66,7 @@ namespace Armada.Tests
         [Fact]
         public void WorldListShowsRenameAndDeletesTheWorld()
         {
-            string written = SessionIO.SaveSession(NewWorld(), "worlds", "listtest");
+            string written = SessionIO.SaveSession(_game.NewEditorWorld(), "worlds", "listtest");
             string renamed = Path.Combine(Path.GetDirectoryName(written), "listtest2.xml");
             object state = _game.GameStateMgr.CurrentState;
             var shell = (GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state);
@@ -193,7 +185,7 @@ namespace Armada.Tests
         public void PlacedStructureAndPaintedTerrainAreUndoneAndRedone()
         {
             IGameState shell = _game.GameStateMgr.CurrentState;
-            EditorController controller = ControllerOf(StartEditor(NewWorld()));
+            EditorController controller = ControllerOf(StartEditor(_game.NewEditorWorld()));
             try
             {
                 World world = controller.Session.World;
@@ -256,7 +248,7 @@ namespace Armada.Tests
         public void PublishedWorldIsOfferedAmongTheWorkshopMaps()
         {
             IGameState shell = _game.GameStateMgr.CurrentState;
-            string written = SessionIO.SaveSession(NewWorld(), "worlds", "publishtest");
+            string written = SessionIO.SaveSession(_game.NewEditorWorld(), "worlds", "publishtest");
             string workshop = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(written)), "workshop");
             IGameState editor = StartEditor(SessionIO.Load(written, GameRules.Usage.Editor, true));
             ulong id = 0;

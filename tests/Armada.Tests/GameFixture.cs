@@ -99,6 +99,15 @@ namespace Armada.Tests
             game.Press(3, keys);
         }
 
+        /// <summary>A new blank world as the editor makes one.</summary>
+        public static Session NewEditorWorld(this GameWrapper game)
+        {
+            game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            var description = new SessionDescription(new SessionDescription.WorldGenDescription().GetCode(), "42", 6);
+            description.Script = "CustomMatch";
+            return WorldGenOrganic.GenerateBlankEditorGame(description);
+        }
+
         /// <summary>The menus of the state running now.</summary>
         public static GUIShell Shell(this GameWrapper game)
         {

@@ -86,15 +86,6 @@ namespace Armada.Tests
             Assert.Same(shell, _game.GameStateMgr.CurrentState);
         }
 
-        /// <summary>A new world as the editor makes one.</summary>
-        private Session BlankWorld()
-        {
-            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
-            var description = new SessionDescription(new SessionDescription.WorldGenDescription().GetCode(), "42", 6);
-            description.Script = "CustomMatch";
-            return WorldGenOrganic.GenerateBlankEditorGame(description);
-        }
-
         /// <summary>
         /// Workshop → Editor → Load World: the first Down moves the highlighted world on, Up moves it
         /// back, and the world that Space loads follows it.
@@ -102,7 +93,7 @@ namespace Armada.Tests
         [Fact]
         public void DownAndUpMoveTheWorldThatLoadWorldLoads()
         {
-            Session world = BlankWorld();
+            Session world = _game.NewEditorWorld();
             string first = SessionIO.SaveSession(world, "worlds", "keylist1");
             string second = SessionIO.SaveSession(world, "worlds", "keylist2");
             GUIShell shell = _game.Shell();
@@ -138,7 +129,7 @@ namespace Armada.Tests
         public void EscapeClosesTheEditorPauseMenuAndItStaysClosed()
         {
             IGameState shell = _game.GameStateMgr.CurrentState;
-            var editor = (IGameState)Activator.CreateInstance(typeof(GUIShell).Assembly.GetType("Armada.GameStates.GameStateEditor"), _game, BlankWorld());
+            var editor = (IGameState)Activator.CreateInstance(typeof(GUIShell).Assembly.GetType("Armada.GameStates.GameStateEditor"), _game, _game.NewEditorWorld());
             _game.GameStateMgr.SwitchState(editor);
             try
             {
