@@ -7,6 +7,7 @@ using System.Reflection;
 using ArmadaDebug;
 using Microsoft.Xna.Framework.Input;
 using NuclearWinter.GameFlow;
+using NuclearWinter.UI;
 using Xunit;
 
 // The game keeps its state in statics (active data set, user folder, managers): tests run one at a time.
@@ -97,6 +98,43 @@ namespace Armada.Tests
         public static void Press(this GameWrapper game, params Keys[] keys)
         {
             game.Press(3, keys);
+        }
+
+        /// <summary>
+        /// Runs frames until the popup of that type name is on top of the running state's menus and
+        /// takes input: a popup takes none until its show animation is over.
+        /// </summary>
+        public static void WaitForInput(this GameWrapper game, string popup)
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                if (game.TakesInput(popup))
+                {
+                    return;
+                }
+                game.RunOneFrame();
+            }
+            Xunit.Assert.Fail(popup + " did not open");
+        }
+
+        private static bool TakesInput(this GameWrapper game, string popup)
+        {
+            IGameState state = game.GameStateMgr.CurrentState;
+            Panel top = ((ArmadaMenuManager)state.GetType().GetProperty("GUIManager").GetValue(state))?.TopMostPopup;
+            return top != null && top.GetType().Name == popup && !(bool)top.GetType().GetProperty("CancelInputs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(top);
+        }
+
+        /// <summary>
+        /// Answers the popup of that type name with the key, held one frame, once it takes input,
+        /// and again while it stays on top taking input: a frame the game skips drops a press.
+        /// </summary>
+        public static void Answer(this GameWrapper game, string popup, Keys key)
+        {
+            game.WaitForInput(popup);
+            for (int i = 0; i < 10 && game.TakesInput(popup); i++)
+            {
+                game.Press(1, key);
+            }
         }
 
         /// <summary>A new blank world as the editor makes one.</summary>

@@ -116,18 +116,26 @@ namespace Armada.Tests
             {
                 list.Select(old);
                 list.Rename();
-                _game.RunFrames(30);
+                _game.WaitForInput("ScreenTextEntry");
                 var entry = Assert.IsType<ScreenTextEntry>(shell.TopMostPopup);
                 entry.Contents.Text = "listtest2";
-                _game.Press(1, Keys.Enter);
+                _game.Answer("ScreenTextEntry", Keys.Enter);
+                // The rename is saved on the async operations' worker.
+                for (int i = 0; i < 300 && File.Exists(old); i++)
+                {
+                    _game.RunOneFrame();
+                }
                 Assert.False(File.Exists(old));
                 Assert.Equal("seed", SessionIO.LoadReplay(renamed).WorldSeed);
 
                 list.Select(renamed);
                 _game.RunFrames(30);
                 list.Delete();
-                _game.RunFrames(30);
-                _game.Press(1, Keys.Space);
+                _game.Answer("ScreenMessage`1", Keys.Space);
+                for (int i = 0; i < 300 && File.Exists(renamed); i++)
+                {
+                    _game.RunOneFrame();
+                }
                 Assert.False(File.Exists(renamed));
                 _game.RunFrames(30);
                 Assert.Same(list, shell.TopMostPopup);

@@ -136,21 +136,6 @@ namespace Armada.Tests
             return SessionIO.Load(Filesystem.GetModFile("worlds/missions/" + name + ".xml"), GameRules.Usage.Game, false).Description;
         }
 
-        /// <summary>Runs frames until the popup on top is of the named type and takes input.</summary>
-        private void WaitForInput(string popup)
-        {
-            for (int i = 0; i < 600; i++)
-            {
-                Panel top = GameMenus.TopMostPopup;
-                if (top != null && top.GetType().Name == popup && !(bool)top.GetType().GetProperty("CancelInputs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(top))
-                {
-                    return;
-                }
-                _game.RunOneFrame();
-            }
-            Assert.Fail(popup + " did not open");
-        }
-
         /// <summary>
         /// A mission giver's briefing opens over the running game; X lists the map types (Standard,
         /// Random, Seed), the one at the given place is picked, Seed asks for the seed, and Space
@@ -159,9 +144,9 @@ namespace Armada.Tests
         private Session StartFromBriefing(Session running, SessionDescription mission, int choice, string seed)
         {
             running.World.Events.MissionStartEvent.FireEvent(this, mission);
-            WaitForInput("MissionBriefing");
+            _game.WaitForInput("MissionBriefing");
             _game.Press(Keys.X);
-            WaitForInput("ScreenButtonList`1");
+            _game.WaitForInput("ScreenButtonList`1");
             for (int i = 0; i < choice; i++)
             {
                 _game.Press(Keys.Down);
@@ -169,7 +154,7 @@ namespace Armada.Tests
             _game.Press(Keys.Space);
             if (seed != null)
             {
-                WaitForInput("ScreenTextEntry");
+                _game.WaitForInput("ScreenTextEntry");
                 var typed = (MulticastDelegate)typeof(GameWindow).GetField("TextInput", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_game.Window);
                 foreach (char c in seed)
                 {
@@ -177,7 +162,7 @@ namespace Armada.Tests
                 }
                 _game.Press(Keys.Enter);
             }
-            WaitForInput("MissionBriefing");
+            _game.WaitForInput("MissionBriefing");
             _game.Press(Keys.Space);
             return WaitForSession(SessionDescription.MissionTypes.CampaignMission, running);
         }
@@ -245,7 +230,7 @@ namespace Armada.Tests
                 session = StartFromBriefing(hub, lost, 1, null);
                 _game.Press(Keys.F10);
                 hub = WaitForSession(SessionDescription.MissionTypes.CampaignHub, session);
-                WaitForInput("MissionBriefing");
+                _game.WaitForInput("MissionBriefing");
                 Assert.Equal(lost.Filename, briefed());
 
                 // Space starts it again from the briefing; Escape pauses it.
@@ -257,12 +242,12 @@ namespace Armada.Tests
                     _game.RunOneFrame();
                 }
                 _game.Press(Keys.Escape);
-                WaitForInput("ScreenPause");
+                _game.WaitForInput("ScreenPause");
                 string returnToHub = Localization.Get(ArmadaData.LocString.PM_ReturnToHub);
                 GameMenus.PopupScreen.Focus(Widgets(GameMenus.TopMostPopup).OfType<Button>().Single(b => b.Text == returnToHub));
                 _game.Press(Keys.Space);
                 WaitForSession(SessionDescription.MissionTypes.CampaignHub, session);
-                WaitForInput("MissionBriefing");
+                _game.WaitForInput("MissionBriefing");
                 Assert.Equal(lost.Filename, briefed());
 
                 SaveData.LoadSync();
