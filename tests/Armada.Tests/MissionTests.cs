@@ -373,5 +373,48 @@ namespace Armada.Tests
             Assert.True(fast < slow, fast + " is not faster than " + slow);
             Assert.Equal(fast, BoardTime(90));
         }
+
+        /// <summary>
+        /// Quartermaster m06's enemies start with a commander and a growing food stock but no base:
+        /// within two minutes they have built with it, so there are armies to kill.
+        /// </summary>
+        [Fact]
+        public void QuartermasterM06EnemiesBuildWithTheirFood()
+        {
+            Mission mission = Start(Load("quartermaster_m06"), 120 * 30);
+            int built = mission.Session.World.EntityStructures.Count(s => s.PlayerIndex > 0 && s.Alive);
+            mission.Dispose();
+            Assert.True(built > 0, "the enemies built nothing");
+        }
+
+        /// <summary>
+        /// A sugar spell cast in Quartermaster m06 reaches an enemy lizard that attacks it from the
+        /// lizard's own range, and kills it, so the spell's kills count toward the heroic.
+        /// </summary>
+        [Fact]
+        public void QuartermasterM06SugarSpellKillsAnAttackerFromItsRange()
+        {
+            Mission mission = Start(Load("quartermaster_m06"), 1);
+            World w = mission.Session.World;
+            Faction player = w.Factions[0];
+            StructureData sugar = StructureData.GetData("spell_sugar");
+            player.Food = 1000;
+            // Beside the campfire farthest from the commander and its falcons, so only the spell fights.
+            Point2 fire = w.EntityStructures.Where(s => s.PlayerIndex == 0 && s.GetData() == DataSet.Active.CampfireData)
+                .OrderByDescending(s => (s.GridPosition - player.Commander.GridPosition).LengthSquared()).First().GridPosition;
+            Point2 spot = Enumerable.Range(0, 25).Select(i => fire + new Point2(i % 5 - 2, i / 5 - 2))
+                .First(p => player.Army.CanBuild(sugar, p, true) == (int)Army.BuildResponse.Valid);
+            Structure spell = player.Army.Build(sugar, spot, false);
+            Actor lizard = new Actor();
+            lizard.OnCreate(w, ActorData.GetData("lizard"), 1, spell.WorldPosition + new FPoint(ActorData.GetData("lizard").Weapons[0].AttackRange, 0, 0), null);
+            lizard.Spawn();
+            for (int i = 0; i < 30 * 30 && lizard.Alive && spell.Alive; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            string kills = ((MissionScript)mission.Session.Script).ObjectivesSecondary[0].GetProgress(Script.ObjectiveState.InProgress);
+            mission.Dispose();
+            Assert.Equal("1", kills);
+        }
     }
 }

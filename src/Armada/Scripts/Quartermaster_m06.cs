@@ -89,6 +89,8 @@ namespace Armada.Scripts
 			for(int i = 1; i < 4; ++i)
 			{
 				World.Factions[i].Food = 20;
+				// The enemies have no base, so they may build anywhere and spend their food on armies.
+				World.Teams[World.Factions[i].Team].AllTerritory = true;
 			}
 
 			AddCampfireRecruits(new List<Tuple<int, string>>
