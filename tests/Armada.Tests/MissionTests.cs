@@ -397,5 +397,30 @@ namespace Armada.Tests
             mission.Dispose();
             Assert.True(farthest > 3, "the commander stayed within " + farthest + " of its gristmill");
         }
+        /// <summary>
+        /// Hopper m03's healing water: its world has lakes, and a fox that burns in the hot sand on
+        /// its way back to one heals once it stands in it.
+        /// </summary>
+        [Fact]
+        public void AFoxThatBurnedInTheSandHealsInHopperM03sWater()
+        {
+            Mission mission = Start(Load("hopper_m03"), 1);
+            World w = mission.Session.World;
+            bool IsWater(Point2 p) => w.GetTerrainData(p.X, p.Z)?.Water == true;
+            Point2 lake = Enumerable.Range(0, w.Dimensions.X * w.Dimensions.Z).Select(i => new Point2(i % w.Dimensions.X, i / w.Dimensions.X))
+                .First(p => IsWater(p) && IsWater(p + new Point2(1, 0)) && IsWater(p + new Point2(-1, 0)) && IsWater(p + new Point2(0, 1)) && IsWater(p + new Point2(0, -1)));
+            Actor fox = new Actor();
+            fox.OnCreate(w, ActorData.GetData("fox"), 0, w.GetWorldPosition(lake), null);
+            fox.Spawn();
+            fox.MoveTo(w.GetWorldPosition(lake + new Point2(0, -6)));
+            FInt lowest = fox.Health;
+            for (int i = 0; i < 600; i++)
+            {
+                mission.Update(new GameTime());
+                lowest = FInt.Min(lowest, fox.Health);
+            }
+            mission.Dispose();
+            Assert.True(fox.Health > lowest, "the fox went from " + lowest + " to " + fox.Health);
+        }
     }
 }
