@@ -770,6 +770,8 @@ namespace Armada
             DebugTools.Info("OnGameEnd 2", DebugTools.Categories.None);
             _receivedGameEndSignal = true;
             CompletedMatchStartFade = false;
+            // A side that is behind plays on to the end that another side's lockstep reached.
+            _sessionManager.PlayHeldFrames();
 
             GameResult results = new GameResult(args.winner, _sessionManager.Session.World.Factions);
             if (_model.IsRankedLobby())

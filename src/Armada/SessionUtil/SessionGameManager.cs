@@ -159,6 +159,19 @@ namespace Armada.SessionUtil
             Session.Stop();
         }
 
+        /// <summary>
+        /// Plays on, as Update does, the frames whose inputs this side already holds, until the
+        /// match ends; another side is at most the input delay ahead, so a side that hears of an
+        /// end that another reached first applies the same inputs up to it.
+        /// </summary>
+        public void PlayHeldFrames()
+        {
+            for (uint frame = 0; frame <= _history.InputDelay && Session.Results == null; frame++)
+            {
+                Update(new GameTime());
+            }
+        }
+
         public override void Dispose()
         {
             GameClient.Use.EventInputReceived -= OnInputReceived;
@@ -734,9 +747,12 @@ namespace Armada.SessionUtil
             {
                 Faction faction = player.GetFaction(Session);
 
-                if (faction != null && faction.Identity == player.Identity)
+                if (faction != null && faction.Identity == player.Identity && faction.Alive)
                 {
-                    faction.Die();
+                    // A player who leaves once the match has ended on their side ends it here at the same frame.
+                    PlayHeldFrames();
+                    if (Session.Results == null)
+                        faction.Die();
                 }
             }
 
