@@ -78,7 +78,9 @@ namespace Armada.Tests
 
         /// <summary>
         /// Holds the keys down as the window's keyboard reports them for holdFrames frames, then
-        /// lets go; one frame keeps a slow frame from repeating a key.
+        /// lets go; one frame keeps a slow frame from repeating a key. The game reads the keyboard
+        /// on its 30 Hz ticks, and fast frames may run none: the keys stay down, and then up, until
+        /// a tick has read them so.
         /// </summary>
         public static void Press(this GameWrapper game, int holdFrames, params Keys[] keys)
         {
@@ -87,12 +89,23 @@ namespace Armada.Tests
             try
             {
                 game.RunFrames(holdFrames);
+                game.RunFramesUntil(() => keys.All(game.InputMgr.KeyboardState.IsKeyDown));
             }
             finally
             {
                 down.RemoveAll(keys.Contains);
             }
+            game.RunFramesUntil(() => keys.All(game.InputMgr.KeyboardState.IsKeyUp));
             game.RunFrames(3);
+        }
+
+        /// <summary>Runs frames until done holds, 600 at most.</summary>
+        public static void RunFramesUntil(this GameWrapper game, Func<bool> done)
+        {
+            for (int i = 0; i < 600 && !done(); i++)
+            {
+                game.RunOneFrame();
+            }
         }
 
         public static void Press(this GameWrapper game, params Keys[] keys)

@@ -268,6 +268,8 @@ namespace Armada.Tests
                 OptionsData.Active.Other.EnableCheats = true;
                 _game.Press(Keys.Home);
                 Assert.True(player.Food >= food + 5000);
+                // The commander comes up out of its burrow at the start, and Space builds only once it can take orders.
+                _game.RunFramesUntil(player.Commander.CanIssueOrders);
                 // The starting farms may still be growing: the building is the one Space starts.
                 List<Structure> growing = SessionManagerOf(state).Session.World.EntityStructures.Where(s => !s.BuildComplete).ToList();
                 _game.Press(Keys.Space);
