@@ -418,6 +418,30 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// A bot's commander that falls comes back beside its gristmill and goes on with its
+        /// plans: it walks away from the mill again instead of standing inside it.
+        /// </summary>
+        [Fact]
+        public void AFallenBotCommanderWalksAwayFromItsGristmill()
+        {
+            Mission mission = Start(Load("hopper_m03"), 1);
+            Faction bot = mission.Session.World.Factions[1];
+            Structure mill = mission.Session.World.EntityStructures.First(s => s.PlayerIndex == 1 && s.GetData() == DataSet.Active.GristmillData);
+            bot.Commander.Die(null, WeaponData.DamageType.MELEE);
+            FInt farthest = 0;
+            for (int i = 0; i < 2400; i++)
+            {
+                mission.Update(new GameTime());
+                if (i > 600 && bot.Commander.Alive)
+                {
+                    farthest = FInt.Max(farthest, (bot.Commander.WorldPosition - mill.WorldPosition).LengthXZ());
+                }
+            }
+            mission.Dispose();
+            Assert.True(farthest > 3, "the commander stayed within " + farthest + " of its gristmill");
+        }
+
+        /// <summary>
         /// Hopper m03's healing water: its world has lakes, and a fox that burns in the hot sand on
         /// its way back to one heals once it stands in it.
         /// </summary>
