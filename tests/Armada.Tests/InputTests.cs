@@ -77,7 +77,7 @@ namespace Armada.Tests
             var replay = (IGameState)Activator.CreateInstance(typeof(GUIShell).Assembly.GetType("Armada.GameStates.GameStateReplay"), _game, history, false);
 
             _game.GameStateMgr.SwitchState(replay);
-            for (int i = 0; i < 600 && _game.GameStateMgr.CurrentState != shell; i++)
+            for (int i = 0; i < 600 && (_game.GameStateMgr.CurrentState != shell || _game.Shell() == null); i++)
             {
                 _game.RunOneFrame();
             }
@@ -151,7 +151,7 @@ namespace Armada.Tests
             finally
             {
                 _game.GameStateMgr.SwitchState(shell);
-                for (int i = 0; i < 600 && _game.GameStateMgr.CurrentState != shell; i++)
+                for (int i = 0; i < 600 && (_game.GameStateMgr.CurrentState != shell || _game.Shell() == null); i++)
                 {
                     _game.RunOneFrame();
                 }
