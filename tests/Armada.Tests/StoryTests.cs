@@ -124,7 +124,7 @@ namespace Armada.Tests
         private void BackTo(IGameState shell)
         {
             _game.GameStateMgr.SwitchState(shell);
-            for (int i = 0; i < 600 && _game.GameStateMgr.CurrentState != shell; i++)
+            for (int i = 0; i < 600 && (_game.GameStateMgr.CurrentState != shell || _game.Shell() == null); i++)
             {
                 _game.RunOneFrame();
             }
