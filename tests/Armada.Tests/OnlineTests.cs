@@ -164,6 +164,48 @@ namespace Armada.Tests
     }
 
     /// <summary>
+    /// The menu world that runs behind a lobby, with the lobby's players in the player group.
+    /// </summary>
+    [Collection("Game")]
+    public class OnlineMenuWorldTests
+    {
+        private readonly GameWrapper _game;
+
+        public OnlineMenuWorldTests(GameFixture fixture)
+        {
+            _game = fixture.Game;
+        }
+
+        /// <summary>
+        /// The menu world's session sends no input of the lobby's local player to the other: that
+        /// side's match, once started, would take it for the player's army's input at that frame.
+        /// </summary>
+        [Fact]
+        public void TheMenuWorldSendsNoInputToTheLobbysOtherPlayer()
+        {
+            object shell = typeof(GameWrapper).GetProperty("StateShell", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_game);
+            var menuWorld = (SessionGameManager)shell.GetType().GetField("_sessionManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(shell);
+            var outgoing = (Dictionary<NetPlayerId, List<object>>)typeof(GameClient).GetField("_outgoing", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(GameClient.Use);
+            PlayerGroup.Active.Reset();
+            PlayerGroup.Active.Players.Add(new Player { Identity = PlayerId.Player(NetPlayerId.Offline(1), "alice"), Local = true });
+            PlayerGroup.Active.Players.Add(new Player { Identity = PlayerId.Player(NetPlayerId.Offline(2), "bob") });
+            try
+            {
+                for (int frame = 0; frame < 3; frame++)
+                {
+                    menuWorld.Update(new GameTime());
+                }
+                List<object> toBob;
+                Assert.False(outgoing.TryGetValue(NetPlayerId.Offline(2), out toBob) && toBob.Any(message => message is Messages.MsgGameInput || message is Messages.MsgGameInputWithHash));
+            }
+            finally
+            {
+                PlayerGroup.Active.Reset();
+            }
+        }
+    }
+
+    /// <summary>
     /// The unranked lobby list as the main menu opens it with the lobbies the service found.
     /// </summary>
     [Collection("Game")]

@@ -482,7 +482,9 @@ namespace Armada.SessionUtil
             foreach (Player player in PlayerGroup.Active.Players)
             {
                 Faction faction = player.GetFaction(Session);
-                if (faction != null && player.Local && !player.IsObserver(Session) && !player.IsBot)
+                // Only a faction that a player plays takes their inputs: the menu world's take none, so none
+                // of a lobby player's inputs from it reaches another side's match.
+                if (faction != null && faction.PlayerControlled && player.Local && !player.IsObserver(Session) && !player.IsBot)
                 {
                     // Make sure we have a place to store get the input for this player...
                     if (!_commanderInputsToApply.ContainsKey(player.ArmyIndex))
