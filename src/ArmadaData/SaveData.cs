@@ -60,7 +60,7 @@ namespace ArmadaData
         public const string FILENAME = "campaign.xml";
 
         /// <summary>
-        /// True once LoadSync has read a save file that exists.
+        /// True once LoadSync has read a save file that exists, or SaveAsync has written one.
         /// </summary>
         public static bool SuccessfullyLoadedExistingSaveFile { get; private set; }
 
@@ -186,6 +186,7 @@ namespace ArmadaData
         public static Task SaveAsync(bool fromMission)
         {
             DebugTools.Write("SaveData.SaveAsync(fromMission={0})", fromMission, DebugTools.Categories.None, DebugTools.Importance.VERBOSE);
+            SuccessfullyLoadedExistingSaveFile = true;
             return Task.Run(() =>
             {
                 lock (_lock)

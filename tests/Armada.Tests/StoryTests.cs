@@ -261,6 +261,45 @@ namespace Armada.Tests
             }
         }
 
+        /// <summary>
+        /// With no save file, Story → New Game, m01 won with F9 and back to the main menu: Continue
+        /// is open and opens the hub, and New Game asks before overwriting the save it made.
+        /// </summary>
+        [Fact]
+        public void AfterTheFirstWinTheMainMenuContinuesAndNewGameAsks()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            bool oldCheats = OptionsData.Active.Other.EnableCheats;
+            OptionsData.Active.Other.EnableCheats = true;
+            try
+            {
+                File.Delete(Path.Combine(FilesystemManager.CurrentFileystem.GetLocalSavePath(), SaveData.FILENAME));
+                SaveData.LoadSync();
+                if (Party.PrimaryLocalPlayer == PlayerId.Nil)
+                {
+                    _game.SetPlayerInCharge(_game.InputMgr.KeyboardPlayerIndex.GetValueOrDefault());
+                }
+                var menu = new ScreenMainMenu((GUIShell)GameMenus);
+                GameMenus.Push(menu);
+                typeof(ScreenMainMenu).GetMethod("OnNewGamePressed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(menu, new object[] { null });
+                Session mission = WaitForSession(SessionDescription.MissionTypes.CampaignMission, null);
+                _game.Press(Keys.F9);
+                WaitForSession(SessionDescription.MissionTypes.CampaignHub, mission);
+                BackTo(shell);
+
+                menu = Assert.IsType<ScreenMainMenu>(_game.Shell().TopMostPopup);
+                string continueText = Localization.Get(ArmadaData.LocString.CONTINUE);
+                Assert.False(Widgets(menu).OfType<MainMenuButton>().Single(b => b.Text == continueText).Locked, "Continue is locked");
+                typeof(ScreenMainMenu).GetMethod("OnNewGamePressed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(menu, new object[] { null });
+                _game.WaitForInput("ScreenMessage`1");
+            }
+            finally
+            {
+                BackTo(shell);
+                OptionsData.Active.Other.EnableCheats = oldCheats;
+            }
+        }
+
         private static IEnumerable<Widget> Widgets(Widget widget)
         {
             yield return widget;
