@@ -106,5 +106,26 @@ namespace Armada.Tests
             seed.DoLayout(new Rectangle(0, 0, screen.Width, screen.Height));
             Assert.False(seed.Label.HasEllipsis);
         }
+
+        /// <summary>
+        /// A story board ranks by time: the list's row font holds a time with two-digit minutes
+        /// in the board's time column, inside the cell's padding, so the time is not cut.
+        /// </summary>
+        [Fact]
+        public void TheStoryBoardsRowFontHoldsATimeInItsColumn()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.SinglePlayer);
+            object state = _game.GameStateMgr.CurrentState;
+            Screen screen = ((GUIShell)state.GetType().GetProperty("GUIManager").GetValue(state)).MenuScreen;
+            var board = new StoryModeLeaderboardWidget(screen, SessionIO.GetCampaignMissionWorlds().First(), false);
+            for (int i = 0; i < 3; i++)
+            {
+                Galaxy.Api.GalaxyInstance.ProcessData();
+            }
+            board.Dispose();
+            var scores = (ListView)typeof(StoryModeLeaderboardWidget).GetField("_scoresView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(board);
+            float width = scores.Style.RowFont.MeasureString("10:59.99").X;
+            Assert.True(width <= scores.Columns[1].Width - 2 * scores.Style.CellHorizontalPadding, width + " px");
+        }
     }
 }
