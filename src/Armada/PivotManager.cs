@@ -36,7 +36,7 @@ namespace Armada
 
         /// <summary>
         /// Applies pivot overrides from every mod directory in list order, so a later mod wins for
-        /// the same sprite.
+        /// the same sprite. Loaded pivots count as overrides, so the next save keeps them.
         /// </summary>
         public void LoadPivotOverrides()
         {
@@ -68,6 +68,7 @@ namespace Armada
                                 if (databaseEntry != null)
                                 {
                                     databaseEntry.Pivot = data.Pivot;
+                                    databaseEntry.PivotOverride = data.Pivot;
                                 }
                             }
                             fs.Close();

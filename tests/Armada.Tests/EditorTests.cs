@@ -113,7 +113,8 @@ namespace Armada.Tests
 
         /// <summary>
         /// A pivot that the select tool's arrow keys move is saved to content/pivotdata.xml and is
-        /// in effect again once the overrides are loaded, as at the next start.
+        /// in effect again once the overrides are loaded, as at the next start; the save that the
+        /// next session's select tool makes on any key keeps it.
         /// </summary>
         [Fact]
         public void MovedPivotIsSavedAndLoadedBack()
@@ -128,6 +129,11 @@ namespace Armada.Tests
                 sprite.PivotOverride = sprite.Pivot;
                 PivotManager.Use.SavePivots();
                 Assert.True(File.Exists(file));
+                sprite.Pivot = shipped;
+                sprite.PivotOverride = null;
+                PivotManager.Use.LoadPivotOverrides();
+                Assert.Equal(shipped + new Point2(1, 0), sprite.Pivot);
+                PivotManager.Use.SavePivots();
                 sprite.Pivot = shipped;
                 sprite.PivotOverride = null;
                 PivotManager.Use.LoadPivotOverrides();
