@@ -136,6 +136,8 @@ namespace Armada
             _group.AnimateTo(_groupLeft, (Screen.Height - _backgroundTex.Height) / 2, 0.25f).Ease(UIUtils.EaseBounce);
             ShowTitle(DEFAULT_TITLE_FADE_DURATION);
             Manager.ShowCommanderPortrait(null, false);
+            // The highlighted row takes the focus, so the first Up or Down moves it.
+            _fileList.Focus(-1);
             return base.Show();
         }
 

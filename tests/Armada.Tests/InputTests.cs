@@ -158,5 +158,37 @@ namespace Armada.Tests
                 _game.RunFrames(10);
             }
         }
+
+        /// <summary>
+        /// Multiplayer → Offline → Editor_Map: the first Down moves the highlighted world on, and
+        /// Space starts the match on the world it shows.
+        /// </summary>
+        [Fact]
+        public void DownThenSpaceInTheEditorMapListChoosesTheSecondWorld()
+        {
+            Session world = _game.NewEditorWorld();
+            string first = SessionIO.SaveSession(world, "worlds", "maplist1");
+            string second = SessionIO.SaveSession(world, "worlds", "maplist2");
+            GUIShell shell = _game.Shell();
+            PlayerIndex? inCharge = _game.PlayerInCharge;
+            _game.PlayerInCharge = PlayerIndex.One;
+            SessionDescription chosen = null;
+            var list = new ScreenCustomWorldSelection(shell, d => chosen = d);
+            shell.Push(list);
+            try
+            {
+                _game.WaitForInput("ScreenCustomWorldSelection");
+                _game.Press(Keys.Down);
+                _game.Press(Keys.Space);
+                Assert.Equal(SessionIO.GetCustomWorlds(2000ul)[1].Filename, chosen?.Filename);
+            }
+            finally
+            {
+                shell.PopPopup(list);
+                _game.PlayerInCharge = inCharge;
+                File.Delete(first);
+                File.Delete(second);
+            }
+        }
     }
 }
