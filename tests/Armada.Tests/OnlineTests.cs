@@ -10,7 +10,9 @@ using System.Text;
 using System.Threading.Tasks;
 using Armada.Network;
 using Armada.SessionUtil;
+using ArmadaData;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using NuclearWinter.GameFlow;
 using NuclearWinter.Input;
@@ -252,6 +254,26 @@ namespace Armada.Tests
             {
                 shell.PopPopup(screen);
             }
+        }
+
+        /// <summary>
+        /// The list draws its chosen row with its style's selected-row frame over its panel: the
+        /// frame is not the panel's grey, so the chosen row is seen.
+        /// </summary>
+        [Fact]
+        public void TheChosenLobbyRowIsDrawnApartFromThePanel()
+        {
+            _game.RunFrames(30);
+            var screen = new ScreenFindMatch(_game.Shell(), new OfflineLobby(_game));
+            var list = (ListView)typeof(ScreenFindMatch).GetField("_lobbyList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(screen);
+            var panel = (DataTexture)typeof(ScreenFindMatch).GetField("_backgroundTex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(screen);
+            Func<Texture2D, Color> middle = texture =>
+            {
+                var texels = new Color[texture.Width * texture.Height];
+                texture.GetData(texels);
+                return texels[texels.Length / 2];
+            };
+            Assert.NotEqual(middle(panel.Get().Texture), middle(list.Style.SelectedCellFrame));
         }
     }
 }
