@@ -466,5 +466,29 @@ namespace Armada.Tests
             mission.Dispose();
             Assert.True(fox.Health > lowest, "the fox went from " + lowest + " to " + fox.Health);
         }
+
+        /// <summary>
+        /// Every 15 seconds Archimedes m05 summons a pig beside a random base: the herd grows from
+        /// its eight to the heroic's ten, and a win then saves the heroic's key.
+        /// </summary>
+        [Fact]
+        public void ArchimedesM05PigsMultiplyToTheHeroic()
+        {
+            SaveData.StartNewCampaign();
+            Mission mission = Start(Load("archimedes_m05"), 0);
+            for (int i = 0; i < 3000 && mission.Session.MatchTime < 32; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            int pigs = mission.Session.World.EntityActors.Count(a => a.Group == "pigs-spawns" && a.Alive);
+            Assert.True(pigs >= 10, pigs + " pigs at " + mission.Session.MatchTime);
+            mission.Session.Rules.Cheat(GameRules.CheatType.Win);
+            for (int i = 0; i < 30; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            mission.Dispose();
+            Assert.True(SaveData.IsUnlocked(SaveData.SaveDataKey.AM_m05_Heroic));
+        }
     }
 }
