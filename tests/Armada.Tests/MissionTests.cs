@@ -466,5 +466,43 @@ namespace Armada.Tests
             mission.Dispose();
             Assert.True(fox.Health > lowest, "the fox went from " + lowest + " to " + fox.Health);
         }
+
+        /// <summary>
+        /// Hopper m04's market-stall faction stands with the enemy, so the mission is not won
+        /// without play; taking the enemy's gristmill wins it, and the heroic is saved only while
+        /// the player's commander stands.
+        /// </summary>
+        [Fact]
+        public void HopperM04IsWonByTakingTheEnemyBase()
+        {
+            SaveData.StartNewCampaign();
+            SessionDescription description = Load("hopper_m04");
+            GameResult.WinState TakeTheBase(bool commanderFalls)
+            {
+                Mission mission = Start(description, 60 * 30);
+                Assert.Null(mission.Session.Results);
+                World w = mission.Session.World;
+                if (commanderFalls)
+                {
+                    w.Factions[0].Commander.Die(null, WeaponData.DamageType.MELEE);
+                }
+                foreach (Structure mill in w.EntityStructures.Where(s => s.PlayerIndex == 1 && s.GetData() == DataSet.Active.GristmillData).ToList())
+                {
+                    mill.Die(w.Factions[0].Commander, WeaponData.DamageType.MELEE);
+                }
+                for (int i = 0; i < 30; i++)
+                {
+                    mission.Update(new GameTime());
+                }
+                GameResult.WinState? state = mission.Session.Results?.GetLocalWinState();
+                mission.Dispose();
+                return state ?? GameResult.WinState.DRAW;
+            }
+            Assert.Equal(GameResult.WinState.WIN, TakeTheBase(true));
+            Assert.True(SaveData.IsUnlocked(SaveData.SaveDataKey.HR_m04_Complete));
+            Assert.False(SaveData.IsUnlocked(SaveData.SaveDataKey.HR_m04_Heroic));
+            Assert.Equal(GameResult.WinState.WIN, TakeTheBase(false));
+            Assert.True(SaveData.IsUnlocked(SaveData.SaveDataKey.HR_m04_Heroic));
+        }
     }
 }
