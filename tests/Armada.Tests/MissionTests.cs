@@ -504,5 +504,45 @@ namespace Armada.Tests
             Assert.Equal(GameResult.WinState.WIN, TakeTheBase(false));
             Assert.True(SaveData.IsUnlocked(SaveData.SaveDataKey.HR_m04_Heroic));
         }
+
+        /// <summary>
+        /// Hopper m01's heroic keeps the production cost of the player's and the neutral units at
+        /// 1500 or more: it starts above it, fails when the prisoners are lost, and a win that
+        /// frees every camp with them saves its key.
+        /// </summary>
+        [Fact]
+        public void HopperM01HeroicKeepsTheArmysWorth()
+        {
+            SaveData.StartNewCampaign();
+            SessionDescription description = Load("hopper_m01");
+            Mission mission = Start(description, 15 * 30);
+            Script.Objective heroic = ((MissionScript)mission.Session.Script).ObjectivesSecondary[0];
+            Assert.Equal(Script.ObjectiveState.InProgress, heroic.State);
+            Assert.True(int.Parse(heroic.GetProgress(heroic.State)) > 1500, heroic.GetProgress(heroic.State));
+            foreach (Actor prisoner in mission.Session.World.EntityActors.Where(a => a.PlayerIndex == -1).ToList())
+            {
+                prisoner.Die(null, WeaponData.DamageType.MELEE);
+            }
+            for (int i = 0; i < 30; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            Assert.Equal(Script.ObjectiveState.Failed, heroic.State);
+            mission.Dispose();
+            mission = Start(description, 1);
+            World w = mission.Session.World;
+            foreach (Buildable guard in w.EntityStructures.Cast<Buildable>().Concat(w.EntityActors)
+                .Where(b => b.PlayerIndex == 1 && b.Group != null && b.Group.StartsWith("camp_") && b.GetData().GetName() != "structure_barbedwire").ToList())
+            {
+                guard.Die(w.Factions[0].Commander, WeaponData.DamageType.MELEE);
+            }
+            for (int i = 0; i < 30; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            Assert.Equal(GameResult.WinState.WIN, mission.Session.Results?.GetLocalWinState());
+            mission.Dispose();
+            Assert.True(SaveData.IsUnlocked(SaveData.SaveDataKey.HR_m01_Heroic));
+        }
     }
 }
