@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using Armada.Scripts;
@@ -87,7 +88,10 @@ namespace Armada.Tests
             {
                 _game.RunFrames(30);
                 _game.Press(Keys.Space);
-                for (int i = 0; i < 300 && !(shell.TopMostPopup is ScreenMessage<GUIShell>); i++)
+                // The splash hides, then loads the save on a worker: a busy machine may take longer
+                // than a count of fast frames.
+                Stopwatch clock = Stopwatch.StartNew();
+                while (clock.Elapsed < TimeSpan.FromSeconds(30) && !(shell.TopMostPopup is ScreenMessage<GUIShell>))
                 {
                     _game.RunOneFrame();
                 }
