@@ -568,5 +568,25 @@ namespace Armada.Tests
             mission.Dispose();
             Assert.True(SaveData.IsUnlocked(SaveData.SaveDataKey.HR_m01_Heroic));
         }
+
+        /// <summary>
+        /// Archimedes m05's wave players produce without paying, as their world says: left
+        /// undefended, the herd is hunted down and the mission is lost before its six minutes.
+        /// </summary>
+        [Fact]
+        public void ArchimedesM05WavesKillEveryPig()
+        {
+            SaveData.StartNewCampaign();
+            Mission mission = Start(Load("archimedes_m05"), 0);
+            for (int i = 0; i < 30000 && mission.Session.Results == null; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            int pigs = mission.Session.World.EntityActors.Count(a => a.Group == "pigs-spawns" && a.Alive);
+            mission.Dispose();
+            Assert.True(pigs == 0, pigs + " pigs at " + mission.Session.MatchTime);
+            Assert.Equal(GameResult.WinState.LOSE, mission.Session.Results.GetLocalWinState());
+            Assert.False(SaveData.IsUnlocked(SaveData.SaveDataKey.AM_m05_Complete));
+        }
     }
 }

@@ -64,9 +64,10 @@ namespace Armada.Scripts
 
 
 
-            //Set up the starvation states
+            //Set up the starvation states, and the food of players that produce without paying
             for (int p = 0; p < description.Players.Count; p++)
             {
+                World.Factions[p].InfiniteFood |= description.Players[p].InfiniteFood;
                 if (!World.Factions[p].PlayerControlled)
                 {
                     World.Factions[p].StarvationEnabled = false;
