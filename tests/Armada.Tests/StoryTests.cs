@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -124,7 +125,9 @@ namespace Armada.Tests
         private void BackTo(IGameState shell)
         {
             _game.GameStateMgr.SwitchState(shell);
-            for (int i = 0; i < 600 && (_game.GameStateMgr.CurrentState != shell || _game.Shell() == null); i++)
+            // The shell's menu world loads on a worker: wait by the clock, not a count of fast frames.
+            Stopwatch clock = Stopwatch.StartNew();
+            while (clock.Elapsed < TimeSpan.FromSeconds(30) && (_game.GameStateMgr.CurrentState != shell || _game.Shell() == null))
             {
                 _game.RunOneFrame();
             }
@@ -291,11 +294,16 @@ namespace Armada.Tests
                 string continueText = Localization.Get(ArmadaData.LocString.CONTINUE);
                 Assert.False(Widgets(menu).OfType<MainMenuButton>().Single(b => b.Text == continueText).Locked, "Continue is locked");
                 typeof(ScreenMainMenu).GetMethod("OnNewGamePressed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(menu, new object[] { null });
-                _game.WaitForInput("ScreenMessage`1");
+                // No keeps the save and closes the prompt, which the next test's menus would find.
+                _game.Answer("ScreenMessage`1", Keys.Escape);
             }
             finally
             {
-                BackTo(shell);
+                // Switching to the running shell again would start it anew.
+                if (_game.GameStateMgr.CurrentState != shell)
+                {
+                    BackTo(shell);
+                }
                 OptionsData.Active.Other.EnableCheats = oldCheats;
             }
         }
