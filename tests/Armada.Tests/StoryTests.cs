@@ -8,6 +8,7 @@ using ArmadaData;
 using ArmadaData.Entities;
 using Armada.SessionUtil;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using NuclearWinter.GameFlow;
 using NuclearWinter.UI;
@@ -199,6 +200,57 @@ namespace Armada.Tests
             {
                 BackTo(shell);
                 OptionsData.Active.Other.StoryModeMapType = oldMapType;
+            }
+        }
+
+        /// <summary>
+        /// A briefing's objective panel: each category's first item is drawn just under the
+        /// category's title, and above the next category's title.
+        /// </summary>
+        [Fact]
+        public void TheBriefingsObjectivesStandUnderTheirTitles()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            try
+            {
+                ContinueToHub().World.Events.MissionStartEvent.FireEvent(this, Mission("bellafide_m02"));
+                _game.WaitForInput("MissionBriefing");
+                var panel = (Group)Widgets(GameMenus.TopMostPopup).OfType<WidgetObjective>().Single();
+                // Each category: its title, then its items' labels.
+                List<Label[]> categories = panel.mlChildren.Where(c => c.GetType() == typeof(AnimatedGroup)).Select(c => Widgets(c).OfType<Label>().ToArray()).ToList();
+                Assert.Equal(2, categories.Count);
+                for (int i = 0; i < categories.Count; i++)
+                {
+                    Rectangle title = categories[i][0].LayoutRect;
+                    int firstLine = FirstDrawnRow(categories[i][1]);
+                    Assert.InRange(firstLine, title.Bottom, title.Bottom + 60);
+                    Assert.True(i + 1 == categories.Count || firstLine < categories[i + 1][0].LayoutRect.Top, "an item is drawn under the next title");
+                }
+            }
+            finally
+            {
+                BackTo(shell);
+            }
+        }
+
+        /// <summary>The screen row of the first pixel the label draws.</summary>
+        private int FirstDrawnRow(Label label)
+        {
+            Rectangle rect = label.LayoutRect;
+            GraphicsDevice device = _game.GraphicsDevice;
+            using (var target = new RenderTarget2D(device, rect.Width, rect.Height))
+            {
+                device.SetRenderTarget(target);
+                device.Clear(Color.Transparent);
+                _game.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, null, null, null, null, Matrix.CreateTranslation(-rect.X, -rect.Y, 0));
+                label.Draw();
+                _game.End();
+                device.SetRenderTarget(null);
+                var pixels = new Color[rect.Width * rect.Height];
+                target.GetData(pixels);
+                int first = Array.FindIndex(pixels, p => p.A > 0);
+                Assert.True(first >= 0, label.Text + " draws nothing");
+                return rect.Y + first / rect.Width;
             }
         }
 

@@ -184,7 +184,8 @@ namespace NuclearWinter.UI
 
             int iLineHeight = mFont.LineSpacing;
             int iTotalHeight = mlLines.Count * iLineHeight;
-            float fY = LayoutRect.Y + Padding.Top + ( LayoutRect.Height - Padding.Vertical - iTotalHeight ) / 2 + mFont.YOffset;
+            // A line is centred in its rect; a wrapped block starts at the top, as its callers stack and bottom-align by ContentHeight.
+            float fY = LayoutRect.Y + Padding.Top + ( mbWrapText ? 0 : ( LayoutRect.Height - Padding.Vertical - iTotalHeight ) / 2 ) + mFont.YOffset;
 
             foreach( string line in mlLines )
             {
