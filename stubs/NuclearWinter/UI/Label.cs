@@ -184,8 +184,9 @@ namespace NuclearWinter.UI
 
             int iLineHeight = mFont.LineSpacing;
             int iTotalHeight = mlLines.Count * iLineHeight;
-            // A line is centred in its rect; a wrapped block starts at the top, as its callers stack and bottom-align by ContentHeight.
-            float fY = LayoutRect.Y + Padding.Top + ( mbWrapText ? 0 : ( LayoutRect.Height - Padding.Vertical - iTotalHeight ) / 2 ) + mFont.YOffset;
+            // A line, or a centre-anchored wrapped block, is centred in its rect; a wrapped block
+            // anchored at the start or end begins at the top, as its callers stack it by ContentHeight.
+            float fY = LayoutRect.Y + Padding.Top + ( mbWrapText && Anchor != Anchor.Center ? 0 : ( LayoutRect.Height - Padding.Vertical - iTotalHeight ) / 2 ) + mFont.YOffset;
 
             foreach( string line in mlLines )
             {
