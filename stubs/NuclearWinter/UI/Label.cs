@@ -184,7 +184,9 @@ namespace NuclearWinter.UI
 
             int iLineHeight = mFont.LineSpacing;
             int iTotalHeight = mlLines.Count * iLineHeight;
-            float fY = LayoutRect.Y + Padding.Top + ( LayoutRect.Height - Padding.Vertical - iTotalHeight ) / 2 + mFont.YOffset;
+            // A line, or a centre-anchored wrapped block, is centred in its rect; a wrapped block
+            // anchored at the start or end begins at the top, as its callers stack it by ContentHeight.
+            float fY = LayoutRect.Y + Padding.Top + ( mbWrapText && Anchor != Anchor.Center ? 0 : ( LayoutRect.Height - Padding.Vertical - iTotalHeight ) / 2 ) + mFont.YOffset;
 
             foreach( string line in mlLines )
             {
