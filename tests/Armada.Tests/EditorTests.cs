@@ -239,6 +239,42 @@ namespace Armada.Tests
             return (widget as Group)?.mlChildren.Select(child => FindButton(child, text)).FirstOrDefault(found => found != null);
         }
 
+        /// <summary>
+        /// Save World in the editor's pause menu (Esc): Return in the name entry saves the world and
+        /// closes the entry, the pause menu is on top and on the screen again, and one Escape closes it.
+        /// </summary>
+        [Fact]
+        public void AfterSaveWorldThePauseMenuIsSeenAgainAndOneEscapeClosesIt()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            IGameState editor = StartEditor(_game.NewEditorWorld());
+            var view = (EditorView)GUIManager(editor);
+            string written = Path.Combine(FilesystemManager.CurrentFileystem.GetLocalSavePath(), "worlds", "pausetest.xml");
+            try
+            {
+                _game.Press(1, Keys.Escape);
+                var pause = Assert.IsType<ScreenEditorPause>(view.TopMostPopup);
+                _game.WaitForInput(nameof(ScreenEditorPause));
+                FindButton(pause, Localization.Get(LocString.ED_SaveWorld)).ClickHandler(null);
+                _game.WaitForInput(nameof(ScreenTextEntry));
+                ((ScreenTextEntry)view.TopMostPopup).Contents.mlChildren.OfType<EditBox>().Single().Text = "pausetest";
+                _game.Press(1, Keys.Enter);
+                _game.WaitForInput(nameof(ScreenEditorPause));
+
+                Assert.True(File.Exists(written));
+                Button resume = FindButton(pause, Localization.Get(LocString.PM_ResumeGame));
+                Assert.Same(resume, view.PopupScreen.Root.HitTest(resume.LayoutRect.Center));
+                _game.Press(1, Keys.Escape);
+                _game.RunFrames(20);
+                Assert.Null(view.TopMostPopup);
+            }
+            finally
+            {
+                File.Delete(written);
+                Leave(shell);
+            }
+        }
+
         private class WorkshopList : ScreenWorkshopSelection
         {
             public WorkshopList(GUIShell manager) : base(manager, null) { }
