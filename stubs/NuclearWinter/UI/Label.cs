@@ -32,7 +32,7 @@ namespace NuclearWinter.UI
             }
         }
 
-        /// <summary>Horizontal alignment of the text inside the padded layout rect.</summary>
+        /// <summary>Horizontal alignment of the text inside the padded layout rect; see Draw for the vertical place.</summary>
         public Anchor Anchor;
 
         public Color Color;
