@@ -58,8 +58,8 @@ namespace ArmadaData
                 Tiles.Add(Point2.Zero);
             }
 
-            // CollisionTiles has no initializer, so the data must supply the element or this
-            // throws.
+            // CollisionTiles has no initializer, but XmlSerializer gives it an empty list when
+            // the data omits the element.
             if(CollisionTiles.Count == 0)
             {
                 CollisionTiles = new DataList<Point2>();
