@@ -248,7 +248,7 @@ namespace Armada.Network
 			}
         }
 
-#if false // built from GalaxyManager.2.cs
+#if false // built from GalaxyManager.Steam.cs
 		public override void Dispose()
 		{
 			// Does nothing if Init never ran, and only the first call shuts down.
@@ -420,7 +420,7 @@ namespace Armada.Network
 			Console.WriteLine(builder);
 		}
 
-#if false // built from GalaxyManager.2.cs
+#if false // built from GalaxyManager.Steam.cs
 		public override void Update(float elapsedTime)
 		{
 			// Accumulates elapsed time; ElapsedSinceRealtimeMultiplayerUsed measures against this
@@ -471,7 +471,7 @@ namespace Armada.Network
 			return false;
 		}
 
-#if false // built from GalaxyManager.2.cs
+#if false // built from GalaxyManager.Steam.cs
 		public override void SetPlayedWith(List<Armada.Network.Player> players)
 		{
 		}
@@ -491,7 +491,7 @@ namespace Armada.Network
 			return 0;
 		}
 
-#if false // built from GalaxyManager.2.cs
+#if false // built from GalaxyManager.Steam.cs
 		public override string GetLanguage()
 		{
 			// A user language override takes precedence over the platform's language.
