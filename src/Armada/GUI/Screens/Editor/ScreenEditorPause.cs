@@ -16,7 +16,7 @@ namespace Armada.GUI.Screens.Editor
         private Session _session;
         private EditorController _controller;
 
-#if false // built from ScreenEditorPause.2.cs
+#if false // built from ScreenEditorPause.Workshop.cs
         public ScreenEditorPause(EditorView hud, EditorController controller, Session session) :
             base(hud, PaneStyle.Small, new Point2(0, 0), new Point2(350, 425), false, "")
         {
@@ -76,7 +76,7 @@ namespace Armada.GUI.Screens.Editor
             _controller.DoSave(name);
         }
 
-#if false // built from ScreenEditorPause.2.cs
+#if false // built from ScreenEditorPause.Workshop.cs
         private void PublishToWorkshop(NuclearWinter.UI.Button origin)
         {
         }
