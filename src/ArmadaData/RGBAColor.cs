@@ -76,20 +76,20 @@ namespace ArmadaData
             Color result = Color.HotPink;
             if (s.IndexOf(listSeparator) == -1)
             {
-                bool flag = s[0] == '#';
-                int num = flag ? 1 : 0;
-                bool flag2 = false;
-                if (s.Length > num + 1 && s[num] == '0')
+                bool hasHash = s[0] == '#';
+                int hexStart = hasHash ? 1 : 0;
+                bool hasHexPrefix = false;
+                if (s.Length > hexStart + 1 && s[hexStart] == '0')
                 {
-                    flag2 = (s[num + 1] == 'x' || s[num + 1] == 'X');
-                    if (flag2)
+                    hasHexPrefix = (s[hexStart + 1] == 'x' || s[hexStart + 1] == 'X');
+                    if (hasHexPrefix)
                     {
-                        num += 2;
+                        hexStart += 2;
                     }
                 }
-                if (flag || flag2)
+                if (hasHash || hasHexPrefix)
                 {
-                    s = s.Substring(num);
+                    s = s.Substring(hexStart);
                     int value;
                     try
                     {
@@ -102,7 +102,7 @@ namespace ArmadaData
                     }
                     // Hex shorter than 6 digits is masked to 24 bits. Longer hex whose top byte is
                     // zero gets 0xFF as its top byte. For example, "#FF0000" becomes 0xFFFF0000.
-                    if (s.Length < 6 || (s.Length == 6 && flag && flag2))
+                    if (s.Length < 6 || (s.Length == 6 && hasHash && hasHexPrefix))
                     {
                         value &= 16777215;
                     }
@@ -117,23 +117,23 @@ namespace ArmadaData
             {
                 // Each list part must parse as an Int32, or the converter throws.
                 Int32Converter int32Converter = new Int32Converter();
-                string[] array = s.Split(listSeparator.ToCharArray());
-                int[] array2 = new int[array.Length];
-                for (int i = 0; i < array2.Length; i++)
+                string[] parts = s.Split(listSeparator.ToCharArray());
+                int[] values = new int[parts.Length];
+                for (int i = 0; i < values.Length; i++)
                 {
-                    array2[i] = (int)int32Converter.ConvertFrom(context, culture, array[i]);
+                    values[i] = (int)int32Converter.ConvertFrom(context, culture, parts[i]);
                 }
                 // Only 1, 3 or 4 parts are valid. Any other count throws.
-                switch (array.Length)
+                switch (parts.Length)
                 {
                     case 1:
-                        result = FromArgb(array2[0]);
+                        result = FromArgb(values[0]);
                         break;
                     case 3:
-                        result = FromArgb(array2[0], array2[1], array2[2]);
+                        result = FromArgb(values[0], values[1], values[2]);
                         break;
                     case 4:
-                        result = FromArgb(array2[0], array2[1], array2[2], array2[3]);
+                        result = FromArgb(values[0], values[1], values[2], values[3]);
                         break;
                     default:
                         throw new ArgumentException(s + " is not a valid color value.");
