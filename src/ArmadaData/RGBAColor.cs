@@ -144,8 +144,7 @@ namespace ArmadaData
 
         public static Color FromArgb(int red, int green, int blue, int alpha)
         {
-            Color result = new Color(red, green, blue, alpha);
-            return result;
+            return new Color(red, green, blue, alpha);
         }
 
         public static Color FromArgb(int argb)
