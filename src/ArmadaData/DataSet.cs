@@ -84,13 +84,13 @@ namespace ArmadaData {
       return ds;
     }
 
-    public T GetData<T>(string w) where T : BaseData
+    public T GetData<T>(string name) where T : BaseData
     {
       BaseData d;
       Dictionary<String, BaseData> sub;
       // The name is lowercased here, but AddData stores GetName unchanged, so lookups only succeed
       // if stored names are already lowercase. A null name throws.
-      if (types.TryGetValue(typeof(T), out sub) && types[typeof(T)].TryGetValue(w.ToLower(), out d) && d is T)
+      if (types.TryGetValue(typeof(T), out sub) && types[typeof(T)].TryGetValue(name.ToLower(), out d) && d is T)
       {
         return d as T;
       }
