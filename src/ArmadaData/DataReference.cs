@@ -39,8 +39,8 @@ namespace ArmadaData
     {
       this._data = t;
       this._initialized = true;
-      // The as BaseData check keeps Name null when null is passed in.
-      this.Name = t as BaseData == null ? null : (t as BaseData).GetName();
+      // Name stays null when null is passed in.
+      this.Name = t == null ? null : t.GetName();
     }
 
     public int GetDataHash()
