@@ -49,7 +49,7 @@ namespace Armada
     public void SubscribeToNetworkEvents(LobbyInterface netInterface)
     {
       if (this._netInterface != null)
-        this._netInterface = (LobbyInterface) null;
+        this._netInterface = null;
       this.SubscribedToEvents = true;
       this._netInterface = netInterface;
       this._netInterface.EventLobbyEntered.Listen(new EventListener<EventArgsLobbyEntered>.EventDel(this.OnLobbyEntered));
@@ -97,7 +97,7 @@ namespace Armada
       {
         string str1 = "";
         this._ellipsisTimer -= elapsedTime;
-        if ((double) this._ellipsisTimer <= 0.0)
+        if (this._ellipsisTimer <= 0.0)
         {
           this._ellipsisTimer = 0.65f;
           // Cycles the dot count 0, 1, 2, 3, 0, one step every 0.65 s. The text is padded with
@@ -127,7 +127,7 @@ namespace Armada
           model.StatusMessage(str2);
           this._lobbySearchTimer -= elapsedTime;
           this._model.MatchmakingTime += elapsedTime;
-          if ((double) this._lobbySearchTimer <= 0.0)
+          if (this._lobbySearchTimer <= 0.0)
           {
             // The timer fires every 3 s, but a new query is sent only if none has been answered at
             // the current tolerance. Expanding resets that count and allows another query.
@@ -166,7 +166,7 @@ namespace Armada
       else if (this._model.IsAwaitingMatchConfirmation)
       {
         this._awaitMatchConfirmationTimer -= elapsedTime;
-        if ((double) this._awaitMatchConfirmationTimer > 0.0)
+        if (this._awaitMatchConfirmationTimer > 0.0)
           return;
         ArmadaDebug.DebugTools.Warn("AMMC: AwaitingMatchConfirmation state timed out.");
         // After 10 s without confirmation the lobby is marked failed, so later search results
@@ -196,7 +196,7 @@ namespace Armada
         List<LobbyDescription> lobbies = e.Lobbies;
         // lobbies is the same list as e.Lobbies, so the loop below also sees the list with failed
         // lobbies already removed.
-        lobbies.RemoveAll((Predicate<LobbyDescription>) (l => this._failedLobbies.Contains(l.Id)));
+        lobbies.RemoveAll(l => this._failedLobbies.Contains(l.Id));
         int num = lobbies.Count;
         // Creates a home lobby only when there is none yet and nothing joinable came back. With a
         // home lobby already open, an empty result just waits for the next search.
@@ -352,12 +352,12 @@ namespace Armada
         // Hands over only once every player is a Player with a slot and a reported tier. A tier
         // below 0 counts as not yet reported, so one update with partial player data does not
         // launch the match.
-        if (e.NewInfo.Players.All<PlayerInfo>((Func<PlayerInfo, bool>) (p => p.PlayerType == PlayerType.Player && p.PlayerSlot != LobbyPlayerSlot.None && p.CurrentTier >= 0)))
+        if (e.NewInfo.Players.All<PlayerInfo>(p => p.PlayerType == PlayerType.Player && p.PlayerSlot != LobbyPlayerSlot.None && p.CurrentTier >= 0))
         {
           int starsOnLoss = 0;
           int starsOnWin = 0;
-          PlayerInfo playerInfo1 = e.NewInfo.Players.FirstOrDefault<PlayerInfo>((Func<PlayerInfo, bool>) (p => p.NetworkType == NetworkTypes.Remote));
-          PlayerInfo playerInfo2 = e.NewInfo.Players.FirstOrDefault<PlayerInfo>((Func<PlayerInfo, bool>) (p => p.NetworkType == NetworkTypes.Local));
+          PlayerInfo playerInfo1 = e.NewInfo.Players.FirstOrDefault<PlayerInfo>(p => p.NetworkType == NetworkTypes.Remote);
+          PlayerInfo playerInfo2 = e.NewInfo.Players.FirstOrDefault<PlayerInfo>(p => p.NetworkType == NetworkTypes.Local);
           if (playerInfo1 != null && playerInfo2 != null)
           {
             int currentTier1 = playerInfo1.CurrentTier;
