@@ -310,7 +310,7 @@ namespace Armada
             {
                 if (SellProgress > 0)
                 {
-                    SellProgress -= (FInt)mdt;
+                    SellProgress -= mdt;
                     if (SellProgress <= 0)
                     {
                         ExecuteEvent(EventType.OnSold, null);

@@ -492,8 +492,8 @@ namespace Armada
             e.World.Events.ScreenShakeEvents.FireEvent(e, new WorldEvents.EventArgsScreenShake
             {
                 WorldPosition = ent.WorldPosition,
-                Attenuation = (float)(ArmadaData.FInt)f.Attenuation,
-                Time = (float)(ArmadaData.FInt)f.Time,
+                Attenuation = (float)f.Attenuation,
+                Time = (float)f.Time,
                 Magnitude = (float)modValue,
                 PlayerIndex = pi,
                 Additive = additive
@@ -525,8 +525,8 @@ namespace Armada
             e.World.Events.ControllerRumbleEvents.FireEvent(e, new WorldEvents.EventArgsControllerRumble
             {
                 WorldPosition = ent.WorldPosition,
-                Attenuation = (float)(ArmadaData.FInt)f.Attenuation,
-                Time = (float)(ArmadaData.FInt)f.Time,
+                Attenuation = (float)f.Attenuation,
+                Time = (float)f.Time,
                 Magnitude = (float)modValue,
                 PlayerIndex = pi,
                 Additive = additive
@@ -606,7 +606,7 @@ namespace Armada
                 (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.Volume : AudioManager.VisibilityAdjustment.None);
 
             float simSpeed = f.AdjustForSimulationSpeed ? (float)(e as GameplayEntity).SimSpeed : 1.0f;
-            Singleton<AudioManager>.Use.PlayCue(f.Data, ent.WorldPosition, simSpeed, visAdjustment, (float)(ArmadaData.FInt)f.Attenuation);
+            Singleton<AudioManager>.Use.PlayCue(f.Data, ent.WorldPosition, simSpeed, visAdjustment, (float)f.Attenuation);
         }
 
         protected static void EventPlayPersistentSound(Entity e, ArmadaData.ActionData f, ArmadaData.FInt value, Entity target)
@@ -615,7 +615,7 @@ namespace Armada
             AudioManager.VisibilityAdjustment visAdjustment = f.MuteForVisibility ? AudioManager.VisibilityAdjustment.Mute :
                 (f.AdjustForVisibility ? AudioManager.VisibilityAdjustment.Volume : AudioManager.VisibilityAdjustment.None);
             float simSpeed = f.AdjustForSimulationSpeed ? (float)(e as GameplayEntity).SimSpeed : 1.0f;
-            ent.PlayPersistentSound(f.Data, visAdjustment, (int)f.Value, simSpeed, (float)(ArmadaData.FInt)f.Attenuation, f.Lookahead);
+            ent.PlayPersistentSound(f.Data, visAdjustment, (int)f.Value, simSpeed, (float)f.Attenuation, f.Lookahead);
         }
 
         protected static void EventStopPersistentSound(Entity e, ArmadaData.ActionData f, ArmadaData.FInt value, Entity target)

@@ -641,7 +641,7 @@ namespace Armada {
                 if (ArmadaData.OptionsData.Active.Debugging.GetAssetHash) {
                     int i = (instance as BaseData).GetDataHash();
                     DebugTools.Write("Asset: {0} | {1}", ArmadaData.BaseData.SanitizeName(file), i, DebugTools.Categories.Initialization, DebugTools.Importance.VERBOSE);
-                    _assetHash = unchecked((_assetHash ^ (int)i) * 16777619);
+                    _assetHash = unchecked((_assetHash ^ i) * 16777619);
                 }
             }
         }

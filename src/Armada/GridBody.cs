@@ -36,7 +36,7 @@ namespace Armada
             set
             {
                 _worldPosition = value;
-                _gridPosition = new Point2((int)FInt.Floor(value.X), (int)FInt.Floor(value.Z));
+                _gridPosition = new Point2(FInt.Floor(value.X), FInt.Floor(value.Z));
             }
         }
 

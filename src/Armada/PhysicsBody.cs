@@ -37,7 +37,7 @@ namespace Armada
             set
             {
                 _worldPosition = value;
-                SetCell(new Point2((int)FInt.Floor(value.X), (int)FInt.Floor(value.Z)));
+                SetCell(new Point2(FInt.Floor(value.X), FInt.Floor(value.Z)));
             }
         }
 

@@ -41,7 +41,7 @@ namespace Armada
 
             // Squared tile distance from the tile to the user's current grid position, rounded up
             // to a whole number.
-            int distanceSquaredFromGoal = (int)FInt.Ceiling( (FInt)Point2.TileDistanceSquared( pos, user.GridPosition ) );
+            int distanceSquaredFromGoal = FInt.Ceiling( (FInt)Point2.TileDistanceSquared( pos, user.GridPosition ) );
             if( CanReserve( pos, user, distanceSquaredFromGoal ) )
             {
                 // The user's previous tile is not cleared here. CanReserve treats that entry as
@@ -55,7 +55,7 @@ namespace Armada
 
         public bool CanReserve( Point2 pos, Actor user )
         {
-            return CanReserve( pos, user, (int)FInt.Ceiling( (FInt)Point2.TileDistanceSquared( pos, user.GridPosition ) ) );
+            return CanReserve( pos, user, FInt.Ceiling( (FInt)Point2.TileDistanceSquared( pos, user.GridPosition ) ) );
         }
 
         /// <summary>

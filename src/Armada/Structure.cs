@@ -170,7 +170,7 @@ namespace Armada
           if (animation != null)
           {
             // Stage length is the frame count times FrameTime, e.g. 8 frames at 0.25 gives 2.
-            _factoryAnimationStage2Time = (animation.EndFrame - animation.StartFrame) * (FInt)animation.FrameTime;
+            _factoryAnimationStage2Time = (animation.EndFrame - animation.StartFrame) * animation.FrameTime;
             break;
           }
         }
@@ -566,9 +566,9 @@ namespace Armada
     public Structure GetNeighboringHQ ()
     {
       // The scan covers the footprint bounds plus a one-tile ring.
-      for (int j = (int)GetData ().GetBounds ().X - 1; j <= GetData ().GetBounds ().Right + 1; j++ )
+      for (int j = GetData ().GetBounds ().X - 1; j <= GetData ().GetBounds ().Right + 1; j++ )
       {
-        for (int i = (int)GetData ().GetBounds ().Y - 1; i <= GetData ().GetBounds ().Bottom + 1; i++)
+        for (int i = GetData ().GetBounds ().Y - 1; i <= GetData ().GetBounds ().Bottom + 1; i++)
         {
           Point2 newPos = new Point2 (GridPosition.X + j, GridPosition.Z + i);
 
@@ -731,11 +731,11 @@ namespace Armada
       if (Tiles.Count > 1)
       {
         foreach (Point2 p in Tiles)
-          closestDistSquared = (int)Math.Min(Point2.TileDistanceSquared(startPoint, p), closestDistSquared);
+          closestDistSquared = Math.Min(Point2.TileDistanceSquared(startPoint, p), closestDistSquared);
       }
       else
       {
-        closestDistSquared = (int)Point2.TileDistanceSquared(startPoint, GridPosition);
+        closestDistSquared = Point2.TileDistanceSquared(startPoint, GridPosition);
       }
 
       return closestDistSquared;
@@ -1040,14 +1040,14 @@ namespace Armada
       {
         // Each collision tile is tested as a 1x1 cell offset by half a tile against the other
         // entity's soft radius.
-        rect = new Rectangle ((int)(GridPosition.X + point.X - 0.5f), (int)((int)GridPosition.Z + point.Z - 0.5f), 1, 1);
+        rect = new Rectangle ((int)(GridPosition.X + point.X - 0.5f), (int)(GridPosition.Z + point.Z - 0.5f), 1, 1);
 
         if (GameUtils.Intersects (other.WorldPosition, GetData ().CollisionRadiusSoft, rect))
           return true;
       }
 
       // Add in the grid position which in most cases for Structures is the top left block.
-      rect = new Rectangle ((int)(GridPosition.X - 0.5f), (int)((int)GridPosition.Z - 0.5f), 1, 1);
+      rect = new Rectangle ((int)(GridPosition.X - 0.5f), (int)(GridPosition.Z - 0.5f), 1, 1);
 
       if (GameUtils.Intersects (other.WorldPosition, GetData ().CollisionRadiusSoft, rect))
         return true;

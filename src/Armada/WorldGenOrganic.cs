@@ -1231,10 +1231,10 @@ namespace Armada
                     {
                         // Margins are the free space left on each side, capped at SectorMargin.
                         // Floor and ceiling split an odd remainder.
-                        int width = Math.Min(data.SectorMargin, (int)FInt.Floor((FInt)(SectorSize.X - bases[i, j].Dimensions.X) / 2));
-                        int widthFarther = Math.Min(data.SectorMargin, (int)FInt.Ceiling((FInt)(SectorSize.X - bases[i, j].Dimensions.X) / 2));
-                        int height = Math.Min(data.SectorMargin, (int)FInt.Floor((FInt)(SectorSize.Z - bases[i, j].Dimensions.Z) / 2));
-                        int heightFarther = Math.Min(data.SectorMargin, (int)FInt.Ceiling((FInt)(SectorSize.Z - bases[i, j].Dimensions.Z) / 2));
+                        int width = Math.Min(data.SectorMargin, FInt.Floor((FInt)(SectorSize.X - bases[i, j].Dimensions.X) / 2));
+                        int widthFarther = Math.Min(data.SectorMargin, FInt.Ceiling((FInt)(SectorSize.X - bases[i, j].Dimensions.X) / 2));
+                        int height = Math.Min(data.SectorMargin, FInt.Floor((FInt)(SectorSize.Z - bases[i, j].Dimensions.Z) / 2));
+                        int heightFarther = Math.Min(data.SectorMargin, FInt.Ceiling((FInt)(SectorSize.Z - bases[i, j].Dimensions.Z) / 2));
                         Point2 p = new Point2(_session.World.PlayArea.X + i * SectorSize.X, _session.World.PlayArea.Y + j * SectorSize.Z);
 
                         int offsetX = _random.Next(width, SectorSize.X - bases[i, j].Dimensions.X - widthFarther + 1);

@@ -1678,7 +1678,7 @@ namespace Armada.Scripts
         {
             // Time is rounded up to whole seconds, so 0.2 s shows as 0:01. The m:ss format wraps
             // past an hour.
-            TimeSpan span = new TimeSpan((int)FInt.Ceiling(time) * TimeSpan.TicksPerSecond);
+            TimeSpan span = new TimeSpan(FInt.Ceiling(time) * TimeSpan.TicksPerSecond);
             return span.ToString(@"m\:ss");
         }
 
