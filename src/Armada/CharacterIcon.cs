@@ -232,14 +232,14 @@ namespace Armada
             if (_background != null)
             {
                 ArmadaData.RectTexture background = _background.Get();
-                Screen.Game.Draw(background.Texture, new Vector2((int)LayoutRect.Center.X, (int)LayoutRect.Center.Y) + _scaleOffset, background.SrcRect, Color * opacity,
+                Screen.Game.Draw(background.Texture, new Vector2(LayoutRect.Center.X, LayoutRect.Center.Y) + _scaleOffset, background.SrcRect, Color * opacity,
                     0f, new Vector2(background.SrcRect.Width, background.SrcRect.Height) / 2 + _scaleOffset, Scale, SpriteEffects.None, 0f);
             }
 
             if (_tabTex != null && TabText != null)
             {
                 ArmadaData.RectTexture onTopTab = _tabTex.Get();
-                Screen.Game.Draw(onTopTab.Texture, new Vector2((int)LayoutRect.Center.X, (int)LayoutRect.Center.Y) + _tabOffset, onTopTab.SrcRect, Color * opacity, 0f, 
+                Screen.Game.Draw(onTopTab.Texture, new Vector2(LayoutRect.Center.X, LayoutRect.Center.Y) + _tabOffset, onTopTab.SrcRect, Color * opacity, 0f, 
                     new Vector2(onTopTab.SrcRect.Width, onTopTab.SrcRect.Height) / 2, 1, SpriteEffects.None, 0f);
             }
             if (!string.IsNullOrEmpty(TabText))
@@ -247,7 +247,7 @@ namespace Armada
                 var settingTextsize = FontManager.GetFont(TabFont).MeasureString(TabText);
                 // The tab text is centred on the tab position and fades with both the alpha of
                 // Color and the draw opacity.
-                Screen.Game.DrawString(FontManager.GetFont(TabFont), TabText, new Vector2((int)LayoutRect.Center.X, (int)LayoutRect.Center.Y + 5) + _tabOffset + (-1 * (settingTextsize / 2)), TabTextColor * (Color.A / 255f) * opacity);
+                Screen.Game.DrawString(FontManager.GetFont(TabFont), TabText, new Vector2(LayoutRect.Center.X, LayoutRect.Center.Y + 5) + _tabOffset + (-1 * (settingTextsize / 2)), TabTextColor * (Color.A / 255f) * opacity);
             }
         }
         protected virtual void DrawIcon(float opacity)

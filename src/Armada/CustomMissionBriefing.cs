@@ -777,7 +777,7 @@ namespace Armada
 					
 					ArmadaImage arrowLeft = new ArmadaImage(Screen, "ui/menus/whitearrowleft");
 					arrowLeft.BaseColor = arrowLeft.Color = GUIManager.GameTextColor * 0.75f;
-					arrowLeft.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(LEFT - (int)arrowLeft.ContentWidth, offsetY - arrowLeft.ContentHeight / 2 - 0, arrowLeft.ContentWidth, arrowLeft.ContentHeight - 0);
+					arrowLeft.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(LEFT - arrowLeft.ContentWidth, offsetY - arrowLeft.ContentHeight / 2 - 0, arrowLeft.ContentWidth, arrowLeft.ContentHeight - 0);
 					_availableUnitsBar.AddChild(arrowLeft);
 					
 					ArmadaImage arrowRight = new ArmadaImage(Screen, "ui/menus/whitearrowright");

@@ -499,7 +499,7 @@ namespace Armada
             // The collection count is shown modulo 1000, so 12345 reads 345.
             sb.AppendFormat( "FPS: {0}   GC: {1} ({2:0.0}/Sec)", (int)Math.Round(_fps), _lastCollection % 1000, (float)Math.Round(_collectionRate, 1) );
             var bytesSinceLastCollect = bytesOverall - _lastBaseMB;
-            sb.AppendFormat( "   {0:0.00}MB   +{1:0.00}MB", (float)_lastBaseMB, bytesSinceLastCollect );
+            sb.AppendFormat( "   {0:0.00}MB   +{1:0.00}MB", _lastBaseMB, bytesSinceLastCollect );
             Color metricsColor = Color.Yellow;
 
             if (_runningSlowly)

@@ -151,7 +151,7 @@ namespace Armada
             if (!_portraitShown || forceShow)
             {
                 // With no faction given, the faction from the player's options is used.
-                int index = ft == null ? (int) OptionsData.Active.Player.ActiveFaction : (int) ft;
+                int index = ft == null ? OptionsData.Active.Player.ActiveFaction : (int) ft;
                 _portraitShown = true;
                 _characterPortrait.DataTex = DataSet.Active.Factions[index].MenuPortrait;
                 float posX = 0;

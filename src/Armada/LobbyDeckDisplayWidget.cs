@@ -331,7 +331,7 @@ namespace Armada
 				// skips Highlight.
 				this._highlight.Y = -1;
 				// Puts the cursor on the first item of the first non-empty row.
-				for (int i = 0; i < (int)this._tiers.Count<List<ArmadaData.StructureData>>(); i++)
+				for (int i = 0; i < this._tiers.Count<List<ArmadaData.StructureData>>(); i++)
 				{
 					List<ArmadaData.StructureData> item = this._tiers[i];
 					if (item.Count > 0)
@@ -377,11 +377,11 @@ namespace Armada
 			{
 				y.Y = 0;
 			}
-			if (y.Y >= (int)this._tiers.Length)
+			if (y.Y >= this._tiers.Length)
 			{
-				y.Y = (int)this._tiers.Length - 1;
+				y.Y = this._tiers.Length - 1;
 			}
-			if ((int)this._tiers[y.Y].Count == 0)
+			if (this._tiers[y.Y].Count == 0)
 			{
 				bool flag = false;
 				if (dir == NuclearWinter.UI.Direction.Up)
@@ -390,7 +390,7 @@ namespace Armada
 					// up.
 					for (int i = y.Y; i > 0; i--)
 					{
-						if ((int)this._tiers[i].Count != 0)
+						if (this._tiers[i].Count != 0)
 						{
 							y.Y = i;
 							flag = true;
@@ -400,9 +400,9 @@ namespace Armada
 				}
 				else if (dir == NuclearWinter.UI.Direction.Down)
 				{
-					for (int j = y.Y; j < (int)this._tiers.Length; j++)
+					for (int j = y.Y; j < this._tiers.Length; j++)
 					{
-						if ((int)this._tiers[j].Count != 0)
+						if (this._tiers[j].Count != 0)
 						{
 							y.Y = j;
 							flag = true;
@@ -417,9 +417,9 @@ namespace Armada
 			}
 			// X is clamped to the target row's length. Moving from a long row to a shorter one
 			// lands on that row's last item.
-			if (y.X >= (int)this._tiers[y.Y].Count)
+			if (y.X >= this._tiers[y.Y].Count)
 			{
-				y.X = (int)this._tiers[y.Y].Count - 1;
+				y.X = this._tiers[y.Y].Count - 1;
 			}
 			if (y.X < 0)
 			{
@@ -464,7 +464,7 @@ namespace Armada
 				this.HoverHandler(data, playAudio);
 				return;
 			}
-			for (int i = 0; i < (int)this._tiers.Length; i++)
+			for (int i = 0; i < this._tiers.Length; i++)
 			{
 				for (int j = 0; j < this._tiers[i].Count; j++)
 				{

@@ -79,7 +79,7 @@ namespace Armada
             base.UpdateContentSize();
             if(_spectatorLabel != null)
             {
-                ContentWidth = (int)(_spectatorLabel.ContentWidth + _pogWidth + 20);
+                ContentWidth = _spectatorLabel.ContentWidth + _pogWidth + 20;
             }
         }
     }

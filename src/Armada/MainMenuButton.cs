@@ -265,7 +265,7 @@ namespace Armada
                 Vector2 tooltipPosition = new Vector2(destRect.Right, verticalOffset);
                 // The tooltip background starts 2.5% of the text width to the left and is 110%
                 // wide. After that it is inflated by 8 px on every side.
-                Rectangle tooltipRect = new Rectangle((int)tooltipPosition.X - (int)(tooltipSize.X * 0.025f), (int)tooltipPosition.Y - 3, (int)((float)tooltipSize.X * 1.1f), (int)tooltipSize.Y);
+                Rectangle tooltipRect = new Rectangle((int)tooltipPosition.X - (int)(tooltipSize.X * 0.025f), (int)tooltipPosition.Y - 3, (int)(tooltipSize.X * 1.1f), (int)tooltipSize.Y);
                 tooltipRect.Inflate(8, 8);
                 GraphicsManager.Draw(0, GUIManager.Use.MainMenuButtonBackground.Get().Texture, tooltipRect, Color.White * Opacity);
                 GraphicsManager.DrawString(0, TooltipFont, Tooltip, tooltipPosition, TooltipColor * Opacity, 0f, Vector2.Zero, Scale, SpriteEffects.None, 0f);

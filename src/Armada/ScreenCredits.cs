@@ -483,7 +483,7 @@ namespace Armada
                         {
                             // The out-tween waits HoldTime seconds, then fades and lifts the pane
                             // to y = -Screen.Height, off the top.
-                            pane.FadeAndAnimateTo(0f, X_OFFSET, (int)-Screen.Height, scrollTime, pane.HoldTime)
+                            pane.FadeAndAnimateTo(0f, X_OFFSET, -Screen.Height, scrollTime, pane.HoldTime)
                             .Ease(UIUtils.EaseInHard)
                             .OnComplete(() =>
                             {
@@ -533,7 +533,7 @@ namespace Armada
                         .OnComplete(() =>
                         {
                             pane
-                            .FadeAndAnimateTo(0f, X_OFFSET, (int)-Screen.Height, scrollTime, pane.HoldTime)
+                            .FadeAndAnimateTo(0f, X_OFFSET, -Screen.Height, scrollTime, pane.HoldTime)
                             .Ease(UIUtils.EaseInHard)
                             .OnComplete(() =>
                             {

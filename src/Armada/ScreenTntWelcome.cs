@@ -46,7 +46,7 @@ namespace Armada
             logo = new Armada.GUI.AnimatedImage(Screen, TextureManager.GetLocalizedLogo(), 0.475f);
             // Small counter-clockwise tilt of the logo, in radians.
             logo.Rotation = -0.09424778f;
-            logo.AnchoredRect = AnchoredRect.CreateTopLeftAnchored((int)(Width * 0.04f), (int)(50), (int)(Width * 0.29), (int)(Height * 0.324));
+            logo.AnchoredRect = AnchoredRect.CreateTopLeftAnchored((int)(Width * 0.04f), 50, (int)(Width * 0.29), (int)(Height * 0.324));
             AddChild(logo);
 
             Layout();
@@ -101,7 +101,7 @@ namespace Armada
                 int bulletSize = (int)(tex.Height * scale);
                 // Rows are spaced by the star height plus half the spare padding; the first star
                 // sits a quarter star above its row plus 6 px.
-                int top = (int)((bulletSize + (padding - 2 - items.Padding.Vertical) / 2 + _labels[i].Padding.Vertical / 2) * i - bulletSize / 4 + 6);
+                int top = (bulletSize + (padding - 2 - items.Padding.Vertical) / 2 + _labels[i].Padding.Vertical / 2) * i - bulletSize / 4 + 6;
                 bullet.Opacity = 0;
                 // Placed 5 px left of the label column, outside the group's own area.
                 bullet.AnchoredRect = AnchoredRect.CreateFixed(-bulletSize - 5, top, bulletSize, bulletSize);
@@ -216,7 +216,7 @@ namespace Armada
             HidePortrait();
 
             // Returns to the same off-screen spot Layout used, twice its width to the left.
-            _left.AnimateTo(-_left.AnchoredRect.Width * 2, (int)(logo.AnchoredRect.Height + 150), DEFAULT_TITLE_FADE_DURATION, 0).Ease(Ease.CubeOut);
+            _left.AnimateTo(-_left.AnchoredRect.Width * 2, logo.AnchoredRect.Height + 150, DEFAULT_TITLE_FADE_DURATION, 0).Ease(Ease.CubeOut);
 
             foreach (Armada.GUI.AnimatedImage star in _bulletStars)
             {

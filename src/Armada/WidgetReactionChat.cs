@@ -60,7 +60,7 @@ namespace Armada
                 maxWidth = Math.Max(maxWidth, 68 + (int)length.X);
             }
 
-            AnchoredRect = AnchoredRect.CreateTopLeftAnchored(left, top, (int)(maxWidth), 232);
+            AnchoredRect = AnchoredRect.CreateTopLeftAnchored(left, top, maxWidth, 232);
             return maxWidth;
         }
 

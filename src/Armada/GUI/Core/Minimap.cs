@@ -888,7 +888,7 @@ namespace Armada.GUI.Core
 
             Color bgColor = s.GetData().MapColor.Get();
             // Bounds are inclusive of both ends, hence Width + 1 cells.
-            Rectangle size = new Rectangle((int)(s.GridPosition.X - _playArea.X + bounds.X) * _pointSize + thickness, (int)(s.GridPosition.Z - _playArea.Y + bounds.Y) * _pointSize + thickness, _pointSize * (bounds.Width + 1) - thickness * 2, _pointSize * (bounds.Height + 1) - thickness * 2);
+            Rectangle size = new Rectangle((s.GridPosition.X - _playArea.X + bounds.X) * _pointSize + thickness, (s.GridPosition.Z - _playArea.Y + bounds.Y) * _pointSize + thickness, _pointSize * (bounds.Width + 1) - thickness * 2, _pointSize * (bounds.Height + 1) - thickness * 2);
             GraphicsManager.Draw(TextureManager.SimpleTexture, size, new Rectangle(0, 0, 1, 1), Color.FromNonPremultiplied(bgColor.ToVector4()), 0, Vector2.Zero, SpriteEffects.None, 0f);
         }
 
@@ -969,16 +969,16 @@ namespace Armada.GUI.Core
             // Draw border
             if (bgColor != Color.Transparent)
             {
-                Rectangle src = new Rectangle((int)(s.GridPosition.X - _playArea.X + bounds.X) * _pointSize + thickness, (int)(s.GridPosition.Z - _playArea.Y - bounds.Y) * _pointSize + thickness, _pointSize * (bounds.Width + 1) - (2 * thickness), offset);
+                Rectangle src = new Rectangle((s.GridPosition.X - _playArea.X + bounds.X) * _pointSize + thickness, (s.GridPosition.Z - _playArea.Y - bounds.Y) * _pointSize + thickness, _pointSize * (bounds.Width + 1) - (2 * thickness), offset);
                 GraphicsManager.Draw(TextureManager.SimpleTexture, src, new Rectangle(0, 0, 1, 1), bgColor, 0, Vector2.Zero, SpriteEffects.None, 0.5f);
 
-                src = new Rectangle((int)(s.GridPosition.X - _playArea.X + bounds.X) * _pointSize + thickness, (int)(s.GridPosition.Z - _playArea.Y - bounds.Y) * _pointSize + thickness, offset, _pointSize * (bounds.Height + 1) - (2 * thickness));
+                src = new Rectangle((s.GridPosition.X - _playArea.X + bounds.X) * _pointSize + thickness, (s.GridPosition.Z - _playArea.Y - bounds.Y) * _pointSize + thickness, offset, _pointSize * (bounds.Height + 1) - (2 * thickness));
                 GraphicsManager.Draw(TextureManager.SimpleTexture, src, new Rectangle(0, 0, 1, 1), bgColor, 0, Vector2.Zero, SpriteEffects.None, 0.5f);
 
-                src = new Rectangle((int)(s.GridPosition.X - _playArea.X + bounds.X) * _pointSize + thickness, (int)(s.GridPosition.Z - _playArea.Y + bounds.Bottom + 1) * _pointSize - (thickness + offset), _pointSize * (bounds.Width + 1) - (2 * thickness), offset);
+                src = new Rectangle((s.GridPosition.X - _playArea.X + bounds.X) * _pointSize + thickness, (s.GridPosition.Z - _playArea.Y + bounds.Bottom + 1) * _pointSize - (thickness + offset), _pointSize * (bounds.Width + 1) - (2 * thickness), offset);
                 GraphicsManager.Draw(TextureManager.SimpleTexture, src, new Rectangle(0, 0, 1, 1), bgColor, 0, Vector2.Zero, SpriteEffects.None, 0.5f);
 
-                src = new Rectangle((int)(s.GridPosition.X - _playArea.X + bounds.Right + 1) * _pointSize - (thickness + offset), (int)(s.GridPosition.Z - _playArea.Y - bounds.Y) * _pointSize + thickness, offset, _pointSize * (bounds.Height + 1) - (2 * thickness));
+                src = new Rectangle((s.GridPosition.X - _playArea.X + bounds.Right + 1) * _pointSize - (thickness + offset), (s.GridPosition.Z - _playArea.Y - bounds.Y) * _pointSize + thickness, offset, _pointSize * (bounds.Height + 1) - (2 * thickness));
                 GraphicsManager.Draw(TextureManager.SimpleTexture, src, new Rectangle(0, 0, 1, 1), bgColor, 0, Vector2.Zero, SpriteEffects.None, 0.5f);
             }
 
@@ -988,7 +988,7 @@ namespace Armada.GUI.Core
             {
                 // The fill is inset by thickness plus offset on every side, so it sits inside the
                 // frame.
-                Rectangle dest = new Rectangle((int)(s.GridPosition.X - _playArea.X + bounds.X) * _pointSize + thickness + offset, (int)(s.GridPosition.Z - _playArea.Y - bounds.Y) * _pointSize + thickness + offset, _pointSize * (bounds.Width + 1) - (thickness + offset) * 2, _pointSize * (bounds.Height + 1) - (thickness + offset) * 2);
+                Rectangle dest = new Rectangle((s.GridPosition.X - _playArea.X + bounds.X) * _pointSize + thickness + offset, (s.GridPosition.Z - _playArea.Y - bounds.Y) * _pointSize + thickness + offset, _pointSize * (bounds.Width + 1) - (thickness + offset) * 2, _pointSize * (bounds.Height + 1) - (thickness + offset) * 2);
                 GraphicsManager.Draw(TextureManager.SimpleTexture, dest, new Rectangle(0, 0, 1, 1), vertColor, 0, Vector2.Zero, SpriteEffects.None, 0.5f);
             }
 
@@ -1018,7 +1018,7 @@ namespace Armada.GUI.Core
                 vertColor = Color.LightGray * 0.5f;
             }
 
-            Rectangle dest = new Rectangle((int)(s.GridPosition.X - _playArea.X + bounds.X) * _pointSize + thickness, (int)(s.GridPosition.Z - _playArea.Y + bounds.Y) * _pointSize + thickness, _pointSize * (bounds.Width + 1) - thickness * 2, _pointSize * (bounds.Height + 1) - thickness * 2);
+            Rectangle dest = new Rectangle((s.GridPosition.X - _playArea.X + bounds.X) * _pointSize + thickness, (s.GridPosition.Z - _playArea.Y + bounds.Y) * _pointSize + thickness, _pointSize * (bounds.Width + 1) - thickness * 2, _pointSize * (bounds.Height + 1) - thickness * 2);
             GraphicsManager.Draw(TextureManager.SimpleTexture, dest, new Rectangle(0, 0, 1, 1), vertColor, 0, Vector2.Zero, SpriteEffects.None, 0f);
 
         }

@@ -1021,7 +1021,7 @@ namespace Armada.GUI.Widgets
 
 				// Rounding up means 4.2 seconds shows as 5, and 0 appears only once the time has
 				// fully run out.
-				this._starvingMessage.UpdateStarvationTimer((int)FInt.Ceiling(timeLeft), Localization.Get(ArmadaData.LocString.GameView_Starving), message);
+				this._starvingMessage.UpdateStarvationTimer(FInt.Ceiling(timeLeft), Localization.Get(ArmadaData.LocString.GameView_Starving), message);
 				// The slide-in starts only on the first frame of a warning; later frames just
 				// refresh the text.
 				if (!this._starvingMessageFadedIn)
@@ -1036,7 +1036,7 @@ namespace Armada.GUI.Widgets
 			{
 				// The widget reports whether the displayed value changed, which drives the bounce
 				// below.
-				bool hasChanged = this._starvingMessage.UpdateStarvationTimer((int)FInt.Ceiling(timeLeft), this._sessionManager.Session.World.Script.ObjectiveHUDText, null);
+				bool hasChanged = this._starvingMessage.UpdateStarvationTimer(FInt.Ceiling(timeLeft), this._sessionManager.Session.World.Script.ObjectiveHUDText, null);
 				if (!this._starvingMessageFadedIn)
 				{
 					this._starvingMessageFadedIn = true;

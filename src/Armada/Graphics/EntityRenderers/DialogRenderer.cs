@@ -386,7 +386,7 @@ namespace Armada.Graphics.EntityRenderers
 			var minPadding = _bL.Width + _bR.Width + _caret.Width;
 			var maxWidth = (int)font.MeasureString(dialog.DialogString).X;
 			// Lines wrap at 500 px at most, or at the full text width if that is narrower.
-			var wholenessWidth = Math.Min((int)maxWidth, (int)Math.Min(500, maxWidth));
+			var wholenessWidth = Math.Min(maxWidth, Math.Min(500, maxWidth));
 			
 			float cachedMaxWidth;
 			var wrappedText = NuclearGame.WrapText(font, dialog.DialogString, wholenessWidth, out cachedMaxWidth);

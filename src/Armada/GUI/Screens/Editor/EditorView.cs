@@ -309,7 +309,7 @@ namespace Armada.GUI.Screens.Editor
             dataGrid.Padding = new Box();
 
             int j = 0, k = 0;
-            int colWidth = (int)(panelRect.Width / columnCount);
+            int colWidth = panelRect.Width / columnCount;
             // Height starts at 80 and grows only when a row fills. Each full row adds 1.2 times
             // its tallest button, so a 50 px sprite row adds 60.
             int height = 80;
