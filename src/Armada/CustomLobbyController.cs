@@ -664,7 +664,7 @@ namespace Armada
             if (e.Error != 0)
             {
                 DebugTools.Write("Custom Lobby: error occured trying to create lobby; error={0}, msg=\"{1}\"",
-                                    (int)e.Error, e.ErrorString,
+                                    e.Error, e.ErrorString,
                                     DebugTools.Categories.CustomLobbyEvents,
                                     DebugTools.Importance.ERROR);
                 LeaveLobby(e);
@@ -683,7 +683,7 @@ namespace Armada
             if (e.Error != 0)
             {
                 DebugTools.Write("Custom Lobby: error occured trying to enter lobby; error={0}, msg=\"{1}\"",
-                                    (int)e.Error, e.ErrorString,
+                                    e.Error, e.ErrorString,
                                     DebugTools.Categories.CustomLobbyEvents,
                                     DebugTools.Importance.ERROR);
                 LeaveLobby(e);
@@ -719,7 +719,7 @@ namespace Armada
         private void OnLobbyLeft(object sender, EventArgsNetwork e)
         {
             DebugTools.Write("Custom Lobby: lobby left; error={0}, errormsg=\"{1}\".",
-                                (int)e.Error, e.ErrorString,
+                                e.Error, e.ErrorString,
                                 DebugTools.Categories.CustomLobbyEvents,
                                 DebugTools.Importance.INFO);
             _gameWrapper.StateShell.LobbyStop();
@@ -1908,7 +1908,7 @@ namespace Armada
 
         private void ServerSetWorld(SessionDescription world, string seed, bool showMapInUi)
         {
-            _netInterface.SetData(LobbyHashKeys.SHOW_WORLD_IN_UI, showMapInUi || (int)world.Source != (int)SessionDescription.SessionSource.Random);
+            _netInterface.SetData(LobbyHashKeys.SHOW_WORLD_IN_UI, showMapInUi || world.Source != SessionDescription.SessionSource.Random);
             _netInterface.SetData(LobbyHashKeys.WORLD_ID, world.Id);
             _netInterface.SetData(LobbyHashKeys.DECK_SIZE, world.DeckSize);
             _netInterface.SetData(LobbyHashKeys.SESSION_SOURCE, (int)world.Source);

@@ -559,7 +559,7 @@ namespace Armada.Network
 					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_EXISTS, true),
 					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_TYPE, (int)PlayerType.Player),
 					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PLAYER_SLOT, (int)playerSlot),
-					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PERSONALITY, (int)personality),
+					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.PERSONALITY, personality),
 					new KeyValuePair<LobbyHashKeys, object>(LobbyHashKeys.IS_BOT, true)
 				});
 				return newId;

@@ -384,7 +384,7 @@ namespace Armada.Network
                 DebugTools.Warn("GetLobbyMemberLimit: " + except.ToString(), DebugTools.Categories.SteamAPI); // EResult code
             }
 
-            return (int)limit;
+            return limit;
         }
 
         public static NetPlayerId GetLobbyMemberByIndex(LobbyId lobbyId, int index)
