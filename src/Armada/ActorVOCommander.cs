@@ -404,7 +404,7 @@ namespace Armada
                 {
                     // Compared by reference. A null selectedStructure never matches, so nothing is
                     // added.
-                    if ((BuildableData)buildable.GetData() == selectedStructure && selectedStructure != null)
+                    if (buildable.GetData() == selectedStructure && selectedStructure != null)
                     {
                         rallyableUnits.Add(buildable);
                         matchingRallyableUnits.Add(buildable);
@@ -415,7 +415,7 @@ namespace Armada
             {
                 foreach (Buildable buildable in _entity.Faction.RallyableUnits)
                 {
-                    if ((BuildableData)buildable.GetData() == selectedStructure && selectedStructure != null)
+                    if (buildable.GetData() == selectedStructure && selectedStructure != null)
                     {
                         matchingRallyableUnits.Add(buildable);
                     }

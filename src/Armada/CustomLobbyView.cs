@@ -697,7 +697,7 @@ namespace Armada
                             },
                             ( string str ) =>
                             {
-                                Manager.Push( new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager, Localization.Get( ArmadaData.LocString.LobbyView_PasswordInvalid ), PaneStyle.Error ) );
+                                Manager.Push( new ScreenMessage<ArmadaMenuManager>( Manager, Localization.Get( ArmadaData.LocString.LobbyView_PasswordInvalid ), PaneStyle.Error ) );
                             }, PaneStyle.Small );
 
 
@@ -764,7 +764,7 @@ namespace Armada
             // A gamepad that already drives a local player gets a prompt and does not add a second
             // one.
             if (currentPlayer != null) {
-                ScreenMessage<ArmadaMenuManager> screenMessage = new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)Manager, Localization.Get(LocString.CL_SplitScreenControllerPrompt), PaneStyle.Confirm);
+                ScreenMessage<ArmadaMenuManager> screenMessage = new ScreenMessage<ArmadaMenuManager>(Manager, Localization.Get(LocString.CL_SplitScreenControllerPrompt), PaneStyle.Confirm);
                 Manager.Push(screenMessage);
                 return;
             }
@@ -805,14 +805,14 @@ namespace Armada
 
         public void DisplayLobbyMessage( string message )
         {
-            ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager, message, PaneStyle.Confirm );
+            ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>( Manager, message, PaneStyle.Confirm );
             Manager.Push( screen );
             HidePopups( LobbyPopupTweenDir.Up );
         }
 
         public void DisplayLobbyMessage( string message, System.Action onConfirm, System.Action onCancel, bool respectListenIndex = false )
         {
-            ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager, message, PaneStyle.Confirm, onConfirm, onCancel );
+            ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>( Manager, message, PaneStyle.Confirm, onConfirm, onCancel );
 
             screen.ChangeGamepadIndex( Screen.Game.PlayerInCharge.GetValueOrDefault(), respectListenIndex );
             Manager.Push( screen );
@@ -1027,7 +1027,7 @@ namespace Armada
             Close();
             // An error code of 0 means a normal leave, so no message is shown.
             if( e.Error != 0 )
-                Manager.Push( new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager, e.ErrorString, PaneStyle.Error ) );
+                Manager.Push( new ScreenMessage<ArmadaMenuManager>( Manager, e.ErrorString, PaneStyle.Error ) );
         }
 
         private void HideState( MatchProgress state )
@@ -1086,7 +1086,7 @@ namespace Armada
                 // If the mod failed to load, the user's only choice is to leave the lobby.
                 if (mod.ModFailedToLoad)
                 {
-                    ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)Manager, "Mod failed to load. Please try re-joining the lobby.", PaneStyle.Confirm, onConfirm: () => {
+                    ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>(Manager, "Mod failed to load. Please try re-joining the lobby.", PaneStyle.Confirm, onConfirm: () => {
                         Close();
 
                         var args = new EventArgsNetwork();
@@ -1103,7 +1103,7 @@ namespace Armada
                     {
                         description = description.Substring(0, 797) + "...";
                     }
-                    ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)Manager, description, PaneStyle.Confirm, onConfirm: () => { _modKnown = true; });
+                    ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>(Manager, description, PaneStyle.Confirm, onConfirm: () => { _modKnown = true; });
                     Manager.Push(screen);
                 }
                 else

@@ -761,7 +761,7 @@ namespace Armada
             if (src.GetEvent(f.Name, out item))
             {
                 // The named event is resolved only to re-dispatch by its event type.
-                e.ExecuteEvent((item as EventData).Type, value, target);
+                e.ExecuteEvent(item.Type, value, target);
             }
         }
 

@@ -132,7 +132,7 @@ namespace Armada
 
 		public void OnCreate( World world, MineralData d, Point2 gridPoint )
 		{
-			base.OnCreate( world, d as EntityData );
+			base.OnCreate( world, d );
 			GridPosition = gridPoint;
 			Minerals = GetData().StartingMinerals;
 		}

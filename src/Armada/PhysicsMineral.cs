@@ -34,7 +34,7 @@ namespace Armada
 
 		public void OnCreate( World world, MineralData d, FPoint spawnPos )
 		{
-			base.OnCreate( world, d as EntityData );
+			base.OnCreate( world, d );
 			WorldPosition = spawnPos;
 		}
 

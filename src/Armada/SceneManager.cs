@@ -139,7 +139,7 @@ namespace Armada
 								StoreCameraBehavior(pair.Value.Camera);
 								// Zooms one step closer than standard while easing onto the
 								// destroyed structure.
-								pair.Value.Camera.SetBehaviorEase((DrawableEntity)e, pair.Value.Camera.StandardZoom - 1, EaseTime, true);
+								pair.Value.Camera.SetBehaviorEase(e, pair.Value.Camera.StandardZoom - 1, EaseTime, true);
 							}
 						}
 

@@ -93,7 +93,7 @@ namespace Armada
 				if (!renamed)
 				{
 					Manager.PopPopup(Manager.TopMostPopup);
-					Manager.Push(new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)Manager, Localization.Get(ArmadaData.LocString.WorldSelection_OverwritePrompt), PaneStyle.Confirm,
+					Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager, Localization.Get(ArmadaData.LocString.WorldSelection_OverwritePrompt), PaneStyle.Confirm,
 						() =>
 						{
 							// On confirm, the existing target in the same directory is deleted
@@ -107,7 +107,7 @@ namespace Armada
 				// This refresh also runs while the overwrite prompt is still open, so the list
 				// changes again after the user confirms.
 				RefreshList();
-			}, (invalidStr) => { Manager.Push(new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)Manager, Localization.Format(ArmadaData.LocString.WorldSelection_InvalidName, invalidStr), PaneStyle.Error)); },
+			}, (invalidStr) => { Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager, Localization.Format(ArmadaData.LocString.WorldSelection_InvalidName, invalidStr), PaneStyle.Error)); },
 				Path.GetFileNameWithoutExtension(_currentFile));
 
 			Manager.Push(textbox);

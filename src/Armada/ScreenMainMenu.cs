@@ -417,7 +417,7 @@ namespace Armada
 		{
 			// Opening the browser is asked for first. Only YES starts the process, and NO closes
 			// the prompt with no action.
-			ScreenMessage<ArmadaMenuManager> msg = new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager,
+			ScreenMessage<ArmadaMenuManager> msg = new ScreenMessage<ArmadaMenuManager>( Manager,
 				ArmadaData.Localization.Get( ArmadaData.LocString.MM_ButtonCommunityOpenBrowserPrompt),
 				PaneStyle.Confirm,
 				() => {
@@ -497,7 +497,7 @@ namespace Armada
                 }
                 catch (System.InvalidOperationException)
                 {
-                    Manager.Push(new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)Manager,
+                    Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager,
                         ArmadaData.Localization.Get(ArmadaData.LocString.MM_VideoPlaybackError), PaneStyle.Error));
                 }
             }
@@ -840,7 +840,7 @@ ArmadaDebug.DebugTools.Info( ArmadaDebug.DebugTools.Categories.None )?.Emit( "Sc
                             }
                             catch( System.InvalidOperationException )
                             {
-                                Manager.Push( new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager,
+                                Manager.Push( new ScreenMessage<ArmadaMenuManager>( Manager,
                                     ArmadaData.Localization.Get( ArmadaData.LocString.MM_VideoPlaybackError),
                                     PaneStyle.Error,
                                     ()=>{ OnIntroVideoFinished( null, null ); },

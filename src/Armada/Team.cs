@@ -159,7 +159,7 @@ namespace Armada
 			ghostStructure.OnCreateGhost(World, structure.GetData(), structure);
 			ghostStructure.PostLoad();
 
-			GhostStructures.Add(ghostStructure.EntityId, ghostStructure as GameplayEntity);
+			GhostStructures.Add(ghostStructure.EntityId, ghostStructure);
 		}
 
 		public void CreateGhostMineral(Mineral mineral)
@@ -168,7 +168,7 @@ namespace Armada
 			ghostMineral.OnCreateGhost(World, mineral.GetData(), mineral);
 			ghostMineral.PostLoad();
 
-			GhostStructures.Add(ghostMineral.EntityId, ghostMineral as GameplayEntity);
+			GhostStructures.Add(ghostMineral.EntityId, ghostMineral);
 		}
 		#endregion
 	}

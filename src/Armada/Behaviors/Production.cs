@@ -156,7 +156,7 @@ namespace Armada.Behaviors
                     new WorldEvents.EventArgsHUDText()
                     {
                         PlayerIndex = Me.PlayerIndex,
-                        Entity = Me as GameplayEntity,
+                        Entity = Me,
                         Text = "-" + Me.GetData().ProductionCost,
                         Color = GUIManager.GameTextColor
                     });
@@ -244,7 +244,7 @@ namespace Armada.Behaviors
                         new WorldEvents.EventArgsHUDText()
                         {
                             PlayerIndex = Me.PlayerIndex,
-                            Entity = Me as GameplayEntity,
+                            Entity = Me,
                             Text = "+" + (Me.GetData() as StructureData).ProductionCost,
                             Color = GUIManager.GameTextColor
                         });

@@ -588,7 +588,7 @@ namespace Armada.Network
 		{
 			// Hex formatting: 255 shows "Error: FF", and -1 shows "Error: FFFFFFFF".
 			var errMsg = String.Format("Error: {0:X}", errorCode);
-			var pushMe = new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)_game.StateShell.GUIManager, errMsg, PaneStyle.Error);
+			var pushMe = new ScreenMessage<ArmadaMenuManager>(_game.StateShell.GUIManager, errMsg, PaneStyle.Error);
 			_game.StateShell.GUIManager.Push(pushMe);
 		}
 

@@ -307,7 +307,7 @@ namespace Armada.GUI.Widgets
 			// _singleLineOffset keeps the widest row, which becomes the panel width.
 			_singleLineOffset = offset + _rallyGroupTitle.ContentWidth + backgroundElement.ContentWidth;
 
-			(backgroundElement as Label).WrapText = true;
+			backgroundElement.WrapText = true;
 
 			textContainer.AddChild(backgroundElement);
 
@@ -329,7 +329,7 @@ namespace Armada.GUI.Widgets
 
 			_singleLineOffset = System.Math.Max(_singleLineOffset, offset + _rallyGroupTitle.ContentWidth + backgroundElement.ContentWidth);
 
-			(backgroundElement as Label).WrapText = true;
+			backgroundElement.WrapText = true;
 
 			_rallyHelpAccum += backgroundElement.ContentHeight - 15;
 

@@ -359,7 +359,7 @@ namespace Armada.Graphics.EntityRenderers
             var drawAngle = _angle;
             foreach (var i in Entity.Weapons)
             {
-                var weapon = i as Weapon;
+                var weapon = i;
                 if( weapon != null && weapon.GetData().AimAtTarget)
                 {
                     var target = weapon.Target.Get(Entity.World);

@@ -1776,7 +1776,7 @@ namespace Armada.Graphics.WorldRenderers
             if (faction == null) {
                 return;
             }
-            Army rally = faction.Army as Army;
+            Army rally = faction.Army;
 
             if (_world.Dimensions != _session.World.Dimensions) {
                 return; // paranoid
@@ -2169,7 +2169,7 @@ namespace Armada.Graphics.WorldRenderers
         /// </summary>
         private void UpdateRangeHighlights(int playerIndex, Dictionary<Point2, Color> destTileColors)
         {
-            Army rally = _world.Factions[playerIndex].Army as Army;
+            Army rally = _world.Factions[playerIndex].Army;
             Faction faction = _session.World.Factions[playerIndex];
 
             if (faction != null && faction.Commander != null) {
