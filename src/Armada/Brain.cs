@@ -1049,7 +1049,7 @@ namespace Armada
          PersonalityData.StrategyIdle s = d as PersonalityData.StrategyIdle;
          // The idle score starts at the strategy weight, and ChooseStrategy scales it by that
          // weight again.
-         return EvalAndReturn(d.Weight, d, null, 0, null, Commander.GridPosition, 0, new TacticIdle(this, s.Name, (StructureData)null, Commander.GridPosition));
+         return EvalAndReturn(d.Weight, d, null, 0, null, Commander.GridPosition, 0, new TacticIdle(this, s.Name, null, Commander.GridPosition));
       }
 
       private bool GetWeightedScore(out FInt score, PersonalityData.StrategyData s, StructureData toBuild, int distance, GameplayEntity target, Point2 pos, FInt positionalScore, StringBuilder debugOutput)
