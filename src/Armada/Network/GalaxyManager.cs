@@ -442,20 +442,20 @@ namespace Armada.Network
             if (this._apiOk)
             {
 				msgSize = 0;
-                uint temp = 0u;
+                uint availableBytes = 0u;
                 // Reads at most one packet per call; the reported size allocates a buffer of
                 // exactly that length.
-                if (Galaxy.Api.GalaxyInstance.Networking().IsP2PPacketAvailable(ref temp))
+                if (Galaxy.Api.GalaxyInstance.Networking().IsP2PPacketAvailable(ref availableBytes))
                 {
-                    msgSize = temp;
+                    msgSize = availableBytes;
                     msg = new byte[msgSize];
-                    uint temp2 = 0u;
-                    GalaxyID db = new GalaxyID();
-                    if (Galaxy.Api.GalaxyInstance.Networking().ReadP2PPacket(msg, msgSize, ref temp2, ref db))
+                    uint readBytes = 0u;
+                    GalaxyID remoteId = new GalaxyID();
+                    if (Galaxy.Api.GalaxyInstance.Networking().ReadP2PPacket(msg, msgSize, ref readBytes, ref remoteId))
                     {
                         // On a failed read the code falls through and returns false with a null
                         // msg.
-                        from = NetPlayerId.Online(db.ToUint64());
+                        from = NetPlayerId.Online(remoteId.ToUint64());
                         return true;
                     }
                 }
