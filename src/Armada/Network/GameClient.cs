@@ -332,7 +332,7 @@ namespace Armada.Network
             if (PlatformManager.Use.ServiceInUse && PlatformManager.Use.GetIncomingPacket(out netFrom,out msgSize,out msg)) {
                 // Incoming senders get slot 4 and an unknown name, since only the machine id comes
                 // with the packet.
-                from = PlayerId.PlayerEx(netFrom,PlayerId.UnknownName,4);
+                from = PlayerId.PlayerEx(netFrom,PlayerId.UnknownName,PlayerId.PLAYER_IN_CHARGE_NETWORK_GAMEPAD);
                 return true;
             }
 

@@ -840,7 +840,7 @@ namespace Armada.Network
 						}
 						unknownNameCount++;
 					}
-					PlayerId pid = PlayerId.PlayerEx(nid, pname, 4);
+					PlayerId pid = PlayerId.PlayerEx(nid, pname, PlayerId.PLAYER_IN_CHARGE_NETWORK_GAMEPAD);
 					if(playerId == nid)
 					{
 						PlayerJoined(pid);
@@ -855,7 +855,7 @@ namespace Armada.Network
 				string pname2 = PlatformManager.Use.GetKnownPlayerName(nid);
 				if(String.IsNullOrEmpty(pname2))
 					pname2 = PlayerId.UnknownName;
-				int pslot = 4;
+				int pslot = PlayerId.PLAYER_IN_CHARGE_NETWORK_GAMEPAD;
 				PlayerId pid2 = PlayerId.PlayerEx(nid, pname2, pslot);
 				PlayerLeft(pid2);
 				break;
@@ -962,7 +962,7 @@ namespace Armada.Network
 					}
 					unknownNameCount++;
 				}
-				PlayerId pid = PlayerId.PlayerEx(nid, pname, 4);
+				PlayerId pid = PlayerId.PlayerEx(nid, pname, PlayerId.PLAYER_IN_CHARGE_NETWORK_GAMEPAD);
 				bool playerExists = GetPlayerDataBool(pid, LobbyHashKeys.PLAYER_EXISTS, true); // HACK: Ranked Mode requires some phantom data back and forth before player enters lobby. They won't exist yet.
 				if(playerExists)
 				{
