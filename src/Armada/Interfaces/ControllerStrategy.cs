@@ -74,19 +74,19 @@ namespace Armada.Interfaces
             }
         }
 
-        private ShortVector2 CalculateDesiredThrust(int playerIndex, Camera camera) {
-            Vector2 vector = new Vector2();
-            vector = _inputManager.GamePadStates[playerIndex].ThumbSticks.Left;
+        private ShortVector2 CalculateDesiredThrust(int gamepadIndex, Camera camera) {
+            Vector2 stick = new Vector2();
+            stick = _inputManager.GamePadStates[gamepadIndex].ThumbSticks.Left;
             // Stick Y points up while forward movement needs the opposite sign.
-            vector.Y = -vector.Y;
+            stick.Y = -stick.Y;
             // Normalized only when longer than 1, so diagonals are no faster and gentle pushes
             // still give partial thrust.
-            if (vector.LengthSquared() > 1f) {
-                vector.Normalize();
+            if (stick.LengthSquared() > 1f) {
+                stick.Normalize();
             }
-            Vector3 vector2 = -camera.Forward * vector.Y - camera.Right * vector.X;
+            Vector3 direction = -camera.Forward * stick.Y - camera.Right * stick.X;
             // Only X and Z are kept, so movement stays on the ground plane.
-            return new ShortVector2(FPoint.Create((FInt) (double) vector2.X, (FInt) 0, (FInt) (double) vector2.Z));
+            return new ShortVector2(FPoint.Create((FInt) (double) direction.X, (FInt) 0, (FInt) (double) direction.Z));
         }
     }
 }
