@@ -7,13 +7,13 @@ namespace Armada.Network
     {
         public static byte[] StructureToByteArray(object obj)
         {
-            int num = Marshal.SizeOf(obj);
-            byte[] destination = new byte[num];
-            IntPtr ptr = Marshal.AllocHGlobal(num);
+            int size = Marshal.SizeOf(obj);
+            byte[] destination = new byte[size];
+            IntPtr ptr = Marshal.AllocHGlobal(size);
             try
             {
                 Marshal.StructureToPtr(obj, ptr, true);
-                Marshal.Copy(ptr, destination, 0, num);
+                Marshal.Copy(ptr, destination, 0, size);
             }
             finally
             {
@@ -26,12 +26,12 @@ namespace Armada.Network
         /// Packs messages in order until the next one would go over maxSize, so the default 0 packs
         /// nothing. Returns how many were packed, and the caller must send the rest later.
         /// </summary>
-        public static int StructureListToByteArray(System.Collections.Generic.List<object> obj,out byte [] arr,int maxSize=0)
+        public static int StructureListToByteArray(System.Collections.Generic.List<object> messages,out byte [] arr,int maxSize=0)
         {
             //First determine how many actual messages we can pack into buffer
             int numMessages = 0;
             int numBytes = 0;
-            foreach (var o in obj)
+            foreach (var o in messages)
             {
                 int size = Marshal.SizeOf(o);
                 if (numBytes + size > maxSize)
@@ -55,7 +55,7 @@ namespace Armada.Network
                     bool incPtr = false;
                     for (int i = 0; i < numMessages; ++i)
                     {
-                        object msg = obj [i];
+                        object msg = messages [i];
                         int size = Marshal.SizeOf(msg);
                         // fDeleteOld stays false on the first write because the buffer holds no
                         // structure yet to free.
