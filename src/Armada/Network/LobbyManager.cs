@@ -30,7 +30,7 @@ namespace Armada.Network
         public LobbyInterface ActiveLobby { get { return _activeNetworkInterface; } }
 
         private SessionManager _sessionManager;
-        private List<Player> _temp = new List<Player>();
+        private List<Player> _localHumanPlayers = new List<Player>();
 
         /// <summary>
         /// Stops the backend before dropping the controllers, and clears game-start listeners so an
@@ -257,7 +257,7 @@ namespace Armada.Network
                 // so only they are reported to the platform.
                 int count = 0;
 
-                _temp.Clear();
+                _localHumanPlayers.Clear();
                 if (_sessionManager != null)
                 {
                     Session session = _sessionManager.Session;
@@ -270,7 +270,7 @@ namespace Armada.Network
                                 count++;
                                 if (p.Local)
                                 {
-                                    _temp.Add(p);
+                                    _localHumanPlayers.Add(p);
                                 }
                             }
                         }
@@ -279,7 +279,7 @@ namespace Armada.Network
                         // plus 1 remote gives count 2, so solo-with-bots games are not reported.
                         if (count > 1)
                         {
-                            foreach (Player p in _temp)
+                            foreach (Player p in _localHumanPlayers)
                             {
                                 NetPlayerId netId = p.Identity.NetId;
                                 User user = PlatformManager.Use.GetLocalUser(netId);
@@ -289,7 +289,7 @@ namespace Armada.Network
                     }
                 }
                 // Cleared again so the reused list holds no Player references between frames.
-                _temp.Clear();
+                _localHumanPlayers.Clear();
 
             }
         }
