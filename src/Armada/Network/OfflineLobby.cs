@@ -385,13 +385,13 @@ namespace Armada.Network
         {
             // Listeners get the join event before the lobby update that includes the new player.
             this.EventPlayerJoined.FireEvent(this, new PlayerInfoArgs(info));
-            var info2 = GetCurrentLobbyInfo();
+            var lobbyInfo = GetCurrentLobbyInfo();
             EventLobbyDataUpdate.FireEvent(this, new EventArgsLobbyDataChanged()
             {
-                NewInfo = info2,
+                NewInfo = lobbyInfo,
                 OldInfo = _oldLobbyInfo,
             });
-            _oldLobbyInfo = info2;
+            _oldLobbyInfo = lobbyInfo;
         }
 
         public LobbyInfo GetCurrentLobbyInfo()

@@ -994,8 +994,8 @@ namespace Armada.Network
 				PlayerId pid = PlayerId.Bot(i);
 				if(GetPlayerDataBool(pid, LobbyHashKeys.PLAYER_EXISTS, false) && GetPlayerDataBool(pid, LobbyHashKeys.IS_BOT, false))
 				{
-					PlayerInfo info2 = GetPlayerInfo(pid);
-					info.Players.Add(info2);
+					PlayerInfo botInfo = GetPlayerInfo(pid);
+					info.Players.Add(botInfo);
 				}
 			}
 
