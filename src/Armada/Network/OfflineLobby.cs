@@ -656,7 +656,7 @@ namespace Armada.Network
             LobbyInfo info = GetCurrentLobbyInfo();
             // Bot slots start at 5 and take the first one no listed player holds: with bots at 5
             // and 6 the new bot gets 7.
-            int slot = 5;
+            int slot = PlayerId.BOT_PLAYER_OFFSET;
             while (info.Players.Any(p => p.Id.Slot == slot))
             {
                 slot++;
