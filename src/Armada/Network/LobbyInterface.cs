@@ -229,7 +229,7 @@ namespace Armada.Network
             if (deckString != null)
             {
                 string[] deckStringParts = deckString.Split(',');
-                for (int i = 0; i < Math.Min(deckStringParts.Length, 10); ++i)
+                for (int i = 0; i < Math.Min(deckStringParts.Length, Session.MAX_DECK_SIZE); ++i)
                 {
                     StructureData structure = null;
                     // Invariant culture keeps parsing the same under every machine locale. A

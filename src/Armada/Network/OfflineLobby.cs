@@ -416,7 +416,7 @@ namespace Armada.Network
             if (worldSource == SessionDescription.SessionSource.Random)
             {
                 // Deck size falls back to 6 when DECK_SIZE is absent or not an integer.
-                newInfo.WorldDescription = new SessionDescription(worldId, newInfo.WorldRandomSeed, GetDataInt(LobbyHashKeys.DECK_SIZE, 6));
+                newInfo.WorldDescription = new SessionDescription(worldId, newInfo.WorldRandomSeed, GetDataInt(LobbyHashKeys.DECK_SIZE, Session.DEFAULT_DECK_SIZE));
             }
             else if (worldSource == SessionDescription.SessionSource.Worskhop)
             {
@@ -435,7 +435,7 @@ namespace Armada.Network
                 }
                 newInfo.WorldDescription.Source = SessionDescription.SessionSource.Worskhop;
                 newInfo.WorldDescription.Id = worldId;
-                newInfo.WorldDescription.DeckSize = GetDataInt(LobbyHashKeys.DECK_SIZE, 6);
+                newInfo.WorldDescription.DeckSize = GetDataInt(LobbyHashKeys.DECK_SIZE, Session.DEFAULT_DECK_SIZE);
                 newInfo.WorldDescription.TeamConfig = (WorldGenData.TeamConfig)GetDataInt(LobbyHashKeys.GAME_TYPE, (int)WorldGenData.TeamConfig.FFA_2P);
             }
             else
@@ -503,7 +503,7 @@ namespace Armada.Network
             // card at that index. "3,x,-1" gives card 3, then two nulls, and an empty string gives
             // one null at index 0.
             string[] args = GetPlayerDataString(pid, LobbyHashKeys.PLAYER_DECK, "").Split(',');
-            for (int i = 0; i < Math.Min(args.Length, 10); i++)
+            for (int i = 0; i < Math.Min(args.Length, Session.MAX_DECK_SIZE); i++)
             {
                 StructureData card = null;
                 int val;

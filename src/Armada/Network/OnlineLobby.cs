@@ -936,7 +936,7 @@ namespace Armada.Network
 				}
 				info.WorldDescription.Source = SessionDescription.SessionSource.Worskhop;
 				info.WorldDescription.Id = worldId;
-				info.WorldDescription.DeckSize = GetDataInt(LobbyHashKeys.DECK_SIZE, 6);
+				info.WorldDescription.DeckSize = GetDataInt(LobbyHashKeys.DECK_SIZE, Session.DEFAULT_DECK_SIZE);
 				info.WorldDescription.TeamConfig = (WorldGenData.TeamConfig)(byte)GetDataInt(LobbyHashKeys.GAME_TYPE, (int)ArmadaData.Entities.WorldGenData.TeamConfig.Team_2v2);
 			} else
 			{
