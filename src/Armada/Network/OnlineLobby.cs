@@ -185,7 +185,7 @@ namespace Armada.Network
 
 			bool lobbyIsPrivate = options.Accessibility == MatchAccessibility.Private;
 			bool lobbyIsRanked = options.LobbyType == LobbyType.Ranked;
-			uint maxPlayers = (uint)(lobbyIsRanked == true ? 2 : 8);
+			uint maxPlayers = (uint)(lobbyIsRanked == true ? 2 : Session.MAX_LOBBY_MEMBERS);
 			PlatformMatchmaking.SubmitCreate(lobbyIsPrivate, maxPlayers, lobbyIsRanked);
 		}
 
