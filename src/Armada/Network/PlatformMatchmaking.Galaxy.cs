@@ -566,13 +566,13 @@ namespace Armada.Network
 
         private static void _OnLobbyList(uint lobbyCount, bool ioFailure)
         {
-            int num = (int)lobbyCount;
+            int numLobbies = (int)lobbyCount;
 
-            List<LobbyId> list = new List<LobbyId>(num);
+            List<LobbyId> list = new List<LobbyId>(numLobbies);
 
             // Each listed lobby has its data requested, so its keys can be read once the data
             // callback arrives. The IDs are passed on immediately.
-            for(int i = 0; i < num; ++i)
+            for(int i = 0; i < numLobbies; ++i)
             {
                 GalaxyID id = GalaxyInstance.Matchmaking().GetLobbyByIndex((uint)i);
 
@@ -800,10 +800,10 @@ namespace Armada.Network
             {
                 string lobbyid_str = connectionString.Substring(connect_string.Length);
 
-                ulong num = 0;
-                if(ulong.TryParse(lobbyid_str, out num))
+                ulong parsedLobbyId = 0;
+                if(ulong.TryParse(lobbyid_str, out parsedLobbyId))
                 {
-                    lobbyid = new LobbyId(num);
+                    lobbyid = new LobbyId(parsedLobbyId);
                 }
             }
 
