@@ -214,13 +214,13 @@ namespace Armada.Scripts
             };
 
             //Spawn agents
-            FInt num = FIntConst.OneF;
+            FInt scale = FIntConst.OneF;
 
             // The scale factor stays 1 at difficulty 1 or below and equals the difficulty above
-            // that. At difficulty 2 the skunk call gets (30*8*2)=480 and num*num=4.
+            // that. At difficulty 2 the skunk call gets (30*8*2)=480 and scale*scale=4.
             if (difficulty > 1)
             {
-                num = difficulty;
+                scale = difficulty;
             }
             else
             {
@@ -230,9 +230,9 @@ namespace Armada.Scripts
                 _allWarrens.AddRange(SpawnDefensiveStructuresAvoid(1, 30 * 8, new List<StructureData> { StructureData.GetData("structure_machinegun") }, areBase, 10, true));
             }
             // IntValue truncates, so at difficulty 1.5 the second argument is 2.25 truncated to 2.
-            SpawnInitialActors(1, (30 * 8 * num).IntValue, (num * num).IntValue, new List<ActorData> { ActorData.GetData("skunk") }, areBase, 10, true);
-            SpawnInitialActors(1, (15 * 8 * num).IntValue, (num * num).IntValue, new List<ActorData> { ActorData.GetData("pigeon") }, areBase, 10, true);
-            SpawnInitialActors(1, (15 * 8 * num).IntValue, (num * num).IntValue, new List<ActorData> { ActorData.GetData("toad") }, areBase, 10, true);
+            SpawnInitialActors(1, (30 * 8 * scale).IntValue, (scale * scale).IntValue, new List<ActorData> { ActorData.GetData("skunk") }, areBase, 10, true);
+            SpawnInitialActors(1, (15 * 8 * scale).IntValue, (scale * scale).IntValue, new List<ActorData> { ActorData.GetData("pigeon") }, areBase, 10, true);
+            SpawnInitialActors(1, (15 * 8 * scale).IntValue, (scale * scale).IntValue, new List<ActorData> { ActorData.GetData("toad") }, areBase, 10, true);
 
             if (difficulty > 1)
             {
