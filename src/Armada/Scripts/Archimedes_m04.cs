@@ -152,7 +152,7 @@ namespace Armada.Scripts
             _rallyPositionsCommoners = new List<Buildable>();        
             _rallyPositionsMilitary = new List<Buildable>();        
             _rallyPositionsCapitalists = new List<Buildable>();        
-            List<int> farmsuari = new List<int>();
+            List<int> baseKinds = new List<int>();
             
             //...... Create some Warrens.
             if (difficulty < 1.6f)
@@ -329,13 +329,13 @@ namespace Armada.Scripts
                 {
                     // Works as a shuffled bag. Each of the four kinds appears once in every run of
                     // four bases before any kind repeats.
-                    if (farmsuari.Count == 0)
+                    if (baseKinds.Count == 0)
                     {
-                        farmsuari = new List<int>() { 0, 1, 2, 3 };
+                        baseKinds = new List<int>() { 0, 1, 2, 3 };
                     }
-                    int ban = GameUtils.SelectRandomAndRemove(World.Random, farmsuari);
+                    int baseKind = GameUtils.SelectRandomAndRemove(World.Random, baseKinds);
 
-                    if (ban == 0)
+                    if (baseKind == 0)
                     {
                         //...... Recuits.
                         
@@ -380,7 +380,7 @@ namespace Armada.Scripts
                             recruit.MakeRecruitable();
                         }
                     }
-                    else if (ban == 1)
+                    else if (baseKind == 1)
                     {
                         //...... Farmland.
                         Mineral windmill = new Mineral();
@@ -413,7 +413,7 @@ namespace Armada.Scripts
                         _rallyPositionsMilitary.Add(farm);
 
                     }
-                    else if (ban == 2)
+                    else if (baseKind == 2)
                     {
                         //...... Prisoners.
                         Tuple<ActorData, int> pow = GameUtils.SelectRandomAndRemove(World.Random, _pows);
