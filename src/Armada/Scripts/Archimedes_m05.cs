@@ -302,10 +302,10 @@ namespace Armada.Scripts
 				Point2 position = _spawnPositions[next];
 				if (this.World.Factions[playerIndex].Army.CanBuild(structure, position).HasOnly(Army.BuildResponse.NeedFood | Army.BuildResponse.NotAllowed | Army.BuildResponse.Queue | Army.BuildResponse.HQIncomplete | Army.BuildResponse.OutsideTerritory | Army.BuildResponse.MustBuildNextToHQ | Army.BuildResponse.BlockedByUnit))
 				{
-					Structure u = this.SpawnStructure(structure.GetName(), position, playerIndex, true, false, name);
+					Structure spawned = this.SpawnStructure(structure.GetName(), position, playerIndex, true, false, name);
 					// Spawned structures are 10 seconds from completion, or complete at once if
 					// their build time is 10 or less.
-					u.BuildProgress = FInt.Max(0, structure.BuildTime - 10);
+					spawned.BuildProgress = FInt.Max(0, structure.BuildTime - 10);
 					food -= structure.GetProductionCost();
 				}
 				next = (next + 1) % _spawnPositions.Count;
