@@ -257,9 +257,9 @@ namespace Armada.SessionUtil
                     }
                     else
                     {
-                        string date = "LastReplay.xml";
+                        string fileName = "LastReplay.xml";
 
-                        SessionIO.SaveReplay(string.Format("replays/{0}", date), GetHistory());
+                        SessionIO.SaveReplay(string.Format("replays/{0}", fileName), GetHistory());
                     }
                 }
                 catch
