@@ -63,8 +63,8 @@ namespace Armada.Scripts
                     // The title shows destroyed over total, for example "2/5".
                     return (_allWarrens.Count - _allWarrens.Where(w => w.Alive).Count()) + "/" + _allWarrens.Count;
                 },
-                Eval_FinishIn2,
-                Exec_FinishIn2);
+                Eval_DestroyAllWarrens,
+                Exec_DestroyAllWarrens);
 
             _turretData = StructureData.GetData("structure_machinegun");
         }
@@ -823,7 +823,7 @@ namespace Armada.Scripts
             EndSession(result);
         }
 
-        protected ObjectiveState Eval_FinishIn2(ArmadaData.FInt dt)
+        protected ObjectiveState Eval_DestroyAllWarrens(ArmadaData.FInt dt)
         {
             // The goal is done when no entry in _allWarrens is alive. An empty list would complete
             // it at once.
@@ -837,7 +837,7 @@ namespace Armada.Scripts
             }
         }
 
-        protected void Exec_FinishIn2(ObjectiveState objectiveState)
+        protected void Exec_DestroyAllWarrens(ObjectiveState objectiveState)
         {
             Singleton<AudioManager>.Use.PlayCue(objectiveState == ObjectiveState.Completed ? "event:/sfx/story/general/heroic_complete" : "event:/sfx/story/general/heroic_failed", 1);
 

@@ -49,8 +49,8 @@ namespace Armada.Scripts
             AddSecondaryObjective(
                 Localization.Format(ArmadaData.LocString.Mission_Objective_BF_m02_heroic, _heroicWarrens.ToString()),
                 null,
-                new Trigger.EvaluationFunction(Eval_FinishIn2),
-                new Trigger.ExecutionFunction(Exec_FinishIn2));
+                new Trigger.EvaluationFunction(Eval_BuildWarrens),
+                new Trigger.ExecutionFunction(Exec_BuildWarrens));
         }
 
         public override void PostLoad(Session session, World world)
@@ -569,7 +569,7 @@ namespace Armada.Scripts
             EndSession(result);
         }
 
-        protected ObjectiveState Eval_FinishIn2(FInt dt)
+        protected ObjectiveState Eval_BuildWarrens(FInt dt)
         {
             // This counts warrens of both types in the world for every player, and completes at
             // eight or more.
@@ -582,7 +582,7 @@ namespace Armada.Scripts
             return ObjectiveState.InProgress;
         }
 
-        protected void Exec_FinishIn2(ObjectiveState objectiveState)
+        protected void Exec_BuildWarrens(ObjectiveState objectiveState)
         {
             Singleton<AudioManager>.Use.PlayCue(objectiveState == ObjectiveState.Completed ? "event:/sfx/story/general/heroic_complete" : "event:/sfx/story/general/heroic_failed", 1.0f, 0.0f, 1.0f);
 
