@@ -26,7 +26,7 @@ namespace Armada.Scripts
             : base()
         {
             // Shows the time remaining until 360 seconds of match time have passed.
-            this.AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_HR_m02), state => GetTimerString(this._survivalTime - _session.MatchTime), new Trigger.EvaluationFunction(this.Eval_Survive5), new Trigger.ExecutionFunction(this.Exec_Survive5));
+            this.AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_HR_m02), state => GetTimerString(this._survivalTime - _session.MatchTime), new Trigger.EvaluationFunction(this.Eval_Survive), new Trigger.ExecutionFunction(this.Exec_Survive));
             // Progress shows army net worth plus banked food, the same sum that is checked against
             // 3000 at the end.
             this.AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_HR_m01_heroic, _netWorthRequired.ToString()), state => (_playerArmy.NetWorth + _playerArmy.Food).ToString(), new Trigger.EvaluationFunction(this.Eval_NetWorth), new Trigger.ExecutionFunction(this.Exec_NetWorth));
@@ -200,7 +200,7 @@ namespace Armada.Scripts
             }
         }
 
-        protected ObjectiveState Eval_Survive5(FInt dt)
+        protected ObjectiveState Eval_Survive(FInt dt)
         {
             // The mission fails as soon as any team 0 faction has no finished, living gristmill.
             foreach (var faction in this.World.Factions.Values.Where(f => f.Team == 0))
@@ -221,7 +221,7 @@ namespace Armada.Scripts
             }
         }
 
-        protected void Exec_Survive5(ObjectiveState objectiveState)
+        protected void Exec_Survive(ObjectiveState objectiveState)
         {
             GameResult result = new GameResult(objectiveState == ObjectiveState.Completed ? 0 : 1, this.World.Factions);
             this.EndSession(result);
