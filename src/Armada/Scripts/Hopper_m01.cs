@@ -38,7 +38,7 @@ namespace Armada.Scripts
             this.AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_HR_m01), ((state) => _guards.Count(g => !g.Alive) + "/" + _guards.Count), new Trigger.EvaluationFunction(this.Eval_FreePrisoners), new Trigger.ExecutionFunction(this.Exec_FreePrisoners));
             // The heroic goal fails as soon as the combined value of the player's and neutral
             // units drops below 1500, so losing or spending units mid-mission can fail it.
-            this.AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_HR_m01_heroic, _requiredNetWorth.ToString()), this.GetSecondaryProgressText, new Trigger.EvaluationFunction(this.Eval_DoItFast), new Trigger.ExecutionFunction(this.Exec_DoItFast));
+            this.AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_HR_m01_heroic, _requiredNetWorth.ToString()), this.GetSecondaryProgressText, new Trigger.EvaluationFunction(this.Eval_NetWorth), new Trigger.ExecutionFunction(this.Exec_NetWorth));
             Rules.Add(new Rule(Localization.Get(ArmadaData.LocString.Mission_Rule_WaterHeals), null));
         }
 
@@ -268,7 +268,7 @@ namespace Armada.Scripts
             this.EndSession(result);
         }
 
-        protected ObjectiveState Eval_DoItFast(FInt dt)
+        protected ObjectiveState Eval_NetWorth(FInt dt)
         {
             if (this._netWorth < this._requiredNetWorth)
             {
@@ -288,7 +288,7 @@ namespace Armada.Scripts
             return ObjectiveState.Failed;
         }
 
-        protected void Exec_DoItFast(ObjectiveState objectiveState)
+        protected void Exec_NetWorth(ObjectiveState objectiveState)
         {
             Singleton<AudioManager>.Use.PlayCue(objectiveState == ObjectiveState.Completed ? "event:/sfx/story/general/heroic_complete" : "event:/sfx/story/general/heroic_failed", 1.0f, 0, 1);
 
