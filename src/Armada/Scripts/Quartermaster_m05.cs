@@ -28,8 +28,8 @@ namespace Armada.Scripts
 		/// <summary>
 		/// Shown as progress on the heroic title and compared with _enemiesToKill.
 		/// </summary>
-		private int _damageFromEnemies = 0;
-		private int _damageFromPlayer = 0;
+		private int _killsByEnemies = 0;
+		private int _killsByPlayer = 0;
 
 		public Quartermaster_m05()
 : base()
@@ -37,7 +37,7 @@ namespace Armada.Scripts
 			//Create the objectives
 			this.AddPrimaryObjective(Localization.Get(ArmadaData.LocString.Mission_Objective_DestroyEnemyGristmills), null, Eval_DestroyHQs, Exec_DestroyHQs);
 			// The second argument supplies the progress text as the kill count by other enemies.
-			this.AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_QM_m05_heroic, _enemiesToKill.ToString()), (state) => _damageFromEnemies.ToString(), Eval_StarveAllEnemies, Exec_StarveAllEnemies);
+			this.AddSecondaryObjective(Localization.Format(ArmadaData.LocString.Mission_Objective_QM_m05_heroic, _enemiesToKill.ToString()), (state) => _killsByEnemies.ToString(), Eval_StarveAllEnemies, Exec_StarveAllEnemies);
 		}
 
 		public override void OnSessionEnded(Object sender, GameResult result)
@@ -95,7 +95,7 @@ namespace Armada.Scripts
 		/// </summary>
 		private ObjectiveState Eval_StarveAllEnemies(FInt dt)
 		{
-			if(_damageFromEnemies >= _enemiesToKill)
+			if(_killsByEnemies >= _enemiesToKill)
 			{
 				return ObjectiveState.Completed;
 			}
@@ -123,11 +123,11 @@ namespace Armada.Scripts
 			{
 				if(killer.PlayerIndex == 0)
 				{
-					_damageFromPlayer += 1;
+					_killsByPlayer += 1;
 				}
 				else
 				{
-					_damageFromEnemies += 1;
+					_killsByEnemies += 1;
 				}
 
 				ObjectivesSecondary[0].UpdateTitle();
