@@ -35,7 +35,7 @@ namespace Armada.Scripts
             AddHiddenObjective(new Trigger.EvaluationFunction(Eval_DestroyHQs), new Trigger.ExecutionFunction(Exec_DestroyHQs), true);
             AddSurvivalObjective(ArmadaData.Localization.Get(ArmadaData.LocString.Mission_Objective_Survive), _survivalTime);
             AddSecondaryObjective(ArmadaData.Localization.Get(ArmadaData.LocString.Mission_Objective_DestroyEnemyGristmills),
-                null, new Trigger.EvaluationFunction(Eval_FinishNoFarms), Exec_FinishNoFarms);
+                null, new Trigger.EvaluationFunction(Eval_DestroyEnemyGristmills), Exec_DestroyEnemyGristmills);
         }
 
         public override void OnSessionEnded(object sender, GameResult result)
@@ -267,9 +267,9 @@ namespace Armada.Scripts
         }
 
         // objectives 
-        protected ObjectiveState Eval_FinishNoFarms(FInt dt)
+        protected ObjectiveState Eval_DestroyEnemyGristmills(FInt dt)
         {
-            // Completes as soon as faction 1 is gone; a farm count is not checked here.
+            // Completes as soon as faction 1 is gone.
             if ( !_session.World.Factions[1].Alive)
             {
                 return ObjectiveState.Completed;
@@ -277,7 +277,7 @@ namespace Armada.Scripts
 
             return ObjectiveState.InProgress;
         }
-        protected void Exec_FinishNoFarms(ObjectiveState objectiveState)
+        protected void Exec_DestroyEnemyGristmills(ObjectiveState objectiveState)
         {
             AudioManager.Use.PlayCue(objectiveState == ObjectiveState.Completed ? "event:/sfx/story/general/heroic_complete" : "event:/sfx/story/general/heroic_failed");
             if (objectiveState == ObjectiveState.Completed)
