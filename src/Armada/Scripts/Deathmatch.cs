@@ -44,14 +44,14 @@ namespace Armada.Scripts
             // position in this order picks the spawn point.
             teams.Sort((a, b) =>
             {
-                int bBack = World.Factions.Values.Count(f => f.Team == b.Value.Team);
-                int aBack = World.Factions.Values.Count(f => f.Team == a.Value.Team);
-                if ( bBack - aBack == 0)
+                int bTeamSize = World.Factions.Values.Count(f => f.Team == b.Value.Team);
+                int aTeamSize = World.Factions.Values.Count(f => f.Team == a.Value.Team);
+                if ( bTeamSize - aTeamSize == 0)
                 {
                     return b.Value.Team - a.Value.Team;
                 }
                 else { 
-                    return bBack - aBack;
+                    return bTeamSize - aTeamSize;
                 }
             });
             BalanceData.SpawnFarmLayouts layout = DataSet.Active.BalanceData.SpawnFarmLayout;
