@@ -222,7 +222,7 @@ namespace Armada.SessionUtil
         {
             if (LobbyManager.Use.CustomLobbyController != null)
             {
-                if (PlayerGroup.Active.LocalPlayer != null && PlayerGroup.Active.LocalPlayer.IsObserver(Session) && results.WinningTeam == -99)
+                if (PlayerGroup.Active.LocalPlayer != null && PlayerGroup.Active.LocalPlayer.IsObserver(Session) && results.WinningTeam == (int)GameResult.WinState.DESYNC)
                 {
                     LobbyManager.Use.CustomLobbyController.EndMatchLocally(GameResult.WinState.DESYNC);
                 }
@@ -414,7 +414,7 @@ namespace Armada.SessionUtil
                     {
                         DebugTools.Error("Error saving desync session.", e);
                     }
-                    Session.EndSession(new GameResult(-99, null));
+                    Session.EndSession(new GameResult((int)GameResult.WinState.DESYNC, null));
                 }
             }
         }
