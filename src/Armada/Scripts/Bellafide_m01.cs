@@ -284,18 +284,18 @@ namespace Armada.Scripts
         {
             // The group is copied first, so removed pieces are taken out of the local list and
             // never picked twice.
-            var tw = GetGroup(groupName).ToList();
+            var wallPieces = GetGroup(groupName).ToList();
 
             for (int i = 0; i < count; i++)
             {
-                if (tw.Count == 0)
+                if (wallPieces.Count == 0)
                 {
                     return;
                 }
 
-                int ind = World.Random.Next(tw.Count);
-                var t = tw[ind];
-                tw.RemoveAt(ind);
+                int ind = World.Random.Next(wallPieces.Count);
+                var t = wallPieces[ind];
+                wallPieces.RemoveAt(ind);
 
                 t.Remove();
                 World.Particles.CreateSystem("StructureDeathEmitter", Vector3.Zero, 0, 0, Color.White, Vector3.Zero, t);
