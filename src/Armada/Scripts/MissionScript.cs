@@ -1790,7 +1790,7 @@ namespace Armada.Scripts
             }
 
             int factions = 0;
-            int prevFaction = 0;
+            int firstTeam = 0;
             foreach (Faction f in World.Factions.Values)
             {
                 if (!f.Alive)
@@ -1802,10 +1802,10 @@ namespace Armada.Scripts
                 // complete.
                 if (factions == 0)
                 {
-                    prevFaction = f.Team;
+                    firstTeam = f.Team;
                 }
                 factions++;
-                if (f.Team != prevFaction)
+                if (f.Team != firstTeam)
                 {
                     return ObjectiveState.InProgress;
                 }
