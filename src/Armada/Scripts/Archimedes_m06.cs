@@ -203,14 +203,14 @@ namespace Armada.Scripts
 						SwitchPlayer(factionsToKill[0].Key);
 						// Every other faction joins one team, numbered one past the survivor's
 						// team, so they all oppose the player.
-						int newIndex = (factionsToKill[0].Value.Team + 1) % 4;
+						int newTeam = (factionsToKill[0].Value.Team + 1) % 4;
 						foreach (Faction faction in this.World.Factions.Values)
 						{
 							if (faction != factionsToKill[0].Value)
 							{
 								faction.StarvationEnabled = false;
-								faction.Team = newIndex;
-								faction.Army.SetTeam(newIndex);
+								faction.Team = newTeam;
+								faction.Army.SetTeam(newTeam);
 							}
 						}
 					}
