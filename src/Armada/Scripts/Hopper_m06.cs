@@ -96,11 +96,11 @@ namespace Armada.Scripts
             // Spends a wall budget of 60 * windDifficulty in random chunks of 3 to 6 units, each
             // worth 20 wall segments. Difficulty 1 gives a budget of 60, which is several
             // scattered groups.
-            var wallTimer = (int) (60 * windDifficulty);
-            while (wallTimer > 0)
+            var wallBudget = (int) (60 * windDifficulty);
+            while (wallBudget > 0)
             {
-                int currWallSpawn = Math.Min(wallTimer, World.Random.Next(3, 7));
-                wallTimer -= currWallSpawn;
+                int currWallSpawn = Math.Min(wallBudget, World.Random.Next(3, 7));
+                wallBudget -= currWallSpawn;
                 SpawnDefensiveWallsAnywhere(1, currWallSpawn*20, StructureData.GetData("structure_barbedwire"), allowInsideEnemyTerritory: false);
             }
 
