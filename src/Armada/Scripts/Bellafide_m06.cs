@@ -193,10 +193,10 @@ namespace Armada.Scripts
             if (_foundHopper)
             {
                 _foundHopper = false;
-                Structure a = _session.World.Factions[2].Gristmills.FirstOrDefault();
-                if ( a != null)
+                Structure gristmill = _session.World.Factions[2].Gristmills.FirstOrDefault();
+                if ( gristmill != null)
                 {
-                    a.VisibilityTeam = 0;
+                    gristmill.VisibilityTeam = 0;
                 }
             }
         }
