@@ -385,13 +385,13 @@ namespace Armada.Network
         {
             // Listeners get the join event before the lobby update that includes the new player.
             this.EventPlayerJoined.FireEvent(this, new PlayerInfoArgs(info));
-            var info2 = GetCurrentLobbyInfo();
+            var lobbyInfo = GetCurrentLobbyInfo();
             EventLobbyDataUpdate.FireEvent(this, new EventArgsLobbyDataChanged()
             {
-                NewInfo = info2,
+                NewInfo = lobbyInfo,
                 OldInfo = _oldLobbyInfo,
             });
-            _oldLobbyInfo = info2;
+            _oldLobbyInfo = lobbyInfo;
         }
 
         public LobbyInfo GetCurrentLobbyInfo()
@@ -416,7 +416,7 @@ namespace Armada.Network
             if (worldSource == SessionDescription.SessionSource.Random)
             {
                 // Deck size falls back to 6 when DECK_SIZE is absent or not an integer.
-                newInfo.WorldDescription = new SessionDescription(worldId, newInfo.WorldRandomSeed, GetDataInt(LobbyHashKeys.DECK_SIZE, 6));
+                newInfo.WorldDescription = new SessionDescription(worldId, newInfo.WorldRandomSeed, GetDataInt(LobbyHashKeys.DECK_SIZE, Session.DEFAULT_DECK_SIZE));
             }
             else if (worldSource == SessionDescription.SessionSource.Worskhop)
             {
@@ -435,7 +435,7 @@ namespace Armada.Network
                 }
                 newInfo.WorldDescription.Source = SessionDescription.SessionSource.Worskhop;
                 newInfo.WorldDescription.Id = worldId;
-                newInfo.WorldDescription.DeckSize = GetDataInt(LobbyHashKeys.DECK_SIZE, 6);
+                newInfo.WorldDescription.DeckSize = GetDataInt(LobbyHashKeys.DECK_SIZE, Session.DEFAULT_DECK_SIZE);
                 newInfo.WorldDescription.TeamConfig = (WorldGenData.TeamConfig)GetDataInt(LobbyHashKeys.GAME_TYPE, (int)WorldGenData.TeamConfig.FFA_2P);
             }
             else
@@ -503,7 +503,7 @@ namespace Armada.Network
             // card at that index. "3,x,-1" gives card 3, then two nulls, and an empty string gives
             // one null at index 0.
             string[] args = GetPlayerDataString(pid, LobbyHashKeys.PLAYER_DECK, "").Split(',');
-            for (int i = 0; i < Math.Min(args.Length, 10); i++)
+            for (int i = 0; i < Math.Min(args.Length, Session.MAX_DECK_SIZE); i++)
             {
                 StructureData card = null;
                 int val;
@@ -656,7 +656,7 @@ namespace Armada.Network
             LobbyInfo info = GetCurrentLobbyInfo();
             // Bot slots start at 5 and take the first one no listed player holds: with bots at 5
             // and 6 the new bot gets 7.
-            int slot = 5;
+            int slot = PlayerId.BOT_PLAYER_OFFSET;
             while (info.Players.Any(p => p.Id.Slot == slot))
             {
                 slot++;

@@ -185,7 +185,7 @@ namespace Armada.Network
 
 			bool lobbyIsPrivate = options.Accessibility == MatchAccessibility.Private;
 			bool lobbyIsRanked = options.LobbyType == LobbyType.Ranked;
-			uint maxPlayers = (uint)(lobbyIsRanked == true ? 2 : 8);
+			uint maxPlayers = (uint)(lobbyIsRanked == true ? 2 : Session.MAX_LOBBY_MEMBERS);
 			PlatformMatchmaking.SubmitCreate(lobbyIsPrivate, maxPlayers, lobbyIsRanked);
 		}
 
@@ -840,7 +840,7 @@ namespace Armada.Network
 						}
 						unknownNameCount++;
 					}
-					PlayerId pid = PlayerId.PlayerEx(nid, pname, 4);
+					PlayerId pid = PlayerId.PlayerEx(nid, pname, PlayerId.PLAYER_IN_CHARGE_NETWORK_GAMEPAD);
 					if(playerId == nid)
 					{
 						PlayerJoined(pid);
@@ -855,7 +855,7 @@ namespace Armada.Network
 				string pname2 = PlatformManager.Use.GetKnownPlayerName(nid);
 				if(String.IsNullOrEmpty(pname2))
 					pname2 = PlayerId.UnknownName;
-				int pslot = 4;
+				int pslot = PlayerId.PLAYER_IN_CHARGE_NETWORK_GAMEPAD;
 				PlayerId pid2 = PlayerId.PlayerEx(nid, pname2, pslot);
 				PlayerLeft(pid2);
 				break;
@@ -936,7 +936,7 @@ namespace Armada.Network
 				}
 				info.WorldDescription.Source = SessionDescription.SessionSource.Worskhop;
 				info.WorldDescription.Id = worldId;
-				info.WorldDescription.DeckSize = GetDataInt(LobbyHashKeys.DECK_SIZE, 6);
+				info.WorldDescription.DeckSize = GetDataInt(LobbyHashKeys.DECK_SIZE, Session.DEFAULT_DECK_SIZE);
 				info.WorldDescription.TeamConfig = (WorldGenData.TeamConfig)(byte)GetDataInt(LobbyHashKeys.GAME_TYPE, (int)ArmadaData.Entities.WorldGenData.TeamConfig.Team_2v2);
 			} else
 			{
@@ -962,7 +962,7 @@ namespace Armada.Network
 					}
 					unknownNameCount++;
 				}
-				PlayerId pid = PlayerId.PlayerEx(nid, pname, 4);
+				PlayerId pid = PlayerId.PlayerEx(nid, pname, PlayerId.PLAYER_IN_CHARGE_NETWORK_GAMEPAD);
 				bool playerExists = GetPlayerDataBool(pid, LobbyHashKeys.PLAYER_EXISTS, true); // HACK: Ranked Mode requires some phantom data back and forth before player enters lobby. They won't exist yet.
 				if(playerExists)
 				{
@@ -994,8 +994,8 @@ namespace Armada.Network
 				PlayerId pid = PlayerId.Bot(i);
 				if(GetPlayerDataBool(pid, LobbyHashKeys.PLAYER_EXISTS, false) && GetPlayerDataBool(pid, LobbyHashKeys.IS_BOT, false))
 				{
-					PlayerInfo info2 = GetPlayerInfo(pid);
-					info.Players.Add(info2);
+					PlayerInfo botInfo = GetPlayerInfo(pid);
+					info.Players.Add(botInfo);
 				}
 			}
 

@@ -63,8 +63,8 @@ namespace Armada.Scripts
                     // The title shows destroyed over total, for example "2/5".
                     return (_allWarrens.Count - _allWarrens.Where(w => w.Alive).Count()) + "/" + _allWarrens.Count;
                 },
-                Eval_FinishIn2,
-                Exec_FinishIn2);
+                Eval_DestroyAllWarrens,
+                Exec_DestroyAllWarrens);
 
             _turretData = StructureData.GetData("structure_machinegun");
         }
@@ -214,13 +214,13 @@ namespace Armada.Scripts
             };
 
             //Spawn agents
-            FInt num = FIntConst.OneF;
+            FInt scale = FIntConst.OneF;
 
             // The scale factor stays 1 at difficulty 1 or below and equals the difficulty above
-            // that. At difficulty 2 the skunk call gets (30*8*2)=480 and num*num=4.
+            // that. At difficulty 2 the skunk call gets (30*8*2)=480 and scale*scale=4.
             if (difficulty > 1)
             {
-                num = difficulty;
+                scale = difficulty;
             }
             else
             {
@@ -230,9 +230,9 @@ namespace Armada.Scripts
                 _allWarrens.AddRange(SpawnDefensiveStructuresAvoid(1, 30 * 8, new List<StructureData> { StructureData.GetData("structure_machinegun") }, areBase, 10, true));
             }
             // IntValue truncates, so at difficulty 1.5 the second argument is 2.25 truncated to 2.
-            SpawnInitialActors(1, (30 * 8 * num).IntValue, (num * num).IntValue, new List<ActorData> { ActorData.GetData("skunk") }, areBase, 10, true);
-            SpawnInitialActors(1, (15 * 8 * num).IntValue, (num * num).IntValue, new List<ActorData> { ActorData.GetData("pigeon") }, areBase, 10, true);
-            SpawnInitialActors(1, (15 * 8 * num).IntValue, (num * num).IntValue, new List<ActorData> { ActorData.GetData("toad") }, areBase, 10, true);
+            SpawnInitialActors(1, (30 * 8 * scale).IntValue, (scale * scale).IntValue, new List<ActorData> { ActorData.GetData("skunk") }, areBase, 10, true);
+            SpawnInitialActors(1, (15 * 8 * scale).IntValue, (scale * scale).IntValue, new List<ActorData> { ActorData.GetData("pigeon") }, areBase, 10, true);
+            SpawnInitialActors(1, (15 * 8 * scale).IntValue, (scale * scale).IntValue, new List<ActorData> { ActorData.GetData("toad") }, areBase, 10, true);
 
             if (difficulty > 1)
             {
@@ -284,18 +284,18 @@ namespace Armada.Scripts
         {
             // The group is copied first, so removed pieces are taken out of the local list and
             // never picked twice.
-            var tw = GetGroup(groupName).ToList();
+            var wallPieces = GetGroup(groupName).ToList();
 
             for (int i = 0; i < count; i++)
             {
-                if (tw.Count == 0)
+                if (wallPieces.Count == 0)
                 {
                     return;
                 }
 
-                int ind = World.Random.Next(tw.Count);
-                var t = tw[ind];
-                tw.RemoveAt(ind);
+                int ind = World.Random.Next(wallPieces.Count);
+                var t = wallPieces[ind];
+                wallPieces.RemoveAt(ind);
 
                 t.Remove();
                 World.Particles.CreateSystem("StructureDeathEmitter", Vector3.Zero, 0, 0, Color.White, Vector3.Zero, t);
@@ -823,7 +823,7 @@ namespace Armada.Scripts
             EndSession(result);
         }
 
-        protected ObjectiveState Eval_FinishIn2(ArmadaData.FInt dt)
+        protected ObjectiveState Eval_DestroyAllWarrens(ArmadaData.FInt dt)
         {
             // The goal is done when no entry in _allWarrens is alive. An empty list would complete
             // it at once.
@@ -837,7 +837,7 @@ namespace Armada.Scripts
             }
         }
 
-        protected void Exec_FinishIn2(ObjectiveState objectiveState)
+        protected void Exec_DestroyAllWarrens(ObjectiveState objectiveState)
         {
             Singleton<AudioManager>.Use.PlayCue(objectiveState == ObjectiveState.Completed ? "event:/sfx/story/general/heroic_complete" : "event:/sfx/story/general/heroic_failed", 1);
 
