@@ -375,12 +375,12 @@ namespace Armada
 
 		public override void HandleInput(float dt)
 		{
-			Player albro = PlayerGroup.Active.FindByArmy(_playerIndex);
+			Player player = PlayerGroup.Active.FindByArmy(_playerIndex);
 
-			if (albro == null)
+			if (player == null)
 				return;
 
-			int pi = albro.GetGamepadIndex();
+			int pi = player.GetGamepadIndex();
 
 			if (pi == -1)
 				return;
@@ -426,7 +426,7 @@ namespace Armada
 			{
 				for (int i = 0; i < 9; ++i)
 				{
-					if (Singleton<GameInputManager>.Use.WasActionJustPressed(GameActions.SelectUnit1 + i, albro.GetGamepadIndex()) && albro.GetFaction(_session).Deck.GetCard(i) != null)
+					if (Singleton<GameInputManager>.Use.WasActionJustPressed(GameActions.SelectUnit1 + i, player.GetGamepadIndex()) && player.GetFaction(_session).Deck.GetCard(i) != null)
 					{
 						SelectIcon(i);
 					}
@@ -436,7 +436,7 @@ namespace Armada
 			{
 				for (int i = 0; i < 10; ++i)
 				{
-					if (Singleton<GameInputManager>.Use.WasKeyboardButtonJustPressed(GameActions.SelectUnit1 + i, albro.GetGamepadIndex()) && albro.GetFaction(_session).Deck.GetCard(i) != null)
+					if (Singleton<GameInputManager>.Use.WasKeyboardButtonJustPressed(GameActions.SelectUnit1 + i, player.GetGamepadIndex()) && player.GetFaction(_session).Deck.GetCard(i) != null)
 					{
 						if (i < _highlightIndex)
 						{
@@ -450,12 +450,12 @@ namespace Armada
 						SelectIcon(i);
 					}
 
-					if (Singleton<GameInputManager>.Use.WasControllerButtonJustPressed(GameActions.SelectUnit1 + i, albro.GetGamepadIndex()))
+					if (Singleton<GameInputManager>.Use.WasControllerButtonJustPressed(GameActions.SelectUnit1 + i, player.GetGamepadIndex()))
 					{
 						_rebindTimer[i] = 0f;
 					}
 
-					if (Singleton<GameInputManager>.Use.IsControllerButtonPressed(GameActions.SelectUnit1 + i, albro.GetGamepadIndex()))
+					if (Singleton<GameInputManager>.Use.IsControllerButtonPressed(GameActions.SelectUnit1 + i, player.GetGamepadIndex()))
 					{
 						// Holding a slot button for 0.5 s toggles the binding to the highlighted
 						// card. Once the timer passes 0.5 it stops counting, so one hold rebinds
@@ -471,18 +471,18 @@ namespace Armada
 								{
 									if (j == i)
 									{
-										if (albro.UnitBindings[i] == _highlightIndex)
+										if (player.UnitBindings[i] == _highlightIndex)
 										{
-											albro.UnitBindings[i] = -1;
+											player.UnitBindings[i] = -1;
 										}
 										else
 										{
-											albro.UnitBindings[i] = _highlightIndex;
+											player.UnitBindings[i] = _highlightIndex;
 										}
 									}
-									else if (albro.UnitBindings[j] == _highlightIndex)
+									else if (player.UnitBindings[j] == _highlightIndex)
 									{
-										albro.UnitBindings[j] = -1;
+										player.UnitBindings[j] = -1;
 									}
 								}
 								for (int j = 0; j < 10; ++j)
@@ -494,10 +494,10 @@ namespace Armada
 							}
 						}
 					}
-					else if (Singleton<GameInputManager>.Use.WasControllerButtonJustReleased(GameActions.SelectUnit1 + i, albro.GetGamepadIndex()))
+					else if (Singleton<GameInputManager>.Use.WasControllerButtonJustReleased(GameActions.SelectUnit1 + i, player.GetGamepadIndex()))
 					{
-						int sI = albro.UnitBindings[i];
-						if (sI != -1 && albro.GetFaction(_session).Deck.GetCard(sI) != null)
+						int sI = player.UnitBindings[i];
+						if (sI != -1 && player.GetFaction(_session).Deck.GetCard(sI) != null)
 						{
 							if (sI < _highlightIndex)
 							{
@@ -517,15 +517,15 @@ namespace Armada
 
 		private bool isKeyboard()
 		{
-			Player albro = PlayerGroup.Active.FindByArmy(_playerIndex);
-			if (albro == null)
+			Player player = PlayerGroup.Active.FindByArmy(_playerIndex);
+			if (player == null)
 				return false;
 
 			// Counts as keyboard only when this player's pad is disconnected and the player's
 			// index is the keyboard player. If KeyboardPlayerIndex is unset, the default value is
 			// compared.
-			return !Screen.Game.InputMgr.GamePadStates[albro.GetGamepadIndex()].IsConnected &&
-				albro.GetGamepadIndex() == (int)Screen.Game.InputMgr.KeyboardPlayerIndex.GetValueOrDefault();
+			return !Screen.Game.InputMgr.GamePadStates[player.GetGamepadIndex()].IsConnected &&
+				player.GetGamepadIndex() == (int)Screen.Game.InputMgr.KeyboardPlayerIndex.GetValueOrDefault();
 		}
 
 		private void UpdateHighlightedIcon()
