@@ -91,7 +91,7 @@ namespace Armada
 		protected void Layout()
 		{
 			this._pogs = new List<DeckSelectionPog>();
-			List<string> list = new List<string>()
+			List<string> backgrounds = new List<string>()
 			{
 				"unitbar_circlebg",
 				"unitbar_circlebg1",
@@ -102,13 +102,13 @@ namespace Armada
 			if (this._boxGroup != null)
 			{
 				this._boxGroup.Visible = false;
-				foreach (NuclearWinter.UI.Widget mlChild in this._boxGroup.mlChildren)
+				foreach (NuclearWinter.UI.Widget child in this._boxGroup.mlChildren)
 				{
-					if (!(mlChild is NuclearWinter.UI.Group))
+					if (!(child is NuclearWinter.UI.Group))
 					{
 						continue;
 					}
-					(mlChild as NuclearWinter.UI.Group).Clear();
+					(child as NuclearWinter.UI.Group).Clear();
 				}
 				this._boxGroup.Clear();
 				this.RemoveChild(this._boxGroup);
@@ -128,36 +128,36 @@ namespace Armada
 					AnchoredRect = NuclearWinter.UI.AnchoredRect.CreateFixed(0, 0, 461, 80)
 				};
 				this._boxGroup.AddChild(group);
-				Armada.GUI.AnimatedImage animatedImage = new Armada.GUI.AnimatedImage(base.Screen, new ArmadaData.DataTexture("ui/menus/armyselection_pograil"), 1f);
-				group.AddChild(animatedImage);
-				base.ContentWidth = animatedImage.ContentWidth;
-				NuclearWinter.UI.Image animatedImage1 = new Armada.GUI.AnimatedImage(base.Screen, new ArmadaData.DataTexture("ui/menus/armyselection_pograil_overlay"), 1f);
-				group.AddChild(animatedImage1);
+				Armada.GUI.AnimatedImage rail = new Armada.GUI.AnimatedImage(base.Screen, new ArmadaData.DataTexture("ui/menus/armyselection_pograil"), 1f);
+				group.AddChild(rail);
+				base.ContentWidth = rail.ContentWidth;
+				NuclearWinter.UI.Image railOverlay = new Armada.GUI.AnimatedImage(base.Screen, new ArmadaData.DataTexture("ui/menus/armyselection_pograil_overlay"), 1f);
+				group.AddChild(railOverlay);
 				// Spacing between pogs shrinks as a row fills: 1 item gives 48, 4 give 12 and 5
 				// give 0. Past 5 items it goes negative and the pogs overlap.
-				int num = (int)Math.Round(60d - 60d * this._tiers[i].Count / 5d);
-				NuclearWinter.UI.BoxGroup boxGroup = new NuclearWinter.UI.BoxGroup(base.Screen, NuclearWinter.UI.Orientation.Horizontal, num, NuclearWinter.UI.Anchor.Center)
+				int spacing = (int)Math.Round(60d - 60d * this._tiers[i].Count / 5d);
+				NuclearWinter.UI.BoxGroup boxGroup = new NuclearWinter.UI.BoxGroup(base.Screen, NuclearWinter.UI.Orientation.Horizontal, spacing, NuclearWinter.UI.Anchor.Center)
 				{
 					AnchoredRect = NuclearWinter.UI.AnchoredRect.CreateFull(30, 0, 30, 0)
 				};
 				group.AddChild(boxGroup);
 				for (int j = 0; j < this._tiers[i].Count; j++)
 				{
-					ArmadaData.StructureData structureDatum = this._tiers[i][j];
+					ArmadaData.StructureData structure = this._tiers[i][j];
 					// Cycles through three backgrounds by row index, so row 3 (tier 0) reuses the
 					// first one.
-					DeckSelectionPog deckSelectionPog = new DeckSelectionPog(base.Screen, list[i % 3])
+					DeckSelectionPog deckSelectionPog = new DeckSelectionPog(base.Screen, backgrounds[i % 3])
 					{
 						Scale = 0.55f
 					};
-					deckSelectionPog.SetStructure(structureDatum, true, false);
+					deckSelectionPog.SetStructure(structure, true, false);
 					boxGroup.AddChild(deckSelectionPog);
 					deckSelectionPog.TintColor = this._tint;
-					bool flag = false;
-					// A card with no entry in CardsLocked stays unlocked, because flag keeps
+					bool locked = false;
+					// A card with no entry in CardsLocked stays unlocked, because locked keeps
 					// false.
-					ArmadaData.OptionsData.Active.Player.CardsLocked.TryGetValue(structureDatum.GetName(), out flag);
-					deckSelectionPog.Locked = flag;
+					ArmadaData.OptionsData.Active.Player.CardsLocked.TryGetValue(structure.GetName(), out locked);
+					deckSelectionPog.Locked = locked;
 					deckSelectionPog.EventMouseHoverOrClick = new Action<ArmadaData.StructureData, int>(this.OnMouseHighlight);
 					deckSelectionPog.EventUnitSelected = new Action<ArmadaData.StructureData, int>(this.OnUnitSelect);
 					this._pogs.Add(deckSelectionPog);
@@ -248,26 +248,26 @@ namespace Armada
 					this.Move(NuclearWinter.UI.Direction.Down);
 					return true;
 			}
-			Keys keys;
-			if (ArmadaData.OptionsData.Active.Bindings.Keyboard.TryGetValue(ArmadaData.Bindings.GameActions.MoveLeft, out keys) && _key == keys)
+			Keys leftKey;
+			if (ArmadaData.OptionsData.Active.Bindings.Keyboard.TryGetValue(ArmadaData.Bindings.GameActions.MoveLeft, out leftKey) && _key == leftKey)
 			{
 				this.Move(NuclearWinter.UI.Direction.Left);
 				return true;
 			}
-			Keys keys1;
-			if (ArmadaData.OptionsData.Active.Bindings.Keyboard.TryGetValue(ArmadaData.Bindings.GameActions.MoveRight, out keys1) && _key == keys1)
+			Keys rightKey;
+			if (ArmadaData.OptionsData.Active.Bindings.Keyboard.TryGetValue(ArmadaData.Bindings.GameActions.MoveRight, out rightKey) && _key == rightKey)
 			{
 				this.Move(NuclearWinter.UI.Direction.Right);
 				return true;
 			}
-			Keys keys2;
-			if (ArmadaData.OptionsData.Active.Bindings.Keyboard.TryGetValue(ArmadaData.Bindings.GameActions.MoveUp, out keys2) && _key == keys2)
+			Keys upKey;
+			if (ArmadaData.OptionsData.Active.Bindings.Keyboard.TryGetValue(ArmadaData.Bindings.GameActions.MoveUp, out upKey) && _key == upKey)
 			{
 				this.Move(NuclearWinter.UI.Direction.Up);
 				return true;
 			}
-			Keys keys3;
-			if (ArmadaData.OptionsData.Active.Bindings.Keyboard.TryGetValue(ArmadaData.Bindings.GameActions.MoveDown, out keys3) && _key == keys3)
+			Keys downKey;
+			if (ArmadaData.OptionsData.Active.Bindings.Keyboard.TryGetValue(ArmadaData.Bindings.GameActions.MoveDown, out downKey) && _key == downKey)
 			{
 				this.Move(NuclearWinter.UI.Direction.Down);
 				return true;
@@ -282,11 +282,11 @@ namespace Armada
 		/// </summary>
 		public void SetPlayer(Armada.Network.PlayerInfo player)
 		{
-			IEnumerable<string> strs = 
+			IEnumerable<string> pogNames = 
 				from w in this._pogs
 				select w.Structure.GetName();
-			IEnumerable<string> strs1 = GameUtils.DeterminePlayerDeckOptions(this._model.LobbyInfo.WorldDescription, player);
-			bool flag = strs.Count<string>() != strs1.Count<string>() || strs1.Except<string>(strs).Any<string>() || strs.Except<string>(strs1).Any<string>();
+			IEnumerable<string> deckOptions = GameUtils.DeterminePlayerDeckOptions(this._model.LobbyInfo.WorldDescription, player);
+			bool optionsChanged = pogNames.Count<string>() != deckOptions.Count<string>() || deckOptions.Except<string>(pogNames).Any<string>() || pogNames.Except<string>(deckOptions).Any<string>();
 			this._player = player;
 			// A negative faction keeps the previous tint.
 			if (this._player.Faction >= 0)
@@ -295,36 +295,36 @@ namespace Armada
 			}
 			if (!this.CanEditDeck())
 			{
-				foreach (DeckSelectionPog _pog in this._pogs)
+				foreach (DeckSelectionPog pog in this._pogs)
 				{
-					_pog.Highlighted = false;
+					pog.Highlighted = false;
 				}
 			}
 			// The rebuild is also skipped while WorldDescription.Players is null, even if the
 			// options differ.
-			if (flag && this._model.LobbyInfo.WorldDescription.Players != null)
+			if (optionsChanged && this._model.LobbyInfo.WorldDescription.Players != null)
 			{
 				// Deck size is capped by how many cards the player may pick. For example, a world
 				// deck size of 8 with 5 options gives 5.
-				this._deckSize = Math.Min(this._model.LobbyInfo.WorldDescription.DeckSize, strs1.Count<string>());
+				this._deckSize = Math.Min(this._model.LobbyInfo.WorldDescription.DeckSize, deckOptions.Count<string>());
 				List<ArmadaData.StructureData> list = (
 					from s in ArmadaData.StructureData.GetValidDeckItems()
-					where (s.Tier != 1 ? false : strs1.Contains<string>(s.GetName()))
+					where (s.Tier != 1 ? false : deckOptions.Contains<string>(s.GetName()))
 					select s).ToList<ArmadaData.StructureData>();
 				this._tiers[0] = list;
 				list = (
 					from s in ArmadaData.StructureData.GetValidDeckItems()
-					where (s.Tier != 2 ? false : strs1.Contains<string>(s.GetName()))
+					where (s.Tier != 2 ? false : deckOptions.Contains<string>(s.GetName()))
 					select s).ToList<ArmadaData.StructureData>();
 				this._tiers[1] = list;
 				list = (
 					from s in ArmadaData.StructureData.GetValidDeckItems()
-					where (s.Tier != 3 ? false : strs1.Contains<string>(s.GetName()))
+					where (s.Tier != 3 ? false : deckOptions.Contains<string>(s.GetName()))
 					select s).ToList<ArmadaData.StructureData>();
 				this._tiers[2] = list;
 				list = (
 					from s in ArmadaData.StructureData.GetValidDeckItems()
-					where (s.Tier != 0 ? false : strs1.Contains<string>(s.GetName()))
+					where (s.Tier != 0 ? false : deckOptions.Contains<string>(s.GetName()))
 					select s).ToList<ArmadaData.StructureData>();
 				this._tiers[3] = list;
 				// -1 marks "nothing to highlight" when every row is empty. The check below then
@@ -333,8 +333,8 @@ namespace Armada
 				// Puts the cursor on the first item of the first non-empty row.
 				for (int i = 0; i < this._tiers.Count<List<ArmadaData.StructureData>>(); i++)
 				{
-					List<ArmadaData.StructureData> item = this._tiers[i];
-					if (item.Count > 0)
+					List<ArmadaData.StructureData> row = this._tiers[i];
+					if (row.Count > 0)
 					{
 						this._highlight.Y = i;
 						this._highlight.X = 0;
@@ -356,77 +356,77 @@ namespace Armada
 		/// </summary>
 		public void Move(NuclearWinter.UI.Direction dir)
 		{
-			Microsoft.Xna.Framework.Point y = this._highlight;
+			Microsoft.Xna.Framework.Point target = this._highlight;
 			if (dir == NuclearWinter.UI.Direction.Down)
 			{
-				y.Y++;
+				target.Y++;
 			}
 			else if (dir == NuclearWinter.UI.Direction.Left)
 			{
-				y.X--;
+				target.X--;
 			}
 			else if (dir == NuclearWinter.UI.Direction.Right)
 			{
-				y.X++;
+				target.X++;
 			}
 			else if (dir == NuclearWinter.UI.Direction.Up)
 			{
-				y.Y--;
+				target.Y--;
 			}
-			if (y.Y < 0)
+			if (target.Y < 0)
 			{
-				y.Y = 0;
+				target.Y = 0;
 			}
-			if (y.Y >= this._tiers.Length)
+			if (target.Y >= this._tiers.Length)
 			{
-				y.Y = this._tiers.Length - 1;
+				target.Y = this._tiers.Length - 1;
 			}
-			if (this._tiers[y.Y].Count == 0)
+			if (this._tiers[target.Y].Count == 0)
 			{
-				bool flag = false;
+				bool found = false;
 				if (dir == NuclearWinter.UI.Direction.Up)
 				{
 					// i > 0 stops before row 0, so an empty row 0 is never landed on when moving
 					// up.
-					for (int i = y.Y; i > 0; i--)
+					for (int i = target.Y; i > 0; i--)
 					{
 						if (this._tiers[i].Count != 0)
 						{
-							y.Y = i;
-							flag = true;
+							target.Y = i;
+							found = true;
 							break;
 						}
 					}
 				}
 				else if (dir == NuclearWinter.UI.Direction.Down)
 				{
-					for (int j = y.Y; j < this._tiers.Length; j++)
+					for (int j = target.Y; j < this._tiers.Length; j++)
 					{
 						if (this._tiers[j].Count != 0)
 						{
-							y.Y = j;
-							flag = true;
+							target.Y = j;
+							found = true;
 							break;
 						}
 					}
 				}
-				if (!flag)
+				if (!found)
 				{
-					y = this._highlight;
+					target = this._highlight;
 				}
 			}
 			// X is clamped to the target row's length. Moving from a long row to a shorter one
 			// lands on that row's last item.
-			if (y.X >= this._tiers[y.Y].Count)
+			if (target.X >= this._tiers[target.Y].Count)
 			{
-				y.X = this._tiers[y.Y].Count - 1;
+				target.X = this._tiers[target.Y].Count - 1;
 			}
-			if (y.X < 0)
+			if (target.X < 0)
 			{
-				y.X = 0;
+				target.X = 0;
 			}
-			this._highlight = y;
-			this.Highlight(this._tiers[y.Y][y.X], true);
+			this._highlight = target;
+			this.Highlight(this._tiers[target.Y][target.X], true);
 		}
 
 		public void Activate()
@@ -478,16 +478,16 @@ namespace Armada
 			{
 				this.HoverHandler(data, playAudio);
 			}
-			foreach (DeckSelectionPog _pog in this._pogs)
+			foreach (DeckSelectionPog pog in this._pogs)
 			{
 				// Nothing is highlighted once the deck is full.
-				if (_pog.Structure != data || this._deck.Cards.Count >= this._deckSize)
+				if (pog.Structure != data || this._deck.Cards.Count >= this._deckSize)
 				{
-					_pog.Highlighted = false;
+					pog.Highlighted = false;
 				}
 				else
 				{
-					_pog.Highlighted = true;
+					pog.Highlighted = true;
 				}
 			}
 		}
@@ -514,30 +514,30 @@ namespace Armada
 			{
 				color = DeckSelectionPog.DefaultDarkColor;
 			}
-			foreach (DeckSelectionPog _pog in this._pogs)
+			foreach (DeckSelectionPog pog in this._pogs)
 			{
-				if (this._deck != null && this._deck.ContainsCard(_pog.Structure))
+				if (this._deck != null && this._deck.ContainsCard(pog.Structure))
 				{
-					_pog.SetInDeck(true);
-					_pog.TintColor = this._tint;
+					pog.SetInDeck(true);
+					pog.TintColor = this._tint;
 				}
-				else if (_pog.Locked)
+				else if (pog.Locked)
 				{
-					_pog.SetInDeck(false);
-					_pog.Color = Microsoft.Xna.Framework.Color.Black;
+					pog.SetInDeck(false);
+					pog.Color = Microsoft.Xna.Framework.Color.Black;
 				}
 				else
 				{
-					_pog.SetInDeck(false);
-					_pog.TintColor = Microsoft.Xna.Framework.Color.Gray;
-					_pog.Color = Microsoft.Xna.Framework.Color.Gray;
+					pog.SetInDeck(false);
+					pog.TintColor = Microsoft.Xna.Framework.Color.Gray;
+					pog.Color = Microsoft.Xna.Framework.Color.Gray;
 				}
-				_pog.DarkColor = color;
+				pog.DarkColor = color;
 				// Clears highlights every frame while the deck is full, so a hover cannot bring
 				// one back.
 				if (this._deck.Cards != null && this._deck.Cards.Count >= this._deckSize)
 				{
-					_pog.Highlighted = false;
+					pog.Highlighted = false;
 				}
 			}
 		}
