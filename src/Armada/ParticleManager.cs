@@ -33,7 +33,7 @@ namespace Armada
         PooledResource<ParticleEmitter> _emitters = new PooledResource<ParticleEmitter>();
 
         /// <summary>Several lists containing particles by render type.  4 in total </summary>
-        PooledResource<Particle>[] _particles = new PooledResource<Particle>[4];
+        PooledResource<Particle>[] _particles = new PooledResource<Particle>[(int)ParticleData.ParticleRenderType.NUM_PARTICLE_RENDER_TYPES];
         private List<Rectangle> _screenWorldRects = new List<Rectangle>();
         Dictionary<int, List<Rectangle>> _teamScreenRects = new Dictionary<int, List<Rectangle>>();
 
@@ -44,7 +44,7 @@ namespace Armada
         public ParticleManager(World world)
         {
             this.World = world;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < (int)ParticleData.ParticleRenderType.NUM_PARTICLE_RENDER_TYPES; i++)
             {
                 _particles[i] = new PooledResource<Particle>();
             }
@@ -87,7 +87,7 @@ namespace Armada
                 // take effect here. A flagged emitter stays in the list until the next Update.
                 _emitters.Cleanup();
                 ParticleUpdate((FInt)dt);
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < (int)ParticleData.ParticleRenderType.NUM_PARTICLE_RENDER_TYPES; i++)
                 {
                     _particles[i].Cleanup();
                 }
@@ -440,7 +440,7 @@ namespace Armada
             // The team keys are copied once, so the culling loop runs over a fixed set of teams
             // this tick.
             List<int> teams = _teamScreenRects.Keys.ToList();
-            for(int i = 0; i < 4;i++)
+            for(int i = 0; i < (int)ParticleData.ParticleRenderType.NUM_PARTICLE_RENDER_TYPES;i++)
             {
                 PooledResource<Particle> particles = _particles[i];
                 // Particles created by emitters this tick are moved into the used list before
