@@ -137,18 +137,18 @@ namespace Armada.GUI.Screens.Editor
 			Point2 pos = new Point2((int)worldPos.X, (int)worldPos.Z);
 			if (_data is ActorData)
 			{
-				Entity entity_2 = this._world.GetUnspawnedGridEntity(pos).Where(x => x is Actor && x != this._controller.PreviewEntity).FirstOrDefault();
-				this._controller.HighlightedEntity = entity_2 as GameplayEntity;
+				Entity hovered = this._world.GetUnspawnedGridEntity(pos).Where(x => x is Actor && x != this._controller.PreviewEntity).FirstOrDefault();
+				this._controller.HighlightedEntity = hovered as GameplayEntity;
 			}
 			else if (_data is StructureData)
 			{
-				Entity entity_2 = this._world.GetUnspawnedGridEntity(pos).Where(x => x != this._controller.PreviewEntity).FirstOrDefault();
-				this._controller.HighlightedEntity = entity_2 as GameplayEntity;
+				Entity hovered = this._world.GetUnspawnedGridEntity(pos).Where(x => x != this._controller.PreviewEntity).FirstOrDefault();
+				this._controller.HighlightedEntity = hovered as GameplayEntity;
 			}
 			else if (_data is DecorData)
 			{
-				Entity entity_2 = this._world.GetDecor(pos).Where(x => x != this._controller.PreviewEntity).FirstOrDefault();
-				this._controller.HighlightedEntity = entity_2 as GameplayEntity;
+				Entity hovered = this._world.GetDecor(pos).Where(x => x != this._controller.PreviewEntity).FirstOrDefault();
+				this._controller.HighlightedEntity = hovered as GameplayEntity;
 			}
 
 			if (_controller.PreviewEntity != null)
