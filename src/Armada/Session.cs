@@ -247,9 +247,9 @@ namespace Armada
         Dictionary<Faction, Color> DetermineArmyColors(IEnumerable<Faction> factions)
         {
             Dictionary<Faction, Color> colors = new Dictionary<Faction, Color>();
-            List<FactionData> process = new List<FactionData>();
-            List<Faction> process2 = new List<Faction>();
-            List<Color> opass = new List<Color>();
+            List<FactionData> claimedData = new List<FactionData>();
+            List<Faction> uncolored = new List<Faction>();
+            List<Color> usedColors = new List<Color>();
             foreach (var item in factions)
             {
                 if (item.IsNeutral)
@@ -257,25 +257,25 @@ namespace Armada
                     colors[item] = item.Data.Color.Get();
                     continue;
                 }
-                if (item.Data != null && !process.Contains(item.Data))
+                if (item.Data != null && !claimedData.Contains(item.Data))
                 {
                     colors[item] = item.Data.Color.Get();
-                    opass.Add(item.Data.Color.Get());
-                    process.Add(item.Data);
+                    usedColors.Add(item.Data.Color.Get());
+                    claimedData.Add(item.Data);
                     continue;
                 }
-                process2.Add(item);
+                uncolored.Add(item);
             }
-            foreach (var item2 in process2)
+            foreach (var uncoloredFaction in uncolored)
             {
                 // If every data-set colour is already taken, the faction gets no entry here, and
                 // the lookup in PostLoad would throw.
                 foreach (var faction in DataSet.Active.Factions)
                 {
-                    if (!opass.Contains(faction.Color.Get()))
+                    if (!usedColors.Contains(faction.Color.Get()))
                     {
-                        colors[item2] = faction.Color.Get();
-                        opass.Add(faction.Color.Get());
+                        colors[uncoloredFaction] = faction.Color.Get();
+                        usedColors.Add(faction.Color.Get());
                         break;
                     }
                 }
