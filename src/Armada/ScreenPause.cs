@@ -71,8 +71,8 @@ namespace Armada
             // A GUIGame manager overrides the online flag taken from the observer branch above.
             if (Manager is GUIGame)
             {
-                GUIGame observerMgr = Manager as GUIGame;
-                isOnline = observerMgr.IsOnlineLobby;
+                GUIGame gameMgr = Manager as GUIGame;
+                isOnline = gameMgr.IsOnlineLobby;
             }
 
             Contents.AddButton(ArmadaData.Localization.Get(ArmadaData.LocString.PM_ResumeGame), AudioManager.ButtonStyle.Normal, ResumeGame);
