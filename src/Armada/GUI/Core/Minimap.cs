@@ -1056,12 +1056,12 @@ SpriteEffects.None,
                 _alerts.Add(e.DamageTo.EntityId, new Alert());
             }
 
-            Alert hack = _alerts[e.DamageTo.EntityId];
-            hack.WorldPosition = e.DamageTo.WorldPosition;
-            hack.Lifetime = 0;
-            hack.Visible = true;
+            Alert alert = _alerts[e.DamageTo.EntityId];
+            alert.WorldPosition = e.DamageTo.WorldPosition;
+            alert.Lifetime = 0;
+            alert.Visible = true;
 
-            _alerts[e.DamageTo.EntityId] = hack;
+            _alerts[e.DamageTo.EntityId] = alert;
 
             // Keeps the flashing border on for 2 s after the latest damage.
             _alertBorderTimer = 2;
