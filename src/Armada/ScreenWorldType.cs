@@ -24,13 +24,13 @@ namespace Armada
             // through unchanged.
             var selection = AddButton(ArmadaData.Localization.Get(ArmadaData.LocString.Standard_Map), AudioManager.ButtonStyle.Main, (h) =>
             {
-                var test = new ScreenWorldGen(manager, defaultSelected, defaultSeed, showMap, (d, s, b) =>
+                var worldGen = new ScreenWorldGen(manager, defaultSelected, defaultSeed, showMap, (d, s, b) =>
                 {
                     callback(d, s, b);
                     Dismiss();
                 });
 
-                Manager.Push(test);
+                Manager.Push(worldGen);
             });
 
              // Editor maps are offered only when the active lobby is not an online game.
@@ -78,8 +78,8 @@ namespace Armada
                 else
                 {
                     string message = ArmadaData.Localization.Get(ArmadaData.LocString.MM_LogIntoSteamPrompt);
-                    ScreenMessage<GUIShell> test = new ScreenMessage<GUIShell>(Manager, message, PaneStyle.Confirm);
-                    Manager.Push(test);
+                    ScreenMessage<GUIShell> loginPrompt = new ScreenMessage<GUIShell>(Manager, message, PaneStyle.Confirm);
+                    Manager.Push(loginPrompt);
                 }
             });
         }
