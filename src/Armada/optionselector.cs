@@ -73,10 +73,10 @@ namespace Armada
 				maxText = str.Length > maxText.Length ? str : maxText;
 			}
 
-			var titleFont = FontManager.GetFont (_optionFont);
-			if (titleFont != null) {
-				_textWidth = (int)(titleFont.MeasureString (maxText).X * Scale);
-				_textHeight = (int)(titleFont.MeasureString (maxText).Y * Scale);
+			var optionFont = FontManager.GetFont (_optionFont);
+			if (optionFont != null) {
+				_textWidth = (int)(optionFont.MeasureString (maxText).X * Scale);
+				_textHeight = (int)(optionFont.MeasureString (maxText).Y * Scale);
 			}
 			if (Font != null) {
 				// The width must fit the wider of the title and the longest option.
