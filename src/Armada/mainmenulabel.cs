@@ -71,10 +71,10 @@ namespace Armada
 			// taller than the text, centered vertically.
 			Rectangle rect = new Rectangle (this.LayoutRect.X - 5, this.LayoutRect.Center.Y - (_textHeight + heightOffset) / 2, _textWidth + 20, _textHeight + heightOffset);
 			// Puts the text at the bottom of the backdrop, leaving the 4 extra pixels above it.
-			Vector2 vector = new Vector2 ((float)this.LayoutRect.X, rect.Top + (rect.Height - _textHeight));
+			Vector2 textPos = new Vector2 ((float)this.LayoutRect.X, rect.Top + (rect.Height - _textHeight));
 
 			GraphicsManager.Draw (0, _background.Get ().Texture, rect, null, Color.White, 0f, Vector2.Zero, SpriteEffects.None, 1f);
-			GraphicsManager.DrawString (0, Font, Text, vector, color, 0f, Vector2.Zero, 1f, SpriteEffects.None, 1f);
+			GraphicsManager.DrawString (0, Font, Text, textPos, color, 0f, Vector2.Zero, 1f, SpriteEffects.None, 1f);
 		}
 	}
 }
