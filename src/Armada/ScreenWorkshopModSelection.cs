@@ -221,10 +221,10 @@ namespace Armada
                 this._select.Visible = true;
 
                 DebugTools.WriteLine("Found " + this._mods.Count + " mods:");
-                foreach (ModInfo fileDesc in this._mods)
+                foreach (ModInfo mod in this._mods)
                 {
-                    DebugTools.WriteLine("- " + fileDesc.ModName + " (PID: " + fileDesc.PublishedId + ") @ " + fileDesc.ModPath);
-                    this._fileList.Add(fileDesc, fileDesc.ModName, false);
+                    DebugTools.WriteLine("- " + mod.ModName + " (PID: " + mod.PublishedId + ") @ " + mod.ModPath);
+                    this._fileList.Add(mod, mod.ModName, false);
                 }
                 // Selects the list's default selected item so Select works without the user
                 // clicking first.
