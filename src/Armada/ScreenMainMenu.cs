@@ -31,10 +31,10 @@ namespace Armada
 				_versionLabel.Text = GetRegionString();
 				// Re-measure after the text changes. The rect is sized from the string, so a
 				// longer region name would otherwise be clipped.
-				Microsoft.Xna.Framework.Vector2 vector = _versionLabel.Font.MeasureString( _versionLabel.Text );
+				Microsoft.Xna.Framework.Vector2 textSize = _versionLabel.Font.MeasureString( _versionLabel.Text );
 				// Anchored 20 px from the right and 30 px from the bottom. The width gets 40 px of
 				// padding, e.g. measured text 180 px wide gives a 220 px rect.
-				_versionLabel.AnchoredRect = NuclearWinter.UI.AnchoredRect.CreateBottomRightAnchored( 20, 30, (int)(vector.X) + 40, (int)(vector.Y) ); 
+				_versionLabel.AnchoredRect = NuclearWinter.UI.AnchoredRect.CreateBottomRightAnchored( 20, 30, (int)(textSize.X) + 40, (int)(textSize.Y) ); 
 			}
             // The timer is armed by OnIntroVideoFinished with 1.0. It is zero at all other times,
             // so this block does nothing until a new campaign reaches that point.

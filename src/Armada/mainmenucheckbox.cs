@@ -149,8 +149,8 @@ namespace Armada
 			// label.
 			GraphicsManager.Draw (0, _background.Get ().Texture, rect, null, CanFocus ? Color.White : Color.Gray, 0f, Vector2.Zero, SpriteEffects.None, 1f);
 
-			Vector2 vector = new Vector2 ((float)(mCheckBoxRect.X + mCheckBoxRect.Width + 5), (float)(rect.Center.Y - _textHeight / 2 + 2));
-			GraphicsManager.DrawString(0 , Font, Text, vector, color, 0f, Vector2.Zero, Scale, SpriteEffects.None, 1f);
+			Vector2 textPos = new Vector2 ((float)(mCheckBoxRect.X + mCheckBoxRect.Width + 5), (float)(rect.Center.Y - _textHeight / 2 + 2));
+			GraphicsManager.DrawString(0 , Font, Text, textPos, color, 0f, Vector2.Zero, Scale, SpriteEffects.None, 1f);
 
 			GraphicsManager.Draw (0, _overlay.Get ().Texture, rect, null, CanFocus ? Color.White : Color.Gray, 0f, Vector2.Zero, SpriteEffects.None, 1f);
 
