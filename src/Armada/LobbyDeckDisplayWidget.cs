@@ -62,7 +62,7 @@ namespace Armada
 			this._deckSize = deckSize;
 			// Row order is tier 1, 2, 3, then 0. Move and Highlight treat the row index as the Y
 			// of _highlight.
-			this._tiers = new List<ArmadaData.StructureData>[4];
+			this._tiers = new List<ArmadaData.StructureData>[NUM_TIERS];
 			this._tiers[0] = (
 				from s in ArmadaData.StructureData.GetValidDeckItems()
 				where s.Tier == 1
@@ -121,7 +121,7 @@ namespace Armada
 			// of 80 fill the 320 height.
 			this._boxGroup.AnchoredRect = NuclearWinter.UI.AnchoredRect.CreateFixed(0, 0, 461, 320);
 			base.AddChild(this._boxGroup);
-			for (int i = 0; i < 4; i++)
+			for (int i = 0; i < NUM_TIERS; i++)
 			{
 				NuclearWinter.UI.Group group = new NuclearWinter.UI.Group(base.Screen)
 				{
