@@ -848,14 +848,14 @@ namespace Armada
             // sort by their bottom edge.
             float depth = (float)(pos.X + pos.Z) * TileOffset.Y;
             pos.X = (pos.X - pos.Z + this.Dimensions.Z) * TileOffset.X + GameView.WorldMargin.X;
-            pos.Z = depth - pos.Y * 6 + GameView.WorldMargin.Z;
+            pos.Z = depth - pos.Y * ElevationHeight + GameView.WorldMargin.Z;
             pos.Y = depth;
             return pos;
         }
 
         public static FPoint SpritePixelToWorldSpace(Point2 pixelSpace)
         {
-            FInt x = (FInt)(-pixelSpace.Z) / 6;
+            FInt x = (FInt)(-pixelSpace.Z) / ElevationHeight;
             FInt z = (FInt)pixelSpace.X / (TileOffset.Y + TileOffset.X);
             FPoint entityPos = FPoint.Create(z, x, -z);
             return entityPos;
