@@ -256,8 +256,8 @@ namespace Armada
 				if(_currentLeaderboard.HasValue)
 				{
 					// Ranks are 1-based: page 0 asks for 1..11, page 1 for 11..21.
-					int pageStart = _currentPage * 10 + 1;
-					int pageEnd = (_currentPage + 1) * 10 + 1;
+					int pageStart = _currentPage * ITEMS_PER_PAGE + 1;
+					int pageEnd = (_currentPage + 1) * ITEMS_PER_PAGE + 1;
 
 					if (CurrentLBFilter == PlatformLeaderboard.LBFilter.Me)
 					{
