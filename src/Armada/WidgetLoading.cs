@@ -15,8 +15,7 @@ namespace Armada
         public const int WIDTH = 200;
 
         /// <summary>
-        /// Minimum display time; Hide waits out the rest of it, using the same 0.5 written
-        /// literally.
+        /// Minimum display time; Hide waits out the rest of it.
         /// </summary>
         public const float HOLD_TIME = 0.5f;
 
@@ -93,8 +92,8 @@ namespace Armada
 
         protected internal override void UpdateContentSize()
         {
-            ContentWidth = 200;
-            ContentHeight = 50;
+            ContentWidth = WIDTH;
+            ContentHeight = HEIGHT;
         }
 
         public Tween Show()
@@ -107,7 +106,7 @@ namespace Armada
         {
             // If the widget has been shown for 0.2 s, the fade-out starts after 0.3 s more; after
             // 0.5 s it starts at once.
-            return Wait(Math.Max(0f, 0.5f - _timer)).OnComplete(delegate {
+            return Wait(Math.Max(0f, HOLD_TIME - _timer)).OnComplete(delegate {
                 FadeOut(0.1f).Ease(Ease.CubeOut);
             });
         }
