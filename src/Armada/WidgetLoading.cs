@@ -33,18 +33,18 @@ namespace Armada
 
         public WidgetLoading(Screen screen) : base(screen)
         {
-            ArmadaImage armadaImage = new ArmadaImage(Screen, "ui/menus/buttonhintbg", true);
-            armadaImage.AnchoredRect = AnchoredRect.CreateLeftAnchored(0, 6, 12, 200);
-            AddChild(armadaImage);
+            ArmadaImage background = new ArmadaImage(Screen, "ui/menus/buttonhintbg", true);
+            background.AnchoredRect = AnchoredRect.CreateLeftAnchored(0, 6, 12, 200);
+            AddChild(background);
             _baseText = Localization.Get(LocString.LOAD_Saving);
             _label = new Label(screen, _baseText, Anchor.Start, GUIManager.MenuTextColor);
             _label.AnchoredRect = AnchoredRect.CreateLeftAnchored(64, 6, 12, 200);
             _label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
             _label.Color = (_label.BaseColor = GUIManager.MenuTextColor);
             AddChild(_label);
-            ArmadaImage armadaImage2 = new ArmadaImage(Screen, "ui/menus/lobbytimer_pog", true);
-            armadaImage2.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(-16, -20, 80, 80);
-            AddChild(armadaImage2);
+            ArmadaImage pog = new ArmadaImage(Screen, "ui/menus/lobbytimer_pog", true);
+            pog.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(-16, -20, 80, 80);
+            AddChild(pog);
             UpdateContentSize();
         }
 
