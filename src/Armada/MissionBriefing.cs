@@ -392,7 +392,7 @@ namespace Armada
                                                                                             // screen.
                                                                                             int width = 411;
                                                                                             int height = 684;
-                                                                                            var cruiserTextEntry = 
+                                                                                            var seedTextEntry = 
                                                                                                 new ScreenTextEntry(this.Manager, Localization.Get(LocString.CL_MapSeedTextBoxPrompt),
                                                                                                     new Rectangle(Screen.Width / 2 - width / 2, -height, 411, 684),
                                                                                                     new Point2(Screen.Width / 2 - width / 2, Screen.Height / 2 - height / 2), 
@@ -405,7 +405,7 @@ namespace Armada
                                                                                             // and when that is null, Start falls back to a
                                                                                             // random seed.
                                                                                             _difficulty = OptionsData.Difficulty.Seed;
-                                                                                            this.Manager.Push(cruiserTextEntry);
+                                                                                            this.Manager.Push(seedTextEntry);
                                                                                         });  
                                                                          
                                                             missionOptions.AddButton(Localization.Get(ArmadaData.LocString.LobbyView_SelectDifficulty), 
