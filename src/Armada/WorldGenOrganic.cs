@@ -2567,7 +2567,7 @@ namespace Armada
 
                     // The rating is the measured distance, adjusted by the straight-line distance
                     // to the closest enemy spawn. Minimum is 0.
-                    FInt commanderP = 200; // Max feasible distance for a path
+                    FInt closestEnemyDistance = 200; // Max feasible distance for a path
 
                     for (int i = 0; i < _session.World.SpawnPositions.Count; i++)
                     {
@@ -2575,16 +2575,16 @@ namespace Armada
                             continue;
 
                         if (playerTeams[i] != playerTeams[p])
-                            commanderP = FInt.Min(commanderP, (pos - _session.World.SpawnPositions[i]).Length()).IntValue;
+                            closestEnemyDistance = FInt.Min(closestEnemyDistance, (pos - _session.World.SpawnPositions[i]).Length()).IntValue;
                     }
 
                     DebugTools.Write("Expansion at " + pos.X + "|" + pos.Z + " has a distance of " + distance + " to Player " + p + " at " + start.X + "|" + start.Z, DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
-                    DebugTools.Write("- Distance from closest enemy (flight): " + commanderP + " ==> Distance Rating: " + FInt.Max(0, distance + (50 - commanderP) / 2).IntValue, DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
+                    DebugTools.Write("- Distance from closest enemy (flight): " + closestEnemyDistance + " ==> Distance Rating: " + FInt.Max(0, distance + (50 - closestEnemyDistance) / 2).IntValue, DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
 
                     // The path distance is shifted by half of how far the nearest enemy spawn lies
                     // inside 50 tiles. Distance 30 with an enemy at 20 rates 45; the result is
                     // never below 0.
-                    return FInt.Max(0, distance + (50 - commanderP) / 2).IntValue;
+                    return FInt.Max(0, distance + (50 - closestEnemyDistance) / 2).IntValue;
                 });
 
                 // Only windmills count toward a team's nearest natural. It starts at
