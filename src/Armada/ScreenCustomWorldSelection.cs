@@ -73,10 +73,10 @@ namespace Armada
                 _currentFile = cf.Item;
             });
 
-            _fileList.EventSelectedItemInteracted.Listen((sender, str) =>
+            _fileList.EventSelectedItemInteracted.Listen((sender, world) =>
             {
                 if (CancelInputs) return;
-                _currentFile = str;
+                _currentFile = world;
                 // Using an entry both selects it and completes the screen, with no separate press
                 // of the play button.
                 SelectWorld(null, (int)PlayerInCharge);

@@ -82,13 +82,13 @@ namespace Armada
                 this._currentFile = cf.Item;
             });
 
-            this._fileList.EventSelectedItemInteracted.Listen(delegate(object sender, ModInfo str)
+            this._fileList.EventSelectedItemInteracted.Listen(delegate(object sender, ModInfo mod)
             {
                 if (CancelInputs)
                 {
                     return;
                 }
-                this._currentFile = str;
+                this._currentFile = mod;
                 SelectMod(null, (int)PlayerInCharge);
             });
 

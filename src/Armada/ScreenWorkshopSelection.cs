@@ -76,13 +76,13 @@ namespace Armada
                 this._currentFile = cf.Item;
             });
 
-            this._fileList.EventSelectedItemInteracted.Listen(delegate(object sender, SessionDescription str)
+            this._fileList.EventSelectedItemInteracted.Listen(delegate(object sender, SessionDescription world)
             {
                 if (CancelInputs)
                 {
                     return;
                 }
-                this._currentFile = str;
+                this._currentFile = world;
                 SelectWorld(null, (int)PlayerInCharge);
             });
 
