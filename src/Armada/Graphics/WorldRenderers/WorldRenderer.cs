@@ -1725,17 +1725,17 @@ namespace Armada.Graphics.WorldRenderers
         /// Draws the visible rally order markers. An active rally order follows the commander's
         /// focus target, or the commander itself when there is no target.
         /// </summary>
-        private void DrawOrderDecals(int spriteBatchIndex, Faction faction, Army rally)
+        private void DrawOrderDecals(int spriteBatchIndex, Faction faction, Army army)
         {
             if (faction.Commander != null)
             {
-                for (int i = 0; i < rally.Orders.Length; i++)
+                for (int i = 0; i < army.Orders.Length; i++)
                 {
-                    if (rally.Orders[i] != null && rally.Orders[i].RallyOrderVisible)
+                    if (army.Orders[i] != null && army.Orders[i].RallyOrderVisible)
                     {
                         Vector3 pos;
 
-                        if (rally.Orders[i].RallyOrderActive)
+                        if (army.Orders[i].RallyOrderActive)
                         {
                             GameplayEntity realTarget = faction.GetFocusTarget(faction.Commander.DrawPosition);
                             if (realTarget != null) {
@@ -1747,13 +1747,13 @@ namespace Armada.Graphics.WorldRenderers
                         }
                         else
                         {
-                            pos = _world.GetWorldPixelPosition(rally.Orders[i].OrderPosition);
+                            pos = _world.GetWorldPixelPosition(army.Orders[i].OrderPosition);
                         }
 
                         float scale = 0.75f;
                         Vector2 halfSize = new Vector2(World.TileOffset.X * 2, World.TileOffset.Y * 2) * scale;
 
-                        rally.Orders[i].Sprite.Draw(spriteBatchIndex, pos, 0, Color.White, Vector2.One, 0.2f);
+                        army.Orders[i].Sprite.Draw(spriteBatchIndex, pos, 0, Color.White, Vector2.One, 0.2f);
                     }
                 }
             }
@@ -1776,7 +1776,7 @@ namespace Armada.Graphics.WorldRenderers
             if (faction == null) {
                 return;
             }
-            Army rally = faction.Army;
+            Army army = faction.Army;
 
             if (_world.Dimensions != _session.World.Dimensions) {
                 return; // paranoid
@@ -1884,7 +1884,7 @@ namespace Armada.Graphics.WorldRenderers
 
                                 if (structureData != null && !_session.Rules.HideHud)
                                 {
-                                    int response = rally.CanBuild(structureData, inputGridPosition);
+                                    int response = army.CanBuild(structureData, inputGridPosition);
 
                                     // While the position we are building on is valid for the selected structure...
                                     if (response.HasOnly(Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue | Army.BuildResponse.Valid))
@@ -1922,7 +1922,7 @@ namespace Armada.Graphics.WorldRenderers
                             else if (structureData != null)
                             {
                                 // If we've got something other than a mineral under the cursor...
-                                if ((rally.CanBuild(structureData, inputGridPosition) & (int)Army.BuildResponse.Valid) == 0)
+                                if ((army.CanBuild(structureData, inputGridPosition) & (int)Army.BuildResponse.Valid) == 0)
                                 {
                                     if (padIndex == -1)
                                     {
@@ -1934,7 +1934,7 @@ namespace Armada.Graphics.WorldRenderers
                                         && currentFrameInput.GetAction(Input.ActionType.eBuildStructure) == true
                                         && lastFrameInput.GetAction(Input.ActionType.eBuildStructure) == false)
                                     {
-                                        if ((rally.CanBuild(structureData, inputGridPosition) & (int)(Army.BuildResponse.NotAllowed | Army.BuildResponse.OutsideTerritory | Army.BuildResponse.MustBuildNextToHQ | Army.BuildResponse.NeedFood)) != 0)
+                                        if ((army.CanBuild(structureData, inputGridPosition) & (int)(Army.BuildResponse.NotAllowed | Army.BuildResponse.OutsideTerritory | Army.BuildResponse.MustBuildNextToHQ | Army.BuildResponse.NeedFood)) != 0)
                                         {
                                             // Restricted, out-of-territory, short-territory or
                                             // unaffordable placements flash in the callout color
@@ -2009,12 +2009,12 @@ namespace Armada.Graphics.WorldRenderers
                                             for (int x = friendlyStructure.GridPosition.X + curBounds.Left; x <= friendlyStructure.GridPosition.X + curBounds.Right; x++)
                                             {
                                                 Point2 pos = new Point2(x, friendlyStructure.GridPosition.Z + curBounds.Top - 1);
-                                                if (rally.CanBuild(structureData, pos).HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue))
+                                                if (army.CanBuild(structureData, pos).HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue))
                                                 {
                                                     destTileColors[pos] = buildableColor * 0.5f;
                                                 }
                                                 pos = new Point2(x, friendlyStructure.GridPosition.Z + curBounds.Bottom + 1);
-                                                if (rally.CanBuild(structureData, pos).HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue))
+                                                if (army.CanBuild(structureData, pos).HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue))
                                                 {
                                                     destTileColors[pos] = buildableColor * 0.5f;
                                                 }
@@ -2023,12 +2023,12 @@ namespace Armada.Graphics.WorldRenderers
                                             for (int z = friendlyStructure.GridPosition.Z + curBounds.Top; z <= friendlyStructure.GridPosition.Z + curBounds.Bottom; z++)
                                             {
                                                 Point2 pos = new Point2(friendlyStructure.GridPosition.X + curBounds.Left - 1, z);
-                                                if (rally.CanBuild(structureData, pos).HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue))
+                                                if (army.CanBuild(structureData, pos).HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue))
                                                 {
                                                     destTileColors[pos] = buildableColor * 0.5f;
                                                 }
                                                 pos = new Point2(friendlyStructure.GridPosition.X + curBounds.Right + 1, z);
-                                                if (rally.CanBuild(structureData, pos).HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue))
+                                                if (army.CanBuild(structureData, pos).HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue))
                                                 {
                                                     destTileColors[pos] = buildableColor * 0.5f;
                                                 }
@@ -2169,7 +2169,7 @@ namespace Armada.Graphics.WorldRenderers
         /// </summary>
         private void UpdateRangeHighlights(int playerIndex, Dictionary<Point2, Color> destTileColors)
         {
-            Army rally = _world.Factions[playerIndex].Army;
+            Army army = _world.Factions[playerIndex].Army;
             Faction faction = _session.World.Factions[playerIndex];
 
             if (faction != null && faction.Commander != null) {
@@ -2210,7 +2210,7 @@ namespace Armada.Graphics.WorldRenderers
                 }
 
                 if (structureData != null) {
-                    int response = rally.CanBuild(structureData, inputGridPosition);
+                    int response = army.CanBuild(structureData, inputGridPosition);
 
                     // Range is shown only when the response contains one of these two flags.
                     if ((response & (int)(Army.BuildResponse.BuildQueueFull | Army.BuildResponse.Queue)) != 0) {
