@@ -142,9 +142,9 @@ namespace Armada
 
                 if (Script.HasNeutralFaction)
                 {
-                    var seed = new Faction();
-                    seed.SetNeutral();
-                    World.Factions.Add(-2, seed);
+                    var neutral = new Faction();
+                    neutral.SetNeutral();
+                    World.Factions.Add(-2, neutral);
                 }
             }
         }
