@@ -31,11 +31,11 @@ namespace Armada
 
 			if (_worlds.Count == 0)
 			{
-				var title = new Label(Screen, Localization.Get(LocString.MM_ReplaySelection_NoReplays));
-				title.Font = Screen.Style.Fonts[28];
-				title.Color = title.BaseColor = GUIManager.MenuTextColor;
-				title.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);
-				_group.AddChild(title);
+				var none = new Label(Screen, Localization.Get(LocString.MM_ReplaySelection_NoReplays));
+				none.Font = Screen.Style.Fonts[28];
+				none.Color = none.BaseColor = GUIManager.MenuTextColor;
+				none.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);
+				_group.AddChild(none);
 
 				// With no worlds there is nothing to select, rename or delete, so those buttons
 				// are hidden.
