@@ -293,7 +293,7 @@ namespace Armada.GUI.Core
 			GameplayEntity ent = null;
 			GameplayEntity posEnt = null;
 			GameActions? action = null;
-			string action2 = "";
+			string actionText = "";
 			FInt? cost = null;
 			float damage = 1.0f;
 			ArmadaData.Point2 pos = ArmadaData.Point2.Zero;
@@ -316,7 +316,7 @@ namespace Armada.GUI.Core
 					var s = faction.ClosestInteractive as Buildable;
 					if (s != null && s.CanRecruit)
 					{
-						action2 = Localization.Get(ArmadaData.LocString.GameView_Recruit);
+						actionText = Localization.Get(ArmadaData.LocString.GameView_Recruit);
 						if (!faction.InfiniteFood)
 							cost = s.GetSellCost();
 
@@ -340,12 +340,12 @@ namespace Armada.GUI.Core
 						// replace the hint if we're hovering over a structure that is queued for construction
 						if (bToSell is Structure && army.BuildQueue.Contains(bToSell as Structure))
 						{
-							action2 = Localization.Format(ArmadaData.LocString.GameView_Cancel, new string[] { structureDataToBuild.DisplayName });
+							actionText = Localization.Format(ArmadaData.LocString.GameView_Cancel, new string[] { structureDataToBuild.DisplayName });
 							action = GameActions.SellStructure;
 						}
 						else
 						{
-							action2 = Localization.Format(ArmadaData.LocString.GameView_Sell, new string[] {structureDataToBuild.DisplayName});
+							actionText = Localization.Format(ArmadaData.LocString.GameView_Sell, new string[] {structureDataToBuild.DisplayName});
 							action = GameActions.SellStructure;
 						}
 					}
@@ -365,11 +365,11 @@ namespace Armada.GUI.Core
 					if (sd != sdToBuild && sdToBuild != null && ceb.HasOnly(Army.BuildResponse.Valid | Army.BuildResponse.NeedFood | Army.BuildResponse.Queue))
 					{
 						if ((ceb & (int)Army.BuildResponse.Queue) != 0)
-							action2 = Localization.Format(ArmadaData.LocString.GameView_Queue, DataSet.Active.FarmData.DisplayName);
+							actionText = Localization.Format(ArmadaData.LocString.GameView_Queue, DataSet.Active.FarmData.DisplayName);
 						else if (sdToBuild == DataSet.Active.GristmillData)
-							action2 = Localization.Format(ArmadaData.LocString.GameView_Claim, DataSet.Active.GristmillData.DisplayName);
+							actionText = Localization.Format(ArmadaData.LocString.GameView_Claim, DataSet.Active.GristmillData.DisplayName);
 						else
-						    action2 = Localization.Format(ArmadaData.LocString.GameView_Build, sdToBuild.DisplayName);
+						    actionText = Localization.Format(ArmadaData.LocString.GameView_Build, sdToBuild.DisplayName);
 
                         action = GameActions.BuildStructure;
 						cost = faction.GetBuildCost(sdToBuild, pos);
@@ -391,7 +391,7 @@ namespace Armada.GUI.Core
 			}
 
 			if (action.HasValue)
-				DrawButtonHint(ent, posEnt, pos, action2, structureDataToBuild as BuildableData, action.Value, damage, cost.HasValue ? (int?)(int)cost.Value : null, controlMode);
+				DrawButtonHint(ent, posEnt, pos, actionText, structureDataToBuild as BuildableData, action.Value, damage, cost.HasValue ? (int?)(int)cost.Value : null, controlMode);
 
 			foreach (var buttonHint in _buttonHints)
 			{
