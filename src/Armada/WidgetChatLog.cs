@@ -243,7 +243,7 @@ namespace Armada
 
             // The flag is true when a left edge is set. In that case text is left-aligned from
             // Left + 17; otherwise each line is right-aligned to Right.
-            bool rightAnchored = AnchoredRect.Left != null;
+            bool leftAnchored = AnchoredRect.Left != null;
 
             SpriteFont font = FontManager.GetFont(FontManager.GameFont.eHudChatFont);
             // Sample text gives the height of one line, and lines are spaced by that height plus 2
@@ -253,7 +253,7 @@ namespace Armada
             float alpha = (1 - (_currentFade / MAX_FADE));
 
             int xStart;
-            if (rightAnchored)
+            if (leftAnchored)
                 xStart = LayoutRect.Left + 17;
             else
                 xStart = LayoutRect.Right;
@@ -262,7 +262,7 @@ namespace Armada
 
             foreach (Message msg in _messages)
             {
-                if (rightAnchored == false)
+                if (leftAnchored == false)
                 {
                     // Right alignment subtracts only the message width, so the sender prefix
                     // pushes the line beyond the right edge.
@@ -274,7 +274,7 @@ namespace Armada
                     position.X += font.MeasureString(msg.SenderName).X + 2;
                 }
                 GraphicsManager.DrawString(0, font, msg.MessageText, position, msg.MessageColor * alpha);
-                if (rightAnchored)
+                if (leftAnchored)
                     position.X = LayoutRect.Left + 17;
                 else
                     position.X = LayoutRect.Right;
