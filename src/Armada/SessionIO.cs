@@ -399,13 +399,13 @@ namespace Armada
                 return null;
             }
 
-            char[] array2 = new char[256];
-            string path = new string( array2 );
-            ulong a;
-            uint b;
+            char[] buffer = new char[256];
+            string path = new string( buffer );
+            ulong sizeOnDisk;
+            uint timeStamp;
 
             // Steam fills path with the install folder, up to 256 characters.
-            if ( Steamworks.SteamUGC.GetItemInstallInfo( fileId, out a, out path, 256u, out b ) )
+            if ( Steamworks.SteamUGC.GetItemInstallInfo( fileId, out sizeOnDisk, out path, 256u, out timeStamp ) )
             {
 
                 var files = Directory.GetFiles( path );
@@ -441,12 +441,12 @@ namespace Armada
                 return new ModInfo( true );
             }
 
-            char[] array = new char[ 256 ];
-            string path = new string( array );
-            UInt64 a;
-            uint b;
+            char[] buffer = new char[ 256 ];
+            string path = new string( buffer );
+            UInt64 sizeOnDisk;
+            uint timeStamp;
 
-            if ( Steamworks.SteamUGC.GetItemInstallInfo( fileId, out a, out path, 256u, out b ) )
+            if ( Steamworks.SteamUGC.GetItemInstallInfo( fileId, out sizeOnDisk, out path, 256u, out timeStamp ) )
             {
                 var files = Directory.GetFiles( path );
 
