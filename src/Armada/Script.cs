@@ -228,7 +228,7 @@ namespace Armada
 
         int _skirmishTier = 1;
 
-        public readonly float[] SkirmishMusicTransitions = new float[8];
+        public readonly float[] SkirmishMusicTransitions = new float[(int)MusicManager.SkirmishMusicTransition.TransitionCount];
 
         Session _session;
 
@@ -338,26 +338,26 @@ namespace Armada
         }
 
         // Runs only when Started is false, so state loaded with Started already true skips it on
-        // Start. The eight transition values are indexed by music tier.
+        // Start. The eight transition values are indexed by SkirmishMusicTransition.
         public virtual void StartOnce(SessionDescription description)
         {
             Started = true;
 
-            SkirmishMusicTransitions[0] = 0;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T0to1] = 0;
 
-            SkirmishMusicTransitions[1] = 0;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T1to0] = 0;
 
-            SkirmishMusicTransitions[2] = 0.17f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T1to2] = 0.17f;
 
-            SkirmishMusicTransitions[3] = 0.085f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T2to1] = 0.085f;
 
-            SkirmishMusicTransitions[4] = 0.34f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T2to3] = 0.34f;
 
-            SkirmishMusicTransitions[5] = 0.17f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T3to4] = 0.17f;
 
-            SkirmishMusicTransitions[6] = 0.34f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T4to3] = 0.34f;
 
-            SkirmishMusicTransitions[7] = 0;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T4to0] = 0;
         }
 
         // Listeners are added on every Start call. Calling Start twice without removing them would
