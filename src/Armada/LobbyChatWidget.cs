@@ -33,7 +33,7 @@ namespace Armada
         public LobbyChatWidget(Screen screen, LobbyInterface netInterface, Session session) :
             base(screen)
         {
-            _font = Screen.Style.Fonts[10];
+            _font = Screen.Style.Fonts[(int)FontManager.GameFont.eHudChatFont];
 
 
             _chatLogPanel = new Panel(Screen, null);

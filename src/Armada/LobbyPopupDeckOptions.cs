@@ -44,7 +44,7 @@ namespace Armada
 			AddChild(backImage);
 
 			_nameLabel = new Label(Screen, "", Anchor.Center);
-			_nameLabel.Font = Screen.Style.Fonts[32];
+			_nameLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular30];
 			_nameLabel.Color = _nameLabel.BaseColor = GUIManager.MenuTextColor;
 			_nameLabel.AnchoredRect = AnchoredRect.CreateTopAnchored(0, -5, 0, 80);
 			AddChild(_nameLabel);
@@ -64,14 +64,14 @@ namespace Armada
 
 			_unitTitleLabelShadow = new Label(Screen, "", Anchor.Center);
 			_unitTitleLabelShadow.AnchoredRect = AnchoredRect.CreateTopAnchored(2, 72, 0, 30);
-			_unitTitleLabelShadow.Font = Screen.Style.Fonts[30];
+			_unitTitleLabelShadow.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular26];
 			_unitTitleLabelShadow.Color = _unitTitleLabelShadow.BaseColor = Color.Black;
 			_unitTitleLabelShadow.Anchor = Anchor.Center;
 			AddChild(_unitTitleLabelShadow);
 
 			_unitTitleLabel = new Label(Screen, "", Anchor.Center);
 			_unitTitleLabel.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 70, 0, 30);
-			_unitTitleLabel.Font = Screen.Style.Fonts[30];
+			_unitTitleLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular26];
 			_unitTitleLabel.Color = _unitTitleLabel.BaseColor = GUIManager.MenuTextColor;
 			_unitTitleLabel.Anchor = Anchor.Center;
 			AddChild(_unitTitleLabel);

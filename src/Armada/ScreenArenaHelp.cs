@@ -88,7 +88,7 @@ namespace Armada
             Label label = new Label(Screen, Localization.Format(ArmadaData.LocString.ArenaHelp_First, "6"), Anchor.Start);
             label.WrapText = true;
             label.AnchoredRect = AnchoredRect.CreateFixed(0, -10, labelWidth, labelHeight);
-            label.Font = Screen.Style.Fonts[33];
+            label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular32];
             // Labels start fully transparent; Show fades each one in once its star lands.
             label.BaseColor = GUIManager.CalloutTextColor * 0;
             labels.AddChild(label);
@@ -97,7 +97,7 @@ namespace Armada
             label = new Label(Screen, Localization.Get(ArmadaData.LocString.ArenaHelp_Second), Anchor.Start);
             label.WrapText = true;
             label.AnchoredRect = AnchoredRect.CreateFixed(0, 0, labelWidth, labelHeight);
-            label.Font = Screen.Style.Fonts[33];
+            label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular32];
             label.BaseColor = GUIManager.CalloutTextColor * 0;
             labels.AddChild(label);
             _labels.Add(label);
@@ -105,7 +105,7 @@ namespace Armada
             label = new Label(Screen, Localization.Get(ArmadaData.LocString.ArenaHelp_Third), Anchor.Start);
             label.WrapText = true;
             label.AnchoredRect = AnchoredRect.CreateFixed(0, 5, labelWidth, labelHeight);
-            label.Font = Screen.Style.Fonts[33];
+            label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular32];
             label.BaseColor = GUIManager.CalloutTextColor * 0;
             labels.AddChild(label);
             _labels.Add(label);
@@ -113,7 +113,7 @@ namespace Armada
             label = new Label(Screen, Localization.Get(ArmadaData.LocString.ArenaHelp_Fourth), Anchor.Start);
             label.WrapText = true;
             label.AnchoredRect = AnchoredRect.CreateFixed(0, 5, labelWidth, labelHeight);
-            label.Font = Screen.Style.Fonts[33];
+            label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular32];
             label.BaseColor = GUIManager.CalloutTextColor * 0;
             labels.AddChild(label);
             _labels.Add(label);

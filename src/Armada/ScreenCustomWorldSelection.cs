@@ -99,7 +99,7 @@ namespace Armada
             if (_worlds.Count == 0)
             {
                 var nofiles = new Label(Screen, Localization.Get(ArmadaData.LocString.WorldGen_None), Anchor.Center);
-                nofiles.Font = Screen.Style.Fonts[28];
+                nofiles.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
                 nofiles.Color = nofiles.BaseColor = GUIManager.MenuTextColor;
 
                 nofiles.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);

@@ -108,7 +108,7 @@ namespace Armada
 				AddChild(_contents);
 
 				var seedbgtex = new DataTexture("ui/menus/mapselection_seedbg");
-				_seedLabel = new ImageLabel(Screen, seedbgtex, "???", GUIManager.MapSeedTextColor, Singleton<GUIManager>.Use.DefaultUIStyle.Fonts[18]);
+				_seedLabel = new ImageLabel(Screen, seedbgtex, "???", GUIManager.MapSeedTextColor, Singleton<GUIManager>.Use.DefaultUIStyle.Fonts[(int)FontManager.GameFont.SnowstormBold26]);
 				_seedLabel.AnchoredRect = NuclearWinter.UI.AnchoredRect.CreateFixed(_panelSize.X/2 - seedbgtex.Width/2, _panelSize.Z - 15, seedbgtex.Width, 50);
 				_contents.AddChild(_seedLabel);
 

@@ -32,7 +32,7 @@ namespace Armada
 			if (_worlds.Count == 0)
 			{
 				var none = new Label(Screen, Localization.Get(LocString.MM_ReplaySelection_NoReplays));
-				none.Font = Screen.Style.Fonts[28];
+				none.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
 				none.Color = none.BaseColor = GUIManager.MenuTextColor;
 				none.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);
 				_group.AddChild(none);

@@ -288,7 +288,7 @@ namespace Armada
             _versionLabel.Color = Microsoft.Xna.Framework.Color.White;
             // Font slot 29 of the screen style. The rect below is sized from whatever this font
             // measures.
-            _versionLabel.Font = Screen.Style.Fonts[29];
+            _versionLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
 			Microsoft.Xna.Framework.Vector2 textSize = _versionLabel.Font.MeasureString( text );
             _versionLabel.AnchoredRect = NuclearWinter.UI.AnchoredRect.CreateBottomRightAnchored( 20, 30, (int)(textSize.X) + 40, (int)(textSize.Y) ); 
 			AddChild( _versionLabel );

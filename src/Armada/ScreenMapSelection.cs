@@ -76,7 +76,7 @@ namespace Armada
 
             DataTexture seedTex = new DataTexture("ui/menus/mapselection_seedbg");
 
-            _seedLabel = new ImageLabel(Screen, seedTex, "???", GUIManager.MapSeedTextColor, Singleton<GUIManager>.Use.DefaultUIStyle.Fonts[18], false);
+            _seedLabel = new ImageLabel(Screen, seedTex, "???", GUIManager.MapSeedTextColor, Singleton<GUIManager>.Use.DefaultUIStyle.Fonts[(int)FontManager.GameFont.SnowstormBold26], false);
             _seedLabel.AnchoredRect = AnchoredRect.CreateBottomRightAnchored(60, 75, seedTex.Width - 10, 50);
             _contents.AddChild(_seedLabel);
 

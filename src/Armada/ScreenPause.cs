@@ -91,7 +91,7 @@ namespace Armada
                 if (_sessionManager.Session.Description.Source == SessionDescription.SessionSource.Random)
                 {
                     Label mapSeed = new Label(Screen, ArmadaData.Localization.Format(ArmadaData.LocString.MM_MatchStats_MapSeed, _sessionManager.Session.WorldSeed.ToString()), GUIManager.MenuTextColor);
-                    mapSeed.Font = Screen.Style.Fonts[28];
+                    mapSeed.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
                     // The label width is the measured text width plus 25 pixels of padding.
                     int MapSeedWidth = (int)mapSeed.Font.MeasureString(mapSeed.Text).X + 25;
                     mapSeed.AnchoredRect = AnchoredRect.CreateBottomLeftAnchored(50, 50, MapSeedWidth, 25);

@@ -165,7 +165,7 @@ namespace Armada
             if (replays.Count == 0)
             {
                 Label message = new Label(Screen, Localization.Get(LocString.MM_ReplaySelection_NoReplays), Anchor.Center);
-                message.Font = Screen.Style.Fonts[20];
+                message.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold33];
                 message.Color = message.BaseColor = GUIManager.MenuTextColor;
                 message.AnchoredRect = AnchoredRect.CreateTopCentered(150, message.ContentWidth, 100);
                 // The empty-state label is added to the group on each call with no replays and is

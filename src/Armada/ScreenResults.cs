@@ -565,7 +565,7 @@ namespace Armada
             _winnerLabelGroup.AnchoredRect = AnchoredRect.CreateTopAnchored(0, Screen.Height + 300, 0, 250);
             AddChild(_winnerLabelGroup);
 
-            _winnerName = new ImageLabel(Screen, new DataTexture("ui/portraits/matchover/matchovertextbg"), dispString, new Color(226, 176, 79), Screen.Style.Fonts[26], true);
+            _winnerName = new ImageLabel(Screen, new DataTexture("ui/portraits/matchover/matchovertextbg"), dispString, new Color(226, 176, 79), Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold90], true);
 
 
             ChangeWinnerLabelText(dispString);
@@ -581,7 +581,7 @@ namespace Armada
             AddChild(_heroicLabelGroup);
 
             string heroicCredit = Localization.Get(ArmadaData.LocString.HUD_HeroicAnimatedText);
-            _heroicLabel = new ImageLabel(Screen, new DataTexture("ui/portraits/matchover/matchovertextbg"), heroicCredit, new Color(226, 176, 79), Screen.Style.Fonts[26], true);
+            _heroicLabel = new ImageLabel(Screen, new DataTexture("ui/portraits/matchover/matchovertextbg"), heroicCredit, new Color(226, 176, 79), Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold90], true);
             _heroicLabel.Text = heroicCredit;
             Vector2 size = _heroicLabel.Label.Font.MeasureString(heroicCredit);
             // Label width is the measured text plus 100 px of padding.

@@ -52,7 +52,7 @@ namespace Armada
             _logos.Add(img);
 
             var str = Localization.Get(LocString.MM_TitleScreenPressStart);
-            _pressStartImg = new ImageLabel(Screen, new DataTexture("ui/menus/pressstart_woodbg"), str, GUIManager.MenuTextColor, Screen.Style.Fonts[12], true);
+            _pressStartImg = new ImageLabel(Screen, new DataTexture("ui/menus/pressstart_woodbg"), str, GUIManager.MenuTextColor, Screen.Style.Fonts[(int)FontManager.GameFont.eStarvationRetreatFont], true);
             var measure = _pressStartImg.Label.Font.MeasureString(str + "WW");
             var textWidth = Math.Max((int)(measure.X), _pressStartImg.ContentWidth);
             _pressStartImg.Overlay = new DataTexture("ui/menus/pressstart_woodbg_overlay");

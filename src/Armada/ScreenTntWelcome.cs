@@ -116,7 +116,7 @@ namespace Armada
             Label label = new Label(Screen, txt, Anchor.Start);
             label.WrapText = true;
             label.AnchoredRect = AnchoredRect.CreateFixed(0, yOffset, wrapWidth, wrapHeight);
-            label.Font = Screen.Style.Fonts[33];
+            label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular32];
             // Colour times zero keeps the label invisible until Show fades it in.
             label.BaseColor = GUIManager.CalloutTextColor * 0;
 

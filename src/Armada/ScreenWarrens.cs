@@ -70,7 +70,7 @@ namespace Armada
             _titleGroup.AddButtonHint(bg, Anchor.Start, null, Orientation.Horizontal, 20);
 
             _title = new Label(Screen, "", Anchor.Center);
-            _title.Font = Screen.Style.Fonts[33];
+            _title.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular32];
             _title.AnchoredRect = AnchoredRect.CreateFull(20, 40, -20, 0);
             _titleGroup.AddChild(_title);
             AddChild(_titleGroup);

@@ -97,7 +97,7 @@ namespace Armada
             this._onComplete = onComplete;
 
             this._refreshing = new Label(Screen, Localization.Get(ArmadaData.LocString.FindMatch_Refreshing), Anchor.Center);
-            this._refreshing.Font = Screen.Style.Fonts[28];
+            this._refreshing.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
             this._refreshing.Color = this._refreshing.BaseColor = GUIManager.MenuTextColor;
             this._refreshing.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);
             this._group.AddChild(_refreshing);
@@ -133,7 +133,7 @@ namespace Armada
             if(mods.Count == 0)
             {
                 Label none = new Label(Screen, Localization.Get(ArmadaData.LocString.WorldGen_None), Anchor.Center);
-                none.Font = Screen.Style.Fonts[28];
+                none.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
                 none.Color = none.BaseColor = GUIManager.MenuTextColor;
                 none.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);
                 this._group.AddChild(none);

@@ -49,7 +49,7 @@ namespace Armada
 
             var bg = new ArmadaData.DataTexture("ui/menus/mapselection_seedbg");
 
-            _seedLabel = new Armada.GUI.Widgets.ImageLabel(this.Screen, bg, "???", GUIManager.MapSeedTextColor, Singleton<GUIManager>.Use.DefaultUIStyle.Fonts[18]);
+            _seedLabel = new Armada.GUI.Widgets.ImageLabel(this.Screen, bg, "???", GUIManager.MapSeedTextColor, Singleton<GUIManager>.Use.DefaultUIStyle.Fonts[(int)FontManager.GameFont.SnowstormBold26]);
             _seedLabel.AnchoredRect = AnchoredRect.CreateFixed(ButtonListSize.X / 2 - bg.Width / 2, ButtonListSize.Z - 15, bg.Width, 50);
             this._contents.AddChild(_seedLabel);
 

@@ -61,7 +61,7 @@ namespace Armada
 			_graphLabelAndBumpers = new NuclearWinter.UI.Group(Screen);
 			_graphLabelAndBumpers.AnchoredRect = AnchoredRect.CreateTopAnchored(0, 0, 0, 105);
 
-			_chartTitle = new ImageLabel(Screen, new DataTexture("ui/menus/button_woodbg1"), string.Empty, GUIManager.GameTextColor, Screen.Style.Fonts[31], false);
+			_chartTitle = new ImageLabel(Screen, new DataTexture("ui/menus/button_woodbg1"), string.Empty, GUIManager.GameTextColor, Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular28], false);
 			_chartTitle.AnchoredRect = AnchoredRect.CreateTopCentered(0, 400, 100);
 
 			_previousPage = new ButtonHint(Screen, Buttons.LeftShoulder, 
@@ -86,7 +86,7 @@ namespace Armada
 			AddChild(_chart);
 
 			NuclearWinter.UI.Label mapRef = new NuclearWinter.UI.Label(Screen, Localization.Format(LocString.MM_MatchStats_MapSeed, _sessionManager.Session.WorldSeed.ToString()), GUIManager.MenuTextColor);
-			mapRef.Font = Screen.Style.Fonts[28];
+			mapRef.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
 			int strLen = (int)mapRef.Font.MeasureString(mapRef.Text).X + 25;
 			mapRef.AnchoredRect = AnchoredRect.CreateTopRightAnchored(20, 75, strLen, 100);
 

@@ -44,7 +44,7 @@ namespace Armada
 
 			NuclearWinter.UI.Label foodHeader = new NuclearWinter.UI.Label(Screen, Localization.Get(ArmadaData.LocString.HUD_Food), NuclearWinter.UI.Anchor.Center);
 			foodHeader.BaseColor = foodHeader.Color = GUIManager.CalloutTextColor * .65f;
-			foodHeader.Font = Screen.Style.Fonts[2];
+			foodHeader.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eTraitFont];
 			foodHeader.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(175, 105, 100, 20);
 			AddChild(foodHeader);
 			
@@ -57,10 +57,10 @@ namespace Armada
 			_playerName.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(80, 24, 284, 50);
 			_playerName.Color = faction.GetColor();
 			_playerName.BaseColor = faction.GetColor();
-			_playerName.Font = Screen.Style.Fonts[10];
+			_playerName.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eHudChatFont];
 			AddChild(_playerName);
 
-			_starving = new ImageLabel(screen, new DataTexture("atlas", "ui", "blackbg_buttontip"), Localization.Get(ArmadaData.LocString.OB_StarvingNoParam), GUIManager.CalloutTextColor, Screen.Style.Fonts[10], true);
+			_starving = new ImageLabel(screen, new DataTexture("atlas", "ui", "blackbg_buttontip"), Localization.Get(ArmadaData.LocString.OB_StarvingNoParam), GUIManager.CalloutTextColor, Screen.Style.Fonts[(int)FontManager.GameFont.eHudChatFont], true);
 			_starving.Label.Anchor = NuclearWinter.UI.Anchor.Start;
 			_starving.SetTextPosition(30, 0);
 			_starving.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(50, 5, 204, 40);
@@ -138,11 +138,11 @@ namespace Armada
 			AddChild(_portrait);
 
 			// Starts at "1" until the first Update after SetArmy writes the real count.
-			_hqLabel = new ImageLabel(Screen, new DataTexture("atlas", "ui", "commander_hqbg"), "1", _textColor, Screen.Style.Fonts[5]);
+			_hqLabel = new ImageLabel(Screen, new DataTexture("atlas", "ui", "commander_hqbg"), "1", _textColor, Screen.Style.Fonts[(int)FontManager.GameFont.eNumberFarmFont]);
 			_hqLabel.AnchoredRect = AnchoredRect.CreateFixed(132, 66, 51, 49);
 			AddChild(_hqLabel);
 
-			_farmLabel = new ImageLabel(Screen, new DataTexture("atlas", "ui", "commander_farmbg"), "1", _textColor, Screen.Style.Fonts[5]);
+			_farmLabel = new ImageLabel(Screen, new DataTexture("atlas", "ui", "commander_farmbg"), "1", _textColor, Screen.Style.Fonts[(int)FontManager.GameFont.eNumberFarmFont]);
 			_farmLabel.AnchoredRect = AnchoredRect.CreateFixed(187, 66, 50, 49);
 			AddChild(_farmLabel);
 		}

@@ -17,7 +17,7 @@ namespace Armada
         {
            
 
-            UIFont font = this.Screen.Style.Fonts[12];
+            UIFont font = this.Screen.Style.Fonts[(int)FontManager.GameFont.eStarvationRetreatFont];
 
             Group bgGroup = new Group(Screen);
             AddChild(bgGroup);

@@ -52,7 +52,7 @@ namespace Armada
                 _pogType = pogType;
 
                 _label        = new Label(Screen, GetTitle(), Anchor.Start);
-                _label.Font   = Screen.Style.Fonts[28];
+                _label.Font   = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
                 _label.WrapText = true;
                 // Only real objectives and rules get the menu colour; a plain hint string is drawn
                 // dimmed gray at 75% strength.
@@ -265,7 +265,7 @@ namespace Armada
             group.AddChild(categoryBg);
 
             Label categoryTitle  = new Label(Screen, title, Anchor.Start);
-            categoryTitle.Font   = Screen.Style.Fonts[22];
+            categoryTitle.Font   = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold38];
             categoryTitle.Color  = categoryTitle.BaseColor = GUIManager.ButtonHoverLightColor;
             categoryTitle.Padding = new Box(10, 30, 10, 30);
             categoryTitle.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(0, categoryHeight, 600, 30);

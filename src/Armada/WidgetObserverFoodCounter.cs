@@ -24,7 +24,7 @@ namespace Armada
 		{
 			_foodLabel = new NuclearWinter.UI.Label(Screen, "", NuclearWinter.UI.Anchor.Start);
 			_foodLabel.AnchoredRect = AnchoredRect.CreateLeftAnchored(20, 20, 0, 125);
-			_foodLabel.Font = Screen.Style.Fonts[7];
+			_foodLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eNumberObserverFood];
 			_foodLabel.Color = _foodLabelColor;
 			_foodLabel.BaseColor = _foodLabel.Color;
 			AddChild(_foodLabel);

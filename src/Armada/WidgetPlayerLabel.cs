@@ -23,7 +23,7 @@ namespace Armada
 			_isWinner = winner;
 			_backgroundTex = new DataTexture("ui/menus/button_woodbg4");
 			_winnerIcon = new DataTexture("ui/menus/gameover_star");
-			Font = Screen.Style.Fonts[21];
+			Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
 		}
 
 		public override void Draw()

@@ -24,13 +24,13 @@ namespace Armada
             : base(screen)
         {
             _title = new Label(screen, "", Anchor.Start);
-            _title.Font = Screen.Style.Fonts[9];
+            _title.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eHudTitleFont];
             _title.AnchoredRect = AnchoredRect.CreateFixed(17, 12, 136, 30);
             AddChild(_title);
 
             BoxGroup chatGroup = new BoxGroup(screen, Orientation.Vertical, 0, Anchor.Start);
             AddChild(chatGroup);
-            var font = screen.Style.Fonts[10];
+            var font = screen.Style.Fonts[(int)FontManager.GameFont.eHudChatFont];
             // The width is measured from every known chat message, so switching options never
             // overflows the panel.
             var width = SetAnchoredRect(font, left, top);

@@ -11,7 +11,7 @@ namespace Armada
         public WidgetRespawning(Screen screen)
             : base(screen)
         {
-            var font = Screen.Style.Fonts[12];
+            var font = Screen.Style.Fonts[(int)FontManager.GameFont.eStarvationRetreatFont];
 
             Group form = new Group(Screen);
             AddChild(form);

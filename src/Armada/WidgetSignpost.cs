@@ -25,7 +25,7 @@ namespace Armada
             AddChild(bg);
 
             _text = new Label(Screen, "", Anchor.Center);
-            _text.Font = Screen.Style.Fonts[29];
+            _text.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             AddChild(_text);
         }
     }

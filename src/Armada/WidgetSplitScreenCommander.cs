@@ -58,7 +58,7 @@ namespace Armada
                 _foodLabel.Anchor = Anchor.End;
 
             }
-            _foodLabel.Font = Screen.Style.Fonts[8];
+            _foodLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.eNumberSplitScreenFood];
             _foodLabel.BaseColor = GUIManager.GrayLabelColor;
             AddChild(_foodLabel);
 
@@ -74,7 +74,7 @@ namespace Armada
             AddChild(woodOverlayImage);
 
             // Starts off-screen at -200 and slides in when a level-up is detected in Update.
-            _levelUpLabel = new ImageLabel(screen, new DataTexture("atlas", "ui", "blackbg_keymessage"), "Level Up! +10 health!", GUIManager.GameTextColor, Screen.Style.Fonts[10], false);
+            _levelUpLabel = new ImageLabel(screen, new DataTexture("atlas", "ui", "blackbg_keymessage"), "Level Up! +10 health!", GUIManager.GameTextColor, Screen.Style.Fonts[(int)FontManager.GameFont.eHudChatFont], false);
             if (isTriggerLeft)
             {
                 _levelUpLabel.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(-200, 90, 200, 50);
@@ -99,7 +99,7 @@ namespace Armada
             }
             AddChild(_portrait);
 
-            _levelLabel = new ImageLabel(Screen, new DataTexture("atlas", "ui", "commander_levelbg"), "1", _textColor, Screen.Style.Fonts[4]);
+            _levelLabel = new ImageLabel(Screen, new DataTexture("atlas", "ui", "commander_levelbg"), "1", _textColor, Screen.Style.Fonts[(int)FontManager.GameFont.eNumberLevelFont]);
             if (isTriggerLeft)
             {
                 _levelLabel.AnchoredRect = AnchoredRect.CreateFixed(252, 70, 57, 58);
@@ -111,7 +111,7 @@ namespace Armada
 
             AddChild(_levelLabel);
 
-            _hqLabel = new ImageLabel(Screen, new DataTexture("atlas", "ui", "commander_hqbg"), "1", _textColor, Screen.Style.Fonts[5]);
+            _hqLabel = new ImageLabel(Screen, new DataTexture("atlas", "ui", "commander_hqbg"), "1", _textColor, Screen.Style.Fonts[(int)FontManager.GameFont.eNumberFarmFont]);
             if (isTriggerLeft)
             {
                 _hqLabel.AnchoredRect = AnchoredRect.CreateFixed(330, 45, 51, 49);
@@ -122,7 +122,7 @@ namespace Armada
             }
             AddChild(_hqLabel);
 
-            _farmLabel = new ImageLabel(Screen, new DataTexture("atlas", "ui", "commander_farmbg"), "1", _textColor, Screen.Style.Fonts[5]);
+            _farmLabel = new ImageLabel(Screen, new DataTexture("atlas", "ui", "commander_farmbg"), "1", _textColor, Screen.Style.Fonts[(int)FontManager.GameFont.eNumberFarmFont]);
             if (isTriggerLeft)
             {
                 _farmLabel.AnchoredRect = AnchoredRect.CreateFixed(380, 45, 50, 49);

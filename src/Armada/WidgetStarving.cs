@@ -17,8 +17,8 @@ namespace Armada
         public WidgetStarving(Screen screen)
             : base(screen)
         {
-            var font = Screen.Style.Fonts[22];
-            var tooltipFont = Screen.Style.Fonts[29];
+            var font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold38];
+            var tooltipFont = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             _tooltipContainer = new Group(Screen);
             AddChild(_tooltipContainer);
 

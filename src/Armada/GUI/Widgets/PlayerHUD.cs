@@ -170,7 +170,7 @@ namespace Armada.GUI.Widgets
 			//Single Hud
 			float scale = foodAdjust < 2 ? 0.7f : 1f;
 			_selectedUnitInfo = new UnitInfoText(screen, scale, true);
-			_selectedUnitInfo.Font = screen.Style.Fonts[6];
+			_selectedUnitInfo.Font = screen.Style.Fonts[(int)FontManager.GameFont.eNumberUnitCostFont];
 
 			//Selected Unit Hud
 			_selectedUnitBar = new AnimatedGroup(screen);
@@ -290,14 +290,14 @@ namespace Armada.GUI.Widgets
 
 			Label backgroundElement;
 			var _rallyGroupTitle = new Label(screen, Localization.Get(LocString.HELP_AttackMoveTitle, "") + ": ", NuclearWinter.UI.Anchor.Start, GUIManager.CalloutTextColor);
-			_rallyGroupTitle.Font = screen.Style.Fonts[22];
+			_rallyGroupTitle.Font = screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold38];
 			_rallyGroupTitle.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(offset, _rallyHelpAccum, largestX, 40);
 			_rallyGroupTitle.DoLayout(new Rectangle(0, 0, largestX, 40));
 			_rallyGroupTitle.UpdateContentSize();
 			textContainer.AddChild(_rallyGroupTitle);
 
 			backgroundElement = new Label(screen, Localization.Get(LocString.HELP_AttackMoveDescription, ""), NuclearWinter.UI.Anchor.Start, GUIManager.GameTextColor);
-			backgroundElement.Font = screen.Style.Fonts[31];
+			backgroundElement.Font = screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular28];
 			// The description starts 10 left of the title's end and 5 higher so the two read as
 			// one line.
 			backgroundElement.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(offset + _rallyGroupTitle.ContentWidth - 10, _rallyHelpAccum - 5, largestX, 40);
@@ -315,14 +315,14 @@ namespace Armada.GUI.Widgets
 			_rallyHelpAccum += backgroundElement.ContentHeight - 15;
 
 			_rallyGroupTitle = new Label(screen, Localization.Get(LocString.HELP_FocusTitle, "") + ": ", NuclearWinter.UI.Anchor.Start, GUIManager.CalloutTextColor);
-			_rallyGroupTitle.Font = screen.Style.Fonts[22];
+			_rallyGroupTitle.Font = screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold38];
 			_rallyGroupTitle.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(offset, _rallyHelpAccum, largestX, 40);
 			_rallyGroupTitle.DoLayout(new Rectangle(0, 0, largestX, 40));
 			_rallyGroupTitle.UpdateContentSize();
 			textContainer.AddChild(_rallyGroupTitle);
 
 			backgroundElement = new Label(screen, Localization.Get(LocString.HELP_FocusDescription, ""), NuclearWinter.UI.Anchor.Start, GUIManager.GameTextColor);
-			backgroundElement.Font = screen.Style.Fonts[31];
+			backgroundElement.Font = screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular28];
 			backgroundElement.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(offset + _rallyGroupTitle.ContentWidth - 10, _rallyHelpAccum - 5, largestX, 40);
 			backgroundElement.DoLayout(new Rectangle(0, 0, largestX, 40));
 			backgroundElement.UpdateContentSize();
@@ -359,7 +359,7 @@ namespace Armada.GUI.Widgets
 			var rallyGroup1Offset = CreateButtonHint(_groupHelpContainer, 0, GameActions.RallyGroup1);
 
 			var _groupHelpText = new Label(screen, Localization.Get(LocString.GameActions_RallyGroup1, ""), NuclearWinter.UI.Anchor.Start, GUIManager.GameTextColor);
-			_groupHelpText.Font = screen.Style.Fonts[22];
+			_groupHelpText.Font = screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold38];
 			_groupHelpText.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(rallyGroup1Offset - 10, textYOffset, largestX, 40);
 			_groupHelpText.DoLayout(new Rectangle(0, textYOffset, largestX, 40));
 			_groupHelpText.UpdateContentSize();
@@ -375,7 +375,7 @@ namespace Armada.GUI.Widgets
 
 			rallyGroup2Offset = CreateButtonHint(_groupHelpContainer, rallyGroup2Offset, GameActions.RallyGroup2);
 			_groupHelpText = new Label(screen, Localization.Get(LocString.GameActions_RallyGroup2, ""), NuclearWinter.UI.Anchor.Start, GUIManager.GameTextColor);
-			_groupHelpText.Font = screen.Style.Fonts[22];
+			_groupHelpText.Font = screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold38];
 			_groupHelpText.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(rallyGroup2Offset - 10, textYOffset, largestX, 40);
 			_groupHelpText.DoLayout(new Rectangle(0, textYOffset, largestX, 40));
 			_groupHelpText.UpdateContentSize();
@@ -407,7 +407,7 @@ namespace Armada.GUI.Widgets
 				var hintWidth = usedHintTexture.Item2.Width;
 
 				//Don't get textsize if there isn't text.
-				var _hintFont = Screen.Style.Fonts[28];
+				var _hintFont = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
 				if (usedHintTexture.Item3 != null)
 				{
 					textSize = _hintFont.MeasureString(usedHintTexture.Item3);

@@ -266,13 +266,13 @@ namespace Armada.GUI.Screens.Editor
 
             _controllerMessagePanel = new Label(MenuScreen, "", Anchor.Center);
             _controllerMessagePanel.AnchoredRect = AnchoredRect.CreateCentered(300, 300);
-            _controllerMessagePanel.Font = MenuScreen.Style.Fonts[31];
+            _controllerMessagePanel.Font = MenuScreen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular28];
             _controllerMessagePanel.WrapText = true;
             MenuScreen.Root.AddChild(_controllerMessagePanel);
 
             _gridPosIndicator = new Label(MenuScreen, "", Anchor.End);
             _gridPosIndicator.AnchoredRect = AnchoredRect.CreateTopRightAnchored(190, 5, 200, 50);
-            _gridPosIndicator.Font = MenuScreen.Style.Fonts[29];
+            _gridPosIndicator.Font = MenuScreen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             MenuScreen.Root.AddChild(_gridPosIndicator);
 
             // The minimap is recreated on every layout, so it is tied to the current session again
