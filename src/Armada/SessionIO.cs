@@ -469,11 +469,11 @@ namespace Armada
         public static bool GetWorkshopItemById( ulong id, Steamworks.PublishedFileId_t fileId, GameRules.Usage usage, bool sleepWhileDownloading )
         {
             // Steam item-state flags: 4 means installed, 16 means downloading.
-            uint num2 = Steamworks.SteamUGC.GetItemState( fileId );
+            uint itemState = Steamworks.SteamUGC.GetItemState( fileId );
 
-            if ( ( num2 & 4u ) == 0u ) // If it's not installed...
+            if ( ( itemState & 4u ) == 0u ) // If it's not installed...
             {
-                if ( ( num2 & 16u ) == 0u ) // and not currently downloading...
+                if ( ( itemState & 16u ) == 0u ) // and not currently downloading...
                 {
                     // A download is started only when the item is neither installed nor already
                     // downloading.
@@ -487,10 +487,10 @@ namespace Armada
                 {
                     // Blocks the calling thread, polling every millisecond, and returns only once
                     // the installed flag appears.
-                    while ( ( num2 & 4u ) == 0u ) // Wait until the item is downloaded.
+                    while ( ( itemState & 4u ) == 0u ) // Wait until the item is downloaded.
                     {
                         System.Threading.Thread.Sleep( 1 ); // Do nothing while the file's downloading
-                        num2 = Steamworks.SteamUGC.GetItemState( fileId );
+                        itemState = Steamworks.SteamUGC.GetItemState( fileId );
                     }
                 }
             }
