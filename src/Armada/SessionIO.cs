@@ -468,10 +468,10 @@ namespace Armada
         /// <summary>Fetches a workshop item by ID, and if it's not available, attempts to download it and wait for it.</summary>
         public static bool GetWorkshopItemById( ulong id, Steamworks.PublishedFileId_t fileId, GameRules.Usage usage, bool sleepWhileDownloading )
         {
-            // Steam item-state flags: 4 means installed, 16 means downloading.
+            // Steam item-state flags: 16 means downloading.
             uint itemState = Steamworks.SteamUGC.GetItemState( fileId );
 
-            if ( ( itemState & 4u ) == 0u ) // If it's not installed...
+            if ( ( itemState & ( uint )Steamworks.EItemState.k_EItemStateInstalled ) == 0u ) // If it's not installed...
             {
                 if ( ( itemState & 16u ) == 0u ) // and not currently downloading...
                 {
@@ -487,7 +487,7 @@ namespace Armada
                 {
                     // Blocks the calling thread, polling every millisecond, and returns only once
                     // the installed flag appears.
-                    while ( ( itemState & 4u ) == 0u ) // Wait until the item is downloaded.
+                    while ( ( itemState & ( uint )Steamworks.EItemState.k_EItemStateInstalled ) == 0u ) // Wait until the item is downloaded.
                     {
                         System.Threading.Thread.Sleep( 1 ); // Do nothing while the file's downloading
                         itemState = Steamworks.SteamUGC.GetItemState( fileId );
