@@ -19,7 +19,7 @@ namespace Armada
     /// </summary>
     public class ScreenCustomization : FullscreenPopup<ArmadaMenuManager>
     {
-        private FlagCustomizationWidget _deckSelection;
+        private FlagCustomizationWidget _flagCustomization;
         private int _faction = -1;
 
         public ScreenCustomization(ArmadaMenuManager parent, World world, int faction = -1) : base(parent, PaneStyle.ArenaHelp)
@@ -27,12 +27,12 @@ namespace Armada
             _faction = faction;
             SetTitle(Localization.Get(LocString.MM_CustomizationTitle));
 
-            _deckSelection = new FlagCustomizationWidget(Screen, world);
+            _flagCustomization = new FlagCustomizationWidget(Screen, world);
             
             // Starts one full content width left of the screen edge, so the widget is off-screen
             // until Show animates it in.
-            _deckSelection.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(-_deckSelection.ContentWidth, 220, _deckSelection.ContentWidth, _deckSelection.ContentHeight);
-            AddChild(_deckSelection);
+            _flagCustomization.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(-_flagCustomization.ContentWidth, 220, _flagCustomization.ContentWidth, _flagCustomization.ContentHeight);
+            AddChild(_flagCustomization);
 
             AddButtonHint(new ButtonHint(Screen, Buttons.B, Localization.Get(LocString.MM_Back), GUIManager.ButtonHintTextColor, AudioManager.ButtonStyle.Back,
                 delegate(Button b, int i)
@@ -53,8 +53,8 @@ namespace Armada
         public override Tween Show()
         {
             ShowTitle(0.45f);
-            _deckSelection.AnimateTo(300, _deckSelection.AnchoredRect.Top.Value, 0.45f).Ease(UIUtils.EaseBounce);
-            _deckSelection.Focus(-1);
+            _flagCustomization.AnimateTo(300, _flagCustomization.AnchoredRect.Top.Value, 0.45f).Ease(UIUtils.EaseBounce);
+            _flagCustomization.Focus(-1);
 
             return base.Show();
         }
@@ -65,7 +65,7 @@ namespace Armada
             HideTitle(DEFAULT_TITLE_FADE_DURATION);
             // Slides to one and a half content widths over the fade duration, keeping the current
             // top.
-            _deckSelection.AnimateTo(_deckSelection.ContentWidth * 3 / 2, _deckSelection.AnchoredRect.Top.Value, DEFAULT_TITLE_FADE_DURATION).Ease(Glide.Ease.QuadIn);
+            _flagCustomization.AnimateTo(_flagCustomization.ContentWidth * 3 / 2, _flagCustomization.AnchoredRect.Top.Value, DEFAULT_TITLE_FADE_DURATION).Ease(Glide.Ease.QuadIn);
 
             return _popupTweener.Tween(this, null, 0.25f, 0f);
         }

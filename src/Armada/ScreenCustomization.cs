@@ -15,7 +15,7 @@ namespace Armada
     /// </summary>
     public class ScreenCustomization : FullscreenPopup<ArmadaMenuManager>
     {
-        private FlagCustomizationWidget _deckSelection;
+        private FlagCustomizationWidget _flagCustomization;
 
         private int _faction = -1;
         public ScreenCustomization(ArmadaMenuManager parent, World world, int faction = -1) : base(parent, PaneStyle.ArenaHelp)
@@ -23,11 +23,11 @@ namespace Armada
             _faction = faction;
             SetTitle(ArmadaData.Localization.Get(ArmadaData.LocString.MM_CustomizationTitle));
 
-            _deckSelection = new FlagCustomizationWidget(Screen, world);
+            _flagCustomization = new FlagCustomizationWidget(Screen, world);
             // Starts fully off-screen to the left (x = -width) at y 220. Show and Hide keep this
             // top.
-            _deckSelection.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(-_deckSelection.ContentWidth, 220, _deckSelection.ContentWidth, _deckSelection.ContentHeight);
-            AddChild(_deckSelection);
+            _flagCustomization.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(-_flagCustomization.ContentWidth, 220, _flagCustomization.ContentWidth, _flagCustomization.ContentHeight);
+            AddChild(_flagCustomization);
 
             AddButtonHint(new ButtonHint(Screen, Buttons.B, ArmadaData.Localization.Get(ArmadaData.LocString.MM_Back), GUIManager.ButtonHintTextColor,
                 AudioManager.ButtonStyle.Back,
@@ -48,9 +48,9 @@ namespace Armada
         {
             ShowTitle(0.45f);
             // Slides in to x 300 with a bounce, keeping the top set in the constructor.
-            _deckSelection.AnimateTo(300, _deckSelection.AnchoredRect.Top.Value, 0.45f).Ease(UIUtils.EaseBounce);
+            _flagCustomization.AnimateTo(300, _flagCustomization.AnchoredRect.Top.Value, 0.45f).Ease(UIUtils.EaseBounce);
 
-            _deckSelection.Focus();
+            _flagCustomization.Focus();
             return base.Show();
         }
 
@@ -59,7 +59,7 @@ namespace Armada
             HideTitle(DEFAULT_TITLE_FADE_DURATION);
 
             // Exits to 1.5 × its width, e.g. x 600 for a 400-wide widget.
-            _deckSelection.AnimateTo(_deckSelection.ContentWidth * 3 / 2, _deckSelection.AnchoredRect.Top.Value, DEFAULT_TITLE_FADE_DURATION).Ease(Ease.QuadIn);
+            _flagCustomization.AnimateTo(_flagCustomization.ContentWidth * 3 / 2, _flagCustomization.AnchoredRect.Top.Value, DEFAULT_TITLE_FADE_DURATION).Ease(Ease.QuadIn);
 
             // Callers wait on this 0.25 s tween; base.Hide() is not called.
             return _popupTweener.Tween<ScreenCustomization>(this, null, 0.25f);
