@@ -6,7 +6,7 @@ namespace Armada
 {
     public class WidgetRespawning : AnimatedGroup
     {
-        private CharacterIcon _starvationPog;
+        private CharacterIcon _respawnPog;
 
         public WidgetRespawning(Screen screen)
             : base(screen)
@@ -20,11 +20,11 @@ namespace Armada
             form.AddChild(mainBg);
             form.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(0, 0, mainBg.ContentWidth, mainBg.ContentHeight);
 
-            _starvationPog = new CharacterIcon(Screen, "blank_pog", null, null, new Point());
+            _respawnPog = new CharacterIcon(Screen, "blank_pog", null, null, new Point());
             // The pog is drawn 100 pixels to the left of the background, outside the form's
             // bounds.
-            _starvationPog.AnchoredRect = AnchoredRect.CreateLeftAnchored(-100, 0, 0, 200);
-            form.AddChild(_starvationPog);
+            _respawnPog.AnchoredRect = AnchoredRect.CreateLeftAnchored(-100, 0, 0, 200);
+            form.AddChild(_respawnPog);
 
             Label text = new Label(Screen, Localization.Get(ArmadaData.LocString.GameView_Respawning), Anchor.Center);
             text.Color = GUIManager.CalloutTextColor;
@@ -41,7 +41,7 @@ namespace Armada
         public void UpdateRespawnTimer(FInt timeLeft, FInt totalTime)
         {
             // Only the remaining time drives the icon; totalTime is not read.
-            _starvationPog.SetTimer((float)timeLeft);
+            _respawnPog.SetTimer((float)timeLeft);
         }
     }
 }
