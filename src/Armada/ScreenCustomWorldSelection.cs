@@ -73,10 +73,10 @@ namespace Armada
                 _currentFile = cf.Item;
             });
 
-            _fileList.EventSelectedItemInteracted.Listen((sender, str) =>
+            _fileList.EventSelectedItemInteracted.Listen((sender, world) =>
             {
                 if (CancelInputs) return;
-                _currentFile = str;
+                _currentFile = world;
                 // Using an entry both selects it and completes the screen, with no separate press
                 // of the play button.
                 SelectWorld(null, (int)PlayerInCharge);
@@ -99,7 +99,7 @@ namespace Armada
             if (_worlds.Count == 0)
             {
                 var nofiles = new Label(Screen, Localization.Get(ArmadaData.LocString.WorldGen_None), Anchor.Center);
-                nofiles.Font = Screen.Style.Fonts[28];
+                nofiles.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
                 nofiles.Color = nofiles.BaseColor = GUIManager.MenuTextColor;
 
                 nofiles.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);

@@ -76,13 +76,13 @@ namespace Armada
                 this._currentFile = cf.Item;
             });
 
-            this._fileList.EventSelectedItemInteracted.Listen(delegate(object sender, SessionDescription str)
+            this._fileList.EventSelectedItemInteracted.Listen(delegate(object sender, SessionDescription world)
             {
                 if (CancelInputs)
                 {
                     return;
                 }
-                this._currentFile = str;
+                this._currentFile = world;
                 SelectWorld(null, (int)PlayerInCharge);
             });
 
@@ -91,7 +91,7 @@ namespace Armada
             this._onComplete = onComplete;
 
             this._refreshing = new Label(Screen, Localization.Get(ArmadaData.LocString.FindMatch_Refreshing), Anchor.Center);
-            this._refreshing.Font = Screen.Style.Fonts[28];
+            this._refreshing.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
             this._refreshing.Color = this._refreshing.BaseColor = GUIManager.MenuTextColor;
             this._refreshing.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);
             this._group.AddChild(_refreshing);

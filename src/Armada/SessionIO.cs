@@ -399,13 +399,13 @@ namespace Armada
                 return null;
             }
 
-            char[] array2 = new char[256];
-            string path = new string( array2 );
-            ulong a;
-            uint b;
+            char[] buffer = new char[256];
+            string path = new string( buffer );
+            ulong sizeOnDisk;
+            uint timeStamp;
 
             // Steam fills path with the install folder, up to 256 characters.
-            if ( Steamworks.SteamUGC.GetItemInstallInfo( fileId, out a, out path, 256u, out b ) )
+            if ( Steamworks.SteamUGC.GetItemInstallInfo( fileId, out sizeOnDisk, out path, 256u, out timeStamp ) )
             {
 
                 var files = Directory.GetFiles( path );
@@ -441,12 +441,12 @@ namespace Armada
                 return new ModInfo( true );
             }
 
-            char[] array = new char[ 256 ];
-            string path = new string( array );
-            UInt64 a;
-            uint b;
+            char[] buffer = new char[ 256 ];
+            string path = new string( buffer );
+            UInt64 sizeOnDisk;
+            uint timeStamp;
 
-            if ( Steamworks.SteamUGC.GetItemInstallInfo( fileId, out a, out path, 256u, out b ) )
+            if ( Steamworks.SteamUGC.GetItemInstallInfo( fileId, out sizeOnDisk, out path, 256u, out timeStamp ) )
             {
                 var files = Directory.GetFiles( path );
 
@@ -468,12 +468,12 @@ namespace Armada
         /// <summary>Fetches a workshop item by ID, and if it's not available, attempts to download it and wait for it.</summary>
         public static bool GetWorkshopItemById( ulong id, Steamworks.PublishedFileId_t fileId, GameRules.Usage usage, bool sleepWhileDownloading )
         {
-            // Steam item-state flags: 4 means installed, 16 means downloading.
-            uint num2 = Steamworks.SteamUGC.GetItemState( fileId );
+            // Steam item-state flags: 16 means downloading.
+            uint itemState = Steamworks.SteamUGC.GetItemState( fileId );
 
-            if ( ( num2 & 4u ) == 0u ) // If it's not installed...
+            if ( ( itemState & ( uint )Steamworks.EItemState.k_EItemStateInstalled ) == 0u ) // If it's not installed...
             {
-                if ( ( num2 & 16u ) == 0u ) // and not currently downloading...
+                if ( ( itemState & 16u ) == 0u ) // and not currently downloading...
                 {
                     // A download is started only when the item is neither installed nor already
                     // downloading.
@@ -487,10 +487,10 @@ namespace Armada
                 {
                     // Blocks the calling thread, polling every millisecond, and returns only once
                     // the installed flag appears.
-                    while ( ( num2 & 4u ) == 0u ) // Wait until the item is downloaded.
+                    while ( ( itemState & ( uint )Steamworks.EItemState.k_EItemStateInstalled ) == 0u ) // Wait until the item is downloaded.
                     {
                         System.Threading.Thread.Sleep( 1 ); // Do nothing while the file's downloading
-                        num2 = Steamworks.SteamUGC.GetItemState( fileId );
+                        itemState = Steamworks.SteamUGC.GetItemState( fileId );
                     }
                 }
             }
