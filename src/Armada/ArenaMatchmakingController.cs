@@ -95,7 +95,7 @@ namespace Armada
     {
       if (this._model.IsSearching)
       {
-        string str1 = "";
+        string ellipsis = "";
         this._ellipsisTimer -= elapsedTime;
         if (this._ellipsisTimer <= 0.0)
         {
@@ -107,24 +107,21 @@ namespace Armada
         for (int index = 0; index < 4; ++index)
         {
           if (index < this._ellipsisCount)
-            str1 += ".";
+            ellipsis += ".";
           else
-            str1 += " ";
+            ellipsis += " ";
         }
         if (!this._tryingToCreateOrJoinLobby)
         {
-          ArenaMatchmakingModel model = this._model;
-          int key = 497;
           // The shown progress is Tolerance + TIER_MAX * SearchRange out of TIER_MAX * (RANGE_MAX
           // + 1). For example, Tolerance 2 at SearchRange 1 displays TIER_MAX + 2.
           string[] p = new string[3]
           {
-            str1,
+            ellipsis,
             (this._model.Tolerance + ArenaMatchmakingModel.TIER_MAX * this._model.SearchRange).ToString(),
             (ArenaMatchmakingModel.TIER_MAX * (ArenaMatchmakingModel.RANGE_MAX + 1)).ToString()
           };
-          string str2 = ArmadaData.Localization.Format((ArmadaData.LocString) key, p);
-          model.StatusMessage(str2);
+          this._model.StatusMessage(ArmadaData.Localization.Format(ArmadaData.LocString.AMMC_Searching, p));
           this._lobbySearchTimer -= elapsedTime;
           this._model.MatchmakingTime += elapsedTime;
           if (this._lobbySearchTimer <= 0.0)
