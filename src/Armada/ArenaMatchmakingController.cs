@@ -194,14 +194,14 @@ namespace Armada
         // lobbies is the same list as e.Lobbies, so the loop below also sees the list with failed
         // lobbies already removed.
         lobbies.RemoveAll(l => this._failedLobbies.Contains(l.Id));
-        int num = lobbies.Count;
+        int lobbyCount = lobbies.Count;
         // Creates a home lobby only when there is none yet and nothing joinable came back. With a
         // home lobby already open, an empty result just waits for the next search.
-        if (!this._model.HomeLobby.IsValid() && num == 0)
+        if (!this._model.HomeLobby.IsValid() && lobbyCount == 0)
         {
           this.AttemptCreateLobby();
         }
-        else if (num > 0)
+        else if (lobbyCount > 0)
         {
           this._joinQueue.Clear();
           foreach (LobbyDescription lobby in e.Lobbies)
@@ -333,7 +333,7 @@ namespace Armada
     private void OnLobbyDataUpdate(object sender, EventArgsLobbyDataChanged e)
     {
       ArmadaDebug.DebugTools.Write("AMMC: OnLobbyDataUpdate", ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.INFO);
-      MatchProgress matchProgress2 = e.NewInfo.MatchProgress;
+      MatchProgress matchProgress = e.NewInfo.MatchProgress;
       // Updates for a lobby other than the one the model tracks are dropped, so stale events from
       // a lobby already left cannot start a match.
       if (this._model.CurrentLobby != this._netInterface.GetLobbyId())
@@ -344,7 +344,7 @@ namespace Armada
       {
         // Acts only while confirming, once the owner has moved the lobby to ChoosingCommander and
         // at least two players are listed.
-        if (!this._model.IsAwaitingMatchConfirmation || matchProgress2 != MatchProgress.MP_ChoosingCommander || e.NewInfo.Players.Count <= 1)
+        if (!this._model.IsAwaitingMatchConfirmation || matchProgress != MatchProgress.MP_ChoosingCommander || e.NewInfo.Players.Count <= 1)
           return;
         // Hands over only once every player is a Player with a slot and a reported tier. A tier
         // below 0 counts as not yet reported, so one update with partial player data does not
@@ -353,17 +353,17 @@ namespace Armada
         {
           int starsOnLoss = 0;
           int starsOnWin = 0;
-          PlayerInfo playerInfo1 = e.NewInfo.Players.FirstOrDefault<PlayerInfo>(p => p.NetworkType == NetworkTypes.Remote);
-          PlayerInfo playerInfo2 = e.NewInfo.Players.FirstOrDefault<PlayerInfo>(p => p.NetworkType == NetworkTypes.Local);
-          if (playerInfo1 != null && playerInfo2 != null)
+          PlayerInfo remotePlayer = e.NewInfo.Players.FirstOrDefault<PlayerInfo>(p => p.NetworkType == NetworkTypes.Remote);
+          PlayerInfo localPlayer = e.NewInfo.Players.FirstOrDefault<PlayerInfo>(p => p.NetworkType == NetworkTypes.Local);
+          if (remotePlayer != null && localPlayer != null)
           {
-            int currentTier1 = playerInfo1.CurrentTier;
-            int currentTier2 = playerInfo2.CurrentTier;
+            int remoteTier = remotePlayer.CurrentTier;
+            int localTier = localPlayer.CurrentTier;
             // GetStarsToLose is called with its arguments swapped for the win case. Loss uses
             // (local tier, remote tier) and win uses (remote tier, local tier). Both stay 0 unless
             // a remote and a local player are both present.
-            starsOnLoss = this._model.GetStarsToLose(currentTier2, currentTier1);
-            starsOnWin = this._model.GetStarsToLose(currentTier1, currentTier2);
+            starsOnLoss = this._model.GetStarsToLose(localTier, remoteTier);
+            starsOnWin = this._model.GetStarsToLose(remoteTier, localTier);
           }
           this.TransferControlToCustomLobby(starsOnLoss, starsOnWin);
         }
