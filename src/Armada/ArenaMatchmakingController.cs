@@ -206,11 +206,10 @@ namespace Armada
           this._joinQueue.Clear();
           foreach (LobbyDescription lobby in e.Lobbies)
           {
-            LobbyDescription lobbyDesc = lobby;
             // Skips the lobby we are in and our own home lobby, so a search never tries to join
             // itself.
-            if (!(lobbyDesc.Id == this._model.CurrentLobby) && !(lobbyDesc.Id == this._model.HomeLobby) && !this._failedLobbies.Contains(lobbyDesc.Id))
-              this._joinQueue.Enqueue(lobbyDesc);
+            if (!(lobby.Id == this._model.CurrentLobby) && !(lobby.Id == this._model.HomeLobby) && !this._failedLobbies.Contains(lobby.Id))
+              this._joinQueue.Enqueue(lobby);
           }
           if (this._joinQueue.Count > 0)
             this.AttemptJoinLobby(this._joinQueue.Dequeue());
