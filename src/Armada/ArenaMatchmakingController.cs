@@ -128,7 +128,7 @@ namespace Armada
           {
             // The timer fires every 3 s, but a new query is sent only if none has been answered at
             // the current tolerance. Expanding resets that count and allows another query.
-            this._lobbySearchTimer = 3f;
+            this._lobbySearchTimer = ArenaMatchmakingModel.LOBBY_SEARCH_INTERVAL;
             if (this._model.SearchesAtThisTolerance == 0)
               this.SearchForArenaLobbies();
           }
@@ -433,7 +433,7 @@ namespace Armada
       ArmadaDebug.DebugTools.Assert(this.SubscribedToEvents, "AMMC: StartSearching() called, but AMMC is not subscribed to net events!");
       ArmadaDebug.DebugTools.Assert(Singleton<LobbyManager>.Use.CustomLobbyController.SubscribedToEvents, "AMMC: StartSearching() called, but CLC is not subscribed to net events!");
       ArmadaDebug.DebugTools.Info("AMMC: StartSearching()", ArmadaDebug.DebugTools.Categories.ArenaEvents);
-      this._lobbySearchTimer = 3f;
+      this._lobbySearchTimer = ArenaMatchmakingModel.LOBBY_SEARCH_INTERVAL;
       this._unresponsiveSearches = 0;
       this._model.UpdateArenaLobbyAge();
       this._model.MatchmakingTime = 0.0f;
@@ -480,7 +480,7 @@ namespace Armada
     {
       ArmadaDebug.DebugTools.Info("AMMC: Awaiting match confirmation.", ArmadaDebug.DebugTools.Categories.ArenaEvents);
       // The opponent has 10 s to confirm, and Update counts it down.
-      this._awaitMatchConfirmationTimer = 10f;
+      this._awaitMatchConfirmationTimer = ArenaMatchmakingModel.AWAIT_MATCH_CONFIRM_TIME;
       this._model.SetState(ArenaMatchmakingModel.MatchmakingState.AwaitingMatchConfirmation);
       this._model.StatusMessage(ArmadaData.Localization.Get(ArmadaData.LocString.AMMC_Status_ConfirmingMatch));
     }
