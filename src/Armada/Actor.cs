@@ -701,12 +701,12 @@ namespace Armada
             base.UpdateTargetType();
             if(Garrisoned)
             {
-                TargetType |= 128;
+                TargetType |= (int)ArmadaData.WeaponData.TargetType.Garrisoned;
             }
-            TargetType |= 4;
+            TargetType |= (int)ArmadaData.WeaponData.TargetType.Actor;
             if(GetData().IsCommander)
             {
-                TargetType |= 8;   
+                TargetType |= (int)ArmadaData.WeaponData.TargetType.Commander;   
             }
         }
 
