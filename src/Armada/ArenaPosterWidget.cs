@@ -153,7 +153,7 @@ namespace Armada
             this.AddChild(this._posterRibbon);
 
             this._tierNameLabel = new RotatedLabel(Screen, ArenaMatchmakingModel.GetTierDesc(_displayTier).Name, Anchor.Center);
-            this._tierNameLabel.Font = this.Screen.Style.Fonts[32];
+            this._tierNameLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular30];
             this._tierNameLabel.Color = this._tierNameLabel.BaseColor = GUIManager.MenuTextColor;
             this._tierNameLabel.AnchoredRect = AnchoredRect.CreateFixed(37, 80, 439, 617);
             this._tierNameLabel.Angle = MathHelper.ToRadians(335);
@@ -166,7 +166,7 @@ namespace Armada
             // "+3".
             int numBonusStars = _displayRank - ArenaMatchmakingModel.RANK_MAX;
             this._bonusStarsLabel = new Label(Screen, string.Format("+{0}", numBonusStars), Anchor.Center);
-            this._bonusStarsLabel.Font = this.Screen.Style.Fonts[24];
+            this._bonusStarsLabel.Font = this.Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold50];
             this._bonusStarsLabel.Color = this._bonusStarsLabel.BaseColor = GUIManager.MenuTextColor;
             // Width is sized for a two-digit value so the label does not resize as the number
             // changes.

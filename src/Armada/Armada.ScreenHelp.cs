@@ -50,7 +50,7 @@ namespace Armada
             int totalHeight = 0;
             int maxWidth = 0;
             Label label = new Label(Screen, Localization.Get(LocString.HELP_RallyTitle), Anchor.Start, GUIManager.ScreenTitleColor);
-            label.Font = Screen.Style.Fonts[19];
+            label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold28];
             label.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(0, totalHeight, 1000, 60);
             label.DoLayout(new Rectangle(0, 0, 1000, 100));
             label.UpdateContentSize();
@@ -61,7 +61,7 @@ namespace Armada
             totalHeight += label.ContentHeight - 10;
 
             label = new Label(Screen, Localization.Get(LocString.HELP_AttackMoveTitle), Anchor.Start, GUIManager.CalloutTextColor);
-            label.Font = Screen.Style.Fonts[22];
+            label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold38];
             label.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(0, totalHeight, 1000, 60);
             label.DoLayout(new Rectangle(0, 0, 1000, 100));
             label.UpdateContentSize();
@@ -71,7 +71,7 @@ namespace Armada
             maxWidth = Math.Max(maxWidth, label.ContentWidth);
             _rallyDetailsGroup.AddChild(label);
             label = new Label(Screen, Localization.Get(LocString.HELP_AttackMoveDescription), Anchor.Start, GUIManager.ScreenTitleColor);
-            label.Font = Screen.Style.Fonts[32];
+            label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular30];
             label.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(labelShift, totalHeight, 1000, 60);
             label.DoLayout(new Rectangle(0, 0, 1000, 100));
             label.UpdateContentSize();
@@ -83,7 +83,7 @@ namespace Armada
             totalHeight += label.ContentHeight - 15;
 
             label = new Label(Screen, Localization.Get(LocString.HELP_FocusTitle), Anchor.Start, GUIManager.CalloutTextColor);
-            label.Font = Screen.Style.Fonts[22];
+            label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold38];
             label.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(0, totalHeight, 1000, 60);
             label.DoLayout(new Rectangle(0, 0, 1000, 100));
             label.UpdateContentSize();
@@ -92,7 +92,7 @@ namespace Armada
             _rallyDetailsGroup.AddChild(label);
 
             label = new Label(Screen, Localization.Get(LocString.HELP_FocusDescription), Anchor.Start, GUIManager.ScreenTitleColor);
-            label.Font = Screen.Style.Fonts[32];
+            label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular30];
             label.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(labelShift, totalHeight, 1000, 60);
             label.DoLayout(new Rectangle(0, 0, 1000, 100));
             label.UpdateContentSize();

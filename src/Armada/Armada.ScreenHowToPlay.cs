@@ -64,7 +64,7 @@ namespace Armada
             
                      string strGet = Localization.Get(ArmadaData.LocString.HTP_First);
             var     firstText = new Label(Screen, strGet, Anchor.Start) { Color = GUIManager.ScreenTitleColor, BaseColor = GUIManager.ScreenTitleColor, 
-                                                                            WrapText = true, Font = Screen.Style.Fonts[32] };
+                                                                            WrapText = true, Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular30] };
             Vector2 measure   = firstText.Font.MeasureString(strGet);
             // Width is the measured single-line width plus padding, capped so the text stops
             // before the corner image; longer text wraps.
@@ -87,7 +87,7 @@ namespace Armada
 
                      strGet        = Localization.Get(ArmadaData.LocString.HTP_Second);
             var secondText  = new Label(Screen, strGet, Anchor.Start) { Color = GUIManager.ScreenTitleColor, BaseColor = GUIManager.ScreenTitleColor,
-                                                                         WrapText = true, Font = Screen.Style.Fonts[32] };
+                                                                         WrapText = true, Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular30] };
             measure         = secondText.Font.MeasureString(strGet);
             secondText.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(labelX, heightOffset, Math.Min((int)measure.X + secondText.Padding.Horizontal, _mainPaneWidth - labelX - bgWidth), (int)measure.Y + secondText.Padding.Vertical);
 	        
@@ -103,7 +103,7 @@ namespace Armada
 
                      strGet      = Localization.Get(ArmadaData.LocString.HTP_Third);
             var thirdText   = new Label(Screen, strGet, Anchor.Start) { WrapText = true, Color = GUIManager.ScreenTitleColor, BaseColor = GUIManager.ScreenTitleColor, 
-                                                                        Font  = Screen.Style.Fonts[32] };
+                                                                        Font  = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular30] };
             measure         = thirdText.Font.MeasureString(strGet);
             thirdText.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(labelX, heightOffset, Math.Min((int)measure.X + thirdText.Padding.Horizontal, _mainPaneWidth-labelX - bgWidth), (int)measure.Y + thirdText.Padding.Vertical);
 	        
@@ -119,7 +119,7 @@ namespace Armada
 
                      strGet       = Localization.Get(ArmadaData.LocString.HTP_Fourth);
             var fourthText  = new Label(Screen, strGet, Anchor.Start) { WrapText = true, Color = GUIManager.ScreenTitleColor, BaseColor = GUIManager.ScreenTitleColor,
-                                                                        Font = Screen.Style.Fonts[32] };
+                                                                        Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular30] };
             measure         = fourthText.Font.MeasureString(strGet);
             fourthText.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(labelX, heightOffset, Math.Min((int)measure.X + fourthText.Padding.Horizontal, _mainPaneWidth-labelX - bgWidth), (int)measure.Y + fourthText.Padding.Vertical);
 	        heightOffset += fourthText.AnchoredRect.Height + vertPadding;
@@ -137,7 +137,7 @@ namespace Armada
             
                      strGet      = Localization.Get(ArmadaData.LocString.HTP_Fifth);
             var fifthText   = new Label(Screen, strGet, Anchor.Start) { WrapText = true, Color = GUIManager.CalloutTextColor, BaseColor = GUIManager.CalloutTextColor,
-                                                                        Font = Screen.Style.Fonts[23]};
+                                                                        Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold40]};
             measure         = fifthText.Font.MeasureString(strGet);
             // Anchored from the right, 30 px to the left of the corner image, and at most as wide
             // as the pane minus the image and 60 px of margin.

@@ -76,7 +76,7 @@ namespace Armada
 
             _title = new Label(Screen, "", Anchor.Center);
             _title.Text = GetTitle(OptionsData.Active.Other.ActiveFlag?.Data);
-            _title.Font = Screen.Style.Fonts[29];
+            _title.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             _title.Color = _title.BaseColor = GUIManager.GrayLabelColor;
             _title.Anchor = Anchor.Center;
             _title.AnchoredRect = AnchoredRect.CreateFull(0, 0, 0, 0);

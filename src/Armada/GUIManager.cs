@@ -76,11 +76,10 @@ namespace Armada
             SimpleRadioButtonStyle = new NuclearWinter.UI.RadioButtonSet.RadioButtonSetStyle();
             TextBlockStyle = new NuclearWinter.UI.TextArea.TextAreaStyle();
 
-            // 41 slots, one per FontManager.GameFont value from 0 to 40. LoadContent casts each
-            // index to that enum, so this count and the loop bounds here and in LoadContent must
-            // stay in step with the enum.
-            DefaultUIStyle.Fonts = new UIFont[41];
-            for (int i = 0; i < 41; i++)
+            // One slot per FontManager.GameFont value below NUM_FONTS. LoadContent casts each
+            // index to that enum.
+            DefaultUIStyle.Fonts = new UIFont[(int)FontManager.GameFont.NUM_FONTS];
+            for (int i = 0; i < (int)FontManager.GameFont.NUM_FONTS; i++)
             {
                 // Each slot gets an empty UIFont now, so LoadContent can call SetFont on every
                 // slot and code that reads Fonts before then finds no nulls.
@@ -112,9 +111,9 @@ namespace Armada
 
             DefaultUIStyle.HeaderFont.SetFont(FontManager.GetFont(FontManager.GameFont.eNumberFoodFont));
             
-            // Loads every font into its numbered slot. Index 29 is reused below as the row font
-            // for list views and for TextBlockStyle, so renumbering the enum changes those too.
-            for (int i = 0; i < 41; i++)
+            // Loads every font into its numbered slot. The SnowstormRegular24 slot is reused below
+            // as the row font for list views and for TextBlockStyle.
+            for (int i = 0; i < (int)FontManager.GameFont.NUM_FONTS; i++)
             {
                 DefaultUIStyle.Fonts[i].SetFont(FontManager.GetFont((FontManager.GameFont)i));
             }
@@ -141,9 +140,9 @@ namespace Armada
             DefaultUIStyle.ListViewStyle.SelectedCellFocusOverlay = TextureManager.GetTexture("ui/menus/custommatch_lobbyhighlight", true);
             DefaultUIStyle.ListViewStyle.SelectedCellFrame = TextureManager.GetTexture("ui/menus/custommatch_lobbyhighlight", true);
 
-            // Shares the UIFont object in slot 29 instead of copying it, so a later SetFont on
-            // that slot also changes list rows.
-            DefaultUIStyle.ListViewStyle.RowFont = DefaultUIStyle.Fonts[29];
+            // Shares the UIFont object in the SnowstormRegular24 slot instead of copying it, so a
+            // later SetFont on that slot also changes list rows.
+            DefaultUIStyle.ListViewStyle.RowFont = DefaultUIStyle.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             DefaultUIStyle.ListViewStyle.FocusedTextColor = GameTextColor;
             DefaultUIStyle.ListViewStyle.HoveredTextColor = ButtonHoverColor;
             DefaultUIStyle.ListViewStyle.CellFocusOverlayColor = GameTextColor;
@@ -220,7 +219,7 @@ namespace Armada
             DefaultUIStyle.ListViewStyle.SelectedCellFocusOverlay = TextureManager.GetTexture("ui/menus/custommatch_lobbyhighlight", true);
             DefaultUIStyle.ListViewStyle.SelectedCellFrame = TextureManager.GetTexture("ui/menus/custommatch_lobbyhighlight", true);
 
-            DefaultUIStyle.ListViewStyle.RowFont = DefaultUIStyle.Fonts[29];
+            DefaultUIStyle.ListViewStyle.RowFont = DefaultUIStyle.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
             DefaultUIStyle.ListViewStyle.FocusedTextColor = GameTextColor;
             DefaultUIStyle.ListViewStyle.HoveredTextColor = ButtonHoverColor;
 
@@ -267,7 +266,7 @@ namespace Armada
             SimpleRadioButtonStyle.ButtonDownFrameMiddle = TextureManager.GetTexture("ui/default/buttonframemiddledown", true);
             SimpleRadioButtonStyle.ButtonDownFrameRight = TextureManager.GetTexture("ui/default/buttonframerightdown", true);
 
-            TextBlockStyle.Font = DefaultUIStyle.Fonts[29];
+            TextBlockStyle.Font = DefaultUIStyle.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
         }
         #endregion
 
