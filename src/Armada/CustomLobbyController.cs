@@ -1337,9 +1337,9 @@ namespace Armada
                         {
                             playerInfo.Faction = (playerInfo.Faction + 1) % 4;
                             isValid = true;
-                            foreach (PlayerInfo playerInfo2 in sortedPlayers)
+                            foreach (PlayerInfo member in sortedPlayers)
                             {
-                                if (playerInfo2.Id != playerInfo.Id && playerInfo2.Faction == playerInfo.Faction)
+                                if (member.Id != playerInfo.Id && member.Faction == playerInfo.Faction)
                                 {
                                     isValid = false;
                                 }
