@@ -213,8 +213,8 @@ namespace Armada
 
                 if (data != null)
                 {
-                    var build1 = data.GetBehavior<BehaviorDataFireOnCommander>();
-                    if (build1 != null)
+                    var fireOnCommander = data.GetBehavior<BehaviorDataFireOnCommander>();
+                    if (fireOnCommander != null)
                     {
                         foreach (var unit in unitsToRally)
                         {
@@ -237,10 +237,10 @@ namespace Armada
 
                     // If the card both fires on the commander and produces a unit, the same units
                     // can be split twice into the active and inactive lists.
-                    var build2 = data.GetBehavior<BehaviorDataProduction>();
-                    if (build2 != null)
+                    var production = data.GetBehavior<BehaviorDataProduction>();
+                    if (production != null)
                     {
-                        var producedData = build2.GetProductionData() as ActorData;
+                        var producedData = production.GetProductionData() as ActorData;
                         if (producedData != null)
                         {
                             foreach (var unit in unitsToRally)
