@@ -157,10 +157,9 @@ namespace Armada
             _popupGroup = new BoxGroup( Screen, Orientation.Horizontal, 100, Anchor.Center );
             AddChild( _popupGroup );
 
-            // The array is indexed [slot, popup type]: index 0 is the commander popup and index 1
-            // the deck popup, matching the LobbyPopupType values. Four slots are always built,
-            // even when the map has fewer, so every loop over 0..3 can assume a popup exists.
-            _lobbyPopups = new LobbyPopup[4, 2];
+            // The array is indexed [slot, LobbyPopupType]. Four slots are always built, even when
+            // the map has fewer, so every loop over 0..3 can assume a popup exists.
+            _lobbyPopups = new LobbyPopup[4, (int)LobbyPopupType.NumLobbyPopupTypes];
             for( int i = 0; i < 4; ++i )
             {
                 // The x offset starts at screen centre and is spread by slot relative to half the
@@ -174,7 +173,7 @@ namespace Armada
                 commanderSelectionPopup.AnchoredRect = AnchoredRect.CreateTopLeftAnchored( popupX, -Screen.Height - 50, commanderSelectionPopup.ContentWidth, commanderSelectionPopup.ContentHeight );
                 AddChild( commanderSelectionPopup );
                 commanderSelectionPopup.Visible = false;
-                _lobbyPopups[i, 0] = commanderSelectionPopup;
+                _lobbyPopups[i, (int)LobbyPopupType.CommanderSelection] = commanderSelectionPopup;
 				
                 LobbyPopupDeckOptions deckSelectionPopup = new LobbyPopupDeckOptions( Screen, _model, this, _controller );
                 // Deck popups start on a quarter-width grid. ComputePopupX recomputes their real x
@@ -182,7 +181,7 @@ namespace Armada
                 deckSelectionPopup.AnchoredRect = AnchoredRect.CreateTopLeftAnchored( screenMarginLeft + (Screen.Width - screenMarginTotal) / 4 * i, -Screen.Height - 50, deckSelectionPopup.ContentWidth, deckSelectionPopup.ContentHeight );
                 AddChild( deckSelectionPopup );
                 deckSelectionPopup.Visible = false;
-                _lobbyPopups[i, 1] = deckSelectionPopup;
+                _lobbyPopups[i, (int)LobbyPopupType.DeckSelection] = deckSelectionPopup;
             }
 
             // timers
@@ -230,7 +229,7 @@ namespace Armada
                                      ( b, i ) =>
                                      {
                                          int deckFocusedSlot = GetFocusedSlot( i );
-                                         ( _lobbyPopups[deckFocusedSlot, 1] as LobbyPopupDeckOptions ).ToggleMoreInfo();
+                                         ( _lobbyPopups[deckFocusedSlot, (int)LobbyPopupType.DeckSelection] as LobbyPopupDeckOptions ).ToggleMoreInfo();
                                      } );
             _unitInfoHint.RespectListenIndex = false;
             AddButtonHint( _unitInfoHint, Anchor.Start, null, Orientation.Horizontal, 20 );
@@ -488,7 +487,7 @@ namespace Armada
         /// </summary>
         private int ComputePopupX( int index, int j )
         {
-            if( j == 0 ) // commander popups
+            if( j == (int)LobbyPopupType.CommanderSelection ) // commander popups
             {
                 int numPlayers = _model.LobbyInfo.WorldDescription.NumMapSlots();
                 // With more than 3 map slots, commander popups touch. Otherwise they get 40 pixels
