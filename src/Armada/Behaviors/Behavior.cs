@@ -603,8 +603,8 @@ namespace Armada.Behaviors
                 // Triggers only when standing on the commander's exact tile.
                 if (Math.Abs(diff.X) + Math.Abs(diff.Z) <= 0)
                 {
-                    var salute = Me as Actor;
-                    salute.VoiceOver.Salute();
+                    var actor = Me as Actor;
+                    actor.VoiceOver.Salute();
                     return true;
                 }
             }
