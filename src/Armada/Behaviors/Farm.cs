@@ -85,8 +85,8 @@ namespace Armada.Behaviors
 
                     // Picks a random home tile from the group's behaviour random generator, so
                     // choices stay in step across the behaviour group.
-                    var dim = Me.World.BehaviorRandom[Me.BehaviorGroup].Next(home.GetData().Tiles.Count);
-                    var dest = home.GridPosition + home.GetData().Tiles[dim];
+                    var tileIndex = Me.World.BehaviorRandom[Me.BehaviorGroup].Next(home.GetData().Tiles.Count);
+                    var dest = home.GridPosition + home.GetData().Tiles[tileIndex];
 
                     Me.World.PathFinder[Me.BehaviorGroup].CreatePath(out Path, (Me as Actor).CanTravel, Me as Actor,
                         Me.GridPosition, dest, 100, true, true, true, x => x == dest);
