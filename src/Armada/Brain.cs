@@ -1466,7 +1466,7 @@ namespace Armada
             }
          }
 
-         Blackboard.ArmyMapValues[,] mint = Blackboard.MapValues[Faction.Team];
+         Blackboard.ArmyMapValues[,] teamMapValues = Blackboard.MapValues[Faction.Team];
 
          ShareList<Point2> choices = new ShareList<Point2>();
          foreach (Point2 pos in testPoints)
@@ -1476,7 +1476,7 @@ namespace Armada
             FInt cluster;
             FInt protection;
             FInt danger;
-            GetMapValues(data, pos, mint, Factions, out cluster, out protection, out danger);
+            GetMapValues(data, pos, teamMapValues, Factions, out cluster, out protection, out danger);
             // Any enemy protection or threat on the footprint rules the site out completely,
             // rather than only lowering its score.
             if (danger > 0)
@@ -1518,7 +1518,7 @@ namespace Armada
                         {
                            FInt inv = FIntConst.OneF - d2 / pr2;
                            trafficTotal += inv * Blackboard.Traffic[p.X, p.Z];
-                           Blackboard.ArmyMapValues vs = mint[p.X, p.Z];
+                           Blackboard.ArmyMapValues vs = teamMapValues[p.X, p.Z];
                            valTotal += vs.Value * inv;
                            overlappingProtection += vs.Protection;
                         }
@@ -1632,7 +1632,7 @@ namespace Armada
 
          Army a = Factions[PlayerIndex].Army;
 
-         Blackboard.ArmyMapValues[,] mint = Blackboard.MapValues[Faction.Team];
+         Blackboard.ArmyMapValues[,] teamMapValues = Blackboard.MapValues[Faction.Team];
 
          ShareList<Point2> choices = new ShareList<Point2>();
          foreach (Point2 pos in pointsToTest)
@@ -1672,7 +1672,7 @@ namespace Armada
                               }
                            }
                         }
-                        Blackboard.ArmyMapValues vs = mint[p.X, p.Z];
+                        Blackboard.ArmyMapValues vs = teamMapValues[p.X, p.Z];
                         cluster += vs.Cluster;
                         protection += vs.Protection;
                         // traffic is read at the centre cell, not summed over the disc, yet it is
