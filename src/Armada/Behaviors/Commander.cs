@@ -17,8 +17,8 @@ namespace Armada.Behaviors
         /// </summary>
         public override void Execute(FInt dt)
         {
-            var behavior = Me.Faction.FactionInputController.GetInput();
-            SetThrust(behavior.DesiredThrust.ToVector());
+            var input = Me.Faction.FactionInputController.GetInput();
+            SetThrust(input.DesiredThrust.ToVector());
         }
     }
 }
