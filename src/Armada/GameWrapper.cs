@@ -94,7 +94,7 @@ namespace Armada {
         private Task _prepDrawTask;
 
         /// <summary>
-        /// Batch index of NuclearWinter UI drawing; the overrides below pass 0 directly.
+        /// Batch index of NuclearWinter UI drawing, which the overrides below pass on.
         /// </summary>
         public const int NUCLEAR_WINTER_SPRITE_BATCH_INDEX = 0;
 
@@ -864,16 +864,16 @@ namespace Armada {
             DevConsole.Draw(gameTime);
             base.Draw(gameTime);
 
-            // Drawn after everything else on batch 0 so it sits on top, laid out each frame at the
-            // internal resolution.
+            // Drawn after everything else on the UI batch so it sits on top, laid out each frame
+            // at the internal resolution.
             if (LoadingWidget.Visible) {
                 GraphicsManager.Begin(
-                    0, SpriteSortMode.Deferred,
+                    NUCLEAR_WINTER_SPRITE_BATCH_INDEX, SpriteSortMode.Deferred,
                     null, null, null, null, null, SpriteMatrix
                 );
                 LoadingWidget.DoLayout(new Rectangle(0, 0, Resolution.InternalMode.Width, Resolution.InternalMode.Height));
                 LoadingWidget.Draw();
-                GraphicsManager.End(0);
+                GraphicsManager.End(NUCLEAR_WINTER_SPRITE_BATCH_INDEX);
             }
 
             // Checked at the end so the current frame finishes before exiting.
@@ -912,82 +912,83 @@ namespace Armada {
         }
 
         /// <summary>
-        /// NuclearWinter UI drawing is routed to GraphicsManager's batch 0.
+        /// NuclearWinter UI drawing is routed to GraphicsManager's batch
+        /// NUCLEAR_WINTER_SPRITE_BATCH_INDEX.
         /// </summary>
         public override void Draw(Texture2D texture, Vector2 position, Color color) {
-            GraphicsManager.Draw(0, texture, position, color);
+            GraphicsManager.Draw(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, texture, position, color);
         }
 
         public override void Draw(Texture2D texture, Rectangle destinationRectangle, Color color) {
-            GraphicsManager.Draw(0, texture, destinationRectangle, color);
+            GraphicsManager.Draw(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, texture, destinationRectangle, color);
         }
 
         public override void Draw(Texture2D texture, Rectangle destinationRectangle, Rectangle? sourceRectangle, Color color) {
-            GraphicsManager.Draw(0, texture, destinationRectangle, sourceRectangle, color);
+            GraphicsManager.Draw(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, texture, destinationRectangle, sourceRectangle, color);
         }
 
         public override void Draw(Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color) {
-            GraphicsManager.Draw(0, texture, position, sourceRectangle, color);
+            GraphicsManager.Draw(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, texture, position, sourceRectangle, color);
         }
 
         public override void Draw(Texture2D texture, Rectangle destinationRectangle, Rectangle? sourceRectangle, Color color, float rotation, Vector2 origin, SpriteEffects effects, float layerDepth) {
-            GraphicsManager.Draw(0, texture, destinationRectangle, sourceRectangle, color, rotation, origin, effects, layerDepth);
+            GraphicsManager.Draw(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, texture, destinationRectangle, sourceRectangle, color, rotation, origin, effects, layerDepth);
         }
 
         public override void Draw(Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color, float rotation, Vector2 origin, float scale, SpriteEffects effects, float layerDepth) {
-            GraphicsManager.Draw(0, texture, position, sourceRectangle, color, rotation, origin, scale, effects, layerDepth);
+            GraphicsManager.Draw(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, texture, position, sourceRectangle, color, rotation, origin, scale, effects, layerDepth);
         }
 
         public override void Draw(Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color, float rotation, Vector2 origin, Vector2 scale, SpriteEffects effects, float layerDepth) {
-            GraphicsManager.Draw(0, texture, position, sourceRectangle, color, rotation, origin, scale, effects, layerDepth);
+            GraphicsManager.Draw(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, texture, position, sourceRectangle, color, rotation, origin, scale, effects, layerDepth);
         }
 
         public override void DrawString(SpriteFont spriteFont, string text, Vector2 position, Color color) {
-            GraphicsManager.DrawString(0, spriteFont, text, position, color);
+            GraphicsManager.DrawString(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, spriteFont, text, position, color);
         }
 
         public override void DrawString(SpriteFont spriteFont, StringBuilder text, Vector2 position, Color color) {
-            GraphicsManager.DrawString(0, spriteFont, text, position, color);
+            GraphicsManager.DrawString(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, spriteFont, text, position, color);
         }
 
         public override void DrawString(SpriteFont spriteFont, string text, Vector2 position, Color color, float rotation, Vector2 origin, Vector2 scale, SpriteEffects effects, float layerDepth) {
-            GraphicsManager.DrawString(0, spriteFont, text, position, color, rotation, origin, scale, effects, layerDepth);
+            GraphicsManager.DrawString(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, spriteFont, text, position, color, rotation, origin, scale, effects, layerDepth);
         }
 
         public override void DrawString(SpriteFont spriteFont, string text, Vector2 position, Color color, float rotation, Vector2 origin, float scale, SpriteEffects effects, float layerDepth) {
-            GraphicsManager.DrawString(0, spriteFont, text, position, color, rotation, origin, scale, effects, layerDepth);
+            GraphicsManager.DrawString(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, spriteFont, text, position, color, rotation, origin, scale, effects, layerDepth);
         }
 
         public override void DrawString(SpriteFont spriteFont, StringBuilder text, Vector2 position, Color color, float rotation, Vector2 origin, float scale, SpriteEffects effects, float layerDepth) {
-            GraphicsManager.DrawString(0, spriteFont, text, position, color, rotation, origin, scale, effects, layerDepth);
+            GraphicsManager.DrawString(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, spriteFont, text, position, color, rotation, origin, scale, effects, layerDepth);
         }
 
         public override void DrawString(SpriteFont spriteFont, StringBuilder text, Vector2 position, Color color, float rotation, Vector2 origin, Vector2 scale, SpriteEffects effects, float layerDepth) {
-            GraphicsManager.DrawString(0, spriteFont, text, position, color, rotation, origin, scale, effects, layerDepth);
+            GraphicsManager.DrawString(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, spriteFont, text, position, color, rotation, origin, scale, effects, layerDepth);
         }
 
         public override void Begin() {
-            GraphicsManager.Begin(0);
+            GraphicsManager.Begin(NUCLEAR_WINTER_SPRITE_BATCH_INDEX);
         }
 
         public override void Begin(SpriteSortMode sortMode, BlendState blendState) {
-            GraphicsManager.Begin(0, sortMode, blendState);
+            GraphicsManager.Begin(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, sortMode, blendState);
         }
 
         public override void Begin(SpriteSortMode sortMode, BlendState blendState, SamplerState samplerState, DepthStencilState depthStencilState, RasterizerState rasterizerState) {
-            GraphicsManager.Begin(0, sortMode, blendState, samplerState, depthStencilState, rasterizerState);
+            GraphicsManager.Begin(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, sortMode, blendState, samplerState, depthStencilState, rasterizerState);
         }
 
         public override void Begin(SpriteSortMode sortMode, BlendState blendState, SamplerState samplerState, DepthStencilState depthStencilState, RasterizerState rasterizerState, Effect effect) {
-            GraphicsManager.Begin(0, sortMode, blendState, samplerState, depthStencilState, rasterizerState, effect);
+            GraphicsManager.Begin(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, sortMode, blendState, samplerState, depthStencilState, rasterizerState, effect);
         }
 
         public override void Begin(SpriteSortMode sortMode, BlendState blendState, SamplerState samplerState, DepthStencilState depthStencilState, RasterizerState rasterizerState, Effect effect, Matrix transformMatrix) {
-            GraphicsManager.Begin(0, sortMode, blendState, samplerState, depthStencilState, rasterizerState, effect, transformMatrix);
+            GraphicsManager.Begin(NUCLEAR_WINTER_SPRITE_BATCH_INDEX, sortMode, blendState, samplerState, depthStencilState, rasterizerState, effect, transformMatrix);
         }
 
         public override void End() {
-            GraphicsManager.End(0);
+            GraphicsManager.End(NUCLEAR_WINTER_SPRITE_BATCH_INDEX);
         }
     }
 }
