@@ -245,7 +245,7 @@ namespace Armada
                     }
                 }
 
-                if (timerWas > -10f && _localActiveTimer <= -10f)
+                if (timerWas > -RANKED_LOBBY_TIMEOUT && _localActiveTimer <= -RANKED_LOBBY_TIMEOUT)
                 {
                     DebugTools.Warn(DebugTools.Categories.None)?.Emit("Lobby Timed Out!");
                     EventArgsNetwork networkArgs = new EventArgsNetwork
