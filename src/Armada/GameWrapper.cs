@@ -718,7 +718,7 @@ namespace Armada {
         public Party.Member SetPlayerInCharge(PlayerIndex index) {
             DebugTools.Write("GA_Log: GameWrapper.SetPlayerInCharge(index = {0}) called", index, DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
             Party.Active.Clear();
-            int tmp = (int)index;
+            int gamepadIndex = (int)index;
             User user = PlatformManager.Use.GetLocalUser(index, sendUpdateRequest: false);
             DebugTools.Write("GA_Log:      (user == null) {0}", (user == null), DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
             if (user == null) {
@@ -741,7 +741,7 @@ namespace Armada {
             PlayerId player = PlayerId.Player(playerId, user.Name);
             PlatformManager.Use.SetActiveUser((int)playerId.Handle, this);
 
-            Party.Member ret = new Party.Member(player, tmp, true);
+            Party.Member ret = new Party.Member(player, gamepadIndex, true);
             Party.Active.Add(ret);
 
             PlayerInCharge = index;
