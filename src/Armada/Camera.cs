@@ -144,14 +144,14 @@ namespace Armada
 			_data = data;
 
 			// Converts the yaw from degrees to radians.
-			var apex = (float)( data.Yaw / (FInt)180.0 * (FInt)(Math.PI) );
+			var yaw = (float)( data.Yaw / (FInt)180.0 * (FInt)(Math.PI) );
 			// Only the horizontal direction survives: Y is zeroed and the vector normalized, so
 			// Distance and Zoom do not change the result.
 			facing = (float)data.Distance * new Microsoft.Xna.Framework.Vector3
 					 (
-					 (float)( FInt.Cos( (FInt)apex ) * FInt.Cos( data.Angle * FIntConst.PI / (FInt)180.0 ) ),
+					 (float)( FInt.Cos( (FInt)yaw ) * FInt.Cos( data.Angle * FIntConst.PI / (FInt)180.0 ) ),
 					 (float)( FInt.Sin( data.Angle * FIntConst.PI / (FInt)180.0 ) ),
-					 (float)( FInt.Sin( (FInt)apex ) * FInt.Cos( data.Angle * FIntConst.PI / (FInt)180.0 ) )
+					 (float)( FInt.Sin( (FInt)yaw ) * FInt.Cos( data.Angle * FIntConst.PI / (FInt)180.0 ) )
 					 ) / (float)Zoom;
 			//adjust y because we're looking "horizontally" only 
 			facing.Y = 0.0f;
