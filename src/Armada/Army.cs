@@ -22,7 +22,7 @@ namespace Armada
 
         public Graphics.AnimatedSprite Sprite;
 
-        public RallyOrder(Army rally)
+        public RallyOrder(Army army)
         {
             Sprite = new Graphics.AnimatedSprite();
             Sprite.Init(SpriteData.GetData("spinningcircle"), 0, null);
