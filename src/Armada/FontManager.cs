@@ -90,12 +90,10 @@ namespace Armada
         /// </summary>
         public static void LoadContent( ContentManager content, string language )
         {
-            var safeLanguage = language;
-
             // If there is no folder for the requested language, the default language's folder is
             // used instead. The English checks further down still compare against the requested
             // name, not the folder that was actually picked.
-            var languageFontsPath = Path.Combine( "fonts", safeLanguage );
+            var languageFontsPath = Path.Combine( "fonts", language );
             if ( !Directory.Exists( Path.Combine( Filesystem.CONTENT_ROOT, languageFontsPath ) ) )
             {
                 languageFontsPath = Path.Combine( "fonts", Localization.DefaultLanguage );
@@ -142,7 +140,7 @@ namespace Armada
             _fonts[(int)GameFont.eEditorWorldTextFont] = Filesystem.LoadContent<SpriteFont>( content, Path.Combine( languageFontsPath, "editorworldfont" ) );
 
             //Since the numbers are all that matters, we always have English direct as a fallback
-            if ( safeLanguage.Equals( "english" ) )
+            if ( language.Equals( "english" ) )
             {
                 // For English the English-only slots just alias the fonts already loaded. If
                 // English falls to the default folder, these aliases point at that folder's fonts.
