@@ -95,7 +95,7 @@ namespace Armada
     {
       if (this._model.IsSearching)
       {
-        string str1 = "";
+        string ellipsis = "";
         this._ellipsisTimer -= elapsedTime;
         if (this._ellipsisTimer <= 0.0)
         {
@@ -107,31 +107,28 @@ namespace Armada
         for (int index = 0; index < 4; ++index)
         {
           if (index < this._ellipsisCount)
-            str1 += ".";
+            ellipsis += ".";
           else
-            str1 += " ";
+            ellipsis += " ";
         }
         if (!this._tryingToCreateOrJoinLobby)
         {
-          ArenaMatchmakingModel model = this._model;
-          int key = 497;
           // The shown progress is Tolerance + TIER_MAX * SearchRange out of TIER_MAX * (RANGE_MAX
           // + 1). For example, Tolerance 2 at SearchRange 1 displays TIER_MAX + 2.
           string[] p = new string[3]
           {
-            str1,
+            ellipsis,
             (this._model.Tolerance + ArenaMatchmakingModel.TIER_MAX * this._model.SearchRange).ToString(),
             (ArenaMatchmakingModel.TIER_MAX * (ArenaMatchmakingModel.RANGE_MAX + 1)).ToString()
           };
-          string str2 = ArmadaData.Localization.Format((ArmadaData.LocString) key, p);
-          model.StatusMessage(str2);
+          this._model.StatusMessage(ArmadaData.Localization.Format(ArmadaData.LocString.AMMC_Searching, p));
           this._lobbySearchTimer -= elapsedTime;
           this._model.MatchmakingTime += elapsedTime;
           if (this._lobbySearchTimer <= 0.0)
           {
             // The timer fires every 3 s, but a new query is sent only if none has been answered at
             // the current tolerance. Expanding resets that count and allows another query.
-            this._lobbySearchTimer = 3f;
+            this._lobbySearchTimer = ArenaMatchmakingModel.LOBBY_SEARCH_INTERVAL;
             if (this._model.SearchesAtThisTolerance == 0)
               this.SearchForArenaLobbies();
           }
@@ -197,23 +194,22 @@ namespace Armada
         // lobbies is the same list as e.Lobbies, so the loop below also sees the list with failed
         // lobbies already removed.
         lobbies.RemoveAll(l => this._failedLobbies.Contains(l.Id));
-        int num = lobbies.Count;
+        int lobbyCount = lobbies.Count;
         // Creates a home lobby only when there is none yet and nothing joinable came back. With a
         // home lobby already open, an empty result just waits for the next search.
-        if (!this._model.HomeLobby.IsValid() && num == 0)
+        if (!this._model.HomeLobby.IsValid() && lobbyCount == 0)
         {
           this.AttemptCreateLobby();
         }
-        else if (num > 0)
+        else if (lobbyCount > 0)
         {
           this._joinQueue.Clear();
           foreach (LobbyDescription lobby in e.Lobbies)
           {
-            LobbyDescription lobbyDesc = lobby;
             // Skips the lobby we are in and our own home lobby, so a search never tries to join
             // itself.
-            if (!(lobbyDesc.Id == this._model.CurrentLobby) && !(lobbyDesc.Id == this._model.HomeLobby) && !this._failedLobbies.Contains(lobbyDesc.Id))
-              this._joinQueue.Enqueue(lobbyDesc);
+            if (!(lobby.Id == this._model.CurrentLobby) && !(lobby.Id == this._model.HomeLobby) && !this._failedLobbies.Contains(lobby.Id))
+              this._joinQueue.Enqueue(lobby);
           }
           if (this._joinQueue.Count > 0)
             this.AttemptJoinLobby(this._joinQueue.Dequeue());
@@ -336,7 +332,7 @@ namespace Armada
     private void OnLobbyDataUpdate(object sender, EventArgsLobbyDataChanged e)
     {
       ArmadaDebug.DebugTools.Write("AMMC: OnLobbyDataUpdate", ArmadaDebug.DebugTools.Categories.ArenaEvents, ArmadaDebug.DebugTools.Importance.INFO);
-      MatchProgress matchProgress2 = e.NewInfo.MatchProgress;
+      MatchProgress matchProgress = e.NewInfo.MatchProgress;
       // Updates for a lobby other than the one the model tracks are dropped, so stale events from
       // a lobby already left cannot start a match.
       if (this._model.CurrentLobby != this._netInterface.GetLobbyId())
@@ -347,7 +343,7 @@ namespace Armada
       {
         // Acts only while confirming, once the owner has moved the lobby to ChoosingCommander and
         // at least two players are listed.
-        if (!this._model.IsAwaitingMatchConfirmation || matchProgress2 != MatchProgress.MP_ChoosingCommander || e.NewInfo.Players.Count <= 1)
+        if (!this._model.IsAwaitingMatchConfirmation || matchProgress != MatchProgress.MP_ChoosingCommander || e.NewInfo.Players.Count <= 1)
           return;
         // Hands over only once every player is a Player with a slot and a reported tier. A tier
         // below 0 counts as not yet reported, so one update with partial player data does not
@@ -356,17 +352,17 @@ namespace Armada
         {
           int starsOnLoss = 0;
           int starsOnWin = 0;
-          PlayerInfo playerInfo1 = e.NewInfo.Players.FirstOrDefault<PlayerInfo>(p => p.NetworkType == NetworkTypes.Remote);
-          PlayerInfo playerInfo2 = e.NewInfo.Players.FirstOrDefault<PlayerInfo>(p => p.NetworkType == NetworkTypes.Local);
-          if (playerInfo1 != null && playerInfo2 != null)
+          PlayerInfo remotePlayer = e.NewInfo.Players.FirstOrDefault<PlayerInfo>(p => p.NetworkType == NetworkTypes.Remote);
+          PlayerInfo localPlayer = e.NewInfo.Players.FirstOrDefault<PlayerInfo>(p => p.NetworkType == NetworkTypes.Local);
+          if (remotePlayer != null && localPlayer != null)
           {
-            int currentTier1 = playerInfo1.CurrentTier;
-            int currentTier2 = playerInfo2.CurrentTier;
+            int remoteTier = remotePlayer.CurrentTier;
+            int localTier = localPlayer.CurrentTier;
             // GetStarsToLose is called with its arguments swapped for the win case. Loss uses
             // (local tier, remote tier) and win uses (remote tier, local tier). Both stay 0 unless
             // a remote and a local player are both present.
-            starsOnLoss = this._model.GetStarsToLose(currentTier2, currentTier1);
-            starsOnWin = this._model.GetStarsToLose(currentTier1, currentTier2);
+            starsOnLoss = this._model.GetStarsToLose(localTier, remoteTier);
+            starsOnWin = this._model.GetStarsToLose(remoteTier, localTier);
           }
           this.TransferControlToCustomLobby(starsOnLoss, starsOnWin);
         }
@@ -437,7 +433,7 @@ namespace Armada
       ArmadaDebug.DebugTools.Assert(this.SubscribedToEvents, "AMMC: StartSearching() called, but AMMC is not subscribed to net events!");
       ArmadaDebug.DebugTools.Assert(Singleton<LobbyManager>.Use.CustomLobbyController.SubscribedToEvents, "AMMC: StartSearching() called, but CLC is not subscribed to net events!");
       ArmadaDebug.DebugTools.Info("AMMC: StartSearching()", ArmadaDebug.DebugTools.Categories.ArenaEvents);
-      this._lobbySearchTimer = 3f;
+      this._lobbySearchTimer = ArenaMatchmakingModel.LOBBY_SEARCH_INTERVAL;
       this._unresponsiveSearches = 0;
       this._model.UpdateArenaLobbyAge();
       this._model.MatchmakingTime = 0.0f;
@@ -484,7 +480,7 @@ namespace Armada
     {
       ArmadaDebug.DebugTools.Info("AMMC: Awaiting match confirmation.", ArmadaDebug.DebugTools.Categories.ArenaEvents);
       // The opponent has 10 s to confirm, and Update counts it down.
-      this._awaitMatchConfirmationTimer = 10f;
+      this._awaitMatchConfirmationTimer = ArenaMatchmakingModel.AWAIT_MATCH_CONFIRM_TIME;
       this._model.SetState(ArenaMatchmakingModel.MatchmakingState.AwaitingMatchConfirmation);
       this._model.StatusMessage(ArmadaData.Localization.Get(ArmadaData.LocString.AMMC_Status_ConfirmingMatch));
     }

@@ -245,7 +245,7 @@ namespace Armada
                     }
                 }
 
-                if (timerWas > -10f && _localActiveTimer <= -10f)
+                if (timerWas > -RANKED_LOBBY_TIMEOUT && _localActiveTimer <= -RANKED_LOBBY_TIMEOUT)
                 {
                     DebugTools.Warn(DebugTools.Categories.None)?.Emit("Lobby Timed Out!");
                     EventArgsNetwork networkArgs = new EventArgsNetwork
@@ -1337,9 +1337,9 @@ namespace Armada
                         {
                             playerInfo.Faction = (playerInfo.Faction + 1) % 4;
                             isValid = true;
-                            foreach (PlayerInfo playerInfo2 in sortedPlayers)
+                            foreach (PlayerInfo member in sortedPlayers)
                             {
-                                if (playerInfo2.Id != playerInfo.Id && playerInfo2.Faction == playerInfo.Faction)
+                                if (member.Id != playerInfo.Id && member.Faction == playerInfo.Faction)
                                 {
                                     isValid = false;
                                 }
