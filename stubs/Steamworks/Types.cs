@@ -120,7 +120,7 @@ namespace Steamworks
         k_ERemoteStoragePublishedFileVisibilityPublic,
     }
 
-    /// <summary>Flags of an item's state; the game also tests 4 for installed and 16 for downloading.</summary>
+    /// <summary>Flags of an item's state; the game also tests 16 for downloading.</summary>
     public enum EItemState
     {
         k_EItemStateSubscribed = 1,
