@@ -71,14 +71,14 @@ namespace Armada.Scripts
             base.StartOnce(description);
 
             // Per-mission overrides of the music intensity transitions.
-            SkirmishMusicTransitions[0] = 0.1f;
-            SkirmishMusicTransitions[1] = 0.1f;
-            SkirmishMusicTransitions[2] = 0.35f;
-            SkirmishMusicTransitions[3] = 0.17f;
-            SkirmishMusicTransitions[4] = 0.5f;
-            SkirmishMusicTransitions[5] = 0.45f;
-            SkirmishMusicTransitions[6] = 0.50f;
-            SkirmishMusicTransitions[7] = 0.1f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T0to1] = 0.1f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T1to0] = 0.1f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T1to2] = 0.35f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T2to1] = 0.17f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T2to3] = 0.5f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T3to4] = 0.45f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T4to3] = 0.50f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T4to0] = 0.1f;
 
 
             Cold = true;

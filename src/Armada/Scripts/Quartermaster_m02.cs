@@ -47,11 +47,11 @@ namespace Armada.Scripts
             SpawnDefensiveStructuresInTerritory(1, (240 * difficulty).IntValue, new List<StructureData> { StructureData.GetData("structure_landmine") });
             SpawnDefensiveStructuresInTerritory(1, (360 * difficulty).IntValue, new List<StructureData> { StructureData.GetData("structure_machinegun") });
             
-            SkirmishMusicTransitions[2] = 0.35f;
-            SkirmishMusicTransitions[3] = 0.17f;
-            SkirmishMusicTransitions[4] = 0.5f;
-            SkirmishMusicTransitions[5] = 0.35f;
-            SkirmishMusicTransitions[6] = 0.50f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T1to2] = 0.35f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T2to1] = 0.17f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T2to3] = 0.5f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T3to4] = 0.35f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T4to3] = 0.50f;
 
         }
 

@@ -46,11 +46,11 @@ namespace Armada.Scripts
         {
             base.StartOnce(description);
 
-            SkirmishMusicTransitions[2] = 0.35f;
-            SkirmishMusicTransitions[3] = 0.17f;
-            SkirmishMusicTransitions[4] = 0.5f;
-            SkirmishMusicTransitions[5] = 0.35f;
-            SkirmishMusicTransitions[6] = 0.50f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T1to2] = 0.35f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T2to1] = 0.17f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T2to3] = 0.5f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T3to4] = 0.35f;
+            SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T4to3] = 0.50f;
 
             // Players 0 and 3 stay at full strength; factions 1 and 2 scale with difficulty.
             var scaleUnits = new SortedDictionary<int, FInt> { { 0, 1 }, { 1, difficulty }, { 2, difficulty }, { 3, 1 } };

@@ -77,14 +77,14 @@ namespace Armada.Scripts
 			// 540 s. Difficulty 4 would divide by zero.
 			_foodRateIncreasePerSecond = FIntConst.OneF / (120 - difficulty * 30);
 			
-			SkirmishMusicTransitions[0] = 0.1f;
-			SkirmishMusicTransitions[1] = 0.0f;
-			SkirmishMusicTransitions[2] = 0.3f;
-			SkirmishMusicTransitions[3] = 0.2f;
-			SkirmishMusicTransitions[4] = 0.5f;
-			SkirmishMusicTransitions[5] = 0.3f;
-			SkirmishMusicTransitions[6] = 0.5f;
-			SkirmishMusicTransitions[7] = 0.1f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T0to1] = 0.1f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T1to0] = 0.0f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T1to2] = 0.3f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T2to1] = 0.2f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T2to3] = 0.5f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T3to4] = 0.3f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T4to3] = 0.5f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T4to0] = 0.1f;
 			
 			for(int i = 1; i < 4; ++i)
 			{
