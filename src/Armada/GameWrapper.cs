@@ -639,9 +639,9 @@ namespace Armada {
                 (instance as BaseData).LoadContent(content, GraphicsDevice, ArmadaData.BaseData.SanitizeName(file), dataSet);
 
                 if (ArmadaData.OptionsData.Active.Debugging.GetAssetHash) {
-                    int i = (instance as BaseData).GetDataHash();
-                    DebugTools.Write("Asset: {0} | {1}", ArmadaData.BaseData.SanitizeName(file), i, DebugTools.Categories.Initialization, DebugTools.Importance.VERBOSE);
-                    _assetHash = unchecked((_assetHash ^ i) * 16777619);
+                    int hash = (instance as BaseData).GetDataHash();
+                    DebugTools.Write("Asset: {0} | {1}", ArmadaData.BaseData.SanitizeName(file), hash, DebugTools.Categories.Initialization, DebugTools.Importance.VERBOSE);
+                    _assetHash = unchecked((_assetHash ^ hash) * 16777619);
                 }
             }
         }
