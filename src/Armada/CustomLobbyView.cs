@@ -157,10 +157,9 @@ namespace Armada
             _popupGroup = new BoxGroup( Screen, Orientation.Horizontal, 100, Anchor.Center );
             AddChild( _popupGroup );
 
-            // The array is indexed [slot, popup type]: index 0 is the commander popup and index 1
-            // the deck popup, matching the LobbyPopupType values. Four slots are always built,
-            // even when the map has fewer, so every loop over 0..3 can assume a popup exists.
-            _lobbyPopups = new LobbyPopup[4, 2];
+            // The array is indexed [slot, LobbyPopupType]. Four slots are always built, even when
+            // the map has fewer, so every loop over 0..3 can assume a popup exists.
+            _lobbyPopups = new LobbyPopup[4, (int)LobbyPopupType.NumLobbyPopupTypes];
             for( int i = 0; i < 4; ++i )
             {
                 // The x offset starts at screen centre and is spread by slot relative to half the
@@ -174,7 +173,7 @@ namespace Armada
                 commanderSelectionPopup.AnchoredRect = AnchoredRect.CreateTopLeftAnchored( popupX, -Screen.Height - 50, commanderSelectionPopup.ContentWidth, commanderSelectionPopup.ContentHeight );
                 AddChild( commanderSelectionPopup );
                 commanderSelectionPopup.Visible = false;
-                _lobbyPopups[i, 0] = commanderSelectionPopup;
+                _lobbyPopups[i, (int)LobbyPopupType.CommanderSelection] = commanderSelectionPopup;
 				
                 LobbyPopupDeckOptions deckSelectionPopup = new LobbyPopupDeckOptions( Screen, _model, this, _controller );
                 // Deck popups start on a quarter-width grid. ComputePopupX recomputes their real x
@@ -182,7 +181,7 @@ namespace Armada
                 deckSelectionPopup.AnchoredRect = AnchoredRect.CreateTopLeftAnchored( screenMarginLeft + (Screen.Width - screenMarginTotal) / 4 * i, -Screen.Height - 50, deckSelectionPopup.ContentWidth, deckSelectionPopup.ContentHeight );
                 AddChild( deckSelectionPopup );
                 deckSelectionPopup.Visible = false;
-                _lobbyPopups[i, 1] = deckSelectionPopup;
+                _lobbyPopups[i, (int)LobbyPopupType.DeckSelection] = deckSelectionPopup;
             }
 
             // timers
@@ -230,7 +229,7 @@ namespace Armada
                                      ( b, i ) =>
                                      {
                                          int deckFocusedSlot = GetFocusedSlot( i );
-                                         ( _lobbyPopups[deckFocusedSlot, 1] as LobbyPopupDeckOptions ).ToggleMoreInfo();
+                                         ( _lobbyPopups[deckFocusedSlot, (int)LobbyPopupType.DeckSelection] as LobbyPopupDeckOptions ).ToggleMoreInfo();
                                      } );
             _unitInfoHint.RespectListenIndex = false;
             AddButtonHint( _unitInfoHint, Anchor.Start, null, Orientation.Horizontal, 20 );
@@ -488,7 +487,7 @@ namespace Armada
         /// </summary>
         private int ComputePopupX( int index, int j )
         {
-            if( j == 0 ) // commander popups
+            if( j == (int)LobbyPopupType.CommanderSelection ) // commander popups
             {
                 int numPlayers = _model.LobbyInfo.WorldDescription.NumMapSlots();
                 // With more than 3 map slots, commander popups touch. Otherwise they get 40 pixels
@@ -697,7 +696,7 @@ namespace Armada
                             },
                             ( string str ) =>
                             {
-                                Manager.Push( new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager, Localization.Get( ArmadaData.LocString.LobbyView_PasswordInvalid ), PaneStyle.Error ) );
+                                Manager.Push( new ScreenMessage<ArmadaMenuManager>( Manager, Localization.Get( ArmadaData.LocString.LobbyView_PasswordInvalid ), PaneStyle.Error ) );
                             }, PaneStyle.Small );
 
 
@@ -764,7 +763,7 @@ namespace Armada
             // A gamepad that already drives a local player gets a prompt and does not add a second
             // one.
             if (currentPlayer != null) {
-                ScreenMessage<ArmadaMenuManager> screenMessage = new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)Manager, Localization.Get(LocString.CL_SplitScreenControllerPrompt), PaneStyle.Confirm);
+                ScreenMessage<ArmadaMenuManager> screenMessage = new ScreenMessage<ArmadaMenuManager>(Manager, Localization.Get(LocString.CL_SplitScreenControllerPrompt), PaneStyle.Confirm);
                 Manager.Push(screenMessage);
                 return;
             }
@@ -805,14 +804,14 @@ namespace Armada
 
         public void DisplayLobbyMessage( string message )
         {
-            ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager, message, PaneStyle.Confirm );
+            ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>( Manager, message, PaneStyle.Confirm );
             Manager.Push( screen );
             HidePopups( LobbyPopupTweenDir.Up );
         }
 
         public void DisplayLobbyMessage( string message, System.Action onConfirm, System.Action onCancel, bool respectListenIndex = false )
         {
-            ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager, message, PaneStyle.Confirm, onConfirm, onCancel );
+            ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>( Manager, message, PaneStyle.Confirm, onConfirm, onCancel );
 
             screen.ChangeGamepadIndex( Screen.Game.PlayerInCharge.GetValueOrDefault(), respectListenIndex );
             Manager.Push( screen );
@@ -1027,7 +1026,7 @@ namespace Armada
             Close();
             // An error code of 0 means a normal leave, so no message is shown.
             if( e.Error != 0 )
-                Manager.Push( new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager, e.ErrorString, PaneStyle.Error ) );
+                Manager.Push( new ScreenMessage<ArmadaMenuManager>( Manager, e.ErrorString, PaneStyle.Error ) );
         }
 
         private void HideState( MatchProgress state )
@@ -1086,7 +1085,7 @@ namespace Armada
                 // If the mod failed to load, the user's only choice is to leave the lobby.
                 if (mod.ModFailedToLoad)
                 {
-                    ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)Manager, "Mod failed to load. Please try re-joining the lobby.", PaneStyle.Confirm, onConfirm: () => {
+                    ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>(Manager, "Mod failed to load. Please try re-joining the lobby.", PaneStyle.Confirm, onConfirm: () => {
                         Close();
 
                         var args = new EventArgsNetwork();
@@ -1103,7 +1102,7 @@ namespace Armada
                     {
                         description = description.Substring(0, 797) + "...";
                     }
-                    ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)Manager, description, PaneStyle.Confirm, onConfirm: () => { _modKnown = true; });
+                    ScreenMessage<ArmadaMenuManager> screen = new ScreenMessage<ArmadaMenuManager>(Manager, description, PaneStyle.Confirm, onConfirm: () => { _modKnown = true; });
                     Manager.Push(screen);
                 }
                 else

@@ -31,11 +31,11 @@ namespace Armada
 
 			if (_worlds.Count == 0)
 			{
-				var title = new Label(Screen, Localization.Get(LocString.MM_ReplaySelection_NoReplays));
-				title.Font = Screen.Style.Fonts[28];
-				title.Color = title.BaseColor = GUIManager.MenuTextColor;
-				title.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);
-				_group.AddChild(title);
+				var none = new Label(Screen, Localization.Get(LocString.MM_ReplaySelection_NoReplays));
+				none.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
+				none.Color = none.BaseColor = GUIManager.MenuTextColor;
+				none.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);
+				_group.AddChild(none);
 
 				// With no worlds there is nothing to select, rename or delete, so those buttons
 				// are hidden.
@@ -93,7 +93,7 @@ namespace Armada
 				if (!renamed)
 				{
 					Manager.PopPopup(Manager.TopMostPopup);
-					Manager.Push(new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)Manager, Localization.Get(ArmadaData.LocString.WorldSelection_OverwritePrompt), PaneStyle.Confirm,
+					Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager, Localization.Get(ArmadaData.LocString.WorldSelection_OverwritePrompt), PaneStyle.Confirm,
 						() =>
 						{
 							// On confirm, the existing target in the same directory is deleted
@@ -107,7 +107,7 @@ namespace Armada
 				// This refresh also runs while the overwrite prompt is still open, so the list
 				// changes again after the user confirms.
 				RefreshList();
-			}, (invalidStr) => { Manager.Push(new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)Manager, Localization.Format(ArmadaData.LocString.WorldSelection_InvalidName, invalidStr), PaneStyle.Error)); },
+			}, (invalidStr) => { Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager, Localization.Format(ArmadaData.LocString.WorldSelection_InvalidName, invalidStr), PaneStyle.Error)); },
 				Path.GetFileNameWithoutExtension(_currentFile));
 
 			Manager.Push(textbox);

@@ -31,10 +31,10 @@ namespace Armada
 				_versionLabel.Text = GetRegionString();
 				// Re-measure after the text changes. The rect is sized from the string, so a
 				// longer region name would otherwise be clipped.
-				Microsoft.Xna.Framework.Vector2 vector = _versionLabel.Font.MeasureString( _versionLabel.Text );
+				Microsoft.Xna.Framework.Vector2 textSize = _versionLabel.Font.MeasureString( _versionLabel.Text );
 				// Anchored 20 px from the right and 30 px from the bottom. The width gets 40 px of
 				// padding, e.g. measured text 180 px wide gives a 220 px rect.
-				_versionLabel.AnchoredRect = NuclearWinter.UI.AnchoredRect.CreateBottomRightAnchored( 20, 30, (int)(vector.X) + 40, (int)(vector.Y) ); 
+				_versionLabel.AnchoredRect = NuclearWinter.UI.AnchoredRect.CreateBottomRightAnchored( 20, 30, (int)(textSize.X) + 40, (int)(textSize.Y) ); 
 			}
             // The timer is armed by OnIntroVideoFinished with 1.0. It is zero at all other times,
             // so this block does nothing until a new campaign reaches that point.
@@ -288,7 +288,7 @@ namespace Armada
             _versionLabel.Color = Microsoft.Xna.Framework.Color.White;
             // Font slot 29 of the screen style. The rect below is sized from whatever this font
             // measures.
-            _versionLabel.Font = Screen.Style.Fonts[29];
+            _versionLabel.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular24];
 			Microsoft.Xna.Framework.Vector2 textSize = _versionLabel.Font.MeasureString( text );
             _versionLabel.AnchoredRect = NuclearWinter.UI.AnchoredRect.CreateBottomRightAnchored( 20, 30, (int)(textSize.X) + 40, (int)(textSize.Y) ); 
 			AddChild( _versionLabel );
@@ -417,7 +417,7 @@ namespace Armada
 		{
 			// Opening the browser is asked for first. Only YES starts the process, and NO closes
 			// the prompt with no action.
-			ScreenMessage<ArmadaMenuManager> msg = new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager,
+			ScreenMessage<ArmadaMenuManager> msg = new ScreenMessage<ArmadaMenuManager>( Manager,
 				ArmadaData.Localization.Get( ArmadaData.LocString.MM_ButtonCommunityOpenBrowserPrompt),
 				PaneStyle.Confirm,
 				() => {
@@ -497,7 +497,7 @@ namespace Armada
                 }
                 catch (System.InvalidOperationException)
                 {
-                    Manager.Push(new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)Manager,
+                    Manager.Push(new ScreenMessage<ArmadaMenuManager>(Manager,
                         ArmadaData.Localization.Get(ArmadaData.LocString.MM_VideoPlaybackError), PaneStyle.Error));
                 }
             }
@@ -840,7 +840,7 @@ ArmadaDebug.DebugTools.Info( ArmadaDebug.DebugTools.Categories.None )?.Emit( "Sc
                             }
                             catch( System.InvalidOperationException )
                             {
-                                Manager.Push( new ScreenMessage<ArmadaMenuManager>( (ArmadaMenuManager)Manager,
+                                Manager.Push( new ScreenMessage<ArmadaMenuManager>( Manager,
                                     ArmadaData.Localization.Get( ArmadaData.LocString.MM_VideoPlaybackError),
                                     PaneStyle.Error,
                                     ()=>{ OnIntroVideoFinished( null, null ); },

@@ -82,13 +82,13 @@ namespace Armada
                 this._currentFile = cf.Item;
             });
 
-            this._fileList.EventSelectedItemInteracted.Listen(delegate(object sender, ModInfo str)
+            this._fileList.EventSelectedItemInteracted.Listen(delegate(object sender, ModInfo mod)
             {
                 if (CancelInputs)
                 {
                     return;
                 }
-                this._currentFile = str;
+                this._currentFile = mod;
                 SelectMod(null, (int)PlayerInCharge);
             });
 
@@ -97,7 +97,7 @@ namespace Armada
             this._onComplete = onComplete;
 
             this._refreshing = new Label(Screen, Localization.Get(ArmadaData.LocString.FindMatch_Refreshing), Anchor.Center);
-            this._refreshing.Font = Screen.Style.Fonts[28];
+            this._refreshing.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
             this._refreshing.Color = this._refreshing.BaseColor = GUIManager.MenuTextColor;
             this._refreshing.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);
             this._group.AddChild(_refreshing);
@@ -133,7 +133,7 @@ namespace Armada
             if(mods.Count == 0)
             {
                 Label none = new Label(Screen, Localization.Get(ArmadaData.LocString.WorldGen_None), Anchor.Center);
-                none.Font = Screen.Style.Fonts[28];
+                none.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormRegular22];
                 none.Color = none.BaseColor = GUIManager.MenuTextColor;
                 none.AnchoredRect = AnchoredRect.CreateTopAnchored(20, 60, 20, 100);
                 this._group.AddChild(none);
@@ -221,10 +221,10 @@ namespace Armada
                 this._select.Visible = true;
 
                 DebugTools.WriteLine("Found " + this._mods.Count + " mods:");
-                foreach (ModInfo fileDesc in this._mods)
+                foreach (ModInfo mod in this._mods)
                 {
-                    DebugTools.WriteLine("- " + fileDesc.ModName + " (PID: " + fileDesc.PublishedId + ") @ " + fileDesc.ModPath);
-                    this._fileList.Add(fileDesc, fileDesc.ModName, false);
+                    DebugTools.WriteLine("- " + mod.ModName + " (PID: " + mod.PublishedId + ") @ " + mod.ModPath);
+                    this._fileList.Add(mod, mod.ModName, false);
                 }
                 // Selects the list's default selected item so Select works without the user
                 // clicking first.

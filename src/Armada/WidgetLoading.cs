@@ -15,8 +15,7 @@ namespace Armada
         public const int WIDTH = 200;
 
         /// <summary>
-        /// Minimum display time; Hide waits out the rest of it, using the same 0.5 written
-        /// literally.
+        /// Minimum display time; Hide waits out the rest of it.
         /// </summary>
         public const float HOLD_TIME = 0.5f;
 
@@ -34,18 +33,18 @@ namespace Armada
 
         public WidgetLoading(Screen screen) : base(screen)
         {
-            ArmadaImage armadaImage = new ArmadaImage(Screen, "ui/menus/buttonhintbg", true);
-            armadaImage.AnchoredRect = AnchoredRect.CreateLeftAnchored(0, 6, 12, 200);
-            AddChild(armadaImage);
+            ArmadaImage background = new ArmadaImage(Screen, "ui/menus/buttonhintbg", true);
+            background.AnchoredRect = AnchoredRect.CreateLeftAnchored(0, 6, 12, 200);
+            AddChild(background);
             _baseText = Localization.Get(LocString.LOAD_Saving);
             _label = new Label(screen, _baseText, Anchor.Start, GUIManager.MenuTextColor);
             _label.AnchoredRect = AnchoredRect.CreateLeftAnchored(64, 6, 12, 200);
             _label.Font = Screen.Style.Fonts[(int)FontManager.GameFont.SnowstormBold34];
             _label.Color = (_label.BaseColor = GUIManager.MenuTextColor);
             AddChild(_label);
-            ArmadaImage armadaImage2 = new ArmadaImage(Screen, "ui/menus/lobbytimer_pog", true);
-            armadaImage2.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(-16, -20, 80, 80);
-            AddChild(armadaImage2);
+            ArmadaImage pog = new ArmadaImage(Screen, "ui/menus/lobbytimer_pog", true);
+            pog.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(-16, -20, 80, 80);
+            AddChild(pog);
             UpdateContentSize();
         }
 
@@ -93,8 +92,8 @@ namespace Armada
 
         protected internal override void UpdateContentSize()
         {
-            ContentWidth = 200;
-            ContentHeight = 50;
+            ContentWidth = WIDTH;
+            ContentHeight = HEIGHT;
         }
 
         public Tween Show()
@@ -107,7 +106,7 @@ namespace Armada
         {
             // If the widget has been shown for 0.2 s, the fade-out starts after 0.3 s more; after
             // 0.5 s it starts at once.
-            return Wait(Math.Max(0f, 0.5f - _timer)).OnComplete(delegate {
+            return Wait(Math.Max(0f, HOLD_TIME - _timer)).OnComplete(delegate {
                 FadeOut(0.1f).Ease(Ease.CubeOut);
             });
         }

@@ -248,7 +248,7 @@ namespace Armada.Network
 			}
         }
 
-#if false // built from GalaxyManager.2.cs
+#if false // built from GalaxyManager.Steam.cs
 		public override void Dispose()
 		{
 			// Does nothing if Init never ran, and only the first call shuts down.
@@ -420,7 +420,7 @@ namespace Armada.Network
 			Console.WriteLine(builder);
 		}
 
-#if false // built from GalaxyManager.2.cs
+#if false // built from GalaxyManager.Steam.cs
 		public override void Update(float elapsedTime)
 		{
 			// Accumulates elapsed time; ElapsedSinceRealtimeMultiplayerUsed measures against this
@@ -442,20 +442,20 @@ namespace Armada.Network
             if (this._apiOk)
             {
 				msgSize = 0;
-                uint temp = 0u;
+                uint availableBytes = 0u;
                 // Reads at most one packet per call; the reported size allocates a buffer of
                 // exactly that length.
-                if (Galaxy.Api.GalaxyInstance.Networking().IsP2PPacketAvailable(ref temp))
+                if (Galaxy.Api.GalaxyInstance.Networking().IsP2PPacketAvailable(ref availableBytes))
                 {
-                    msgSize = temp;
+                    msgSize = availableBytes;
                     msg = new byte[msgSize];
-                    uint temp2 = 0u;
-                    GalaxyID db = new GalaxyID();
-                    if (Galaxy.Api.GalaxyInstance.Networking().ReadP2PPacket(msg, msgSize, ref temp2, ref db))
+                    uint readBytes = 0u;
+                    GalaxyID remoteId = new GalaxyID();
+                    if (Galaxy.Api.GalaxyInstance.Networking().ReadP2PPacket(msg, msgSize, ref readBytes, ref remoteId))
                     {
                         // On a failed read the code falls through and returns false with a null
                         // msg.
-                        from = NetPlayerId.Online(db.ToUint64());
+                        from = NetPlayerId.Online(remoteId.ToUint64());
                         return true;
                     }
                 }
@@ -471,7 +471,7 @@ namespace Armada.Network
 			return false;
 		}
 
-#if false // built from GalaxyManager.2.cs
+#if false // built from GalaxyManager.Steam.cs
 		public override void SetPlayedWith(List<Armada.Network.Player> players)
 		{
 		}
@@ -491,7 +491,7 @@ namespace Armada.Network
 			return 0;
 		}
 
-#if false // built from GalaxyManager.2.cs
+#if false // built from GalaxyManager.Steam.cs
 		public override string GetLanguage()
 		{
 			// A user language override takes precedence over the platform's language.
@@ -588,7 +588,7 @@ namespace Armada.Network
 		{
 			// Hex formatting: 255 shows "Error: FF", and -1 shows "Error: FFFFFFFF".
 			var errMsg = String.Format("Error: {0:X}", errorCode);
-			var pushMe = new ScreenMessage<ArmadaMenuManager>((ArmadaMenuManager)_game.StateShell.GUIManager, errMsg, PaneStyle.Error);
+			var pushMe = new ScreenMessage<ArmadaMenuManager>(_game.StateShell.GUIManager, errMsg, PaneStyle.Error);
 			_game.StateShell.GUIManager.Push(pushMe);
 		}
 

@@ -93,14 +93,14 @@ namespace Armada.Scripts
 		{
 			base.StartOnce(description);
 
-			SkirmishMusicTransitions[0] = 0.1f;
-			SkirmishMusicTransitions[1] = 0f;
-			SkirmishMusicTransitions[2] = 0.3f;
-			SkirmishMusicTransitions[3] = 0.2f;
-			SkirmishMusicTransitions[4] = 0.5f;
-			SkirmishMusicTransitions[5] = 0.3f;
-			SkirmishMusicTransitions[6] = 0.5f;
-			SkirmishMusicTransitions[7] = 0.1f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T0to1] = 0.1f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T1to0] = 0f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T1to2] = 0.3f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T2to1] = 0.2f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T2to3] = 0.5f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T3to4] = 0.3f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T4to3] = 0.5f;
+			SkirmishMusicTransitions[(int)MusicManager.SkirmishMusicTransition.T4to0] = 0.1f;
 			
 			StarvationEnabled = false;
 			_playerArmy.Food = 60;
@@ -302,10 +302,10 @@ namespace Armada.Scripts
 				Point2 position = _spawnPositions[next];
 				if (this.World.Factions[playerIndex].Army.CanBuild(structure, position).HasOnly(Army.BuildResponse.NeedFood | Army.BuildResponse.NotAllowed | Army.BuildResponse.Queue | Army.BuildResponse.HQIncomplete | Army.BuildResponse.OutsideTerritory | Army.BuildResponse.MustBuildNextToHQ | Army.BuildResponse.BlockedByUnit))
 				{
-					Structure u = this.SpawnStructure(structure.GetName(), position, playerIndex, true, false, name);
+					Structure spawned = this.SpawnStructure(structure.GetName(), position, playerIndex, true, false, name);
 					// Spawned structures are 10 seconds from completion, or complete at once if
 					// their build time is 10 or less.
-					u.BuildProgress = FInt.Max(0, structure.BuildTime - 10);
+					spawned.BuildProgress = FInt.Max(0, structure.BuildTime - 10);
 					food -= structure.GetProductionCost();
 				}
 				next = (next + 1) % _spawnPositions.Count;
