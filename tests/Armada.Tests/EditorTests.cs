@@ -265,7 +265,7 @@ namespace Armada.Tests
                 Button resume = FindButton(pause, Localization.Get(LocString.PM_ResumeGame));
                 Assert.Same(resume, view.PopupScreen.Root.HitTest(resume.LayoutRect.Center));
                 _game.Press(1, Keys.Escape);
-                _game.RunFrames(20);
+                _game.RunFramesUntil(() => view.TopMostPopup == null);
                 Assert.Null(view.TopMostPopup);
             }
             finally

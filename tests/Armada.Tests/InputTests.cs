@@ -145,7 +145,7 @@ namespace Armada.Tests
                 _game.RunFrames(20);
                 Assert.IsType<ScreenEditorPause>(view.TopMostPopup);
                 _game.Press(1, Keys.Escape);
-                _game.RunFrames(20);
+                _game.RunFramesUntil(() => view.TopMostPopup == null);
                 Assert.Null(view.TopMostPopup);
             }
             finally

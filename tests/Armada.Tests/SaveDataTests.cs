@@ -48,7 +48,7 @@ namespace Armada.Tests
                     _game.RunFrames(10);
                     Descendants(shell.TopMostPopup).OfType<CheckBox>().Single(b => b.Text == box).OnClick();
                     _game.Press(Keys.Escape);
-                    _game.RunFrames(20);
+                    _game.RunFramesUntil(() => shell.TopMostPopup == select);
                     Assert.Same(select, shell.TopMostPopup);
                 }
                 var customization = new ScreenCustomization(shell, shell.GetWorld());
@@ -57,7 +57,7 @@ namespace Armada.Tests
                 Button flag = Descendants(customization).OfType<Button>().Single(b => 1.Equals(b.Tag));
                 flag.ClickHandler(flag);
                 _game.Press(Keys.Escape);
-                _game.RunFrames(20);
+                _game.RunFramesUntil(() => shell.TopMostPopup == select);
                 Assert.Same(select, shell.TopMostPopup);
 
                 SessionIO.LoadOptions();
