@@ -45,7 +45,7 @@ namespace Armada.Tests
                 foreach ((string open, string box) in new[] { ("OpenGraphicsOptions", "MM_Minimap_FogOfWar"), ("OpenGameplayOptions", "MM_OtherOptions_Blood") })
                 {
                     selectType.GetMethod(open).Invoke(select, new object[] { null });
-                    _game.RunFrames(10);
+                    _game.WaitForInput(shell.TopMostPopup.GetType().Name);
                     Descendants(shell.TopMostPopup).OfType<CheckBox>().Single(b => b.Text == box).OnClick();
                     _game.Press(Keys.Escape);
                     _game.RunFramesUntil(() => shell.TopMostPopup == select);
@@ -53,7 +53,7 @@ namespace Armada.Tests
                 }
                 var customization = new ScreenCustomization(shell, shell.GetWorld());
                 shell.Push(customization);
-                _game.RunFrames(10);
+                _game.WaitForInput(nameof(ScreenCustomization));
                 Button flag = Descendants(customization).OfType<Button>().Single(b => 1.Equals(b.Tag));
                 flag.ClickHandler(flag);
                 _game.Press(Keys.Escape);

@@ -264,7 +264,7 @@ namespace Armada.Tests
             PlayerId player = PlayerId.Player(NetPlayerId.Offline(1), "player");
             Party.Active.Add(new Party.Member(player, 0, true));
             // An indicator still fading from an earlier save is let finish first.
-            for (int i = 0; i < 120 && _game.LoadingWidget.IsAnimating; i++)
+            for (int i = 0; i < 600 && _game.LoadingWidget.IsAnimating; i++)
             {
                 _game.RunOneFrame();
             }
