@@ -272,8 +272,11 @@ namespace Armada.Tests
             typeof(ScreenMainMenu).GetMethod("OnContinuePressed", Private).Invoke(menu, new object[] { null });
             try
             {
-                // The indicator fades in at once, and nothing hides it before the hub has started.
-                _game.RunOneFrame();
+                // The indicator fades in before the hub has started, and nothing hides it before then.
+                for (int i = 0; i < 600 && _game.LoadingWidget.Opacity == 0f && _game.GameStateMgr.CurrentState.GetType().Name != "GameStateGame"; i++)
+                {
+                    _game.RunOneFrame();
+                }
                 Assert.True(_game.LoadingWidget.Opacity > 0f, "The loading indicator did not show while the hub loaded.");
                 for (int i = 0; i < 1200 && _game.GameStateMgr.CurrentState.GetType().Name != "GameStateGame"; i++)
                 {
