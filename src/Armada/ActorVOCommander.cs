@@ -537,12 +537,12 @@ namespace Armada
                     bool lostEnoughValueToRespond = _valueLost > _entity.Faction.NetWorth * MinNetWorthValueKilledForResponse;
 
                     // Win is checked first. If both conditions hold, only the win line plays.
-                    if (killedEnoughValueToRespond && _valueKilled > _valueLost * ValueDiffForResponse)
+                    if (killedEnoughValueToRespond && _valueKilled * ValueDiffForResponse > _valueLost)
                     {
                         Speak(LocString.VO_BattleWin, DialogType.CommanderBarkFlavor);
                         _battleResponseTimer = BattleResponseTimeout;
                     }
-                    else if(lostEnoughValueToRespond && _valueLost > _valueKilled * ValueDiffForResponse)
+                    else if(lostEnoughValueToRespond && _valueLost * ValueDiffForResponse > _valueKilled)
                     {
                         Speak(LocString.VO_BattleLoss, DialogType.CommanderBarkFlavor);
                         _battleResponseTimer = BattleResponseTimeout;
