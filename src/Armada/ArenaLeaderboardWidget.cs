@@ -229,7 +229,7 @@ namespace Armada
 		/// <summary>
 		/// AllTime pages are fetched from the server, for example page 2 asks for 21 to 31.
 		/// Standings always fetches entries 1 to 1000 and is paged locally in Refresh. IsLoading is
-		/// set before the id check, so a null id leaves loading stuck.
+		/// cleared again when the id is not resolved yet, so a later request can retry.
 		/// </summary>
 		public void RequestLeaderboardScores()
 		{
@@ -252,7 +252,10 @@ namespace Armada
 			}
 
 			if (_currentLeaderboard == null)
+			{
+				IsLoading = false;
 				return;
+			}
 
 			// For Me on AllTime, the range is moved back by 5 so the user ends up near the middle.
 			// For Standings, the global list is fetched and the user is found locally.
