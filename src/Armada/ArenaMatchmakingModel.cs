@@ -188,7 +188,7 @@ namespace Armada
 			// network handle into the lower bits, so two players created in the same tick still
 			// get different values. The shift can overflow, and Math.Abs is applied before the OR,
 			// so the result may still be negative.
-			ArenaLobbyAge = Math.Abs( ( int )PlatformManager.Use.GetPlatformTime() << 16 ) | ( 0xFFFF & ( int )Me.NetId.Handle );
+			ArenaLobbyAge = unchecked( ( int )Math.Abs( ( long )( ( int )PlatformManager.Use.GetPlatformTime() << 16 ) ) ) | ( 0xFFFF & ( int )Me.NetId.Handle );
 		}
 
 		public bool ShouldExpandSearch()
