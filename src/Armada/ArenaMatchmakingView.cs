@@ -131,9 +131,9 @@ namespace Armada
 				}
 				_matchHistoryCount = count;
 
-				// A queued item is dequeued every frame the queue is non-empty. The 3-second timer
-				// only clears the label; it does not hold back the next entry.
-				if (_messageQueue.Count > 0)
+				// A queued item is dequeued only when no message is on display. The 3-second timer
+				// clears the label and lets the next entry through.
+				if (_messageQueue.Count > 0 && _messageToDisplay == null)
 				{
 					_messageTimer = 3.0f;
 					var mh = _messageQueue.Dequeue();
