@@ -433,8 +433,8 @@ namespace Armada
         
         /// <summary>
         /// Makes sure the filled stars for the old rank exist, then fills up to the new count. A
-        /// tier change fills every remaining slot first, and the tier change runs when a star
-        /// finishes.
+        /// tier change fills every remaining slot first, and the tier change runs when the last
+        /// star finishes.
         /// </summary>
         private void AnimateWin(int newRank, int newTier)
         {
@@ -489,6 +489,7 @@ namespace Armada
                 starIcon.Opacity = 0f;
                 AddChild(starIcon);
                 _stars.Add(starIcon);
+                bool lastStar = starIndex == _emptyStars.Count - 1;
 
                 // animate in the star
                 starIcon.AnimateScale(STAR_SMALL_SCALE, 0.5f, 0f).Ease(Glide.Ease.BounceOut);
@@ -501,11 +502,14 @@ namespace Armada
 
                 theTween.OnComplete(() =>
                         {
-                            // With a tier change, every filled star that finishes starts its own
-                            // AnimateChangeTier.
+                            // With a tier change, only the last star of the row starts
+                            // AnimateChangeTier when it finishes.
                             if (prevTier != newTier)
                             {
-                                AnimateChangeTier(newRank, newTier);
+                                if (lastStar)
+                                {
+                                    AnimateChangeTier(newRank, newTier);
+                                }
                             }
                             else
                             {
@@ -536,7 +540,7 @@ namespace Armada
 
         /// <summary>
         /// Removes stars beyond the old fill count, then either removes the lost ones or, on
-        /// demotion, starts the tier change. On demotion it runs at least once, even when no stars
+        /// demotion, starts the tier change. On demotion it runs once, even when no stars
         /// were filled.
         /// </summary>
         private void AnimateLoss(int newRank, int newTier)
@@ -557,12 +561,8 @@ namespace Armada
             // Handle 'missing' stars and demotion
             if (newTier != prevTier)
             {
-                // Each call with a different tier goes to AnimateChangeTier, so with several
-                // filled stars that cross-fade starts several times.
-                for (int i = 0; i < Math.Max(1,numStarsFilled); i++)
-                {
-                    RemoveStar(newRank, newTier, prevTier);
-                }
+                // A call with a different tier goes to AnimateChangeTier, so it is made once.
+                RemoveStar(newRank, newTier, prevTier);
             }
             else
             {
