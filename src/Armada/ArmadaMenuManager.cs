@@ -77,7 +77,7 @@ namespace Armada
                 CurrentControlMode = mode;
 
                 // Only focus on the top level, screen can figure out what it wants under the hood
-                if ( PopupScreen != null )
+                if ( PopupStack.Count > 0 )
                 {
                     // Focus goes to the first focusable widget from the top. Hovering is cleared
                     // so that mouse highlight and gamepad focus aren't both shown.
