@@ -82,9 +82,8 @@ namespace Armada
             {
                 int index = i + j * world.Dimensions.X;
 
-                // Map pixels hold the terrain index itself, not a colour; only the key row holds
-                // packed colours.
-                data2[index] = world.GetTerrainIndex(world.GetTerrainData(i, j));
+                // Map pixels hold the packed colour for their terrain index, as the key row does.
+                data2[index] = (int)terrainKey[world.GetTerrainIndex(world.GetTerrainData(i, j))].PackedValue;
             });
 
             for (int i = 0; i < terrainKey.Count; ++i)
