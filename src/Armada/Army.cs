@@ -262,7 +262,7 @@ namespace Armada
                             }
                         }
                     }
-                    else
+                    else if (fireOnCommander == null)
                     {
                         foreach (var unit in unitsToRally)
                         {
