@@ -19,6 +19,7 @@ namespace Armada.Audio
         /// </summary>
         private List<ScatterSound> _scatterSounds = new List<ScatterSound>();
         private List<ScatterSound> _activeScatterSounds = new List<ScatterSound>(MaxScatterSounds);
+        private bool _scatterSoundsSetUp;
 
         public AmbienceManager(World world)
         {
@@ -30,12 +31,16 @@ namespace Armada.Audio
             ArmadaDebug.DebugTools.Write("GA_Log: AmbienceManager.Start() called", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
             ArmadaDebug.DebugTools.Write("GA_Log: _world.Events.WindmillDiscovered.Listen(OnWindmillDiscovered);", ArmadaDebug.DebugTools.Categories.CustomLobbyEvents, ArmadaDebug.DebugTools.Importance.VERBOSE);
             // The playing set is cleared before sources are registered; SetupScatterSounds appends
-            // to _scatterSounds, which this method does not clear.
+            // to _scatterSounds, which this method does not clear, so terrain sources are registered once.
             _world.Events.WindmillDiscovered.Listen(OnWindmillDiscovered);
             Console.WriteLine("_activeScatterSounds.Clear();");
             _activeScatterSounds.Clear();
             Console.WriteLine("SetupScatterSounds();");
-            SetupScatterSounds();
+            if (!_scatterSoundsSetUp)
+            {
+                SetupScatterSounds();
+                _scatterSoundsSetUp = true;
+            }
             Console.WriteLine("pdateWeather();");
             UpdateWeather();
         }
