@@ -544,7 +544,7 @@ namespace Armada
                 instance.RemoveFlag = true;
                 return null;
             }
-            PlayEmitter(instance, (float)priority, pitch);
+            PlayEmitter(instance, 1f, pitch);
             return instance;
         }
 
