@@ -26,6 +26,7 @@ namespace Armada.Behaviors
     [XmlInclude(typeof(FormationAttack))]
     [XmlInclude(typeof(Commander))]
     [XmlInclude(typeof(Idle))]
+    [XmlInclude(typeof(IdleMenu))]
     public class Behavior
     {
         /// <summary>
