@@ -235,8 +235,8 @@ namespace Armada.Behaviors
             BehaviorDataProduction data = this.Data as BehaviorDataProduction;
             if (data != null && IsProducing)
             {
-                // Only one unit's cost is refunded, not cost times group size.
-                Me.Faction.Food = Me.Faction.Food + (Me.GetData() as StructureData).ProductionCost;
+                // The cost times group size is refunded, matching what StartProducing charged.
+                Me.Faction.Food = Me.Faction.Food + (Me.GetData() as StructureData).ProductionCost * Me.GetData().ProductionGroupSize;
                 if (Me.Faction.IsLocal)
                 {
 
