@@ -122,7 +122,7 @@ namespace Armada {
 					int numNeighbors = 0;
 					int totalDifferential = 0;
 					ArmadaData.Utils.JaggedRadiusLoop(new Point2(x, z), i, delegate (int neighborX, int neighborZ) {
-						if (neighborX > 0 && neighborZ > 0 && neighborX < _brain.World.PlayArea.Width && neighborZ < _brain.World.PlayArea.Height) {
+						if (neighborX >= 0 && neighborZ >= 0 && neighborX < _brain.World.PlayArea.Width && neighborZ < _brain.World.PlayArea.Height) {
 							totalDifferential += _brain.World.GetElevation(neighborX + _brain.World.PlayArea.X, neighborZ + _brain.World.PlayArea.Y);
 							numNeighbors++;
 						}
@@ -131,7 +131,7 @@ namespace Armada {
 					// Each cell stores its own elevation minus the integer mean of its in-bounds
 					// neighbours within radius i, so positive means higher than its surroundings.
 					// Example: elevation 10 with neighbours averaging 7 gives 3. The neighbour
-					// test rejects index 0 on both axes, and the sum and count are integers, so
+					// test keeps only in-bounds cells, and the sum and count are integers, so
 					// the mean truncates.
 					differentials[x, z] = _brain.World.GetElevation(gridPos.X, gridPos.Z) - (totalDifferential / numNeighbors);
 				}
@@ -772,9 +772,10 @@ namespace Armada {
 		{
 			ArmyStats defense = usePotentialArmy ? ArmyPotential[defenseTeam] : ArmyCurrent[defenseTeam];
 			ArmyStats offense = usePotentialArmy ? ArmyPotential[offenseTeam] : ArmyCurrent[offenseTeam];
-			// includeProtection is not read; includeDefense alone adds Protection.
+			// includeDefense adds Defense and includeProtection adds Protection.
 			FInt effectiveDefense = defense.Offense + uncertaintyDefense;
-			if (includeDefense) effectiveDefense += defense.Protection;
+			if (includeDefense) effectiveDefense += defense.Defense;
+			if (includeProtection) effectiveDefense += defense.Protection;
 			FInt effectiveOffense = offense.Offense + uncertaintyOffense;
 			// Two empty armies count as evenly matched, giving one half.
 			if (effectiveOffense == 0 && effectiveDefense == 0) {
