@@ -1684,6 +1684,11 @@ namespace Armada
                }         
             }
 
+            if (danger)
+            {
+               continue;
+            }
+
             if (positionalWeights.ClusterWeight > 0)
             {
                // Each maximum is scaled by pointsTested so the totals summed over the disc
