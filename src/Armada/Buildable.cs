@@ -1399,7 +1399,7 @@ namespace Armada
                 return;
 
             if (ForceBehaviorUpdateTimer <= 0)
-                ForceBehaviorUpdateTimer = ArmadaData.FInt.Min(ForceBehaviorUpdateTimer, numUnitsOrdered * ArmadaData.DataSet.Active.BalanceData.ForceBehaviorUpdateTime * (ArmadaData.FInt)this.World.Random.NextDouble());
+                ForceBehaviorUpdateTimer = ArmadaData.FInt.Max(ForceBehaviorUpdateTimer, numUnitsOrdered * ArmadaData.DataSet.Active.BalanceData.ForceBehaviorUpdateTime * (ArmadaData.FInt)this.World.Random.NextDouble());
             // When rally is turned on and the current behavior asks for a delay, the rally start
             // waits the fixed retreat delay. Otherwise it starts at once.
             if (!RallyActive && CurBehavior != null)
