@@ -329,7 +329,7 @@ namespace Armada
             {
                 if (ClickHandler != null)
                 {
-                    ClickHandler(_buttonWidget, (int)Screen.Game.InputMgr.KeyboardPlayerIndex);
+                    ClickHandler(_buttonWidget, (int)(Screen.Game.InputMgr.KeyboardPlayerIndex ?? 0));
                     return true;
                 }
             }
@@ -349,7 +349,7 @@ namespace Armada
             }
 
             var buttonBg = ArmadaData.TextureManager.MetalBackground;
-            var buttonIcon = _buttonTex.Get().Texture;
+            var buttonIcon = _buttonTex != null ? _buttonTex.Get().Texture : null;
             Color iconColor = Color.White * Opacity;
             var currentlyUsingKeyboard = _controlMode == UIControlMode.KeyboardMouse;
             if (currentlyUsingKeyboard)
@@ -374,7 +374,7 @@ namespace Armada
 
             if (_controlMode == UIControlMode.Gamepad)
             {
-                int metalBackgroundX = LeftAligned ? x : x + woodbgWidth - _buttonTex.Width / 2;
+                int metalBackgroundX = LeftAligned ? x : x + woodbgWidth - (_buttonTex != null ? _buttonTex.Width : metalWidth) / 2;
 
                 DrawWoodBackground(metalWidth, x, woodbgWidth);
 
