@@ -353,7 +353,7 @@ namespace Armada
 			else
 			{
 				_shakeMagnitude = magnitude;
-				_shakeTime = Math.Max( _shakeTime, time );
+				_shakeTime = time;
 				_shakeTimeRemaining = Math.Max( _shakeTimeRemaining, time );
 			}
 		}
