@@ -1544,7 +1544,7 @@ namespace Armada
             int deckSize = args.DeckSize ?? _model.LobbyInfo.WorldDescription.DeckSize;
             if (args.WorldId != null || args.DeckSize != null)
             {
-                ulong argsWorldId = args.WorldId.Value;
+                ulong argsWorldId = args.WorldId ?? _model.LobbyInfo.WorldDescription.Id;
 
                 SessionDescription newSession;
                 if (args.UseRandomWorld == SessionDescription.SessionSource.Random)
