@@ -434,15 +434,15 @@ namespace Armada
 		public int GetRandomAvailableFaction(PlayerId? me)
 		{
 			// With fewer than 4 free factions this loop keeps trying at random. If all 4 are
-			// taken, it never ends. The me argument is not passed on, so the caller's own faction
-			// counts as taken.
+			// taken, it never ends. The me argument is passed on, so the caller's own faction
+			// counts as free.
 			Random rand = new Random();
 			int randVal = 0;
 			do 
 			{
 				randVal = rand.Next(4);
 			}
-			while (IsFactionAvailable(randVal) == false);
+			while (IsFactionAvailable(randVal, me) == false);
 
 			return randVal;
 		}
@@ -562,9 +562,9 @@ namespace Armada
 				if (newTeam < 0)
 					newTeam = GetNumTeams();
 				pi.Team = newTeam;
-				// One full cycle ends at the starting team. Unlike the next-team search, a
-				// negative start does not stop on team 0 here.
-				if (team == newTeam)
+				// One full cycle ends at the starting team. A negative start stops once it
+				// wraps back to the highest team.
+				if (team == newTeam || (team < 0 && newTeam == GetNumTeams()))
 					break;
 			}
 			return newTeam;
