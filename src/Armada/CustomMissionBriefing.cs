@@ -753,6 +753,7 @@ namespace Armada
 					_availableUnitsBar.AddChild(barTopOverlay);
 					
 					SessionDescription.PlayerDescription player = _missionDescription.Players[index];
+					FactionData playerFaction = player.Faction != null ? player.Faction.Data : DataSet.Active.Factions[0];
 					
 					// First add in the faction pog. Use this player's faction.
 					DeckSelectionPog pogBg = new DeckSelectionPog(Screen, null);
@@ -762,7 +763,7 @@ namespace Armada
 					_pogs = new List<DeckSelectionPog>();
 					_pogs.Add(pogBg);
 					
-					pogBg.SetBackgroundTexture(player.Faction.Data.Pog);
+					pogBg.SetBackgroundTexture(playerFaction.Pog);
 					pogBg.HighlightOffset = 1;
 					pogBg.ShouldPulse = false;
 					pogBg.Scale = 0.75f;
@@ -812,7 +813,7 @@ namespace Armada
 						
 						pog.SetStructure(data, true);
 						
-						pog.TintColor = DataSet.Active.Factions[(int)player.Faction.Data.Faction].Color.Get();
+						pog.TintColor = DataSet.Active.Factions[(int)playerFaction.Faction].Color.Get();
 						pog.DarkColor = Microsoft.Xna.Framework.Color.White;
 					
 						// The index is copied into a local so each lambda captures its own value
@@ -840,7 +841,7 @@ namespace Armada
 						
 						pog.SetStructure(null, true);
 						
-						pog.TintColor = DataSet.Active.Factions[(int)player.Faction.Data.Faction].Color.Get();
+						pog.TintColor = DataSet.Active.Factions[(int)playerFaction.Faction].Color.Get();
 						pog.DarkColor = Microsoft.Xna.Framework.Color.White;
 						
 						_availableUnitsBar.AddChild(pog);
