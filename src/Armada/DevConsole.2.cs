@@ -98,9 +98,13 @@ namespace Armada
                 }
 
                 string line = Console.ReadLine();
+                if (line == null)
+                {
+                    break;
+                }
                 Console.WriteLine("ProcessConsoleInput(); line=\"{0}\"", line);
                 
-                // Empty lines and a null from end of input are never queued.
+                // Empty lines are never queued.
                 if (!string.IsNullOrEmpty(line))
                 {
                     lock (_inputCommands)
