@@ -121,8 +121,8 @@ namespace Armada
             if (d == null)
                 return false;
 
-            return (d.IsDialogActive == false || (d.DialogPointer == d.DialogString.Length - 1)
-                || (!(d.DialogString != null && d.DialogString.Length > 0)));
+            return (d.IsDialogActive == false || (!(d.DialogString != null && d.DialogString.Length > 0))
+                || (d.DialogPointer == d.DialogString.Length - 1));
         }
 
         /// <summary>
@@ -324,7 +324,8 @@ namespace Armada
                         if (dialog.DialogPointer + 1 == dialog.DialogString.Length)
                         {
                             dialog.DoAdvance = false;
-                            DialogComplete();
+                            if (dialog == GetCurrentDialog())
+                                DialogComplete();
                             dialog.DialogRead = true;
                             return;
                         }
