@@ -71,9 +71,9 @@ namespace Armada
                     }
                     else
                     {
-                        // Uses the data at the same index as the sprite, so this assumes Sprites
-                        // still lines up one-to-one with GetData().Sprites.
-                        Sprites[i].Init(GetData().Sprites[i], 0, this);
+                        // Uses the sprite's own data, since Sprites need not line up one-to-one
+                        // with GetData().Sprites.
+                        Sprites[i].Init(spriteData, 0, this);
                     }
                 }
                 
