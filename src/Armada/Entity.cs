@@ -51,10 +51,13 @@ namespace Armada
 
     public virtual Entity Clone(World newWorld)
     {
-      // This is a shallow copy, so the clone shares the _children list and the _parent reference
-      // with the original. newWorld is not used here; subclasses that override this must rebind
-      // anything tied to the world themselves.
+      // This is a shallow copy, so the clone shares the _parent reference with the original, but
+      // starts with an empty _children list of its own and is bound to newWorld, since the
+      // original's children stay in the old world. Subclasses that override this must rebind
+      // anything else tied to the world themselves.
       var clone = (Entity)this.Clone();
+      clone._children = new List<EntityReference<Entity>>();
+      clone._world = newWorld;
       return clone;
     }
 
