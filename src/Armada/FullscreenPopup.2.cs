@@ -256,8 +256,13 @@ namespace Armada
 
         protected virtual void Layout()
         {
-            // Removes all children, including the title labels.
+            // Removes all children, then puts back any title labels so SetTitle keeps working.
             Clear();
+            if (_title != null)
+            {
+                AddChild(_titleShadow);
+                AddChild(_title);
+            }
             AnchoredRect = AnchoredRect.CreateFull(0, 0, 0, 0);
         }
 
