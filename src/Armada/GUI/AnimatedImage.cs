@@ -124,12 +124,14 @@ namespace Armada.GUI
         /// </summary>
         public Tween AnimateFrom(int startX, int startY, float duration, float delay = 0)
         {
+            int endX = AnchoredRect.Left ?? AnchoredRect.Right ?? X;
+            int endY = AnchoredRect.Top ?? AnchoredRect.Bottom ?? Y;
             this.X = startX;
             this.Y = startY;
 
             // Running X and Y tweens are cancelled so they do not fight over the same fields.
             _tweener.VarBulkCancel(new { X = 0, Y = 0 });
-            return _tweener.Tween(this, new { X = LayoutRect.X, Y = LayoutRect.Y }, duration, delay);
+            return _tweener.Tween(this, new { X = endX, Y = endY }, duration, delay);
 
         }
 
