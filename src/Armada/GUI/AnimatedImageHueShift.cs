@@ -74,7 +74,7 @@ namespace Armada.GUI
                 Graphics.GraphicsManager.Begin(0, Microsoft.Xna.Framework.Graphics.SpriteSortMode.Deferred, null, null, null, Screen.Game.ScissorRasterizerState, null, _gameMatrix ? Screen.Game.GameMatrix : Screen.Game.SpriteMatrix);
             }
             else
-                Graphics.GraphicsManager.Draw(0, Texture, new Rectangle(LayoutRect.X + Padding.Left, LayoutRect.Y + Padding.Top, LayoutRect.Width - Padding.Horizontal, LayoutRect.Height - Padding.Vertical), Color);
+                Graphics.GraphicsManager.Draw(0, Texture, new Rectangle(LayoutRect.X + Padding.Left, LayoutRect.Y + Padding.Top, LayoutRect.Width - Padding.Horizontal, LayoutRect.Height - Padding.Vertical), Color * Opacity);
         }
     }
 }
