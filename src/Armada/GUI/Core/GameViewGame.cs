@@ -399,14 +399,16 @@ namespace Armada.GUI.Core
 				{
 					// The out sound plays once, on the first frame a hint starts leaving.
 					if (!buttonHint.IsRemoving)
+					{
 						Singleton<AudioManager>.Use.PlayCue("event:/ui/game_tooltip_out");
 
-					buttonHint.IsAnimating = true;
-					buttonHint.IsRemoving = true;
-					buttonHint.Tween.Tween(buttonHint, new { X = 50f, Opacity = 0f }, 0.2f, 0.0f).Ease(UIUtils.EaseOutHard).OnComplete(() =>
-					{
-						buttonHint.IsAnimating = false;
-					});
+						buttonHint.IsAnimating = true;
+						buttonHint.IsRemoving = true;
+						buttonHint.Tween.Tween(buttonHint, new { X = 50f, Opacity = 0f }, 0.2f, 0.0f).Ease(UIUtils.EaseOutHard).OnComplete(() =>
+						{
+							buttonHint.IsAnimating = false;
+						});
+					}
 				}
 
 				buttonHint.Tween.Update(GameWrapper.FrameTime);
