@@ -948,7 +948,8 @@ namespace Armada.GUI.Screens.Editor
             {
                 if (_currentNode.Parent != null)
                 {
-                    _view.SetDataPanel(_currentNode.Parent.Children);
+                    _currentNode = _currentNode.Parent;
+                    _view.SetDataPanel(_currentNode.Children);
                 }
             }
         }
