@@ -154,8 +154,8 @@ namespace Armada.GUI.Screens.Editor {
                     return 1;
                 }
 
-                // When the other node is a category, the display names are compared.
-                if (compareNode.IsCategory) {
+                // When either node is a category, the display names are compared.
+                if (IsCategory || compareNode.IsCategory) {
                     return DisplayName.CompareTo(compareNode.DisplayName);
                 }
 
