@@ -183,7 +183,7 @@ namespace Armada.GUI.Screens.Editor
             _flipBox.Visible = false;
 
             _snapToGridBox = new CheckBox(MenuScreen, "Snap to G[R]id", null);
-            _snapToGridBox.CheckState = _controller.Mirror ? CheckBoxState.Checked : CheckBoxState.Unchecked;
+            _snapToGridBox.CheckState = _controller.SnapToGrid ? CheckBoxState.Checked : CheckBoxState.Unchecked;
             _snapToGridBox.ChangeHandler = (box, state) => { _controller.SnapToGrid = state == CheckBoxState.Checked; };
             _snapToGridBox.AnchoredRect = AnchoredRect.CreateLeftAnchored(500, 0, 0, 200);
             elevationPanel.AddChild(_snapToGridBox);
