@@ -179,6 +179,10 @@ namespace Armada.GUI.Screens.Editor
 			{
 				return;
 			}
+			if (_data is DecorData && this._world.GetDecor(grid_position).Select(x => x as GameplayEntity).Any(x => (x.GetData() == _data && x != _controller.PreviewEntity && x.WorldPosition == new FPoint(worldPos.X, this._world.GetElevation(new Point2(worldPos)) + _height, worldPos.Z))))
+			{
+				return;
+			}
 
 			if (_data is ActorData)
 			{
