@@ -155,7 +155,7 @@ namespace Armada.GUI.Screens.Editor
             // Only show dialog range for those entities that actually have dialog properties
             if (_entity.DialogComponent != null)
             {
-                RadioButtonSet set = new RadioButtonSet(Screen, options, 0, false);
+                RadioButtonSet set = new RadioButtonSet(Screen, options, Math.Max(0, options.FindIndex(x => (int)x.Tag == _entity.DialogComponent.InteractionRange)), false);
                 set.Style = GUIManager.Use.SimpleRadioButtonStyle;
                 set.ClickHandler = OnRangeChanged;
 
@@ -366,7 +366,7 @@ namespace Armada.GUI.Screens.Editor
 
                 // Set values
                 foreach (WidgetValueSetter setter in setters)
-                    setter();
+                    if (setter != null) setter();
 
                 // Rebuild UI
                 SetEntity(_entity);
@@ -437,7 +437,7 @@ namespace Armada.GUI.Screens.Editor
 
         /// <summary>
         /// Returns null for any type not handled here, yet still adds the name label; the caller
-        /// keeps that null in its setter list.
+        /// keeps that null in its setter list and skips it on Save.
         /// </summary>
         private WidgetValueSetter CreateEditField(Panel popup, int y, string name, Type type, object value, Action<object> setter)
         {
