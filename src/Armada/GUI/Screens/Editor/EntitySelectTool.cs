@@ -64,7 +64,7 @@ namespace Armada.GUI.Screens.Editor
 				worldPos = entityOrigin + diff;
 				// The height above the ground is kept, so the entity follows the terrain to its
 				// new tile.
-				FInt entityHeightOffset = _controller.SelectedEntity.WorldPosition.Y - _world.GetElevation(new Point2(worldPos));
+				FInt entityHeightOffset = _controller.SelectedEntity.WorldPosition.Y - _world.GetElevation(new Point2(_controller.SelectedEntity.WorldPosition));
 				if (_controller.SnapToGrid)
 				{
 					worldPos.X = (int)worldPos.X + FIntConst.OneHalf;
@@ -100,7 +100,7 @@ namespace Armada.GUI.Screens.Editor
 			{
 				FPoint diff = worldPos - dragOrigin;
 				worldPos = entityOrigin + diff;
-				FInt entityHeightOffset = _controller.SelectedEntity.WorldPosition.Y - _world.GetElevation(new Point2(worldPos));
+				FInt entityHeightOffset = _controller.SelectedEntity.WorldPosition.Y - _world.GetElevation(new Point2(_controller.SelectedEntity.WorldPosition));
 				if (_controller.SnapToGrid)
 				{
 					worldPos.X = (int)worldPos.X + FIntConst.OneHalf;
