@@ -61,6 +61,7 @@ namespace Armada.GUI.Screens.Editor
 
 			if (key == Keys.C)
 			{
+				_wasCutAction = false;
 				this.HandleMarqueeCopy();
 			}
 			else if (key == Keys.X)
@@ -70,7 +71,7 @@ namespace Armada.GUI.Screens.Editor
 				_wasCutAction = true;
 				this.HandleMarqueeCopy();
 			}
-			else if (key == Keys.V)
+			else if (key == Keys.V && this.Selected.SelectedEntities != null)
 			{
 				this.HandleMarqueePaste(this._controller.MouseGridPosition, _wasCutAction);
 				_wasCutAction = false;
