@@ -45,10 +45,10 @@ namespace Armada
         
         public bool IsOnlineLobby { get; private set; }
         /// <summary>
-        /// This reads only the first view, so it throws if no local human player was found and the
-        /// array is empty.
+        /// This reads only the first view, and reports false if no local human player was found and
+        /// the array is empty.
         /// </summary>
-        public bool IsFading { get { return _gameViews[0].IsFading; } }
+        public bool IsFading { get { return _gameViews.Length > 0 && _gameViews[0].IsFading; } }
 
         public GUIGame(GameWrapper gameManager,
                        ContentManager _content,
@@ -481,7 +481,7 @@ namespace Armada
 
             foreach(var gv in _gameViews)
             {
-                gv.FadeIn(time, onComplete);
+                gv.FadeIn(time, delegate() { });
             }
 
             _fadeTweener.Tween(this, null, time, 0f).OnComplete(onComplete);
