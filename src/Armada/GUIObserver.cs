@@ -341,11 +341,14 @@ namespace Armada
 		{
 			int currentFaction = _focusPlayerIndex;
 			Faction faction;
+			int steps = 0;
 			// Steps forward through faction positions, wrapping to 0 at the end. The loop leaves
-			// as soon as a living non-neutral faction is found. If none qualifies and every
-			// faction fails the while test, it never ends.
+			// as soon as a living non-neutral faction is found. If none qualifies after every
+			// position has been tried, the focus stays as it is.
 			do
 			{
+				if (++steps > _sessionManager.Session.World.Factions.Count)
+					return;
 				currentFaction++;
 				if (currentFaction >= _sessionManager.Session.World.Factions.Count)
 					currentFaction = 0;
