@@ -26,7 +26,7 @@ namespace Armada
             _sessionManager = sessionManager;
             _camera = camera;
 
-            // The backdrop is only built when a session manager is given; without one, Dispose,
+            // The backdrop is only built when a session manager is given; without one,
             // IsFadingOut, IsFadingIn and ResetFade reach a null _background.
             if (_sessionManager != null && _background == null)
             {
@@ -65,7 +65,7 @@ namespace Armada
         public override void Dispose()
         {
             base.Dispose();
-            _background.Dispose();
+            _background?.Dispose();
         }
 
         public void Start()
