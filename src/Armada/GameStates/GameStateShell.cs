@@ -166,9 +166,8 @@ namespace Armada.GameStates
 			}
 			if (_showErrorMessage)
 			{
-				// _errorString has already been localized, so it is passed through
-				// Localization.Get a second time here.
-				var errorMessage = new ScreenMessage<GUIShell>(GUIManager, Localization.Get(_errorString), PaneStyle.Error, () => { });
+				// _errorString has already been localized, so it is shown as it is.
+				var errorMessage = new ScreenMessage<GUIShell>(GUIManager, _errorString, PaneStyle.Error, () => { });
 				GUIManager.Push(errorMessage);
 				_showErrorMessage = false;
 			}
@@ -298,8 +297,8 @@ namespace Armada.GameStates
             // store the lobby and switch here so Start joins it.
             if (Game.GameStateMgr.CurrentState == this && Game.PlayerInCharge.HasValue)
             {
-                // SingleOrDefault throws if more than one member is local.
-                var member = Party.Active.Members.SingleOrDefault(m => m.Local);
+                // Prefer the local member on the gamepad in charge, else the first local member.
+                var member = Party.Active.Members.FirstOrDefault(m => m.Local && m.GamepadIndex == (int)Game.PlayerInCharge.Value) ?? Party.Active.Members.FirstOrDefault(m => m.Local);
                 if(member == null)
                 {
                     throw new Exception("Party.Active.Members.Find((m) => m.Local) returned null");
