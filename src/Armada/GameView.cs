@@ -42,12 +42,11 @@ namespace Armada
         /// </summary>
         protected float _fadeAlpha = 1;
         public bool IsFading => _fadeDirection != 0;
-        public bool IsFadingOut => IsFading && _fadeAlpha > 0;
+        public bool IsFadingOut => _fadeDirection < 0;
         /// <summary>
-        /// Because _fadeAlpha never exceeds 1, this is true whenever any fade is running, so it
-        /// matches IsFading.
+        /// True only while a fade-in is running, as given by the sign of _fadeDirection.
         /// </summary>
-        public bool IsFadingIn => IsFading && _fadeAlpha <= 1;
+        public bool IsFadingIn => _fadeDirection > 0;
 
         // Used to control camera blurring
         private float _cameraBlur;
@@ -124,10 +123,15 @@ namespace Armada
 
         public void SetResolution(Point screenResolution)
         {
-            // Dispose also frees _hudBatch and stops listening for device resets, and nothing here
-            // subscribes again afterwards.
+            // Dispose also frees _hudBatch and stops listening for device resets, so both are
+            // recreated here afterwards.
             if (_bloomTarget != null && _bloomTarget.IsContentLost)
+            {
                 this.Dispose();
+                _hudBatch = new GuardedSpriteBatch(Screen.Game.GraphicsDevice);
+                _hudBatch.Name = "GameView._hudBatch";
+                GameWrapper.OnGraphicsDeviceResetEvent.Listen(OnGraphicsDeviceResetEvent);
+            }
 
             CreateBloomRenderTargets(screenResolution);
 
