@@ -69,6 +69,8 @@ namespace Armada.Graphics
             if (SpriteData != data)
             {
                 Animation = "";
+                _animationData = null;
+                Frame = 0;
             }
             SpriteData = data;
             _texture = SpriteData.Texture;
@@ -337,14 +339,19 @@ namespace Armada.Graphics
                             Paused = _animationData.PauseOnComplete;
                             Complete = true;
 
-                            // Switching to idle replaces _animationData, so the completion
-                            // callback below and the event scan after it use the idle animation,
-                            // not the one that finished.
+                            // Switching to idle replaces _animationData, so the finished animation
+                            // is kept for the completion callback, and the event scan is skipped
+                            // because PlayAnimation already fired the new start-frame events.
+                            Animation finished = _animationData;
                             if (!_animationData.PauseOnComplete)
                             {
                                 PlayAnimation(IdleAnimation);
                             }
-                            OnAnimationComplete?.Invoke(_animationData);
+                            OnAnimationComplete?.Invoke(finished);
+                            if (_animationData != finished)
+                            {
+                                continue;
+                            }
                         }
                     }
 
