@@ -81,8 +81,10 @@ namespace Armada.Graphics.EntityRenderers
         }        
       }
 
-      // The ghost decal stands in only while no tile of the footprint is visible.
-      if (visible)
+      bool explored = Entity.GetData().Tiles.Any(p => this.Entity.World.GetExplored(team, this.Entity.GridPosition + p));
+
+      // The ghost decal stands in only while no tile of the footprint is visible and some tile has been explored.
+      if (visible || !explored)
       {
         return;
       }
