@@ -372,7 +372,7 @@ namespace Armada.Graphics.EntityRenderers
                     float fadeAlpha = camera.GetPogFadeAlpha();
                     // Queued structures keep healthFraction at 0 and show a "Queued" box instead
                     // of health.
-                    if (!Entity.World.Factions[Entity.PlayerIndex].Army.BuildQueue.Contains(Entity))
+                    if (Entity.Faction == null || !Entity.World.Factions.ContainsKey(Entity.PlayerIndex) || !Entity.World.Factions[Entity.PlayerIndex].Army.BuildQueue.Contains(Entity))
                     {
                         healthFraction = (float)Entity.Health / (float)Entity.GetMaxHealth();
                     }
