@@ -226,7 +226,7 @@ namespace Armada.Graphics
 
             DrawTintedEntities(spriteBatch, sprites.entitiesTinted[(int)SpriteType.Outlined], _entityTintedShader, _depthStencilNonActors, SpritePass.Flip);
 
-            DrawOverlayEntities(spriteBatch, sprites.entities[(int)SpriteType.Overlay], _entityOverlayShader, _depthStencilNonActors, SpritePass.Flip);
+            DrawOverlayEntities(spriteBatch, sprites.entitiesTinted[(int)SpriteType.Overlay], _entityOverlayShader, _depthStencilNonActors, SpritePass.Flip);
 
             // The shadowed and simple calls are each followed by End so that every Begin has a
             // matching close.
@@ -331,7 +331,7 @@ namespace Armada.Graphics
                     }
                     // Each quad is two triangles. For example, 3 sprites give 12 vertices and 6
                     // primitives.
-                    GraphicsManager.Device.DrawUserIndexedPrimitives<VertexPositionColorTexture>( PrimitiveType.TriangleList, verts, 0, ( short )x, indices, 0, ( short )count * 2 );
+                    GraphicsManager.Device.DrawUserIndexedPrimitives<VertexPositionColorTexture>( PrimitiveType.TriangleList, verts, 0, ( short )x, indices, indiceCount - count * 6, ( short )count * 2 );
                 }
             }
         }
@@ -473,6 +473,7 @@ namespace Armada.Graphics
 		{
             DrawSprite ds = DrawSpritePool.Create();
             ds.Texture = tex;
+            ds.TintMap = null;
 			ds.Verts = verts; 
 			ds.UVs = uvs;
             ds.FlipVerts = flipVerts;
