@@ -49,8 +49,8 @@ namespace Armada.Graphics
             // (68,34,64,32).
             Rectangle destRect = new Rectangle((int)(screenPos.X - (size.X * World.TileOffset.X)), (int)(screenPos.Z - size.Y * World.TileOffset.Y), (int)(size.X * World.TileOffset.X * 2), (int)(size.Y * World.TileOffset.Y * 2));
 
-            // The whole texture is stretched into destRect, unrotated, at the given depth.
-            Draw(spriteBatchIndex, tex, destRect, new Rectangle(0, 0, tex.Width, tex.Height), color, 0, Vector2.Zero, SpriteEffects.None, depth);
+            // The source region, or the whole texture when none is given, is stretched into destRect, unrotated, at the given depth.
+            Draw(spriteBatchIndex, tex, destRect, srcRect.IsEmpty ? new Rectangle(0, 0, tex.Width, tex.Height) : srcRect, color, 0, Vector2.Zero, SpriteEffects.None, depth);
         }
 
         public void DrawString(SpriteFont font, Vector2 position, string text, Color color)
