@@ -146,6 +146,7 @@ namespace Armada.Graphics
 
             //Second pass: vertical blur
             graphics.SetRenderTarget(renderTarget2);
+            graphics.Clear(Color.Transparent);
             effect.SetParameter("offsets", offsetsVert);
             spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, null, null, null, effect);
             // Alpha is applied only here, so it fades the finished blur rather than the
