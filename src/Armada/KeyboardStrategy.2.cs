@@ -140,11 +140,11 @@ namespace Armada
             //calculate the vector as it relates to the camera angle.
             double camAngle = (Math.PI * ((float)camera.GetData().Yaw) / 180.0);
             // With yaw 0 and only right held (X=1, Y=0), this gives (1, 0, 0); with up held
-            // (Y=-1), it gives (-1, 0, 0).
+            // (Y=-1), it gives (0, 0, -1).
             var input3d = new Vector3(
-                (float)(Math.Cos(camAngle) * (directionalVector.Y + directionalVector.X)), 
+                (float)(Math.Cos(camAngle) * directionalVector.X + Math.Sin(camAngle) * directionalVector.Y), 
                 0.0f, 
-                (float)(Math.Sin(camAngle) * (directionalVector.Y - directionalVector.X)));
+                (float)(Math.Cos(camAngle) * directionalVector.Y - Math.Sin(camAngle) * directionalVector.X));
 
             return new ShortVector2(FPoint.Create((double)input3d.X, 0, (double)input3d.Z));
         }
