@@ -146,15 +146,10 @@ namespace Armada
             {
                 _mapName.Text = _model.LobbyInfo.WorldDescription.Name;
             }
-            // When ShowMapInUi is set but the source is not random, visibility is left unchanged.
             if (_model.LobbyInfo.ShowMapInUi)
             {
-                if (_model.LobbyInfo.WorldDescription.Source == SessionDescription.SessionSource.Random)
-                {
-                    _fakeMinimap.Visible = false;
-                    _minimap.Visible = true;
-                    return;
-                }
+                _fakeMinimap.Visible = false;
+                _minimap.Visible = true;
             }
             else
             {
