@@ -52,9 +52,8 @@ namespace Armada
             Visible = true;
             foreach (var spectator in spectators)
             {
-                // A separator is added only before a spectator whose id is in SilentPlayerIDs, so
-                // other names are joined with nothing between them.
-                if (_spectatorLabel.Text != "" && ArmadaData.OptionsData.Active.Network.SilentPlayerIDs.Contains(spectator.Id.NetId.Handle))
+                // A separator is added before every name but the first.
+                if (_spectatorLabel.Text != "")
                 {
                     _spectatorLabel.Text += ", ";
                 }
