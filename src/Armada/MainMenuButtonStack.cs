@@ -43,7 +43,9 @@ namespace Armada
                 GUIManager.Use.LargeButtonPog, GUIManager.Use.LargeButtonLockPog, GUIManager.Use.LargeButtonPogHighlight, true, heightVersion);
             button.SetTooltip(subtitle, FontManager.GameFont.eMainMenuSmallButtonFont);
             button.Scale = scale;
-            button.ClickHandler = clickHandler;
+            button.ClickHandler = locked ? null : clickHandler;
+            button.Locked = locked;
+            button.CanFocus = !locked;
             // Buttons start fully transparent and stay so until Show fades them in.
             button.Opacity = 0f;
 
@@ -97,7 +99,7 @@ namespace Armada
             button.AnchoredRect = AnchoredRect.CreateTopLeftAnchored(0, GetYPosition(_buttons.Count),
                         button.ContentWidth, button.ContentHeight);
             button.Locked = locked;
-            button.CanFocus = button.Locked;
+            button.CanFocus = !button.Locked;
 
             _buttons.Add(button);
             AddChild(button);
