@@ -600,8 +600,8 @@ namespace Armada
 
         protected override internal void OnPadMove(Direction _direction, int gamepadIndex)
         {
-            // Only Left and Up are also forwarded to the base handler.
-            if(_direction == Direction.Left || _direction == Direction.Up)
+            // Only Left and Right are also forwarded to the base handler.
+            if(_direction == Direction.Left || _direction == Direction.Right)
                 base.OnPadMove(_direction, gamepadIndex);
 
             // Selection is clamped to the range 0 to the deck card count, where 0 is the captain
@@ -609,7 +609,7 @@ namespace Armada
             if(_direction == Direction.Left)
                 SelectPog(Math.Max(0, _pogSelected - 1));
                     
-            if(_direction == Direction.Up)
+            if(_direction == Direction.Right)
                 SelectPog(Math.Min(_missionDescription.Players[0].Deck.Cards.Count, _pogSelected + 1));
                     
         }
