@@ -288,10 +288,10 @@ namespace Armada
 
 			_battleIntensity = (FInt)0;
 			_battleIntensityLevel = 0;
-			// The list is replaced under the lock rather than cleared. A thread already waiting on
-			// the old list then locks an object no longer in use.
+			// The list is cleared under the lock rather than replaced, so every thread locks the
+			// same object.
 			lock (_damageEvents) {
-				_damageEvents = new List<DamageEvent> ();
+				_damageEvents.Clear ();
 			}
 
 			if (_musicCue != null) 
@@ -633,14 +633,17 @@ namespace Armada
 		}
 		void OnDamageEvent(object sender, WorldEvents.EventArgsDamage args)
 		{
-			// The indexer throws if the local audio source has no faction. Update guards this with
-			// TryGetValue, but this handler does not.
-			Faction local = _session.World.Factions [AudioManager.Use.GetLocalAudioSource ()];
+			// Like Update, this handler ignores damage when the local audio source has no faction.
+			Faction local;
+			if (_session.World.Factions.TryGetValue (AudioManager.Use.GetLocalAudioSource (), out local) == false)
+			{
+				return;
+			}
 			if((args.DamageTo != null && args.DamageTo.Faction == local) ||
 				(args.DamageFrom != null && args.DamageFrom.Faction == local))
 			{
 				bool commander = args.DamageTo is Actor && (args.DamageTo as Actor).GetData().IsCommander;
-				if (commander == false) 
+				if (commander == false && args.DamageTo != null) 
 				{
 					FInt targetBPM = (FInt)0;
 					if (args.DamageTo.GetData ().GetHealth () > 0) 
@@ -703,6 +706,12 @@ namespace Armada
 		}
 		public void OnDeathEvent(object sender, Buildable e)
 		{
+			// Like Update, this handler ignores deaths when the local audio source has no faction.
+			Faction local;
+			if (_session.World.Factions.TryGetValue (AudioManager.Use.GetLocalAudioSource (), out local) == false)
+			{
+				return;
+			}
 			if (e is Structure) 
 			{
 				Structure s = e as Structure;
@@ -711,7 +720,7 @@ namespace Armada
 					// Friendly versus enemy is decided by comparing the local faction's team with
 					// the structure's team, so the loss of an ally's gristmill also counts as
 					// friendly.
-					if (_session.World.Factions [AudioManager.Use.GetLocalAudioSource ()].Team == s.TeamIndex) 
+					if (local.Team == s.TeamIndex) 
 					{
 						PlayScore (ScoreEvents.Destroy_Friendly_HQ);
 					} 
@@ -720,7 +729,7 @@ namespace Armada
 						PlayScore (ScoreEvents.Destroy_Enemy_HQ);
 					}
 				} 
-				else if (s.GetData () == DataSet.Active.CampfireData && _session.World.Factions [AudioManager.Use.GetLocalAudioSource ()].Team == s.TeamIndex && s.Faction.Gristmills.Count (g => g.GetData () == DataSet.Active.CampfireData) % 3 == 2) 
+				else if (s.GetData () == DataSet.Active.CampfireData && local.Team == s.TeamIndex && s.Faction.Gristmills.Count (g => g.GetData () == DataSet.Active.CampfireData) % 3 == 2) 
 				{
 					PlayScore (ScoreEvents.Destroy_Friendly_HQ);
 				}
