@@ -545,7 +545,10 @@ namespace Armada.Network
 			{
 				int avatarInt = SteamFriends.GetMediumFriendAvatar(steamId);
 				uint width, height;
-				SteamUtils.GetImageSize(avatarInt, out width, out height);
+				if (!SteamUtils.GetImageSize(avatarInt, out width, out height) || width == 0 || height == 0)
+				{
+					return null;
+				}
 
 				// Steam gives RGBA at 4 bytes per pixel, so a 64x64 avatar needs 16384 bytes,
 				// matching the Texture2D's Color format.
