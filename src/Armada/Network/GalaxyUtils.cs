@@ -543,7 +543,7 @@ namespace Armada.Network
             /// </summary>
             private void RemoveMember(GalaxyID memberID)
             {
-                m_initialPendingMembers.RemoveAll(
+                int removedInitial = m_initialPendingMembers.RemoveAll(
                     delegate (MemberInfo m)
                     {
                         return m.m_memberID == memberID;
@@ -560,6 +560,12 @@ namespace Armada.Network
                     {
                         return m.m_memberID == memberID;
                     });
+
+                if (removedInitial > 0 && !m_initialPendingMembersInfoCollected && m_initialPendingMembers.Count == 0)
+                {
+                    m_initialPendingMembersInfoCollected = true;
+                    m_onLobbyEntered?.Invoke(m_lobbyID, LobbyEnterResult.LOBBY_ENTER_SUCCESS);
+                }
             }
 
             private bool IsActiveUser(GalaxyID userID)
@@ -789,8 +795,8 @@ namespace Armada.Network
                     m_lobbyID = lobbyID;
                 }
 
-                // The self entry is added even when entry failed; a failed entry leaves it in
-                // m_activeMembers until Cleanup runs.
+                // The self entry is added before the result is checked; a failed entry removes it
+                // from m_activeMembers again.
                 if (m_lobbyID == lobbyID)
                 {
                     // Add self to Active Users Collection
@@ -832,6 +838,7 @@ namespace Armada.Network
                     else
                     {
                         // Failures are passed on at once, with no member collection.
+                        m_activeMembers.Remove(memberInfo);
                         m_onLobbyEntered?.Invoke(lobbyID, _result);
                     }
                 }
@@ -987,6 +994,7 @@ namespace Armada.Network
                 // The ID is set before the join call so that OnLobbyEntered and events that come
                 // during the join match this lobby.
                 m_lobbyID = lobbyId;
+                m_createdLobby = false;
                 GalaxyInstance.Matchmaking().JoinLobby(lobbyId);
             }
 
