@@ -95,18 +95,15 @@ namespace Armada.Network
                             l.RemoveRange(0, count);
 
                             SendMessage(player.Identity, bytes, bytes.Length, false);
-                            // Only one combined packet per player is sent per flush on the
-                            // unreliable channel; anything that did not fit is discarded rather
-                            // than carried over.
-                            l.Clear();
-                            break;
+                        } else {
+                            l.RemoveAt(0);
                         }
                     }
                 }
 
                 if (_outgoingReliable.Count > 0 && _outgoingReliable.TryGetValue(player.Identity.NetId, out l)) {
-                    // Reliable messages are never discarded: packing repeats until the list is
-                    // empty, so each call may send several packets.
+                    // Reliable messages that can be packed are never discarded: packing repeats
+                    // until the list is empty, so each call may send several packets.
                     while (l.Count > 0) {
                         byte[] bytes;
                         var count = MsgUtils.StructureListToByteArray(l, out bytes, MaxBytesCombinedMessages);
@@ -114,6 +111,8 @@ namespace Armada.Network
                             l.RemoveRange(0, count);
 
                             SendMessage(player.Identity, bytes, bytes.Length, true);
+                        } else {
+                            l.RemoveAt(0);
                         }
                     }
                 }
