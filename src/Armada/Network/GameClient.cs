@@ -136,8 +136,6 @@ namespace Armada.Network
                             if (numMsgs != 0) {
                                 lst.RemoveRange(0,numMsgs);
                                 SendMessage(player.Identity,msgs,msgs.Length,false);
-                                lst.Clear();
-                                break;
                             }
                         }
                     }
@@ -201,7 +199,9 @@ namespace Armada.Network
                             // DataLength comes from the wire, so it is checked against the array
                             // it claims to describe before the data reaches listeners.
                             if (msgLPR.Data == null || msgLPR.DataLength < 0 || msgLPR.DataLength > msgLPR.Data.Length) { foundBadMsg = true; break; }
-                            EventPlayerRequestReceived(from,msgLPR.Data,msgLPR.DataLength);
+                            if (EventPlayerRequestReceived != null) {
+                                EventPlayerRequestReceived(from,msgLPR.Data,msgLPR.DataLength);
+                            }
                             index += System.Runtime.InteropServices.Marshal.SizeOf(msgLPR);
                             break;
                         case MessageType.LobbyData:
