@@ -51,12 +51,11 @@ namespace                       Armada.Network
         {
             var args = new Dictionary<string, object>();
             foreach (var info in GetType().GetFields()) {
-                // Detects the Players field by comparing values, so a null Players list also
-                // matches any other field holding null and that entry is skipped.
-                if (info.GetValue(this) == Players) 
+                // Detects the Players field by name; a null Players list adds no entries.
+                if (info.Name == "Players") 
                 {
 
-                    foreach (var player in Players) 
+                    foreach (var player in Players ?? new List<PlayerInfo>()) 
                     {
                         foreach (var subInfo in player.GetType().GetFields()) 
                         {
