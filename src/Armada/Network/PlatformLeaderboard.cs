@@ -71,7 +71,7 @@ namespace Armada.Network
             }
         }
         private static List<string> leaderboards;
-        private static Action<LeaderboardId, bool> onFindLeaderboard;
+        private static Dictionary<string, Action<LeaderboardId, bool>> m_findCallbacks = new Dictionary<string, Action<LeaderboardId, bool>>();
         private static LeaderboardRetrieveListener leaderboardRetrieveListener;
         private static LeaderboardEntriesRetrieveListener leaderboardEntriesRetrieveListener;
         private static LeaderboardScoreUpdateListener leaderboardScoreUpdateListener;
@@ -154,16 +154,21 @@ namespace Armada.Network
             {
                 return;
             }
-            // Only one completion callback is held at a time. A second find started before the
-            // first answers takes over the slot, and both results then go to the newer callback.
-            onFindLeaderboard = onComplete;
+            // Each completion callback is held under the board name and is removed when the
+            // result for that name arrives.
+            m_findCallbacks[name] = onComplete;
             GalaxyInstance.Stats().FindLeaderboard(name);
         }
         static void OnFindLeaderboard(string name, bool success, ILeaderboardRetrieveListener.FailureReason failureReason)
         {
             // The bool handed on means failure, not success, so callers test for false before
             // using the ID.
-            onFindLeaderboard?.Invoke(new LeaderboardId(GetLeaderboardIdByName(name)), !success);
+            Action<LeaderboardId, bool> cb;
+            if (m_findCallbacks.TryGetValue(name, out cb))
+            {
+                m_findCallbacks.Remove(name);
+                cb?.Invoke(new LeaderboardId(GetLeaderboardIdByName(name)), !success);
+            }
         }
 
         static void _RequestLeaderboardEntriesForFriends(LeaderboardId lb)
@@ -220,7 +225,7 @@ namespace Armada.Network
             LeaderboardId leaderboard;
             leaderboard.Handle = GetLeaderboardIdByName(name);
             DownloadScoresEvent e = new DownloadScoresEvent();
-            e.Success = true;
+            e.Success = success;
             e.Leaderboard = leaderboard;
             e.Entries = ps;
             e.EntryCount = ps.Length;
@@ -271,8 +276,8 @@ namespace Armada.Network
             DebugTools.Write("GA_Log: PlatformLeaderbord.UploadScore(lb = {0}, score = {1}, scoreDetails = {2}, uMethod = {3}) called.", lb, score, scoreDetails, uMethod,
                 DebugTools.Categories.CustomLobbyEvents, DebugTools.Importance.VERBOSE);
             
-            // The score is uploaded only if the lookup reports no failure. This shares the single
-            // find-callback slot with every other lookup.
+            // The score is uploaded only if the lookup reports no failure. The callback is held
+            // under this board's name.
             FindLeaderboard(lb, (LeaderboardId result, bool failure)=> {
                 if(!failure)
                 {
@@ -349,10 +354,9 @@ namespace Armada.Network
             HourlyStandingsLBId = null;
             AllTimeLBId = null;
             // The all-time lookup starts only inside the standings callback, so the two finds
-            // never compete for the single callback slot.
+            // never run at the same time.
             FindLeaderboard(LBStandings, (LeaderboardId n1, bool s1) => {
-                // The slot keeps this callback after it runs, so results from later finds arrive
-                // here again. The HasValue guards keep only the first ID.
+                // The HasValue guards keep only the first ID.
                 if (!HourlyStandingsLBId.HasValue)
                 {
                     DebugTools.Write("Found Daily leaderboards.", DebugTools.Categories.None, DebugTools.Importance.INFO);
