@@ -328,6 +328,7 @@ namespace Armada.Network
                     {
                         value += data[i];
                     }
+                    retVal = count > 0;
                 }
                 else
                 {
