@@ -182,7 +182,7 @@ namespace Armada {
       }
 			_items.Add(item);
       // The first item fires EventItemSelected once here, with index 0.
-      if (SelectedItem == null || isSelected) {
+      if (_items.Count == 1 || isSelected) {
         item.EventSelected(d);
       }
 			_group.AddChild(item);
