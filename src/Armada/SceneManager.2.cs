@@ -104,7 +104,7 @@ namespace Armada
             {
                 // Outside the slow-motion window, zoom is reapplied every update: 2 for a
                 // commander in BURROW_HOME, the standard zoom otherwise.
-                foreach (Camera camera in _world.Factions.Values.Select(f => f.Camera))
+                foreach (Camera camera in _world.Factions.Values.Select(f => f.Camera).Where(c => c != null))
                 {
                     var commander = camera.GetCurTarget() as Actor;
                     if (commander != null && commander.GetData().IsCommander && commander.IsPostureActive(PostureType.BURROW_HOME))
