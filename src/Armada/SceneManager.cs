@@ -103,7 +103,7 @@ namespace Armada
 				{
 					// Outside a focus, a faction camera on its commander burrowed at home zooms to
 					// 2; otherwise it keeps standard zoom.
-					var cameras = _world.Factions.Values.Select(f => f.Camera);
+					var cameras = _world.Factions.Values.Select(f => f.Camera).Where(c => c != null);
 					foreach (var camera in cameras)
 					{
 						if (camera.GetCurTarget() is Actor
