@@ -57,8 +57,15 @@ namespace Armada
             _posterWidget.AnimateTo(0, _posterTop, 0.5f, 0f).Ease(UIUtils.EaseBounce).OnComplete(()=> 
             this._popupTweener.Timer(HOLD_TIME,0f).OnComplete(()=>
             {
-                // Needs a non-null _model.
-                _posterWidget.AnimateToNewRank(_model.CurrentRank, ()=>_awaitingRankChangeAnimationComplete = true);
+                // With no model there is no new rank to animate to.
+                if (_model != null)
+                {
+                    _posterWidget.AnimateToNewRank(_model.CurrentRank, ()=>_awaitingRankChangeAnimationComplete = true);
+                }
+                else
+                {
+                    _awaitingRankChangeAnimationComplete = true;
+                }
             }
             ));
             return base.Show();
