@@ -690,9 +690,15 @@ ArmadaDebug.DebugTools.Info( ArmadaDebug.DebugTools.Categories.None )?.Emit( "Sc
                     if (null != task.Exception)
                     {
                         ArmadaDebug.DebugTools.Error(ArmadaDebug.DebugTools.Categories.None)?.Emit("GameStateGame worker thread crashed while trying to transition to a new GameStateGame.");
-                        // Rethrowing inside ContinueWith faults the continuation task instead of
-                        // reaching the main thread. The loading state is left as it is.
-                        throw task.Exception;
+                        // The loading state and indicator are cleared and the menu restored on
+                        // the main thread.
+                        game.GameStateMgr.QueueActionToMainThread( (()=> {
+                            _isLoadingFirstMission = false;
+                            GameWrapper.FireLoadingEvent( this, ArmadaData.Localization.Get( ArmadaData.LocString.LOAD_Loading ), true );
+                            Manager.ResetFade();
+                            Show();
+                        }));
+                        return;
                     }
 
                    
@@ -774,12 +780,15 @@ ArmadaDebug.DebugTools.Info( ArmadaDebug.DebugTools.Categories.None )?.Emit( "Sc
                 {
                     _firstMission = LoadFirstMission();
                 }).ContinueWith((result) => {
-                    // On failure the fade is undone and the menu re-shown. _isLoadingFirstMission
-                    // is still true, so Show() skips the stacks.
+                    // On failure the fade is undone and the menu re-shown on the main thread, with
+                    // _isLoadingFirstMission cleared so Show() restores the stacks.
                     if (null != result.Exception )
                     {
-						Manager.ResetFade();
-						Show();
+                        Manager.GameManager.GameStateMgr.QueueActionToMainThread((() => {
+                            _isLoadingFirstMission = false;
+                            Manager.ResetFade();
+                            Show();
+                        }));
                         ArmadaDebug.DebugTools.Error( "OnNewGamePressed, worldgen or session load failed with: ", result.Exception, ArmadaDebug.DebugTools.Categories.None);
                         return;
                     }
