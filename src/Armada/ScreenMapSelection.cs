@@ -33,6 +33,7 @@ namespace Armada
         bool _showMapInUi;
 
         Task _generationTask;
+        Action _applyGeneration;
         Image _fakeMinimap;
         Image _generatingIcon;
         SessionDescription _description;
@@ -117,7 +118,7 @@ namespace Armada
                 // once; otherwise it opens the text prompt so the player types a seed.
                 if (_showMapInUi)
                 {
-                    OnSeedUpdated(GameUtils.NextRandomSeed(), false);
+                    OnSeedUpdated(GameUtils.NextRandomSeed(), true);
                     _fakeMinimap.Visible = true;
                 }
                 else
@@ -144,7 +145,7 @@ namespace Armada
                 _seedHint.SetButton(Buttons.Y, Localization.Get(ArmadaData.LocString.MapSelection_ChangeSeed));
             }
 
-            if (!_showMapInUi)
+            if (!_showMapInUi && !showMap)
             {
                 _minimap.Visible = false;
             }
@@ -247,9 +248,9 @@ namespace Armada
                 mapCopy = WorldGenOrganic.GenerateRandomWorld(seedCopy, _description);
             };
 
-            // The continuation is not given a scheduler, so it may run off the UI thread; _session
-            // and the minimap are written from there while Update reads them.
-            _generationTask = Task.Factory.StartNew(generate).ContinueWith((t) => { 
+            // The result is applied from Update on the UI thread once the task has completed.
+            _generationTask = Task.Factory.StartNew(generate);
+            _applyGeneration = () => { 
 
                 // _session is replaced even when the index check below fails, so a stale
                 // generation still becomes the session whose seed is later shown.
@@ -260,7 +261,7 @@ namespace Armada
                     _minimap.SetSession(mapCopy);
                 }
 
-            });
+            };
         }
 
         public void OnSeedUpdated(string seed, bool showMapInUi)
@@ -384,6 +385,12 @@ namespace Armada
         public override void Update(float _fElapsedTime)
         {
             base.Update(_fElapsedTime);
+            if (_applyGeneration != null && _generationTask != null && _generationTask.IsCompleted)
+            {
+                Action apply = _applyGeneration;
+                _applyGeneration = null;
+                apply();
+            }
             bool isGenerating = _generationTask != null && !_generationTask.IsCompleted;
             _generatingIcon.Visible = isGenerating;
             // Visibility is derived every frame from task state, which overrides the values set in
