@@ -46,9 +46,8 @@ namespace Armada
             {
                 cancelText = Localization.Get(LocString.CANCEL);
             }
-            // The title is set only when the given title is empty, so a supplied messageTitle
-            // never reaches SetTitle.
-            if (string.IsNullOrEmpty(messageTitle))
+            // The title is set only when a non-empty messageTitle is given.
+            if (!string.IsNullOrEmpty(messageTitle))
             {
                 SetTitle(messageTitle);
             }
