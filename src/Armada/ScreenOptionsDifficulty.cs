@@ -35,6 +35,7 @@ namespace Armada
         protected override void Layout()
         {
             this.BoxContents.Clear();
+            _difficultyLabel = null;
             // Slider works in tenths: range 2..18 with step 2 maps to multipliers 0.2..1.8, so a
             // stored 1.0 starts the slider at 10.
             Slider storyDifficulty = new Slider(Screen, 2, 18, (int)(OptionsData.Active.Other.StoryModeDifficulty * 10.0f), 2);
@@ -69,8 +70,8 @@ namespace Armada
 
         private void UpdateDifficultyIndicator(Slider s)
         {
-            // The label and slider rows are created only on the first call; later calls just
-            // rewrite the text and re-anchor the label to its new width.
+            // The label and slider rows are created on the first call after Layout clears the
+            // box; later calls just rewrite the text and re-anchor the label to its new width.
             if (_difficultyLabel == null)
             {
                 _difficultyLabel = CreateLabelRow(Localization.Get(ArmadaData.LocString.LobbyView_SelectDifficulty) + ": "+ OptionsData.Active.Other.StoryModeDifficulty * 100.0f + "%");
