@@ -17,6 +17,8 @@ namespace Armada
 		public ScreenOptionsGraphics(ArmadaMenuManager menu)
 			: base(menu, ArmadaData.Localization.Get(ArmadaData.LocString.MM_GraphicsOptions_Title))
 		{
+			// The panel grows by 100 once, so a RestoreDefaults rebuild keeps its size.
+			Contents.AnchoredRect.Height += 100;
 			Layout();
 		}
 
@@ -65,9 +67,6 @@ namespace Armada
 
 		protected override void Layout()
 		{
-			// Every Layout call grows the panel by 100, so a RestoreDefaults rebuild enlarges it
-			// again.
-			Contents.AnchoredRect.Height += 100;
 			BoxContents.Clear();
 
 			var windowModes = GetWindowModes();
