@@ -197,9 +197,9 @@ namespace Armada
                         _fileList.Add(replay, Path.GetFileNameWithoutExtension(replay), false);
                 }
 
-                // The default selection is the first file the loader returned, which can differ
-                // from the first row shown when "LastReplay" is pinned.
-                _currentFile = replays.First();
+                // The default selection is the first row shown, which is "LastReplay" when it is
+                // pinned.
+                _currentFile = !string.IsNullOrEmpty(lastFile) ? lastFile : replays.First();
                 _select.Visible = _rename.Visible = _delete.Visible = true;
             }
         }
@@ -262,6 +262,7 @@ namespace Armada
                         ReplayIO.SaveAsync_Internal(confirmStr, events, Manager, () =>
                         {
                             SessionIO.DeleteReplay(existingFileName);
+                            RefreshList();
                         });
                     }
                     catch
