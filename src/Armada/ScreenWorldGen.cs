@@ -92,6 +92,7 @@ namespace Armada
             _buttonList.AddOptions(ArmadaData.Localization.Get(ArmadaData.LocString.MapSelection_GameType), _description.TeamConfig, new List<WorldGenData.TeamConfig> { ArmadaData.Entities.WorldGenData.TeamConfig.FFA_2P, ArmadaData.Entities.WorldGenData.TeamConfig.Team_2v1, ArmadaData.Entities.WorldGenData.TeamConfig.Team_2v2, ArmadaData.Entities.WorldGenData.TeamConfig.FFA_3P, ArmadaData.Entities.WorldGenData.TeamConfig.FFA_4P, ArmadaData.Entities.WorldGenData.TeamConfig.Team_3v1 }, null, AudioManager.ButtonStyle.OptionSelector, (b) =>
             {
                 currentWorldGen.MissionType = b;
+                _description.WorldGenInfo.MissionType = b;
                 _description.TeamConfig = b;
                 UpdateWorld();
             }, (o) => Localization.Get(o));
@@ -173,7 +174,7 @@ namespace Armada
                 // one in.
                 if (_showMapInUi)
                 {
-                    OnSeedUpdated(GameUtils.NextRandomSeed(), false);
+                    OnSeedUpdated(GameUtils.NextRandomSeed(), true);
                 }
                 else
                 {
