@@ -33,8 +33,9 @@ namespace Armada
                 Manager.Push(worldGen);
             });
 
-             // Editor maps are offered only when the active lobby is not an online game.
-             if (!Singleton<Network.LobbyManager>.Use.ActiveLobby.IsOnlineGame)
+             // Editor maps are offered only when local maps are allowed and the active lobby is not an
+             // online game.
+             if (allowLocal && !Singleton<Network.LobbyManager>.Use.ActiveLobby.IsOnlineGame)
              {
                  var editor = AddButton(ArmadaData.Localization.Get(ArmadaData.LocString.Editor_Map), AudioManager.ButtonStyle.Normal, (b) =>
                  {
