@@ -284,10 +284,9 @@ namespace Armada
 
         private Objective CreateObjective(string title, Func<ObjectiveState, string> getProgress, Trigger.EvaluationFunction eval, Trigger.ExecutionFunction exec, bool removeOnComplete = true)
         {
-            // Ids come from the last key in Triggers plus one; an empty dictionary gives 0 + 1 =
-            // 1. Dictionary order is not sort order, and removed triggers free their keys, so a
-            // reused or colliding id makes Add throw.
-            int id = Triggers.LastOrDefault().Key + 1;
+            // Ids come from the highest id in use by any trigger or objective plus one; with none
+            // in use the first id is 1.
+            int id = NextObjectiveId();
 
             var objective = new Objective
             {
@@ -306,12 +305,19 @@ namespace Armada
             return objective;
         }
 
+        private int NextObjectiveId()
+        {
+            return Triggers.Keys
+                .Concat(ObjectivesPrimary.Select(o => o.Id))
+                .Concat(ObjectivesSecondary.Select(o => o.Id))
+                .Concat(ObjectivesHidden.Select(o => o.Id))
+                .DefaultIfEmpty(0).Max() + 1;
+        }
+
         protected Objective AddTrigger(Trigger.EvaluationFunction eval, Trigger.ExecutionFunction exec, string objectiveText = null)
         {
-            // Unlike CreateObjective, this takes the next id from the last primary objective. With
-            // an empty ObjectivesPrimary, LastOrDefault returns null and reading Id throws. If
-            // CreateObjective already used that id, Triggers.Add throws on the duplicate key.
-            int id = ObjectivesPrimary.LastOrDefault().Id + 1;
+            // Takes the next id the same way as CreateObjective.
+            int id = NextObjectiveId();
 
             var objective = new Objective
             {
