@@ -151,6 +151,7 @@ namespace Armada.Scripts
 				if (_farmReminderTimer <= 0)
 				{
 					_playerArmy.Commander.VoiceOver.Speak(LocString.BF_VO_Mission04_FarmReminder, DialogType.PersistentQuest, 8);
+					_farmReminderTimer = 60;
 				}
 			}
 
