@@ -143,6 +143,7 @@ namespace Armada.Scripts {
                 _farmReminderTimer -= dt;
                 if (_farmReminderTimer <= 0) {
                     _playerArmy.Commander.VoiceOver.Speak(LocString.BF_VO_Mission04_FarmReminder, DialogType.PersistentQuest, 8f);
+                    _farmReminderTimer = 60;
                 }
             }
 
