@@ -45,9 +45,9 @@ namespace Armada.Scripts
                 int count = 0;
                 foreach (var player in description.Players)
                 {
-                    // index[n] is the faction key whose data faction matches player n. The lookup
-                    // throws when no faction matches.
-                    int i = World.Factions.First(f => f.Value.Data.Faction == player.Faction.Data.Faction).Key;
+                    // index[n] is the first faction key not already taken whose data faction matches
+                    // player n. The lookup throws when no faction matches.
+                    int i = World.Factions.First(f => f.Value.Data.Faction == player.Faction.Data.Faction && !index.Contains(f.Key)).Key;
                     index.Add(i);
                     count++;
                 }
