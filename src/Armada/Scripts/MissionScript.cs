@@ -481,11 +481,11 @@ namespace Armada.Scripts
             // units do not start under fire.
             foreach (var structure in _session.World.EntityStructures)
             {
-                // Unlike SpawnActors, there is no IsInWorld check here before indexing
+                // As in SpawnActors, tiles outside the world are skipped before indexing
                 // BuildableArea.
                 ArmadaData.Utils.JaggedRadiusLoop(structure.GridPosition, structure.GetData().GetAttackRange(), (x, z) =>
                 {
-                    if (World.BuildableArea[x, z])
+                    if (World.IsInWorld(x, z) && World.BuildableArea[x, z])
                     {
                         safeArea.Remove(new Point2(x, z));
                     }
@@ -498,7 +498,7 @@ namespace Armada.Scripts
                 {
                     ArmadaData.Utils.JaggedRadiusLoop(p, avoidDist, (x, z) =>
                     {
-                        if (World.BuildableArea[x, z])
+                        if (World.IsInWorld(x, z) && World.BuildableArea[x, z])
                         {
                             safeArea.Remove(new Point2(x, z));
                         }
@@ -1067,11 +1067,11 @@ namespace Armada.Scripts
                 StructureData revive = (recruit as Actor).GetData().ProductionFacility;
                 if ((recruit as Actor).GetData().IsCommander)
                     AudioManager.Use.PlayCue("event:/sfx/story/general/recruit_group");
-                else if (revive.Tier == 1)
+                else if (revive?.Tier == 1)
                     AudioManager.Use.PlayCue("event:/sfx/story/general/recruit_t1");
-                else if (revive.Tier == 2)
+                else if (revive?.Tier == 2)
                     AudioManager.Use.PlayCue("event:/sfx/story/general/recruit_t2");
-                else if (revive.Tier == 3)
+                else if (revive?.Tier == 3)
                     AudioManager.Use.PlayCue("event:/sfx/story/general/recruit_t3");
 
                 if (revive != null)
