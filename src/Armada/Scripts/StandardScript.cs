@@ -270,7 +270,8 @@ namespace Armada.Scripts
                         {
                             // After each card is added, the fill moves on to the next tier and
                             // restarts at that tier's first card. Cards the deck already holds are
-                            // skipped by stepping index, and empty tiers are skipped.
+                            // skipped by stepping index; empty tiers, and tiers whose cards the deck
+                            // all holds, are skipped.
                             validData = validDataPerTechLevel[techLevel % validDataPerTechLevel.Length];
                             if (validData.Count == 0)
                             {
@@ -281,6 +282,11 @@ namespace Armada.Scripts
                             if (deck.ContainsCard(structureData))
                             {
                                 index++;
+                                if (index >= validData.Count)
+                                {
+                                    techLevel++;
+                                    index = 0;
+                                }
                                 continue;
                             }
                             deck.AddCard(structureData);
