@@ -209,6 +209,12 @@ namespace Armada
                 if ( !Worlds.TryGetValue( newId, out description ) )
                 {
                     Session session = Load( file, GameRules.Usage.Game, false );
+                    if ( session == null )
+                    {
+                        DebugTools.Warn( Categories.Initialization )?.Emit( "World file '{0}' could not be parsed, not adding to world cache.", file );
+                        ++newId;
+                        continue;
+                    }
 
                     // The clone gets the Editor source and the new id. The loaded session's own
                     // description is left untouched.
@@ -230,7 +236,7 @@ namespace Armada
         public static List<SessionDescription> GetCampaignHubWorlds()
         {
             string d = "/worlds/campaign";
-            return GetWorlds( d, WORLD_ID_CUSTOM_WORLDS, loadDescriptions: true, overwriteWorldID: true );
+            return GetWorlds( d, WORLD_ID_HUBS, loadDescriptions: true, overwriteWorldID: true );
         }
 
         public static List<SessionDescription> GetCampaignMissionWorlds()
