@@ -366,7 +366,7 @@ namespace Armada
             var description = obj as SessionDescription;
             if (description == null)
                 return false;
-            return (object)description == obj;
+            return description == this;
         }
 
         /// <summary>
@@ -403,9 +403,15 @@ namespace Armada
 
         public override int GetHashCode()
         {
-            // A reference hash, while the typed Equals compares values, so equal-by-value
-            // descriptions can hash differently in hashed collections.
-            return base.GetHashCode();
+            // Built from the same values the typed Equals compares, so equal-by-value
+            // descriptions hash alike in hashed collections.
+            unchecked
+            {
+                int hash = Id.GetHashCode();
+                hash = hash * 31 + Source.GetHashCode();
+                hash = hash * 31 + TeamConfig.GetHashCode();
+                return hash * 31 + DeckSize;
+            }
         }
 
         public object Clone()
