@@ -142,8 +142,10 @@ namespace Armada
                     SessionStats.StatMoment stat = kvp.Value[(int)_displayStat][(int)(x * statMomentPercent)];
 
                     // Maps the value onto the height with Min at the bottom and Max at the top;
-                    // when Min equals Max the divisor is zero.
-                    int y = (int)((1 - (stat.Value - _ranges[(int) _displayStat].Min) / (_ranges[(int) _displayStat].Max - _ranges[(int) _displayStat].Min)) * (_texture.Height - 2));
+                    // when Min equals Max the divisor is taken as one, so the line sits at the bottom.
+                    float span = _ranges[(int) _displayStat].Max - _ranges[(int) _displayStat].Min;
+                    if (span == 0) span = 1;
+                    int y = (int)((1 - (stat.Value - _ranges[(int) _displayStat].Min) / span) * (_texture.Height - 2));
                     int yPrev = y;
 
                     // Filling from the previous column's y to this one joins the points into a
@@ -152,7 +154,7 @@ namespace Armada
                         SessionStats.StatMoment statPrev = kvp.Value[(int)_displayStat][(int)((x - 1) * statMomentPercent)];
 
                         yPrev = (int)((1 - (statPrev.Value - _ranges[(int) _displayStat].Min) /
-                                       (_ranges[(int) _displayStat].Max - _ranges[(int) _displayStat].Min)) *
+                                       span) *
                                       (_texture.Height - 2));
                     }
 
