@@ -80,7 +80,7 @@ namespace Armada
     public override Entity Clone (World newWorld)
     {
       Structure clone = base.Clone (newWorld) as Structure;
-      clone.OnCreate (newWorld, GetData (), PlayerIndex, GridPosition);
+      clone.OnCreate (newWorld, GetData (), PlayerIndex, GridPosition, BuildComplete);
 
       return clone;
     }
@@ -575,7 +575,7 @@ namespace Armada
           if (_world.IsInWorld (newPos))
           {
             Structure structure = _world.GetStructure (newPos);
-            if (structure != null && structure.Faction == Faction && structure.GetData().Refinery)
+            if (structure != null && structure != this && structure.Faction == Faction && structure.GetData().Refinery)
               return structure;
           }
         }
@@ -1088,9 +1088,8 @@ namespace Armada
         return (int)(BuildCost * FInt.Clamp (Health / GetMaxHealth (), FIntConst.Zero, FIntConst.OneF));
       else
       {
-        // The health cap here mixes StartBuildHealth as an absolute value with max health, unlike
-        // Heal, which treats it as a fraction of max.
-        FInt maxHealth = GetData ().StartBuildHealth + BuildProgress / GetData ().BuildTime * ( GetMaxHealth () - GetData ().StartBuildHealth );
+        // The health cap here matches Heal, which treats StartBuildHealth as a fraction of max.
+        FInt maxHealth = GetMaxHealth () * ( GetData ().StartBuildHealth + ( FIntConst.OneF - GetData ().StartBuildHealth ) * BuildProgress / GetData ().BuildTime );
         return (int)(BuildCost * FInt.Clamp (Health / maxHealth, FIntConst.Zero, FIntConst.OneF));
       }
     }
