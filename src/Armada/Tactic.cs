@@ -576,8 +576,8 @@ namespace Armada
     {
         public EntityReference<Structure> SellStructure;
         /// <summary>
-        /// The structure is cached only by the constructor, so after loading it stays null while
-        /// SellStructure still resolves.
+        /// The structure is cached by the constructor; after loading it is resolved from
+        /// SellStructure on first use.
         /// </summary>
         private Structure _sellStructure;
         public TacticSell() { }
@@ -591,6 +591,10 @@ namespace Armada
 
         public override Input CollectInputs()
         {
+            if (_sellStructure == null)
+            {
+                _sellStructure = SellStructure.Get(_brain.World);
+            }
             return MoveToAndApplyAction(_sellStructure.GridPosition, CreateGameInput(null, null, _sellStructure, Input.ActionType.eSellStructure),
                 (a, b) => _sellStructure.GridPosition == b || _brain.Commander.CanTravel(a, b),
                 (p) => p == _sellStructure.GridPosition || _brain.Commander.CurrentlyPushedStructure == _sellStructure,
