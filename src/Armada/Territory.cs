@@ -52,9 +52,9 @@ namespace Armada
 
 			if (_world.Teams[_team].AllTerritory)
 			{
-				for (int i = _world.PlayArea.X; i <= _world.PlayArea.Right; i++)
+				for (int i = _world.PlayArea.X; i < _world.PlayArea.Right; i++)
 				{
-					// The outer bound includes Right but the inner bound excludes Bottom.
+					// Right and Bottom lie one past the play area, so both bounds exclude them.
 					for (int j = _world.PlayArea.Y; j < _world.PlayArea.Bottom; j++)
 					{
 						_territory[i][j] = true;
