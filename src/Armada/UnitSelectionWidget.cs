@@ -196,9 +196,9 @@ namespace Armada {
           pog.TintColor = Color.Black;
           pog.IsInDeck = false;
         } else {
-          // Unlocked cards reset Opacity but not Color, so the dimmed Color from an earlier frame
-          // stays.
+          // Unlocked cards reset Opacity and Color, clearing any dimming from an earlier frame.
           pog.Opacity = 1.0f;
+          pog.Color = Color.White;
           pog.TintColor = _tint;
           pog.IsInDeck = false;
         }
