@@ -110,7 +110,7 @@ namespace Armada
 
 			// An unlocked unit or commander is drawn in colour; a locked unit is drawn as a black
 			// silhouette.
-			if ((_selectedUnit != null || _displayCommander) && !_locked)
+			if (_displayCommander || (_selectedUnit != null && !_locked))
 			{
 				float hue = _faction.HueShift;
 
