@@ -91,7 +91,10 @@ namespace Armada
 
             base.OnCreateGhost(world, data, null); //we don't care about owner when creating as ghost
 
-            SetPlayerIndex(parent.PlayerIndex);
+            if (parent != null)
+            {
+                SetPlayerIndex(parent.PlayerIndex);
+            }
 
             SetDamage(dmg);
 
