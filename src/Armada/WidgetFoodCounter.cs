@@ -184,7 +184,7 @@ namespace Armada
         {
             base.Update(elapsedTime);
 
-            if (_faction != null && _session.World != null)
+            if (_session.World != null && _faction != null)
             {
                 int foodDisplay = (int)_faction.Food;
                 // Negative food is shown as its magnitude in the callout colour instead of with a
