@@ -80,6 +80,7 @@ namespace Armada
 			_speed.Color = textColor;
 			_speed.BaseColor = textColor;
 			AddChild(_speed);
+			UpdateTimeScale();
 		}
 
 		/// <summary>
