@@ -885,8 +885,8 @@ namespace Armada
         {
             return new Point2()
             {
-                X = System.Math.Min(System.Math.Max(0, originalPoint.X), this.Dimensions.X),
-                Z = System.Math.Min(System.Math.Max(0, originalPoint.Z), this.Dimensions.Z)
+                X = System.Math.Min(System.Math.Max(0, originalPoint.X), this.Dimensions.X - 1),
+                Z = System.Math.Min(System.Math.Max(0, originalPoint.Z), this.Dimensions.Z - 1)
             };
         }
 
@@ -2093,13 +2093,13 @@ namespace Armada
         }
 
         /// <summary>
-        /// Painting buildable terrain removes the tile from the buildable area. Only
+        /// Painting terrain that cannot be built on removes the tile from the buildable area. Only
         /// InitBuildableArea adds tiles to it.
         /// </summary>
         public void SetTerrain(Point2 pos, TerrainData t)
         {
             this.SetTerrain(pos, this.GetTerrainIndex(t));
-            if (this.BuildableArea != null && t != null && t.CanBuild)
+            if (this.BuildableArea != null && (t == null || !t.CanBuild))
             {
                 this.BuildableArea[pos.X, pos.Z] = false;
                 this.BuildableAreaList.Remove(pos);
