@@ -1177,7 +1177,7 @@ namespace Armada
                         else
                             spawnPos = GetForestPosition(node.SpawnElevation, elevations);
 
-                        int tiles = _random.Next((node as WorldGenData.MeanderingForestData).MinTiles, (node as WorldGenData.MeanderingForestData).MaxForests + 1);
+                        int tiles = _random.Next((node as WorldGenData.MeanderingForestData).MinTiles, (node as WorldGenData.MeanderingForestData).MaxTiles + 1);
 
                         GenerateMeanderingForest(spawnPos, tiles, (node as WorldGenData.MeanderingForestData).TreesPerTileMin, (node as WorldGenData.MeanderingForestData).TreesPerTileMax, node.TreeTypes, node.SingleElevation, node.Terrain.Data);
                     }
@@ -1309,7 +1309,7 @@ namespace Armada
                         {
                             FInt distanceFromEdge = FInt.Min(FInt.Min(x, _sectors.X - x - 1) / _sectors.X, FInt.Min(z, _sectors.Z - z - 1) / _sectors.Z);
                             // A negative importance favours the centre.
-                            rating *= FInt.Pow(FIntConst.OneF - (FIntConst.OneHalf - distanceFromEdge) * 2, data.EdgeOfMapImportance) * 100;
+                            rating *= FInt.Pow(FIntConst.OneF - (FIntConst.OneHalf - distanceFromEdge) * 2, -data.EdgeOfMapImportance) * 100;
                         }
 
                         FInt maxDistance = FInt.Sqrt(_sectors.X * _sectors.X + _sectors.Z * _sectors.Z);
