@@ -253,9 +253,9 @@ namespace Armada
 					fullString = fullString + " " + currentOption;
 					Vector2 measure = FontManager.GetFont (_optionFont).MeasureString (fullString) * Scale;
 					// When the title is inline, it is drawn with the value as one centered string;
-					// the offsets apply Scale a second time to a size already scaled.
-					Vector2 pos = new Vector2 (LayoutRect.Center.X - (measure.X / 2.0f * Scale), 
-						LayoutRect.Center.Y - (measure.Y / 2.0f * Scale));
+					// the offsets use the size already scaled.
+					Vector2 pos = new Vector2 (LayoutRect.Center.X - (measure.X / 2.0f), 
+						LayoutRect.Center.Y - (measure.Y / 2.0f));
 					GraphicsManager.DrawString (0, FontManager.GetFont (_optionFont), fullString, pos, color, 0f, Vector2.Zero, Scale, SpriteEffects.None, 0f);
 				} else {
 					Vector2 valMeasure = FontManager.GetFont (_optionFont).MeasureString ("NoImp");
