@@ -144,8 +144,18 @@ namespace ArmadaData {
 
     public void ReplaceData(BaseData oldData, BaseData newData)
     {
-      // Only the flat name table is updated; the per-type table still holds oldData.
+      // Both the flat name table and the per-type table are updated.
       _allData[oldData.GetName()] = newData;
+      Dictionary<String, BaseData> oldSub;
+      if (types.TryGetValue(oldData.GetType(), out oldSub))
+      {
+        oldSub.Remove(oldData.GetName());
+      }
+      if (!types.ContainsKey(newData.GetType()))
+      {
+        types.Add(newData.GetType(), new Dictionary<String, BaseData>());
+      }
+      types[newData.GetType()][oldData.GetName()] = newData;
     }
     
     /// <summary>
