@@ -63,9 +63,13 @@ namespace ArmadaData
     public int Width
     {
       get{
-        // The first read loads the texture, and an empty source rect returns null and throws here.
+        // The first read loads the texture, and an empty source rect gives a width of 0 here.
         if (!_width.HasValue)
-          _width = _Get().SrcRect.Width;
+        {
+          RectTexture tex = _Get();
+          if (tex == null) return 0;
+          _width = tex.SrcRect.Width;
+        }
         return _width.Value;
       }
     }
@@ -75,7 +79,11 @@ namespace ArmadaData
     {
       get{
         if (!_height.HasValue)
-          _height = _Get().SrcRect.Height;
+        {
+          RectTexture tex = _Get();
+          if (tex == null) return 0;
+          _height = tex.SrcRect.Height;
+        }
         return _height.Value;
       }
     }
