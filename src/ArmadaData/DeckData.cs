@@ -39,7 +39,7 @@ namespace ArmadaData
         {
             public int Compare(Card a, Card b)
             {
-                if (a.Data == null) return -1;
+                if (a.Data == null) return b.Data == null ? 0 : -1;
                 if (b.Data == null) return 1;
                 return DeckData.Compare(a, b);
             }
