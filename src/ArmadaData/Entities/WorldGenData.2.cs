@@ -235,11 +235,11 @@ namespace ArmadaData.Entities
 			object clone = MemberwiseClone();
 
 			WorldGenData wrk = clone as WorldGenData;
-			if (wrk != null)
+			if (wrk != null && wrk.Forests != null)
 			{
 				DataList<ForestData> forests = new DataList<ForestData>();
 				
-				// Throws if Forests is null, since it has no default.
+				// Forests has no default, so it is only copied when present.
 				foreach (ForestData forest in wrk.Forests)
 				{
 					forests.Add((ForestData)forest.Clone());
