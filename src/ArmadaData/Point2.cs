@@ -30,8 +30,8 @@ namespace ArmadaData
 
          public int CompareTo(object o) {
                  Point2 pos = (Point2)o;
-                 if( pos.X == X && pos.Z == Z ) return 0;
-                 return -1;
+                 if( X != pos.X ) return X.CompareTo(pos.X);
+                 return Z.CompareTo(pos.Z);
         }
         
         /// <summary>
