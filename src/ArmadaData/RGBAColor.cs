@@ -100,15 +100,16 @@ namespace ArmadaData
                         string message = string.Format("Invalid Int32 value '{0}'.", s);
                         throw new Exception(message, innerException);
                     }
-                    // Hex shorter than 6 digits is masked to 24 bits. Longer hex whose top byte is
-                    // zero gets 0xFF as its top byte. For example, "#FF0000" becomes 0xFFFF0000.
+                    // Hex shorter than 6 digits is masked to 24 bits. Six digits are red, green
+                    // and blue and get alpha 0xFF as the low byte. For example, "#FF0000" becomes
+                    // 0xFF0000FF.
                     if (s.Length < 6 || (s.Length == 6 && hasHash && hasHexPrefix))
                     {
                         value &= 16777215;
                     }
-                    else if (value >> 24 == 0)
+                    else if (s.Length == 6)
                     {
-                        value |= -16777216;
+                        value = value << 8 | 255;
                     }
                     result = FromArgb(value);
                 }
