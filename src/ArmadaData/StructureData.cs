@@ -240,7 +240,7 @@ namespace ArmadaData
         public DataList<Entities.TraitData> GetTraits()
         {
             BehaviorDataProduction p = GetBehavior<BehaviorDataProduction>();
-            if (p != null)
+            if (p != null && p.GetProductionData() is ActorData)
                 return (p.GetProductionData() as ActorData).TraitDatas;
 
             return TraitDatas;
