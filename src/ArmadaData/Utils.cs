@@ -194,17 +194,12 @@ namespace ArmadaData
         }
 
         /// <summary>
-        /// The points come out only in the quadrant where both offsets are at least zero, shifted
-        /// by -radius. They are not the full circle.
+        /// Returns every cell of the circle template for this radius, placed around the center.
         /// </summary>
         public static List<Point2> GetCirclePoints(Point2 circleCenter, int radius)
         {
-            var circle = Utils.GetCircle(0, 0, radius);
             var circlePoints = new List<Point2>();
-            foreach (var c in circle)
-            {
-                circlePoints.Add(c + circleCenter - new Point2(radius, radius));
-            }
+            JaggedRadiusLoop(circleCenter, radius, (x, z) => circlePoints.Add(new Point2(x, z)));
             return circlePoints;
         }
 
