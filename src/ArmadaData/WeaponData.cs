@@ -130,10 +130,10 @@ namespace ArmadaData
                 {
                     Bullet.Speed = Bullet.Range / Bullet.Lifetime;
                 }
-                else
+                else if (Bullet.Speed <= 0)
                 {
-                    // Every other case, including a positive Speed set in data, overwrites Speed
-                    // with -1.
+                    // An unset Speed that cannot be derived is set to -1; a positive Speed set in
+                    // data is kept.
                     Bullet.Speed = -1;
                 }
             }
