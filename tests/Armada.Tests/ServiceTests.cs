@@ -162,6 +162,30 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// Two runs uploaded to two missions' boards, the second before the first board's lookup
+        /// has answered, each land on their own board.
+        /// </summary>
+        [Fact]
+        public void RunsUploadedToTwoBoardsAtOnceEachLandOnTheirOwn()
+        {
+            PlatformLeaderboard.UploadScore("HR_m05_Complete", 5000, new[] { 6150, 42 }, PlatformLeaderboard.UploadMethod.KeepBest);
+            PlatformLeaderboard.UploadScore("HR_m06_Complete", 7000, new[] { 8000, 17 }, PlatformLeaderboard.UploadMethod.KeepBest);
+            _game.RunFrames(5);
+            int? BoardScore(string board)
+            {
+                int? score = null;
+                EventHandler<DownloadScoresEvent> scores = (sender, e) => score = Assert.Single(e.Entries).Score;
+                PlatformLeaderboard.DownloadScoresHandler += scores;
+                PlatformLeaderboard.FindLeaderboard(board, (found, failure) => PlatformLeaderboard.DownloadScores(found, PlatformLeaderboard.LBFilter.Global, 1, 11));
+                _game.RunFramesUntil(() => score != null);
+                PlatformLeaderboard.DownloadScoresHandler -= scores;
+                return score;
+            }
+            Assert.Equal(5000, BoardScore("HR_m05_Complete"));
+            Assert.Equal(7000, BoardScore("HR_m06_Complete"));
+        }
+
+        /// <summary>
         /// A medium bot beaten in a two-player match with no cheats records the first arena
         /// checkpoint achievement, as the Galaxy stats read it back.
         /// </summary>
