@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using Armada.GUI.Widgets;
 using Armada.Network;
 using Armada.SessionUtil;
 using ArmadaData;
@@ -183,6 +184,31 @@ namespace Armada.Tests
             }
             Assert.Equal(5000, BoardScore("HR_m05_Complete"));
             Assert.Equal(7000, BoardScore("HR_m06_Complete"));
+        }
+
+        /// <summary>
+        /// The Arena's leaderboard opened while the boards are still being looked up takes the
+        /// filter change asked of it once they are found, and lists that board.
+        /// </summary>
+        [Fact]
+        public void TheArenaLeaderboardOpenedBeforeItsBoardIsFoundChangesFilterOnceItIs()
+        {
+            PlatformLeaderboard.FindLeaderboards();
+            var leaderboard = new ArenaLeaderboardWidget(_game.Shell().MenuScreen);
+            try
+            {
+                _game.RunFramesUntil(() => PlatformLeaderboard.AllTimeLBId != null);
+                leaderboard.ChangeLeaderboardFilter();
+                _game.RunFramesUntil(() => !leaderboard.IsLoading);
+
+                Assert.Equal(PlatformLeaderboard.LBFilter.Friends, leaderboard.CurrentLBFilter);
+                var title = (ImageLabel)typeof(ArenaLeaderboardWidget).GetField("_leaderboardTitle", Private).GetValue(leaderboard);
+                Assert.EndsWith(Localization.Get(PlatformLeaderboard.LBFilter.Friends), title.Text);
+            }
+            finally
+            {
+                leaderboard.OnDispose();
+            }
         }
 
         /// <summary>
