@@ -660,7 +660,7 @@ namespace Armada
                     AnimatedImage starEmpty = new AnimatedImage(this.Screen, _emptyStarTex, 1.0f);
                     starEmpty.AnchoredRect = AnchoredRect.CreateFixed(
                         startX + offsetX * i,
-                        y + (int)(yOffetScale * 90),
+                        y + (int)(yOffetScale * STAR_DIMENSIONS),
                         STAR_DIMENSIONS,
                         STAR_DIMENSIONS
                         );
@@ -678,7 +678,7 @@ namespace Armada
                         AnimatedImage star = new AnimatedImage(this.Screen, _starTex, 1.0f);
                         star.AnchoredRect = AnchoredRect.CreateFixed(
                             startX + offsetX * i,
-                            y + (int)(yOffetScale * 90),
+                            y + (int)(yOffetScale * STAR_DIMENSIONS),
                             STAR_DIMENSIONS,
                             STAR_DIMENSIONS
                             );
