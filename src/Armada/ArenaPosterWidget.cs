@@ -642,12 +642,12 @@ namespace Armada
                 double stepSize = Math.PI / (starCount + 1);
                 for (int i = 0; i < starCount; i++)
                 {
-                    double yOffetScale = Math.Abs(Math.Sin(stepSize * (i + 1)) / 1.5);
+                    double yOffsetScale = Math.Abs(Math.Sin(stepSize * (i + 1)) / 1.5);
 
                     if (starCount == 1)
                     {
                         // A single star would sit at sin(90°)/1.5; it is fixed at 0.5 instead.
-                        yOffetScale = 0.5;
+                        yOffsetScale = 0.5;
                     }
 
                     // Centres the row; for example width 512 and 3 stars gives startX (512-270)/2
@@ -660,12 +660,12 @@ namespace Armada
                     AnimatedImage starEmpty = new AnimatedImage(this.Screen, _emptyStarTex, 1.0f);
                     starEmpty.AnchoredRect = AnchoredRect.CreateFixed(
                         startX + offsetX * i,
-                        y + (int)(yOffetScale * STAR_DIMENSIONS),
+                        y + (int)(yOffsetScale * STAR_DIMENSIONS),
                         STAR_DIMENSIONS,
                         STAR_DIMENSIONS
                         );
                     starEmpty.X = startX + offsetX * i;
-                    starEmpty.Y = y + (int)(yOffetScale * _emptyStarTex.Height);
+                    starEmpty.Y = y + (int)(yOffsetScale * _emptyStarTex.Height);
                     starEmpty.SetScale(STAR_SMALL_SCALE);
                     starEmpty.ForceLayout();
                     // A single-star row hides its empty star.
@@ -678,12 +678,12 @@ namespace Armada
                         AnimatedImage star = new AnimatedImage(this.Screen, _starTex, 1.0f);
                         star.AnchoredRect = AnchoredRect.CreateFixed(
                             startX + offsetX * i,
-                            y + (int)(yOffetScale * STAR_DIMENSIONS),
+                            y + (int)(yOffsetScale * STAR_DIMENSIONS),
                             STAR_DIMENSIONS,
                             STAR_DIMENSIONS
                             );
                         star.X = startX + offsetX * i;
-                        star.Y = y + (int)(yOffetScale * _starTex.Height);
+                        star.Y = y + (int)(yOffsetScale * _starTex.Height);
                         star.SetScale(STAR_SMALL_SCALE);
                         star.ForceLayout();
                         this._stars.Add(star);
