@@ -429,11 +429,10 @@ namespace Armada.Network
             Dictionary<string, object> map = new Dictionary<string, object>();
             foreach (var field in GetType().GetFields())
             {
-                // Recognises the Players field by comparing its value with Players, not by field
-                // name.
-                if (field.GetValue(this) == Players)
+                // Recognises the Players field by name; a null Players list adds no entries.
+                if (field.Name == "Players")
                 {
-                    foreach (var player in Players)
+                    foreach (var player in Players ?? new List<PlayerInfo>())
                     {
                         foreach (var subpartField in player.GetType().GetFields())
                         {
