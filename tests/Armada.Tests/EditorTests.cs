@@ -88,6 +88,31 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// A file in the worlds folder that does not read as a world is left out of the worlds
+        /// list, which still lists the worlds beside it.
+        /// </summary>
+        [Fact]
+        public void AnUnreadableWorldFileIsLeftOutOfTheWorldsList()
+        {
+            string written = SessionIO.SaveSession(_game.NewEditorWorld(), "worlds", "readabletest");
+            string broken = Path.Combine(Path.GetDirectoryName(written), "brokentest.xml");
+            File.WriteAllText(broken, "not a world");
+            try
+            {
+                // As the editor's world list does when it opens.
+                SessionIO.ClearWorldCache();
+                List<SessionDescription> worlds = SessionIO.GetCustomWorlds();
+                Assert.Contains(worlds, w => w.Filename == written);
+                Assert.DoesNotContain(worlds, w => w.Filename == broken);
+            }
+            finally
+            {
+                File.Delete(written);
+                File.Delete(broken);
+            }
+        }
+
+        /// <summary>
         /// A local mod chosen in the lobby (RequestSetMod → SessionIO.LoadMod) makes the data a match
         /// uses its own: its balance record overrides the shipped one until no mod is chosen again.
         /// </summary>
