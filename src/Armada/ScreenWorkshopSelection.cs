@@ -134,6 +134,9 @@ namespace Armada
                         if (Path.GetExtension(file) == ".xml" && !Path.GetFileName(file).Equals("mod.xml"))
                         {
                             Session sess = SessionIO.Load(file, GameRules.Usage.Game, false);
+                            // An item whose world does not parse is left out of the list.
+                            if (sess == null)
+                                break;
                             // Marks the world as workshop-sourced and tags it with the published
                             // file id, so it can be told apart from local sessions.
                             sess.Description.Source = SessionDescription.SessionSource.Worskhop;
