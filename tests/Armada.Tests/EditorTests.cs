@@ -255,6 +255,49 @@ namespace Armada.Tests
             }
         }
 
+        /// <summary>
+        /// With the marquee, a copy (C) made after a cut (X) is a plain copy: its paste (V) at
+        /// another tile puts the structure there and leaves the copied one where it stood.
+        /// </summary>
+        [Fact]
+        public void APasteOfACopyMadeAfterACutKeepsTheCopiedStructure()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            EditorController controller = ControllerOf(StartEditor(_game.NewEditorWorld()));
+            try
+            {
+                World world = controller.Session.World;
+                var centre = new Point(_game.GraphicsDevice.Viewport.Width / 2, _game.GraphicsDevice.Viewport.Height / 2);
+                var below = new Point(centre.X, centre.Y + 200);
+                StructureData warren = StructureData.GetData("warren_squirrel");
+                Func<Point2, bool> placed = tile => world.GetUnspawnedGridEntity(tile).Any(e => (e as GameplayEntity)?.GetData() == warren && !e.IsRemoving());
+                controller.SetTool(ToolType.EntityBrush, warren);
+                controller.OnMouseMove(centre, false, 0);
+                controller.OnMouseDown(centre, 0);
+                controller.OnMouseUp(centre, 0);
+                Point2 source = controller.MouseGridPosition;
+                _game.RunFrames(3);
+                Assert.True(placed(source));
+
+                controller.SetTool(ToolType.Marquee, null);
+                controller.OnMouseDown(centre, 0);
+                controller.OnMouseUp(centre, 0);
+                controller.OnKeyPress(Keys.X);
+                controller.OnKeyPress(Keys.C);
+                controller.OnMouseMove(below, false, 0);
+                Point2 target = controller.MouseGridPosition;
+                controller.OnKeyPress(Keys.V);
+                _game.RunFrames(3);
+
+                Assert.True(placed(target));
+                Assert.True(placed(source));
+            }
+            finally
+            {
+                Leave(shell);
+            }
+        }
+
         private static Button FindButton(Widget widget, string text)
         {
             if (widget is Button button && button.Text == text)
