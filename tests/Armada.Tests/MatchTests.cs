@@ -152,6 +152,54 @@ namespace Armada.Tests
             }
         }
 
+        private static IEnumerable<Widget> Descendants(Widget widget)
+        {
+            return new[] { widget }.Concat((widget as Group)?.mlChildren.SelectMany(Descendants) ?? Enumerable.Empty<Widget>());
+        }
+
+        /// <summary>
+        /// On the generator screen with the map shown, as the lobby opens it for its show-map
+        /// option: Continue hands on the game type chosen there, and after Randomize World the new
+        /// seed with the map still shown.
+        /// </summary>
+        [Fact]
+        public void TheWorldGeneratorHandsOnTheChosenGameTypeAndTheRandomizedShownSeed()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            GUIShell shell = _game.Shell();
+            SessionDescription chosen = null;
+            string seed = null;
+            bool shown = false;
+            var screen = new ScreenWorldGen(shell, new SessionDescription(0, "generator", 6), "generator", true, (d, s, b) =>
+            {
+                chosen = d;
+                seed = s;
+                shown = b;
+            });
+            shell.Push(screen);
+            try
+            {
+                var widgets = Descendants(screen).ToList();
+                var gameType = widgets.OfType<OptionSelector<ArmadaData.Entities.WorldGenData.TeamConfig>>().Single();
+                gameType.ClickHandler(gameType);
+                var randomize = widgets.OfType<Button>().Single(b => b.Text == Localization.Get(LocString.ED_RandomizeWorld));
+                randomize.ClickHandler(randomize);
+                var next = widgets.OfType<Button>().Single(b => b.Text == Localization.Get(LocString.CONTINUE));
+                next.ClickHandler(next);
+
+                Assert.Equal(gameType.Value, chosen.TeamConfig);
+                Assert.True(shown);
+                Assert.NotEqual("generator", seed);
+            }
+            finally
+            {
+                if (shell.PopupStack.Contains(screen))
+                {
+                    shell.PopPopup(screen);
+                }
+            }
+        }
+
         private static readonly Type GameStateGame = typeof(GameWrapper).Assembly.GetType("Armada.GameStates.GameStateGame");
 
         private static object GUIManager(IGameState state)
