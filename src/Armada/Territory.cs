@@ -74,8 +74,6 @@ namespace Armada
 					continue;
 				}
 
-				var data = building.GetData();
-
 				foreach (Point2 tile in building.Tiles)
 				{
 					ArmadaData.Utils.JaggedRadiusLoop(tile, building.GetData().TerritoryRadius, delegate(int i, int j)

@@ -36,7 +36,6 @@ namespace Armada.GUI.Screens.Editor
 		public override void OnMouseHover(FPoint worldPos)
 		{
 			base.OnMouseHover(worldPos);
-			GameplayEntity hovered_entity = GetSelection(worldPos);
 			_controller.HighlightedEntity = GetSelection(worldPos);
 		}
 
