@@ -239,9 +239,8 @@ namespace Armada
         {
             var width = 411;
             var height = 684;
-            var rand = new System.Random();
             // The box starts above the screen at full height and slides to the centre.
-            ScreenTextEntry screen = new ScreenTextEntry(Manager, ArmadaData.Localization.Get(ArmadaData.LocString.CL_MapSeedTextBoxPrompt), new Rectangle(Screen.Width / 2 - width / 2, -height, 411, 684), new Point2(Screen.Width / 2 - width / 2, Screen.Height / 2 - height / 2), (val) =>
+            ScreenTextEntry screen = new ScreenTextEntry(Manager, ArmadaData.Localization.Get(ArmadaData.LocString.CL_MapSeedTextBoxPrompt), new Rectangle(Screen.Width / 2 - width / 2, -height, width, height), new Point2(Screen.Width / 2 - width / 2, Screen.Height / 2 - height / 2), (val) =>
             {
                 OnSeedUpdated(val, true);
             }, null, PaneStyle.Small, "", () => { });
