@@ -335,6 +335,35 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// A structure the commander has just started (Space) refunds its cost scaled by its health
+        /// against the health it can have at that stage of building, so at half that health it
+        /// gives back at most half its cost.
+        /// </summary>
+        [Fact]
+        public void ADamagedStructureUnderConstructionRefundsByItsShareOfHealth()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            IGameState state = StartMatch("sell");
+            Faction player = SessionManagerOf(state).Session.World.Factions[0];
+            try
+            {
+                _game.RunFramesUntil(player.Commander.CanIssueOrders);
+                List<Structure> growing = SessionManagerOf(state).Session.World.EntityStructures.Where(s => !s.BuildComplete).ToList();
+                // Enough food that the structure is paid for at once rather than queued.
+                player.Food += 5000;
+                _game.Press(Keys.Space);
+                Structure building = Assert.Single(SessionManagerOf(state).Session.World.EntityStructures, s => s.Faction == player && !s.BuildComplete && !growing.Contains(s));
+                Assert.False(player.Army.BuildQueue.Contains(building));
+                building.Health /= 2;
+                Assert.True(building.GetSellCost() <= building.BuildCost / 2);
+            }
+            finally
+            {
+                EndMatch(shell);
+            }
+        }
+
+        /// <summary>
         /// Holding both Ctrl and both Alt keys throws from the running state only while the options
         /// show developer text.
         /// </summary>

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ArmadaData;
 using Armada.SessionUtil;
 using Microsoft.Xna.Framework;
@@ -69,6 +70,21 @@ namespace Armada.Tests
         {
             _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
             Assert.Equal(GenerateAndSimulate("test seed", 60), GenerateAndSimulate("test seed", 60));
+        }
+
+        /// <summary>
+        /// The cells a generated forest picks its trees from lie on every side of its center.
+        /// </summary>
+        [Fact]
+        public void CirclePointsLieAroundTheirCenter()
+        {
+            Point2 center = new Point2(10, 10);
+            List<Point2> points = ArmadaData.Utils.GetCirclePoints(center, 2);
+            Assert.Contains(new Point2(12, 10), points);
+            Assert.Contains(new Point2(8, 10), points);
+            Assert.Contains(new Point2(10, 12), points);
+            Assert.Contains(new Point2(10, 8), points);
+            Assert.All(points, p => Assert.True(ArmadaData.Utils.IsWithinGridCircle(center, p, 2)));
         }
     }
 }
