@@ -1,6 +1,7 @@
 using System.IO;
 using System.Xml.Serialization;
 using ArmadaData;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -56,6 +57,17 @@ namespace Armada.Tests
             Assert.Equal(UnitPreference.CounterClass.Sniper, Assert.Single(read.CounterClasses));
             Assert.Equal(2.25, read.Counters[UnitPreference.CounterClass.Crowd].ToDouble());
             Assert.Equal(preference.CounterClasses.GetDataHash(), read.CounterClasses.GetDataHash());
+        }
+
+        /// <summary>
+        /// A data file's colour text: six hex digits are red, green and blue at full alpha, and
+        /// eight carry the alpha last, as the shipped records write them.
+        /// </summary>
+        [Fact]
+        public void ColourTextReadsSixHexDigitsOpaqueAndEightWithAlphaLast()
+        {
+            Assert.Equal(new Color(255, 0, 0, 255), new RGBAColor { ColorString = "#FF0000" }.Get());
+            Assert.Equal(new Color(128, 128, 128, 255), new RGBAColor { ColorString = "#808080FF" }.Get());
         }
     }
 }
