@@ -199,6 +199,21 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// A script's objectives each get an id of their own: after a hidden objective completes and
+        /// lets its trigger go, the objectives added next are set up apart from the others.
+        /// </summary>
+        [Fact]
+        public void ObjectivesAddedAfterAHiddenOneCompletesGetIdsOfTheirOwn()
+        {
+            Script script = new StandardScript();
+            Script.Objective[] objectives = Enumerable.Range(0, 3).Select(i => script.AddHiddenObjective(dt => Script.ObjectiveState.InProgress, state => { })).ToArray();
+            script.CompleteObjective(objectives[1].Id, Script.ObjectiveState.Completed);
+            Script.Objective fourth = script.AddHiddenObjective(dt => Script.ObjectiveState.InProgress, state => { });
+            Script.Objective fifth = script.AddHiddenObjective(dt => Script.ObjectiveState.InProgress, state => { });
+            Assert.Equal(5, objectives.Append(fourth).Append(fifth).Select(o => o.Id).Distinct().Count());
+        }
+
+        /// <summary>
         /// Quartermaster m02 opens with the enemy's landmines and machine guns in its territory,
         /// though the enemy cannot afford them: scripted defences pay nothing.
         /// </summary>
