@@ -96,6 +96,34 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// A match with a player on another machine fills each army short of the deck size with a
+        /// card of each tier in turn: an army that already holds every card of the first tier is
+        /// filled from the other tiers.
+        /// </summary>
+        [Fact]
+        public void AnOnlineMatchFillsAnArmyHoldingEveryCardOfTheFirstTier()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            string seed = "deck fill";
+            Session session = WorldGenOrganic.GenerateRandomWorld(seed, new SessionDescription(0, seed, Session.DEFAULT_DECK_SIZE));
+            PlayerGroup.Active.Reset();
+            PlayerGroup.Active.Players.Add(new Player { Identity = PlayerId.Player(Network.NetPlayerId.Offline(2), "remote"), ArmyIndex = 1, Team = 1 });
+            DeckData deck = session.World.Factions[0].Deck;
+            deck.Cards.Clear();
+            foreach (StructureData card in StructureData.GetValidDeckItems().Where(s => s.Tier == 1))
+            {
+                deck.AddCard(card);
+            }
+            int expected = Math.Min(Session.DEFAULT_DECK_SIZE, StructureData.GetValidDeckItems().Count);
+            Assert.True(deck.Count < expected);
+            // Filling runs as the session's script loads; an endless fill would never hand back.
+            bool loaded = System.Threading.Tasks.Task.Run(() => session.Script.PostLoad(session, session.World)).Wait(TimeSpan.FromSeconds(30));
+            PlayerGroup.Active.Reset();
+            Assert.True(loaded, "the army was still being filled after 30 s");
+            Assert.Equal(expected, deck.Count);
+        }
+
+        /// <summary>
         /// A bot added to the offline lobby waits in the commander choice, so the lobby steps it to
         /// Ready and gives it its random army there.
         /// </summary>
