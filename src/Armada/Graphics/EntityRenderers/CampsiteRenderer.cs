@@ -163,14 +163,18 @@ namespace Armada.Graphics.EntityRenderers
 				return;
 			}
 
-            // The ghost decal is drawn only when every tile is fogged; any visible tile means the
-            // live sprite is drawn instead.
+            // The ghost decal is drawn only when every tile is fogged and some tile has been
+            // explored; any visible tile means the live sprite is drawn instead.
             foreach (Point2 t in Entity.GetData().Tiles)
             {
                 if (Entity.World.GetVisible(team, Entity.GridPosition + t))
                 {
                     return;
                 }
+            }
+            if (!Entity.GetData().Tiles.Any(t => Entity.World.GetExplored(team, Entity.GridPosition + t)))
+            {
+                return;
             }
                
 
