@@ -86,5 +86,27 @@ namespace Armada.Tests
             Assert.Contains(new Point2(10, 8), points);
             Assert.All(points, p => Assert.True(ArmadaData.Utils.IsWithinGridCircle(center, p, 2)));
         }
+
+        /// <summary>
+        /// A sprite whose finite animation ends goes back to idle; the completion callback, which a
+        /// refinery's butchering sequence steps on, is told the animation that ended.
+        /// </summary>
+        [Fact]
+        public void AnEndedAnimationIsReportedAsItselfWhenIdleTakesOver()
+        {
+            SpriteData data = new SpriteData();
+            data.Animations.Add(new SpriteData.Animation { Name = "idle", StartFrame = 0, EndFrame = 1 });
+            data.Animations.Add(new SpriteData.Animation { Name = "butcher", StartFrame = 2, EndFrame = 3, Loop = 1 });
+            Graphics.AnimatedSprite sprite = new Graphics.AnimatedSprite();
+            sprite.Init(data);
+            string ended = null;
+            sprite.OnAnimationComplete += animation => ended = animation.Name;
+
+            sprite.PlayAnimation("butcher");
+            sprite.Update(FIntConst.OneF);
+
+            Assert.Equal("butcher", ended);
+            Assert.Equal("idle", sprite.Animation);
+        }
     }
 }
