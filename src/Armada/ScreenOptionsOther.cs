@@ -11,14 +11,13 @@ namespace Armada
 		public ScreenOptionsOther(ArmadaMenuManager menu)
 			: base(menu, ArmadaData.Localization.Get(ArmadaData.LocString.MM_Options_HeadingOptions))
 		{
+			// The panel grows by 40 once, so a RestoreDefaults rebuild keeps its size.
+			Contents.AnchoredRect.Height += 40;
 			Layout();
 		}
 		
 		protected override void Layout()
 		{
-			// Grows the panel by 40 on each Layout, including rebuilds triggered by
-			// RestoreDefaults.
-			Contents.AnchoredRect.Height += 40;
 			// Clearing prevents duplicate rows when Layout runs again after restoring defaults.
 			BoxContents.Clear();
 
