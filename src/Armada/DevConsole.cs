@@ -100,8 +100,8 @@ namespace Armada
         }
 
         /// <summary>
-        /// Runs on the task thread until input is redirected. Each non-empty line is queued for
-        /// Update and never executed here.
+        /// Runs on the task thread until input is redirected or ends. Each non-empty line is
+        /// queued for Update and never executed here.
         /// </summary>
         void ProcessConsoleInput()
         {
@@ -114,6 +114,8 @@ namespace Armada
                     break;
 
                 string line = System.Console.ReadLine();
+                if ( line == null )
+                    break;
                 System.Console.WriteLine( "ProcessConsoleInput(); line=\"{0}\"", line );
 
                 if ( string.IsNullOrEmpty(line) )
