@@ -147,5 +147,37 @@ namespace Armada.Tests
                 File.Delete(renamed);
             }
         }
+
+        /// <summary>
+        /// "LastReplay" is pinned to the top row, where the list opens: Delete there, without
+        /// moving, removes that replay and no other.
+        /// </summary>
+        [Fact]
+        public void DeleteOnTheTopRowRemovesThePinnedLastReplay()
+        {
+            var history = new EventHistory { WorldSeed = "seed", Description = new SessionDescription(), Results = new GameResult() };
+            SessionIO.SaveReplay("replays/listkept.xml", history);
+            SessionIO.SaveReplay("replays/LastReplay.xml", history);
+            string last = SessionIO.GetReplays().Single(f => Path.GetFileName(f) == "LastReplay.xml");
+            string kept = Path.Combine(Path.GetDirectoryName(last), "listkept.xml");
+            GUIShell shell = _game.Shell();
+            var list = new ReplayList(shell);
+            shell.Push(list);
+            _game.RunFrames(30);
+            try
+            {
+                list.Delete();
+                _game.Answer("ScreenMessage`1", Keys.Space);
+                _game.RunFramesUntil(() => !File.Exists(last) || !File.Exists(kept));
+                Assert.True(File.Exists(kept), "Another replay than the top row's was deleted.");
+                Assert.False(File.Exists(last));
+            }
+            finally
+            {
+                shell.PopPopup(list);
+                File.Delete(last);
+                File.Delete(kept);
+            }
+        }
     }
 }
