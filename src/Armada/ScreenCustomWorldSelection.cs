@@ -118,12 +118,14 @@ namespace Armada
                 // Shows the file name without its folder or extension as the entry text.
                 _fileList.Add(world, Path.GetFileNameWithoutExtension(world.Filename), false);
             }
+            // The list is filled while input is still cut off, so its first selection event is
+            // ignored; the highlighted row is taken here so Play works without a move first.
+            _currentFile = _fileList.SelectedItem.Item;
         }
 
         protected void SelectWorld(Button origin, Int32 gamepead)
         {
-            // Hands back whatever was last selected; this is null if nothing has been selected
-            // yet.
+            // Hands back the highlighted world.
             _onComplete?.Invoke(_currentFile);
 
             Close();
