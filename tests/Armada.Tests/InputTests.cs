@@ -190,5 +190,33 @@ namespace Armada.Tests
                 File.Delete(second);
             }
         }
+
+        /// <summary>
+        /// Multiplayer → Offline → Editor_Map: Space at once starts the match on the first world, which
+        /// the list shows highlighted when it opens.
+        /// </summary>
+        [Fact]
+        public void SpaceInTheEditorMapListChoosesTheFirstWorldItHighlights()
+        {
+            string saved = SessionIO.SaveSession(_game.NewEditorWorld(), "worlds", "maplist1");
+            GUIShell shell = _game.Shell();
+            PlayerIndex? inCharge = _game.PlayerInCharge;
+            _game.PlayerInCharge = PlayerIndex.One;
+            SessionDescription chosen = null;
+            var list = new ScreenCustomWorldSelection(shell, d => chosen = d);
+            shell.Push(list);
+            try
+            {
+                _game.WaitForInput("ScreenCustomWorldSelection");
+                _game.Press(Keys.Space);
+                Assert.Equal(SessionIO.GetCustomWorlds(2000ul)[0].Filename, chosen?.Filename);
+            }
+            finally
+            {
+                shell.PopPopup(list);
+                _game.PlayerInCharge = inCharge;
+                File.Delete(saved);
+            }
+        }
     }
 }
