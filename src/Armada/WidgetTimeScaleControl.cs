@@ -84,7 +84,7 @@ namespace Armada
 		}
 
 		/// <summary>
-		/// Runs the session manually while the game is paused. Each step is 333333 ticks, which is
+		/// Runs the session manually while the game is paused. Each step is one TickTime, which is
 		/// about 1/30 s. TimeScale is restored to 0 afterwards, so the replay stays paused after
 		/// stepping.
 		/// </summary>
@@ -94,7 +94,7 @@ namespace Armada
 
 			for (int i = 0; i < numFrames; ++i)
 			{
-				_sessionManager.Update(new GameTime(new TimeSpan(_sessionManager.GetTotalGameTime().Ticks), new TimeSpan(333333L)));
+				_sessionManager.Update(new GameTime(new TimeSpan(_sessionManager.GetTotalGameTime().Ticks), new TimeSpan(GameWrapper.TickTime)));
 			}
 
 			Screen.Game.TimeScale = 0;
