@@ -128,7 +128,7 @@ namespace Armada
             this.Renderer = new DecorRenderer(this);
             (this.Renderer as DecorRenderer).Init();
 
-            if (GetData().AmbientSFX != null)
+            if (GetData().AmbientSFX != null && _scatterSound == null)
                 _scatterSound = this.World.Ambience.PlayScatterSound(GetData().AmbientSFX, WorldPosition);
         }
 
