@@ -92,7 +92,7 @@ namespace Armada
 
         protected void RefreshList()
         {
-            _worlds = SessionIO.GetCustomWorlds(2000ul);
+            _worlds = SessionIO.GetCustomWorlds(SessionIO.WORLD_ID_CUSTOM_WORLDS);
 
             // With no worlds, the notice is added and the play button is hidden, and the list is
             // left untouched.

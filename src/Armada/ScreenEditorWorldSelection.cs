@@ -26,7 +26,7 @@ namespace Armada
 			// list to show a rename or a deletion at once.
 			SessionIO.ClearWorldCache();
 			// 2000ul is passed through to SessionIO.GetCustomWorlds as given.
-			_worlds = SessionIO.GetCustomWorlds(2000ul);
+			_worlds = SessionIO.GetCustomWorlds(SessionIO.WORLD_ID_CUSTOM_WORLDS);
 			_fileList.ClearItems();
 
 			if (_worlds.Count == 0)
