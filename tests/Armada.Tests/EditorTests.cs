@@ -88,6 +88,31 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// A file in the worlds folder that does not read as a world is left out of the worlds
+        /// list, which still lists the worlds beside it.
+        /// </summary>
+        [Fact]
+        public void AnUnreadableWorldFileIsLeftOutOfTheWorldsList()
+        {
+            string written = SessionIO.SaveSession(_game.NewEditorWorld(), "worlds", "readabletest");
+            string broken = Path.Combine(Path.GetDirectoryName(written), "brokentest.xml");
+            File.WriteAllText(broken, "not a world");
+            try
+            {
+                // As the editor's world list does when it opens.
+                SessionIO.ClearWorldCache();
+                List<SessionDescription> worlds = SessionIO.GetCustomWorlds();
+                Assert.Contains(worlds, w => w.Filename == written);
+                Assert.DoesNotContain(worlds, w => w.Filename == broken);
+            }
+            finally
+            {
+                File.Delete(written);
+                File.Delete(broken);
+            }
+        }
+
+        /// <summary>
         /// A local mod chosen in the lobby (RequestSetMod → SessionIO.LoadMod) makes the data a match
         /// uses its own: its balance record overrides the shipped one until no mod is chosen again.
         /// </summary>
@@ -223,6 +248,49 @@ namespace Armada.Tests
                 _game.Press(1, Keys.LeftControl, Keys.Y);
                 Assert.True(placed());
                 Assert.Same(cobblestone, world.GetTerrainData(tile.X, tile.Z));
+            }
+            finally
+            {
+                Leave(shell);
+            }
+        }
+
+        /// <summary>
+        /// With the marquee, a copy (C) made after a cut (X) is a plain copy: its paste (V) at
+        /// another tile puts the structure there and leaves the copied one where it stood.
+        /// </summary>
+        [Fact]
+        public void APasteOfACopyMadeAfterACutKeepsTheCopiedStructure()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            EditorController controller = ControllerOf(StartEditor(_game.NewEditorWorld()));
+            try
+            {
+                World world = controller.Session.World;
+                var centre = new Point(_game.GraphicsDevice.Viewport.Width / 2, _game.GraphicsDevice.Viewport.Height / 2);
+                var below = new Point(centre.X, centre.Y + 200);
+                StructureData warren = StructureData.GetData("warren_squirrel");
+                Func<Point2, bool> placed = tile => world.GetUnspawnedGridEntity(tile).Any(e => (e as GameplayEntity)?.GetData() == warren && !e.IsRemoving());
+                controller.SetTool(ToolType.EntityBrush, warren);
+                controller.OnMouseMove(centre, false, 0);
+                controller.OnMouseDown(centre, 0);
+                controller.OnMouseUp(centre, 0);
+                Point2 source = controller.MouseGridPosition;
+                _game.RunFrames(3);
+                Assert.True(placed(source));
+
+                controller.SetTool(ToolType.Marquee, null);
+                controller.OnMouseDown(centre, 0);
+                controller.OnMouseUp(centre, 0);
+                controller.OnKeyPress(Keys.X);
+                controller.OnKeyPress(Keys.C);
+                controller.OnMouseMove(below, false, 0);
+                Point2 target = controller.MouseGridPosition;
+                controller.OnKeyPress(Keys.V);
+                _game.RunFrames(3);
+
+                Assert.True(placed(target));
+                Assert.True(placed(source));
             }
             finally
             {

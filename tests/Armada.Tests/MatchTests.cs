@@ -96,6 +96,34 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// A match with a player on another machine fills each army short of the deck size with a
+        /// card of each tier in turn: an army that already holds every card of the first tier is
+        /// filled from the other tiers.
+        /// </summary>
+        [Fact]
+        public void AnOnlineMatchFillsAnArmyHoldingEveryCardOfTheFirstTier()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            string seed = "deck fill";
+            Session session = WorldGenOrganic.GenerateRandomWorld(seed, new SessionDescription(0, seed, Session.DEFAULT_DECK_SIZE));
+            PlayerGroup.Active.Reset();
+            PlayerGroup.Active.Players.Add(new Player { Identity = PlayerId.Player(Network.NetPlayerId.Offline(2), "remote"), ArmyIndex = 1, Team = 1 });
+            DeckData deck = session.World.Factions[0].Deck;
+            deck.Cards.Clear();
+            foreach (StructureData card in StructureData.GetValidDeckItems().Where(s => s.Tier == 1))
+            {
+                deck.AddCard(card);
+            }
+            int expected = Math.Min(Session.DEFAULT_DECK_SIZE, StructureData.GetValidDeckItems().Count);
+            Assert.True(deck.Count < expected);
+            // Filling runs as the session's script loads; an endless fill would never hand back.
+            bool loaded = System.Threading.Tasks.Task.Run(() => session.Script.PostLoad(session, session.World)).Wait(TimeSpan.FromSeconds(30));
+            PlayerGroup.Active.Reset();
+            Assert.True(loaded, "the army was still being filled after 30 s");
+            Assert.Equal(expected, deck.Count);
+        }
+
+        /// <summary>
         /// A bot added to the offline lobby waits in the commander choice, so the lobby steps it to
         /// Ready and gives it its random army there.
         /// </summary>
@@ -149,6 +177,54 @@ namespace Armada.Tests
                     shell.PopPopup(view);
                 }
                 _game.ClearPlayerInCharge();
+            }
+        }
+
+        private static IEnumerable<Widget> Descendants(Widget widget)
+        {
+            return new[] { widget }.Concat((widget as Group)?.mlChildren.SelectMany(Descendants) ?? Enumerable.Empty<Widget>());
+        }
+
+        /// <summary>
+        /// On the generator screen with the map shown, as the lobby opens it for its show-map
+        /// option: Continue hands on the game type chosen there, and after Randomize World the new
+        /// seed with the map still shown.
+        /// </summary>
+        [Fact]
+        public void TheWorldGeneratorHandsOnTheChosenGameTypeAndTheRandomizedShownSeed()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            GUIShell shell = _game.Shell();
+            SessionDescription chosen = null;
+            string seed = null;
+            bool shown = false;
+            var screen = new ScreenWorldGen(shell, new SessionDescription(0, "generator", 6), "generator", true, (d, s, b) =>
+            {
+                chosen = d;
+                seed = s;
+                shown = b;
+            });
+            shell.Push(screen);
+            try
+            {
+                var widgets = Descendants(screen).ToList();
+                var gameType = widgets.OfType<OptionSelector<ArmadaData.Entities.WorldGenData.TeamConfig>>().Single();
+                gameType.ClickHandler(gameType);
+                var randomize = widgets.OfType<Button>().Single(b => b.Text == Localization.Get(LocString.ED_RandomizeWorld));
+                randomize.ClickHandler(randomize);
+                var next = widgets.OfType<Button>().Single(b => b.Text == Localization.Get(LocString.CONTINUE));
+                next.ClickHandler(next);
+
+                Assert.Equal(gameType.Value, chosen.TeamConfig);
+                Assert.True(shown);
+                Assert.NotEqual("generator", seed);
+            }
+            finally
+            {
+                if (shell.PopupStack.Contains(screen))
+                {
+                    shell.PopPopup(screen);
+                }
             }
         }
 
@@ -282,6 +358,35 @@ namespace Armada.Tests
             finally
             {
                 OptionsData.Active.Other.EnableCheats = false;
+                EndMatch(shell);
+            }
+        }
+
+        /// <summary>
+        /// A structure the commander has just started (Space) refunds its cost scaled by its health
+        /// against the health it can have at that stage of building, so at half that health it
+        /// gives back at most half its cost.
+        /// </summary>
+        [Fact]
+        public void ADamagedStructureUnderConstructionRefundsByItsShareOfHealth()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            IGameState state = StartMatch("sell");
+            Faction player = SessionManagerOf(state).Session.World.Factions[0];
+            try
+            {
+                _game.RunFramesUntil(player.Commander.CanIssueOrders);
+                List<Structure> growing = SessionManagerOf(state).Session.World.EntityStructures.Where(s => !s.BuildComplete).ToList();
+                // Enough food that the structure is paid for at once rather than queued.
+                player.Food += 5000;
+                _game.Press(Keys.Space);
+                Structure building = Assert.Single(SessionManagerOf(state).Session.World.EntityStructures, s => s.Faction == player && !s.BuildComplete && !growing.Contains(s));
+                Assert.False(player.Army.BuildQueue.Contains(building));
+                building.Health /= 2;
+                Assert.True(building.GetSellCost() <= building.BuildCost / 2);
+            }
+            finally
+            {
                 EndMatch(shell);
             }
         }

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using Armada.GUI.Widgets;
 using Armada.Network;
 using Armada.SessionUtil;
 using ArmadaData;
@@ -158,6 +159,55 @@ namespace Armada.Tests
             {
                 shell.PopPopup(screen);
                 ((StoryModeLeaderboardWidget)typeof(ScreenLeaderboards).GetField("_leaderboard", Private).GetValue(screen)).Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Two runs uploaded to two missions' boards, the second before the first board's lookup
+        /// has answered, each land on their own board.
+        /// </summary>
+        [Fact]
+        public void RunsUploadedToTwoBoardsAtOnceEachLandOnTheirOwn()
+        {
+            PlatformLeaderboard.UploadScore("HR_m05_Complete", 5000, new[] { 6150, 42 }, PlatformLeaderboard.UploadMethod.KeepBest);
+            PlatformLeaderboard.UploadScore("HR_m06_Complete", 7000, new[] { 8000, 17 }, PlatformLeaderboard.UploadMethod.KeepBest);
+            _game.RunFrames(5);
+            int? BoardScore(string board)
+            {
+                int? score = null;
+                EventHandler<DownloadScoresEvent> scores = (sender, e) => score = Assert.Single(e.Entries).Score;
+                PlatformLeaderboard.DownloadScoresHandler += scores;
+                PlatformLeaderboard.FindLeaderboard(board, (found, failure) => PlatformLeaderboard.DownloadScores(found, PlatformLeaderboard.LBFilter.Global, 1, 11));
+                _game.RunFramesUntil(() => score != null);
+                PlatformLeaderboard.DownloadScoresHandler -= scores;
+                return score;
+            }
+            Assert.Equal(5000, BoardScore("HR_m05_Complete"));
+            Assert.Equal(7000, BoardScore("HR_m06_Complete"));
+        }
+
+        /// <summary>
+        /// The Arena's leaderboard opened while the boards are still being looked up takes the
+        /// filter change asked of it once they are found, and lists that board.
+        /// </summary>
+        [Fact]
+        public void TheArenaLeaderboardOpenedBeforeItsBoardIsFoundChangesFilterOnceItIs()
+        {
+            PlatformLeaderboard.FindLeaderboards();
+            var leaderboard = new ArenaLeaderboardWidget(_game.Shell().MenuScreen);
+            try
+            {
+                _game.RunFramesUntil(() => PlatformLeaderboard.AllTimeLBId != null);
+                leaderboard.ChangeLeaderboardFilter();
+                _game.RunFramesUntil(() => !leaderboard.IsLoading);
+
+                Assert.Equal(PlatformLeaderboard.LBFilter.Friends, leaderboard.CurrentLBFilter);
+                var title = (ImageLabel)typeof(ArenaLeaderboardWidget).GetField("_leaderboardTitle", Private).GetValue(leaderboard);
+                Assert.EndsWith(Localization.Get(PlatformLeaderboard.LBFilter.Friends), title.Text);
+            }
+            finally
+            {
+                leaderboard.OnDispose();
             }
         }
 

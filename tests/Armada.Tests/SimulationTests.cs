@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ArmadaData;
 using Armada.SessionUtil;
 using Microsoft.Xna.Framework;
@@ -69,6 +70,43 @@ namespace Armada.Tests
         {
             _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
             Assert.Equal(GenerateAndSimulate("test seed", 60), GenerateAndSimulate("test seed", 60));
+        }
+
+        /// <summary>
+        /// The cells a generated forest picks its trees from lie on every side of its center.
+        /// </summary>
+        [Fact]
+        public void CirclePointsLieAroundTheirCenter()
+        {
+            Point2 center = new Point2(10, 10);
+            List<Point2> points = ArmadaData.Utils.GetCirclePoints(center, 2);
+            Assert.Contains(new Point2(12, 10), points);
+            Assert.Contains(new Point2(8, 10), points);
+            Assert.Contains(new Point2(10, 12), points);
+            Assert.Contains(new Point2(10, 8), points);
+            Assert.All(points, p => Assert.True(ArmadaData.Utils.IsWithinGridCircle(center, p, 2)));
+        }
+
+        /// <summary>
+        /// A sprite whose finite animation ends goes back to idle; the completion callback, which a
+        /// refinery's butchering sequence steps on, is told the animation that ended.
+        /// </summary>
+        [Fact]
+        public void AnEndedAnimationIsReportedAsItselfWhenIdleTakesOver()
+        {
+            SpriteData data = new SpriteData();
+            data.Animations.Add(new SpriteData.Animation { Name = "idle", StartFrame = 0, EndFrame = 1 });
+            data.Animations.Add(new SpriteData.Animation { Name = "butcher", StartFrame = 2, EndFrame = 3, Loop = 1 });
+            Graphics.AnimatedSprite sprite = new Graphics.AnimatedSprite();
+            sprite.Init(data);
+            string ended = null;
+            sprite.OnAnimationComplete += animation => ended = animation.Name;
+
+            sprite.PlayAnimation("butcher");
+            sprite.Update(FIntConst.OneF);
+
+            Assert.Equal("butcher", ended);
+            Assert.Equal("idle", sprite.Animation);
         }
     }
 }
