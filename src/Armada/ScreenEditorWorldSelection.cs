@@ -25,7 +25,7 @@ namespace Armada
 			// The world cache is keyed by place in the folder listing, so it is dropped for the
 			// list to show a rename or a deletion at once.
 			SessionIO.ClearWorldCache();
-			// 2000ul is passed through to SessionIO.GetCustomWorlds as given.
+			// The custom worlds' first id is passed through to SessionIO.GetCustomWorlds as given.
 			_worlds = SessionIO.GetCustomWorlds(SessionIO.WORLD_ID_CUSTOM_WORLDS);
 			_fileList.ClearItems();
 
