@@ -180,11 +180,6 @@ namespace Armada.Tests
             }
         }
 
-        private static IEnumerable<Widget> Descendants(Widget widget)
-        {
-            return new[] { widget }.Concat((widget as Group)?.mlChildren.SelectMany(Descendants) ?? Enumerable.Empty<Widget>());
-        }
-
         /// <summary>
         /// On the generator screen with the map shown, as the lobby opens it for its show-map
         /// option: Continue hands on the game type chosen there, and after Randomize World the new
@@ -207,7 +202,7 @@ namespace Armada.Tests
             shell.Push(screen);
             try
             {
-                var widgets = Descendants(screen).ToList();
+                var widgets = SaveDataTests.Descendants(screen).ToList();
                 var gameType = widgets.OfType<OptionSelector<ArmadaData.Entities.WorldGenData.TeamConfig>>().Single();
                 gameType.ClickHandler(gameType);
                 var randomize = widgets.OfType<Button>().Single(b => b.Text == Localization.Get(LocString.ED_RandomizeWorld));

@@ -21,7 +21,7 @@ namespace Armada.Tests
             _game = fixture.Game;
         }
 
-        private static IEnumerable<Widget> Descendants(Widget widget)
+        internal static IEnumerable<Widget> Descendants(Widget widget)
         {
             return new[] { widget }.Concat(((widget as Group)?.mlChildren ?? new List<Widget>()).SelectMany(Descendants));
         }
