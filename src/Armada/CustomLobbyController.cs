@@ -921,6 +921,8 @@ namespace Armada
                                     importance: DebugTools.Importance.INFO);
             if (_netInterface != null)
             {
+                // The inputs queued this frame go out first, so a side that hears of the end holds them.
+                GameClient.Use.SendMsgQueue();
                 _netInterface.SignalGameEnd(winningTeam);
                 if (IsLocalOwner)
                 {

@@ -166,6 +166,8 @@ namespace Armada.SessionUtil
         /// </summary>
         public void PlayHeldFrames()
         {
+            // Inputs that arrived before the news of the end are taken in first.
+            GameClient.Use.Update(0);
             for (uint frame = 0; frame <= _history.InputDelay && Session.Results == null; frame++)
             {
                 Update(new GameTime());
