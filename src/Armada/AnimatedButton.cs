@@ -187,12 +187,13 @@ namespace Armada
         }
         public Tween AnimateFrom(int startX, int startY, float duration, float delay = 0)
         {
+            // Moves from the given start back to the current anchor offsets.
+            int endX = AnchoredRect.Left ?? AnchoredRect.Right ?? X;
+            int endY = AnchoredRect.Top ?? AnchoredRect.Bottom ?? Y;
             X = startX;
             Y = startY;
 
-            // Moves from the given start to the current layout position; needs a prior layout
-            // pass.
-            return _tweener.Tween(this, new { X = LayoutRect.X, Y = LayoutRect.Y }, duration, delay);
+            return _tweener.Tween(this, new { X = endX, Y = endY }, duration, delay);
         }
         public Tween AnimateTo(int endX, int endY, float duration, float delay = 0)
         {
