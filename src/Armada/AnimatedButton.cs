@@ -200,11 +200,11 @@ namespace Armada
             // Syncs X and Y to the anchors so the tween starts from where the button now is.
             if (AnchoredRect.Left != null)
                 X = AnchoredRect.Left.Value;
-            else
+            else if (AnchoredRect.Right != null)
                 X = AnchoredRect.Right.Value;
             if (AnchoredRect.Top != null)
                 Y = AnchoredRect.Top.Value;
-            else
+            else if (AnchoredRect.Bottom != null)
                 Y = AnchoredRect.Bottom.Value;
 
             return _tweener.Tween(this, new { X = endX, Y = endY }, duration, delay);

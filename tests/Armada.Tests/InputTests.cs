@@ -221,7 +221,7 @@ namespace Armada.Tests
 
         /// <summary>
         /// A menu button's slides move its anchor offsets: one anchored right in a group off the
-        /// screen's corner slides back to its place.
+        /// screen's corner slides back to its place, and a centred one starts a slide.
         /// </summary>
         [Fact]
         public void AnimatedButtonsSlideByTheirAnchorOffsets()
@@ -237,6 +237,8 @@ namespace Armada.Tests
             button.Update(0.999f);
             group.DoLayout(new Rectangle(0, 0, screen.Width, screen.Height));
             Assert.Equal(place, button.LayoutRect);
+
+            new AnimatedButton(screen, "centred") { AnchoredRect = AnchoredRect.CreateCentered(60, 40) }.AnimateTo(0, 0, 1f);
         }
     }
 }
