@@ -128,15 +128,16 @@ namespace Armada
                 {
                     try
                     {
-                        if (_PendingLock.TryEnterReadLock(GameWrapper.LockTimeout))
+                        if (_PendingLock.TryEnterWriteLock(GameWrapper.LockTimeout))
                         {
                             try
                             {
                                 Used.AddRange(Pending);
+                                Pending.Clear();
                             }
                             finally
                             {
-                                _PendingLock.ExitReadLock();
+                                _PendingLock.ExitWriteLock();
                             }
                         }
                         else
@@ -152,23 +153,6 @@ namespace Armada
                 else
                 {
                     ArmadaDebug.DebugTools.Fatal("Could not acquire _UsedLock. PooledResource.CopyPendingToUsedAndClear()");
-                }
-                // Pending is cleared under its own lock after the Used lock is released, so the
-                // copy and the clear are two separate steps.
-                if (_PendingLock.TryEnterWriteLock(GameWrapper.LockTimeout))
-                {
-                    try
-                    {
-                        Pending.Clear();
-                    }
-                    finally
-                    {
-                        _PendingLock.ExitWriteLock();
-                    }
-                }
-                else
-                {
-                    ArmadaDebug.DebugTools.Fatal("Could not acquire _PendingLock in location 2. PooledResource.CopyPendingToUsedAndClear()");
                 }
             }
         }
