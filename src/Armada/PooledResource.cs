@@ -392,7 +392,7 @@ namespace Armada
         {
             // Items go back to Unused without Remove() being called and without regard to
             // RemoveFlag. Pending is left untouched.
-            if (_UsedLock.TryEnterReadLock(GameWrapper.LockTimeout))
+            if (_UsedLock.TryEnterWriteLock(GameWrapper.LockTimeout))
             {
                 try
                 {
@@ -404,6 +404,7 @@ namespace Armada
                             {
                                 Unused.Enqueue(t);
                             }
+                            Used.Clear();
                         }
                         finally
                         {
@@ -417,29 +418,12 @@ namespace Armada
                 }
                 finally
                 {
-                    _UsedLock.ExitReadLock();
-                }
-            }
-            else
-            {
-                ArmadaDebug.DebugTools.Fatal("Couldn't acquire _UsedLock in location 1. PooledResource.Clear()");
-            }
-            // Used is emptied under a second, write lock, taken after the read lock from the copy
-            // is released.
-            if (_UsedLock.TryEnterWriteLock(GameWrapper.LockTimeout))
-            {
-                try
-                {
-                    Used.Clear();
-                }
-                finally
-                {
                     _UsedLock.ExitWriteLock();
                 }
             }
             else
             {
-                ArmadaDebug.DebugTools.Fatal("Couldn't acquire _UsedLock in location 2. PooledResource.Clear()");
+                ArmadaDebug.DebugTools.Fatal("Couldn't acquire _UsedLock in location 1. PooledResource.Clear()");
             }
         }
     }

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using ArmadaData;
 using Armada.SessionUtil;
 using Microsoft.Xna.Framework;
@@ -107,6 +109,25 @@ namespace Armada.Tests
 
             Assert.Equal("butcher", ended);
             Assert.Equal("idle", sprite.Animation);
+        }
+
+        /// <summary>
+        /// While the draw holds the sprite pool's list, a Clear on another thread waits for it; a
+        /// Create in that wait is not handed a sprite that is still in the list.
+        /// </summary>
+        [Fact]
+        public void CreateDuringAWaitingClearGetsNoSpriteStillInUse()
+        {
+            PooledResource<PooledResourceItem> pool = new PooledResource<PooledResourceItem>();
+            PooledResourceItem used = pool.Create();
+            ReaderWriterLockSlim drawLock = pool.TryGetUsedAndReadLock(out _);
+            Task clear = Task.Run(pool.Clear);
+            Assert.True(SpinWait.SpinUntil(() => drawLock.WaitingWriteCount == 1, 10000));
+            Task<PooledResourceItem> create = Task.Run(pool.Create);
+            Assert.True(SpinWait.SpinUntil(() => drawLock.WaitingWriteCount == 2, 10000));
+            drawLock.ExitReadLock();
+            Task.WaitAll(clear, create);
+            Assert.NotSame(used, create.Result);
         }
     }
 }
