@@ -117,10 +117,10 @@ namespace ArmadaData
             // This path is joined without a separator, so relativePath must end in one for the
             // file to be found.
             Texture2D tex = TextureManager.GetTexture(tmpPath + filename, true);
-            // The buffer adds the same two spare rows used when saving; GetData needs the element
-            // count to match the texture size.
+            // The buffer adds the same two spare rows used when saving; GetData is given the
+            // texture's own element count, which must match the texture size.
             int[] data = new int[tex.Width * (tex.Height + 2)];
-            tex.GetData<int>(data);
+            tex.GetData<int>(data, 0, tex.Width * tex.Height);
             return data;
         }
 
