@@ -256,6 +256,27 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// A world whose play area reaches its bottom edge opens in the editor, and its minimap
+        /// draws the crop of the play area that the world holds.
+        /// </summary>
+        [Fact]
+        public void AWorldWithItsPlayAreaOnTheBottomEdgeDrawsItsMinimap()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            Session session = _game.NewEditorWorld();
+            Point2 size = session.World.Dimensions;
+            session.World.PlayArea = new Rectangle(size.X / 4, size.Z / 2, size.X / 2, size.Z / 2);
+            try
+            {
+                StartEditor(session);
+            }
+            finally
+            {
+                Leave(shell);
+            }
+        }
+
+        /// <summary>
         /// With the marquee, a copy (C) made after a cut (X) is a plain copy: its paste (V) at
         /// another tile puts the structure there and leaves the copied one where it stood.
         /// </summary>

@@ -261,9 +261,7 @@ namespace Armada.GUI.Core
                         {
                             _playArea.Width = session.World.Dimensions.X - _playArea.X;
                         }
-                        // The check compares Height rather than Bottom against the world depth, so
-                        // a crop that is shifted down can still reach past Dimensions.Z.
-                        if (_playArea.Height > session.World.Dimensions.Z)
+                        if (_playArea.Bottom > session.World.Dimensions.Z)
                         {
                             _playArea.Height = session.World.Dimensions.Z - _playArea.Y;
                         }
