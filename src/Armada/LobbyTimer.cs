@@ -33,10 +33,10 @@ namespace Armada
 			const Int32 timerPogWidth = 64;
 
 			ArmadaImage timerOverlay = new ArmadaImage(Screen, "ui/menus/button_woodbg1");
-			this.AddChild(timerOverlay);
 
 			if (showLabels)
 			{
+				this.AddChild(timerOverlay);
 				// The strip starts at x 96, overlapping the 128 px pog, and is vertically centred
 				// on the pog's midline at y 64.
 				timerOverlay.AnchoredRect = AnchoredRect.CreateFixed(96, 64 - timerOverlay.ContentHeight / 2, timerPogWidth + (Int32)measuredText.X, timerOverlay.ContentHeight);

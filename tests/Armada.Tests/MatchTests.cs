@@ -140,6 +140,17 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// A lobby timer made without labels, as the lobby makes its recruit timer, shows its pog
+        /// alone, without the wooden label strip.
+        /// </summary>
+        [Fact]
+        public void ALobbyTimerWithoutLabelsHasNoWoodenStrip()
+        {
+            var timer = new LobbyTimer(_game.Shell().MenuScreen, Localization.Get(LocString.CL_HeadingRecruit), "", false);
+            Assert.Empty(SaveDataTests.Descendants(timer).OfType<ArmadaImage>());
+        }
+
+        /// <summary>
         /// In the offline lobby as the main menu opens it, once the player has chosen a commander
         /// and added a bot, the arrow keys step the bot's commander and then its difficulty.
         /// </summary>
