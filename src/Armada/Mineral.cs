@@ -141,11 +141,11 @@ namespace Armada
 		{
 			base.OnCreateGhost( world, data, parent );
 			Mineral mineralParent = parent as Mineral;
+			Minerals = GetData().StartingMinerals;
 			if ( mineralParent != null )
 			{
 				Minerals = mineralParent.Minerals;
 				GridPosition = mineralParent.GridPosition;
-				Minerals = GetData().StartingMinerals;
 			}
 			PlayAnimation("idle");
 		}

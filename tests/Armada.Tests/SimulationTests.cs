@@ -73,6 +73,24 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// A team that sees a partly harvested mineral keeps a ghost of it holding what is left.
+        /// </summary>
+        [Fact]
+        public void AMineralsGhostHoldsWhatIsLeftOfIt()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            SessionDescription description = new SessionDescription(0, "ghost", Session.DEFAULT_DECK_SIZE);
+            Simulation simulation = new Simulation(_game, WorldGenOrganic.GenerateRandomWorld("ghost", description), 7);
+            Mineral mineral = simulation.Session.World.EntityMinerals.Find(m => m.GetData().StartingMinerals > 0);
+            mineral.Minerals = mineral.Minerals - 50;
+            Team team = simulation.Session.World.Teams[0];
+            team.CreateGhostMineral(mineral);
+            Mineral ghost = (Mineral)team.GhostStructures[mineral.EntityId];
+            simulation.Dispose();
+            Assert.Equal(mineral.Minerals, ghost.Minerals);
+        }
+
+        /// <summary>
         /// The cells a generated forest picks its trees from lie on every side of its center.
         /// </summary>
         [Fact]
