@@ -59,9 +59,9 @@ namespace                       Armada.Network
                     {
                         foreach (var subInfo in player.GetType().GetFields()) 
                         {
-                            // Key is name plus slot, with the slot added a second time when it is
-                            // not 4, then the field name; duplicate keys keep the first value.
-                            var playerName = player.Id.Name + player.Id.Slot;
+                            // Key is the name, with the slot added when it is not 4, then the
+                            // field name; duplicate keys keep the first value.
+                            var playerName = player.Id.Name;
                             if (player.Id.Slot != 4)
                                 playerName += player.Id.Slot;
                             playerName += "." + subInfo.Name;

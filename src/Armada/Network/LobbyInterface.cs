@@ -436,9 +436,9 @@ namespace Armada.Network
                     {
                         foreach (var subpartField in player.GetType().GetFields())
                         {
-                            // Example: a player named P in slot 1 gets keys like "P11.Faction",
-                            // while in slot 4 it gets "P4.Faction".
-                            string key = player.Id.Name + player.Id.Slot;
+                            // Example: a player named P in slot 1 gets keys like "P1.Faction",
+                            // while in slot 4 it gets "P.Faction".
+                            string key = player.Id.Name;
                             if (player.Id.Slot != PlayerId.PLAYER_IN_CHARGE_NETWORK_GAMEPAD)
                             {
                                 // Only add the . slot numbers to local players, we don't have more than 4 local players.
