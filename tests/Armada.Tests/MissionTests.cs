@@ -353,6 +353,33 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// In Hopper m03 an enemy fox that kills one of the player's units moves not the player's
+        /// heroic.
+        /// </summary>
+        [Fact]
+        public void HopperM03HeroicCountsNoEnemyFoxsKill()
+        {
+            Mission mission = Start(Load("hopper_m03"), 1);
+            World w = mission.Session.World;
+            FPoint spot = w.Factions[0].Commander.WorldPosition + new FPoint(4, 0, 0);
+            Actor fox = new Actor();
+            fox.OnCreate(w, ActorData.GetData("fox"), 1, spot, null);
+            fox.Spawn();
+            Actor target = new Actor();
+            target.OnCreate(w, ActorData.GetData("squirrel"), 0, spot + new FPoint(2, 0, 0), null);
+            target.Spawn();
+            target.Health = FInt.One;
+            for (int i = 0; i < 600 && target.Alive; i++)
+            {
+                mission.Update(new GameTime());
+            }
+            int kills = ((Hopper_m03)mission.Session.Script).KashaKills;
+            mission.Dispose();
+            Assert.False(target.Alive);
+            Assert.Equal(0, kills);
+        }
+
+        /// <summary>
         /// An uncheated win on the mission's own map uploads the run (through the Galaxy stand-in)
         /// to the board named by its save key; a story board keeps the faster run: a faster win
         /// replaces a slower one, a slower one leaves it.

@@ -16,7 +16,7 @@ namespace Armada.Scripts
         private const int _spoilThreshold = 200;
 
         /// <summary>
-        /// Counts every kill by a bullet whose shooter is a fox, whichever side owns that fox.
+        /// Counts every kill by a bullet whose shooter is one of the player's foxes.
         /// </summary>
         public int KashaKills;
 
@@ -128,7 +128,8 @@ namespace Armada.Scripts
             // The shooter is looked up through the world; if it no longer exists, the kill is not
             // counted.
             if (sender is Bullet && (sender as Bullet).Origin.Get(this.World) != null
-                && (sender as Bullet).Origin.Get(this.World).GetData() == this._foxData)
+                && (sender as Bullet).Origin.Get(this.World).GetData() == this._foxData
+                && (sender as Bullet).Origin.Get(this.World).PlayerIndex == 0)
             {
                 KashaKills++;
             }
