@@ -496,7 +496,7 @@ namespace Armada {
 
       string modPath = "";
       // "0" or an empty string means no mod. modPath stays empty, so the content root below
-      // becomes empty for the unmodded case as well.
+      // stays the content folder.
       if (modIdentifier.Equals("0") || modIdentifier.Length < 1) {
         ArmadaData.DataSet.Active.SetModInfo(new ModInfo(true));
         SetActiveDataSet(DataSets.Multiplayer);
@@ -514,7 +514,7 @@ namespace Armada {
         }
       }
 
-      Content.RootDirectory = modPath;
+      Content.RootDirectory = modPath.Length > 0 ? modPath : "content";
       ArmadaData.TextureManager.ReLoadContent(Content, GraphicsDevice);
       Singleton<GUIManager>.Use.LoadContent(Content, PlatformManager.Use.GetLanguage());
       LoadXmlAssets("data/multiplayer", _dataCore, ref _dataMod, modPath);

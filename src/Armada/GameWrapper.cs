@@ -433,9 +433,9 @@ namespace Armada {
                 }
             }
 
-            // Reached from both branches; for no mod the root becomes empty. LoadXmlAssets leaves
-            // the newly built _dataMod active in either case.
-            Content.RootDirectory = newContentPath;
+            // Reached from both branches; with no mod path the root stays the content folder.
+            // LoadXmlAssets leaves the newly built _dataMod active in either case.
+            Content.RootDirectory = newContentPath.Length > 0 ? newContentPath : "content";
             TextureManager.ReLoadContent(Content, GraphicsDevice);
             GUIManager.Use.LoadContent(Content, PlatformManager.Use.GetLanguage());
             LoadXmlAssets("data/multiplayer", _dataCore, ref _dataMod, newContentPath);

@@ -114,7 +114,8 @@ namespace Armada.Tests
 
         /// <summary>
         /// A local mod chosen in the lobby (RequestSetMod → SessionIO.LoadMod) makes the data a match
-        /// uses its own: its balance record overrides the shipped one until no mod is chosen again.
+        /// uses its own: its balance record overrides the shipped one until no mod is chosen again,
+        /// and then the content is read from the content folder again.
         /// </summary>
         [Fact]
         public void ModRecordOverridesTheDataSet()
@@ -122,6 +123,7 @@ namespace Armada.Tests
             string root = _game.Content.RootDirectory;
             _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
             FInt shipped = DataSet.Active.BalanceData.StarvationTime;
+            string unmoddedRoot;
             try
             {
                 SessionIO.LoadMod(Path.Combine(AppContext.BaseDirectory, "data/editor/testmod"));
@@ -131,9 +133,11 @@ namespace Armada.Tests
             finally
             {
                 SessionIO.LoadMod("0");
+                unmoddedRoot = _game.Content.RootDirectory;
                 _game.Content.RootDirectory = root;
             }
             Assert.Equal(shipped, DataSet.Active.BalanceData.StarvationTime);
+            Assert.Equal("content", unmoddedRoot);
         }
 
         /// <summary>
