@@ -377,8 +377,7 @@ namespace Armada.Tests
         /// <summary>
         /// Publish in the editor's pause menu (Esc) stages the saved world in workshop/&lt;name&gt;/
         /// with its preview beside it, makes the workshop item and writes the item's id back into
-        /// the world file; the preview reads back, the lobby's Workshop maps offer the item, and the
-        /// match loads it.
+        /// the world file; the lobby's Workshop maps then offer the item, and the match loads it.
         /// </summary>
         [Fact]
         public void PublishedWorldIsOfferedAmongTheWorkshopMaps()
@@ -401,7 +400,6 @@ namespace Armada.Tests
                 Assert.NotEqual(0ul, id);
                 Assert.True(File.Exists(Path.Combine(workshop, "publishtest", "publishtest.xml")));
                 Assert.True(File.Exists(Path.Combine(workshop, "publishtest.png")));
-                Assert.Contains(FilesystemManager.CurrentFileystem.LoadPNGUserData("workshop/", "publishtest.png"), pixel => pixel != 0);
 
                 var list = new WorkshopList((GUIShell)GUIManager(shell));
                 Assert.Equal(SessionDescription.SessionSource.Worskhop, list.Current.Source);

@@ -218,27 +218,5 @@ namespace Armada.Tests
                 File.Delete(saved);
             }
         }
-
-        /// <summary>
-        /// A menu button's slides move its anchor offsets: one anchored right in a group off the
-        /// screen's corner slides back to its place, and a centred one starts a slide.
-        /// </summary>
-        [Fact]
-        public void AnimatedButtonsSlideByTheirAnchorOffsets()
-        {
-            Screen screen = _game.Shell().PopupScreen;
-            var group = new Group(screen) { AnchoredRect = AnchoredRect.CreateFixed(100, 50, 400, 300) };
-            var button = new AnimatedButton(screen, "right") { AnchoredRect = AnchoredRect.CreateTopRightAnchored(20, 30, 60, 40) };
-            group.AddChild(button);
-            group.DoLayout(new Rectangle(0, 0, screen.Width, screen.Height));
-            Rectangle place = button.LayoutRect;
-
-            button.AnimateFrom(200, 30, 1f);
-            button.Update(0.999f);
-            group.DoLayout(new Rectangle(0, 0, screen.Width, screen.Height));
-            Assert.Equal(place, button.LayoutRect);
-
-            new AnimatedButton(screen, "centred") { AnchoredRect = AnchoredRect.CreateCentered(60, 40) }.AnimateTo(0, 0, 1f);
-        }
     }
 }

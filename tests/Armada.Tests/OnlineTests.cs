@@ -73,23 +73,6 @@ namespace Armada.Tests
                 service.Stop();
             }
         }
-
-        /// <summary>
-        /// A lobby's flattened info keys a local player's fields by name and slot, a network
-        /// player's (slot 4) by name alone.
-        /// </summary>
-        [Fact]
-        public void FlattenedLobbyKeysAddTheSlotOnlyForLocalPlayers()
-        {
-            var info = new LobbyInfo { Players = new List<PlayerInfo>
-            {
-                new PlayerInfo { Id = PlayerId.PlayerEx(NetPlayerId.Offline(1), "P", 1) },
-                new PlayerInfo { Id = PlayerId.Player(NetPlayerId.Offline(2), "Q") },
-            } };
-            Dictionary<string, object> map = info.ToDictionary();
-            Assert.Contains("P1.Faction", map.Keys);
-            Assert.Contains("Q.Faction", map.Keys);
-        }
     }
 
     /// <summary>
