@@ -128,15 +128,16 @@ namespace Armada
                 {
                     try
                     {
-                        if (_PendingLock.TryEnterReadLock(GameWrapper.LockTimeout))
+                        if (_PendingLock.TryEnterWriteLock(GameWrapper.LockTimeout))
                         {
                             try
                             {
                                 Used.AddRange(Pending);
+                                Pending.Clear();
                             }
                             finally
                             {
-                                _PendingLock.ExitReadLock();
+                                _PendingLock.ExitWriteLock();
                             }
                         }
                         else
@@ -152,23 +153,6 @@ namespace Armada
                 else
                 {
                     ArmadaDebug.DebugTools.Fatal("Could not acquire _UsedLock. PooledResource.CopyPendingToUsedAndClear()");
-                }
-                // Pending is cleared under its own lock after the Used lock is released, so the
-                // copy and the clear are two separate steps.
-                if (_PendingLock.TryEnterWriteLock(GameWrapper.LockTimeout))
-                {
-                    try
-                    {
-                        Pending.Clear();
-                    }
-                    finally
-                    {
-                        _PendingLock.ExitWriteLock();
-                    }
-                }
-                else
-                {
-                    ArmadaDebug.DebugTools.Fatal("Could not acquire _PendingLock in location 2. PooledResource.CopyPendingToUsedAndClear()");
                 }
             }
         }
@@ -408,7 +392,7 @@ namespace Armada
         {
             // Items go back to Unused without Remove() being called and without regard to
             // RemoveFlag. Pending is left untouched.
-            if (_UsedLock.TryEnterReadLock(GameWrapper.LockTimeout))
+            if (_UsedLock.TryEnterWriteLock(GameWrapper.LockTimeout))
             {
                 try
                 {
@@ -420,6 +404,7 @@ namespace Armada
                             {
                                 Unused.Enqueue(t);
                             }
+                            Used.Clear();
                         }
                         finally
                         {
@@ -433,29 +418,12 @@ namespace Armada
                 }
                 finally
                 {
-                    _UsedLock.ExitReadLock();
-                }
-            }
-            else
-            {
-                ArmadaDebug.DebugTools.Fatal("Couldn't acquire _UsedLock in location 1. PooledResource.Clear()");
-            }
-            // Used is emptied under a second, write lock, taken after the read lock from the copy
-            // is released.
-            if (_UsedLock.TryEnterWriteLock(GameWrapper.LockTimeout))
-            {
-                try
-                {
-                    Used.Clear();
-                }
-                finally
-                {
                     _UsedLock.ExitWriteLock();
                 }
             }
             else
             {
-                ArmadaDebug.DebugTools.Fatal("Couldn't acquire _UsedLock in location 2. PooledResource.Clear()");
+                ArmadaDebug.DebugTools.Fatal("Couldn't acquire _UsedLock in location 1. PooledResource.Clear()");
             }
         }
     }

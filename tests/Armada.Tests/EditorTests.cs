@@ -114,7 +114,8 @@ namespace Armada.Tests
 
         /// <summary>
         /// A local mod chosen in the lobby (RequestSetMod → SessionIO.LoadMod) makes the data a match
-        /// uses its own: its balance record overrides the shipped one until no mod is chosen again.
+        /// uses its own: its balance record overrides the shipped one until no mod is chosen again,
+        /// and then the content is read from the content folder again.
         /// </summary>
         [Fact]
         public void ModRecordOverridesTheDataSet()
@@ -122,6 +123,7 @@ namespace Armada.Tests
             string root = _game.Content.RootDirectory;
             _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
             FInt shipped = DataSet.Active.BalanceData.StarvationTime;
+            string unmoddedRoot;
             try
             {
                 SessionIO.LoadMod(Path.Combine(AppContext.BaseDirectory, "data/editor/testmod"));
@@ -131,9 +133,11 @@ namespace Armada.Tests
             finally
             {
                 SessionIO.LoadMod("0");
+                unmoddedRoot = _game.Content.RootDirectory;
                 _game.Content.RootDirectory = root;
             }
             Assert.Equal(shipped, DataSet.Active.BalanceData.StarvationTime);
+            Assert.Equal("content", unmoddedRoot);
         }
 
         /// <summary>
@@ -248,6 +252,27 @@ namespace Armada.Tests
                 _game.Press(1, Keys.LeftControl, Keys.Y);
                 Assert.True(placed());
                 Assert.Same(cobblestone, world.GetTerrainData(tile.X, tile.Z));
+            }
+            finally
+            {
+                Leave(shell);
+            }
+        }
+
+        /// <summary>
+        /// A world whose play area reaches its bottom edge opens in the editor, and its minimap
+        /// draws the crop of the play area that the world holds.
+        /// </summary>
+        [Fact]
+        public void AWorldWithItsPlayAreaOnTheBottomEdgeDrawsItsMinimap()
+        {
+            IGameState shell = _game.GameStateMgr.CurrentState;
+            Session session = _game.NewEditorWorld();
+            Point2 size = session.World.Dimensions;
+            session.World.PlayArea = new Rectangle(size.X / 4, size.Z / 2, size.X / 2, size.Z / 2);
+            try
+            {
+                StartEditor(session);
             }
             finally
             {

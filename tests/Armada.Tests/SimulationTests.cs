@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using ArmadaData;
 using Armada.SessionUtil;
 using Microsoft.Xna.Framework;
@@ -73,6 +75,24 @@ namespace Armada.Tests
         }
 
         /// <summary>
+        /// A team that sees a partly harvested mineral keeps a ghost of it holding what is left.
+        /// </summary>
+        [Fact]
+        public void AMineralsGhostHoldsWhatIsLeftOfIt()
+        {
+            _game.SetActiveDataSet(GameWrapper.DataSets.Multiplayer);
+            SessionDescription description = new SessionDescription(0, "ghost", Session.DEFAULT_DECK_SIZE);
+            Simulation simulation = new Simulation(_game, WorldGenOrganic.GenerateRandomWorld("ghost", description), 7);
+            Mineral mineral = simulation.Session.World.EntityMinerals.Find(m => m.GetData().StartingMinerals > 0);
+            mineral.Minerals = mineral.Minerals - 50;
+            Team team = simulation.Session.World.Teams[0];
+            team.CreateGhostMineral(mineral);
+            Mineral ghost = (Mineral)team.GhostStructures[mineral.EntityId];
+            simulation.Dispose();
+            Assert.Equal(mineral.Minerals, ghost.Minerals);
+        }
+
+        /// <summary>
         /// The cells a generated forest picks its trees from lie on every side of its center.
         /// </summary>
         [Fact]
@@ -107,6 +127,25 @@ namespace Armada.Tests
 
             Assert.Equal("butcher", ended);
             Assert.Equal("idle", sprite.Animation);
+        }
+
+        /// <summary>
+        /// While the draw holds the sprite pool's list, a Clear on another thread waits for it; a
+        /// Create in that wait is not handed a sprite that is still in the list.
+        /// </summary>
+        [Fact]
+        public void CreateDuringAWaitingClearGetsNoSpriteStillInUse()
+        {
+            PooledResource<PooledResourceItem> pool = new PooledResource<PooledResourceItem>();
+            PooledResourceItem used = pool.Create();
+            ReaderWriterLockSlim drawLock = pool.TryGetUsedAndReadLock(out _);
+            Task clear = Task.Run(pool.Clear);
+            Assert.True(SpinWait.SpinUntil(() => drawLock.WaitingWriteCount == 1, 10000));
+            Task<PooledResourceItem> create = Task.Run(pool.Create);
+            Assert.True(SpinWait.SpinUntil(() => drawLock.WaitingWriteCount == 2, 10000));
+            drawLock.ExitReadLock();
+            Task.WaitAll(clear, create);
+            Assert.NotSame(used, create.Result);
         }
     }
 }
